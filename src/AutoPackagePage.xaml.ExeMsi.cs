@@ -1,0 +1,221 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace SwiftPack.Views;
+
+public partial class AutoPackagePage
+{
+    /// <summary>
+    /// Validates the EXE source and package name, prepares the package folders and log,
+    /// then runs the EXE package creation flow in the background.
+    /// </summary>
+    private async Task CreateExePackageAsync()
+    {
+        // An empty or whitespace-only source, or a path that is neither a file nor a folder, stops
+        // here before any busy state is set, so nothing needs undoing.
+        var src = ExeTxtSource?.Text.Trim() ?? "";
+        if (string.IsNullOrWhiteSpace(src) || (!File.Exists(src) && !Directory.Exists(src)))
+        {
+            ShowValidationDialog("Auto Package - Validation",
+                string.IsNullOrWhiteSpace(src)
+                    ? "Source file or folder is required. Please browse or drag-and-drop an installer file or folder."
+                    : "Source path not found:\n" + src + "\n\nPlease browse to a valid file or folder.",
+                "⚠\uFE0F");
+            ExeTxtSource?.Focus();
+            return;
+        }
+        if (ExeTxtSourceError != null)
+            ExeTxtSourceError.Visibility = Visibility.Collapsed;
+
+        var packageName = ExeTxtPackageName?.Text.Trim() ?? "";
+        if (string.IsNullOrWhiteSpace(packageName))
+        {
+            ShowValidationDialog("Auto Package - Validation", "Package Name is empty. Please fill in the application info.", "⚠\uFE0F");
+            return;
+        }
+
+        var outputRoot = _cfg.ResolvedPackageOutputFolder;
+        if (_triggeredFromSourceDownload)
+        {
+            // A download-triggered run picks a free revision itself, so the overwrite prompt in
+            // the other branch is never shown for it.
+            packageName = AutoIncrementRevisionUntilFree(outputRoot, true);
+        }
+        else
+        {
+            var existingFolder = Path.Combine(outputRoot, packageName);
+            if (Directory.Exists(existingFolder) && !ShowFolderExistsDialog(existingFolder))
+                return;
+        }
+
+        // The download flag is cleared here so only this one run skips the overwrite prompt.
+        _triggeredFromSourceDownload = false;
+        _busy = true;
+        _createStartTime = DateTime.Now;
+        _createCts = new CancellationTokenSource();
+        // The pause gate is opened so a pause left over from an earlier run cannot block the new
+        // background flow.
+        _createPause.Set();
+        _creationPaused = false;
+        var token = _createCts.Token;
+        SetBusy(true);
+
+        var outputFolder = _cfg.ResolvedPackageOutputFolder;
+        // The name is read again from the text box, so a revision applied above reaches the folder
+        // paths only if it was written back to that box; the computed name is used only when the
+        // box is missing.
+        packageName = ExeTxtPackageName?.Text.Trim() ?? packageName;
+        var path1 = Path.Combine(outputFolder, packageName);
+        var path2 = path1;
+        var filesPath = Path.Combine(path1, "Files");
+        var intunePath = Path.Combine(path1, "Intune");
+        _packageRootPath = path1;
+
+        // The log lives in the temp folder, named after the package, and is emptied first so
+        // entries from an earlier run of the same package do not remain.
+        _logPath = Path.Combine(Path.GetTempPath(), "AutoPackage_" + packageName + ".log");
+        try { File.WriteAllText(_logPath, string.Empty); } catch { }
+        var log = new StringBuilder();
+        void LogLine(string line) => log.AppendLine(line);
+        try
+        {
+            if (PkgEventLog != null)
+                PkgEventLog.Clear();
+        }
+        catch { }
+
+        string exeInstallPath;
+        if (File.Exists(src))
+        {
+            exeInstallPath = src;
+        }
+        else if (Directory.Exists(src))
+        {
+            // Search order: an EXE, then an MSI at the top level, then both in subfolders, then
+            // PowerShell scripts; the first match wins, and the stored path is the last fallback.
+            exeInstallPath = Directory.GetFiles(src, "*.exe", SearchOption.TopDirectoryOnly).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.msi", SearchOption.TopDirectoryOnly).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.exe", SearchOption.AllDirectories).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.msi", SearchOption.AllDirectories).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.ps1", SearchOption.TopDirectoryOnly).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.ps1", SearchOption.AllDirectories).FirstOrDefault()
+                ?? _exePath;
+        }
+        else
+        {
+            exeInstallPath = _exePath;
+        }
+
+        var uninstallSource = ExeTxtUninstallSource?.Text.Trim() ?? "";
+        var exeUninstallPath = !string.IsNullOrEmpty(uninstallSource)
+            ? uninstallSource
+            : !string.IsNullOrEmpty(_exeUninstallPath) ? _exeUninstallPath : "";
+        var installArgs = ExeTxtInstallArgs?.Text.Trim() ?? "";
+        var uninstallArgs = ExeTxtUninstallArgs?.Text.Trim() ?? "";
+        var templateFolder = ExeTxtTemplateFolder?.Text.Trim() ?? "";
+
+        var selectedApp = _staticSelectedApp;
+        var createIntunewinSetting = selectedApp?.CreateIntunewin?.Trim() ?? "";
+        // A per-app "Yes" or "No" overrides the global setting; a blank per-app value falls back
+        // to the configuration.
+        var doIntunewin = string.IsNullOrWhiteSpace(createIntunewinSetting)
+            ? _cfg != null && _cfg.CreateIntunewin
+            : createIntunewinSetting.Equals("Yes", StringComparison.OrdinalIgnoreCase);
+
+        var publishSetting = selectedApp?.PublishToIntune?.Trim() ?? "";
+        var publishSettings = selectedApp?.PublishSettings?.Trim() ?? "";
+        var doPublish = (string.IsNullOrWhiteSpace(publishSetting)
+                ? _cfg != null && _cfg.PublishToIntune
+                : publishSetting.Equals("Yes", StringComparison.OrdinalIgnoreCase))
+            || (!string.IsNullOrWhiteSpace(publishSettings) && publishSettings.Equals("Yes", StringComparison.OrdinalIgnoreCase));
+
+        var installSetting = selectedApp?.InstallPackage?.Trim() ?? "";
+        // Install runs if either the app setting or the configuration is non-blank and not "No";
+        // only an app value of "System Context" picks that mode, and everything else means
+        // Administrator.
+        var doInstall = (!string.IsNullOrWhiteSpace(installSetting) && !installSetting.Equals("No", StringComparison.OrdinalIgnoreCase))
+            || (!string.IsNullOrWhiteSpace(_cfg?.InstallPackage) && _cfg.InstallPackage != "No");
+        var installMode = doInstall
+            ? installSetting.Equals("System Context", StringComparison.OrdinalIgnoreCase) ? "System Context" : "Administrator"
+            : "No";
+
+        var description = selectedApp?.Description ?? _cfg?.IntuneSettings?.Description ?? "";
+
+        var uninstallSetting = selectedApp?.UninstallPackage?.Trim() ?? "";
+        var doUninstall = (!string.IsNullOrWhiteSpace(uninstallSetting) && !uninstallSetting.Equals("No", StringComparison.OrdinalIgnoreCase))
+            || (!string.IsNullOrWhiteSpace(_cfg?.UninstallPackage) && _cfg.UninstallPackage != "No");
+        var uninstallMode = doUninstall
+            ? uninstallSetting.Equals("System Context", StringComparison.OrdinalIgnoreCase) ? "System Context" : "Administrator"
+            : "No";
+
+        var captureInstall = doInstall;
+        var captureUninstall = doUninstall;
+        // Capture never receives "No" when capture is on; it falls back to Administrator.
+        var captureInstallVal = captureInstall && installMode.Equals("No", StringComparison.OrdinalIgnoreCase) ? "Administrator" : installMode;
+        var captureUninstallVal = captureUninstall && uninstallMode.Equals("No", StringComparison.OrdinalIgnoreCase) ? "Administrator" : uninstallMode;
+        // The callback captures path1 and the chosen modes now, so later edits to the form do not
+        // change what runs after creation.
+        _onAfterCreateComplete = () => RunAfterCreateCapture(path1, captureInstall, captureInstallVal, captureUninstall, captureUninstallVal);
+
+        _triggerIntunewinTab = doIntunewin;
+        _triggerPublishTab = doPublish;
+        _publishCapAppName = ExeTxtAppName?.Text.Trim() ?? "";
+        _publishCapPublisher = ExeTxtPublisher?.Text.Trim() ?? "";
+        _publishCapVersion = ExeTxtAppVersion?.Text.Trim() ?? "";
+        _publishCapDesc = description;
+
+        var appName = ExeTxtAppName?.Text.Trim() ?? "";
+        var appVendor = ExeTxtPublisher?.Text.Trim() ?? "";
+        var appVersion = ExeTxtAppVersion?.Text.Trim() ?? "";
+        var appRevision = ExeTxtAppRevision?.Text.Trim() ?? "01";
+        var installCmd = ExeTxtInstallCmd?.Text.Trim() ?? "";
+        var uninstallCmd = ExeTxtUninstallCmd?.Text.Trim() ?? "";
+        var exeCloseApps = ExeTxtCloseApps?.Text.Trim() ?? "";
+
+        try
+        {
+            try
+            {
+                var exeFlowCancelled = false;
+                await Task.Run(() =>
+                {
+                    // This runs on a worker thread, so every UI value it needs was read into
+                    // locals above.
+                    exeFlowCancelled = RunExeCreateFlow(src, packageName, path1, path2, filesPath, intunePath,
+                        exeInstallPath, exeUninstallPath, installArgs, uninstallArgs, templateFolder,
+                        appName, appVendor, appVersion, appRevision, installCmd, uninstallCmd, exeCloseApps,
+                        doIntunewin, log, LogLine, token);
+                });
+                if (exeFlowCancelled)
+                {
+                    // The buffered log is written only on cancel or fatal error here; otherwise
+                    // the finish step receives the buffer.
+                    try { File.AppendAllText(_logPath, log.ToString()); } catch { }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogLine("❌ Fatal error: " + ex.Message);
+                try { File.AppendAllText(_logPath, log.ToString()); } catch { }
+                try { Dispatcher.Invoke(() => ShowExeCreateError(ex, path1)); } catch { }
+            }
+        }
+        finally
+        {
+            _createCts?.Dispose();
+            _createCts = null;
+            _activeIntuneProc = null;
+            _creationPaused = false;
+            _createPause.Set();
+            // The finish step runs only while _busy is still set, so a path that already cleared
+            // it is not finished twice.
+            if (_busy)
+                Dispatcher.Invoke(() => FinishExeCreate(path1, log));
+        }
+    }
+}

@@ -1,0 +1,563 @@
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Data;
+using System.Linq;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using SwiftPack.Services;
+using SwiftPack.ViewModels;
+
+namespace SwiftPack.Views
+{
+    public partial class EditMSIPage
+    {
+        // ---- Services
+
+        private void SvcNew_Click(object sender, RoutedEventArgs e)
+        {
+            var st = _svcSt ?? EnsureTableOrCreate("ServiceInstall");
+            if (st == null) { MstMessage("This MSI has no ServiceInstall table.", "New Service", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+            // Names are compared case-insensitively, so "myservice" blocks "MyService".
+            var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (DataRow r in st.Data.Rows)
+                if (r.RowState != DataRowState.Deleted && st.Data.Columns.Contains("Name"))
+                {
+                    var n = Cv(r["Name"]);
+                    if (n.Length > 0) existing.Add(n);
+                }
+            var name = "MyService";
+            // The suffix starts at 2: MyService, MyService2, MyService3 and so on.
+            for (int i = 2; existing.Contains(name); i++) name = "MyService" + i;
+
+            var d = new SvcData
+            {
+                Key = UniqueKey(st.Data, "ServiceInstall", SanitizeKey("svc_" + name)),
+                Name = name, DisplayName = name,
+                Component = FirstComponentKey()
+            };
+            var newRow = st.Data.NewRow();
+            WriteSvcRow(newRow, d);
+            // The row is fully written before it is added, so the table never holds a half-filled
+            // row.
+            st.Data.Rows.Add(newRow);
+            UpdateEditCount();
+            ShowServicesForm(st);
+            // Selection happens after ShowServicesForm because the tree is rebuilt and old items
+            // are gone.
+            SelectSvcByName(name);
+        }
+
+        private void SvcDelete_Click(object sender, RoutedEventArgs e)
+        {
+            // Root nodes group services and are never deleted.
+            if (SvcTree?.SelectedItem is not SvcItem it || it.IsRoot) return;
+            var st = _svcSt ?? EnsureTableCached("ServiceInstall");
+            if (st == null) return;
+            if (MstMessage($"Delete service “{it.Name}”, including its control row?",
+                    "Delete Service", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+                return;
+            // Both the install row and the control row are removed. Rows already marked deleted
+            // are skipped, since Delete on a deleted row throws.
+            if (it.InstallRow != null && it.InstallRow.RowState != DataRowState.Deleted)
+                it.InstallRow.Delete();
+            if (it.ControlRow != null && it.ControlRow.RowState != DataRowState.Deleted)
+                it.ControlRow.Delete();
+            UpdateEditCount();
+            ShowServicesForm(st);
+        }
+
+        private void SelectSvcByName(string name)
+        {
+            if (SvcTree?.ItemsSource is not System.Collections.IEnumerable roots) return;
+            foreach (var o in roots)
+            {
+                if (o is not SvcItem root) continue;
+                root.IsExpanded = true;
+                foreach (var c in root.Children)
+                    if (string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase))
+                        { c.IsSelected = true; return; }
+            }
+        }
+
+        private void ShowSvcEditor(SvcItem it)
+        {
+            if (SvcEditorHost == null) return;
+            _svcEditorLoading = true;
+            Brush boxBg = Application.Current.TryFindResource("InputBgBrush")       as Brush ?? Brushes.White;
+            Brush boxBdr = Application.Current.TryFindResource("BorderMainBrush")    as Brush ?? Brushes.Gray;
+            Brush lblFg  = Application.Current.TryFindResource("TextSecondaryBrush") as Brush ?? Brushes.Gray;
+            Brush valFg  = Application.Current.TryFindResource("TextPrimaryBrush")   as Brush ?? Brushes.Black;
+
+            var grid = new Grid { Margin = new Thickness(12, 10, 12, 10) };
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            var d0 = it.InstallRow != null ? ReadSvcRow(it.InstallRow) : null;
+            TextBox? dispBox = null, descBox = null, argBox = null, acctBox = null, pwdBox = null,
+                     grpBox = null, depBox = null, svcNameBox = null;
+            ComboBox? compBox = null, procBox = null, startBox = null, errBox = null;
+            CheckBox? cInteractive = null, cVital = null;
+
+            if (d0 != null)
+            {
+                // ---- Install settings
+                SvcHeading("Install settings");
+
+                var (n1b, dispBox_) = MakeRoundedField(d0.Name, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                svcNameBox = dispBox_;
+                svcNameBox.ToolTip = "The service name Windows registers, as used by sc.exe and net start. Not the friendly name shown in services.msc.";
+                SvcRow("Service name", n1b, true);
+                var (n2b, dispBox_2) = MakeRoundedField(d0.DisplayName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                dispBox = dispBox_2;
+                SvcRow("Display name", n2b);
+                var (n3b, descBox_) = MakeRoundedField(d0.Description, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
+                descBox = descBox_;
+                SvcRow("Description", n3b);
+
+                // Component is a free-typed name in the column and almost always one
+                // of the package's own, so it is offered as a combo but not locked to
+                // the list - a component the grid does not know about yet is a real thing.
+                compBox = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4), IsEditable = true,
+                    Background = boxBg, Foreground = valFg, BorderBrush = boxBdr, Text = d0.Component };
+                foreach (var (key, _) in KeysFrom("Component", "Component")) compBox.Items.Add(key);
+                compBox.ToolTip = "The service executable must be this component's key path.";
+                SvcRow("Component", RoundWrapControl(compBox, boxBg, boxBdr), true);
+
+                var (n4b, argBox_) = MakeRoundedField(d0.Arguments, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                argBox = argBox_;
+                SvcRow("Arguments", n4b);
+
+                // 16 means own process and 32 means shared process; any value other than
+                // OwnProcess is shown as shared.
+                procBox = SvcChoiceCombo(new[] { (16, "Runs in its own process"), (32, "Shares a process with other services") }, d0.OwnProcess ? 16 : 32);
+                SvcRow("Service type", RoundWrapControl(procBox, boxBg, boxBdr), true);
+                startBox = SvcChoiceCombo(new[] { (2, "Automatic (starts at boot)"), (3, "Manual (started on demand)"), (4, "Disabled") }, d0.StartType);
+                SvcRow("Start type", RoundWrapControl(startBox, boxBg, boxBdr), true);
+                errBox = SvcChoiceCombo(new[] { (0, "Ignore a start failure"), (1, "Log a start failure and carry on"), (3, "Critical: restart or fail the boot") }, d0.ErrorControl);
+                SvcRow("On failure", RoundWrapControl(errBox, boxBg, boxBdr), true);
+
+                var (n5b, acctBox_) = MakeRoundedField(d0.StartName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                acctBox = acctBox_;
+                acctBox.ToolTip = "Blank runs as LocalSystem. Otherwise DOMAIN\\User, NT AUTHORITY\\LocalService or NT AUTHORITY\\NetworkService.";
+                SvcRow("Run as", n5b);
+                var (n6b, pwdBox_) = MakeRoundedField(d0.Password, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                pwdBox = pwdBox_;
+                SvcRow("Password", n6b);
+                var (n7b, grpBox_) = MakeRoundedField(d0.LoadOrderGroup, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                grpBox = grpBox_;
+                SvcRow("Load order group", n7b);
+                var (n8b, depBox_) = MakeRoundedField(d0.Dependencies, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
+                depBox = depBox_;
+                depBox.ToolTip = "One per line. Prefix a load-order group with + to depend on the group rather than on a service. Stored as a [~] separated list.";
+                SvcRow("Depends on", n8b);
+
+                // WrapPanel rather than two rows: the field column is one narrow
+                // column and two checkboxes side by side need nowhere near it.
+                cInteractive = SvcCheck("Can interact with the desktop", d0.Interactive);
+                cVital = SvcCheck("Failure to start is fatal", d0.Vital);
+                var opts = new WrapPanel();
+                opts.Children.Add(cInteractive);
+                opts.Children.Add(cVital);
+                SvcRow("Options", opts);
+            }
+            else
+            {
+                SvcHeading("Install settings");
+                SvcRow("", new TextBlock { Text = $"This package does not install {it.Name}. It only controls a service that is expected to be there already.", FontSize = 11, Foreground = lblFg, TextWrapping = TextWrapping.Wrap });
+            }
+
+            // ---- Control settings
+            SvcHeading("Control settings");
+            // With no control row, the defaults carry only the service name, so every event box
+            // starts unchecked.
+            var c0 = it.ControlRow == null
+                ? new SvcCtlData { Name = it.Name }
+                : ReadSvcCtlRow(it.ControlRow!);
+
+            var cStartI = SvcCheck("Start on install", c0.StartInstall);
+            var cStopI = SvcCheck("Stop on install", c0.StopInstall);
+            var cDelI = SvcCheck("Delete on install", c0.DeleteInstall);
+            var cStartU = SvcCheck("Start on uninstall", c0.StartUninstall);
+            var cStopU = SvcCheck("Stop on uninstall", c0.StopUninstall);
+            var cDelU = SvcCheck("Delete on uninstall", c0.DeleteUninstall);
+            var colPanel = new WrapPanel();
+            foreach (var cb in new[] { cStartI!, cStopI!, cDelI!, cStartU!, cStopU!, cDelU! }) colPanel.Children.Add(cb);
+            SvcRow("Events", colPanel);
+
+            var (n9b, ctlArgB_) = MakeRoundedField(c0.Arguments, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
+            var ctlArgB = ctlArgB_;
+            ctlArgB.ToolTip = "Passed to the service when it is started. One per line; stored as a [~] list.";
+            SvcRow("Start arguments", n9b);
+            var cWait = SvcCheck("Wait for the service to settle", c0.Wait);
+            SvcRow("", cWait);
+
+            // Only the first control row for a name is edited here. The count tells the user that
+            // the others exist.
+            if (it.ExtraControlRows > 0)
+            {
+                SvcRow("", new TextBlock
+                {
+                    Text = $"{it.ExtraControlRows} further ServiceControl row(s) exist for this name. " +
+                           "This editor changes the first; the rest are in the Tables view.",
+                    FontSize = 11, Foreground = lblFg, TextWrapping = TextWrapping.Wrap
+                });
+            }
+
+            var rawText = new TextBlock { FontSize = 11, FontFamily = new FontFamily("Consolas"),
+                Foreground = lblFg, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
+            SvcRow("Table values", rawText);
+
+            // Handlers are attached only after every field holds its loaded value, so filling the
+            // form does not fire change events.
+            foreach (var tb in new[] { svcNameBox, dispBox, descBox, argBox, acctBox, pwdBox, grpBox, depBox, ctlArgB })
+                if (tb != null) tb.TextChanged += SvcField_Changed;
+            foreach (var cb in new[] { compBox, procBox, startBox, errBox })
+                if (cb != null) cb.SelectionChanged += (_, _) => SvcSettingChanged();
+            // Typed text in the editable combo raises no SelectionChanged, so the component is
+            // also written when the box loses focus.
+            if (compBox != null)
+                compBox.LostFocus += (_, _) =>
+                    SetRowValue(it.InstallRow, "Component_", (compBox.Text ?? "").Trim(), "svc-comp", it.ItId);
+            foreach (var cb in new[] { cInteractive, cVital, cStartI, cStopI, cDelI, cStartU, cStopU, cDelU, cWait })
+                if (cb != null) { cb.Checked += (_, _) => SvcSettingChanged(); cb.Unchecked += (_, _) => SvcSettingChanged(); }
+
+            SvcEditorHost.Content = grid;
+            // The loading flag is dropped only after the grid is in place and before control
+            // states are refreshed.
+            _svcEditorLoading = false;
+            RefreshSvcControlStates();
+        }
+
+        // ---- INI files
+
+        // IniFile.Action: 0 sets the line, 1 creates it only if absent, 3 appends a tag.
+        // RemoveIniFile.Action: 2 removes the line, 4 removes a tag.
+        private static bool IniActionRemoves(int a) => a is 2 or 4;
+        /// <summary>
+        /// Actions 2 and 4 belong in RemoveIniFile. Every other value, including unknown ones, goes
+        /// to IniFile.
+        /// </summary>
+        private static string IniTableFor(int a) => IniActionRemoves(a) ? "RemoveIniFile" : "IniFile";
+
+        /// <summary>
+        /// 0 and any unrecognised action are both shown as "set".
+        /// </summary>
+        private static string IniActionText(int a) => a switch
+        {
+            1 => "create if absent",
+            2 => "remove entry",
+            3 => "append tag",
+            4 => "remove tag",
+            _ => "set"
+        };
+        private static IniData ReadIniRow(DataRow r, bool inRemoveTable)
+        {
+            string C(string c) => r.Table.Columns.Contains(c) ? Cv(r[c]) : "";
+            // A missing column reads as "", and an Action that is not a number reads as 0 ("set").
+            // The id column name depends on which table the row came from.
+            return new IniData
+            {
+                Key = C(inRemoveTable ? "RemoveIniFile" : "IniFile"), FileName = C("FileName"), DirProperty = C("DirProperty"),
+                Section = C("Section"), Name = C("Key"), Value = C("Value"),
+                Action = int.TryParse(C("Action"), out var a) ? a : 0, Component = C("Component_")
+            };
+        }
+        private static void WriteIniRow(DataRow r, IniData d, bool inRemoveTable)
+        {
+            string idCol = inRemoveTable ? "RemoveIniFile" : "IniFile";
+            Set(idCol, d.Key, true, r);
+            Set("FileName", d.FileName, true, r);
+            Set("DirProperty", d.DirProperty, false, r);
+            Set("Section", d.Section, true, r);
+            Set("Key", d.Name, true, r);
+            // Value is only required in IniFile rows whose action is not 2. RemoveIniFile rows
+            // never require it.
+            Set("Value", d.Value, !inRemoveTable && d.Action != 2, r);
+            Set("Action", d.Action.ToString(), true, r);
+            Set("Component_", d.Component, true, r);
+        }
+
+        private void ShowIniForm(TableState iniSt)
+        {
+            _iniSt = iniSt;
+            _iniRemoveSt = EnsureTableCached("RemoveIniFile");
+
+            var files = new Dictionary<string, IniItem>(StringComparer.OrdinalIgnoreCase);
+            var order = new List<IniItem>();
+            int total = 0;
+            void Place(DataRow r, bool inRemoveTable)
+            {
+                total++;
+                var d = ReadIniRow(r, inRemoveTable);
+                // Files are grouped case-insensitively. The first row seen for a file fixes its
+                // DirProperty and whether it starts expanded.
+                if (!files.TryGetValue(d.FileName, out var file))
+                {
+                    // Only the first file is expanded.
+                    file = new IniItem(IniLevel.File, d.FileName, "") { DirProperty = d.DirProperty, IsExpanded = order.Count == 0 };
+                    files[d.FileName] = file;
+                    order.Add(file);
+                }
+                // Sections are matched case-insensitively within their file and created the first
+                // time one is seen.
+                IniItem sec = file.Children.FirstOrDefault(c => string.Equals(c.Name, d.Section, StringComparison.OrdinalIgnoreCase))
+                    ?? CreateItem(file, new IniItem(IniLevel.Section, d.Section, ""), IniLevel.File);
+                CreateItem(sec, new IniItem(IniLevel.Entry, NormalId(d.Name), IniActionText(d.Action), r), IniLevel.Section);
+            }
+            // IniFile rows are placed before RemoveIniFile rows, so a file that has both keeps the
+            // DirProperty of its IniFile row.
+            foreach (DataRow r in iniSt.Data.Rows)
+                if (r.RowState != DataRowState.Deleted) Place(r, false);
+            if (_iniRemoveSt != null)
+                foreach (DataRow r in _iniRemoveSt.Data.Rows)
+                    if (r.RowState != DataRowState.Deleted) Place(r, true);
+            // The sort runs after placing. The expanded file is the first one placed, which need
+            // not be first in sorted order.
+            order.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
+
+            var root = new IniItem(IniLevel.Root, "INI Files", total == 1 ? "1 change" : $"{total} changes") { IsExpanded = true };
+            foreach (var f in order) root.Children.Add(f);
+            if (IniTree != null) IniTree.ItemsSource = new ObservableCollection<IniItem> { root };
+            if (IniCount != null) IniCount.Text = root.Summary;
+            // The editor is cleared before the automatic selection below, so a stale editor is
+            // never left showing.
+            ClearIniEditor();
+            if (FormIniPanel != null) FormIniPanel.Visibility = Visibility.Visible;
+
+            // Selecting the first entry of the first sorted file raises SelectedItemChanged, which
+            // opens that entry's editor.
+            var first = order.FirstOrDefault()?.Children.FirstOrDefault()?.Children.FirstOrDefault();
+            if (first != null) first.IsSelected = true;
+        }
+
+        private void IniTree_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object?> e)
+        {
+            // Only entry nodes that carry a row get an editor. Root, file and section nodes clear
+            // it.
+            if (e.NewValue is IniItem it && it.Level == IniLevel.Entry && it.Row != null)
+                ShowIniEditor(it);
+            else
+                ClearIniEditor();
+        }
+
+        private void ClearIniEditor() { if (IniEditorHost != null) IniEditorHost.Content = null; }
+
+        // ---- Add buttons ----
+
+        private void IniMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            // When nothing is selected, the menu behaves as if the root were selected.
+            IniLevel level = (IniTree?.SelectedItem as IniItem)?.Level ?? IniLevel.Root;
+            void En(Control c, bool on) => c.IsEnabled = on;
+            En(MiIniNewFile, level == IniLevel.Root);
+            En(MiIniImport, level == IniLevel.Root);
+            En(MiIniNewSection, level == IniLevel.File);
+            En(MiIniNewEntry, level == IniLevel.Section);
+            En(MiIniRename, level != IniLevel.Root);
+            En(MiIniDelete, level != IniLevel.Root);
+            En(MiIniSep, level is IniLevel.File or IniLevel.Section);
+        }
+
+        private void AddIniEntry(string fileName, string dirProperty, string section, string key)
+        {
+            var st = _iniSt ?? EnsureTableOrCreate("IniFile");
+            if (st == null) { MstMessage("This MSI has no IniFile table.", "New INI Entry", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+
+            var d = new IniData
+            {
+                Key = UniqueKey(st.Data, "IniFile", SanitizeKey("ini_" + key)),
+                FileName = fileName, DirProperty = dirProperty, Section = section,
+                Name = key, Value = "", Action = 0, Component = FirstComponentKey()
+            };
+            var r = st.Data.NewRow();
+            WriteIniRow(r, d, false);
+            st.Data.Rows.Add(r);
+
+            UpdateEditCount();
+            ShowIniForm(st);
+            SelectIniEntry(fileName, section, key);
+        }
+
+        private static string UniqueIniName(HashSet<string> used, string baseName, bool isFileName)
+        {
+            // The number goes before the extension: "settings.ini" becomes "settings2.ini".
+            // Because dot > 0 is required, ".ini" has no extension split and becomes ".ini2".
+            if (!used.Contains(baseName)) return baseName;
+            string stem = baseName, ext = "";
+            if (isFileName)
+            {
+                int dot = baseName.LastIndexOf('.');
+                if (dot > 0) { stem = baseName.Substring(0, dot); ext = baseName.Substring(dot); }
+            }
+            // Suffixes 2 to 999 are tried in order, and the first free one is used.
+            for (int i = 2; i < 1000; i++)
+            {
+                string name = stem + i + ext;
+                if (!used.Contains(name)) return name;
+            }
+            return baseName;
+        }
+
+        private HashSet<string> IniNamesInUse(string col, string? fileName, string? section)
+        {
+            var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var st = _iniSt ?? EnsureTableCached("IniFile");
+            // A missing table or column gives an empty set, so the base name is used unchanged.
+            if (st == null || !st.Data.Columns.Contains(col)) return set;
+            foreach (DataRow r in st.Data.Rows)
+            {
+                if (r.RowState == DataRowState.Deleted) continue;
+                // A null filter matches every row. The comparison is case-insensitive, the same as
+                // the set.
+                if (fileName != null && !string.Equals(Cv(r["FileName"]), fileName, StringComparison.OrdinalIgnoreCase)) continue;
+                if (section != null && !string.Equals(Cv(r["Section"]), section, StringComparison.OrdinalIgnoreCase)) continue;
+                string v = Cv(r[col]);
+                if (v.Length > 0) set.Add(v);
+            }
+            return set;
+        }
+
+        private void IniNewFile_Click(object sender, RoutedEventArgs e)
+            => AddIniEntry(UniqueIniName(IniNamesInUse("FileName", null, null), "settings.ini", true), "", "Settings", "Key");
+
+        private void IniNewSection_Click(object sender, RoutedEventArgs e)
+        {
+            if (IniTree?.SelectedItem is not IniItem it || it.Level != IniLevel.File) return;
+            AddIniEntry(it.FileName, it.DirProperty,
+                UniqueIniName(IniNamesInUse("Section", it.FileName, null), "Settings", false), "Key");
+        }
+
+        private void IniNewEntry_Click(object sender, RoutedEventArgs e)
+        {
+            if (IniTree?.SelectedItem is not IniItem it || it.Level != IniLevel.Section) return;
+            AddIniEntry(it.FileName, it.DirProperty, it.Section!,
+                UniqueIniName(IniNamesInUse("Key", it.FileName, it.Section), "Key", false));
+        }
+
+        // Reads an existing .ini rather than having the user retype it: one row for
+        // each key=value line that sits under a [Section] header.
+        private void IniImport_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Import INI File",
+                Filter = "INI files (*.ini)|*.ini|Configuration files (*.cfg;*.conf)|*.cfg;*.conf|All files (*.*)|*.*",
+                CheckFileExists = true
+            };
+            if (dlg.ShowDialog() != true) return;
+
+            string[] lines;
+            // Any read error is shown to the user and ends the import before anything is added.
+            try { lines = System.IO.File.ReadAllLines(dlg.FileName); }
+            catch (Exception ex)
+            {
+                MstMessage("That file could not be read.\n\n" + ex.Message, "Import INI File", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+
+            // The table is looked up or created only after the file has been read, so a read
+            // failure leaves the package untouched.
+            var st = _iniSt ?? EnsureTableOrCreate("IniFile");
+            if (st == null) { MstMessage("This MSI has no IniFile table.", "Import INI File", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+
+            string fileName = System.IO.Path.GetFileName(dlg.FileName);
+            string comp = FirstComponentKey();
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // Entries already in this file under these sections count too, so that
+            // importing the same file twice does not stack duplicate lines.
+            foreach (DataRow r in st.Data.Rows)
+            {
+                if (r.RowState == DataRowState.Deleted) continue;
+                if (!string.Equals(Cv(r["FileName"]), fileName, StringComparison.OrdinalIgnoreCase)) continue;
+                seen.Add(Cv(r["Section"]) + "\n" + Cv(r["Key"]));
+            }
+
+            string section = "";
+            int added = 0, skipped = 0, outside = 0;
+            string firstSec = "", firstKey = "";
+            foreach (string raw in lines)
+            {
+                string t = raw.Trim();
+                if (t.Length == 0 || t[0] == ';' || t[0] == '#') continue;   // blank or comment
+                // The header test runs before the '=' split, so "[a=b]" is read as a section named
+                // "a=b", not as an entry. A later header replaces the current section; it does not
+                // nest.
+                if (t[0] == '[' && t[^1] == ']') { section = t.Substring(1, t.Length - 2).Trim(); continue; }
+
+                int eq = t.IndexOf('=');
+                // eq <= 0 drops lines that have no '=' and lines that start with '=', since both
+                // lack a key. Only the first '=' splits, so "a=b=c" gives key "a" and value "b=c".
+                if (eq <= 0) continue;
+                string key = t.Substring(0, eq).Trim();
+                string val = t.Substring(eq + 1).Trim();
+                if (key.Length == 0) continue;
+                // A line above the first [Section] header has no section to be filed under.
+                if (section.Length == 0) { outside++; continue; }
+                // The seen key joins section and key with a newline. ReadAllLines never leaves a
+                // newline inside a line, so "A" + "B" can never collide with "AB" + "". A pair met
+                // a second time, in the package or earlier in the same file, only counts as
+                // skipped.
+                if (!seen.Add(section + "\n" + key)) { skipped++; continue; }
+
+                var d = new IniData
+                {
+                    Key = UniqueKey(st.Data, "IniFile", SanitizeKey("ini_" + key)),
+                    FileName = fileName, DirProperty = "", Section = section,
+                    Name = key, Value = val, Action = 0, Component = comp
+                };
+                var r = st.Data.NewRow();
+                WriteIniRow(r, d, false);
+                st.Data.Rows.Add(r);
+                // The first added entry is remembered so the rebuilt tree can select it. Entries
+                // that are skipped never become the selection.
+                if (added == 0) { firstSec = section; firstKey = key; }
+                added++;
+            }
+
+            // Nothing is refreshed when no row was added. The message tells "all duplicates" apart
+            // from "nothing parseable" by whether skipped is above zero.
+            if (added == 0)
+            {
+                MstMessage(skipped > 0
+                    ? "Every entry in " + fileName + " is already in this package, so nothing was added."
+                    : "No entries were found in " + fileName + ". A line has to sit under a [Section] header and read key=value to be one.",
+                    "Import INI File", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+
+            UpdateEditCount();
+            ShowIniForm(st);
+            SelectIniEntry(fileName, firstSec, firstKey);
+            string msg = $"Imported {added} entr" + (added == 1 ? "y" : "ies") + $" from {fileName}.";
+            if (skipped > 0) msg += $" {skipped} already in the package, left alone.";
+            if (outside > 0) msg += $" {outside} above the first section header, skipped.";
+            if (TxtStatus != null) TxtStatus.Text = msg;
+        }
+
+        private List<DataRow> IniRowsFor(IniItem it)
+        {
+            var rows = new List<DataRow>();
+            // An entry stands only for its own row, and a deleted row gives an empty list. The
+            // root never maps to rows.
+            if (it.Level == IniLevel.Entry) { if (it.Row != null && it.Row.RowState != DataRowState.Deleted) rows.Add(it.Row); return rows; }
+            if (it.Level == IniLevel.Root) return rows;
+            var st = _iniSt ?? EnsureTableCached("IniFile");
+            if (st != null)
+                foreach (DataRow r in st.Data.Rows)
+                    if (r.RowState != DataRowState.Deleted
+                        && Cv(r["FileName"]) == it.FileName && Cv(r["Section"]) == it.Section)
+                        rows.Add(r);
+            if (_iniRemoveSt != null)
+                foreach (DataRow r in _iniRemoveSt.Data.Rows)
+                    if (r.RowState != DataRowState.Deleted
+                        && Cv(r["FileName"]) == it.FileName && Cv(r["Section"]) == it.Section)
+                        rows.Add(r);
+            return rows;
+        }
+    }
+}

@@ -1,0 +1,164 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace SwiftPack.Views
+{
+    public partial class EditMSIPage
+    {
+        /// <summary>
+        /// Inline editor for the selected Upgrade row; every change is written back and the list entry refreshed.
+        /// </summary>
+        private Grid BuildUpgradeEditor(UpgItem item, UpgradeData init)
+        {
+            var lblFg = Fr("ThemeTextMuted");
+            var grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            int rr = 0;
+
+            TextBlock Label(string t) => new TextBlock
+            {
+                Text = t, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
+                Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = VerticalAlignment.Top,
+            };
+
+            void Row(string label, FrameworkElement field)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var l = Label(label);
+                field.Margin = new Thickness(0, 4, 0, 4);
+                Grid.SetRow(l, rr); Grid.SetColumn(l, 0);
+                Grid.SetRow(field, rr); Grid.SetColumn(field, 1);
+                grid.Children.Add(l);
+                grid.Children.Add(field);
+                rr++;
+            }
+
+            CheckBox MkCb(string label, bool on) => new CheckBox
+            {
+                Content = label, IsChecked = on, Foreground = lblFg, FontSize = 12,
+                Width = 230, Margin = new Thickness(0, 4, 12, 4),
+                VerticalContentAlignment = VerticalAlignment.Center,
+            };
+
+            var codeBox = CaTextBox(init.UpgradeCode);
+            var apBox = CaTextBox(init.ActionProperty);
+            var minBox = CaTextBox(init.VersionMin);
+            var maxBox = CaTextBox(init.VersionMax);
+            var langBox = CaTextBox(init.Language);
+            var remBox = CaTextBox(init.Remove);
+            Row("UpgradeCode", codeBox);
+            Row("ActionProperty", apBox);
+            Row("VersionMin", minBox);
+            Row("VersionMax", maxBox);
+            Row("Language", langBox);
+            Row("Remove", remBox);
+
+            var cMig = MkCb("Migrate features from the prior version", init.MigrateFeatures);
+            var cDet = MkCb("Detect only (don't remove the prior product)", init.OnlyDetect);
+            var cIgn = MkCb("Ignore failures while removing the prior", init.IgnoreRemoveFailure);
+            var cMinI = MkCb("VersionMin is inclusive (>=)", init.MinInclusive);
+            var cMaxI = MkCb("VersionMax is inclusive (<=)", init.MaxInclusive);
+            var cLangX = MkCb("LanguagesExclusive (excludes the listed languages)", init.LanguagesExclusive);
+            var flags = new WrapPanel();
+            // The checkbox arrays here and in the handlers below must list the same controls, or a
+            // flag can be shown but never written.
+            foreach (var cb in new[] { cMig, cDet, cIgn, cMinI, cMaxI, cLangX })
+                flags.Children.Add(cb);
+            Row("Behaviour", flags);
+
+            UpgradeData Read() => new UpgradeData
+            {
+                UpgradeCode = codeBox.Text.Trim(),
+                ActionProperty = apBox.Text.Trim(),
+                VersionMin = minBox.Text.Trim(),
+                VersionMax = maxBox.Text.Trim(),
+                Language = langBox.Text.Trim(),
+                Remove = remBox.Text.Trim(),
+                MigrateFeatures = cMig.IsChecked == true,
+                OnlyDetect = cDet.IsChecked == true,
+                IgnoreRemoveFailure = cIgn.IsChecked == true,
+                MinInclusive = cMinI.IsChecked == true,
+                MaxInclusive = cMaxI.IsChecked == true,
+                LanguagesExclusive = cLangX.IsChecked == true,
+            };
+
+            void Write()
+            {
+                // Skipped while the editor is being filled, so loading a row doesn't count as an
+                // edit.
+                if (_upgEditorLoading || _upgEditRow == null) return;
+                var d = Read();
+                // A failed write is ignored, and the list entry is still refreshed from the form
+                // values.
+                try { WriteUpgradeData(_upgEditRow, d); }
+                catch { }
+                UpdateEditCount();
+                // The title prefers ActionProperty, then UpgradeCode, then "(upgrade)". The code
+                // is added to the detail only when both exist.
+                string title = d.ActionProperty.Length > 0 ? d.ActionProperty
+                             : d.UpgradeCode.Length > 0 ? d.UpgradeCode : "(upgrade)";
+                // Range text and arrow are read from the row, not the form, so they show whatever
+                // was actually stored.
+                string detail = UpgRangeText(_upgEditRow)
+                              + (d.ActionProperty.Length > 0 && d.UpgradeCode.Length > 0 ? "   ·   " + d.UpgradeCode : "");
+                item.Update(title, detail, UpgArrow(_upgEditRow));
+            }
+
+            foreach (var tb in new[] { codeBox, apBox, minBox, maxBox, langBox, remBox })
+                tb.LostFocus += (s, e) => Write();
+            foreach (var cb in new[] { cMig, cDet, cIgn, cMinI, cMaxI, cLangX })
+            {
+                cb.Checked += (s, e) => Write();
+                cb.Unchecked += (s, e) => Write();
+            }
+            return grid;
+        }
+
+        // State of the major-upgrade modal.
+        private sealed partial class tl
+        {
+            public Grid cg;
+            public Brush lblFg;
+            public int r;
+            public UpgradeData? result;
+            public TextBox codeBox;
+            public TextBox apBox;
+            public TextBox minBox;
+            public TextBox maxBox;
+            public TextBox langBox;
+            public TextBox remBox;
+            public CheckBox cMig;
+            public CheckBox cDet;
+            public CheckBox cIgn;
+            public CheckBox cMinI;
+            public CheckBox cMaxI;
+            public CheckBox cLangX;
+            public Window win;
+
+            /// <summary>
+            /// Each call adds two grid rows, one for the label and one for the field, so r advances
+            /// by two.
+            /// </summary>
+            internal void Field(string text, FrameworkElement field, bool first = false)
+            {
+                cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var l = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                                        Foreground = lblFg, Margin = new Thickness(0, first ? 0 : 10, 0, 4) };
+                Grid.SetRow(l, r); Grid.SetColumn(l, 0); Grid.SetColumnSpan(l, 2); cg.Children.Add(l);
+                r++;
+                cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                Grid.SetRow(field, r); Grid.SetColumn(field, 0); Grid.SetColumnSpan(field, 2); cg.Children.Add(field);
+                r++;
+            }
+
+            internal CheckBox MkCb(string label, bool on) => new CheckBox
+            {
+                Content = label, IsChecked = on, Foreground = lblFg, FontSize = 12,
+                Width = 250, Margin = new Thickness(0, 4, 12, 4),
+                VerticalContentAlignment = VerticalAlignment.Center,
+            };
+        }
+    }
+}

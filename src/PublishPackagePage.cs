@@ -1,0 +1,167 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+
+namespace SwiftPack.Views
+{
+    public partial class PublishPackagePage : Page
+    {
+        /// <summary>
+        /// The settings file sits under Program Files, so reading it works for any user, but
+        /// writing there usually needs elevated rights.
+        /// </summary>
+        private static readonly string SettingsPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+            "Solvelix", "SwiftPack Studio", "Templates", "IntuneSettings.json");
+
+        private static Button DlgBtnStyled(string text, string style, double width)
+        {
+            // Style names are matched case-sensitively, and any unknown name, null included, falls
+            // back to the neutral brush set.
+            var (bg, fg, border) = style switch
+            {
+                "blue"  => ("DlgBtnBlueBgBrush",    "DlgBtnBlueFgBrush",    "DlgBtnBlueBorderBrush"),
+                "green" => ("DlgBtnGreenBgBrush",   "DlgBtnGreenFgBrush",   "DlgBtnGreenBorderBrush"),
+                "red"   => ("DlgBtnRedBgBrush",     "DlgBtnRedFgBrush",     "DlgBtnRedBorderBrush"),
+                "amber" => ("DlgBtnAmberBgBrush",   "DlgBtnAmberFgBrush",   "DlgBtnAmberBorderBrush"),
+                _       => ("DlgBtnNeutralBgBrush", "DlgBtnNeutralFgBrush", "DlgBtnNeutralBorderBrush"),
+            };
+            var btn = new Button
+            {
+                Content           = text,
+                Width             = width,
+                Height            = 32,
+                Margin            = new Thickness(0, 0, 8, 0),
+                Background        = TC(bg),
+                Foreground        = TC(fg),
+                BorderBrush       = TC(border),
+                BorderThickness   = new Thickness(1),
+                FontSize          = 12,
+                FontWeight        = System.Windows.FontWeights.SemiBold,
+                Cursor            = System.Windows.Input.Cursors.Hand,
+            };
+            // Replacing the template drops the default button chrome, including its hover and
+            // pressed visuals. The Border takes its brushes from the factory values, not from the
+            // Background and BorderBrush set on the button above.
+            var tmpl = new ControlTemplate(typeof(Button));
+            var borderEl = new FrameworkElementFactory(typeof(Border));
+            borderEl.SetValue(Border.BackgroundProperty, TC(bg));
+            borderEl.SetValue(Border.BorderBrushProperty, TC(border));
+            borderEl.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            borderEl.SetValue(Border.CornerRadiusProperty, new System.Windows.CornerRadius(6));
+            var cpEl = new FrameworkElementFactory(typeof(ContentPresenter));
+            cpEl.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            cpEl.SetValue(ContentPresenter.VerticalAlignmentProperty,   System.Windows.VerticalAlignment.Center);
+            borderEl.AppendChild(cpEl);
+            tmpl.VisualTree = borderEl;
+            // This hover trigger is the only mouse feedback left. It dims the whole button,
+            // content included, to 0.85 opacity.
+            var hover = new Trigger { Property = IsMouseOverProperty, Value = true };
+            hover.Setters.Add(new Setter(OpacityProperty, 0.85));
+            tmpl.Triggers.Add(hover);
+            btn.Template = tmpl;
+            return btn;
+        }
+
+        /// <summary>
+        /// This tolerates both a null TextBox and a null Text, and always returns a trimmed,
+        /// non-null string.
+        /// </summary>
+        internal static string B(TextBox tb) => tb?.Text?.Trim() ?? "";
+        private static readonly string[] CategoryOptions = {
+            "(Not configured)", "Business", "Computer management",
+            "Productivity", "Development tools", "Data management",
+            "Utilities", "Photo & video", "Other"
+        };
+        private static readonly string[] RestartOptions = {
+            "Determine behaviour based on return codes",
+            "No specific action",
+            "App install may force a device restart",
+            "Intune will force a mandatory device restart"
+        };
+        private static readonly string[] MinOsOptions = {
+            "Windows 10 1607","Windows 10 1703","Windows 10 1709","Windows 10 1803",
+            "Windows 10 1809","Windows 10 1903","Windows 10 1909","Windows 10 2004",
+            "Windows 10 20H2","Windows 10 21H1","Windows 10 21H2","Windows 10 22H2",
+            "Windows 11 21H2","Windows 11 22H2","Windows 11 23H2","Windows 11 24H2"
+        };
+        /// <summary>
+        /// These are the defaults offered for return codes. Each code is kept as text, paired with
+        /// its result type, in display order.
+        /// </summary>
+        private static readonly (string code, string type)[] _defaultReturnCodes = new[] {
+            ("0","Success"),("1707","Success"),("3010","Soft reboot"),
+            ("1641","Hard reboot"),("1618","Retry")
+        };
+
+        private static readonly string[] OperatorOptions = {
+            "Equal to","Not equal to","Greater than","Greater than or equal to","Less than","Less than or equal to"
+        };
+        private static readonly string[] FileMethodOptions = {
+            "File or folder exists","Date modified","Date created","String (version)","Size in MB"
+        };
+        private static readonly string[] RegMethodOptions = {
+            "Key exists","Key does not exist","Value exists","Value does not exist",
+            "String comparison","Integer comparison","Version comparison"
+        };
+        /// <summary>
+        /// Only the four existence checks carry no comparison value. Every other string returns
+        /// true, including an empty or unknown method name.
+        /// </summary>
+        internal static bool HasValue(string m) =>
+            m != "Key exists" && m != "Key does not exist" &&
+            m != "Value exists" && m != "Value does not exist";
+
+        /// <summary>
+        /// Only ComboBoxItem selections give a name. A plain string item or no selection yields "".
+        /// </summary>
+        internal static string SelName(ComboBox c) =>
+            (c.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim() ?? "";
+
+        /// <summary>
+        /// Unlike B, this guards only against a null TextBox and assumes Text itself is not null.
+        /// </summary>
+        internal static string V(TextBox? t) => t?.Text.Trim() ?? "";
+
+        // ── Report search highlighting ────────────────────────────
+
+        private static readonly Brush ReportHlBrush        = new SolidColorBrush(Color.FromRgb(255, 235, 59));   // yellow
+        private static readonly Brush ReportHlCurrentBrush = new SolidColorBrush(Color.FromRgb(255, 167, 38));   // orange
+        private static readonly Brush ReportHlFg           = Brushes.Black;
+
+        /// <summary>
+        /// This maps a flag to the Yes/No wording used for radio-style settings.
+        /// </summary>
+        internal static string Radio(bool b) => b ? "Yes" : "No";
+
+        internal static List<string> GetReqConditions(StackPanel panel)
+        {
+            var conditions = new List<string>();
+            // Only Grid children count as rows, and any other child of the panel is ignored.
+            // Conditions are returned in panel order, duplicates included.
+            foreach (var child in panel.Children)
+            {
+                if (child is Grid g)
+                    foreach (var gc in g.Children)
+                        if (gc is StackPanel sp && Grid.GetColumn(sp) == 0)
+                        {
+                            // Inside each row's column-0 StackPanel, the second TextBlock holds
+                            // the condition name, so the first TextBlock is skipped. Rows with
+                            // fewer TextBlocks, or a blank name, add nothing.
+                            var name = sp.Children.OfType<TextBlock>().Skip(1).FirstOrDefault()?.Text?.Trim() ?? "";
+                            if (!string.IsNullOrWhiteSpace(name))
+                                conditions.Add(name);
+                        }
+            }
+            return conditions;
+        }
+
+        private record MsiProperties(string ProductCode, string InstallDir, string MainExe);
+    }
+}

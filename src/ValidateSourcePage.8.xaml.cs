@@ -1,0 +1,529 @@
+using System;
+using System.Text;
+using System.IO;
+using System.Windows.Controls;
+using System.Windows;
+using System.Linq;
+using System.Windows.Shapes;
+using Path = System.IO.Path;
+using System.Windows.Media.Animation;
+using System.Diagnostics;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using Microsoft.Win32;
+namespace SwiftPack.Views
+{
+public partial class ValidateSourcePage : Page
+{
+    private void CreateMsi(string srcPath, string outputDir, string productName, string appName = "", string appVendor = "", string appVersion = "", Window progressWin = null)
+    {
+        // Per-build diagnostic log so "create" failures are diagnosable without guessing.
+        string baseName = BuildStandardBaseName(appVendor, appName, appVersion);
+        // The log lives in the temp folder and is keyed by vendor/name/version, so each build of
+        // the same app overwrites its previous log.
+        string _logPath = Path.Combine(Path.GetTempPath(), "CreateMSI_" + baseName + ".log");
+        // The log is started fresh, as UTF-8 without a BOM. A logging failure is swallowed and
+        // never stops the build.
+        try { File.WriteAllText(_logPath,
+            "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] === CreateMsi START  out=" + outputDir + "  name=" + productName + " ===" + Environment.NewLine,
+            new System.Text.UTF8Encoding(false)); } catch { }
+        // Every log write is best-effort. This helper is also passed to AuthorMinimalUi so its
+        // steps land in the same log.
+        void L(string m) { try { File.AppendAllText(_logPath, "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + m + Environment.NewLine, new System.Text.UTF8Encoding(false)); } catch { } }
+        try
+        {
+            L("collect included items");
+            // Clears per-build directory state left over from a previous run.
+            _pmDirIdByPath.Clear(); _pmDirCounter = 0;
+            var items = _allItems.Values.Where(i => i.IsIncluded).ToList();
+            // Identity fields: an explicit value wins; otherwise the captured ARP registry
+            // values (DisplayName / DisplayVersion / Publisher) are used.
+            var arpProduct = items.FirstOrDefault(i => i.Category=="Registry" && i.Value=="DisplayName")?.Data;
+            var arpVersion = items.FirstOrDefault(i => i.Category=="Registry" && i.Value=="DisplayVersion")?.Data;
+            var arpVendor  = items.FirstOrDefault(i => i.Category=="Registry" && i.Value=="Publisher")?.Data;
+            // Fallback order: explicit value, then captured ARP value, then a default. For
+            // example, an empty appName with DisplayName "Foo" gives "Foo"; with neither,
+            // productName is used.
+            string pName = string.IsNullOrWhiteSpace(appName)    ? (arpProduct ?? productName) : appName;
+            if (string.IsNullOrWhiteSpace(pName)) pName = productName;
+            string pVer  = string.IsNullOrWhiteSpace(appVersion) ? (arpVersion ?? "1.0.0")     : appVersion;
+            // The version is sanitised after the fallback, so captured and default values are
+            // normalised too.
+            pVer = SanitiseMsiVersion(pVer);
+            string pMfr  = string.IsNullOrWhiteSpace(appVendor)  ? (arpVendor  ?? "Unknown")   : appVendor;
+            if (string.IsNullOrWhiteSpace(pMfr)) pMfr = "Unknown";
+            L($"metadata: name='{pName}' ver='{pVer}' mfr='{pMfr}'");
+
+            // A new ProductCode on every build, while UpgradeCode stays stable. Each build is a
+            // distinct product found through the Upgrade table.
+            string productCode  = NewGuidBraced();
+            // UpgradeCode must be STABLE across builds of the same product: MSI's upgrade
+            // detection keys on UpgradeCode, so a fresh GUID every build would make every
+            // rebuild look like a separate product. Derive it from name+manufacturer so
+            // rebuilds of the same app are recognized as upgrades.
+            string upgradeCode  = StableUpgradeGuid(pName, pMfr);
+            // Used as the package code in summary information, so every built file is unique.
+            string revisionGuid = NewGuidBraced();
+            L("UpgradeCode (stable for '" + pName + "'/'" + pMfr + "'): " + upgradeCode);
+            string msiPath = Path.Combine(outputDir, productName + ".msi");
+            // The database is opened in Create mode below, so an old package is removed first. A
+            // locked file is left in place and the error surfaces from Create.
+            if (File.Exists(msiPath)) { try { File.Delete(msiPath); } catch { } }
+
+            L("stage payload");
+            string payloadDir = Path.Combine(outputDir, productName + "_payload");
+            // The payload is restaged from scratch so files from an earlier build cannot end up in
+            // the cab.
+            if (Directory.Exists(payloadDir)) { try { Directory.Delete(payloadDir, true); } catch { } }
+            Directory.CreateDirectory(payloadDir);
+            var fileRows = new List<MsiFileRow>();
+            int fi=0;
+            var skipped = new List<string>();
+            var exeCandidates = new List<(string fileKey, string sourceAbs)>(); // exes with source path, for icon EMBEDDING
+            foreach (var item in items.Where(i => i.Category == "File"))
+            {
+                try
+                {
+                    string src = !string.IsNullOrEmpty(item.SourceOnDisk) ? item.SourceOnDisk : item.DisplayPath;
+                    if (!File.Exists(src)) { skipped.Add(src + "  — not found on disk"); continue; }
+                    // Keys f0, f1, and so on are allocated only after the source is found. They
+                    // serve as staged file names, File keys and cab entry names.
+                    string fk = "f" + (fi++).ToString();
+                    string local = Path.Combine(payloadDir, fk);
+                    File.Copy(src, local, true);
+                    var fiInfo = new FileInfo(local);
+                    // The size is clamped to int.MaxValue because the File row takes an int.
+                    fileRows.Add(new MsiFileRow { Key=fk, SourceAbs=local, FileName=Path.GetFileName(item.DisplayPath), Folder=Path.GetDirectoryName(item.DisplayPath)??"", SizeBytes=(int)Math.Min(fiInfo.Length,int.MaxValue) });
+                    // The exe's original source path is kept for icon extraction, not the staged
+                    // copy.
+                    if (item.DisplayPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) exeCandidates.Add((fk, src));
+                }
+                catch (Exception ex) { skipped.Add(item.DisplayPath + "  — " + ex.Message); }
+            }
+            if (skipped.Count>0) { L($"skipped {skipped.Count} file(s):"); foreach (var s in skipped) L("  SKIP "+s); }
+            // With no staged files there is nothing to cab, so the build stops before any database
+            // is created.
+            if (fileRows.Count==0)
+            {
+                Dispatcher.Invoke(() => ShowStepFooter(0, "No files to pack - all included paths were skipped (see log)."));
+                Dispatcher.Invoke(() => HideProgressOverlay());
+                return;
+            }
+
+            L($"build cab from {fileRows.Count} files");
+            string cabPath = Path.Combine(payloadDir, "payload.cab");
+            if (!BuildCab(payloadDir, fileRows, cabPath, _logPath))
+            { Dispatcher.Invoke(() => ShowStepFooter(0,"Could not build the payload cab - see details below.")); Dispatcher.Invoke(() => HideProgressOverlay()); return; }
+
+            L("create DTF database");
+            using (var db = new WixToolset.Dtf.WindowsInstaller.Database(msiPath, WixToolset.Dtf.WindowsInstaller.DatabaseOpenMode.Create))
+            {
+            L("schema");
+            // Core schema failures are not caught and abort the whole build through the outer
+            // catch. Only the standard empty tables below are tolerated.
+            foreach (var ddl in MsiSchemaDdl()) db.Execute(ddl);
+            // Standard MSI tables, created empty; a table that fails is logged and skipped.
+            int stdOk = 0, stdSkip = 0;
+            foreach (var ddl in MsiStandardEmptyTablesDdl())
+            {
+                try { db.Execute(ddl); stdOk++; }
+                catch (Exception stdEx) { stdSkip++; L("  standard table skipped (" + stdEx.Message + "): " + ddl); }
+            }
+            L("standard tables: " + stdOk + " created" + (stdSkip > 0 ? ", " + stdSkip + " skipped" : ""));
+            L("property table");
+            InsertProperty(db, "ProductName", pName);
+            InsertProperty(db, "ProductVersion", pVer);
+            InsertProperty(db, "ProductCode", productCode);
+            InsertProperty(db, "UpgradeCode", upgradeCode);
+            InsertProperty(db, "Manufacturer", pMfr);
+            // Product language fixed to en-US (1033).
+            InsertProperty(db, "ProductLanguage", "1033");
+            // ALLUSERS=1 makes this a per-machine install, which matches the HKLM and Program
+            // Files destinations.
+            InsertProperty(db, "ALLUSERS",       "1");
+
+            // Directory roots (canonical names referenced by file paths starting with these tokens)
+            L("directory roots");
+            // TARGETDIR is the required root. The "." default dirs leave the standard folder names
+            // to resolve to their system locations.
+            InsertDirectory(db, "TARGETDIR",            null, "SourceDir");
+            InsertDirectory(db, "ProgramFiles64Folder", "TARGETDIR", ".");
+            InsertDirectory(db, "ProgramFilesFolder",   "TARGETDIR", ".");
+            InsertDirectory(db, "LocalAppDataFolder",   "TARGETDIR", ".");
+            InsertDirectory(db, "AppDataFolder",        "TARGETDIR", ".");
+            InsertDirectory(db, "CommonAppDataFolder",  "TARGETDIR", ".");
+            InsertDirectory(db, "ProgramMenuFolder",    "TARGETDIR", ".");
+            InsertDirectory(db, "DesktopFolder",        "TARGETDIR", ".");
+
+            // Create a Directory row for each unique folder path used by files
+            var dirIdByPath = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+            int dirCounter=0;
+
+            string EnsureDir(string path)
+            {
+                // Returns the canonical DIR-name for an absolute path.
+                if (string.IsNullOrEmpty(path)) return "ProgramFiles64Folder";
+                // The upper-cased key is the lookup key. With the ignore-case comparer, two
+                // spellings of one folder share a single Directory row.
+                string key = path.ToUpperInvariant();
+                if (dirIdByPath.TryGetValue(key, out string id)) return id;
+
+                // Special canonical roots
+                if      (path.StartsWith("C:\\Program Files (x86)", StringComparison.OrdinalIgnoreCase)) id = "ProgramFilesFolder";
+                else if (path.StartsWith("C:\\Program Files",        StringComparison.OrdinalIgnoreCase)) id = "ProgramFiles64Folder";
+                else if (path.StartsWith("C:\\ProgramData",          StringComparison.OrdinalIgnoreCase)) id = "CommonAppDataFolder";
+                else if (path.StartsWith("C:\\Users",                StringComparison.OrdinalIgnoreCase)) id = "AppDataFolder";
+                else if (path.StartsWith("C:\\Windows",              StringComparison.OrdinalIgnoreCase)) id = "WindowsFolder";
+                else
+                {
+                    // This branch is reached only when no canonical root matched, so id is still
+                    // null here. Ids are numbered DIR_0001, DIR_0002 and so on. The parent is
+                    // resolved first so its row exists before this child references it. Recursion
+                    // ends at a drive root such as "D:\", where GetDirectoryName returns null; the
+                    // empty string then maps to ProgramFiles64Folder.
+                    if (id == null) id = $"DIR_{++dirCounter:D4}";
+                    string parentName = Path.GetDirectoryName(path) ?? "";
+                    string parentId   = EnsureDir(parentName);
+                    // If the directory already exists in the Directory table, reuse it
+                    // instead of inserting a second row with the same key.
+                    if (DirectoryExists(db, id))
+                        dirIdByPath[key] = id;
+                    else
+                        InsertDirectory(db, id, parentId, serialSafeName(Path.GetFileName(path)));
+                }
+                // Cached for every branch, so canonical roots are also resolved only once per
+                // path.
+                dirIdByPath[key] = id;
+                return id;
+            }
+
+            // Single flat feature
+            InsertFeature(db, "MainFeature", pName);
+
+            L("components/files");
+            // File sequences start at 1 and increase by one per file. Media LastSequence relies on
+            // this.
+            int seq = 1;
+            int compCounter = 0;
+            var keyToComp = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase); // track which file → which component (for service binding)
+            foreach (var fr in fileRows)
+            {
+                string dirId = EnsureDir(fr.Folder);
+                // One component per file, with the file itself as key path. keyToComp lets
+                // services attach to the component that owns their binary.
+                string comp  = "c" + (compCounter++).ToString();
+                keyToComp[fr.Key] = comp;
+                InsertComponent(db, comp, NewGuidBraced(), dirId, fr.Key);
+                InsertFeatureComponent(db, "MainFeature", comp);
+                InsertFile(db, fr.Key, comp, MsiSafeFileName(fr.FileName), fr.SizeBytes, seq++);
+            }
+            // Application icon, used by Add/Remove Programs (ARPPRODUCTICON), taken from
+            // one of the staged executables.
+            L("icon");
+            string iconStreamName = null;          // fixed MSI icon id when set
+            try
+            {
+                (string fileKey, string sourceAbs)? chosenExe = null;
+                // Scoring sorts descending and takes the first. Any exe with an icon (100000)
+                // outranks every exe without one, because the size term is capped at 90000. The
+                // name match (1000) is weaker than size differences over about 1000 KB. For
+                // example, a 5 MB exe with no name match scores 5120, which beats a 200 KB exe
+                // whose name matches (1000 + 200 = 1200).
+                if (exeCandidates.Count > 0)
+                {
+                    // Prefer an exe that has an icon, then one whose filename matches the
+                    // product name, then the largest.
+                    string productKey = new string((pName ?? "").Where(char.IsLetterOrDigit)
+                                                                 .Select(char.ToLowerInvariant).ToArray());
+                    chosenExe = exeCandidates.OrderByDescending(e =>
+                    {
+                        string eKey = new string(Path.GetFileNameWithoutExtension(e.sourceAbs)
+                                        .Where(char.IsLetterOrDigit).Select(char.ToLowerInvariant).ToArray());
+                        int score = 0;
+                        if (ExeHasIcon(e.sourceAbs)) score += 100000;
+                        if (productKey.Length > 0 && (eKey.Contains(productKey) || productKey.Contains(eKey))) score += 1000;
+                        // Size counts in whole KB, capped at 90000, so a 2 MB file adds 2048. An
+                        // unreadable file simply adds nothing.
+                        try { score += (int)Math.Min(new FileInfo(e.sourceAbs).Length / 1024L, 90000L); } catch { }
+                        return score;
+                    }).First();
+                }
+                if (chosenExe != null && File.Exists(chosenExe.Value.sourceAbs))
+                {
+                    iconStreamName = "appicon.exe";
+                    InsertIcon(db, iconStreamName, chosenExe.Value.sourceAbs);
+                    InsertProperty(db, "ARPPRODUCTICON", iconStreamName);
+                    L("  icon from " + Path.GetFileName(chosenExe.Value.sourceAbs) + " → " + iconStreamName);
+                }
+                else
+                {
+                    iconStreamName = null;
+                    L("  no exe available for icon");
+                }
+            }
+            catch (Exception iex)
+            {
+                // Icon embed is best-effort — never abort the build over the icon.
+                iconStreamName = null;
+                L("  icon skipped: " + iex.Message);
+            }
+
+            // Registry rows go to one synthesized component under ProgramFiles64Folder.
+            L("registry");
+            string ownAppNorm = new string((pName ?? "").ToLowerInvariant().Where(c2 => char.IsLetterOrDigit(c2)).ToArray());
+            // Drops the captured Add/Remove Programs values that belong to this app. The installed
+            // product writes its own entry, and the same predicate is counted on the next line
+            // only for the log.
+            var regItems = items.Where(i => i.Category=="Registry" && !(i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm))).ToList();
+            int regSkippedAlreadyArp = items.Count(i => i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm));
+            if (regSkippedAlreadyArp > 0) L($"  skipped {regSkippedAlreadyArp} ARP/Uninstall registry value(s) for this app to avoid a duplicate Add/Remove entry");
+            if (regItems.Count > 0)
+            {
+                InsertComponent(db, "cReg", NewGuidBraced(), "ProgramFiles64Folder", null);
+                InsertFeatureComponent(db, "MainFeature", "cReg");
+                // Registry hive codes: 0=HKCR, 1=HKCU, 2=HKLM, 3=HKU
+                int rc2=0;
+                foreach (var r in regItems)
+                {
+                    // Anything not recognised as HKLM, HKCR or HKU, including HKEY_CURRENT_USER,
+                    // is written as hive 1.
+                    int hive = r.DisplayPath.StartsWith("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase) ? 2 :
+                               r.DisplayPath.StartsWith("HKEY_CLASSES_ROOT",  StringComparison.OrdinalIgnoreCase) ? 0 :
+                               r.DisplayPath.StartsWith("HKEY_USERS",         StringComparison.OrdinalIgnoreCase) ? 3 : 1;
+                    // Strips the hive segment. For example, "HKEY_LOCAL_MACHINE\Software\Foo"
+                    // becomes "Software\Foo".
+                    string subKey = string.Join("\\", r.DisplayPath.Split('\\').Skip(1));
+                    InsertRegistry(db, "r" + (rc2++).ToString(), hive, subKey, r.Value, r.Data, "cReg");
+                }
+            }
+
+            // Shortcuts: each row needs a target in the File table and a component with a
+            // registry key path. Items in shortcuts list (Category="Shortcut") come from .lnk parsing.
+            L("shortcuts");
+            var lnkItems = items.Where(i => i.Category=="Shortcut").ToList();
+            if (lnkItems.Count > 0)
+            {
+                // Build a lookup: target absolute path → File.Key (so we can point [#f-key] at it)
+                var targetByAbs = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+                foreach (var fr in fileRows)
+                {
+                    // The key is rebuilt the same way services match below. A resolved .lnk target
+                    // only hits when its absolute path equals Folder + FileName.
+                    string absKey = Path.Combine(fr.Folder, fr.FileName);
+                    targetByAbs[absKey] = fr.Key;
+                }
+                // One component per shortcut folder, not per shortcut.
+                var folderComps = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+                int fcIdx = 0, scIdx = 0;
+                // Icons already authored for shortcuts, by source: (msiIconName, IconIndex).
+                var iconBySource = new Dictionary<string,(string Name,int Index)>(StringComparer.OrdinalIgnoreCase);
+                int scIconCounter = 0;
+                foreach (var sc in lnkItems)
+                {
+                    // DisplayPath is the folder/name.lnk path; the shortcut name is the
+                    // last component with .lnk stripped.
+                    var (lnkTargetAbs, lnkArgs, lnkWorkDir, lnkIconPath) = ResolveLnk(sc.DisplayPath);
+                    string scBaseName = Path.GetFileNameWithoutExtension(sc.DisplayPath);
+                    string targetKey = null;
+                    if (!string.IsNullOrEmpty(lnkTargetAbs) && !targetByAbs.TryGetValue(lnkTargetAbs, out targetKey))
+                    {
+                        // The resolved absolute target may not literally match a staged File
+                        // row; fall back to a match on the target's file name.
+                        string tgtName = Path.GetFileName(lnkTargetAbs);
+                        // When several staged files share a name, the first one in staging order
+                        // wins.
+                        var fuzzy = fileRows.FirstOrDefault(fr => fr.FileName.Equals(tgtName, StringComparison.OrdinalIgnoreCase));
+                        if (fuzzy != null) targetKey = fuzzy.Key;
+                    }
+                    // If the .lnk pointed at something we didn't stage, fall back to any File
+                    // row whose base name matches the shortcut's display name.
+                    if (string.IsNullOrEmpty(targetKey))
+                    {
+                        var fuzzy = fileRows.FirstOrDefault(fr => Path.GetFileNameWithoutExtension(fr.FileName).Equals(scBaseName, StringComparison.OrdinalIgnoreCase));
+                        if (fuzzy != null) { targetKey = fuzzy.Key; L("  shortcut '" + scBaseName + "' matched staged file by base name → " + fuzzy.FileName); }
+                    }
+                    if (string.IsNullOrEmpty(targetKey))
+                    {
+                        L($"  shortcut SKIP (no staged target): {sc.DisplayPath}  (resolved target='{lnkTargetAbs}')");
+                        continue;
+                    }
+                    string fullFolder = Path.GetDirectoryName(sc.DisplayPath) ?? "";
+                    string shortcutsDir = EnsureProgramMenuSubDir(db, fullFolder);
+                    // Shortcuts in the same Program Menu folder share one component. It is keyed
+                    // by the directory id, not by the path text.
+                    if (!folderComps.TryGetValue(shortcutsDir, out var compName))
+                    {
+                        compName = "cSc" + (fcIdx++).ToString();
+                        InsertComponent(db, compName, NewGuidBraced(), shortcutsDir, null);
+                        InsertFeatureComponent(db, "MainFeature", compName);
+                        // A registry value under HKCU serves as the component's key path.
+                        InsertRegistry(db, "rk" + compName, +1, $"Software\\{pMfr}\\{pName}\\Shortcuts", compName, "1", compName);
+                        folderComps[shortcutsDir] = compName;
+                    }
+                    string targetName = fileRows.FirstOrDefault(fr=>fr.Key==targetKey)?.FileName ?? "";
+                    // Shortcut icon: the shell's icon for the .lnk first, otherwise one picked
+                    // from the .lnk's icon path or its target.
+                    string scIconName = null; int scIconIndex = 0;
+                    try
+                    {
+                        // The counter advances only when extraction succeeds. A failed attempt
+                        // leaves its file name to be reused by the next shortcut.
+                        string icoOut = Path.Combine(payloadDir, $"scico{scIconCounter}.ico");
+                        if (ExtractShellIconToIco(sc.DisplayPath, icoOut))
+                        {
+                            string icoName = "ico" + scIconCounter++ + ".ico";
+                            InsertIcon(db, icoName, icoOut);
+                            scIconName = icoName; scIconIndex = 0;
+                            L("    icon source SHELL(displayed) → " + icoName);
+                        }
+                    }
+                    catch (Exception exShSc) { L("    shell icon failed: " + exShSc.Message); }
+                    if (scIconName == null)
+                    {
+                        // scIconCounter is passed by ref, so icon names chosen here continue the
+                        // same ico0, ico1 numbering.
+                        var picked = PickShortcutIcon(lnkIconPath, lnkTargetAbs, targetName, db, iconBySource, ref scIconCounter);
+                        scIconName = picked.name; scIconIndex = picked.index;
+                    }
+                    InsertShortcut(db, "s" + (scIdx++).ToString(),
+                        dirIdOrTarget: shortcutsDir,
+                        name:          scBaseName,
+                        componentId:   compName,
+                        targetValue:   $"[#{targetKey}]",
+                        args:          lnkArgs,
+                        description:   null,
+                        iconName:      scIconName,
+                        iconIdx:       scIconIndex);
+                    L($"  shortcut: '{scBaseName}' in {shortcutsDir} → [#{targetKey}]" +
+                      (string.IsNullOrWhiteSpace(lnkArgs)     ? "" : $" args='{lnkArgs}'") +
+                      (string.IsNullOrEmpty(scIconName)       ? "" : $" icon={scIconName},{scIconIndex}"));
+                }
+            }
+
+            // Service registrations: walk Service items and map their binary source file
+            // to the component created above, then emit a ServiceInstall row.
+            L("services");
+            var svcItems = items.Where(i => i.Category=="Service").ToList();
+            int svcCount = 0;
+            foreach (var sv in svcItems)
+            {
+                // The service binary path must match a File row whose Folder + FileName
+                // reconstruct the same absolute path.
+                string binary = (sv.DataType ?? "");
+                if (string.IsNullOrWhiteSpace(binary)) continue;
+                // The match is an exact, case-insensitive comparison of the full path. A service
+                // whose binary was not staged gets no rows at all.
+                var fileMatch = fileRows.FirstOrDefault(x => string.Equals(Path.Combine(x.Folder,x.FileName), binary, StringComparison.OrdinalIgnoreCase));
+                if (fileMatch == null) continue;
+                if (!keyToComp.TryGetValue(fileMatch.Key, out string svcComp)) continue;
+                // svcCount advances only after both rows are written, so svcN and svccN always
+                // pair up with no gaps.
+                InsertServiceInstall(db, "svc" + svcCount.ToString(),
+                                     displayName: sv.DisplayPath,
+                                     realName:    sv.Value,
+                                     startType:   MapServiceStart(sv.Data),
+                                     componentId: svcComp);
+                // Pair every ServiceInstall with a ServiceControl row.
+                InsertServiceControl(db, "svcc" + svcCount.ToString(),
+                                     displayName: sv.DisplayPath,
+                                     componentId: svcComp);
+                svcCount++;
+            }
+
+            L("media + sequences");
+            // LastSequence is seq - 1, which equals the number of File rows because File sequences
+            // run 1..N. The "#" prefix names a stream inside the package; it must match the name
+            // imported by ImportCabStream.
+            InsertMedia(db, 1, seq-1, "#payload.cab");
+            // Upgrade table: rows that set the corresponding properties when an older/newer
+            // product with the same UpgradeCode is found.
+            // Attributes: 1 = migrate features; 258 = only detect, minimum version inclusive.
+            InsertUpgrade(db, upgradeCode, ""     , pVer,  1,    "SWP_OLDERFOUND");
+            InsertUpgrade(db, upgradeCode, pVer,   "",     258,  "SWP_NEWERFOUND");
+            // IMPORTANT: properties referenced in these conditions must also be whitelisted
+            // in SecureCustomProperties.
+            InsertProperty(db, "SecureCustomProperties", "SWP_OLDERFOUND;SWP_NEWERFOUND");
+            L("upgrade table authored");
+            // Standard MSI InstallExecuteSequence.
+            foreach (var (name, cond, order) in InstallExecuteSequenceRows())
+                InsertSequence(db, "InstallExecuteSequence", name, cond, order);
+            // Minimal InstallUISequence.
+            foreach (var (name, cond, order) in InstallUISequenceRows())
+                InsertSequence(db, "InstallUISequence", name, cond, order);
+            L(AuthorMinimalUi(db, L)
+                ? "minimal UI authored (ProgressDlg / ExitDialog / FatalError / UserExit)"
+                : "minimal UI NOT authored - package installs silently");
+
+            L("summary information");
+            var si = db.SummaryInfo;
+            si.CodePage  = (short)1252;
+            si.Title     = pName;
+            si.Subject   = pName;
+            si.Author    = pMfr;
+            si.Keywords  = "Installer";
+            si.Comments  = pName;
+            si.Template  = "x64;1033";
+            si.RevisionNumber   = revisionGuid;
+            si.PageCount = 200;                 // minimum MSI version (Windows Installer 2.0)
+            si.WordCount = 2;                   // bit0=long filenames, bit1=compressed
+            L("summary set");
+            L("import cab stream");
+            // The stream is imported inside the open database before Commit, under the same name
+            // the Media row references.
+            ImportCabStream(db, cabPath, "payload.cab");
+            L("commit");
+            db.Commit();
+            L("commit done");
+            }
+            // Write a snapshot of the built package next to it. Best-effort - a failure
+            // never fails the built MSI.
+            try
+            {
+                string qasnapPath = Path.Combine(outputDir, productName + ".svr");
+                // This runs after the using block has closed the database, so the snapshot reads
+                // the committed package.
+                Dispatcher.Invoke(() => WriteSnapshotFromCurrentMsi(qasnapPath));
+                L("qasnap written: " + qasnapPath);
+                // Remove the previously recorded snapshot superseded by this one.
+                try
+                {
+                    if (!string.IsNullOrEmpty(_lastSnapPath)
+                        && !string.Equals(_lastSnapPath, qasnapPath, StringComparison.OrdinalIgnoreCase)
+                        && File.Exists(_lastSnapPath))
+                    { File.Delete(_lastSnapPath); L("removed stale capture qasnap: " + _lastSnapPath); }
+                }
+                catch (Exception delEx) { L("stale qasnap cleanup skipped: " + delEx.Message); }
+                // Remembered so the next build can delete this snapshot if its path differs.
+                _lastSnapPath = qasnapPath;
+            }
+            catch (Exception snEx) { L("qasnap write skipped: " + snEx.Message); }
+            // The payload folder is removed only after the cab has been embedded. Deleting it
+            // earlier would leave nothing to import.
+            try { if (Directory.Exists(payloadDir)) { Directory.Delete(payloadDir, true); L("payload folder deleted"); } }
+            catch (Exception exPc) { L("payload cleanup skipped: " + exPc.Message); }
+            Dispatcher.Invoke(() => HideProgressOverlay());
+            // Success is judged only by whether the MSI file exists on disk.
+            if (File.Exists(msiPath))
+            {
+                SetFooterStatus("MSI created: " + msiPath);
+                var skippedCopy = skipped.ToList();
+                Dispatcher.Invoke(() =>
+                {
+                    ShowStepFooter(0, "MSI created");
+                });
+            }
+            else
+                Dispatcher.Invoke(() => ShowStepFooter(0, "MSI creation failed - see details below."));
+        }
+        catch (Exception ex)
+        {
+            // Any unhandled step failure is logged with its stack and reported in the footer. The
+            // overlay is hidden here because the early returns are not reached.
+            L("EXCEPTION: " + ex.GetType().Name + ": " + ex.Message);
+            L("STACK: " + ex.StackTrace);
+            Dispatcher.Invoke(() => ShowStepFooter(0, "MSI creation failed - see details below."));
+            Dispatcher.Invoke(() => HideProgressOverlay());
+        }
+    }
+}
+}
