@@ -88,7 +88,7 @@ public partial class CodeVerificationWindow : Window
         var result = await LicenseClient.VerifyAsync(_email, code);
         Busy(false);
 
-        if (result.Status == RegisterStatus.Success)
+        if (result.Status == LicenseStatus.Ok)
         {
             DaysLeft = result.DaysLeft;
             // TrialEnd is never null, so callers can read it without a check; an absent date
@@ -112,7 +112,7 @@ public partial class CodeVerificationWindow : Window
         // A new code is obtained by repeating registration with the stored e-mail and password.
         var result = await LicenseClient.RegisterAsync(_email, _pass);
         Busy(false);
-        if (result.Status == RegisterStatus.Success)
+        if (result.Status == LicenseStatus.Ok)
         {
             Status($"A new code has been sent to {_email}. It is valid for 10 minutes.", error: false);
             TxtCode.Focus();

@@ -1,5 +1,4 @@
 using System.Windows;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views
 {

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System.Windows;
-using SwiftPack.Services;
 using WpfControls = System.Windows.Controls;
 
 namespace SwiftPack.Views
