@@ -539,7 +539,7 @@ namespace SwiftPack.Views
                                     _pkgPage.LastAppVendor,
                                     _pkgPage.LastAppVersion,
                                     _intunePage.LastIntunewinPath,
-                                    installCompleted: true);
+                                    forceInstalledRefresh: true);
                             }
                             catch { /* publish prefill failure must not block document creation */ }
 
@@ -627,7 +627,7 @@ namespace SwiftPack.Views
                 {
                     var fields = _publishPage.GetLiveDocumentFields();
                     _docPage.ApplyLivePublishData(fields.Item1, fields.Item2, fields.Item3, fields.Item4, fields.Item5,
-                        fields.Item6, fields.Item7, fields.Item8, fields.Item9);
+                        fields.Item6, fields.Item7, fields.Extra.InstallBehavior, fields.Extra.DetectionSummary);
                 }
                 catch { }
             };
@@ -683,7 +683,7 @@ namespace SwiftPack.Views
                         _pkgPage.LastAppVendor,
                         _pkgPage.LastAppVersion,
                         _intunePage.LastIntunewinPath,
-                        installCompleted: _execInstallCompleted);
+                        forceInstalledRefresh: _execInstallCompleted);
                     _execInstallCompleted = false;
                 }
                 MainFrame.Navigate(_publishPage); return;
