@@ -104,6 +104,11 @@ namespace SwiftPack
         /// <summary>Set when the user signs out — MainWindow closes, this loop restarts the gate.</summary>
         public static bool SignOutRequested { get; set; }
 
+        /// <summary>True while a modal result window is up, so batch progress popups stay hidden.</summary>
+        public bool PackageBatchProgressSilencedForModalUi { get; private set; }
+
+        public void SetPackageBatchProgressSilencedForModalUi(bool silenced) => PackageBatchProgressSilencedForModalUi = silenced;
+
         protected override void OnStartup(StartupEventArgs e)
         {
             // The switch is set before base.OnStartup, ahead of any window creation.
