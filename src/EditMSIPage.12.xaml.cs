@@ -12,7 +12,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views
 {

@@ -9,8 +9,6 @@ using System.Data;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using SwiftPack.Services;
-using SwiftPack.ViewModels;
 
 namespace SwiftPack.Views
 {
@@ -307,7 +305,7 @@ namespace SwiftPack.Views
                 // time one is seen.
                 IniItem sec = file.Children.FirstOrDefault(c => string.Equals(c.Name, d.Section, StringComparison.OrdinalIgnoreCase))
                     ?? CreateItem(file, new IniItem(IniLevel.Section, d.Section, ""), IniLevel.File);
-                CreateItem(sec, new IniItem(IniLevel.Entry, NormalId(d.Name), IniActionText(d.Action), r), IniLevel.Section);
+                CreateItem(sec, new IniItem(IniLevel.Entry, NormalId(d.Name), IniActionText(d.Action)) { Row = r }, IniLevel.Section);
             }
             // IniFile rows are placed before RemoveIniFile rows, so a file that has both keeps the
             // DirProperty of its IniFile row.

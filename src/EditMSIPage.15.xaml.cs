@@ -425,8 +425,8 @@ namespace SwiftPack.Views
             var it = SrchTree?.SelectedItem as SearchItem;
             bool item = it != null && !it.IsRoot;
             // New is offered only when no search is selected. Delete is offered only on a search.
-            SetEnabled(MiSrchNew, !item);
-            SetEnabled(MiSrchDelete, item);
+            SetMenuItemEnabled(MiSrchNew, !item);
+            SetMenuItemEnabled(MiSrchDelete, item);
         }
 
         private void SrchNew_Click(object sender, RoutedEventArgs e)

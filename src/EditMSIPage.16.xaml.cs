@@ -12,8 +12,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using SwiftPack.Helpers;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {
@@ -74,7 +72,7 @@ namespace SwiftPack.Views
             ComboBox fileBox = null, setupBox = null, drvBox = null, regBox = null;
             if (item.Kind == OdbcKind.Driver || item.Kind == OdbcKind.Translator)
             {
-                var fileKeys = KeysFrom("File", "File").Select(x => x.Key).ToList();
+                var fileKeys = KeysFrom("File", "File").Select(x => x.Value).ToList();
                 fileBox = Combo(Col(row, "File_"));
                 foreach (string k in fileKeys) fileBox.Items.Add(k);
                 fileBox.ToolTip = "The driver DLL, as a key from the File table.";

@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {

@@ -12,7 +12,6 @@ using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {
@@ -24,9 +23,9 @@ namespace SwiftPack.Views
         /// ctx.UpdateCommands. The state shared with the event handlers lives in ctx, so each call
         /// starts from a fresh context.
         /// </summary>
-        private void ShowFwEditor(EditMSIPage.FwItem item)
+        private void ShowFwEditor(FwItem item)
         {
-            EditMSIPage.FwEditorContext ctx = new EditMSIPage.FwEditorContext();
+            EditMSIPage.FirewallEditorScope ctx = new EditMSIPage.FirewallEditorScope();
             ctx.page = this;
             ctx.item = item;
             // Without a host or an add row there is nothing to show. The check runs before
@@ -60,7 +59,7 @@ namespace SwiftPack.Views
             ctx.rr = 0;
             // A rule that comes from the package's own custom action is only described here. Its
             // Action and Target columns are shown as plain text and are never edited in this view.
-            if (ctx.item.Kind == EditMSIPage.FwKind.Foreign)
+            if (ctx.item.Kind == FwKind.Foreign)
             {
                 ctx.AddRow("Custom action", new TextBlock
                 {
@@ -84,7 +83,7 @@ namespace SwiftPack.Views
                 this._fwEditorLoading = false;
                 return;
             }
-            if (ctx.item.Kind == EditMSIPage.FwKind.Wix)
+            if (ctx.item.Kind == FwKind.Wix)
             {
                 DataRow addRow = ctx.item.AddRow;
                 int num;
@@ -584,7 +583,7 @@ namespace SwiftPack.Views
                 // throw.
                 this._propsView = new DataView(state.Data)
                 {
-                    RowFilter = this.BuildPropFilter("")
+                    RowFilter = BuildPropFilter("")
                 };
                 if (state.Data.Columns.Contains("Property"))
                 {
@@ -726,7 +725,7 @@ namespace SwiftPack.Views
             }
             string text;
             string text2;
-            bool flag = this.TryGetColumnReference(this._formGridTable, e.PropertyName, out text, out text2);
+            bool flag = TryGetColumnReference(this._formGridTable, e.PropertyName, out text, out text2);
             if (flag)
             {
                 // ForeignKeyChoices reads _currentTable, so the grid's table is swapped in just

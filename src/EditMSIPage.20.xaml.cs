@@ -27,17 +27,6 @@ namespace SwiftPack.Views
         // Hide / show predefined (shell-aliased) directories.
         // ----------------------------------------------------------------
 
-        private static DirNode FindDirNode(IEnumerable<DirNode> list, string key)
-        {
-            foreach (DirNode n in list)
-            {
-                if (string.Equals(n.Key, key, StringComparison.OrdinalIgnoreCase)) return n;
-                DirNode found = FindDirNode(n.Children, key);
-                if (found != null) return found;
-            }
-            return null;
-        }
-
         // "Show Predefined Folder" submenu: opened fresh each time, and marks an
         // entry the package already has.
         private void MiShowPredefined_Opened(object sender, RoutedEventArgs e)
@@ -647,7 +636,7 @@ namespace SwiftPack.Views
                     {
                         // Clicks that land on the remove button don't change the selection, so the
                         // right entry is removed.
-                        if (remove.IsMouseOver || IsDescendantOf(nametb, remove)) return;
+                        if (remove.IsMouseOver || nametb.IsDescendantOf(remove)) return;
                         current = e;
                         foreach (var rb in rowBorders)
                             rb.Bdr.Background = ReferenceEquals(rb.Entry, current)

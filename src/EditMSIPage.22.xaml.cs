@@ -649,7 +649,7 @@ namespace SwiftPack.Views
             var (descWrap, descBox) = MakeRoundedField(data.Description, fieldBg, fieldBorder, valFg);
             AddField("Description", descWrap);
 
-            var (wkWrap, wkBox) = MakeRoundedField(data.WorkingDir, fieldBg, fieldBorder, valFg, false, () => PickDirectoryKey());
+            var (wkWrap, wkBox) = MakeRoundedField(data.WorkingDir, fieldBg, fieldBorder, valFg, false, () => PickDirectoryKey("Select a folder", data.WorkingDir));
             AddField("Working directory", wkWrap);
 
             var showBox = new ComboBox
@@ -667,7 +667,7 @@ namespace SwiftPack.Views
                 showBox.Items.Add(new ComboBoxItem { Content = display, Tag = code });
             // A Show value outside 1, 3 and 7, or an empty one, falls back to the first entry,
             // "Normal window"; the row is rewritten with "1" only after the next Apply.
-            int showIdx = Array.FindIndex(shows, s => s.code == data.Show);
+            int showIdx = Array.FindIndex(shows, s => s.code == data.ShowCmd);
             showBox.SelectedIndex = showIdx >= 0 ? showIdx : 0;
             AddField("Window", RoundWrapControl(showBox, fieldBg, fieldBorder));
 
@@ -687,7 +687,7 @@ namespace SwiftPack.Views
                 data.Arguments = argBox.Text ?? "";
                 data.Description = descBox.Text ?? "";
                 data.WorkingDir = wkBox.Text ?? "";
-                data.Show = (showBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "1";
+                data.ShowCmd = (showBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "1";
                 data.Icon = iconBox.Text ?? "";
                 data.IconIndex = idxBox.Text ?? "";
                 WriteShortcutData(_scEditNode.ScRow, data);

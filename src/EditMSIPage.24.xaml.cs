@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.Win32;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {

@@ -160,7 +160,7 @@ namespace SwiftPack.Views
             // whose flag combination is not listed falls back to index 1, "Deferred (user
             // context)", rather than to Immediate.
             int execIdx = init.Execution == "Immediate" ? 0
-                : Array.FindIndex(execOpts, (o => o.Exec == init.Execution && o.SysCtx == init.SystemContext && o.TermAware == init.TerminalServerAware));
+                : Array.FindIndex(execOpts, (o => o.Exec == init.Execution && o.SysCtx == init.NoImpersonate && o.TermAware == init.TSAware));
             execBox.SelectedIndex = execIdx >= 0 ? execIdx
                 : (init.Execution != "Immediate" ? 1 : 0);
             NdAddField(cg, ref rU, "Execution", RoundWrapControl(execBox, inputBg, borderCol));
@@ -179,7 +179,7 @@ namespace SwiftPack.Views
             };
             for (int i = 0; i < retOpts.Length; i++)
                 retBox.Items.Add(new ComboBoxItem { Content = retOpts[i].Label, Tag = i });
-            int retIdx = Array.FindIndex(retOpts, o => o.Ignore == init.IgnoreExitCode && o.Async == init.Asynchronous);
+            int retIdx = Array.FindIndex(retOpts, o => o.Ignore == init.Continue && o.Async == init.Async);
             retBox.SelectedIndex = retIdx >= 0 ? retIdx : 0;
             NdAddField(cg, ref rU, "Return processing", RoundWrapControl(retBox, inputBg, borderCol));
 
@@ -195,15 +195,15 @@ namespace SwiftPack.Views
                 Background = inputBg, Foreground = fg, BorderBrush = borderCol
             };
             foreach (var so in schedOpts) schedBox.Items.Add(new ComboBoxItem { Content = so.Label, Tag = so.Value });
-            // A ScheduleBits value not in the list, null included, shows "Always execute".
-            int schedIdx = Array.FindIndex(schedOpts, so => so.Value == init.ScheduleBits);
+            // A Scheduling value not in the list, null included, shows "Always execute".
+            int schedIdx = Array.FindIndex(schedOpts, so => so.Value == init.Scheduling);
             schedBox.SelectedIndex = schedIdx >= 0 ? schedIdx : 0;
             var schedWrap = RoundWrapControl(schedBox, inputBg, borderCol);
             NdAddField(cg, ref rU, "Scheduling", schedWrap);
             void UpdateScheduling()
             {
                 // No selection counts as Immediate. Scheduling is disabled for immediate actions,
-                // but the OK handler still writes the scheduling choice into ScheduleBits.
+                // but the OK handler still writes the scheduling choice into Scheduling.
                 bool imm = execBox.SelectedIndex < 0 || execOpts[execBox.SelectedIndex].Exec == "Immediate";
                 schedBox.IsEnabled = !imm;
                 schedWrap.Opacity = imm ? 0.5 : 1; schedWrap.IsHitTestVisible = !imm;
@@ -243,11 +243,11 @@ namespace SwiftPack.Views
                         Source = srcBox.Text.Trim(),
                         Target = tgtBox.Text.Trim(),
                         Execution = ex.Exec,
-                        SystemContext = ex.SysCtx,
-                        TerminalServerAware = ex.TermAware,
-                        IgnoreExitCode = ret.Ignore,
-                        Asynchronous = ret.Async,
-                        ScheduleBits = (schedBox.SelectedItem as ComboBoxItem)?.Tag as string,
+                        NoImpersonate = ex.SysCtx,
+                        TSAware = ex.TermAware,
+                        Continue = ret.Ignore,
+                        Async = ret.Async,
+                        Scheduling = (schedBox.SelectedItem as ComboBoxItem)?.Tag as string,
                         Bit64 = c64.IsChecked == true,
                         HideTarget = cHide.IsChecked == true,
                         PatchUninstall = cPatch.IsChecked == true

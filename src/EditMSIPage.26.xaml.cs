@@ -12,8 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using SwiftPack.Helpers;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views
 {

@@ -42,17 +42,17 @@ namespace SwiftPack.Views
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             int rr = 0;
             // One rounded text field with a browse button per Upgrade column.
-            var (codB, codeBox) = MakeRoundedField(d.UpgradeCode, fieldBg, fieldBd, fieldFg, append: "📁", appendTip: "Browse");
+            var (codB, codeBox) = MakeRoundedField(d.UpgradeCode, fieldBg, fieldBd, fieldFg, pickerGlyph: "📁", pickerTip: "Browse");
             DockRow(grid, "Upgrade code", codB);
-            var (apB, apBox) = MakeRoundedField(d.ActionProperty, fieldBg, fieldBd, fieldFg, append: "📁", appendTip: "Browse");
+            var (apB, apBox) = MakeRoundedField(d.ActionProperty, fieldBg, fieldBd, fieldFg, pickerGlyph: "📁", pickerTip: "Browse");
             DockRow(grid, "Action property", apB);
-            var (miB, minBox) = MakeRoundedField(d.VersionMin, fieldBg, fieldBd, fieldFg, append: "📁", appendTip: "Browse");
+            var (miB, minBox) = MakeRoundedField(d.VersionMin, fieldBg, fieldBd, fieldFg, pickerGlyph: "📁", pickerTip: "Browse");
             DockRow(grid, "Version minimum", miB);
-            var (maB, maxBox) = MakeRoundedField(d.VersionMax, fieldBg, fieldBd, fieldFg, append: "📁", appendTip: "Browse");
+            var (maB, maxBox) = MakeRoundedField(d.VersionMax, fieldBg, fieldBd, fieldFg, pickerGlyph: "📁", pickerTip: "Browse");
             DockRow(grid, "Version maximum", maB);
-            var (laB, langBox) = MakeRoundedField(d.Language, fieldBg, fieldBd, fieldFg, append: "📁", appendTip: "Browse");
+            var (laB, langBox) = MakeRoundedField(d.Language, fieldBg, fieldBd, fieldFg, pickerGlyph: "📁", pickerTip: "Browse");
             DockRow(grid, "Language", laB);
-            var (reB, remBox) = MakeRoundedField(d.Remove, fieldBg, fieldBd, fieldFg, append: "📁", appendTip: "Browse");
+            var (reB, remBox) = MakeRoundedField(d.Remove, fieldBg, fieldBd, fieldFg, pickerGlyph: "📁", pickerTip: "Browse");
             DockRow(grid, "Features to remove", reB);
             var cMig = MakeUpgCheck("Migrate features", d.MigrateFeatures);
             var cDet = MakeUpgCheck("Detect only (do not remove)", d.OnlyDetect);
@@ -212,22 +212,22 @@ namespace SwiftPack.Views
             win.Width = 540; win.MaxWidth = 540;
             int r = 0;
             var (codB, codeBox) = MakeRoundedField(init.UpgradeCode, fieldBg, fieldBd, fieldFg,
-                append: "📁", appendTip: "Browse");
+                pickerGlyph: "📁", pickerTip: "Browse");
             AddNewRow(cg, ref r, "Upgrade code (GUID of the related product)", codB, required: true);
             var (apB, apBox) = MakeRoundedField(init.ActionProperty, fieldBg, fieldBd, fieldFg,
-                append: "📁", appendTip: "Browse");
+                pickerGlyph: "📁", pickerTip: "Browse");
             AddNewRow(cg, ref r, "Action property (receives found product codes)", apB);
             var (miB, minBox) = MakeRoundedField(init.VersionMin, fieldBg, fieldBd, fieldFg,
-                append: "📁", appendTip: "Browse");
+                pickerGlyph: "📁", pickerTip: "Browse");
             AddNewRow(cg, ref r, "Version minimum (optional)", miB);
             var (maB, maxBox) = MakeRoundedField(init.VersionMax, fieldBg, fieldBd, fieldFg,
-                append: "📁", appendTip: "Browse");
+                pickerGlyph: "📁", pickerTip: "Browse");
             AddNewRow(cg, ref r, "Version maximum (optional)", maB);
             var (laB, langBox) = MakeRoundedField(init.Language, fieldBg, fieldBd, fieldFg,
-                append: "📁", appendTip: "Browse");
+                pickerGlyph: "📁", pickerTip: "Browse");
             AddNewRow(cg, ref r, "Language (optional)", laB);
             var (reB, remBox) = MakeRoundedField(init.Remove, fieldBg, fieldBd, fieldFg,
-                append: "📁", appendTip: "Browse");
+                pickerGlyph: "📁", pickerTip: "Browse");
             AddNewRow(cg, ref r, "Features to remove (blank = all features)", reB);
             var cMig = MakeUpgCheck("Migrate features", init.MigrateFeatures);
             var cDet = MakeUpgCheck("Detect only (do not remove)", init.OnlyDetect);
@@ -288,22 +288,22 @@ namespace SwiftPack.Views
             bool feat = n?.Kind == FeatNodeKind.Feature;
             bool comp = n?.Kind == FeatNodeKind.Component;
             bool cat = n?.Kind == FeatNodeKind.FilesCat;
-            SetMenuItemShown(MiNewFeature, feat);
-            SetMenuItemShown(MiEditFeature, feat);
-            SetMenuItemShown(MiDeleteFeature, feat);
-            SetMenuItemShown(MiRenameFeature, feat);
-            SetSeparatorShown(SepFeat, feat);
-            SetMenuItemShown(MiNewComponent, feat);
-            SetMenuItemShown(MiAddComponent, feat);
-            SetMenuItemShown(MiEditComponent, comp);
-            SetMenuItemShown(MiRemoveComponent, comp);
-            SetMenuItemShown(MiRenameComponent, comp);
-            SetMenuItemShown(MiAddFiles, cat);
+            SetMenuItemVisible(MiNewFeature, feat);
+            SetMenuItemVisible(MiEditFeature, feat);
+            SetMenuItemVisible(MiDeleteFeature, feat);
+            SetMenuItemVisible(MiRenameFeature, feat);
+            SetSeparatorVisible(SepFeat, feat);
+            SetMenuItemVisible(MiNewComponent, feat);
+            SetMenuItemVisible(MiAddComponent, feat);
+            SetMenuItemVisible(MiEditComponent, comp);
+            SetMenuItemVisible(MiRemoveComponent, comp);
+            SetMenuItemVisible(MiRenameComponent, comp);
+            SetMenuItemVisible(MiAddFiles, cat);
             // The category node for files gets only Add Files; the expand and collapse items are
             // hidden for it.
-            SetSeparatorShown(SepFeatView, !cat);
-            SetMenuItemShown(MiFeatExpand, !cat);
-            SetMenuItemShown(MiFeatCollapse, !cat);
+            SetSeparatorVisible(SepFeatView, !cat);
+            SetMenuItemVisible(MiFeatExpand, !cat);
+            SetMenuItemVisible(MiFeatCollapse, !cat);
         }
 
         private void FeatTree_MenuOpening(object sender, ContextMenuEventArgs e)
@@ -330,22 +330,22 @@ namespace SwiftPack.Views
             // Handlers are attached only once. Hooking again on each show would make every change
             // commit several times.
             if (_compHooked) return;
-            HookCompTextBox(CompGuid);
-            HookCompTextBox(CompKey);
-            HookCompTextBox(CompCond);
+            HookTextCommit(CompGuid);
+            HookTextCommit(CompKey);
+            HookTextCommit(CompCond);
             if (CompDest is not null)
             {
                 CompDest.AddHandler(TextBoxBase.TextChangedEvent, new TextChangedEventHandler((_, _) => { UpdateCompDestPath(); CommitIfEditing(); }));
                 CompDest.SelectionChanged += (_, _) => { UpdateCompDestPath(); CommitIfEditing(); };
             }
-            HookCompToggle(CompLocLocal);
-            HookCompToggle(CompLocSource);
-            HookCompToggle(CompLocOptional);
-            HookCompToggle(CompPerm);
-            HookCompToggle(CompNever);
-            HookCompToggle(Comp64);
-            HookCompToggle(CompUninst);
-            HookCompToggle(CompShared);
+            HookToggleCommit(CompLocLocal);
+            HookToggleCommit(CompLocSource);
+            HookToggleCommit(CompLocOptional);
+            HookToggleCommit(CompPerm);
+            HookToggleCommit(CompNever);
+            HookToggleCommit(Comp64);
+            HookToggleCommit(CompUninst);
+            HookToggleCommit(CompShared);
             _compHooked = true;
         }
 

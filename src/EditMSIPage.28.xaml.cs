@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using SwiftPack.Models;
-using SwiftPack.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -14,7 +13,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {
@@ -196,7 +194,7 @@ namespace SwiftPack.Views
             var items = new List<(string Value, string Label)>();
             foreach (var kv in all)
                 if (!inFeat.Contains(kv.Key))
-                    items.Add((kv.Key, kv.Value.Kind.Length > 0 ? kv.Key + "   (" + kv.Value.Kind + ")" : kv.Key));
+                    items.Add((kv.Key, kv.Value.Directory.Length > 0 ? kv.Key + "   (" + kv.Value.Directory + ")" : kv.Key));
             items.Sort((a, b) => string.Compare(a.Label, b.Label, StringComparison.OrdinalIgnoreCase));
             string? picked = PickFromPackage("Add a component to the feature", items, null, null, "");
             if (picked == null) return;

@@ -10,7 +10,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views
 {
@@ -255,18 +254,10 @@ namespace SwiftPack.Views
                     // Rows without a usable key are hidden, since they could not form a "[#key]"
                     // reference.
                     if (key.Length == 0) continue;
-                    string fn = fr.Table.Columns.Contains("FileName") ? Cv(fr["FileName"]) : "";
-                    // A FileName value in "short|long" form shows only its long part. For example
-                    // "APP~1.EXE|Application.exe" shows "Application.exe". A value without a bar
-                    // is shown as it is.
-                    int bar = fn.IndexOf('|');
-                    list.Items.Add(new FileRow
-                    {
-                        Key = key,
-                        LongName = bar >= 0 ? fn.Substring(bar + 1) : fn,
-                        SizeText = fr.Table.Columns.Contains("FileSize") ? Cv(fr["FileSize"]) : "",
-                        Component = fr.Table.Columns.Contains("Component_") ? Cv(fr["Component_"]) : ""
-                    });
+                    // A FileName value in "short|long" form shows only its long part (FileRow.LongName).
+                    // For example "APP~1.EXE|Application.exe" shows "Application.exe". A value
+                    // without a bar is shown as it is. Nothing is edited here.
+                    list.Items.Add(new FileRow(fr, () => { }));
                 }
             }
         }

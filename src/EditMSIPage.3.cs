@@ -54,13 +54,6 @@ public partial class EditMSIPage
     // Table rows store Name with an action prefix (= + ! - and an
     // optional * for system) and a Value that may embed [~].
     // ======================================================
-    sealed class EnvData
-    {
-        public string Key = "", Name = "", Value = "", Component = "", Action = "=", Part = "all";
-        public string Separator = ";";
-        public bool System, RemoveOnUninstall;
-    }
-
     static EnvData ReadEnvRow(DataRow r)
     {
         var d = new EnvData
@@ -442,19 +435,6 @@ public partial class EditMSIPage
     // this package; such a service has a ServiceControl row and no
     // ServiceInstall row and is shown as "controlled only".
     // ======================================================
-    sealed class SvcData
-    {
-        public string Key = "", Name = "", DisplayName = "", Description = "",
-            Component = "", Arguments = "", StartName = "", Password = "",
-            LoadOrderGroup = "", Dependencies = "";        // lines mode: one per line
-        public bool OwnProcess = true, Interactive;
-        public int StartType, ErrorControl;
-        /// <summary>
-        /// Vital is kept apart from ErrorControl, which holds the remaining bits, and the two are
-        /// OR-ed back together on write.
-        /// </summary>
-        public bool Vital;                                 // ErrorControl bit 0x8000
-    }
 
     // List columns keep their items separated by [~]; the editor shows
     // one per line. Blank lines in the editor are dropped on the way out

@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {

@@ -1,5 +1,5 @@
 namespace SwiftPack.Views {
-    public partial class EditMSIPage : System.Windows.Controls.Page, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class EditMSIPage : System.Windows.Controls.Page {
         private void EmbedStreamRows(dynamic db, dynamic inst, string table) {
             System.Collections.Generic.Dictionary<string, string> streamSources;
             string streamCol;

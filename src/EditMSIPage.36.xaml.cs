@@ -10,7 +10,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views
 {

@@ -49,13 +49,13 @@ namespace SwiftPack.Views
         /// Any button set other than OKCancel or YesNo, such as YesNoCancel, gets a single Close
         /// button that returns OK.
         /// </summary>
-        private MessageBoxResult MstMessage(string text, string caption, MessageBoxButton buttons, MessageBoxImage image)
+        private MessageBoxResult MstMessage(string text, string caption, MessageBoxButton buttons = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None)
         {
             string title = string.IsNullOrEmpty(caption) ? "SwiftPack Studio" : caption;
-            // The image decides the label only for Warning or Error. Otherwise the buttons decide
+            // The icon decides the label only for Warning or Error. Otherwise the buttons decide
             // it, e.g. Information with OKCancel shows "Status".
-            string kindLabel = image == MessageBoxImage.Warning ? "Warning"
-                             : image == MessageBoxImage.Error ? "Error"
+            string kindLabel = icon == MessageBoxImage.Warning ? "Warning"
+                             : icon == MessageBoxImage.Error ? "Error"
                              : (buttons == MessageBoxButton.YesNo ? "Action" : "Status");
 
             var win = BuildNewDialog(title);

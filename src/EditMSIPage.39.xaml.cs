@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Swift2Pack;
 
 namespace SwiftPack.Views
 {

@@ -5,9 +5,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using SwiftPack.Core;
-using SwiftPack.Services;
-using static SwiftPack.Services.MsiHelper;
 using Application = System.Windows.Application;
 using Brush = System.Windows.Media.Brush;
 using Brushes = System.Windows.Media.Brushes;
@@ -239,9 +236,9 @@ public partial class EditMSIPage : Page
         var driversG = Group("Drivers");
         var translG = Group("Translators");
         var dsG = Group("Data sources");
-        AddOdbcResources(drvSt, "Driver", driversG, OdbcKind.Driver);
-        AddOdbcResources(trSt, "Translator", translG, OdbcKind.Translator);
-        AddOdbcResources(dsSt, "DataSource", dsG, OdbcKind.DataSource);
+        AddOdbcItems(drvSt, "Driver", driversG, OdbcKind.Driver);
+        AddOdbcItems(trSt, "Translator", translG, OdbcKind.Translator);
+        AddOdbcItems(dsSt, "DataSource", dsG, OdbcKind.DataSource);
 
         // The root summary counts resources across all three groups; the group rows themselves are
         // not counted.
@@ -289,11 +286,11 @@ public partial class EditMSIPage : Page
         var item = OdbcTree?.SelectedItem as OdbcItem;
         bool onGroup = item?.Kind == OdbcKind.Group;
         bool onResource = item?.Row != null;
-        SetEnabled(MiOdbcNew, onGroup);
+        SetMenuItemEnabled(MiOdbcNew, onGroup);
         // The menu header comes from the group name with trailing s's removed, so "Data sources"
         // gives "New Data source...".
         if (MiOdbcNew != null && onGroup) MiOdbcNew.Header = "New " + item!.Name.TrimEnd('s') + "...";
-        SetEnabled(MiOdbcDelete, onResource);
+        SetMenuItemEnabled(MiOdbcDelete, onResource);
     }
 
     private void OdbcNew_Click(object sender, RoutedEventArgs e)

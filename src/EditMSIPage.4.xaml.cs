@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {

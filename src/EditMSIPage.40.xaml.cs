@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using SwiftPack.Views.Dialogs;
-using SwiftPack.Views.Controls;
-using SwiftPack.ViewModels.Wizards;
 
 namespace SwiftPack.Views
 {

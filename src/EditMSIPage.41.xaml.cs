@@ -137,7 +137,7 @@ public partial class EditMSIPage : Page
         public bool Domain = true, Private = true, Public = true, Enabled = true;
     }
 
-    private sealed class PermEntry { public int Permission; public string Domain = "", User = ""; public DataRow Row = null!; }
+    private sealed class PermEntry { public int Permission; public string Domain = "", User = ""; public DataRow Row = null!; public bool UseUser; }
 
     private sealed class ShortcutData
     {
@@ -219,6 +219,8 @@ public partial class EditMSIPage : Page
     }
 
     internal static void SetMenuItemVisible(MenuItem m, bool show) { if (m != null) m.Visibility = show ? Visibility.Visible : Visibility.Collapsed; }
+
+    internal static void SetMenuItemEnabled(MenuItem m, bool on) { if (m != null) m.IsEnabled = on; }
 
     /// <summary>
     /// Blank values are stored as DBNull so the column reads as null, unless required, in which

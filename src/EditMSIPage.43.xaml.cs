@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SwiftPack.Models;
-using SwiftPack.Services;
-using SwiftPack.Views.Msix;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
@@ -514,7 +512,7 @@ namespace SwiftPack.Views
             /// </summary>
             internal System.Windows.Controls.TextBox AddUnitsField(string col, string label)
             {
-                (System.Windows.Controls.Border frame, System.Windows.Controls.TextBox box) = page.MakeRoundedField(EditMSIPage.Col(row, col), boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                (System.Windows.Controls.Border frame, System.Windows.Controls.TextBox box) = EditMSIPage.MakeRoundedField(EditMSIPage.Col(row, col), boxBg, boxBdr, valFg, false, null, "📁", "Browse");
                 box.ToolTip = "In installer units: one horizontal unit is a twelfth of the dialog font's average character width, not a pixel.";
                 AddRow(label, frame);
                 return box;
@@ -545,7 +543,7 @@ namespace SwiftPack.Views
             /// The picker is editable, so a control name not in the list can still be typed. The
             /// listed names only seed the drop-down.
             /// </summary>
-            internal System.Windows.Controls.ComboBox AddControlPicker(string col, string label, string tip, ref EditMSIPage.qc scope)
+            internal System.Windows.Controls.ComboBox AddControlPicker(string col, string label, string tip, System.Collections.Generic.List<string> names)
             {
                 System.Windows.Controls.ComboBox box = new System.Windows.Controls.ComboBox()
                 {
@@ -558,7 +556,7 @@ namespace SwiftPack.Views
                     Text = EditMSIPage.Col(row, col),
                     ToolTip = tip
                 };
-                foreach (string name in scope.names)
+                foreach (string name in names)
                 {
                     box.Items.Add(name);
                 }

@@ -24,7 +24,6 @@ using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEve
 using RegistryKey = Microsoft.Win32.RegistryKey;
 using RegistryValueKind = Microsoft.Win32.RegistryValueKind;
 using Microsoft.Win32;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views;
 

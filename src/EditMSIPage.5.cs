@@ -220,7 +220,7 @@ namespace SwiftPack.Views
                         // The loose option is checked first, then the cabinet beside the package;
                         // with neither checked, the inside-the-package choice is the answer.
                         picked = rbLoose.IsChecked == true ? FileMedia.Uncompressed
-                               : rbCab.IsChecked == true ? FileMedia.CabinetFile
+                               : rbCab.IsChecked == true ? FileMedia.ExternalCab
                                : FileMedia.StreamedCab;
                         win.DialogResult = true;
                     }),

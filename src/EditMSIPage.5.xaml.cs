@@ -12,7 +12,7 @@ namespace SwiftPack.Views {
     /// <summary>
     /// EditMSIPage
     /// </summary>
-    public partial class EditMSIPage : System.Windows.Controls.Page, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class EditMSIPage : System.Windows.Controls.Page {
         
         #pragma warning restore 1591
 

@@ -128,7 +128,7 @@ namespace SwiftPack.Views
             var list = new List<string>();
             void add(TableState t, string col)
             {
-                if (t == null || !t.ColIndex.TryGetValue(col, out int index)) return;
+                if (t == null || !(t.Data.Columns.IndexOf(col) is int index && index >= 0)) return;
                 for (int r = 0; r < t.RowCount; r++)
                 {
                     object v = t.Data.Rows[r][index];

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using WinForms = System.Windows.Forms;
 using Microsoft.Win32;
 using MWD = Microsoft.Win32;
-using Wix = SwiftPack.Integrations.WixBackendService;
 using System.Security.RightsManagement;
 
 namespace SwiftPack.Views;

@@ -161,7 +161,7 @@ public partial class EditMSIPage
             // The lambda needs the condition box, which only exists after MakeRoundedField
             // returns, so it captures this variable and the variable is assigned just after.
             TextBox condRef = null;
-            (Border condField, TextBox condBox) = MakeRoundedField("", inputBg, border, fg, false, () => PromptCondition(condRef.Text), "🗔", "Build this condition");
+            (Border condField, TextBox condBox) = MakeRoundedField("", inputBg, border, fg, false, () => PromptCondition("Condition Builder", condRef.Text), "🗔", "Build this condition");
             condRef = condBox;
             condBox.FontSize = 11;
             condBox.ToolTip = "Condition for this sequence entry. Blank runs unconditionally.";

@@ -11,8 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using WixToolset.Dtf.WindowsInstaller;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views;
 
@@ -174,7 +172,7 @@ public partial class EditMSIPage
             Add("Component", RoundWrapControl(compBox, inputBg, border));
 
             var (seqWrap, seqTb) = MakeRoundedField(Col(row, "Sequence"), inputBg, border, fg,
-                isPassword: false, onBrowse: null, browseIcon: "📁", browseTooltip: "Browse");
+                picker: null, pickerGlyph: "📁", pickerTip: "Browse");
             var seqB = seqTb;
             seqTb.ToolTip = "Order among the package's driver packages. Blank leaves it unordered.";
             Add("Sequence", seqWrap);
@@ -221,7 +219,7 @@ public partial class EditMSIPage
         d0.RemoveOnUninstall = item.DelRow is not null;
 
         var (infWrap, infTb) = MakeRoundedField(d0.Inf, inputBg, border, fg,
-            isPassword: false, onBrowse: pickDriverInf, browseIcon: "📁", browseTooltip: "Browse");
+            picker: pickDriverInf, pickerGlyph: "📁", pickerTip: "Browse");
         var infB = infTb;
         infTb.ToolTip = "Path to the .inf on the target machine. Directory properties and [#FileKey] references both work: the command line is resolved when the install script is written.";
         Add("INF file", infWrap);

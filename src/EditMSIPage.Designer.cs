@@ -20,6 +20,21 @@ namespace SwiftPack.Views
             win.Width = 480; win.MaxWidth = 480;
             int r = 0;
 
+            // A labelled field in the dialog's two-column grid.
+            void NdAddRow(int row, string label, UIElement field)
+            {
+                cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var lbl = new TextBlock
+                {
+                    Text = label, FontSize = 12, Foreground = lblFg,
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 10, 4)
+                };
+                Grid.SetRow(lbl, row); Grid.SetColumn(lbl, 0);
+                cg.Children.Add(lbl);
+                Grid.SetRow(field, row); Grid.SetColumn(field, 1);
+                cg.Children.Add(field);
+            }
+
             var (titleCtl, titleBox) = MakeRoundedField(init.Title, boxBg, boxBdr, valFg, false, null);
             NdAddRow(r++, "Title", titleCtl);
             var (descCtl, descBox) = MakeRoundedField(init.Description, boxBg, boxBdr, valFg, false, null);
@@ -56,9 +71,9 @@ namespace SwiftPack.Views
             FeatureData? result = null;
 
             var btns = NdMakeButtons(btnStyle,
-                ("✔ OK", () => { result = new FeatureData(
-                    GetRoundText(titleBox), GetRoundText(descBox), "", GetRoundText(levelBox),
-                    (Tag(visCombo) ?? "Hidden"), (Tag(instCombo) ?? "Local"), GetRoundText(dirBox)); win.Close(); }),
+                ("✔ OK", () => { result = new FeatureData {
+                    Title = GetRoundText(titleBox), Description = GetRoundText(descBox), Level = GetRoundText(levelBox),
+                    Display = (Tag(visCombo) ?? "Hidden"), Install = (Tag(instCombo) ?? "Local"), Directory = GetRoundText(dirBox) }; win.Close(); }),
                 ("✕ Cancel", () => { win.Close(); }));
             Grid.SetRow(btns, r); Grid.SetColumn(btns, 0); Grid.SetColumnSpan(btns, 2);
             cg.Children.Add(btns);
@@ -105,9 +120,9 @@ namespace SwiftPack.Views
         /// <summary>A rounded, single-border text box, its content centered vertically
         /// (top-aligned when multiline), with an optional picker button on the right.
         /// Returns the Border and the box.</summary>
-        (Border border, TextBox box) MakeRoundedField(string text, Brush bg, Brush bdr, Brush fg,
-            bool multiline, Func<string?>? picker,
-            string pickerGlyph = "📁", string pickerTip = "Browse")
+        static (Border wrap, TextBox box) MakeRoundedField(string text, Brush bg, Brush bdr, Brush fg,
+            bool multiline = false, Func<string?>? picker = null,
+            string pickerGlyph = "📁", string pickerTip = "Browse", bool readOnly = false)
         {
             const double radius = 6;
             const double boxH = 58;
@@ -122,6 +137,7 @@ namespace SwiftPack.Views
                 AcceptsReturn = multiline,
                 TextWrapping = multiline ? TextWrapping.Wrap : TextWrapping.NoWrap,
                 MinHeight = multiline ? boxH : 0,
+                IsReadOnly = readOnly,
             };
             var border = new Border
             {

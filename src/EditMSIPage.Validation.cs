@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {

@@ -231,8 +231,8 @@ public partial class EditMSIPage : Page {
         private void CertMenu_Opened(object sender, System.Windows.RoutedEventArgs e)
         {
             var sel = CertTree?.SelectedItem as CertItem;
-            ToggleMenuItem(MiCertNew,    sel is null || sel.Kind == CertKind.Root);
-            ToggleMenuItem(MiCertDelete, sel is { Kind: CertKind.Managed or CertKind.Signing });
+            SetMenuItemEnabled(MiCertNew,    sel is null || sel.Kind == CertKind.Root);
+            SetMenuItemEnabled(MiCertDelete, sel is { Kind: CertKind.Managed or CertKind.Signing });
         }
 
         // A certificate the script installs is two custom actions -- one copies
@@ -571,7 +571,7 @@ public partial class EditMSIPage : Page {
                     if (r.RowState == DataRowState.Deleted) continue;
                     var comp = Col(r, "Component");
                     if (comp.Length == 0) continue;
-                    carried.Children.Add(new DrvItem(DrvKind.Package, comp,
+                    carried.Children.Add(new DrvItem(DrvKind.Difx, comp,
                         $"flags {(int.TryParse(Col(r, "Flags"), out var f) ? f : 0)}" + (Col(r, "Sequence") is { Length: > 0 } seq ? "  ·  sequence " + seq : ""))
                         { AddRow = r, Key = comp });
                 }

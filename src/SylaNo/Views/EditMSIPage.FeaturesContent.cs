@@ -14,22 +14,18 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
-using WixToolset.Dtf.WindowsInstaller;
 using System.Windows.Media.Effects;
 using DColor = System.Drawing.Color;
 using System.Text.RegularExpressions;
 using System.Windows.Data;
 using System.Windows.Documents; // For TextDecorations
-using Microsoft.Data.Sqlite;
-using Microsoft.Identity.Client;
-using SylaNo.Database;
 using System.Data.Common;
 using System.Windows.Input;
 using System.Xml.XPath;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 
-namespace SylaNo.Views
+namespace SwiftPack.Views
 {
     public partial class EditMSIPage : Page
     {
@@ -83,7 +79,7 @@ namespace SylaNo.Views
 
             // Name (author name, no extension, never "/").
             var (nameBrd, nameBox) = MakeRoundedField(init.Name, itemBrush, bdr,
-                valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+                valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Name", nameBrd, first: true);
 
             // Location (folder the shortcut is INSTALLED in — a directory
@@ -97,14 +93,14 @@ namespace SylaNo.Views
             foreach (var (Key, Label) in locKeys)
                 locBox.Items.Add(new ComboBoxItem { Content = Label, Tag = Key });
             // A Folder that is not among the location keys selects the first entry.
-            int li = locKeys.FindIndex(k => k.Item1 == init.Folder);
+            int li = locKeys.FindIndex(k => k.Item1 == init.Directory);
             locBox.SelectedIndex = li >= 0 ? li : 0;            // TARGETDIR default
             AddDlgRow("Location (folder the shortcut is created in)", RoundWrapControl(locBox, itemBrush, bdr));
 
             // Target + Browse pick the file (or feature) to shortcut.
             var (tgtBrd, tgtBox) = MakeRoundedField(init.Target, itemBrush, bdr,
-                valFg, readOnly: false, onBrowse: () => BrowseShortcutTarget(),
-                btnLabel: "📁");
+                valFg, readOnly: false, picker: () => BrowseShortcutTarget(),
+                pickerGlyph: "📁");
             AddDlgRow("Target (e.g. [#FileKey] or a feature name)", tgtBrd);
 
             // Advertise auto-follows: a Target naming a feature means an
@@ -122,7 +118,7 @@ namespace SylaNo.Views
 
             // Target path — auto-filled from the selected target file.
             var (tpBrd, tpBox) = MakeRoundedField("", itemBrush, bdr,
-                valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+                valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             tpBox.IsReadOnly = true;
             tpBox.Cursor = Cursors.Arrow;
             AddDlgRow("Target path", tpBrd);
@@ -209,10 +205,10 @@ namespace SylaNo.Views
 
             // Shared with the new page: Arguments / Description / WorkingDir.
             var (argBrd, argBox) = MakeRoundedField(init.Arguments, itemBrush, bdr,
-                valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+                valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Arguments", argBrd);
             var (descBrd, descBox) = MakeRoundedField(init.Description, itemBrush, bdr,
-                valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+                valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Description (tooltip)", descBrd);
             // The box is declared before the call because the Browse lambda reads it. The lambda
             // runs only after the assignment.
@@ -220,8 +216,8 @@ namespace SylaNo.Views
             Border wkBrd;
             (wkBrd, wkBox) = MakeRoundedField(init.WorkingDir, itemBrush, bdr,
                 valFg, readOnly: false,
-                onBrowse: () => BrowseDirTo(wkBox.Text),
-                btnLabel: "📁");
+                picker: () => BrowseDirTo(wkBox.Text),
+                pickerGlyph: "📁");
             AddDlgRow("Working directory (a directory key or property)", wkBrd);
 
             // Window modes (ShortcutProp.ShowCmd): Normal / Maximized / Minimized.
@@ -246,11 +242,11 @@ namespace SylaNo.Views
             Border iconBrd;
             (iconBrd, iconBox) = MakeRoundedField(init.Icon, itemBrush, bdr,
                 valFg, readOnly: false,
-                onBrowse: () => BrowseIconTo(iconBox.Text),
-                btnLabel: "📁");
+                picker: () => BrowseIconTo(iconBox.Text),
+                pickerGlyph: "📁");
             AddDlgRow("Icon (Icon-table key, optional)", iconBrd);
             var (idxBrd, idxBox) = MakeRoundedField(init.IconIndex, itemBrush, bdr,
-                valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+                valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Icon index (optional)", idxBrd);
 
             // The decision icon and the buttons share this last row, so r is not advanced after
@@ -264,17 +260,17 @@ namespace SylaNo.Views
             ShortcutData? result = null;
             // result stays null unless OK is pressed. Cancel or closing the window returns null.
             var btns = NdMakeButtons(areaStyle, ("✔ OK", () => {
-                result = new ShortcutData(
-                    Name: nameBox.Text,
-                    Folder: (locBox.SelectedItem as ComboBoxItem)?.Tag as string ?? init.Folder,
-                    Target: tgtBox.Text,
-                    Arguments: argBox.Text,
-                    Component: compBox.Text,
-                    Description: descBox.Text,
-                    WorkingDir: wkBox.Text,
-                    Icon: iconBox.Text,
-                    IconIndex: idxBox.Text,
-                    ShowCmd: (showBox.SelectedItem as ComboBoxItem)?.Tag as string ?? init.ShowCmd);
+                result = new ShortcutData {
+                    Name = nameBox.Text,
+                    Directory = (locBox.SelectedItem as ComboBoxItem)?.Tag as string ?? init.Directory,
+                    Target = tgtBox.Text,
+                    Arguments = argBox.Text,
+                    Component = compBox.Text,
+                    Description = descBox.Text,
+                    WorkingDir = wkBox.Text,
+                    Icon = iconBox.Text,
+                    IconIndex = idxBox.Text,
+                    ShowCmd = (showBox.SelectedItem as ComboBoxItem)?.Tag as string ?? init.ShowCmd };
                 win.Close();
             }), ("✕ Cancel", () => win.Close()));
             Grid.SetRow(btns, r); Grid.SetColumn(btns, 0); Grid.SetColumnSpan(btns, 2);
@@ -652,12 +648,12 @@ namespace SylaNo.Views
                 return cb;
             }
 
-            var (titleBrd, titleBox) = MakeRoundedField(d.Title, boxBg, boxBdr, valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+            var (titleBrd, titleBox) = MakeRoundedField(d.Title, boxBg, boxBdr, valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Title", titleBrd);
-            var (descBrd, descBox) = MakeRoundedField(d.Description, boxBg, boxBdr, valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+            var (descBrd, descBox) = MakeRoundedField(d.Description, boxBg, boxBdr, valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Description", descBrd);
             // Level (install level).
-            var (lvlBrd, lvlBox) = MakeRoundedField(d.Level, boxBg, boxBdr, valFg, readOnly: false, onBrowse: null, btnLabel: "📁");
+            var (lvlBrd, lvlBox) = MakeRoundedField(d.Level, boxBg, boxBdr, valFg, readOnly: false, picker: null, pickerGlyph: "📁");
             AddDlgRow("Install level", lvlBrd);
             // Display (visibility): Hidden, Collapsed or Expanded.
             var visCombo = AddItemCombo(new (string, string)[] {
@@ -668,7 +664,7 @@ namespace SylaNo.Views
             TextBox dirBox = null!;
             Border dirBrd;
             (dirBrd, dirBox) = MakeRoundedField(d.Directory, boxBg, boxBdr, valFg, readOnly: false,
-                onBrowse: () => BrowseDirTo(dirBox.Text), btnLabel: "📁");
+                picker: () => BrowseDirTo(dirBox.Text), pickerGlyph: "📁");
             AddDlgRow("Directory", dirBrd);
             var instCombo = AddItemCombo(new (string, string)[] {
                 ("Local", "Install locally"), ("Source", "Run from source"), ("Advertise", "Advertised (install on demand)"),

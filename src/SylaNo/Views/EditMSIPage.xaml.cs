@@ -14,11 +14,6 @@ using System.Xml.Linq;
 
 using Microsoft.Win32;
 
-using SylaNo.Models;
-using SylaNo.Services;
-
-using WixToolset.Dtf.WindowsInstaller;
-
 // WPF and WinForms both define these; this page uses the WPF ones.
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
@@ -26,7 +21,7 @@ using MessageBoxResult = System.Windows.MessageBoxResult;
 using Brush = System.Windows.Media.Brush;
 using Color = System.Windows.Media.Color;
 
-namespace SylaNo.Views;
+namespace SwiftPack.Views;
 
 /// <summary>
 /// Edit or inspect an existing .msi/.msm – its tables and Summary Information
@@ -167,7 +162,7 @@ public partial class EditMSIPage
 
     // Column references that should resolve to a row of the target table.
     // (sourceTable, column, targetTable, targetColumn).
-    private static readonly (string table, string column, string target, string key)[] _foreignKeys =
+    private static readonly (string fromTable, string fromColumn, string keyTable, string keyColumn)[] _foreignKeys =
     {
         ("Component", "Directory_", "Directory", "Directory"),
         ("Directory", "Directory_Parent", "Directory", "Directory"),
@@ -256,7 +251,7 @@ public partial class EditMSIPage
     };
 
     // Scheduled task triggers: (schedule, label, has interval, has start time).
-    private static readonly (string, string, bool, bool)[] TaskSchedules =
+    private static readonly (string Code, string Label, bool HasMod, bool HasStart)[] TaskSchedules =
     {
         ("ONCE", "Once", false, true),
         ("DAILY", "Daily", true, true),
@@ -290,7 +285,7 @@ public partial class EditMSIPage
     };
 
     // Firewall profiles: (bit, label, keyword).
-    private static readonly (int, string, string)[] FwProfiles =
+    private static readonly (int Bit, string Name, string Keyword)[] FwProfiles =
     {
         (1, "Domain", "domain"),
         (2, "Private", "private"),
@@ -365,7 +360,7 @@ public partial class EditMSIPage
     // ══════════════════════════════════════════════════════════════
 
     // (type value, display text, required-table hint).
-    private static readonly (int, string, string)[] CaTemplates =
+    private static readonly (int BaseType, string Label, string Sub)[] CaTemplates =
     {
         (2,  "EXE - command line (stored in Binary table)",     "Binary"),
         (18, "EXE - command line (installed with product)",     "File"),
