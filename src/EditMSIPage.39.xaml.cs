@@ -412,6 +412,24 @@ namespace SwiftPack.Views
             BtnPasteRow.Click += BtnPasteRow_Click;
             BtnCancelValidate = new Button();
             BtnCancelValidate.Click += BtnCancelValidate_Click;
+            BtnCancelValidate.Visibility = Visibility.Collapsed;
+            TxtMsiPath.IsReadOnly = true;
+            TxtMsiPath.Width = 320;
+            TxtMsiPath.Margin = new Thickness(2);
+            TxtSearchCount.VerticalAlignment = VerticalAlignment.Center;
+            SearchBox.Child = Bar(SearchField(TxtSearch, TxtSearchPlaceholder, "Search all tables"), TxtSearchCount, Btn(BtnClearSearch, "✕"));
+            var toolbar = new WrapPanel { Margin = new Thickness(4) };
+            foreach (UIElement tool in new UIElement[]
+            {
+                Btn(BtnOpenMsi, "Open MSI"), TxtMsiPath, Btn(BtnMsiNew, "New MSI"), Btn(BtnSaveMsi, "Save MSI"),
+                Btn(BtnCreateMst, "Create MST"), Btn(BtnViewMst, "View MST"), Btn(BtnValidate, "Validate"),
+                Btn(BtnCancelValidate, "Cancel"), Btn(BtnViewChanges, "View Changes"), Btn(BtnApplyProps, "Apply Properties"),
+                Btn(BtnRemoveDesktop, "Remove Desktop Shortcuts"), Btn(BtnMsiSettings, "Settings"),
+                Btn(BtnFormView, "Form View"), Btn(BtnTablesView, "Tables View"), SearchBox,
+                Btn(BtnSearchPrev, "▲"), Btn(BtnSearchNext, "▼"), Btn(BtnAddRow, "Add Row"),
+                Btn(BtnDeleteRow, "Delete Row"), Btn(BtnCopyRow, "Copy Row"), Btn(BtnPasteRow, "Paste Row")
+            })
+                toolbar.Children.Add(tool);
 
             TablesViewRoot = new Grid();
             TablesViewRoot.PreviewKeyDown += TablesViewRoot_PreviewKeyDown;
@@ -435,6 +453,15 @@ namespace SwiftPack.Views
             CtxCopyRow.Click += BtnCopyRow_Click;
             CtxPasteRow = new MenuItem();
             CtxPasteRow.Click += BtnPasteRow_Click;
+            GridRows.ContextMenu = Menu(GridRowsContextMenu, (CtxSearch, "Find..."), (CtxSearchReplace, "Find and Replace..."),
+                (new Separator(), null), (CtxAddRow, "Add Row"), (CtxDeleteRow, "Delete Row"), (CtxCopyRow, "Copy Row"),
+                (CtxPasteRow, "Paste Row"));
+            TableGrid(GridRows);
+            TxtTablesHeader.Margin = new Thickness(6, 4, 6, 4);
+            var tablesList = new DockPanel();
+            tablesList.Children.Add(Docked(TxtTablesHeader, Dock.Top));
+            tablesList.Children.Add(LstTables);
+            TablesViewRoot.Children.Add(Split(tablesList, GridRows, 240));
 
             FormViewRoot = new Grid();
             LstCategories = new ListBox();
@@ -490,6 +517,59 @@ namespace SwiftPack.Views
             FsPlatform = new ComboBox();
             FsPlatform.SelectionChanged += FsPlatform_SelectionChanged;
             FsSchema = CreateFormField();
+            // One entry per category that ShowCategory knows, by its Tag.
+            foreach (var (label, tag) in new[]
+            {
+                ("Product", "product"), ("Properties", "table:Property"), ("Files", "table:File"),
+                ("Registry", "table:Registry"), ("Shortcuts", "table:Shortcut"), ("Features", "table:Feature"),
+                ("Custom Actions", "table:CustomAction"), ("Sequences", "sequences"), ("Upgrades", "table:Upgrade"),
+                ("Environment", "table:Environment"), ("Services", "table:ServiceInstall"), ("INI Files", "table:IniFile"),
+                ("System Search", "table:AppSearch"), ("ODBC", "table:ODBCDriver"), ("Dialogs", "table:Dialog"),
+                ("Scheduled Tasks", "table:ScheduledTasks"), ("Certificates", "table:Certificates"),
+                ("Drivers", "table:Drivers"), ("Firewall", "table:Firewall"), ("Merge Modules", "group:mergemod")
+            })
+                LstCategories.Items.Add(new ListBoxItem { Content = label, Tag = tag });
+            // FormField_Commit and ChkArp_Click write the property or summary entry their Tag names.
+            foreach (var (field, tag) in new (FrameworkElement, string)[]
+            {
+                (FpProductName, "prop:ProductName"), (FpProductVersion, "prop:ProductVersion"),
+                (FpManufacturer, "prop:Manufacturer"), (FpProductCode, "prop:ProductCode"),
+                (FpUpgradeCode, "prop:UpgradeCode"), (FpInstallDir, "installdir"),
+                (FaProductIcon, "prop:ARPPRODUCTICON"), (FaContact, "prop:ARPCONTACT"), (FaPhone, "prop:ARPTELEPHONE"),
+                (FaSupportUrl, "prop:ARPURLINFOABOUT"), (FaUpdateUrl, "prop:ARPURLUPDATEINFO"),
+                (FaHelpLink, "prop:ARPHELPLINK"), (ChkHideModify, "flag:ARPNOMODIFY"),
+                (ChkHideRepair, "flag:ARPNOREPAIR"), (ChkHideRemove, "flag:ARPNOREMOVE"),
+                (ChkSystemComponent, "flag:ARPSYSTEMCOMPONENT"), (FsTitle, "sum:2"), (FsSubject, "sum:3"),
+                (FsAuthor, "sum:4"), (FsKeywords, "sum:5"), (FsComments, "sum:6"), (FsLanguage, "sum:7"),
+                (FsPackageCode, "sum:9"), (FsSchema, "sum:14")
+            })
+                field.Tag = tag;
+            ChkHideModify.Content = "Hide the Modify button";
+            ChkHideRepair.Content = "Hide the Repair button";
+            ChkHideRemove.Content = "Hide the Remove button";
+            ChkSystemComponent.Content = "Do not list in Add/Remove Programs";
+            FpLaunchCond.IsReadOnly = true;
+            FpInstallDirHint.Margin = new Thickness(178, 0, 4, 4);
+            var product = new StackPanel { Margin = new Thickness(8) };
+            foreach (UIElement row in new UIElement[]
+            {
+                Heading("Product"), Field("Product name", FpProductName), Field("Version", FpProductVersion),
+                Field("Manufacturer", FpManufacturer), Field("Product code", FpProductCode, BtnRegenProduct, "New GUID"),
+                Field("Upgrade code", FpUpgradeCode, BtnRegenUpgrade, "New GUID"),
+                Field("Install folder", FpInstallDir, BtnBrowseInstallDir, "Browse..."), FpInstallDirHint,
+                Field("Launch conditions", FpLaunchCond, BtnEditLaunchCond, "Edit..."),
+                Heading("Add/Remove Programs"), Field("Icon", FaProductIcon, BtnBrowseArpIcon, "Browse..."),
+                Field("Contact", FaContact), Field("Telephone", FaPhone), Field("Support URL", FaSupportUrl),
+                Field("Update URL", FaUpdateUrl), Field("Help link", FaHelpLink),
+                ChkHideModify, ChkHideRepair, ChkHideRemove, ChkSystemComponent,
+                Heading("Summary information"), Field("Title", FsTitle), Field("Subject", FsSubject),
+                Field("Author", FsAuthor), Field("Keywords", FsKeywords), Field("Comments", FsComments),
+                Field("Code page", FsCodePage), Field("Package code", FsPackageCode, BtnRegenPackageCode, "New GUID"),
+                Field("Elevation (UAC)", FsUac), Field("Languages", FsLanguage, BtnPickLanguage, "Pick..."),
+                Field("Platform", FsPlatform), Field("Schema", FsSchema)
+            })
+                product.Children.Add(row);
+            FormProductScroll.Content = product;
 
             FormGridPanel = new DockPanel();
             FormDeleteRow = new Button();
@@ -503,6 +583,13 @@ namespace SwiftPack.Views
             FormGroupStrip = new WrapPanel();
             FormGrid = new DataGrid();
             FormGrid.AutoGeneratingColumn += FormGrid_AutoGeneratingColumn;
+            TxtGridFilter.Width = 200;
+            FormGroupStripHost.Child = FormGroupStrip;
+            FormGroupStripHost.Visibility = Visibility.Collapsed;
+            FormGridPanel.Children.Add(Docked(Bar(FormGridTitle, Caption("Filter"), TxtGridFilter,
+                Btn(FormAddRow, "Add Row"), Btn(FormDeleteRow, "Delete Row")), Dock.Top));
+            FormGridPanel.Children.Add(Docked(FormGroupStripHost, Dock.Top));
+            FormGridPanel.Children.Add(TableGrid(FormGrid));
 
             FormPropsPanel = new DockPanel();
             PropCount = new TextBlock();
@@ -520,6 +607,15 @@ namespace SwiftPack.Views
             TxtNewPropName = new TextBox();
             TxtNewPropValue = new TextBox();
             PropList = new ListBox();
+            PropList.ItemTemplate = PropertyRowTemplate();
+            PropList.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            TxtNewPropName.Width = 260;
+            TxtNewPropValue.Width = 260;
+            FormPropsPanel.Children.Add(Docked(SearchBar(PropCount, PropSearch, PropSearchPh, PropSearchCount, PropPrev, PropNext,
+                "Search properties"), Dock.Top));
+            FormPropsPanel.Children.Add(Docked(Bar(Caption("New property"), TxtNewPropName, TxtNewPropValue,
+                Btn(BtnAddProp, "Add")), Dock.Top));
+            FormPropsPanel.Children.Add(PropList);
 
             FormFilesPanel = new DockPanel();
             FileCount = new TextBlock();
@@ -565,6 +661,23 @@ namespace SwiftPack.Views
             fileDeleteItem.Click += DirFileDelete_Click;
             var filePermissionsItem = new MenuItem();
             filePermissionsItem.Click += FilePermissions_Click;
+            DirTree.ContextMenu = Menu(new ContextMenu(), (dirAddFilesItem, "Add Files..."), (dirCreateFolderItem, "New Folder..."),
+                (MiShowPredefined, "Add Predefined Folder"), (new Separator(), null), (MiDirRename, "Rename"),
+                (MiDirDelete, "Delete"), (dirPermissionsItem, "Permissions..."), (new Separator(), null),
+                (dirExpandItem, "Expand All"), (dirCollapseItem, "Collapse All"));
+            // A placeholder so the item opens as a submenu; MiShowPredefined_Opened refills it.
+            MiShowPredefined.Items.Add(new MenuItem());
+            TreeTemplate(DirTree, "Display", null, false, true);
+            DirFileList.ContextMenu = Menu(new ContextMenu(), (fileAddFilesItem, "Add Files..."),
+                (fileSetKeyPathItem, "Set as Key Path"), (fileClearKeyPathItem, "Clear Key Path"), (fileDeleteItem, "Delete"),
+                (filePermissionsItem, "Permissions..."));
+            TextColumns(DirFileList, "Version", ("Key", "KeyPathGlyph"), ("Name", "LongName"), ("Version", "Version"),
+                ("Size", "SizeText"), ("Component", "Component"));
+            var dirFiles = new DockPanel();
+            dirFiles.Children.Add(Docked(DirFilesTitle, Dock.Top));
+            dirFiles.Children.Add(DirFileList);
+            CategoryPanel(FormFilesPanel, SearchBar(FileCount, FileSearch, FileSearchPh, FileSearchCount, FilePrev, FileNext,
+                "Search files"), DirTree, dirFiles);
 
             FormRegistryPanel = new DockPanel();
             RegCount = new TextBlock();
@@ -613,6 +726,23 @@ namespace SwiftPack.Views
             var regDeleteValueItem = new MenuItem();
             regDeleteValueItem.Click += RegDeleteValue_Click;
             RegValueEditorHost = new ScrollViewer();
+            RegTree.ContextMenu = Menu(regMenu, (regAddValueItem, "New Value..."), (regAddKeyItem, "New Key..."),
+                (MiRegRename, "Rename"), (MiRegDelete, "Delete"), (MiRegPermissions, "Permissions..."),
+                (new Separator(), null), (regImportItem, "Import .reg..."), (regExportItem, "Export Key..."),
+                (regExportAllItem, "Export All..."), (new Separator(), null), (regExpandItem, "Expand All"),
+                (regCollapseItem, "Collapse All"));
+            TreeTemplate(RegTree, "Display", null, false, true);
+            RegValueList.ContextMenu = Menu(new ContextMenu(), (regSetKeyPathItem, "Set as Key Path"),
+                (regClearKeyPathItem, "Clear Key Path"), (regDeleteValueItem, "Delete Value"));
+            TextColumns(RegValueList, null, ("Key", "KeyPathGlyph"), ("Name", "NameDisplay"), ("Type", "TypeText"),
+                ("Data", "DataText"), ("Component", "Component"));
+            RegValueEditorHost.Height = 240;
+            var regValues = new DockPanel();
+            regValues.Children.Add(Docked(RegValuesTitle, Dock.Top));
+            regValues.Children.Add(Docked(RegValueEditorHost, Dock.Bottom));
+            regValues.Children.Add(RegValueList);
+            CategoryPanel(FormRegistryPanel, SearchBar(RegCount, RegSearch, RegSearchPh, RegSearchCount, RegPrev, RegNext,
+                "Search registry"), RegTree, regValues);
 
             FormShortcutsPanel = new DockPanel();
             ScCount = new TextBlock();
@@ -639,6 +769,11 @@ namespace SwiftPack.Views
             ScMenuCollapse = new MenuItem();
             ScMenuCollapse.Click += ScCollapse_Click;
             ScEditorHost = new ScrollViewer();
+            ScTree.ContextMenu = Menu(new ContextMenu(), (ScMenuNewFolder, "New Folder..."), (ScMenuNewShortcut, "New Shortcut..."),
+                (ScMenuSep1, null), (ScMenuRename, "Rename"), (ScMenuDelete, "Delete"), (ScMenuCopy, "Copy"),
+                (ScMenuPaste, "Paste"), (ScMenuSep2, null), (ScMenuExpand, "Expand All"), (ScMenuCollapse, "Collapse All"));
+            TreeTemplate(ScTree, "Display", null, false, true);
+            CategoryPanel(FormShortcutsPanel, Bar(ScCount), ScTree, ScEditorHost);
 
             FormFeaturesPanel = new DockPanel();
             FeatCount = new TextBlock();
@@ -719,6 +854,64 @@ namespace SwiftPack.Views
             CompUninst = new CheckBox();
             CompShared = new CheckBox();
             FeatFeatureForm = new ScrollViewer();
+            FeatTree.ContextMenu = Menu(featMenu, (MiNewFeature, "New Feature..."), (MiEditFeature, "Edit Feature"),
+                (MiDeleteFeature, "Delete Feature"), (MiRenameFeature, "Rename Feature"), (SepFeat, null),
+                (MiNewComponent, "New Component..."), (MiAddComponent, "Add Existing Component..."),
+                (MiEditComponent, "Edit Component"), (MiRemoveComponent, "Remove Component"),
+                (MiRenameComponent, "Rename Component"), (MiAddFiles, "Add Files..."), (SepFeatView, null),
+                (MiFeatExpand, "Expand All"), (MiFeatCollapse, "Collapse All"));
+            TreeTemplate(FeatTree, "Display", "Subtitle", false, true);
+            TreeTemplate(FeatRegTree, "Display", null, false, true);
+            TreeTemplate(FeatScTree, "Display", null, false, true);
+            FeatCompList.ContextMenu = Menu(new ContextMenu(), (MiCompSetKeyPath, "Set as Key Path"),
+                (MiCompClearKeyPath, "Clear Key Path"), (MiCompDelete, "Delete"));
+            // SetDetailColumns builds the columns for each kind of node.
+            TextColumns(FeatCompList, null);
+            CompDest.IsEditable = true;
+            CompDestPath.Margin = new Thickness(178, 0, 4, 4);
+            foreach (var (toggle, text) in new (ContentControl, string)[]
+            {
+                (CompLocLocal, "Local"), (CompLocSource, "Source"), (CompLocOptional, "Optional"),
+                (CompPerm, "Permanent"), (CompNever, "Never overwrite"), (Comp64, "64-bit"),
+                (CompUninst, "Uninstall when superseded"), (CompShared, "Shared")
+            })
+            {
+                toggle.Content = text;
+                toggle.Margin = new Thickness(4);
+            }
+            var compForm = new StackPanel { Margin = new Thickness(8) };
+            foreach (UIElement row in new UIElement[]
+            {
+                Field("Destination", CompDest), CompDestPath, Field("Component ID", CompGuid), Field("Key path", CompKey),
+                Field("Condition", CompCond), Field("Run from", Bar(CompLocLocal, CompLocSource, CompLocOptional)),
+                CompPerm, CompNever, Comp64, CompUninst, CompShared
+            })
+                compForm.Children.Add(row);
+            FeatCompForm.Content = compForm;
+            FeatCompForm.Visibility = Visibility.Collapsed;
+            FeatFeatureForm.Visibility = Visibility.Collapsed;
+            // The side column holds the registry or shortcut tree; SetFeatSideTree opens and closes it.
+            FeatSideCol.Width = new GridLength(0);
+            FeatSideSplitCol.Width = new GridLength(0);
+            FeatSideSplit.HorizontalAlignment = HorizontalAlignment.Stretch;
+            FeatSideSplit.Visibility = Visibility.Collapsed;
+            FeatRegTree.Visibility = Visibility.Collapsed;
+            FeatScTree.Visibility = Visibility.Collapsed;
+            var featDetail = new Grid();
+            featDetail.ColumnDefinitions.Add(FeatSideCol);
+            featDetail.ColumnDefinitions.Add(FeatSideSplitCol);
+            featDetail.ColumnDefinitions.Add(new ColumnDefinition());
+            var featMain = Overlay(FeatCompList, FeatCompForm, FeatFeatureForm);
+            Grid.SetColumn(FeatSideSplit, 1);
+            Grid.SetColumn(featMain, 2);
+            featDetail.Children.Add(Overlay(FeatRegTree, FeatScTree));
+            featDetail.Children.Add(FeatSideSplit);
+            featDetail.Children.Add(featMain);
+            var featRight = new DockPanel();
+            featRight.Children.Add(Docked(FeatCompTitle, Dock.Top));
+            featRight.Children.Add(featDetail);
+            CategoryPanel(FormFeaturesPanel, SearchBar(FeatCount, FeatSearch, FeatSearchPh, FeatSearchCount, FeatPrev, FeatNext,
+                "Search features"), FeatTree, featRight);
 
             FormCustomActionsPanel = new DockPanel();
             CaCount = new TextBlock();
@@ -738,23 +931,23 @@ namespace SwiftPack.Views
             caMenu.Opened += CaMenu_Opened;
             MiCaNewExe = new MenuItem();
             for (int i = 0; i < 4; i++)
-                CreateTypedActionItem();
+                MiCaNewExe.Items.Add(CreateTypedActionItem());
             MiCaNewDll = new MenuItem();
             for (int i = 0; i < 2; i++)
-                CreateTypedActionItem();
+                MiCaNewDll.Items.Add(CreateTypedActionItem());
             MiCaNewVbs = new MenuItem();
             for (int i = 0; i < 4; i++)
-                CreateTypedActionItem();
+                MiCaNewVbs.Items.Add(CreateTypedActionItem());
             MiCaNewJs = new MenuItem();
             for (int i = 0; i < 4; i++)
-                CreateTypedActionItem();
+                MiCaNewJs.Items.Add(CreateTypedActionItem());
             MiCaNewSetProp = new MenuItem();
             MiCaNewSetProp.Click += CaNewTyped_Click;
             MiCaNewSetDir = new MenuItem();
             MiCaNewSetDir.Click += CaNewTyped_Click;
             MiCaNewNested = new MenuItem();
             for (int i = 0; i < 3; i++)
-                CreateTypedActionItem();
+                MiCaNewNested.Items.Add(CreateTypedActionItem());
             MiCaNewError = new MenuItem();
             MiCaNewError.Click += CaNewTyped_Click;
             SepCaNew = new Separator();
@@ -765,6 +958,20 @@ namespace SwiftPack.Views
             MiCaDelete = new MenuItem();
             MiCaDelete.Click += CaDelete_Click;
             CaEditorHost = new ScrollViewer();
+            TypedActionItems(MiCaNewExe, "New EXE", "EXE");
+            TypedActionItems(MiCaNewDll, "New DLL", "DLL");
+            TypedActionItems(MiCaNewVbs, "New VBScript", "VBScript");
+            TypedActionItems(MiCaNewJs, "New JScript", "JScript");
+            TypedActionItems(MiCaNewSetProp, "New Set Property", "Set property");
+            TypedActionItems(MiCaNewSetDir, "New Set Directory", "Set directory");
+            TypedActionItems(MiCaNewNested, "New Nested Install", "Nested");
+            TypedActionItems(MiCaNewError, "New Error", "Display error");
+            CaList.ContextMenu = Menu(caMenu, (MiCaNewExe, null), (MiCaNewDll, null), (MiCaNewVbs, null), (MiCaNewJs, null),
+                (MiCaNewSetProp, null), (MiCaNewSetDir, null), (MiCaNewNested, null), (MiCaNewError, null), (SepCaNew, null),
+                (MiCaNewChoose, "New..."), (MiCaRename, "Rename"), (MiCaDelete, "Delete"));
+            TreeTemplate(CaList, "Action", "Kind", true);
+            CategoryPanel(FormCustomActionsPanel, SearchBar(CaCount, CaSearch, CaSearchPh, CaSearchCount, CaPrev, CaNext,
+                "Search custom actions"), CaList, CaEditorHost);
 
             FormEnvPanel = new DockPanel();
             EnvCount = new TextBlock();
@@ -778,6 +985,9 @@ namespace SwiftPack.Views
             MiEnvDelete = new MenuItem();
             MiEnvDelete.Click += EnvDelete_Click;
             EnvEditorHost = new ScrollViewer();
+            EnvTree.ContextMenu = Menu(envMenu, (MiEnvNew, "New Variable..."), (MiEnvDelete, "Delete"));
+            TreeTemplate(EnvTree, "Name", "Summary", true);
+            CategoryPanel(FormEnvPanel, Bar(EnvCount), EnvTree, EnvEditorHost);
 
             FormServicesPanel = new DockPanel();
             SvcCount = new TextBlock();
@@ -791,6 +1001,9 @@ namespace SwiftPack.Views
             MiSvcDelete = new MenuItem();
             MiSvcDelete.Click += SvcDelete_Click;
             SvcEditorHost = new ScrollViewer();
+            SvcTree.ContextMenu = Menu(svcMenu, (MiSvcNew, "New Service..."), (MiSvcDelete, "Delete"));
+            TreeTemplate(SvcTree, "Name", "Summary", true);
+            CategoryPanel(FormServicesPanel, Bar(SvcCount), SvcTree, SvcEditorHost);
 
             FormIniPanel = new DockPanel();
             IniCount = new TextBlock();
@@ -813,6 +1026,11 @@ namespace SwiftPack.Views
             MiIniDelete = new MenuItem();
             MiIniDelete.Click += IniDelete_Click;
             IniEditorHost = new ScrollViewer();
+            IniTree.ContextMenu = Menu(iniMenu, (MiIniNewFile, "New INI File..."), (MiIniImport, "Import .ini..."),
+                (MiIniNewSection, "New Section..."), (MiIniNewEntry, "New Entry..."), (MiIniSep, null),
+                (MiIniRename, "Rename"), (MiIniDelete, "Delete"));
+            TreeTemplate(IniTree, "Name", "Summary", true, true);
+            CategoryPanel(FormIniPanel, Bar(IniCount), IniTree, IniEditorHost);
 
             FormSearchPanel = new DockPanel();
             SrchCount = new TextBlock();
@@ -826,6 +1044,9 @@ namespace SwiftPack.Views
             MiSrchDelete = new MenuItem();
             MiSrchDelete.Click += SrchDelete_Click;
             SrchEditorHost = new ScrollViewer();
+            SrchTree.ContextMenu = Menu(srchMenu, (MiSrchNew, "New Search..."), (MiSrchDelete, "Delete"));
+            TreeTemplate(SrchTree, "Name", "Summary", true);
+            CategoryPanel(FormSearchPanel, Bar(SrchCount), SrchTree, SrchEditorHost);
 
             FormOdbcPanel = new DockPanel();
             OdbcCount = new TextBlock();
@@ -845,13 +1066,25 @@ namespace SwiftPack.Views
             OdbcAttrAdd.Click += OdbcAttrAdd_Click;
             OdbcAttrTitle = new TextBlock();
             OdbcAttrGrid = new DataGrid();
+            OdbcTree.ContextMenu = Menu(odbcMenu, (MiOdbcNew, "New..."), (MiOdbcDelete, "Delete"));
+            TreeTemplate(OdbcTree, "Name", "Summary", true);
+            var odbcAttrs = new DockPanel { Height = 200 };
+            odbcAttrs.Children.Add(Docked(Bar(OdbcAttrTitle, Btn(OdbcAttrAdd, "+"), Btn(OdbcAttrDel, "−")), Dock.Top));
+            odbcAttrs.Children.Add(TableGrid(OdbcAttrGrid));
+            var odbcDetail = new DockPanel();
+            odbcDetail.Children.Add(Docked(odbcAttrs, Dock.Bottom));
+            odbcDetail.Children.Add(OdbcEditorHost);
+            CategoryPanel(FormOdbcPanel, Bar(OdbcCount), OdbcTree, odbcDetail);
 
             FormDialogsPanel = new DockPanel();
             DlgCount = new TextBlock();
+            var dlgBar = Bar(DlgCount);
             for (int i = 0; i < 2; i++)
             {
                 var viewToggle = new Button();
                 viewToggle.Click += DlgViewToggle_Click;
+                // DlgViewToggle_Click shows the canvas for the "layout" Tag, the properties otherwise.
+                dlgBar.Children.Add(i == 0 ? Btn(viewToggle, "Properties", "properties") : Btn(viewToggle, "Layout", "layout"));
             }
             DlgTree = new TreeView();
             DlgTree.SelectedItemChanged += DlgTree_SelectedItemChanged;
@@ -870,24 +1103,56 @@ namespace SwiftPack.Views
             DlgSubDel.Click += DlgSubDel_Click;
             DlgSubAdd = new Button();
             DlgSubAdd.Click += DlgSubAdd_Click;
+            // DlgSubTab_Click picks the sub-table by the Tag: events, conditions or mapping.
+            var subTabs = new[] { ("events", "Events"), ("conditions", "Conditions"), ("mapping", "Mappings") };
+            var dlgSubBar = Bar();
             for (int i = 0; i < 3; i++)
             {
                 var subTab = new Button();
                 subTab.Click += DlgSubTab_Click;
+                dlgSubBar.Children.Add(Btn(subTab, subTabs[i].Item2, subTabs[i].Item1));
             }
             DlgSubTitle = new TextBlock();
             DlgSubGrid = new DataGrid();
             DlgCanvasArea = new DockPanel();
+            // DlgZoom_Click reads "in" and "out" from the Tag; any other Tag resets the scale.
+            var zooms = new[] { ("out", "−"), ("in", "+"), ("reset", "100%") };
+            var dlgZoomBar = Bar();
             for (int i = 0; i < 3; i++)
             {
                 var zoomButton = new Button();
                 zoomButton.Click += DlgZoom_Click;
+                dlgZoomBar.Children.Add(Btn(zoomButton, zooms[i].Item2, zooms[i].Item1));
             }
             DlgCanvasInfo = new TextBlock();
             DlgCanvas = new Canvas();
             DlgCanvas.MouseMove += DlgCanvas_MouseMove;
             DlgCanvas.MouseLeftButtonUp += DlgCanvas_MouseUp;
             DlgCanvas.KeyDown += DlgCanvas_KeyDown;
+            DlgCanvas.Focusable = true;
+            DlgTree.ContextMenu = Menu(dlgMenu, (MiDlgNewDialog, "New Dialog..."), (MiDlgNewControl, "New Control..."),
+                (MiDlgDelete, "Delete"));
+            TreeTemplate(DlgTree, "Name", "Summary", true);
+            DlgSubTitle.VerticalAlignment = VerticalAlignment.Center;
+            dlgSubBar.Children.Insert(0, DlgSubTitle);
+            dlgSubBar.Children.Add(Btn(DlgSubAdd, "+"));
+            dlgSubBar.Children.Add(Btn(DlgSubDel, "−"));
+            // BindDlgSubTable builds the columns for each sub-table.
+            TableGrid(DlgSubGrid).AutoGenerateColumns = false;
+            var dlgSub = new DockPanel { Height = 200 };
+            dlgSub.Children.Add(Docked(dlgSubBar, Dock.Top));
+            dlgSub.Children.Add(DlgSubGrid);
+            DlgPropsArea.RowDefinitions.Add(new RowDefinition());
+            DlgPropsArea.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(dlgSub, 1);
+            DlgPropsArea.Children.Add(DlgEditorHost);
+            DlgPropsArea.Children.Add(dlgSub);
+            DlgCanvasInfo.VerticalAlignment = VerticalAlignment.Center;
+            dlgZoomBar.Children.Add(DlgCanvasInfo);
+            DlgCanvasArea.Children.Add(Docked(dlgZoomBar, Dock.Top));
+            DlgCanvasArea.Children.Add(new ScrollViewer { Content = DlgCanvas, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto });
+            DlgCanvasArea.Visibility = Visibility.Collapsed;
+            CategoryPanel(FormDialogsPanel, dlgBar, DlgTree, Overlay(DlgPropsArea, DlgCanvasArea));
 
             FormTasksPanel = new DockPanel();
             TaskCount = new TextBlock();
@@ -901,6 +1166,9 @@ namespace SwiftPack.Views
             MiTaskDelete = new MenuItem();
             MiTaskDelete.Click += TaskDelete_Click;
             TaskEditorHost = new ScrollViewer();
+            TaskTree.ContextMenu = Menu(taskMenu, (MiTaskNew, "New Task..."), (MiTaskDelete, "Delete"));
+            TreeTemplate(TaskTree, "Name", "Summary", true);
+            CategoryPanel(FormTasksPanel, Bar(TaskCount), TaskTree, TaskEditorHost);
 
             FormCertsPanel = new DockPanel();
             CertCount = new TextBlock();
@@ -914,6 +1182,9 @@ namespace SwiftPack.Views
             MiCertDelete = new MenuItem();
             MiCertDelete.Click += CertDelete_Click;
             CertEditorHost = new ScrollViewer();
+            CertTree.ContextMenu = Menu(certMenu, (MiCertNew, "New Certificate..."), (MiCertDelete, "Delete"));
+            TreeTemplate(CertTree, "Name", "Summary", true);
+            CategoryPanel(FormCertsPanel, Bar(CertCount), CertTree, CertEditorHost);
 
             FormDriversPanel = new DockPanel();
             DrvCount = new TextBlock();
@@ -927,6 +1198,9 @@ namespace SwiftPack.Views
             MiDrvDelete = new MenuItem();
             MiDrvDelete.Click += DrvDelete_Click;
             DrvEditorHost = new ScrollViewer();
+            DrvTree.ContextMenu = Menu(drvMenu, (MiDrvNew, "New Driver..."), (MiDrvDelete, "Delete"));
+            TreeTemplate(DrvTree, "Name", "Summary", true);
+            CategoryPanel(FormDriversPanel, Bar(DrvCount), DrvTree, DrvEditorHost);
 
             FormFirewallPanel = new DockPanel();
             FwCount = new TextBlock();
@@ -940,6 +1214,9 @@ namespace SwiftPack.Views
             MiFwDelete = new MenuItem();
             MiFwDelete.Click += FwDelete_Click;
             FwEditorHost = new ScrollViewer();
+            FwTree.ContextMenu = Menu(fwMenu, (MiFwNew, "New Rule..."), (MiFwDelete, "Delete"));
+            TreeTemplate(FwTree, "Name", "Summary", true);
+            CategoryPanel(FormFirewallPanel, Bar(FwCount), FwTree, FwEditorHost);
 
             FormMergeModPanel = new DockPanel();
             MmCount = new TextBlock();
@@ -953,6 +1230,16 @@ namespace SwiftPack.Views
             MmMerge = new Button();
             MmMerge.Click += MmMerge_Click;
             MmList = new ListView();
+            var mmForm = new StackPanel { Margin = new Thickness(8) };
+            foreach (UIElement row in new UIElement[]
+            {
+                Field("Merge module", MmPath, MmBrowse, "Browse..."), Field("Target directory", MmDirectory),
+                Field("Feature", MmFeature), Field("Media", MmMedia), Field("Language", MmLanguage), Bar(Btn(MmMerge, "Merge"))
+            })
+                mmForm.Children.Add(row);
+            FormMergeModPanel.Children.Add(Docked(Bar(MmCount), Dock.Top));
+            FormMergeModPanel.Children.Add(Docked(mmForm, Dock.Top));
+            FormMergeModPanel.Children.Add(ListColumns(MmList, ("Module", "C0"), ("Language", "C1"), ("Version", "C2")));
 
             FormSequencesPanel = new DockPanel();
             SeqCount = new TextBlock();
@@ -979,6 +1266,13 @@ namespace SwiftPack.Views
             var seqMoveDownItem = new MenuItem();
             seqMoveDownItem.Click += SeqMoveDown_Click;
             SeqEditorHost = new ScrollViewer();
+            SeqList.ContextMenu = Menu(new ContextMenu(), (seqNewItem, "New Action..."), (seqDeleteItem, "Delete"),
+                (seqMoveUpItem, "Move Up"), (seqMoveDownItem, "Move Down"));
+            TextColumns(SeqList, null, ("Sequence", "Seq"), ("Action", "Action"), ("Condition", "Condition"));
+            SeqTableBox.Width = 220;
+            var seqBar = SearchBar(SeqCount, SeqSearch, SeqSearchPh, SeqSearchCount, SeqPrev, SeqNext, "Search actions");
+            seqBar.Children.Insert(1, SeqTableBox);
+            CategoryPanel(FormSequencesPanel, seqBar, SeqList, SeqEditorHost);
 
             FormUpgradePanel = new DockPanel();
             UpgCount = new TextBlock();
@@ -990,11 +1284,28 @@ namespace SwiftPack.Views
             var upgDeleteItem = new MenuItem();
             upgDeleteItem.Click += UpgDelete_Click;
             UpgEditorHost = new ScrollViewer();
+            UpgList.ContextMenu = Menu(new ContextMenu(), (upgNewItem, "New Upgrade Entry..."), (upgDeleteItem, "Delete"));
+            UpgList.ItemTemplate = UpgradeItemTemplate();
+            CategoryPanel(FormUpgradePanel, Bar(UpgCount), UpgList, UpgEditorHost);
 
             FormPlaceholder = new Border();
             FormPlaceholderText = new TextBlock();
             BtnGoTables = new Button();
             BtnGoTables.Click += BtnGoTables_Click;
+            FormPlaceholderText.TextWrapping = TextWrapping.Wrap;
+            FormPlaceholder.Child = new StackPanel
+            {
+                Margin = new Thickness(24),
+                Children = { FormPlaceholderText, Btn(BtnGoTables, "Open the Tables View") }
+            };
+            // ShowCategory shows one of these at a time.
+            var formArea = Overlay(FormProductScroll, FormGridPanel, FormPropsPanel, FormFilesPanel, FormRegistryPanel,
+                FormShortcutsPanel, FormFeaturesPanel, FormCustomActionsPanel, FormEnvPanel, FormServicesPanel, FormIniPanel,
+                FormSearchPanel, FormOdbcPanel, FormDialogsPanel, FormTasksPanel, FormCertsPanel, FormDriversPanel,
+                FormFirewallPanel, FormMergeModPanel, FormSequencesPanel, FormUpgradePanel, FormPlaceholder);
+            foreach (UIElement area in formArea.Children)
+                area.Visibility = Visibility.Collapsed;
+            FormViewRoot.Children.Add(Split(LstCategories, formArea, 180));
 
             BottomPanel = new Border();
             BtnPanelToggle = new Button();
@@ -1005,6 +1316,7 @@ namespace SwiftPack.Views
             BtnPanelClose.Click += BtnPanelClose_Click;
             TxtPanelSummary = new TextBlock();
             TabValidation = new RadioButton();
+            TabValidation.IsChecked = true;
             TabValidation.Checked += BottomView_Changed;
             TabTransform = new RadioButton();
             TabTransform.Checked += BottomView_Changed;
@@ -1017,6 +1329,39 @@ namespace SwiftPack.Views
             LstTransform.MouseDoubleClick += LstTransform_DoubleClick;
             TxtEditCount = new TextBlock();
             TxtStatus = new TextBlock();
+
+            TabValidation.Content = "Validation";
+            TabTransform.Content = "Changes";
+            TabValidation.Margin = TabTransform.Margin = new Thickness(6, 0, 6, 0);
+            TxtPanelSummary.VerticalAlignment = VerticalAlignment.Center;
+            var panelBar = new DockPanel();
+            panelBar.Children.Add(Docked(Btn(BtnPanelClose, "✕"), Dock.Right));
+            panelBar.Children.Add(Docked(Btn(BtnExportPanel, "Export..."), Dock.Right));
+            panelBar.Children.Add(Bar(Btn(BtnPanelToggle, "▾"), TabValidation, TabTransform, TxtPanelSummary));
+            ViewValidation.Child = ListColumns(LstValidation, ("Severity", "Severity"), ("Code", "Code"), ("Table", "Table"),
+                ("Row", "RowKey"), ("Column", "Column"), ("Message", "Message"));
+            ViewTransform.Child = ListColumns(LstTransform, ("Action", "Action"), ("Table", "Table"), ("Row", "RowKey"),
+                ("Column", "Column"), ("Change", "Change"));
+            ViewTransform.Visibility = Visibility.Collapsed;
+            PanelBody.Height = 200;
+            PanelBody.Children.Add(ViewValidation);
+            PanelBody.Children.Add(ViewTransform);
+            var bottom = new DockPanel();
+            bottom.Children.Add(Docked(panelBar, Dock.Top));
+            bottom.Children.Add(PanelBody);
+            BottomPanel.Child = bottom;
+            // ShowBottomPanel opens it for validation and transform results.
+            BottomPanel.Visibility = Visibility.Collapsed;
+
+            var status = new DockPanel { Margin = new Thickness(6, 2, 6, 2) };
+            status.Children.Add(Docked(TxtEditCount, Dock.Right));
+            status.Children.Add(TxtStatus);
+            var root = new DockPanel();
+            root.Children.Add(Docked(toolbar, Dock.Top));
+            root.Children.Add(Docked(status, Dock.Bottom));
+            root.Children.Add(Docked(BottomPanel, Dock.Bottom));
+            root.Children.Add(Overlay(TablesViewRoot, FormViewRoot));
+            Content = root;
         }
 
         /// <summary>
