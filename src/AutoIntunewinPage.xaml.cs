@@ -44,11 +44,7 @@ namespace SwiftPack.Views
         public void IwAutoFillFromScript(string scriptPath)
         {
             if (string.IsNullOrWhiteSpace(scriptPath) || !File.Exists(scriptPath)) return;
-            string dir = Path.GetDirectoryName(scriptPath)!;
-            string exe = Path.ChangeExtension(scriptPath, ".exe");
-            TxtIwSourceFolder.Text = dir;
-            TxtIwSetupFile.Text = Path.GetFileName(File.Exists(exe) ? exe : scriptPath);
-            TxtIwOutputFolder.Text = Path.Combine(Path.GetDirectoryName(dir) ?? dir, "Intune");
+            (TxtIwSourceFolder.Text, TxtIwSetupFile.Text, TxtIwOutputFolder.Text) = IntuneWinAppUtilRunner.FromScript(scriptPath);
         }
 
         /// <summary>

@@ -18,6 +18,17 @@ namespace SwiftPack.Views
             "Solvelix", "SwiftPack Studio", "Templates", "IntuneWinAppUtil.exe");
 
         /// <summary>
+        /// The tool's inputs for a package script: its folder as the source, the toolkit's .exe
+        /// beside it (else the script) as the setup file, and the package's Intune folder as output.
+        /// </summary>
+        public static (string Source, string Setup, string Output) FromScript(string scriptPath)
+        {
+            string dir = Path.GetDirectoryName(scriptPath)!;
+            string exe = Path.ChangeExtension(scriptPath, ".exe");
+            return (dir, Path.GetFileName(File.Exists(exe) ? exe : scriptPath), Path.Combine(Path.GetDirectoryName(dir) ?? dir, "Intune"));
+        }
+
+        /// <summary>
         /// Returns the path of the created .intunewin, or "" on failure or cancel.
         /// </summary>
         public static string Run(string sourceFolder, string setupFile,

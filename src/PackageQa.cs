@@ -119,9 +119,7 @@ namespace SwiftPack.Views
                 var path = Path.Combine(packageFolder, "QA_Report." + ext);
                 File.WriteAllText(path, content);
                 written.Add(path);
-                var target = copy is null ? null
-                    : copy.Equals("Yes", StringComparison.OrdinalIgnoreCase) ? Path.Combine(packageFolder, "Documents")
-                    : Path.IsPathRooted(copy) ? copy : null;
+                var target = ExecutePackageConfig.CopyTarget(copy, packageFolder);
                 if (target == null) continue;
                 Directory.CreateDirectory(target);
                 var dest = Path.Combine(target, Path.GetFileName(path));
