@@ -12,7 +12,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views;
 
@@ -120,6 +119,47 @@ public partial class CreatePackagePage : Page
         root.Child = grid;
         win.Content = root;
         win.ShowDialog();
+    }
+
+    private void BtnInfoSave_Click(object sender, RoutedEventArgs e) => ScriptSave();
+
+    /// <summary>
+    /// Called by MainWindow before it closes: an edited script may be saved, discarded, or the
+    /// close cancelled. Returns false to cancel the close.
+    /// </summary>
+    internal bool PromptSaveAndClose()
+    {
+        if (!_scriptDirty || string.IsNullOrEmpty(_createdScriptPath)) return true;
+        var answer = SaveChangesResult.Cancel;
+        var win = BuildNewDialog("Create Package - Unsaved Changes");
+        var (_, grid, valueFg, rowLine, labelFg, hdrBrush, btnStyle) =
+            BuildNewDialogShell(win, "Create Package - Unsaved Changes");
+        int row = 0;
+        NdAddRow(grid, row++, "Script", _createdScriptPath, labelFg, valueFg, rowLine, hdrBrush, wrap: true);
+        NdAddSpacer(grid, row++, 8);
+        NdAddRow(grid, row++, "Action", "The script has unsaved changes. Save them before closing?",
+            labelFg, valueFg, rowLine, hdrBrush, isMono: false);
+        NdAddSpacer(grid, row++, 8);
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var icon = NdDecisionIcon();
+        Grid.SetRow(icon, row); Grid.SetColumn(icon, 0);
+        grid.Children.Add(icon);
+        var btns = NdMakeButtons(btnStyle,
+            ("✔ Save",  () => { answer = SaveChangesResult.Save;    win.Close(); }),
+            ("Discard", () => { answer = SaveChangesResult.Discard; win.Close(); }),
+            ("✕ Cancel", () => { answer = SaveChangesResult.Cancel; win.Close(); }));
+        Grid.SetRow(btns, row); Grid.SetColumn(btns, 1);
+        grid.Children.Add(btns);
+        win.ShowDialog();
+
+        if (answer == SaveChangesResult.Cancel) return false;
+        if (answer == SaveChangesResult.Save)
+        {
+            ScriptSave();
+            // A failed save leaves the script dirty, and the window stays open.
+            return !_scriptDirty;
+        }
+        return true;
     }
 
     private void ScriptSave()

@@ -81,5 +81,10 @@ namespace SwiftPack.Views
             void GetAttributes(uint m, out uint a); void Compare(IShellItem p, uint h, out int o);
         }
 
+        /// <summary>The shell's file open dialog (CLSID_FileOpenDialog), created and cast to IFileDialog.</summary>
+        [System.Runtime.InteropServices.ComImport]
+        [System.Runtime.InteropServices.Guid("DC1C5A9C-E88A-4dde-A5A1-60F82A20AEF7")]
+        private class FileOpenDialogClass { }
+
     }
 }

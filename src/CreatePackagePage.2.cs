@@ -582,5 +582,141 @@ namespace SwiftPack.Views
             catch (System.Exception) { }
             return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
+
+        /// <summary>
+        /// Builds SilentSwitches.json from the winget community manifests. Each catalog package
+        /// whose app is neither in the file nor in the skip list has its installer manifest read;
+        /// its silent switch, or the usual one of its installer type, is added under the
+        /// publisher part of its id. Packages read without a switch go to the skip list, so a
+        /// later run reads only what is missing. A cancel keeps and writes what was read so far.
+        /// </summary>
+        private async Task<(int addedApps, int manifests, int total, string path)> SweepSilentSwitchesAsync(
+            IProgress<(int done, int total)> progress, CancellationToken token)
+        {
+            if (_swBusy) throw new InvalidOperationException("A switch table build is already running.");
+            _swBusy = true;
+            try
+            {
+                string path = SilentSwitchesWritePath();
+                var table = new SortedDictionary<string, List<SwitchFileEntry>>(StringComparer.OrdinalIgnoreCase);
+                // An unreadable existing file stops the build rather than being overwritten.
+                if (File.Exists(path))
+                    foreach (var kv in JsonSerializer.Deserialize<Dictionary<string, List<SwitchFileEntry>>>(
+                                 File.ReadAllText(path), _swReadOptions) ?? new())
+                    {
+                        if (!table.TryGetValue(kv.Key, out var apps)) table[kv.Key] = apps = new List<SwitchFileEntry>();
+                        apps.AddRange(kv.Value ?? new List<SwitchFileEntry>());
+                    }
+                var skip  = LoadSwitchSkipList();
+                var known = new HashSet<string>(table.SelectMany(v => v.Value.Select(a => SquashName(v.Key) + "|" + SquashName(a.ApplicationName))));
+
+                await WingetCatalog.EnsureAsync(_swHttp).ConfigureAwait(false);
+                var todo = WingetCatalog.SearchPackages("", int.MaxValue)
+                    .Where(p => !skip.Contains(p.Id) && !known.Contains(SquashName(SwitchVendor(p.Id)) + "|" + SquashName(SwitchApp(p.Id))))
+                    .ToList();
+                int total = todo.Count, done = 0;
+                progress.Report((0, total));
+
+                var found = new System.Collections.Concurrent.ConcurrentBag<(string vendor, SwitchFileEntry entry)>();
+                var empty = new System.Collections.Concurrent.ConcurrentBag<string>();
+                try
+                {
+                    await Parallel.ForEachAsync(todo,
+                        new ParallelOptions { MaxDegreeOfParallelism = SwitchFetchParallel, CancellationToken = token },
+                        async (pkg, ct) =>
+                        {
+                            var (read, entry) = await ReadManifestSwitchesAsync(pkg, ct).ConfigureAwait(false);
+                            if (entry != null) found.Add((SwitchVendor(pkg.Id), entry));
+                            else if (read) empty.Add(pkg.Id);
+                            progress.Report((Interlocked.Increment(ref done), total));
+                        }).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException) { /* keep what was read */ }
+
+                int added = 0;
+                foreach (var (vendor, entry) in found)
+                {
+                    if (!known.Add(SquashName(vendor) + "|" + SquashName(entry.ApplicationName))) continue;
+                    if (!table.TryGetValue(vendor, out var apps)) table[vendor] = apps = new List<SwitchFileEntry>();
+                    apps.Add(entry);
+                    added++;
+                }
+                foreach (var id in empty) skip.Add(id);
+
+                var writeOptions = new JsonSerializerOptions
+                {
+                    WriteIndented = true,
+                    Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+                };
+                Directory.CreateDirectory(Path.GetDirectoryName(path) ?? ".");
+                File.WriteAllText(path, JsonSerializer.Serialize(table, writeOptions));
+                File.WriteAllText(SilentSwitchesSkipPath(),
+                    JsonSerializer.Serialize(skip.OrderBy(x => x, StringComparer.OrdinalIgnoreCase), writeOptions));
+                return (added, done, total, path);
+            }
+            finally { _swBusy = false; }
+        }
+
+        // Publisher part of a package id ("Mozilla.Firefox" gives "Mozilla") and the rest as the
+        // app name ("Firefox"), which is what installer file names contain.
+        private static string SwitchVendor(string id) => id.IndexOf('.') > 0 ? id[..id.IndexOf('.')] : id;
+        private static string SwitchApp(string id) => id.IndexOf('.') > 0 ? id[(id.IndexOf('.') + 1)..].Replace('.', ' ') : id;
+
+        /// <summary>
+        /// Reads the package's installer manifest. read is false when the manifest could not be
+        /// fetched; entry is null when it names no usable silent switch.
+        /// </summary>
+        private static async Task<(bool read, SwitchFileEntry? entry)> ReadManifestSwitchesAsync(
+            WingetCatalog.WingetPackage pkg, CancellationToken ct)
+        {
+            string version = !string.IsNullOrEmpty(pkg.Version) ? pkg.Version : WingetCatalog.TryGetLatestVersion(pkg.Id) ?? "";
+            if (version.Length == 0) return (false, null);
+            string dir = "https://raw.githubusercontent.com/microsoft/winget-pkgs/master/manifests/"
+                       + char.ToLowerInvariant(pkg.Id[0]) + "/" + pkg.Id.Replace('.', '/') + "/" + Uri.EscapeDataString(version) + "/";
+            string? yaml = null;
+            // Multi-file manifests keep the installers in <id>.installer.yaml; older singleton
+            // manifests hold everything in <id>.yaml.
+            foreach (var file in new[] { pkg.Id + ".installer.yaml", pkg.Id + ".yaml" })
+            {
+                try
+                {
+                    using var resp = await _swHttp.GetAsync(dir + file, ct).ConfigureAwait(false);
+                    if (!resp.IsSuccessStatusCode) continue;
+                    yaml = await resp.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
+                    break;
+                }
+                // A failed or timed-out request leaves the package for the next run; a cancel
+                // ends the sweep.
+                catch (Exception) when (!ct.IsCancellationRequested) { return (false, null); }
+            }
+            if (yaml == null) return (false, null);
+
+            string YamlValue(string key)
+            {
+                var m = Regex.Match(yaml, @"^[\s-]*" + key + @":[ \t]*(.+?)[ \t]*$", RegexOptions.Multiline);
+                return m.Success ? m.Groups[1].Value.Trim().Trim('"', '\'') : "";
+            }
+            string type    = YamlValue("InstallerType").ToLowerInvariant();
+            string install = YamlValue("Silent");
+            string uninst  = "";
+            // The installer type's usual switches stand in when the manifest gives none.
+            switch (type)
+            {
+                case "nullsoft":
+                    if (install.Length == 0) install = "/S";
+                    if (SwitchInferUninstall) uninst = "/S";
+                    break;
+                case "inno":
+                    if (install.Length == 0) install = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /SP-";
+                    if (SwitchInferUninstall) uninst = "/VERYSILENT /SUPPRESSMSGBOXES /NORESTART";
+                    break;
+                case "burn":
+                    if (install.Length == 0) install = "/quiet /norestart";
+                    if (SwitchInferUninstall) uninst = "/uninstall /quiet /norestart";
+                    break;
+            }
+            if (install.Length == 0) return (true, null);
+            return (true, new SwitchFileEntry { ApplicationName = SwitchApp(pkg.Id), install = install, uninstall = uninst });
+        }
     }
 }

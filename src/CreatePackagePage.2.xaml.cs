@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SwiftPack.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -190,7 +189,7 @@ namespace SwiftPack.Views
         /// </summary>
         private static string? PickMainSourceFile(string folder)
         {
-            string? best = FindInstallerFile(folder);
+            string? best = FindBestInstaller(folder);
             if (best != null)
             {
                 return best;
@@ -200,7 +199,7 @@ namespace SwiftPack.Views
             // an installer wins.
             foreach (var sub in Directory.GetDirectories(folder).OrderBy(d => d))
             {
-                best = FindInstallerFile(sub);
+                best = FindBestInstaller(sub);
                 if (best != null)
                 {
                     return best;
@@ -615,7 +614,7 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                 var scriptDir = Path.GetDirectoryName(_createdScriptPath);
                 if (!string.IsNullOrEmpty(scriptDir))
                 {
-                    var f = FindFilesSubfolder(scriptDir);
+                    var f = FindPsadtFilesFolder(scriptDir);
                     if (f != null)
                     {
                         return f;
@@ -626,7 +625,7 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
             var tplPath = TxtTemplatePath?.Text?.Trim() ?? "";
             if (!string.IsNullOrEmpty(tplPath))
             {
-                var f = FindFilesSubfolder(tplPath);
+                var f = FindPsadtFilesFolder(tplPath);
                 if (f != null)
                 {
                     return f;
@@ -645,13 +644,13 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                     // else.
                     foreach (var sub in Directory.GetDirectories(candidate, "*", SearchOption.AllDirectories))
                     {
-                        var f = FindFilesSubfolder(sub);
+                        var f = FindPsadtFilesFolder(sub);
                         if (f != null)
                         {
                             return f;
                         }
                     }
-                    var g = FindFilesSubfolder(candidate);
+                    var g = FindPsadtFilesFolder(candidate);
                     if (g != null)
                     {
                         return g;
@@ -817,6 +816,7 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                     {
                         var (placed, done) = ShowFileActionDialog(rawPath, dropLine, files.Length > 1);
                         dropLine = placed;
+                        if (done == FileActionResult.Cancel) return dropLine;
                         continue;
                     }
                     dropLine = InsertFilesInstallLine(rawPath, dropLine);

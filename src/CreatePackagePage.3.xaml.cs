@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using SwiftPack.Services;
 using WinForms = System.Windows.Forms;
 
 namespace SwiftPack.Views

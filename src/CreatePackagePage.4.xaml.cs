@@ -22,6 +22,8 @@ namespace SwiftPack.Views
 {
     public partial class CreatePackagePage : Page
     {
+        private void BtnSilentSwitches_Click(object sender, RoutedEventArgs e) => ShowSilentSwitchDownload();
+
         // Shows the progress window while the silent-switch table is being downloaded and built.
         private void ShowSilentSwitchDownload()
         {
@@ -295,6 +297,18 @@ namespace SwiftPack.Views
             // beside the running assembly is used.
             if (File.Exists(installedPath))
                 return installedPath;   // installed file outranks anything the setup shipped
+            return System.IO.Path.Combine(
+                System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "",
+                "Resources", "SilentSwitches.json");
+        }
+
+        // Where the switch table is written: the installed Templates folder when it exists (the
+        // reader prefers that file), else Resources beside the running assembly.
+        private static string SilentSwitchesWritePath()
+        {
+            const string installedDir = "C:\\Program Files\\Solvelix\\SwiftPack Studio\\Templates";
+            if (Directory.Exists(installedDir))
+                return System.IO.Path.Combine(installedDir, "SilentSwitches.json");
             return System.IO.Path.Combine(
                 System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "",
                 "Resources", "SilentSwitches.json");

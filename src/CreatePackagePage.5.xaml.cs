@@ -1,4 +1,3 @@
-using SwiftPack.Helpers;
 using System;
 using System.Drawing;
 using System.Linq;

@@ -20,7 +20,6 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using SwiftPack.Classes;
 using SwiftPack.Views;
 
 namespace SwiftPack.Views

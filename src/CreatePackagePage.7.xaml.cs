@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {
@@ -647,6 +646,26 @@ namespace SwiftPack.Views
         // Each exported function in the deployed PSAppDeployToolkit .psm1 carries a
         // PowerShell comment-based help block (.SYNOPSIS, .DESCRIPTION, .PARAMETER,
         // .EXAMPLE). The block for the selected function is extracted and rendered.
+
+        /// <summary>
+        /// The PSAppDeployToolkit.psm1 of the created package, else of the template folder;
+        /// null when neither holds one. The path found is remembered.
+        /// </summary>
+        private string? FindPsm1()
+        {
+            if (!string.IsNullOrEmpty(_psm1SourcePath) && File.Exists(_psm1SourcePath)) return _psm1SourcePath;
+            foreach (var root in new[] { Path.GetDirectoryName(_createdScriptPath ?? ""), TxtTemplatePath?.Text.Trim() })
+            {
+                if (string.IsNullOrEmpty(root) || !Directory.Exists(root)) continue;
+                try
+                {
+                    var hit = Directory.EnumerateFiles(root, "PSAppDeployToolkit.psm1", SearchOption.AllDirectories).FirstOrDefault();
+                    if (hit != null) return _psm1SourcePath = hit;
+                }
+                catch { /* unreadable folder */ }
+            }
+            return null;
+        }
 
         /// <summary>
         /// Extracts and formats the PowerShell comment-based help block for <paramref name="funcName"/>

@@ -11,6 +11,8 @@ namespace SwiftPack.Views
 {
     public partial class CreatePackagePage : System.Windows.Controls.Page
     {
+        private Window BuildNewDialog(string title) => DialogHelpers.BuildNewDialog(this, title);
+
         // ═══════════════════════════════════════════════════════════════════
         // NEW-STYLE DIALOG SHELL BUILDER
         // Returns (content, bodyGrid, boxBg, boxBdr, lblFg, valFg, secBtn)
@@ -109,7 +111,7 @@ namespace SwiftPack.Views
 
         // ── Helpers shared by all dialogs ─────────────────────────────────
         private static void NdAddRow(Grid g, int row, string label, string value,
-            Brush lblFg, Brush boxBg, Brush boxBdr, Brush valFg, bool mono = true)
+            Brush lblFg, Brush boxBg, Brush boxBdr, Brush valFg, bool isMono = true, bool bold = false, bool wrap = true)
         {
             // Each call appends one row definition whatever `row` says. Callers must pass the
             // current row count, or the label and box land in a different row than the one added.
@@ -120,9 +122,10 @@ namespace SwiftPack.Views
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(10, 6, 10, 6) };
             box.Child = new TextBlock { Text = value, FontSize = 11,
-                TextWrapping = TextWrapping.Wrap,
+                TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
+                FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
                 Foreground = valFg,
-                FontFamily = new FontFamily(mono ? "Consolas" : "Segoe UI") };
+                FontFamily = new FontFamily(isMono ? "Consolas" : "Segoe UI") };
             Grid.SetRow(lbl, row); Grid.SetColumn(lbl, 0);
             Grid.SetRow(box, row); Grid.SetColumn(box, 1);
             g.Children.Add(lbl); g.Children.Add(box);

@@ -17,7 +17,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.TextFormatting;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using SwiftPack.Services;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using Clipboard = System.Windows.Clipboard;

@@ -1,4 +1,3 @@
-using SwiftPack.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +18,7 @@ namespace SwiftPack.Views
         //  Shared helpers
         // ════════════════════════════════════════════════════════
 
-        private static (string eq, string remove) BuildFileRemoveLines(string folder, string name)
+        private static (string comment, string cmd) BuildFileRemoveLines(string folder, string name)
         {
             // Local helper: the prefix is compared without its trailing separator, so
             // "C:\ProgramData" also matches "C:\ProgramDataX". Callers that need a true folder
@@ -145,7 +144,7 @@ namespace SwiftPack.Views
         /// Line 1 = Eq comment, Line 2 = Remove-*Folder command.
         /// Mirrors <see cref="BuildFileRemoveLines"/> but omits the file name.
         /// </summary>
-        private static (string eq, string remove) BuildFolderRemoveLines(string folderPath)
+        private static (string comment, string cmd) BuildFolderRemoveLines(string folderPath)
         {
             // Same unbounded prefix match as in BuildFileRemoveLines.
             static bool PathStartsWith(string path, string prefix) =>
@@ -293,6 +292,14 @@ namespace SwiftPack.Views
             _savedSelEndLine   = Math.Min(e, lc2 - 1);
             _arrowAnchorLine = -1; _dragLine = -1;
             HighlightCurrentLine();
+        }
+
+        // ── Insert Line (toolbar, Ctrl+I, context menu): blank line after the selection ──
+        private void BtnScriptInsert_Click(object sender, RoutedEventArgs e)
+        {
+            if (TxtScript == null) return;
+            ScriptInsertAtCursor("");
+            EnsureScriptLineVisible(_savedSelStartLine);
         }
 
         /// <summary>Inserts text as a new line after the first selected line.</summary>
@@ -812,6 +819,63 @@ namespace SwiftPack.Views
             UpdateLineNumbers();
             // Search results are refreshed after each edit so match positions follow the new text.
             if (!string.IsNullOrEmpty(_lastSearchTerm)) RunSearch(_lastSearchTerm, false);
+        }
+
+        // ── Search: lines holding the term, highlighted on the canvas ──
+        private void RunSearch(string term, bool resetIndex)
+        {
+            _lastSearchTerm = term ?? "";
+            _searchMatches.Clear();
+            if (TxtScript != null && _lastSearchTerm.Length > 0)
+            {
+                var lines = TxtScript.Text.Split('\n');
+                for (int i = 0; i < lines.Length; i++)
+                    if (lines[i].Contains(_lastSearchTerm, StringComparison.OrdinalIgnoreCase))
+                        _searchMatches.Add(i);
+            }
+            // A new search starts at the first match; a refresh after an edit keeps the current
+            // one, clamped to the new match count.
+            if (_searchMatches.Count == 0) _searchIndex = -1;
+            else if (resetIndex || _searchIndex < 0) _searchIndex = 0;
+            else _searchIndex = Math.Min(_searchIndex, _searchMatches.Count - 1);
+            ApplySearchHighlights(_lastSearchTerm);
+            if (resetIndex && _searchIndex >= 0)
+            {
+                _savedSelStartLine = _savedSelEndLine = _searchMatches[_searchIndex];
+                EnsureScriptLineVisible(_searchMatches[_searchIndex]);
+                HighlightCurrentLine();
+            }
+        }
+
+        private void ApplySearchHighlights(string term)
+        {
+            if (TxtScript == null || LineHighlightCanvas == null) return;
+            foreach (var r in LineHighlightCanvas.Children.OfType<Rectangle>()
+                         .Where(r => r.Tag is string tag && tag == "search").ToList())
+                LineHighlightCanvas.Children.Remove(r);
+            if (string.IsNullOrEmpty(term)) return;
+            try
+            {
+                foreach (int line in _searchMatches)
+                {
+                    if (line >= TxtScript.LineCount) continue;
+                    Rect rect = TxtScript.GetRectFromCharacterIndex(TxtScript.GetCharacterIndexFromLineIndex(line));
+                    if (rect == Rect.Empty || double.IsNaN(rect.Top)) continue;
+                    Point pos = TxtScript.TranslatePoint(new Point(0, rect.Top), LineHighlightCanvas);
+                    var bar = new Rectangle
+                    {
+                        Fill             = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#44FFC83D")),
+                        Height           = rect.Height > 0 ? rect.Height : 16,
+                        Width            = 20000,
+                        Tag              = "search",
+                        IsHitTestVisible = false
+                    };
+                    Canvas.SetLeft(bar, 0);
+                    Canvas.SetTop(bar, pos.Y);
+                    LineHighlightCanvas.Children.Add(bar);
+                }
+            }
+            catch { /* layout not ready: the next scroll redraws */ }
         }
 
         // ── Sync line-number panel scroll with editor ─────────

@@ -314,8 +314,19 @@ namespace SwiftPack.Views
             if (TxtScriptDirty != null) TxtScriptDirty.Visibility = Visibility.Visible;
         }
 
+        private System.Windows.Threading.DispatcherTimer? _statusTimer;
+
         private void FlashStatus(string msg, string hex)
         {
+            if (TxtStatus == null) return;
+            TxtStatus.Text = msg;
+            try { TxtStatus.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); }
+            catch { TxtStatus.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush"); }
+            // The message clears itself after a few seconds; a newer message restarts the clock.
+            _statusTimer?.Stop();
+            _statusTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(4) };
+            _statusTimer.Tick += (_, _) => { _statusTimer?.Stop(); TxtStatus.Text = ""; };
+            _statusTimer.Start();
         }
 
         // ---- Success dialog — Close + Open Path + Open Log ---
@@ -489,6 +500,25 @@ namespace SwiftPack.Views
             win.ShowDialog();
         }
 
+        // ---- Info dialog with a single OK button ---------------------------
+        private void ShowThemedInfoDialog(string title, string label, string message)
+        {
+            var win = BuildNewDialog("Create Package - " + title);
+            win.Width    = 360;
+            win.MaxWidth = 360;
+            var (_, igrid, ivalueFg, irowLine, ilabelFg, ihdrBrush, ibtnStyle) =
+                BuildNewDialogShell(win, "Create Package - " + title);
+            int igridRow = 0;
+            NdAddRow(igrid, igridRow++, label, message, ilabelFg, ivalueFg, irowLine, ihdrBrush, isMono: false);
+            NdAddSpacer(igrid, igridRow++, 8);
+            igrid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
+            var okBtns = NdMakeButtons(ibtnStyle, ("✔ OK", () => win.Close()));
+            Grid.SetRow(okBtns, igridRow);
+            Grid.SetColumn(okBtns, 1);
+            igrid.Children.Add(okBtns);
+            win.ShowDialog();
+        }
+
         // ---- Folder-exists y/n dialog --------------------------------------
         private bool ShowFolderExistsDialog(string pkgRoot, string packageName)
         {
@@ -640,6 +670,67 @@ namespace SwiftPack.Views
                 AllowsTransparency = true,
             };
             return win;
+        }
+
+        // Rounded card that becomes the window's content; the window turns transparent so the
+        // corners show.
+        private Border MakeDialogRoot(Window win)
+        {
+            win.Background = Brushes.Transparent;
+            return new Border
+            {
+                Background      = TC("WindowBgBrush"),
+                BorderBrush     = TC("DlgBorderBrush"),
+                BorderThickness = new Thickness(1),
+                CornerRadius    = new CornerRadius(10),
+            };
+        }
+
+        // Header (56 px), body (fills) and footer (auto) rows.
+        private static Grid MakeDialogGrid()
+        {
+            var grid = new Grid();
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(56) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            return grid;
+        }
+
+        // Header bar tinted by theme (green, amber, blue, red, else neutral): icon, title and a
+        // close button that runs onClose. Dragging the bar moves the window.
+        private static UIElement MakeDialogHeaderThemed(string icon, string title, string theme, Action onClose)
+        {
+            string fgKey = theme switch { "green"=>"DlgHdrGreenFg","amber"=>"DlgHdrAmberFg",
+                                          "blue" =>"DlgHdrBlueFg", "red" =>"DlgHdrRedFg",
+                                          _       =>"DlgHdrNeutralFg" };
+            Color fg = Application.Current.TryFindResource(fgKey) as Color? ?? Color.FromRgb(234, 237, 245);
+            var bar = new Border
+            {
+                Background      = new SolidColorBrush(Color.FromArgb(0x33, fg.R, fg.G, fg.B)),
+                BorderBrush     = TC("DlgBorderBrush"),
+                BorderThickness = new Thickness(0, 0, 0, 1),
+                CornerRadius    = new CornerRadius(10, 10, 0, 0),
+                Padding         = new Thickness(18, 0, 10, 0),
+            };
+            bar.MouseLeftButtonDown += (_, _) => { try { Window.GetWindow(bar)?.DragMove(); } catch { } };
+            var g = new Grid();
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var ico = new TextBlock { Text = icon, FontSize = 18, Margin = new Thickness(0, 0, 10, 0),
+                                      VerticalAlignment = VerticalAlignment.Center };
+            var txt = new TextBlock { Text = title, FontSize = 14, FontWeight = FontWeights.SemiBold,
+                                      Foreground = new SolidColorBrush(fg), VerticalAlignment = VerticalAlignment.Center,
+                                      TextTrimming = TextTrimming.CharacterEllipsis };
+            var close = new Button { Content = "✕", FontSize = 12, Background = Brushes.Transparent,
+                                     BorderThickness = new Thickness(0), Foreground = new SolidColorBrush(fg),
+                                     Cursor = Cursors.Hand, Padding = new Thickness(6, 2, 6, 2),
+                                     VerticalAlignment = VerticalAlignment.Center };
+            close.Click += (_, _) => onClose();
+            Grid.SetColumn(ico, 0); Grid.SetColumn(txt, 1); Grid.SetColumn(close, 2);
+            g.Children.Add(ico); g.Children.Add(txt); g.Children.Add(close);
+            bar.Child = g;
+            return bar;
         }
     }
 }

@@ -168,7 +168,7 @@ public partial class CreatePackagePage
             var fileName = Path.GetFileName(exeFile);
             var lower    = fileName.ToLowerInvariant();
 
-            var (guiComment, comDetectedUninstall, syncExit, exeInstalled) = ResolveExeArp(exeFile);
+            var (guiComment, comDetectedUninstall, syncExit, exeInstalled) = LookupInstalledByExe(exeFile);
 
             var (defaultInstallArgs, defaultUninstallArgs) = MatchBuiltInSwitches(lower);
             var effectiveInstallArgs = !string.IsNullOrWhiteSpace(manualInstallArgs) ? manualInstallArgs
@@ -242,7 +242,7 @@ public partial class CreatePackagePage
             var compiledRel   = GetRelativePath(filesDir, compiledExeFull);
             var compiledName  = Path.GetFileName(compiledExeFull);
 
-            var (gc, issCom, declaredSyncExit, _) = ResolveExeArp(compiledExeFull);
+            var (gc, issCom, declaredSyncExit, _) = LookupInstalledByExe(compiledExeFull);
 
             var issGuiRaw = !string.IsNullOrEmpty(gc) ? gc.TrimStart('#', ' ').Trim() : compiledName;
 
@@ -677,6 +677,15 @@ public partial class CreatePackagePage
             }
         }
         return content;
+    }
+
+    // Full paths of the files under dir (all subfolders) matching pattern, ordered by their
+    // path relative to dir.
+    private static IEnumerable<string> EnumerateFilesRelative(string dir, string pattern)
+    {
+        if (!Directory.Exists(dir)) return Enumerable.Empty<string>();
+        return Directory.GetFiles(dir, pattern, SearchOption.AllDirectories)
+                        .OrderBy(f => GetRelativePath(dir, f), StringComparer.OrdinalIgnoreCase);
     }
 
     /* ---- Helper: make path relative to base (falls back to filename if not under base) ---- */

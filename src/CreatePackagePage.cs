@@ -12,7 +12,7 @@ namespace SwiftPack.Views
 {
     public partial class CreatePackagePage : Page
     {
-        private (bool Add, bool ContinueAdding) ConfirmAddRemoveCommand(string path, bool multiple)
+        private (bool add, bool yesToAll) ConfirmAddRemoveCommand(string path, bool multiple)
         {
             // A path that exists as a directory and not as a file is labelled "folder". Anything
             // else, including a missing path, is labelled "file".
@@ -34,13 +34,13 @@ namespace SwiftPack.Views
                 ? NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; stop = false; win.Close(); }),
                     ("✕ No", () => { add = false; stop = false; win.Close(); }),
-                    ("✕ Cancel", () => { add = false; stop = false; win.Close(); }))
+                    ("✕ Cancel", () => { add = false; stop = true; win.Close(); }))
                 : NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; stop = false; win.Close(); }),
                     ("✕ Cancel", () => { add = false; stop = false; win.Close(); }));
             Grid.SetRow(btnPanel, r2); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
             // Closing the window by its frame leaves add and stop at false, which is the same as
-            // Cancel.
+            // No. Cancel in a multi-item drop sets stop, so the caller ends the drop.
             win.ShowDialog(); return (add, stop);
         }
         private bool ConfirmAddInstallCommand(string path, bool multiple)

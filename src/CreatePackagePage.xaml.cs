@@ -16,7 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WixToolset.Dtf.WindowsInstaller;
 using RectStrk = System.Windows.Shapes.Rectangle;
 using LineStrk = System.Windows.Shapes.Line;
 using Clipboard = System.Windows.Clipboard;
@@ -127,11 +126,13 @@ namespace SwiftPack.Views
             // Save stays disabled until something enables it later. The null check covers the
             // button being absent from the XAML.
             if (BtnInfoSave != null) BtnInfoSave.IsEnabled = false;
-            // These handlers run on every Loaded event, and a page can be loaded more than once
-            // when navigated to again. Each run therefore adds another set of handlers and
-            // rebuilds the context menus.
+            // A page is loaded again each time it is navigated to; the handlers and context menus
+            // are wired on the first Loaded only.
+            bool wired = false;
             Loaded += (_, _) =>
             {
+                if (wired) return;
+                wired = true;
                 AttachCaretHandlerToAllTextBoxes(this);
                 PreviewMouseLeftButtonDown += Page_PreviewMouseLeftButtonDown;
                 IsVisibleChanged += (_, ev) =>
@@ -430,14 +431,16 @@ namespace SwiftPack.Views
             ApplyCmdFilter("");
         }
 
-        /// <summary>Charge la configuration spécifique à la Création de Package depuis le JSON.</summary>
-        internal void ApplyCreatePackageConfig()
+        /// <summary>
+        /// Reads CreatePackage.json afresh, tolerating single-backslash paths. Returns null when
+        /// the file is missing or cannot be parsed.
+        /// </summary>
+        private static CreatePackageConfig? ReadCreatePackageConfigFresh()
         {
-            // Missing files are a normal case and leave every field and _cfg untouched.
             var path = GetCreatePackageConfigPath();
             try
             {
-                if (!File.Exists(path)) return;
+                if (!File.Exists(path)) return null;
                 var json = File.ReadAllText(path);
                 // Tolerate single-backslash paths.
                 var sanitized = new StringBuilder(json.Length + 16);
@@ -466,7 +469,18 @@ namespace SwiftPack.Views
                     else sanitized.Append(c);
                 }
                 var opts = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-                var cfg = JsonSerializer.Deserialize<CreatePackageConfig>(sanitized.ToString(), opts);
+                return JsonSerializer.Deserialize<CreatePackageConfig>(sanitized.ToString(), opts);
+            }
+            catch { return null; }
+        }
+
+        /// <summary>Charge la configuration spécifique à la Création de Package depuis le JSON.</summary>
+        internal void ApplyCreatePackageConfig()
+        {
+            try
+            {
+                // Missing files are a normal case and leave every field and _cfg untouched.
+                var cfg = ReadCreatePackageConfigFresh();
                 if (cfg == null) return;
                 _cfg = cfg;
                 // PSADTTemplateFolder takes precedence over TemplateFolder. A value that is empty

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Microsoft.Win32;
-using SwiftPack.GUI.Models;
 
 namespace SwiftPack.Views
 {
@@ -312,11 +311,6 @@ namespace SwiftPack.Views
                 }
             }
         }
-
-        /// <summary>Gets a SolidColorBrush from app resources, with a gray fallback.</summary>
-        private static System.Windows.Media.SolidColorBrush TC(string key)
-            => Application.Current.TryFindResource(key) as System.Windows.Media.SolidColorBrush
-               ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray);
 
         private TextBox MakeParamTextBox()
         {

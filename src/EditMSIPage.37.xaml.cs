@@ -150,49 +150,6 @@ namespace SwiftPack.Views
             }
         }
 
-        private Window BuildNewDialog(string title)
-        {
-            // When the theme lacks NavBarBgBrush, a fixed light colour is used instead, so the
-            // card always has a background.
-            var appBg = Application.Current.TryFindResource("NavBarBgBrush") as System.Windows.Media.Brush
-                        ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0xE8, 0xEA, 0xF5));
-            var border = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0x53, 0x56, 0x63));
-
-            var dlg = new Window
-            {
-                Title = title,
-                Width = 460,
-                MaxWidth = 460,
-                SizeToContent = SizeToContent.Height,
-                WindowStartupLocation = WindowStartupLocation.CenterOwner,
-                Owner = Window.GetWindow(this),
-                ResizeMode = ResizeMode.NoResize,
-                WindowStyle = WindowStyle.None,
-                AllowsTransparency = true,
-                Background = System.Windows.Media.Brushes.Transparent,
-                FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
-                ShowInTaskbar = false
-            };
-            // Share the page's resources so its styles resolve inside the dialog too.
-            dlg.Resources.MergedDictionaries.Add(Resources);
-            var card = new Border
-            {
-                Background = appBg,
-                BorderBrush = border,
-                BorderThickness = new Thickness(DlgUnitScaleDefault),
-                CornerRadius = new CornerRadius(10),
-                Effect = new System.Windows.Media.Effects.DropShadowEffect
-                {
-                    BlurRadius = 24,
-                    ShadowDepth = 4,
-                    Opacity = 0.35,
-                    Color = System.Windows.Media.Colors.Black,
-                },
-            };
-            // The card becomes the whole content, so callers must put their own controls inside it
-            // rather than replacing dlg.Content.
-            dlg.Content = card;
-            return dlg;
-        }
+        private Window BuildNewDialog(string title) => DialogHelpers.BuildNewDialog(this, title);
     }
 }

@@ -384,6 +384,40 @@ namespace SwiftPack.Views
             return confirmed;
         }
 
+        // True when another process holds the file open so it cannot be opened exclusively.
+        private static bool IsFileLocked(string path)
+        {
+            try
+            {
+                using var fs = new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                return false;
+            }
+            catch (IOException) { return true; }
+            catch (UnauthorizedAccessException) { return false; }
+        }
+
+        // Asks the script editors whose window shows this file to close it (they prompt for
+        // their own unsaved changes).
+        private static void TryClosePs1InEditors(string path)
+        {
+            string fileName = Path.GetFileName(path);
+            string[] editors = { "powershell_ise", "code", "notepad", "notepad++" };
+            foreach (var name in editors)
+            {
+                foreach (var p in Process.GetProcessesByName(name))
+                {
+                    try
+                    {
+                        if (p.MainWindowHandle != IntPtr.Zero &&
+                            p.MainWindowTitle.Contains(fileName, StringComparison.OrdinalIgnoreCase))
+                            p.CloseMainWindow();
+                    }
+                    catch { /* process gone or not ours */ }
+                    finally { p.Dispose(); }
+                }
+            }
+        }
+
         // ══════════════════════════════════════════════════════════════════════════
         //  Patch helpers
         // ══════════════════════════════════════════════════════════════════════════

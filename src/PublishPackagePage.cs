@@ -20,55 +20,6 @@ namespace SwiftPack.Views
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Solvelix", "SwiftPack Studio", "Templates", "IntuneSettings.json");
 
-        private static Button DlgBtnStyled(string text, string style, double width)
-        {
-            // Style names are matched case-sensitively, and any unknown name, null included, falls
-            // back to the neutral brush set.
-            var (bg, fg, border) = style switch
-            {
-                "blue"  => ("DlgBtnBlueBgBrush",    "DlgBtnBlueFgBrush",    "DlgBtnBlueBorderBrush"),
-                "green" => ("DlgBtnGreenBgBrush",   "DlgBtnGreenFgBrush",   "DlgBtnGreenBorderBrush"),
-                "red"   => ("DlgBtnRedBgBrush",     "DlgBtnRedFgBrush",     "DlgBtnRedBorderBrush"),
-                "amber" => ("DlgBtnAmberBgBrush",   "DlgBtnAmberFgBrush",   "DlgBtnAmberBorderBrush"),
-                _       => ("DlgBtnNeutralBgBrush", "DlgBtnNeutralFgBrush", "DlgBtnNeutralBorderBrush"),
-            };
-            var btn = new Button
-            {
-                Content           = text,
-                Width             = width,
-                Height            = 32,
-                Margin            = new Thickness(0, 0, 8, 0),
-                Background        = TC(bg),
-                Foreground        = TC(fg),
-                BorderBrush       = TC(border),
-                BorderThickness   = new Thickness(1),
-                FontSize          = 12,
-                FontWeight        = System.Windows.FontWeights.SemiBold,
-                Cursor            = System.Windows.Input.Cursors.Hand,
-            };
-            // Replacing the template drops the default button chrome, including its hover and
-            // pressed visuals. The Border takes its brushes from the factory values, not from the
-            // Background and BorderBrush set on the button above.
-            var tmpl = new ControlTemplate(typeof(Button));
-            var borderEl = new FrameworkElementFactory(typeof(Border));
-            borderEl.SetValue(Border.BackgroundProperty, TC(bg));
-            borderEl.SetValue(Border.BorderBrushProperty, TC(border));
-            borderEl.SetValue(Border.BorderThicknessProperty, new Thickness(1));
-            borderEl.SetValue(Border.CornerRadiusProperty, new System.Windows.CornerRadius(6));
-            var cpEl = new FrameworkElementFactory(typeof(ContentPresenter));
-            cpEl.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            cpEl.SetValue(ContentPresenter.VerticalAlignmentProperty,   System.Windows.VerticalAlignment.Center);
-            borderEl.AppendChild(cpEl);
-            tmpl.VisualTree = borderEl;
-            // This hover trigger is the only mouse feedback left. It dims the whole button,
-            // content included, to 0.85 opacity.
-            var hover = new Trigger { Property = IsMouseOverProperty, Value = true };
-            hover.Setters.Add(new Setter(OpacityProperty, 0.85));
-            tmpl.Triggers.Add(hover);
-            btn.Template = tmpl;
-            return btn;
-        }
-
         /// <summary>
         /// This tolerates both a null TextBox and a null Text, and always returns a trimmed,
         /// non-null string.
