@@ -1,4 +1,3 @@
-using WixToolset.Dtf.WindowsInstaller;
 using Microsoft.Data.Sqlite;
 using Microsoft.Identity.Client;
 using Microsoft.VisualBasic;
