@@ -5,10 +5,10 @@ using System.Windows.Input;
 
 namespace SwiftPack.Views
 {
-    public partial class ValidateSourcePage : System.Windows.Controls.Page, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ValidateSourcePage : System.Windows.Controls.Page
     {
-        private (string source, string destination)? ShowSourceDestDialog(
-            string title, bool isFolder, string defaultDest = "")
+        private (string Source, string Dest)? ShowSourceDestDialog(
+            string title, bool isFolder, string initialDirectory = "")
         {
             var dlg = SvBuildDialog(title);
             var (_, cg, _, _, lblFg, _, btnStyle) =
@@ -25,12 +25,12 @@ namespace SwiftPack.Views
                 defaultDest: true);
             // This caller-supplied destination replaces the placeholder path that cgRow puts in
             // the destination box.
-            if (!string.IsNullOrEmpty(defaultDest)) destTb.Text = defaultDest;
+            if (!string.IsNullOrEmpty(initialDirectory)) destTb.Text = initialDirectory;
 
             // The row counter is shared with cgRow, which advances it once per field. The icon and
             // the button bar therefore land on the row after the spacer.
             SvNdAddSpacer(cg, r++, 6);
-            (string source, string destination)? result = null;
+            (string Source, string Dest)? result = null;
 
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var iconBtn = SvNdDecisionIcon();
@@ -103,7 +103,7 @@ namespace SwiftPack.Views
             }
         }
 
-        private (string hive, string keyPath, string name, string data, string type)?
+        private (string Hive, string Subkey, string Name, string Data, string Type)?
             ShowAddRegistryDialog(string defaultHive = "", string defaultKeyPath = "")
         {
             var dlg = SvBuildDialog("Source Validation - Add Registry");
@@ -158,7 +158,7 @@ namespace SwiftPack.Views
             cg.Children.Add(typeBorder); r++;
 
             SvNdAddSpacer(cg, r++, 4);
-            (string hive, string keyPath, string name, string data, string type)? result = null;
+            (string Hive, string Subkey, string Name, string Data, string Type)? result = null;
 
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var addIconBtn = SvNdDecisionIcon();

@@ -1,7 +1,5 @@
 using System;
 using Microsoft.Win32;
-using SwiftPack.Engine;
-using SwiftPack.Engine.Models;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -139,9 +137,11 @@ public partial class ValidateSourcePage : Page
     private static void SvNdAddRow(Grid g, int row,
                                     string label, string value,
                                     Brush lblFg, Brush boxBg, Brush boxBdr, Brush valFg,
-                                    bool mono = true, bool scrollable = false, double maxHeight = 0,
-                                    bool selectable = false)
+                                    bool mono = true, bool wrap = false, double maxHeight = 0,
+                                    bool selectable = false, bool isOk = false)
     {
+        // A success row (isOk) shows its value in green.
+        if (isOk) valFg = new SolidColorBrush(Color.FromRgb(0x2E, 0x7D, 0x32));
         // Each call appends one row. The caller must pass the index of that new row, which is the
         // row count before the call, or label and box land in a different row.
         g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -179,7 +179,7 @@ public partial class ValidateSourcePage : Page
 
         // Wraps the value in a scroll area only when both are set. A maxHeight of 0 means the box
         // grows with its text.
-        if (scrollable && maxHeight > 0) {
+        if (wrap && maxHeight > 0) {
             var sv = new ScrollViewer {
                 MaxHeight                    = maxHeight,
                 VerticalScrollBarVisibility  = ScrollBarVisibility.Auto,
@@ -269,6 +269,18 @@ public partial class ValidateSourcePage : Page
         // A spacer is an empty row of fixed height and still takes a row index. That is why
         // callers advance their row counter for it.
         g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(h) });
+    }
+
+    // Caption in column 0 of an existing row; the caller adds the row with its input.
+    private static void SvNdAddLabel(Grid g, int row, string text, Brush fg, double top)
+    {
+        var lbl = new TextBlock {
+            Text = text, FontSize = 11, FontWeight = FontWeights.SemiBold,
+            Foreground = fg, VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, top, 0, 0)
+        };
+        Grid.SetRow(lbl, row); Grid.SetColumn(lbl, 0);
+        g.Children.Add(lbl);
     }
 
     // ── Rounded TextBox with borders ──

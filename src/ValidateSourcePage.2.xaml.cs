@@ -13,8 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using SwiftPack.Models;
-using SwiftPack.ViewModels;
-using WixToolset.Dtf.WindowsInstaller;
 using Path = System.IO.Path;
 
 namespace SwiftPack.Views
@@ -564,6 +562,25 @@ namespace SwiftPack.Views
                 File.AppendAllText(path, $"[{DateTime.Now:HH:mm:ss.fff}] {msg}{Environment.NewLine}", new System.Text.UTF8Encoding(false));
             }
             catch { }
+        }
+
+        // Live rows already handled in this run, by their captured key (before a System-context rewrite).
+        private readonly HashSet<string> _liveSeenKeys = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Adds a live-captured row unless its key is already there (the user's choice on it stays).
+        /// Excluded paths and other apps' Uninstall keys stay out; a System-context run shows
+        /// user writes at their SYSTEM location.
+        /// </summary>
+        private void AddItemIfNew(SnapItem item)
+        {
+            if (!_liveSeenKeys.Add(item.Category + "|" + item.DisplayPath + "|" + item.Value)) return;
+            if (IsExcluded(item) || IsOtherAppUninstallNoise(item)) return;
+            RewriteForSystemContext(item);
+            string key = item.Category + "|" + item.DisplayPath + "|" + item.Value;
+            if (_allItems.ContainsKey(key)) return;
+            try { item.EnrichFromDisk(); } catch { }
+            _allItems[key] = item;
         }
 
         private void LiveRefreshTick(object s, EventArgs e)

@@ -129,11 +129,12 @@ namespace SwiftPack.Views
         }
 
         // Adds every file of each captured driver package folder to _allItems as an excluded "File"
-        // item. force=true re-walks every captured folder instead of only those not yet walked.
+        // item. Only the final pass (storeFiles=true) adds files; the live tick's pass adds none.
+        // force=true re-walks every captured folder instead of only those not yet walked.
         // Returns true if anything was added.
-        private bool RefreshDriverPayload(bool force)
+        private bool RefreshDriverPayload(bool storeFiles, bool force = false)
         {
-            if (_driverBaseline == null) return false;
+            if (_driverBaseline == null || !storeFiles) return false;
             var captured = _allItems.Values
                 .Where(i => i.Category == "Driver" && !string.IsNullOrEmpty(i.DriverFolder))
                 .Select(i => i.DriverFolder)

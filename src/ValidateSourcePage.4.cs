@@ -204,9 +204,9 @@ public partial class ValidateSourcePage : Page
         // they land in the .svr.
         string srcPath          = TxtSourceFile?.Text?.Trim() ?? "";
         var info = _packageAppInfo ?? ResolveAppInfo(srcPath);
-        string appName          = info.AppName;
-        string appVendor        = info.AppVendor;
-        string appVersion       = info.AppVersion;
+        string appName          = info.Name;
+        string appVendor        = info.Vendor;
+        string appVersion       = info.Version;
 
         var confirmed = ShowMsiMetadataDialog(appName, appVendor, appVersion);
         // Cancel returns before any state changes, so an earlier confirmation and save target are
@@ -457,9 +457,9 @@ public partial class ValidateSourcePage : Page
         // Resolve App Name/Vendor/Version, then ask the user to
         // confirm/override them before anything else happens.
         var info = _packageAppInfo ?? ResolveAppInfo(srcPath);
-        string appName    = info.AppName;
-        string appVendor  = info.AppVendor;
-        string appVersion = info.AppVersion;
+        string appName    = info.Name;
+        string appVendor  = info.Vendor;
+        string appVersion = info.Version;
 
         var confirmed = ShowMsiMetadataDialog(appName, appVendor, appVersion);
         if (confirmed is null)
@@ -599,6 +599,62 @@ public partial class ValidateSourcePage : Page
         return result is null
             ? (((string AppName, string AppVendor, string AppVersion)?)null)
             : (result.Value.AppName, result.Value.AppVendor, result.Value.AppVersion);
+
+        TextBox Input(int row, string label, string value)
+        {
+            cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+
+            var caption = new TextBlock
+            {
+                Text = label,
+                FontSize = 11,
+                FontWeight = FontWeights.SemiBold,
+                Foreground = lblFg,
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0)
+            };
+            var box = new Border
+            {
+                Background = boxBg,
+                BorderBrush = boxBdr,
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(6),
+                Padding = new Thickness(6, 2, 6, 2),
+                Margin = new Thickness(0, 3, 0, 3)
+            };
+            var input = new TextBox
+            {
+                Text = value ?? "",
+                FontSize = 11,
+                BorderThickness = new Thickness(0),
+                Background = Brushes.Transparent,
+                Foreground = valFg,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            box.Child = input;
+
+            Grid.SetRow(caption, row);
+            Grid.SetColumn(caption, 0);
+            Grid.SetRow(box, row);
+            Grid.SetColumn(box, 1);
+            cg.Children.Add(caption);
+            cg.Children.Add(box);
+            return input;
+        }
+
+        // Values are trimmed but not validated, so an empty name, vendor or version is accepted
+        // as-is.
+        void OkClick()
+        {
+            result = (tbName.Text.Trim(), tbVendor.Text.Trim(), tbVersion.Text.Trim());
+            win.Close();
+        }
+
+        void CancelClick()
+        {
+            result = null;
+            win.Close();
+        }
     }
 
     /// <summary>

@@ -136,6 +136,25 @@ namespace SwiftPack.Views
                 ExpandCollapseRegNode(child, expand);
         }
 
+        private static void ExpandCollapseNode(TreeViewItem node, bool expand)
+        {
+            node.IsExpanded = expand;
+            foreach (var child in node.Items.OfType<TreeViewItem>())
+                ExpandCollapseNode(child, expand);
+        }
+
+        // The visible tree: node-bound (files, registry) or built from TreeViewItems (shortcuts).
+        private void ExpandCollapseActiveTree(bool expand)
+        {
+            foreach (var tv in new[] { TvFiles, TvShortcuts, TvRegistry }.Where(t => t.Visibility == Visibility.Visible))
+            {
+                if (tv.ItemsSource != null)
+                    foreach (var n in tv.ItemsSource.OfType<RegTreeNode>()) ExpandCollapseRegNode(n, expand);
+                else
+                    foreach (var n in tv.Items.OfType<TreeViewItem>()) ExpandCollapseNode(n, expand);
+            }
+        }
+
         #endregion
 
         #region  Registry tree context-menu handlers

@@ -27,8 +27,10 @@ public partial class ValidateSourcePage : Page
     // =====================================================================================
     //  Path to the JSON resources
     // =====================================================================================
+    // The same file EtwQaCapture reads at capture time (<exe>\Templates\), so settings saved here
+    // reach the next capture.
     private static readonly string SourceValidationConfigPath = File.Exists(@"C:\Program Files\Solvelix\SwiftPack Studio\Templates\ValidateSource.json") ? @"C:\Program Files\Solvelix\SwiftPack Studio\Templates\ValidateSource.json"
-        : Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? "", "Resources", "ValidateSource.json");
+        : Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? "", "Templates", "ValidateSource.json");
 
     private static readonly string DriverStoreRepo =
         Environment.ExpandEnvironmentVariables(@"%SystemRoot%\System32\DriverStore\FileRepository");
@@ -62,12 +64,16 @@ public partial class ValidateSourcePage : Page
     /// key replaces an earlier one. Manual items skip the exclusion filter; everything else is
     /// dropped when IsExcluded says so.
     /// </summary>
-    private void AddIfResolvable(SnapItem item, IDictionary<string, string> manualFileSrc,
-        ICollection<string> manualRegKeys, ICollection<string> excludedKeys)
+    // Exclusions and manual entries of the loaded .svr (LoadSnapItems fills them).
+    private HashSet<string> _excludedKeys = new(StringComparer.OrdinalIgnoreCase);
+    private Dictionary<string, string> _manualFileSrc = new(StringComparer.OrdinalIgnoreCase);
+    private HashSet<string> _manualRegKeys = new(StringComparer.OrdinalIgnoreCase);
+
+    private void AddSafe(SnapItem item)
     {
-        bool isManualFile = item.Category == "File" && manualFileSrc.ContainsKey(item.DisplayPath);
+        bool isManualFile = item.Category == "File" && _manualFileSrc.ContainsKey(item.DisplayPath);
         string manualKey = $"{item.Category}|{item.DisplayPath}|{item.Value}";
-        bool isManualReg = item.Category == "Registry" && manualRegKeys.Contains(manualKey);
+        bool isManualReg = item.Category == "Registry" && _manualRegKeys.Contains(manualKey);
 
         if (!isManualFile && !isManualReg && IsExcluded(item)) return;
 
@@ -75,7 +81,7 @@ public partial class ValidateSourcePage : Page
         {
             // Manual files take their source path from the cached map and are not enriched from
             // disk.
-            item.SourceOnDisk = manualFileSrc[item.DisplayPath];
+            item.SourceOnDisk = _manualFileSrc[item.DisplayPath];
             item.IsManual     = true;
         }
         else
@@ -89,13 +95,13 @@ public partial class ValidateSourcePage : Page
         // Same composite key as manualKey, and the same key used for _allItems and excludedKeys,
         // so an exclusion made earlier still applies to the re-captured row.
         string akey = $"{item.Category}|{item.DisplayPath}|{item.Value}";
-        if (excludedKeys.Contains(akey)) item.IsIncluded = false;
+        if (_excludedKeys.Contains(akey)) item.IsIncluded = false;
         _allItems[akey] = item;
     }
     /// <summary>
     /// Stuffs spare width into one column so the header and the cell content underneath stretch together.
     /// </summary>
-    internal static void StretchColumn(ListView? lv, GridViewColumn? absorb)
+    internal static void FitListViewColumn(ListView? lv, GridViewColumn? absorb)
     {
         if (lv?.View is not GridView grid || absorb is null) return;
         double viewport = lv.ActualWidth;

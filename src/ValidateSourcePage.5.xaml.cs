@@ -15,6 +15,120 @@ public partial class ValidateSourcePage : Page
 {
     // ── Search ────────────────────────────────────────────────────────────
 
+    private void TxtSearch_TextChanged(object s, TextChangedEventArgs e)
+    {
+        // A new search text starts at its first match; RefreshCurrentTab filters the rows and
+        // rebuilds the matches.
+        _searchText = (TxtSearch.Text ?? "").Trim();
+        _searchMatchIdx = _searchText.Length > 0 ? 0 : -1;
+        _searchMatches.Clear();
+        _treeMatchTbs.Clear();
+        RefreshCurrentTab();
+        if (_searchText.Length == 0) { ClearAllWordHighlights(); UpdateSearchCount(); }
+    }
+
+    private void BtnSearchNext_Click(object s, RoutedEventArgs e) => StepSearch(+1);
+    private void BtnSearchPrev_Click(object s, RoutedEventArgs e) => StepSearch(-1);
+
+    private void BtnClearSearch_Click(object s, RoutedEventArgs e)
+    {
+        TxtSearch.Text = "";
+        TxtSearch.Focus();
+    }
+
+    /// <summary>The visible list of SnapItems that the search steps through, if any.</summary>
+    private ListView? ActiveSearchList() =>
+        new[] { LvAll, LvEnv, LvCerts, LvServices, LvFirewall, LvDrivers, LvOdbc, LvTasks, LvProcess, LvApps, LvTemp }
+            .FirstOrDefault(l => l.Visibility == Visibility.Visible);
+
+    private static int CountOccurrences(string? text, string q)
+    {
+        // Non-overlapping, as ApplyCellHighlight marks them.
+        int n = 0;
+        if (string.IsNullOrEmpty(text)) return 0;
+        for (int pos = text.IndexOf(q, StringComparison.OrdinalIgnoreCase); pos >= 0;
+             pos = text.IndexOf(q, pos + q.Length, StringComparison.OrdinalIgnoreCase)) n++;
+        return n;
+    }
+
+    /// <summary>
+    /// Lists every occurrence of the search text in display order: per cell of the All view, per
+    /// label of the shortcut tree, and one entry per row in the other lists.
+    /// </summary>
+    private void BuildSearchMatches()
+    {
+        _searchMatches.Clear();
+        _treeMatchTbs.Clear();
+        string q = _searchText;
+        if (q.Length == 0) return;
+        if (TvShortcuts.Visibility == Visibility.Visible)
+        {
+            foreach (var kv in _treeLabelTbs)
+                for (int occ = 0, n = CountOccurrences(kv.Value, q); occ < n; occ++) _treeMatchTbs.Add((kv.Key, occ));
+        }
+        else if (ActiveSearchList() is ListView lv)
+        {
+            foreach (var item in lv.Items.OfType<SnapItem>())
+            {
+                if (lv != LvAll) { _searchMatches.Add((item, 0, "path")); continue; }
+                foreach (var (field, text) in new[] { ("path", item.DisplayPath), ("value", item.Value), ("data", item.RegistryData),
+                                                       ("type", item.RegType), ("date", item.FileDate), ("size", item.FileSize), ("items", item.Category) })
+                    for (int occ = 0, n = CountOccurrences(text, q); occ < n; occ++) _searchMatches.Add((item, occ, field));
+            }
+        }
+        int count = _treeMatchTbs.Count + _searchMatches.Count;
+        _searchMatchIdx = count == 0 ? -1 : Math.Clamp(_searchMatchIdx, 0, count - 1);
+    }
+
+    private void UpdateSearchCount()
+    {
+        int count = _treeMatchTbs.Count + _searchMatches.Count;
+        TxtSearchCount.Text = _searchText.Length == 0 ? "" : count == 0 ? "0/0" : $"{_searchMatchIdx + 1}/{count}";
+    }
+
+    /// <summary>Moves to the next or previous match; past either end it asks before wrapping.</summary>
+    private void StepSearch(int dir)
+    {
+        int count = _treeMatchTbs.Count + _searchMatches.Count;
+        if (count == 0) return;
+        int next = _searchMatchIdx + dir;
+        if (next < 0 || next >= count)
+        {
+            if (!SvShowSearchWrapDialog(dir > 0 ? "Last match reached. Continue from the first match?"
+                                                : "First match reached. Continue from the last match?")) return;
+            next = dir > 0 ? 0 : count - 1;
+        }
+        _searchMatchIdx = next;
+        UpdateSearchCount();
+        ApplyAllWordHighlights();
+        if (_treeMatchTbs.Count > 0)
+        {
+            var tb = _treeMatchTbs[next].Item1;
+            // Collapsed branches are opened so the label can come into view.
+            if (_treeLabelNodes.TryGetValue(tb, out var node))
+                for (var p = ItemsControl.ItemsControlFromItemContainer(node) as TreeViewItem; p != null;
+                     p = ItemsControl.ItemsControlFromItemContainer(p) as TreeViewItem)
+                    p.IsExpanded = true;
+            tb.BringIntoView();
+        }
+        else if (ActiveSearchList() is ListView lv)
+            lv.ScrollIntoView(_searchMatches[next].Item1);
+    }
+
+    private void PathCell_Loaded(object s, RoutedEventArgs e)
+    {
+        if (s is not TextBlock tb || tb.Tag is not SnapItem item) return;
+        _pathCellTbs[item] = tb;
+        if (_searchText.Length > 0) ApplyCellHighlight(tb, item.DisplayPath, item, "path");
+    }
+
+    private void ValueCell_Loaded(object s, RoutedEventArgs e)
+    {
+        if (s is not TextBlock tb || tb.Tag is not SnapItem item) return;
+        _valueCellTbs[item] = tb;
+        if (_searchText.Length > 0) ApplyCellHighlight(tb, item.Value, item, "value");
+    }
+
     private void DataCell_Loaded(object s, RoutedEventArgs e)
     {
         // Cells are recorded when they load, because virtualized rows are created only as they

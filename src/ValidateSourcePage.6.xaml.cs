@@ -8,7 +8,6 @@ using System.Collections.Concurrent;
 using System.ServiceProcess;
 using System.Net.NetworkInformation;
 using SwiftPack;
-using SwiftPack.Snapshot;
 
 namespace SwiftPack.Views;
 

@@ -7,7 +7,6 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using SwiftPack.Helpers;
 using SwiftPack.Models;
 using System.Security.Cryptography;
 
@@ -39,36 +38,37 @@ namespace SwiftPack.Views
                         .ToList();
 
             // Anonymous-type property names become the JSON keys, so renaming one changes the file
-            // format. Services reuse generic item fields: Value is written as Action, DataType as
-            // StartType and Data as Account. Manual files without a SourceOnDisk never appear
-            // under ManualDependencies, though they still appear under Files. CreatedDate is local
-            // time with no offset.
+            // format. The shape is the capture's QaSnapshot, which LoadSnapItems reads, plus the
+            // manual entries and the app info. Services map as LoadSnapItems reads them back:
+            // Value is the display name, DataType the binary and Data the start type. Manual files
+            // without a SourceOnDisk never appear under ManualFiles, though they still appear
+            // under Files. CaptureTime is local time with no offset.
             var payload = new
             {
-                Version = "1.0",
-                Name = Path.GetFileName(TxtSourceFile.Text.Trim()),
-                AbsolutePath = TxtSourceFile.Text.Trim(),
-                Description = "",
-                CreatedDate = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
+                SnapVersion = "1.0",
+                FileName = Path.GetFileName(TxtSourceFile.Text.Trim()),
+                FilePath = TxtSourceFile.Text.Trim(),
+                Arguments = "",
+                CaptureTime = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"),
                 Files = items.Where(i => i.Category == "File").Select(i => i.DisplayPath).ToList(),
                 Folders = items.Where(i => i.Category == "Folder").Select(i => i.DisplayPath).ToList(),
                 Shortcuts = items.Where(i => i.Category == "Shortcut").Select(i => i.DisplayPath).ToList(),
-                RegistryEntries = items.Where(i => i.Category == "Registry")
-                          .Select(i => new { i.DisplayPath, i.Value, i.Data, i.DataType }).ToList(),
+                Registry = items.Where(i => i.Category == "Registry")
+                          .Select(i => new QaRegEntry { Key = i.DisplayPath, Value = i.Value, Data = i.Data, Type = i.DataType }).ToList(),
                 EnvVars = items.Where(i => i.Category == "EnvVar")
-                          .Select(i => new { Name = i.DisplayPath, i.Value }).ToList(),
+                          .Select(i => new QaEnvVar { Name = i.DisplayPath, Value = i.Value }).ToList(),
                 Services = items.Where(i => i.Category == "Service")
-                          .Select(i => new { Name = i.DisplayPath, Action = i.Value, StartType = i.DataType, Account = i.Data }).ToList(),
+                          .Select(i => new QaService { Name = i.DisplayPath, DisplayName = i.Value, Binary = i.DataType, StartType = i.Data }).ToList(),
                 Certificates = items.Where(i => i.Category == "Certificate")
                           .Select(i => i.DisplayPath).ToList(),
-                ExcludedItems = excluded,
-                ManualDependencies = items.Where(i => i.Category == "File" && i.IsManual && !string.IsNullOrEmpty(i.SourceOnDisk))
-                          .Select(i => new { RelPath = i.DisplayPath, SourcePath = i.SourceOnDisk }).ToList(),
-                ManualRegEntries = items.Where(i => i.Category == "Registry" && i.IsManual)
-                          .Select(i => new { i.DisplayPath, i.Value, i.Data, i.DataType }).ToList(),
-                PackageOp = _packageAppInfo?.op ?? "",
-                PackageVersion = _packageAppInfo?.version ?? "",
-                PackageLanguage = _packageAppInfo?.lang ?? ""
+                ExcludedPaths = excluded,
+                ManualFiles = items.Where(i => i.Category == "File" && i.IsManual && !string.IsNullOrEmpty(i.SourceOnDisk))
+                          .Select(i => new { Dest = i.DisplayPath, Source = i.SourceOnDisk }).ToList(),
+                ManualRegistry = items.Where(i => i.Category == "Registry" && i.IsManual)
+                          .Select(i => new { Key = i.DisplayPath, i.Value }).ToList(),
+                AppName = _packageAppInfo?.Name ?? "",
+                AppVendor = _packageAppInfo?.Vendor ?? "",
+                AppVersion = _packageAppInfo?.Version ?? ""
             };
 
             // Indented output keeps the snapshot readable by hand. The UTF8Encoding(false) below

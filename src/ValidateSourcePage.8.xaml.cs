@@ -30,6 +30,12 @@ public partial class ValidateSourcePage : Page
         // Every log write is best-effort. This helper is also passed to AuthorMinimalUi so its
         // steps land in the same log.
         void L(string m) { try { File.AppendAllText(_logPath, "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + m + Environment.NewLine, new System.Text.UTF8Encoding(false)); } catch { } }
+        // The outcome of a build step goes to the footer and the log; the caller's progress
+        // window closes through HideProgressOverlay (UI thread).
+        void ShowStepFooter(int step, string message) { SetFooterStatus(message); L("footer (step " + step + "): " + message); }
+        void HideProgressOverlay() { try { progressWin?.Close(); } catch { } }
+        // The built package's snapshot is the current capture, written in the .svr format.
+        void WriteSnapshotFromCurrentMsi(string qasnapPath) => WriteQasnap(qasnapPath, false);
         try
         {
             L("collect included items");
@@ -107,13 +113,15 @@ public partial class ValidateSourcePage : Page
             {
                 Dispatcher.Invoke(() => ShowStepFooter(0, "No files to pack - all included paths were skipped (see log)."));
                 Dispatcher.Invoke(() => HideProgressOverlay());
+                VsStyledMessage(null, "Create MSI", "No files were available to stage (source may already be uninstalled).\nMSI not created.", "⚠");
                 return;
             }
 
             L($"build cab from {fileRows.Count} files");
             string cabPath = Path.Combine(payloadDir, "payload.cab");
             if (!BuildCab(payloadDir, fileRows, cabPath, _logPath))
-            { Dispatcher.Invoke(() => ShowStepFooter(0,"Could not build the payload cab - see details below.")); Dispatcher.Invoke(() => HideProgressOverlay()); return; }
+            { Dispatcher.Invoke(() => ShowStepFooter(0,"Could not build the payload cab - see details below.")); Dispatcher.Invoke(() => HideProgressOverlay());
+              VsStyledMessage(null, "Create MSI", "Failed to build payload cabinet (makecab).\nMSI not created.", "⚠"); return; }
 
             L("create DTF database");
             using (var db = new WixToolset.Dtf.WindowsInstaller.Database(msiPath, WixToolset.Dtf.WindowsInstaller.DatabaseOpenMode.Create))
@@ -159,42 +167,71 @@ public partial class ValidateSourcePage : Page
             var dirIdByPath = new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
             int dirCounter=0;
 
-            string EnsureDir(string path)
+            string EnsureDir(string absoluteFolder)
             {
-                // Returns the canonical DIR-name for an absolute path.
-                if (string.IsNullOrEmpty(path)) return "ProgramFiles64Folder";
-                // The upper-cased key is the lookup key. With the ignore-case comparer, two
-                // spellings of one folder share a single Directory row.
-                string key = path.ToUpperInvariant();
-                if (dirIdByPath.TryGetValue(key, out string id)) return id;
+                absoluteFolder = absoluteFolder.TrimEnd('\\');
+                if (string.IsNullOrEmpty(absoluteFolder))
+                    return "ProgramFiles64Folder";
 
-                // Special canonical roots
-                if      (path.StartsWith("C:\\Program Files (x86)", StringComparison.OrdinalIgnoreCase)) id = "ProgramFilesFolder";
-                else if (path.StartsWith("C:\\Program Files",        StringComparison.OrdinalIgnoreCase)) id = "ProgramFiles64Folder";
-                else if (path.StartsWith("C:\\ProgramData",          StringComparison.OrdinalIgnoreCase)) id = "CommonAppDataFolder";
-                else if (path.StartsWith("C:\\Users",                StringComparison.OrdinalIgnoreCase)) id = "AppDataFolder";
-                else if (path.StartsWith("C:\\Windows",              StringComparison.OrdinalIgnoreCase)) id = "WindowsFolder";
+                if (dirIdByPath.TryGetValue(absoluteFolder, out string? existing))
+                    return existing;
+
+                var (standardId, standardPath) = MapToStandardDir(absoluteFolder);
+                string relative, parentId, pathKey;
+
+                // Folders outside every standard directory hang under a single WindowsVolume row,
+                // created once and cached under the "WINVOL_ROOT" key. The drive root is stripped,
+                // so "D:\Tools\Bin" becomes the segments "Tools" and "Bin", keyed as
+                // "WINVOL_ROOT\Tools" and "WINVOL_ROOT\Tools\Bin". Folders on different drives
+                // with the same relative path therefore share ids.
+                if (standardPath == null)
+                {
+                    if (!dirIdByPath.TryGetValue("WINVOL_ROOT", out string? volumeId))
+                    {
+                        volumeId = "WindowsVolume";
+                        InsertDirectory(db, volumeId, "TARGETDIR", ".");
+                        dirIdByPath["WINVOL_ROOT"] = volumeId;
+                    }
+                    parentId = volumeId;
+                    pathKey = "WINVOL_ROOT";
+                    string driveRoot = Path.GetPathRoot(absoluteFolder) ?? "";
+                    relative = driveRoot.Length > 0 && absoluteFolder.StartsWith(driveRoot, StringComparison.OrdinalIgnoreCase)
+                        ? absoluteFolder.Substring(driveRoot.Length).Trim('\\')
+                        : absoluteFolder.Trim('\\');
+                }
                 else
                 {
-                    // This branch is reached only when no canonical root matched, so id is still
-                    // null here. Ids are numbered DIR_0001, DIR_0002 and so on. The parent is
-                    // resolved first so its row exists before this child references it. Recursion
-                    // ends at a drive root such as "D:\", where GetDirectoryName returns null; the
-                    // empty string then maps to ProgramFiles64Folder.
-                    if (id == null) id = $"DIR_{++dirCounter:D4}";
-                    string parentName = Path.GetDirectoryName(path) ?? "";
-                    string parentId   = EnsureDir(parentName);
-                    // If the directory already exists in the Directory table, reuse it
-                    // instead of inserting a second row with the same key.
-                    if (DirectoryExists(db, id))
-                        dirIdByPath[key] = id;
-                    else
-                        InsertDirectory(db, id, parentId, serialSafeName(Path.GetFileName(path)));
+                    parentId = standardId;
+                    pathKey = standardPath;
+                    // If the folder does not start with the standard path, only its leaf name is
+                    // placed under the standard directory.
+                    relative = standardPath.Length > 0 && absoluteFolder.StartsWith(standardPath, StringComparison.OrdinalIgnoreCase)
+                        ? absoluteFolder.Substring(standardPath.Length).Trim('\\')
+                        : Path.GetFileName(absoluteFolder);
                 }
-                // Cached for every branch, so canonical roots are also resolved only once per
-                // path.
-                dirIdByPath[key] = id;
-                return id;
+
+                if (!string.IsNullOrEmpty(relative))
+                {
+                    // Each segment gets one row, reused across calls through its cumulative key.
+                    // New ids are sequential, so with the counter at 0, "Tools\Bin" gives d0 with
+                    // d1 inside it. The segment name goes through MsiSafeDefaultDir.
+                    foreach (string segment in relative.Split('\\', StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        pathKey = pathKey.Length == 0 ? segment : pathKey + "\\" + segment;
+                        if (!dirIdByPath.TryGetValue(pathKey, out string? dirId))
+                        {
+                            dirId = "d" + dirCounter++;
+                            InsertDirectory(db, dirId, parentId, MsiSafeDefaultDir(segment));
+                            dirIdByPath[pathKey] = dirId;
+                        }
+                        parentId = dirId;
+                    }
+                }
+
+                // The full folder is also cached against its deepest id, so a repeat call returns
+                // from the early lookup.
+                dirIdByPath[absoluteFolder] = parentId;
+                return parentId;
             }
 
             // Single flat feature
@@ -318,6 +355,140 @@ public partial class ValidateSourcePage : Page
                 // Icons already authored for shortcuts, by source: (msiIconName, IconIndex).
                 var iconBySource = new Dictionary<string,(string Name,int Index)>(StringComparer.OrdinalIgnoreCase);
                 int scIconCounter = 0;
+                // Resolves a shortcut icon to an Icon table id and index, trying the given location
+                // first, then a system icon for web or help documents, then the target file. Any
+                // path that fails falls back to the product icon at index 0.
+                (string name, int index) PickShortcutIcon(string iconLocation, string targetAbsForFallback, string targetRealName,
+                    WixToolset.Dtf.WindowsInstaller.Database msiDb, Dictionary<string,(string Name,int Index)> iconCache, ref int iconCounter)
+                {
+                    string iconFile = "";
+                    int iconIndex = 0;
+
+                    if (!string.IsNullOrWhiteSpace(iconLocation))
+                    {
+                        // The last comma splits off the index, so commas in the path itself survive. A
+                        // comma at position 0 is treated as part of the file name, and an unparsable
+                        // index stays 0.
+                        int comma = iconLocation.LastIndexOf(',');
+                        if (comma > 0)
+                        {
+                            iconFile = iconLocation.Substring(0, comma).Trim().Trim('"');
+                            int.TryParse(iconLocation.Substring(comma + 1).Trim(), out iconIndex);
+                        }
+                        else
+                        {
+                            iconFile = iconLocation.Trim().Trim('"');
+                        }
+                    }
+                    if (!string.IsNullOrWhiteSpace(iconFile))
+                        iconFile = Environment.ExpandEnvironmentVariables(iconFile);
+
+                    string targetExt = Path.GetExtension(targetRealName).ToLowerInvariant();
+                    bool isWebDocument = targetExt == ".url" || targetExt == ".html" || targetExt == ".htm" || targetExt == ".mht";
+                    bool isHelpFile = targetExt == ".chm" || targetExt == ".hlp";
+
+                    if (string.IsNullOrWhiteSpace(iconFile) || !File.Exists(iconFile))
+                    {
+                        if (isWebDocument)
+                        {
+                            string shell32 = Environment.ExpandEnvironmentVariables("%SystemRoot%\\System32\\SHELL32.dll");
+                            if (File.Exists(shell32))
+                            {
+                                iconFile = shell32;
+                                iconIndex = 13;
+                            }
+                        }
+                        else if (isHelpFile)
+                        {
+                            string helpViewer = Environment.ExpandEnvironmentVariables("%SystemRoot%\\hh.exe");
+                            if (File.Exists(helpViewer))
+                            {
+                                iconFile = helpViewer;
+                                iconIndex = 0;
+                            }
+                        }
+                    }
+
+                    if (string.IsNullOrWhiteSpace(iconFile) || !File.Exists(iconFile))
+                    {
+                        if (!string.IsNullOrWhiteSpace(targetAbsForFallback) && File.Exists(targetAbsForFallback))
+                        {
+                            iconFile = targetAbsForFallback;
+                            iconIndex = 0;
+                        }
+                    }
+
+                    if (string.IsNullOrWhiteSpace(iconFile) || !File.Exists(iconFile))
+                        return (iconStreamName, 0);
+
+                    string iconExt = Path.GetExtension(iconFile).ToLowerInvariant();
+                    // Only .exe, .dll and .ico files are used as Icon table sources; any other
+                    // existing file still falls back to the product icon.
+                    if (iconExt != ".exe" && iconExt != ".dll" && iconExt != ".ico")
+                        return (iconStreamName, 0);
+
+                    // The cache key is file plus index, so shortcuts sharing one icon reuse a single
+                    // Icon row.
+                    string sourceKey = iconFile + "|" + iconIndex;
+                    if (iconCache.TryGetValue(sourceKey, out var cached))
+                        return (cached.Item1, cached.Item2);
+
+                    long size;
+                    try
+                    {
+                        size = new FileInfo(iconFile).Length;
+                    }
+                    catch
+                    {
+                        return (iconStreamName, 0);
+                    }
+
+                    string storedFile;
+                    int storedIndex;
+                    // Sources up to 2 MiB (2,097,152 bytes) are embedded whole. Larger ones have just
+                    // the requested icon extracted to a .ico in the payload folder, which then uses
+                    // index 0.
+                    if (size <= 2L * 1024 * 1024)
+                    {
+                        storedFile = iconFile;
+                        storedIndex = iconIndex;
+                    }
+                    else
+                    {
+                        // The extracted file name uses the current counter value, and the counter only
+                        // advances where the Icon id is made below. The extracted file and its Icon id therefore share a
+                        // number, such as scico3.ico and ico3.ico.
+                        string extracted = Path.Combine(payloadDir, $"scico{iconCounter}.ico");
+                        if (ExtractIconIndexToFile(iconFile, iconIndex, extracted))
+                        {
+                            storedFile = extracted;
+                            storedIndex = 0;
+                            iconExt = ".ico";
+                        }
+                        else
+                        {
+                            L($"    icon extract failed ({Path.GetFileName(iconFile)},{iconIndex}) → product fallback");
+                            return (iconStreamName, 0);
+                        }
+                    }
+
+                    // The id keeps the source extension, such as ico0.exe. The counter advances even
+                    // if the insert below fails, so ids are never reused.
+                    string newIconId = "ico" + iconCounter++ + iconExt;
+                    try
+                    {
+                        InsertIcon(msiDb, newIconId, storedFile);
+                        var entry = (newIconId, storedIndex);
+                        iconCache[sourceKey] = entry;
+                        L($"    icon source {Path.GetFileName(iconFile)},{iconIndex} → {newIconId} (idx {storedIndex})");
+                        return entry;
+                    }
+                    catch (Exception ex)
+                    {
+                        L("    icon source failed (" + Path.GetFileName(iconFile) + "): " + ex.Message);
+                        return (iconStreamName, 0);
+                    }
+                }
                 foreach (var sc in lnkItems)
                 {
                     // DisplayPath is the folder/name.lnk path; the shortcut name is the
@@ -386,14 +557,13 @@ public partial class ValidateSourcePage : Page
                         scIconName = picked.name; scIconIndex = picked.index;
                     }
                     InsertShortcut(db, "s" + (scIdx++).ToString(),
-                        dirIdOrTarget: shortcutsDir,
+                        dir:           shortcutsDir,
                         name:          scBaseName,
-                        componentId:   compName,
-                        targetValue:   $"[#{targetKey}]",
-                        args:          lnkArgs,
-                        description:   null,
-                        iconName:      scIconName,
-                        iconIdx:       scIconIndex);
+                        comp:          compName,
+                        target:        $"[#{targetKey}]",
+                        arguments:     lnkArgs,
+                        iconId:        scIconName,
+                        iconIndex:     scIconIndex);
                     L($"  shortcut: '{scBaseName}' in {shortcutsDir} → [#{targetKey}]" +
                       (string.IsNullOrWhiteSpace(lnkArgs)     ? "" : $" args='{lnkArgs}'") +
                       (string.IsNullOrEmpty(scIconName)       ? "" : $" icon={scIconName},{scIconIndex}"));
@@ -417,16 +587,17 @@ public partial class ValidateSourcePage : Page
                 if (fileMatch == null) continue;
                 if (!keyToComp.TryGetValue(fileMatch.Key, out string svcComp)) continue;
                 // svcCount advances only after both rows are written, so svcN and svccN always
-                // pair up with no gaps.
+                // pair up with no gaps. A Service row holds the service name in DisplayPath and
+                // its display name in Value.
                 InsertServiceInstall(db, "svc" + svcCount.ToString(),
-                                     displayName: sv.DisplayPath,
-                                     realName:    sv.Value,
+                                     name:        sv.DisplayPath,
+                                     display:     sv.Value,
                                      startType:   MapServiceStart(sv.Data),
-                                     componentId: svcComp);
+                                     comp:        svcComp);
                 // Pair every ServiceInstall with a ServiceControl row.
                 InsertServiceControl(db, "svcc" + svcCount.ToString(),
-                                     displayName: sv.DisplayPath,
-                                     componentId: svcComp);
+                                     name:        sv.DisplayPath,
+                                     comp:        svcComp);
                 svcCount++;
             }
 
@@ -510,10 +681,12 @@ public partial class ValidateSourcePage : Page
                 Dispatcher.Invoke(() =>
                 {
                     ShowStepFooter(0, "MSI created");
+                    ShowMsiResultDialog(msiPath, _logPath, skippedCopy, null);
                 });
             }
             else
-                Dispatcher.Invoke(() => ShowStepFooter(0, "MSI creation failed - see details below."));
+                Dispatcher.Invoke(() => { ShowStepFooter(0, "MSI creation failed - see details below.");
+                    ShowMsiResultDialog(msiPath, _logPath, skipped.ToList(), "MSI authoring completed but file not found on disk."); });
         }
         catch (Exception ex)
         {
@@ -523,6 +696,7 @@ public partial class ValidateSourcePage : Page
             L("STACK: " + ex.StackTrace);
             Dispatcher.Invoke(() => ShowStepFooter(0, "MSI creation failed - see details below."));
             Dispatcher.Invoke(() => HideProgressOverlay());
+            Dispatcher.Invoke(() => ShowMsiResultDialog("", _logPath, new List<string>(), ex.Message));
         }
     }
 }

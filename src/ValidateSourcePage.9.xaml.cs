@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using System.Windows.Interop;
 using Microsoft.Win32;
-using SwiftPack.Helpers;
 
 using WixToolset.Dtf.WindowsInstaller;
 

@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
-using SwiftPack.Services;
 
 namespace SwiftPack.Views
 {

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.InteropServices.ComTypes;
 using System.Windows;
 using System.Windows.Controls;
 using WixToolset.Dtf.WindowsInstaller;
@@ -265,7 +266,7 @@ public partial class ValidateSourcePage : Page
     }
 
     // ── Generic DTF INSERT wrapper using a record of column values ──
-    static void DtfInsert(Database db, string table, (string col, object? val)[] cols)
+    static void DtfInsert(Database db, string table, params (string col, object? val)[] cols)
     {
         // Column names are backtick-quoted and values bound as parameters, so the values never
         // need SQL escaping. Table and column names are not parameterised.

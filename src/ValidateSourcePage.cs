@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace SwiftPack.Views
 {
-    public partial class ValidateSourcePage : System.Windows.Controls.Page, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class ValidateSourcePage : System.Windows.Controls.Page
     {
         private void InstallFontFile(string fontPath)
         {
@@ -508,7 +508,7 @@ namespace SwiftPack.Views
                 var install = EtwQaCapture.DetectExeInstall(srcPath);
                 if (install.HasValue)
                 {
-                    exeName = install.Value.exePath;
+                    exeName = install.Value.exeName;
                     exeArgs = install.Value.args;
                 }
                 else
@@ -524,12 +524,13 @@ namespace SwiftPack.Views
 
             // Reset the lane pill to All before the run starts.
             _currentTab = "All";
-            foreach (var b in new[] { TabAll, TabFiles, TabShortcuts, TabRegistry, TabEnv, TabCerts, TabServices, TabFirewall, TabDrivers, TabOdbc, TabTasks, TabProcess, TabApps })
+            foreach (var b in new[] { TabAll, TabFiles, TabShortcuts, TabRegistry, TabEnv, TabCerts, TabServices, TabFirewall, TabDrivers, TabOdbc, TabTasks, TabProcess, TabApps, TabTemp, TabEvents })
                 b.Style = (System.Windows.Style)FindResource("TabBtnStyle");
             TabAll.Style = (System.Windows.Style)FindResource("TabBtnActiveStyle");
             RefreshCurrentTab();
 
             _sysSkippedCount = 0;
+            _liveSeenKeys.Clear();
 
             // Successive Executes merge into the existing capture rather than
             // wiping it.

@@ -2,7 +2,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using SwiftPack.Models;
-using SwiftPack.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -23,7 +22,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WixToolset.Dtf.WindowsInstaller;
 
 namespace SwiftPack.Views
 {
@@ -56,17 +54,6 @@ namespace SwiftPack.Views
             out int lpcbMaxClassLen, out int lpcValues, out int lpcbMaxValueNameLen,
             out int lpcbMaxValueLen, out int lpcbSecurityDescriptor,
             out System.Runtime.InteropServices.ComTypes.FILETIME lpftLastWriteTime);
-        [DllImport("shell32.dll", CharSet = CharSet.Auto)]
-        private static extern uint ExtractIconEx(string lpszFile, int nIconIndex,
-            IntPtr[]? phiconLarge, IntPtr[]? phiconSmall, uint nIcons);
-
-        [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
-        private static extern bool DestroyIconVs(IntPtr hIcon);
-
-        [DllImport("shell32.dll", EntryPoint = "SHGetFileInfo", CharSet = CharSet.Auto)]
-        private static extern IntPtr SHGetFileInfoVs(string pszPath, uint dwFileAttributes,
-            ref SHFILEINFO_VS psfi, uint cbSizeFileInfo, uint uFlags);
-
         [DllImport("ole32.dll")] private static extern int OleInitialize(IntPtr pvReserved);
         [DllImport("ole32.dll")] private static extern void OleUninitialize();
 
@@ -78,18 +65,14 @@ namespace SwiftPack.Views
         private string _summaryFilter = "";
 
         // Cached install name/vendor/version — parsed once and reused.
-        private (string name, string vendor, string version) _appInfoCache = ("", "", "");
+        private (string Name, string Vendor, string Version) _appInfoCache = ("", "", "");
         /// <summary>
         /// The cache key starts as "\0" so the first lookup always misses. LoadQasnapForEdit resets
         /// it to the same value to force parsing again after a snapshot load.
         /// </summary>
         private string _appInfoCacheKey = "\0"; // "\0" sentinel can't collide with any real source path
-        private (string, string, string)? _packageAppInfo;
 
         private CancellationTokenSource? _cts;
-        private bool _capturing;
-        // True only while an install we launched is running.
-        private bool _captureRunning;
 
         // ════════════════════════════════════════════════════════════════
         // State — capture baselines
@@ -125,7 +108,7 @@ namespace SwiftPack.Views
         // ════════════════════════════════════════════════════════════════
         // State — search highlighting
         // ════════════════════════════════════════════════════════════════
-        private List<(SnapItem, int, string)> _searchMatches = new();
+        private List<(SnapItem, int, string FieldName)> _searchMatches = new();
         private List<(TextBlock, int)> _treeMatchTbs = new();
         private readonly Dictionary<SnapItem, TextBlock> _pathCellTbs = new();
         private readonly Dictionary<SnapItem, TextBlock> _valueCellTbs = new();
@@ -174,7 +157,6 @@ namespace SwiftPack.Views
         // Registry locations
         // ════════════════════════════════════════════════════════════════
         private const string TaskCacheTree = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Schedule\TaskCache\Tree";
-        private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
         // Temp baseline taken at Execute time.
 		private HashSet<string> _tempBaseline;
@@ -195,7 +177,7 @@ namespace SwiftPack.Views
         // Source Validation sort state (per-ListView column sort)
         // ════════════════════════════════════════════════════════════════
         // Per-ListView sort state: column tag and direction.
-        private readonly Dictionary<ListView, (string Tag, bool Asc)> _sortState = new();
+        private readonly Dictionary<ListView, (string propertyName, bool asc)> _sortState = new();
 
         // ════════════════════════════════════════════════════════════════
 
