@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using SwiftPack.ViewModels;
-using SwiftPackGUI;
 using WinForms = System.Windows.Forms;
 
 namespace SwiftPack.Views
@@ -33,8 +31,7 @@ namespace SwiftPack.Views
                 // A false result means the editor could not be started, and the user is warned. A
                 // true result gives no feedback.
                 if (!started)
-                    new WarningDialog(StringResources.Get("messageBox.registryEditor.cannotLaunch"), Window.GetWindow(this)) {
-                    }.ShowDialog();
+                    ShowThemedMessage("Registry Editor", "⚠", "amber", "The Registry Editor could not be started.");
             }));
             keyBox.Tag = "e.g. HKEY_LOCAL_MACHINE\\SOFTWARE\\MyApp";
             // The text is set before TextChanged is hooked, so loading a rule does not trim or
@@ -47,23 +44,21 @@ namespace SwiftPack.Views
             fields.Children.Add(MakeInlineRowWithButton("Value name", false, out valNameBox, "🗝", "Open Registry Editor", tb =>
             {
                 bool started;
-                // A blank value name stops here, before any launch is attempted, so the
-                // launch-failure warning below is never shown for this case.
-                if (string.IsNullOrWhiteSpace(tb.Text))
+                // The value lives under the key, so the editor opens at the key path. A blank key
+                // path stops here, before any launch is attempted.
+                if (string.IsNullOrWhiteSpace(keyBox.Text))
                 {
                     // No registry key entered yet — show warning
-                    new WarningDialog(StringResources.Get("messageBox.registryEditor.enterKeyPath"), Window.GetWindow(this)) {
-                    }.ShowDialog();
+                    ShowThemedMessage("Registry Editor", "⚠", "amber", "Enter a registry key path first.");
                     return;
                 }
                 else
                 {
-                    started = RegistryEditorLauncher.NavigateTo(tb.Text);
+                    started = RegistryEditorLauncher.NavigateTo(keyBox.Text);
                 }
 
                 if (!started)
-                    new WarningDialog(StringResources.Get("messageBox.registryEditor.cannotLaunch"), Window.GetWindow(this)) {
-                    }.ShowDialog();
+                    ShowThemedMessage("Registry Editor", "⚠", "amber", "The Registry Editor could not be started.");
             }));
             valNameBox.Tag = "Leave blank to detect key existence";
             if (!string.IsNullOrWhiteSpace(rule.RegValue)) valNameBox.Text = rule.RegValue;
@@ -134,7 +129,7 @@ namespace SwiftPack.Views
                     if (string.Equals(item.Content?.ToString(), rule.RegOperator, StringComparison.OrdinalIgnoreCase)) { regOpCmb.SelectedItem = item; break; }
             // Changing the operator re-runs the page-wide wildcard validation, because which
             // operators are valid can depend on the value typed.
-            regOpCmb.SelectionChanged += (_, __) => ValidateWildcardControls(this);
+            regOpCmb.SelectionChanged += (_, __) => { rule.RegOperator = SelName(regOpCmb); ValidateWildcardControls(this); };
 
             // The right padding of 20 keeps typed text clear of the 22px clear button that
             // overlays the box inside its 140px wrapper.
@@ -178,6 +173,7 @@ namespace SwiftPack.Views
             regDmCmb.SelectionChanged += (_, __) =>
             {
                 string? c = (regDmCmb.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
+                rule.RegCheck = c;
                 bool comp = isCom(c);
                 var vis = comp ? Visibility.Visible : Visibility.Collapsed;
                 regOpLabel.Visibility = vis;
@@ -311,5 +307,82 @@ namespace SwiftPack.Views
 
         private void BtnAddReturnCode_Click(object sender, RoutedEventArgs e)
             => ReturnCodesPanel.Children.Add(MakeReturnCodeRow("", "Success"));
+
+        /// <summary>
+        /// Browse button of the File rule: folderMode picks the folder into box; otherwise a file
+        /// is picked, its name goes into box and its folder becomes the rule's path.
+        /// </summary>
+        private void BrowseDetectionFile(TextBox box, bool folderMode)
+        {
+            string current = Environment.ExpandEnvironmentVariables(box.Text ?? "");
+            if (folderMode)
+            {
+                using var dlg = new WinForms.FolderBrowserDialog { Description = "Select the install folder" };
+                if (System.IO.Directory.Exists(current)) dlg.SelectedPath = current;
+                if (dlg.ShowDialog() == WinForms.DialogResult.OK) box.Text = dlg.SelectedPath;
+                return;
+            }
+            var ofd = new Microsoft.Win32.OpenFileDialog { Title = "Select the file to detect", Filter = "All files (*.*)|*.*" };
+            if (ofd.ShowDialog() != true) return;
+            box.Text = System.IO.Path.GetFileName(ofd.FileName);
+            var rule = EnsureRule("File");
+            rule.FilePath = System.IO.Path.GetDirectoryName(ofd.FileName) ?? "";
+            rule.FileFullPath = ofd.FileName;
+            RebuildDetectionRuleUI();
+        }
+
+        /// <summary>Shows the overlaid ✕ button only while the box holds text.</summary>
+        private static void UpdateClearBtn(TextBox box, Button clear)
+            => clear.Visibility = string.IsNullOrEmpty(box.Text) ? Visibility.Collapsed : Visibility.Visible;
+
+        /// <summary>
+        /// Registry rules take a literal key, value name and value: every shown text box of a
+        /// Registry rule under root that holds a wildcard (* or ?) is outlined red with a tooltip;
+        /// the others are reset.
+        /// </summary>
+        private void ValidateWildcardControls(DependencyObject root)
+        {
+            foreach (var child in LogicalTreeHelper.GetChildren(root).OfType<DependencyObject>())
+            {
+                if (child is TextBox tb && DetectionRulesList.Children.OfType<Border>().Any(card =>
+                        (card.Tag as DetectionRule)?.RuleType == "Registry" && card.IsAncestorOf(tb)))
+                {
+                    bool bad = tb.IsVisible && tb.Text.IndexOfAny(new[] { '*', '?' }) >= 0;
+                    if (bad) { tb.BorderBrush = Brushes.Red; tb.ToolTip = "Wildcards (* or ?) are not supported in registry detection rules."; }
+                    else { tb.ClearValue(Control.BorderBrushProperty); tb.ClearValue(ToolTipProperty); }
+                }
+                else ValidateWildcardControls(child);
+            }
+        }
+
+        /// <summary>A small ✕ button that runs onDelete when clicked.</summary>
+        private static Button MakeDeleteButton(Action onDelete)
+        {
+            var btn = new Button
+            {
+                Content = "✕", Width = 20, Height = 20, FontSize = 10, Background = Brushes.Transparent,
+                BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand,
+                VerticalAlignment = VerticalAlignment.Center, ToolTip = "Remove"
+            };
+            btn.SetResourceReference(Control.ForegroundProperty, "TextSecondaryBrush");
+            btn.Click += (_, _) => onDelete();
+            return btn;
+        }
+
+        /// <summary>The muted "nothing here yet" line of a list.</summary>
+        private static TextBlock MakePlaceholder(string text)
+            => new TextBlock { Text = text, FontSize = 11, Foreground = TC("TextMutedBrush"), Margin = new Thickness(8, 6, 8, 6) };
+
+        /// <summary>A radio option whose Tag names the action it stands for.</summary>
+        private static RadioButton MakeActionRadio(string label, string tag, bool isFirst)
+        {
+            var rb = new RadioButton
+            {
+                Content = label, Tag = tag, IsChecked = isFirst, FontSize = 11,
+                Margin = new Thickness(0, 3, 0, 3), Cursor = System.Windows.Input.Cursors.Hand
+            };
+            rb.SetResourceReference(Control.ForegroundProperty, "TextPrimaryBrush");
+            return rb;
+        }
     }
 }

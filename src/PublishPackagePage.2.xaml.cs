@@ -6,8 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using SwiftPack.Services;
-using SwiftPack.Views.Pages;
 
 namespace SwiftPack.Views
 {
@@ -51,6 +49,119 @@ namespace SwiftPack.Views
             // "C:\Out\App.intunewin" it shows "C:\Out\App.json".
             string jsonFileName = Path.GetFileNameWithoutExtension(intunewinPath) + ".json";
             ShowThemedMessage("Saved", "ℹ", "blue", $"Settings saved to {Path.Combine(outputDir, jsonFileName)}");
+        }
+
+        /// <summary>
+        /// Writes the form as &lt;folder&gt;\&lt;package name&gt;.json with the key set of the Auto Package
+        /// page's file (IntuneAppSettingsJson). Null name, vendor, version or package path take the
+        /// page's own fields. A failed write is logged, as auto-save and the main window expect no
+        /// exception.
+        /// </summary>
+        public void WriteIntuneAppSettingsJson(string folder, string? name, string? vendor, string? version, string? intunewinPath)
+        {
+            try
+            {
+                string package = intunewinPath ?? B(TxtIntunewinPath);
+                string stem = !string.IsNullOrWhiteSpace(package) ? Path.GetFileNameWithoutExtension(package)
+                                                                  : Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar));
+                var msi = EnsureRule("MSI"); var file = EnsureRule("File"); var reg = EnsureRule("Registry");
+                bool msiVer   = msi.MsiCheck == "Version comparison";
+                bool fileCmp  = !string.IsNullOrWhiteSpace(file.FileCheck) && file.FileCheck != "File or folder exists";
+                bool fileDate = file.FileCheck.StartsWith("Date", StringComparison.OrdinalIgnoreCase);
+                bool fileSize = file.FileCheck == "Size in MB";
+                bool regCmp   = reg.RegCheck.Contains("comparison");
+                var arch = new List<string>();
+                if (ChkX86.IsChecked == true)   arch.Add("32-bit");
+                if (ChkX64.IsChecked == true)   arch.Add("64-bit");
+                if (ChkArm64.IsChecked == true) arch.Add("ARM64");
+                var groups = GetReqConditions(AvailableList);
+
+                var data = new Dictionary<string, object>
+                {
+                    ["IntuneAppName"]    = name    ?? B(TxtAppName),
+                    ["IntuneAppVendor"]  = vendor  ?? B(TxtPublisher),
+                    ["IntuneAppVersion"] = version ?? B(TxtAppVersion),
+                    ["IntuneCategory"]   = SelName(CmbCategory),
+                    ["FeaturedApp"]      = SelName(CmbFeatured),
+                    ["Description"]      = B(TxtDescription),
+                    ["Developer"]        = B(TxtDeveloper),
+                    ["Owner"]            = B(TxtOwner),
+                    ["InformationURL"]   = B(TxtInfoUrl),
+                    ["PrivacyURL"]       = B(TxtPrivacyUrl),
+                    ["Notes"]            = B(TxtNotes),
+                    ["Logo"]             = B(TxtIconPath),
+
+                    ["InstallCommand"]              = IntuneAppSettingsJson.Base64Encode(B(TxtInstallCmd)),
+                    ["UninstallCommand"]            = IntuneAppSettingsJson.Base64Encode(B(TxtUninstallCmd)),
+                    ["AllowAvailableUninstall"]     = Radio(RbUninstallYes.IsChecked == true),
+                    ["InstallBehavior"]             = RbInstallUser.IsChecked == true ? "User" : "System",
+                    ["InstallationTime"]            = B(TxtInstallTime),
+                    ["DeviceRestartBehaviour"]      = SelName(CmbRestartBehavior),
+                    ["MinimumOperatingSystem"]      = SelName(CmbMinOs),
+                    ["OperatingSystemArchitecture"] = string.Join(", ", arch),
+
+                    ["RulesFormat"]           = RbDetectScript.IsChecked == true ? "Use a custom detection script" : "Manually configure detection rules",
+                    ["DetectionTypeMSI"]      = Radio(msi.Enabled),
+                    ["DetectionTypeFile"]     = Radio(file.Enabled),
+                    ["DetectionTypeRegistry"] = Radio(reg.Enabled),
+
+                    ["DetectionMsiProductCode"]  = msi.MsiProductCode,
+                    ["DetectionMsiVersionCheck"] = Radio(msiVer),
+                    ["DetectionMsiOperator"]     = msiVer ? msi.MsiOperator : "",
+                    ["DetectionMsiValue"]        = msiVer ? msi.MsiVersion  : "",
+
+                    ["DetectionFileFolderPath"]      = file.FilePath,
+                    ["DetectionFileFileName"]        = file.FileName,
+                    ["DetectionFileDetectionMethod"] = file.FileCheck,
+                    ["DetectionFileOperator"]        = fileCmp ? file.FileOperator : "",
+                    ["DetectionFileValue"]           = fileCmp && !fileDate && !fileSize ? file.FileValue : "",
+                    ["DetectionFileDateValue"]       = fileDate ? file.FileValue     : "",
+                    ["DetectionFileTimeValue"]       = fileDate ? file.FileTimeValue : "",
+                    ["DetectionFileSizeValue"]       = fileSize ? file.FileValue     : "",
+                    ["DetectionFileDateUtc"]         = IntuneAppSettingsJson.DetectionFileDateUtc(file.FileCheck, file.FileValue, file.FileTimeValue),
+                    ["DetectionFile32Bit"]           = Radio(file.File32Bit),
+
+                    ["DetectionRegKeyPath"]         = reg.RegKeyPath,
+                    ["DetectionRegValueName"]       = reg.RegCheck.StartsWith("Key") ? "" : reg.RegValue,
+                    ["DetectionRegDetectionMethod"] = reg.RegCheck,
+                    ["DetectionRegOperator"]        = regCmp ? reg.RegOperator  : "",
+                    ["DetectionRegistryValue"]      = regCmp ? reg.RegValueData : "",
+                    ["DetectionReg32Bit"]           = Radio(reg.Reg32Bit),
+
+                    ["DetectionScriptFile"]                  = B(TxtDetectScriptPath),
+                    ["DetectionScriptEnforceSignatureCheck"] = Radio(RbSigYes.IsChecked == true),
+                    ["DetectionScriptRunAs32Bit"]            = Radio(RbScript32Yes.IsChecked == true),
+
+                    // The page assigns groups as Available only and has no owner mail or automatic
+                    // supersedence fields, so those keys keep the settings' defaults.
+                    ["DeploymentType"]               = groups.Count > 0 ? "Available" : "",
+                    ["AssignmentsAvailable"]         = string.Join(";", groups),
+                    ["AppOwnerEmail"]                = "",
+                    ["SendMailToAppOwner"]           = "No",
+                    ["MailSubject"]                  = "",
+                    ["MailBody"]                     = "",
+                    ["AddSupersedenceAutomatically"] = "Yes",
+                    ["IntunewinFilePath"]            = package
+                };
+                int d = 0;
+                foreach (var row in DependenciesList.Children.OfType<Grid>())
+                {
+                    d++;
+                    data[$"DependencyAppName{d}"]     = ((TextBlock)row.Children[0]).Text;
+                    data[$"DependencyAppID{d}"]       = row.Tag as string ?? "";
+                    data[$"DependencyAutoInstall{d}"] = SelName(row.Children.OfType<ComboBox>().First());
+                }
+                int u = 0;
+                foreach (var row in SupersedenceList.Children.OfType<Grid>())
+                {
+                    u++;
+                    data[$"SupersedenceAppName{u}"]                  = ((TextBlock)row.Children[0]).Text;
+                    data[$"SupersedenceAppID{u}"]                    = row.Tag as string ?? "";
+                    data[$"SupersedenceUninstallPreviousVersion{u}"] = SelName(row.Children.OfType<ComboBox>().First());
+                }
+                IntuneAppSettingsJson.Write(Path.Combine(folder, stem + ".json"), data);
+            }
+            catch (Exception ex) { AppendLog("Could not write the settings JSON: " + ex.Message); }
         }
 
         /// <summary>
@@ -406,6 +517,7 @@ namespace SwiftPack.Views
                 if (!string.IsNullOrWhiteSpace(logPath)) _psadtLogFolder = logPath;
 
                 UpdatePublishButton();
+                UpdateTabsEnabled();
             }
             finally
             {

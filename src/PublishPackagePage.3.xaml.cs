@@ -51,15 +51,6 @@ namespace SwiftPack.Views
             catch { return ""; }
         }
 
-        private record InstalledAppInfo(
-            string RegistryPath,
-            string InstallLocation,
-            string DisplayVersion,
-            string FullExePath,
-            string ExeName,
-            string DetectedVersion,
-            bool   IsWow64);
-
         /// <summary>
         /// Reads Uninstall registry keys (both 64-bit and 32-bit hives) looking for a
         /// ProductCode subkey matching the given value.  Returns an InstalledAppInfo record
@@ -406,11 +397,39 @@ namespace SwiftPack.Views
             }
         }
 
+        /// <summary>
+        /// Tabs 2-7 describe the package, so they open once an existing .intunewin file is chosen;
+        /// App information, Activity and Log stay open.
+        /// </summary>
+        private void UpdateTabsEnabled()
+        {
+            bool hasPackage = File.Exists(TxtIntunewinPath?.Text?.Trim() ?? "");
+            foreach (var b in new[] { BtnTab2, BtnTab3, BtnTab4, BtnTab5, BtnTab6, BtnTab7 }) b.IsEnabled = hasPackage;
+            if (!hasPackage && _activeTab >= 2 && _activeTab <= 7) ShowTab(1);
+        }
+
+        /// <summary>Publish needs a sign-in, an existing .intunewin file, a name and a publisher.</summary>
+        private void UpdatePublishButton()
+        {
+            if (BtnPublish is null) return;
+            BtnPublish.IsEnabled = _isSignedIn && File.Exists(TxtIntunewinPath?.Text?.Trim() ?? "")
+                && !string.IsNullOrWhiteSpace(TxtAppName?.Text) && !string.IsNullOrWhiteSpace(TxtPublisher?.Text);
+        }
+
+        /// <summary>Skipped while code sets the path (_suppressPathChanged); callers then run it once by hand.</summary>
+        private void TxtIntunewinPath_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (_suppressPathChanged) return;
+            UpdateTabsEnabled();
+            UpdatePublishButton();
+        }
+
         // ── SIGN IN ──────────────────────────────────────────────────────────
         private async void BtnSignIn_Click(object sender, RoutedEventArgs e)
         {
             // The same button toggles between sign-in and sign-out.
             if (_isSignedIn) { SignOut(); return; }
+            if (_signInInProgress) return;
 
             var settings = LoadGraphSettings();
             if (settings is null)
@@ -432,17 +451,52 @@ namespace SwiftPack.Views
             // The button stays disabled for the whole device-code polling, up to ten minutes, so a
             // second flow cannot start alongside it.
             BtnSignIn.IsEnabled = false;
+            _signInInProgress = true;
+            IntuneSignInEnabledChanged?.Invoke(false);
+            IntuneSignInBusyChanged?.Invoke(true);
             TxtAuthStatus.Text = "Starting device code flow…";
             try   { await AuthenticateDeviceCodeFlow(settings); }
             catch (Exception ex) { TxtAuthStatus.Text = "Sign-in failed: " + ex.Message; TxtAuthSub.Text = "Please try again."; }
-            finally { BtnSignIn.IsEnabled = true; }
+            finally
+            {
+                BtnSignIn.IsEnabled = true;
+                _signInInProgress = false;
+                IntuneSignInBusyChanged?.Invoke(false);
+                IntuneSignInEnabledChanged?.Invoke(true);
+            }
+        }
+
+        /// <summary>
+        /// The main window's Intune button: signs in, or out when signed in, as the page's own
+        /// button does.
+        /// </summary>
+        public void ToggleIntuneSignIn() => BtnSignIn_Click(BtnSignIn, new RoutedEventArgs());
+
+        /// <summary>
+        /// Starts the shared PowerShell session and hands it the Graph token as
+        /// $Global:AuthenticationHeader, so the app, group and report jobs can run. A failure is
+        /// logged and leaves the session disconnected.
+        /// </summary>
+        private async System.Threading.Tasks.Task ConnectIntuneSessionAsync(string token)
+        {
+            try
+            {
+                var ps = IntuneSession.StartFresh();
+                if (!ps.Start()) { AppendLog("Could not start the PowerShell session."); return; }
+                await ps.RunAsync("$Global:AuthenticationHeader = @{ 'Content-Type' = 'application/json'; 'Authorization' = 'Bearer "
+                                  + token.Replace("'", "''") + "' }", AppendLog, 30000);
+                IntuneSession.SetConnected(true);
+            }
+            catch (Exception ex) { AppendLog("Intune session error: " + ex.Message); }
         }
 
         private void SignOut()
         {
-            // Only the in-memory token is cleared. No sign-out request is sent to the identity
-            // service.
+            // The in-memory token and the PowerShell session are dropped. No sign-out request is
+            // sent to the identity service.
             _isSignedIn = false; _accessToken = ""; _tenantName = "";
+            IntuneSession.SignOut();
+            IntuneSignedInChanged?.Invoke(false);
             BtnSignIn.Content = "🔑  Sign In";
             TxtAuthStatus.Text = "Not signed in - Microsoft Graph connection required";
             TxtAuthSub.Text    = "Sign in with Azure AD to publish apps to Intune";
@@ -491,7 +545,7 @@ namespace SwiftPack.Views
             {
                 await System.Threading.Tasks.Task.Delay(interval * 1000);
                 var tr = await http.PostAsync(tokenUrl, new FormUrlEncodedContent(new Dictionary<string, string>
-                    { ["grant_type"] = "urn:ietf:params:oauth2:grant-type:device_code",
+                    { ["grant_type"] = "urn:ietf:params:oauth:grant-type:device_code",
                       ["client_id"]  = settings.ClientId, ["device_code"] = deviceCode }));
                 // Each poll builds a fresh JSON document and disposes it at the end of the
                 // iteration. The loop ends only on an access token, a non-retryable error, or the
@@ -515,6 +569,8 @@ namespace SwiftPack.Views
                         BtnSignIn.Content = "🔓  Sign Out";
                         UpdatePublishButton();
                     });
+                    await ConnectIntuneSessionAsync(_accessToken);
+                    IntuneSignedInChanged?.Invoke(true);
                     return;
                 }
                 if (tRoot.TryGetProperty("error", out var err))

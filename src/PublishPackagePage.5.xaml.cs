@@ -90,6 +90,35 @@ namespace SwiftPack.Views
             }
         }
 
+        private void AddDependencyRow(string name, string id, bool autoDetected)
+            => AddAppRow(DependenciesList, name, id, "Automatically install", autoDetected, "No dependencies added.");
+
+        private void AddSupersedenceRow(string name, string id, bool autoDetected)
+            => AddAppRow(SupersedenceList, name, id, "Uninstall previous version", autoDetected, "No superseded apps added.");
+
+        /// <summary>
+        /// One app row: a Grid whose Children[0] is the name TextBlock, then the Yes/No option
+        /// (Yes when the app was added automatically) and a delete button; Tag holds the app id.
+        /// </summary>
+        private void AddAppRow(StackPanel list, string name, string id, string optionLabel, bool option, string emptyText)
+        {
+            foreach (var ph in list.Children.OfType<TextBlock>().ToList()) list.Children.Remove(ph);
+            var row = new Grid { Margin = new Thickness(8, 5, 8, 5), Tag = id };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(24) });
+            var nameTb = new TextBlock { Text = name, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis, ToolTip = id };
+            nameTb.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimaryBrush");
+            var lbl = new TextBlock { Text = optionLabel, FontSize = 11, Margin = new Thickness(8, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center };
+            lbl.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
+            var optBox = MakeSmallCombo(new[] { "Yes", "No" }, option ? 0 : 1);
+            var del = MakeDeleteButton(() => { list.Children.Remove(row); if (list.Children.Count == 0) list.Children.Add(MakePlaceholder(emptyText)); RequestAutoSave(); });
+            Grid.SetColumn(lbl, 1); Grid.SetColumn(optBox, 2); Grid.SetColumn(del, 3);
+            row.Children.Add(nameTb); row.Children.Add(lbl); row.Children.Add(optBox); row.Children.Add(del);
+            list.Children.Add(row);
+        }
+
         private Task<List<IntuneAppItem>?> FetchIntuneAppsAsync()
         {
             // Uses the SHARED Intune session, so signing in once makes the apps list available here too.
@@ -209,7 +238,7 @@ namespace SwiftPack.Views
                 foreach (var group in chosen)
                 {
                     if (string.IsNullOrWhiteSpace(group.Name)) continue;
-                    AddAssignmentRow(AvailableList, "Available", autoDetected: true, nameHint: group.Name);
+                    AddAssignmentRow(AvailableList, "Available", true, group.Name);
                     added++;
                 }
 

@@ -12,11 +12,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
-using SwiftPack.Helpers;
 using Microsoft.Identity.Client;
 using Microsoft.Win32;
-using SwiftPack.Intune;
-using WixToolset.Dtf.WindowsInstaller;
 using Path = System.IO.Path;
 
 namespace SwiftPack.Views

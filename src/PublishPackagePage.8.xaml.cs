@@ -32,17 +32,6 @@ namespace SwiftPack.Views
 
 
         /// <summary>
-        /// A titled grid of text cells for reports. Each row is expected to have the same number of
-        /// cells as Columns.
-        /// </summary>
-        private sealed class ReportTable
-        {
-            public string Title = "";
-            public List<string> Columns = new();
-            public List<List<string>> Rows = new();
-        }
-
-        /// <summary>
         /// Package metadata for publishing. MsiProductCode may be empty for installers that are not
         /// MSI-based.
         /// </summary>

@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Identity.Client;
 using Microsoft.Win32;
-using SwiftPack_GUI;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Windows;
@@ -37,12 +36,6 @@ namespace SwiftPack.Views
         // Writing to Program Files is denied even for local admins (UAC
         // token-splitting). Try direct first; on denial fall back to an
         // elevated copy through a temp file.
-        private static readonly (string, string)[] _defaultReturnCodes = new[]
-        {
-            ("0", "Success"), ("1707", "Success"), ("3010", "Success"),
-            ("1641", "Hard reboot"), ("1618", "Retry"),
-        };
-
         /// <summary>
         /// Writes content to path, returning false with a user-facing message in error on failure.
         /// A direct write is tried first; only UnauthorizedAccessException falls through to the
@@ -201,9 +194,12 @@ namespace SwiftPack.Views
         private string _reportError  = "";
         private string _reportKind   = "device";
         private readonly List<TextBlock> _reportCells  = new();
-        private readonly List<(TextBlock Block, Run Run)> _searchMatches = new();
+        private readonly List<(TextBlock cell, Run run)> _searchMatches = new();
         private int _searchIdx = -1;
         private string _intuneAccessToken = "";
+        // The PowerShell session that sign-in starts, shared with the other pages.
+        private PsSession? _psSession => IntuneSession.Session;
+        private bool _intuneSessionConnected => IntuneSession.IsConnected;
 
         // ─── EVENTS ───────────────────────────────────────────────
 
@@ -225,6 +221,12 @@ namespace SwiftPack.Views
         public PublishPackagePage()
         {
             InitializeComponent();
+            // The option lists come from the page's arrays; the first entry of each is the default.
+            foreach (var (cmb, options) in new[] { (CmbCategory, CategoryOptions), (CmbRestartBehavior, RestartOptions), (CmbMinOs, MinOsOptions) })
+            {
+                foreach (var o in options) cmb.Items.Add(new ComboBoxItem { Content = o });
+                cmb.SelectedIndex = 0;
+            }
             // Wiring is deferred to Loaded because the visual tree must exist for the recursive
             // TextBox walk. AttachAutoSaveHandlers runs last, so the default return-code rows and
             // detection rules built just before it do not trigger a save.

@@ -42,12 +42,11 @@ namespace SwiftPack.Views
             _defaultsLoaded   = true;
             // Auto-save stays suspended while controls are filled from settings, so the text and
             // selection changes made here are not written back as user edits. The finally block
-            // clears it, but the missing-file return below skips that block and leaves it
-            // suspended.
+            // clears it, also after the missing-file return below.
             _autoSaveSuspended = true;
-            if (!System.IO.File.Exists(SettingsPath)) return;
             try
             {
+                if (!System.IO.File.Exists(SettingsPath)) return;
                 // Any parse or read failure lands in the empty catch, leaving whatever fields were
                 // already filled and skipping the rest, including detection rules and assignments.
                 using var doc  = System.Text.Json.JsonDocument.Parse(
