@@ -279,6 +279,62 @@ namespace SwiftPack.Views
             // Errors are listed before warnings, then grouped by table. OrderBy is stable, so the
             // order in which each check produced its issues is kept within a group.
             return issues.OrderBy(i => i.Severity == "Error" ? 0 : 1).ThenBy(i => i.Table, StringComparer.OrdinalIgnoreCase).ToList();
+
+            // Returns the snapshot for table name from the cache, or loads and caches it. Returns
+            // null when the name is empty, the table is not listed in availSet, or both load paths
+            // fail.
+            TableSnapshot? SnapshotTable(string name)
+            {
+                // A null or empty name returns null before the cache lookup, because
+                // Dictionary.TryGetValue throws on a null key.
+                if (string.IsNullOrEmpty(name))
+                {
+                    return null;
+                }
+                if (cache.TryGetValue(name, out TableSnapshot cached))
+                {
+                    return cached;
+                }
+                // Names outside availSet return null without touching either database, so unknown
+                // tables never cause an open.
+                if (!availSet.Contains(name))
+                {
+                    return null;
+                }
+
+                TableSnapshot snap = null;
+                // Opens the native database handle only once and keeps it in hNativeDb for later
+                // calls. A failed open leaves the handle at zero, so the next call tries again
+                // instead of reusing a bad handle.
+                if (hNativeDb == 0u && MsiApi.MsiOpenDatabaseW(msiPath, IntPtr.Zero, out hNativeDb) != 0u)
+                {
+                    hNativeDb = 0u;
+                }
+                if (hNativeDb != 0u)
+                {
+                    snap = SnapshotTableNative(hNativeDb, name, ValidationRowCap, token);
+                }
+                // The installer-object path is used only when the native path gave no snapshot,
+                // either because the handle could not be opened or because SnapshotTableNative
+                // returned null. The installer object and its database are created on first need
+                // and then reused.
+                if (snap == null)
+                {
+                    if (db == null)
+                    {
+                        inst = NewInstaller();
+                        db = inst.OpenDatabase(msiPath, 0);
+                    }
+                    snap = SnapshotFromFile(db, name, token);
+                }
+                // Only non-null snapshots are cached, so a table that failed to load is attempted
+                // again on the next request rather than being served as a cached null.
+                if (snap != null)
+                {
+                    cache[name] = snap;
+                }
+                return snap;
+            }
         }
 
         private static void CheckPrimaryKeys(string table, TableSnapshot st, List<ValidationIssue> issues, HashSet<string> nullablePk)

@@ -94,6 +94,7 @@ namespace SwiftPack.Views
             var grid = new Grid { Margin = new Thickness(12, 10, 12, 10) };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            int rr = 0;
 
             var d0 = it.InstallRow != null ? ReadSvcRow(it.InstallRow) : null;
             TextBox? dispBox = null, descBox = null, argBox = null, acctBox = null, pwdBox = null,
@@ -229,6 +230,183 @@ namespace SwiftPack.Views
             // states are refreshed.
             _svcEditorLoading = false;
             RefreshSvcControlStates();
+
+            // The red asterisk only marks the label. It does not enforce any input.
+            void SvcRow(string label, FrameworkElement field, bool required = false)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var l = new TextBlock { FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
+                    Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Top,
+                    TextWrapping = System.Windows.TextWrapping.Wrap };
+                l.Inlines.Add(new Run(label));
+                if (required)
+                    l.Inlines.Add(new Run(" *") { Foreground = new SolidColorBrush(Color.FromRgb(0xE5, 0x39, 0x35)), FontWeight = FontWeights.Bold });
+                field.Margin = new Thickness(0, 4, 0, 4);
+                Grid.SetRow(l, rr); Grid.SetColumn(l, 0);
+                Grid.SetRow(field, rr); Grid.SetColumn(field, 1); grid.Children.Add(l); grid.Children.Add(field); rr++;
+            }
+
+            // Section heading spanning both columns. The first row gets no top margin.
+            void SvcHeading(string text)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var h = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeights.Bold, Foreground = valFg,
+                    Margin = new Thickness(0, rr == 0 ? 0 : 14, 0, 2) };
+                Grid.SetRow(h, rr); Grid.SetColumn(h, 0); Grid.SetColumnSpan(h, 2);
+                grid.Children.Add(h); rr++;
+            }
+
+            // An unknown current value falls back to the first option.
+            ComboBox SvcChoiceCombo((int Val, string Text)[] opts, int current)
+            {
+                var c = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4),
+                    Background = boxBg, Foreground = valFg, BorderBrush = boxBdr };
+                foreach (var (val, text) in opts)
+                    c.Items.Add(new ComboBoxItem { Content = text, Tag = val });
+                int idx2 = Array.FindIndex(opts, x => x.Val == current);
+                c.SelectedIndex = idx2 >= 0 ? idx2 : 0;
+                return c;
+            }
+
+            // The fixed minimum width gives every checkbox the same width.
+            CheckBox SvcCheck(string label, bool on)
+            {
+                return new CheckBox { Content = label, IsChecked = on,
+                    Foreground = valFg, FontSize = 12, MinWidth = 168, Margin = new Thickness(0, 5, 10, 5),
+                    VerticalContentAlignment = System.Windows.VerticalAlignment.Center };
+            }
+
+            void SvcSettingChanged()
+            {
+                // This prevents the change events raised while the form loads from writing into
+                // the rows.
+                if (_svcEditorLoading) return;
+
+                // Without an install row, the control row keeps the loaded name.
+                string name = it.Name;
+                // The install row is only rewritten when both the row and its loaded data exist.
+                if (it.InstallRow is not null && d0 is not null)
+                {
+                    // A blank service name keeps the loaded one.
+                    name = svcNameBox.Text.Trim();
+                    if (name.Length == 0) name = it.Name;
+
+                    // Arguments, Password and Dependencies are kept untrimmed. With nothing
+                    // selected, the defaults are own process (tag 16), StartType 3 and
+                    // ErrorControl 1.
+                    var data = new SvcData
+                    {
+                        Key = d0.Key,
+                        Name = name,
+                        DisplayName = dispBox.Text.Trim(),
+                        Description = descBox.Text.Trim(),
+                        Component = compBox.Text.Trim(),
+                        Arguments = argBox.Text,
+                        StartName = acctBox.Text.Trim(),
+                        Password = pwdBox.Text,
+                        LoadOrderGroup = grpBox.Text.Trim(),
+                        Dependencies = depBox.Text,
+                        OwnProcess = ((procBox.SelectedItem as ComboBoxItem)?.Tag as int? ?? 16) == 16,
+                        Interactive = cInteractive.IsChecked == true,
+                        StartType = (startBox.SelectedItem as ComboBoxItem)?.Tag as int? ?? 3,
+                        ErrorControl = (errBox.SelectedItem as ComboBoxItem)?.Tag as int? ?? 1,
+                        Vital = cVital.IsChecked == true,
+                    };
+                    WriteSvcRow(it.InstallRow, data);
+                }
+
+                // ServiceControl. If the service has none, one is created as soon as any
+                // event is ticked; if every event is cleared, the existing row is removed.
+                {
+                    var ctl = new SvcCtlData
+                    {
+                        Key = c0.Key,
+                        Name = name,
+                        // With an install row the Component box above is the source of truth.
+                        Component = it.InstallRow is not null && compBox is not null
+                            ? compBox.Text.Trim() : c0.Component,
+                        Arguments = ctlArgB.Text,
+                        StartInstall   = cStartI.IsChecked == true, StopInstall   = cStopI.IsChecked == true, DeleteInstall   = cDelI.IsChecked == true,
+                        StartUninstall = cStartU.IsChecked == true, StopUninstall = cStopU.IsChecked == true, DeleteUninstall = cDelU.IsChecked == true,
+                        Wait = cWait.IsChecked == true,
+                    };
+                    // A row is only created when at least one event is ticked. If the table cannot
+                    // be created, the ticks are not stored anywhere.
+                    if (it.ControlRow is null && SvcCtlEvents(ctl) != 0)
+                    {
+                        var st = _svcCtlSt ?? EnsureTableOrCreate("ServiceControl");
+                        if (st is not null)
+                        {
+                            _svcCtlSt = st;
+                            // The key base uses the loaded service name, not the edited one.
+                            ctl.Key = UniqueKey(st.Data, "ServiceControl", SanitizeKey($"ctl_{it.Name}"));
+                            // A control row needs a component, so the first component in the
+                            // package fills a blank one.
+                            if (ctl.Component.Length == 0) ctl.Component = FirstComponentKey();
+                            var row = st.Data.NewRow();
+                            WriteSvcCtlRow(row, ctl);
+                            st.Data.Rows.Add(row);
+                            it.ControlRow = row;
+                        }
+                    }
+                    else if (it.ControlRow is not null)
+                    {
+                        // Clearing every event deletes the row. Ticking one again later creates a
+                        // new row with a new key.
+                        if (SvcCtlEvents(ctl) == 0)
+                        {
+                            if (it.ControlRow.RowState != DataRowState.Deleted) it.ControlRow.Delete();
+                            it.ControlRow = null;
+                        }
+                        else
+                        {
+                            // Keep the row's own key. If there is no key at all, fall back to
+                            // a fresh one based on the service name.
+                            string curKey = it.ControlRow.Table.Columns.Contains("ServiceControl")
+                                ? Cv(it.ControlRow["ServiceControl"]) : "";
+                            if (curKey.Length > 0)
+                                ctl.Key = curKey;
+                            else if (ctl.Key.Length == 0)
+                            {
+                                // Without a ServiceControl table, the sanitised key is used
+                                // without a uniqueness check.
+                                var st = _svcCtlSt ?? EnsureTableOrCreate("ServiceControl");
+                                ctl.Key = st is not null ? UniqueKey(st.Data, "ServiceControl", SanitizeKey($"ctl_{it.Name}"))
+                                                         : SanitizeKey($"ctl_{it.Name}");
+                            }
+                            if (ctl.Component.Length == 0) ctl.Component = FirstComponentKey();
+                            WriteSvcCtlRow(it.ControlRow, ctl);
+                        }
+                    }
+                }
+
+                UpdateEditCount();
+                it.Update(name, SvcSummary(it));
+                RefreshSvcControlStates();
+            }
+
+            void RefreshSvcControlStates()
+            {
+                // The raw line is read back from the rows, so it shows what was actually written
+                // rather than what the controls hold.
+                string table = it.InstallRow is not null ? $"ServiceType {Cv(it.InstallRow["ServiceType"])}  StartType {Cv(it.InstallRow["StartType"])}  ErrorControl {Cv(it.InstallRow["ErrorControl"])}" : "no ServiceInstall row";
+                rawText.Text = $"{table}\nEvent {(it.ControlRow is not null ? Cv(it.ControlRow["Event"]) : "no ServiceControl row")}";
+            }
+
+            void SvcField_Changed(object s, TextChangedEventArgs a) => SvcSettingChanged();
+        }
+
+        /// <summary>
+        /// Writes one field of an editor straight into its row, for typed text that raises no
+        /// change event of its own. A missing or deleted row, a column the table lacks or an
+        /// unchanged value writes nothing; tag and id name the field and its item in the status line.
+        /// </summary>
+        private void SetRowValue(DataRow? row, string col, string val, string tag, string id)
+        {
+            if (row == null || row.RowState == DataRowState.Deleted || !row.Table.Columns.Contains(col) || Cv(row[col]) == val) return;
+            row[col] = val;
+            UpdateEditCount();
+            if (TxtStatus != null) TxtStatus.Text = $"{id}: {col} set to “{val}” ({tag}).";
         }
 
         // ---- INI files
@@ -278,6 +456,29 @@ namespace SwiftPack.Views
             Set("Value", d.Value, !inRemoveTable && d.Action != 2, r);
             Set("Action", d.Action.ToString(), true, r);
             Set("Component_", d.Component, true, r);
+
+            static void Set(string col, string value, bool required, DataRow row) => SetOrClear3(row, col, value, required);
+        }
+
+        /// <summary>
+        /// A blank key name shows as "(no key)", as the entry editor labels it.
+        /// </summary>
+        private static string NormalId(string name) => name.Length > 0 ? name : "(no key)";
+
+        /// <summary>
+        /// Adds child under parent, whose level is given, and hands it the file, directory and
+        /// section it belongs to, which the rename, add and delete handlers read from any node. An
+        /// entry also learns from its row whether it lives in RemoveIniFile.
+        /// </summary>
+        private static IniItem CreateItem(IniItem parent, IniItem child, IniLevel level)
+        {
+            if (level == IniLevel.File && parent.FileName.Length == 0) parent.FileName = parent.Name;
+            child.FileName = parent.FileName;
+            child.DirProperty = parent.DirProperty;
+            child.Section = level == IniLevel.File ? child.Name : parent.Section;
+            if (child.Row != null) child.InRemoveTable = child.Row.Table.Columns.Contains("RemoveIniFile");
+            parent.Children.Add(child);
+            return child;
         }
 
         private void ShowIniForm(TableState iniSt)

@@ -238,6 +238,102 @@ namespace SwiftPack.Views
             IniEditorHost.Content = grid;
             _iniEditorLoading = false;
             RefreshIniPreview();
+
+            // Each call appends an auto-height row with the label in column 0 and the field in
+            // column 1, so call order sets the visual order.
+            void AddRow(Grid grid, ref int rr, string label, FrameworkElement field)
+            {
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                var l = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
+                    Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Top };
+                field.Margin = new Thickness(0, 4, 0, 4);
+                Grid.SetRow(l, rr); Grid.SetColumn(l, 0);
+                Grid.SetRow(field, rr); Grid.SetColumn(field, 1);
+                grid.Children.Add(l); grid.Children.Add(field); rr++;
+            }
+
+            // Key always comes from the loaded entry. Value is not trimmed because spaces in an
+            // INI value are kept. With no action selected, Action is 0.
+            IniData ReadData()
+            {
+                return new IniData
+                {
+                    Key = d.Key,
+                    FileName = fileB.Text.Trim(),
+                    DirProperty = dirBox.Text.Trim(),
+                    Section = secB.Text.Trim(),
+                    Name = keyB.Text.Trim(),
+                    Value = valB.Text,
+                    Component = compBox.Text.Trim(),
+                    Action = (actBox.SelectedItem as ComboBoxItem)?.Tag as int? ?? 0,
+                };
+            }
+
+            // Every control change rewrites the row immediately. There is no separate save step.
+            void IniField_Changed(object s, RoutedEventArgs a)
+            {
+                // Setting up the controls fires change events. This guard stops those events from
+                // writing half-loaded values back into the row.
+                if (_iniEditorLoading || item.Row == null) return;
+                var data = ReadData();
+                // An incomplete entry leaves the row and the preview as they were.
+                if (data.Name.Length == 0 || data.Section.Length == 0) return;   // a key and a section are the minimum
+
+                bool wantsRemove = IniActionRemoves(data.Action);
+                if (wantsRemove != item.InRemoveTable)
+                {
+                    // The action crossed the IniFile/RemoveIniFile boundary, so the row has to move tables.
+                    string newTable = IniTableFor(data.Action);
+                    var st = EnsureTableOrCreate(newTable);
+                    // The old row is only deleted after the target table exists. If creation
+                    // fails, the entry stays in its current table untouched.
+                    if (st is null)
+                    {
+                        MstMessage($"This package has no {newTable} table and SwiftPack could not create one.",
+                            "INI Entry", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    // The row may already be deleted, so it is only deleted once before the
+                    // replacement is added.
+                    if (item.Row.RowState != DataRowState.Deleted) item.Row.Delete();
+                    // A moved row gets a new key. For example, Name "Port" gives a base of
+                    // ini_Port, which is sanitised and then made unique within the target table.
+                    data.Key = UniqueKey(st.Data, newTable, SanitizeKey($"ini_{data.Name}"));
+                    var row = st.Data.NewRow();
+                    WriteIniRow(row, data, wantsRemove);
+                    st.Data.Rows.Add(row);
+                    // Later edits must go to the new row and table, so the item and the page are
+                    // repointed to them.
+                    item.Row = row;
+                    item.InRemoveTable = wantsRemove;
+                    if (wantsRemove) _iniRemoveSt = st; else _iniSt = st;
+                }
+                else
+                {
+                    WriteIniRow(item.Row, data, item.InRemoveTable);
+                }
+                UpdateEditCount();
+
+                item.Update(data.Name.Length > 0 ? data.Name : "(no key)",
+                    $"{IniActionText(data.Action)}{(data.Value.Length > 0 ? "  ·  " + data.Value : "")}");
+                RefreshIniPreview();
+            }
+
+            void RefreshIniPreview()
+            {
+                var data = ReadData();
+                // The preview follows the action. 2 removes the whole entry, 4 removes one tag, 3
+                // appends a tag, and any other action writes the value.
+                string effect = data.Action switch
+                {
+                    2 => $"[{data.Section}]\n{data.Name}=          (entry removed)",
+                    4 => $"[{data.Section}]\n{data.Name}=...       (tag “{data.Value}” removed)",
+                    3 => $"[{data.Section}]\n{data.Name}=...,{data.Value}",
+                    _ => $"[{data.Section}]\n{data.Name}={data.Value}",
+                };
+                // A blank directory property is previewed as [WindowsFolder].
+                previewText.Text = $"{(data.DirProperty.Length > 0 ? "[" + data.DirProperty + "]" : "[WindowsFolder]")}{data.FileName}\n{effect}\n\nRow lives in {(item.InRemoveTable ? "RemoveIniFile" : "IniFile")}, Action {data.Action}";
+            }
         }
 
         // ── System Search ───────────────────────────────────────────────────────────

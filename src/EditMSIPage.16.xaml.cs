@@ -126,6 +126,75 @@ namespace SwiftPack.Views
             OdbcEditorHost.Content = grid;
             _odbcEditorLoading = false;
             BindOdbcAttributes(item);
+
+            void Commit()
+            {
+                // Same loading guard as the search editor. It keeps field population from writing
+                // back into the ODBC row.
+                if (_odbcEditorLoading)
+                {
+                    return;
+                }
+                Set("Description", descB.Text.Trim(), true);
+                Set("Component_", compBox.Text.Trim(), true);
+                if (fileBox != null)
+                {
+                    Set("File_", fileBox.Text.Trim(), true);
+                }
+                if (setupBox != null)
+                {
+                    Set("File_Setup", setupBox.Text.Trim(), false);
+                }
+                if (drvBox != null)
+                {
+                    Set("DriverDescription", drvBox.Text.Trim(), true);
+                }
+                if (regBox != null)
+                {
+                    // With no selection, or a selection without an int Tag, Registration is stored
+                    // as "0".
+                    Set("Registration", ((regBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?).GetValueOrDefault().ToString(), true);
+                }
+                UpdateEditCount();
+                string summary;
+                if (item.Kind != OdbcKind.DataSource)
+                {
+                    string file = fileBox.Text.Trim();
+                    summary = "file: " + (file.Length > 0 ? file : "not set");
+                }
+                else
+                {
+                    string driver = drvBox.Text.Trim();
+                    string scope;
+                    // Only a Registration tag of exactly 1 counts as per user. A missing box, a
+                    // missing tag or any other value is shown as per machine.
+                    if (regBox == null || ((regBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?).GetValueOrDefault() != 1)
+                    {
+                        scope = "  ·  per machine";
+                    }
+                    else
+                    {
+                        scope = "  ·  per user";
+                    }
+                    summary = "driver: " + (driver.Length > 0 ? driver : "not set") + scope;
+                }
+                item.Update(descB.Text.Trim(), summary);
+            }
+
+            void Set(string col, string value, bool @required = false)
+            {
+                if (!row.Table.Columns.Contains(col))
+                {
+                    return;
+                }
+                // Same rule as LocatorWriter.Set: missing columns are ignored, and an empty
+                // optional value becomes DBNull.
+                row[col] = value.Length > 0 || @required ? value : System.DBNull.Value;
+            }
+
+            void OdbcEdit_Changed(object sender, TextChangedEventArgs e) => Commit();
+            void OdbcEdit_Selection(object sender, SelectionChangedEventArgs e) => Commit();
+            void OdbcEdit_LostFocus(object sender, RoutedEventArgs e) => Commit();
         }
 
         // The attribute grid under the editor: the attribute table filtered to the selected item. DataView is DataBinding-able, so edits commit straight into the MSI table.

@@ -168,6 +168,87 @@ namespace SwiftPack.Views
                 }
                 return pnl;
             }
+
+            void Apply()
+            {
+                // Guard against writing while the dialog editor is being filled.
+                if (_dlgEditorLoading)
+                {
+                    return;
+                }
+                // Builds the mask of every bit that has a checkbox. It is rebuilt on each commit
+                // from attrBoxes, so it stays in step with whatever MakeAttrList added.
+                int known = 0;
+                foreach ((System.Windows.Controls.CheckBox _, int bit) in attrBoxes)
+                {
+                    known |= bit;
+                }
+                // Bits that have no checkbox are carried over from the value the row had when the
+                // editor opened, so saving never clears flags this panel cannot show. Example:
+                // rawAttr 0x103 with checkboxes for 0x1 and 0x2, both cleared, gives 0x103 & ~0x3
+                // = 0x100.
+                int attrs = rawAttr & ~known;
+                foreach ((System.Windows.Controls.CheckBox check, int bit) in attrBoxes)
+                {
+                    if (check.IsChecked.GetValueOrDefault())
+                    {
+                        attrs |= bit;
+                    }
+                }
+                // Attributes is written before the kind-specific columns and is required, so an
+                // empty mask is stored as "0".
+                Set("Attributes", attrs.ToString(), true);
+                if (item.Kind == DlgKind.Dialog)
+                {
+                    // Title and, below, Text are written untrimmed, so leading and trailing
+                    // spaces in shown text are kept.
+                    Set("Title", titleB.Text, false);
+                    Set("Width", wB.Text.Trim(), true);
+                    Set("Height", hB.Text.Trim(), true);
+                    Set("HCentering", hcB.Text.Trim(), true);
+                    Set("VCentering", vcB.Text.Trim(), true);
+                    Set("Control_First", firstBox.Text.Trim(), true);
+                    Set("Control_Default", defBox.Text.Trim(), false);
+                    Set("Control_Cancel", cancelBox.Text.Trim(), false);
+                    // The list summary joins title and size. For example, "Welcome" with 370 and
+                    // 270 gives "Welcome  ·  370 x 270". An empty title gives just "370 x 270".
+                    item.Update(item.Name, (titleB.Text.Length > 0 ? titleB.Text + "  ·  " : "") + wB.Text + " x " + hB.Text);
+                }
+                else
+                {
+                    Set("Type", typeBox.Text.Trim(), true);
+                    Set("X", xB.Text.Trim(), true);
+                    Set("Y", yB.Text.Trim(), true);
+                    Set("Width", cwB.Text.Trim(), true);
+                    Set("Height", chB.Text.Trim(), true);
+                    Set("Property", propB.Text.Trim(), false);
+                    Set("Text", textB.Text, false);
+                    Set("Control_Next", nextB.Text.Trim(), false);
+                    Set("Help", helpB.Text.Trim(), false);
+                    item.Update(item.Name, typeBox.Text.Trim());
+                }
+                UpdateEditCount();
+                // The second line appears only when bits outside the checkbox mask survive. With
+                // rawAttr 0x103 and mask 0x3, attrs keeps 0x100, and the line reads "kept from the
+                // original: 0x100".
+                rawText.Text = $"Attributes {attrs}  (0x{attrs:X})" + (attrs != (attrs & known) ? $"\nkept from the original: 0x{rawAttr & ~known:X}" : "");
+            }
+
+            void Set(string col, string value, bool @required = false)
+            {
+                if (!row.Table.Columns.Contains(col))
+                {
+                    return;
+                }
+                row[col] = value.Length > 0 || @required ? value : System.DBNull.Value;
+            }
+
+            // Ticks each flag box whose bit is set in the Attributes value the row opened with.
+            void RefreshAttrFlags()
+            {
+                rawText.Text = $"Attributes {rawAttr}  (0x{rawAttr:X})";
+                foreach ((CheckBox check, int bit) in attrBoxes) check.IsChecked = (rawAttr & bit) == bit;
+            }
         }
 
         void DlgSubTab_Click(object sender, RoutedEventArgs e)

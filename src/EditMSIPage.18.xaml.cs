@@ -103,6 +103,78 @@ namespace SwiftPack.Views
             TaskEditorHost.Content = grid;
             _taskEditorLoading = false;
             RebuildTaskCommands();
+
+            // Snapshots the fields into a TaskData. A schedule item without a string Tag falls
+            // back to "DAILY". The password is taken untrimmed, since spaces can be part of it.
+            EditMSIPage.TaskData ReadFields()
+            {
+                return new EditMSIPage.TaskData()
+                {
+                    Key = item.Key,
+                    TaskName = nameB.Item2.Text.Trim(),
+                    Program = progB.Item2.Text.Trim(),
+                    Arguments = argB.Item2.Text.Trim(),
+                    Schedule = (schedBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "DAILY",
+                    Interval = intF.Item2.Text.Trim(),
+                    StartTime = timeF.Item2.Text.Trim(),
+                    StartDate = dateF.Item2.Text.Trim(),
+                    RunAs = userF.Item2.Text.Trim(),
+                    Password = pwdF.Item2.Text,
+                    Highest = highest.IsChecked.GetValueOrDefault()
+                };
+            }
+
+            void RebuildTaskCommands()
+            {
+                // Nothing is written while loading, or when the item has no create row to hold the
+                // command.
+                if (_taskEditorLoading || item.CreateRow == null)
+                {
+                    return;
+                }
+                EditMSIPage.TaskData data = ReadFields();
+                // An empty task name stops the commit before any column changes, so the rows keep
+                // their last valid commands.
+                if (data.TaskName.Length == 0)
+                {
+                    return;
+                }
+                // FirstOrDefault yields a default tuple for an unknown schedule: null strings and
+                // both flags false. That disables the interval and time fields, and the ?? below
+                // falls back to the raw schedule name.
+                System.ValueTuple<string, string, bool, bool> schedule = EditMSIPage.TaskSchedules.FirstOrDefault(x => x.Item1 == data.Schedule);
+                // Item3 controls the interval field. Item4 controls both start time and start date
+                // together.
+                intF.Item1.Opacity = schedule.Item3 ? 1d : 0.5;
+                intF.Item2.IsEnabled = schedule.Item3;
+                timeF.Item1.Opacity = schedule.Item4 ? 1d : 0.5;
+                timeF.Item2.IsEnabled = schedule.Item4;
+                dateF.Item1.Opacity = schedule.Item4 ? 1d : 0.5;
+                dateF.Item2.IsEnabled = schedule.Item4;
+                // A password is asked for only when RunAs is non-empty and is not SYSTEM in any
+                // letter case.
+                bool needsPassword = !data.RunAs.Equals("SYSTEM", System.StringComparison.OrdinalIgnoreCase) && data.RunAs.Length > 0;
+                pwdF.Item1.Opacity = needsPassword ? 1d : 0.5;
+                pwdF.Item2.IsEnabled = needsPassword;
+                string create = EditMSIPage.BuildTaskCreate(data);
+                string remove = EditMSIPage.BuildTaskRemove(data);
+                // Target is written only if the column exists. The remove row is optional, and
+                // when it is absent only the create command is updated.
+                if (item.CreateRow.Table.Columns.Contains("Target"))
+                {
+                    item.CreateRow["Target"] = create;
+                }
+                System.Data.DataRow removeRow = item.RemoveRow;
+                if (removeRow != null && removeRow.Table.Columns.Contains("Target"))
+                {
+                    removeRow["Target"] = remove;
+                }
+                UpdateEditCount();
+                item.Update(data.TaskName, schedule.Item2 ?? data.Schedule);
+                // The preview shows both generated commands above a fixed description of how the
+                // action runs.
+                cmdText.Text = "install    " + create + "\nuninstall  " + remove + "\n\nCustomAction type 3106, source SystemFolder, deferred without impersonation";
+            }
         }
         /// <summary>
         /// An empty or non-numeric cell counts as 0, so callers must treat 0 as "not set" where

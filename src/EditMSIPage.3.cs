@@ -426,6 +426,114 @@ public partial class EditMSIPage
         EnvEditorHost.Content = grid;
         _envEditorLoading = false;
         RefreshEnvGlyphs(data);
+
+        // Adds one item per option and selects the first option whose tag equals current. If
+        // no tag matches, the first item is selected, so an unknown stored value shows as the
+        // first option.
+        ComboBox RadioGroup((string, string)[] opts, string current)
+        {
+            var cb = new ComboBox
+            {
+                FontSize = 12,
+                Padding = new Thickness(8, 4, 8, 4),
+                Background = boxBg,
+                Foreground = valFg,
+                BorderBrush = boxBdr
+            };
+            foreach (var (tag, text) in opts)
+            {
+                cb.Items.Add(new ComboBoxItem { Content = text, Tag = tag });
+            }
+            int idx = Array.FindIndex(opts, x => x.Item1 == current);
+            cb.SelectedIndex = idx >= 0 ? idx : 0;
+            return cb;
+        }
+
+        CheckBox ToggleCheck(string label, bool on)
+        {
+            return new CheckBox
+            {
+                Content = label,
+                IsChecked = on,
+                Foreground = valFg,
+                FontSize = 12,
+                Margin = new Thickness(0, 6, 16, 6),
+                VerticalContentAlignment = VerticalAlignment.Center
+            };
+        }
+
+        // Builds an EnvData from the controls. Name and component are trimmed, but the value
+        // is kept as typed. The defaults apply when nothing is selected: action "=", part
+        // "all", and separator ";" when the box is empty.
+        EnvData ReadEnvEdit()
+        {
+            return new EnvData
+            {
+                Key = data.Key,
+                Name = nameBox.Text.Trim(),
+                Value = valBox.Text,
+                Component = compBox.Text.Trim(),
+                Action = (actBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "=",
+                Part = (partBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "all",
+                Separator = sepBox.Text.Length > 0 ? sepBox.Text : ";",
+                System = cSystem.IsChecked.GetValueOrDefault(),
+                RemoveOnUninstall = cRemove.IsChecked.GetValueOrDefault()
+            };
+        }
+
+        // Enables only the controls that matter for the chosen action. The part box applies
+        // only to "=", the separator applies only to "=" with a part other than "all", and the
+        // value box is disabled for "!". It then refreshes the encoded preview and the
+        // selected tree item.
+        void RefreshEnvGlyphs(EnvData d)
+        {
+            bool isSet = d.Action == "=";
+            partBox.IsEnabled = isSet;
+            partWrap.Opacity = isSet ? 1.0 : 0.5;
+            partWrap.ToolTip = isSet ? null : "Only a variable being set can be appended to. Create-if-absent writes the whole value, and remove does not write one at all.";
+
+            bool usesSep = isSet && d.Part != "all";
+            sepBox.IsEnabled = usesSep;
+            sepBorder.Opacity = usesSep ? 1.0 : 0.5;
+
+            bool hasValue = d.Action != "!";
+            valBox.IsEnabled = hasValue;
+            valFieldBorder.Opacity = hasValue ? 1.0 : 0.5;
+
+            var (rawName, rawValue) = EncodeEnv(d);
+            rawText.Text = "Name   " + rawName + "\nValue  " + (rawValue.Length > 0 ? rawValue : "(none)");
+
+            if (EnvTree?.SelectedItem is EnvItem item && !item.IsRoot)
+            {
+                // The tree label falls back to the row key while the name is still empty.
+                item.Update(d.Name.Length > 0 ? d.Name : d.Key, EnvSummary(d));
+            }
+        }
+
+        // Every radio and flag change goes through here. Changes are ignored while the editor is
+        // being filled, so loading a row does not write it back. They are also ignored when no
+        // row is being edited. An empty name is never written, and the previous row contents
+        // stay in place until a name is typed.
+        void ApplyEnvEdit(EnvData d)
+        {
+            if (_envEditorLoading || _envEditRow == null)
+            {
+                return;
+            }
+            if (d.Name.Length == 0)
+            {
+                return;
+            }
+            WriteEnvRow(_envEditRow, d);
+        }
+
+        // After a write the pending count is refreshed and the controls, preview and tree
+        // label follow what the row now holds.
+        void MarkRowDirty(DataRow r)
+        {
+            UpdateEditCount();
+            RefreshEnvGlyphs(ReadEnvRow(r));
+        }
     }
 
     // ======================================================

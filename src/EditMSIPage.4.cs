@@ -216,7 +216,235 @@ public partial class EditMSIPage : Page
         UpdateKindControls();
         _srchEditorLoading = false;
         UpdateEditorToggle();
+
+        // With no selection, the kind is treated as "reg".
+        string CurrentKind() => (kindBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "reg";
+
+        // Only the rows that belong to the selected kind stay visible; the change is then
+        // written, so the locator moves to the new kind's table.
+        void UpdateKindControls()
+        {
+            string kind = CurrentKind();
+            // Only groups named in SearchKinds are toggled. Rows registered under any other
+            // group name keep their visibility.
+            foreach (var k in SearchKinds)
+            {
+                string g = k.Item1;
+                if (rowsFor.TryGetValue(g, out var lst))
+                    foreach (var fe in lst) fe.Visibility = g == kind ? Visibility.Visible : Visibility.Collapsed;
+            }
+            SearchChanged();
+        }
+
+        void SearchChanged()
+        {
+            LocatorWriter locator = new LocatorWriter();
+            // This returns while the editor is filling its fields. Otherwise each programmatic
+            // assignment would raise a change event and write half-loaded values back into the
+            // tables.
+            if (_srchEditorLoading)
+            {
+                return;
+            }
+            locator.kind = CurrentKind();
+            string signature = item.Signature;
+            // First throws InvalidOperationException if the current kind has no entry in
+            // SearchKinds. Any kind that can be chosen must therefore be listed there.
+            string table = EditMSIPage.SearchKinds.First(locator.MatchesKind).Item2;
+            // The locator row is rebuilt when the search kind changes, because each kind lives
+            // in its own table. The old row is deleted before the new one is added, so a
+            // signature never has locator rows in two tables at once.
+            if (item.LocatorKind != locator.kind || item.LocatorRow == null)
+            {
+                System.Data.DataRow oldRow = item.LocatorRow;
+                // Calling Delete on a row that is already Deleted throws
+                // DeletedRowInaccessibleException, so every delete in these editors checks
+                // RowState first.
+                if (oldRow != null && oldRow.RowState != System.Data.DataRowState.Deleted)
+                {
+                    oldRow.Delete();
+                }
+                EditMSIPage.TableState locatorTable = EnsureTableOrCreate(table);
+                // If the locator table cannot be found or created, the commit stops after the
+                // old row is already deleted. The item then keeps a reference to a row in the
+                // Deleted state.
+                if (locatorTable == null)
+                {
+                    return;
+                }
+                System.Data.DataRow newRow = locatorTable.Data.NewRow();
+                newRow["Signature_"] = signature;
+                locatorTable.Data.Rows.Add(newRow);
+                item.LocatorRow = newRow;
+                item.LocatorKind = locator.kind;
+            }
+            locator.lr = item.LocatorRow;
+            switch (locator.kind)
+            {
+                case "reg":
+                    {
+                        // When the selected item has no int Tag, the root falls back to 2.
+                        // Type uses the same fallback below, and the ini and component
+                        // types fall back to 1.
+                        int root = ((rootBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 2;
+                        locator.Set("Root", root.ToString(), true);
+                        locator.Set("Key", rkeyB.Text.Trim(), true);
+                        locator.Set("Name", rnameB.Text.Trim(), false);
+                        int regType = ((rtypeBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 2;
+                        // The 64-bit checkbox ORs 16 into the chosen type. A selected type of
+                        // 2 with the box checked is stored as 18.
+                        int typeValue = regType | (cReg64.IsChecked.GetValueOrDefault() ? 16 : 0);
+                        locator.Set("Type", typeValue.ToString(), false);
+                        break;
+                    }
+
+                case "ini":
+                    {
+                        locator.Set("FileName", ifileB.Text.Trim(), true);
+                        locator.Set("Section", isecB.Text.Trim(), true);
+                        locator.Set("Key", ikeyB.Text.Trim(), true);
+                        locator.Set("Field", ifldB.Text.Trim(), false);
+                        int iniType = ((itypeBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 1;
+                        locator.Set("Type", iniType.ToString(), false);
+                        break;
+                    }
+
+                case "comp":
+                    {
+                        locator.Set("ComponentId", cidB.Text.Trim(), true);
+                        int compType = ((ctypeBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 1;
+                        locator.Set("Type", compType.ToString(), false);
+                        break;
+                    }
+
+                default:
+                    locator.Set("Parent", dparB.Text.Trim(), false);
+                    locator.Set("Path", dpathB.Text.Trim(), false);
+                    locator.Set("Depth", ddepB.Text.Trim(), false);
+                    break;
+            }
+
+            string property = propB.Text.Trim();
+            // The cached AppSearch table is used when present. If it is missing and cannot be
+            // created, a non-empty property is silently not written.
+            EditMSIPage.TableState appSearch = _srchAppSt ?? EnsureTableOrCreate("AppSearch");
+            // An empty property removes the AppSearch row. The summary then reports that the
+            // search never runs, because nothing reads its result.
+            if (property.Length == 0)
+            {
+                System.Data.DataRow appRow = item.AppSearchRow;
+                if (appRow != null && appRow.RowState != System.Data.DataRowState.Deleted)
+                {
+                    appRow.Delete();
+                }
+                item.AppSearchRow = null;
+            }
+            else if (appSearch != null)
+            {
+                // A row is created only once per item. Later commits only overwrite Property,
+                // so the row's Signature_ stays the value it had when the row was created.
+                if (item.AppSearchRow == null)
+                {
+                    System.Data.DataRow appRow = appSearch.Data.NewRow();
+                    appRow["Signature_"] = signature;
+                    appSearch.Data.Rows.Add(appRow);
+                    item.AppSearchRow = appRow;
+                }
+                item.AppSearchRow["Property"] = property;
+            }
+            // A Signature row exists only while at least one constraint field holds non-blank
+            // text. Clearing all six fields deletes it, so any match is accepted.
+            bool constrained = new string[] { sfnB.Text, minvB.Text, maxvB.Text, minsB.Text, maxsB.Text, langB.Text }.Any(x => x.Trim().Length > 0);
+            EditMSIPage.TableState signatures = EnsureTableOrCreate("Signature");
+            if (!constrained)
+            {
+                System.Data.DataRow sigRow = item.SignatureRow;
+                if (sigRow != null && sigRow.RowState != System.Data.DataRowState.Deleted)
+                {
+                    sigRow.Delete();
+                }
+                item.SignatureRow = null;
+            }
+            else if (signatures != null)
+            {
+                if (item.SignatureRow == null)
+                {
+                    System.Data.DataRow sigRow = signatures.Data.NewRow();
+                    sigRow["Signature"] = signature;
+                    signatures.Data.Rows.Add(sigRow);
+                    item.SignatureRow = sigRow;
+                }
+                LocatorWriter s = new LocatorWriter { lr = item.SignatureRow };
+                s.Set("FileName", sfnB.Text.Trim(), true);
+                s.Set("MinVersion", minvB.Text.Trim(), false);
+                s.Set("MaxVersion", maxvB.Text.Trim(), false);
+                s.Set("MinSize", minsB.Text.Trim(), false);
+                s.Set("MaxSize", maxsB.Text.Trim(), false);
+                s.Set("Languages", langB.Text.Trim(), false);
+            }
+            // A CCPSearch row is added only on the transition to checked while no row is held,
+            // and removed only on the transition to unchecked. Repeated commits in the same
+            // state change nothing.
+            if (cCcp.IsChecked.GetValueOrDefault() && item.CcpRow == null)
+            {
+                EditMSIPage.TableState ccp = EnsureTableOrCreate("CCPSearch");
+                if (ccp != null)
+                {
+                    System.Data.DataRow ccpRow = ccp.Data.NewRow();
+                    ccpRow["Signature_"] = signature;
+                    ccp.Data.Rows.Add(ccpRow);
+                    item.CcpRow = ccpRow;
+                }
+            }
+            else if (!cCcp.IsChecked.GetValueOrDefault() && item.CcpRow != null)
+            {
+                if (item.CcpRow.RowState != System.Data.DataRowState.Deleted)
+                {
+                    item.CcpRow.Delete();
+                }
+                item.CcpRow = null;
+            }
+            // The edit count is refreshed before ReadSearch, so the summary is built from rows
+            // that already hold this commit's values.
+            UpdateEditCount();
+            EditMSIPage.SearchData found = ReadSearch(item);
+            item.Update(signature, EditMSIPage.SearchSummary(item, found));
+            UpdateEditorToggle();
+        }
+
+        // Shows which rows the search now has in each of its tables.
+        void UpdateEditorToggle()
+        {
+            string property = propB.Text.Trim();
+            string signature = item.Signature;
+            string table = EditMSIPage.SearchKinds.First(k => k.Item1 == CurrentKind()).Item2;
+            // The locator table name is padded to 11 characters so the four lines of the raw
+            // preview line up.
+            rawText.Text = $"AppSearch   {(item.AppSearchRow != null ? property + "  <-  " + signature : "none, so it never runs")}\n{table,-11} {signature}\nSignature   {(item.SignatureRow != null ? "constrained" : "none, anything found matches")}\nCCPSearch   {(item.CcpRow != null ? "included" : "not included")}";
+        }
     }
+
+        /// <summary>
+        /// A field given a group is recorded in rowsFor so UpdateKindControls can show or hide it. Fields
+        /// without a group are always visible.
+        /// </summary>
+        private static void AddSearchRow(Grid grid, string label, FrameworkElement field, Brush lblFg, ref int rr, string? group, Dictionary<string, List<FrameworkElement>> rowsFor)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var l = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
+                Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Top };
+            field.Margin = new Thickness(0, 4, 0, 4);
+            Grid.SetRow(l, rr); Grid.SetColumn(l, 0);
+            Grid.SetRow(field, rr); Grid.SetColumn(field, 1);
+            grid.Children.Add(l); grid.Children.Add(field);
+            if (group != null)
+            {
+                if (!rowsFor.TryGetValue(group, out var g)) rowsFor[group] = g = new List<FrameworkElement>();
+                g.Add(l); g.Add(field);
+            }
+            rr++;
+        }
+
 
     /// <summary>
     /// Quotes a value as an SQL string literal, doubling single quotes: O'Neil becomes 'O''Neil'.
