@@ -73,17 +73,9 @@ namespace SwiftPack.Views
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Solvelix", "SwiftPack Studio", "Templates", "AutoPackage.json");
 
-        private static readonly string IntuneWinAppUtilPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "Solvelix", "SwiftPack Studio", "Templates", "IntuneWinAppUtil.exe");
-
         private static readonly string IntuneSettingsPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "Solvelix", "SwiftPack Studio", "Templates", "IntuneSettings.json");
-
-        private static readonly string PublishScriptPath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-            "Solvelix", "SwiftPack Studio", "Templates", "AutoPackage_PublishToIntune.ps1");
 
         #endregion
 
@@ -161,12 +153,6 @@ namespace SwiftPack.Views
         /// A whitespace-only a counts as missing. A null b gives "".
         /// </summary>
         internal static string ValueOrFallback(string? a, string? b) => string.IsNullOrWhiteSpace(a) ? (b ?? "") : a;
-
-        /// <summary>
-        /// Same rule as ValueOrFallback: a whitespace-only a falls back to b, and a null b gives
-        /// "".
-        /// </summary>
-        internal static string TextOrFallback(string? a, string? b) => string.IsNullOrWhiteSpace(a) ? (b ?? "") : a;
 
         internal static void HookRadioButtonsChecked(StackPanel? sp, RoutedEventHandler h)
         {
@@ -406,13 +392,15 @@ namespace SwiftPack.Views
             // Toolbar
             var toolbar = new StackPanel();
             HdrTxtSource       = MakeTextBox(HdrTxtSource_TextChanged);
+            HdrTxtSource.AllowDrop = true;
+            HdrTxtSource.Drop += HdrTxtSource_Drop;
             HdrBtnCancelSource = MakeButton("✕", HdrBtnCancelSource_Click);
             HdrBtnBrowseFile   = MakeButton("Browse File", HdrBtnBrowseFile_Click);
             HdrBtnBrowseFolder = MakeButton("Browse Folder", HdrBtnBrowseFolder_Click);
             toolbar.Children.Add(MakeRow(HdrTxtSource, HdrBtnCancelSource, HdrBtnBrowseFile, HdrBtnBrowseFolder));
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
-            BtnCreate   = MakeButton("Create", null);
+            BtnCreate   = MakeButton("Create", BtnCreate_Click);
             BtnRefresh  = MakeButton("Refresh", BtnRefresh_Click);
             BtnClearAll = MakeButton("Clear All", BtnClearAll_Click);
             BtnCancel   = MakeButton("Cancel", BtnCancel_Click);
@@ -467,6 +455,17 @@ namespace SwiftPack.Views
             root.Children.Add(PkgEventLogScroller);
 
             Content = root;
+
+            // Every control field gets its field name and is registered in the page's name scope,
+            // so FindName and the drop routing (which goes by TextBox name) find the controls
+            // built here.
+            NameScope.SetNameScope(this, new NameScope());
+            foreach (var field in typeof(AutoPackagePage).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic))
+            {
+                if (field.Name.StartsWith("_") || field.GetValue(this) is not FrameworkElement element) continue;
+                element.Name = field.Name;
+                RegisterName(field.Name, element);
+            }
         }
 
         /// <summary>
@@ -478,12 +477,15 @@ namespace SwiftPack.Views
             var panel = new StackPanel { Margin = new Thickness(8) };
 
             TxtSource = MakeTextBox(TxtSource_TextChanged);
-            AddLabeled(panel, "Source", TxtSource);
+            MakeDropTarget(TxtSource, TxtSource_DragOver, TxtSource_Drop);
+            AddLabeled(panel, "Source", MakeRow(TxtSource, MakeButton("✕", BtnCancelSource_Click),
+                MakeButton("Browse File", BtnBrowseFile_Click), MakeButton("Browse Folder", BtnBrowseFolder_Click)));
             // Hidden until a source error is shown.
             TxtSourceError = new TextBlock { Foreground = Brushes.Red, Visibility = Visibility.Collapsed };
             panel.Children.Add(TxtSourceError);
 
             TxtTemplateFolder = MakeTextBox(TxtTemplateFolder_TextChanged);
+            MakeDropTarget(TxtTemplateFolder, TemplateTxt_DragOver, MsiTemplateTxt_Drop);
             BtnClearTemplate  = MakeButton("✕", BtnClearTemplate_Click);
             BtnBrowseTemplate = MakeButton("Browse", BtnBrowseTemplate_Click);
             AddLabeled(panel, "Template Folder", MakeRow(TxtTemplateFolder, BtnClearTemplate, BtnBrowseTemplate));
@@ -498,6 +500,7 @@ namespace SwiftPack.Views
             CmbCreateMst = MakeYesNo("CreateMst");
             AddLabeled(panel, "Create MST", CmbCreateMst);
             CmbRemoveDesktop = MakeYesNo("RemoveDesktop");
+            HookRadioButtonsChecked(CmbRemoveDesktop, CmbRemoveDesktop_Changed);
             AddLabeled(panel, "Remove Desktop Shortcut", CmbRemoveDesktop);
 
             TxtAppName = MakeTextBox(AppField_TextChanged);
@@ -547,6 +550,7 @@ namespace SwiftPack.Views
             var panel = new StackPanel { Margin = new Thickness(8) };
 
             ExeTxtSource       = MakeTextBox(ExeTxtSource_TextChanged);
+            MakeDropTarget(ExeTxtSource, ExeTxtSource_DragOver, ExeTxtSource_Drop);
             ExeBtnCancelSource = MakeButton("✕", ExeBtnCancelSource_Click);
             ExeBtnBrowseFile   = MakeButton("Browse File", ExeBtnBrowseFile_Click);
             ExeBtnBrowseFolder = MakeButton("Browse Folder", ExeBtnBrowseFolder_Click);
@@ -555,11 +559,14 @@ namespace SwiftPack.Views
             panel.Children.Add(ExeTxtSourceError);
 
             ExeTxtUninstallSource       = MakeTextBox(null);
+            MakeDropTarget(ExeTxtUninstallSource, ExeUninstallSource_DragOver, ExeUninstallSource_Drop);
             ExeBtnCancelUninstallSource = MakeButton("✕", ExeBtnCancelUninstallSource_Click);
             ExeBtnBrowseUninstallFile   = MakeButton("Browse File", ExeBtnBrowseUninstallFile_Click);
-            AddLabeled(panel, "Uninstall Source", MakeRow(ExeTxtUninstallSource, ExeBtnCancelUninstallSource, ExeBtnBrowseUninstallFile));
+            AddLabeled(panel, "Uninstall Source", MakeRow(ExeTxtUninstallSource, ExeBtnCancelUninstallSource, ExeBtnBrowseUninstallFile,
+                MakeButton("Browse Folder", ExeBtnBrowseUninstallFolder_Click)));
 
             ExeTxtTemplateFolder = MakeTextBox(ExeTxtTemplateFolder_TextChanged);
+            MakeDropTarget(ExeTxtTemplateFolder, TemplateTxt_DragOver, ExeTemplateTxt_Drop);
             ExeBtnClearTemplate  = MakeButton("✕", ExeBtnClearTemplate_Click);
             ExeBtnBrowseTemplate = MakeButton("Browse", ExeBtnBrowseTemplate_Click);
             AddLabeled(panel, "Template Folder", MakeRow(ExeTxtTemplateFolder, ExeBtnClearTemplate, ExeBtnBrowseTemplate));
@@ -614,6 +621,13 @@ namespace SwiftPack.Views
             return tb;
         }
 
+        private static void MakeDropTarget(TextBox box, DragEventHandler dragOver, DragEventHandler drop)
+        {
+            box.AllowDrop = true;
+            box.PreviewDragOver += dragOver;
+            box.Drop += drop;
+        }
+
         private static Frame MakeFrame() =>
             new Frame { NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden, Visibility = Visibility.Collapsed };
 
@@ -637,6 +651,8 @@ namespace SwiftPack.Views
             // All clear buttons share one handler, which must find its TextBox through the shared
             // Grid.
             var clear = MakeButton("✕", FieldClear_Click);
+            // The handler finds its box by name through the Tag.
+            clear.SetBinding(TagProperty, new System.Windows.Data.Binding(nameof(box.Name)) { Source = box });
             Grid.SetColumn(box, 0);
             Grid.SetColumn(clear, 1);
             grid.Children.Add(box);

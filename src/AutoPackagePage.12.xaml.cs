@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Controls.Primitives;
 using System.Security.Cryptography;
-using SwiftPack.Helpers;
 using SwiftPack.Models;
 
 namespace SwiftPack.Views
@@ -22,6 +21,14 @@ namespace SwiftPack.Views
         /// <summary>Prefills the Publish page from the package and template metadata, then opens the Publish tab.</summary>
         private sealed partial class et
         {
+            public AutoPackagePage bzi;
+            public string packageFolder;
+            public string appName;
+            public string appVendor;
+            public string appVersion;
+            public string description;
+            public bool prefillOnly;
+
             /// <summary>
             /// Builds the Publish page from three sources merged into one AutoPackageAppEntry: the
             /// first *.json in the pending template folder, the selected app, and the configured
@@ -90,36 +97,36 @@ namespace SwiftPack.Views
                     jsonLoadedDoc.DetectionScriptEnforceSignatureCheck = AutoPackagePage._staticSelectedApp.DetectionScriptEnforceSignatureCheck ?? jsonLoadedDoc.DetectionScriptEnforceSignatureCheck;
                     jsonLoadedDoc.DetectionScriptRunAs32Bit = AutoPackagePage._staticSelectedApp.DetectionScriptRunAs32Bit ?? jsonLoadedDoc.DetectionScriptRunAs32Bit;
             
-                    // FirstNonBlank takes the first argument that is not blank, so the argument
+                    // ValueOrFallback takes the first argument that is not blank, so the argument
                     // order sets the precedence. Folder path, file name and value keep the
                     // template's entry and fall back to the app. Method, operator, size, date,
                     // time and 32-bit let the app win. Reordering these arguments flips which
                     // source is authoritative.
-                    jsonLoadedDoc.DetectionFileFolderPath = FirstNonBlank(jsonLoadedDoc.DetectionFileFolderPath, AutoPackagePage._staticSelectedApp.DetectionFileFolderPath);
-                    jsonLoadedDoc.DetectionFileFileName = FirstNonBlank(jsonLoadedDoc.DetectionFileFileName, AutoPackagePage._staticSelectedApp.DetectionFileFileName);
-                    jsonLoadedDoc.DetectionFileDetectionMethod = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionFileDetectionMethod, jsonLoadedDoc.DetectionFileDetectionMethod);
-                    jsonLoadedDoc.DetectionFileOperator = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionFileOperator, jsonLoadedDoc.DetectionFileOperator);
-                    jsonLoadedDoc.DetectionFileValue = FirstNonBlank(jsonLoadedDoc.DetectionFileValue, AutoPackagePage._staticSelectedApp.DetectionFileValue);
-                    jsonLoadedDoc.DetectionFileSizeValue = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionFileSizeValue, jsonLoadedDoc.DetectionFileSizeValue);
-                    jsonLoadedDoc.DetectionFileDateValue = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionFileDateValue, jsonLoadedDoc.DetectionFileDateValue);
-                    jsonLoadedDoc.DetectionFileTimeValue = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionFileTimeValue, jsonLoadedDoc.DetectionFileTimeValue);
-                    jsonLoadedDoc.DetectionFile32Bit = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionFile32Bit, jsonLoadedDoc.DetectionFile32Bit);
+                    jsonLoadedDoc.DetectionFileFolderPath = ValueOrFallback(jsonLoadedDoc.DetectionFileFolderPath, AutoPackagePage._staticSelectedApp.DetectionFileFolderPath);
+                    jsonLoadedDoc.DetectionFileFileName = ValueOrFallback(jsonLoadedDoc.DetectionFileFileName, AutoPackagePage._staticSelectedApp.DetectionFileFileName);
+                    jsonLoadedDoc.DetectionFileDetectionMethod = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionFileDetectionMethod, jsonLoadedDoc.DetectionFileDetectionMethod);
+                    jsonLoadedDoc.DetectionFileOperator = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionFileOperator, jsonLoadedDoc.DetectionFileOperator);
+                    jsonLoadedDoc.DetectionFileValue = ValueOrFallback(jsonLoadedDoc.DetectionFileValue, AutoPackagePage._staticSelectedApp.DetectionFileValue);
+                    jsonLoadedDoc.DetectionFileSizeValue = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionFileSizeValue, jsonLoadedDoc.DetectionFileSizeValue);
+                    jsonLoadedDoc.DetectionFileDateValue = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionFileDateValue, jsonLoadedDoc.DetectionFileDateValue);
+                    jsonLoadedDoc.DetectionFileTimeValue = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionFileTimeValue, jsonLoadedDoc.DetectionFileTimeValue);
+                    jsonLoadedDoc.DetectionFile32Bit = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionFile32Bit, jsonLoadedDoc.DetectionFile32Bit);
             
                     // The same split applies to registry detection. The key path, value name and
                     // value come from the template first. The method and operator come from the
                     // app first.
-                    jsonLoadedDoc.DetectionRegKeyPath = FirstNonBlank(jsonLoadedDoc.DetectionRegKeyPath, AutoPackagePage._staticSelectedApp.DetectionRegKeyPath);
-                    jsonLoadedDoc.DetectionRegValueName = FirstNonBlank(jsonLoadedDoc.DetectionRegValueName, AutoPackagePage._staticSelectedApp.DetectionRegValueName);
-                    jsonLoadedDoc.DetectionRegDetectionMethod = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionRegDetectionMethod, jsonLoadedDoc.DetectionRegDetectionMethod);
-                    jsonLoadedDoc.DetectionRegOperator = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionRegOperator, jsonLoadedDoc.DetectionRegOperator);
-                    jsonLoadedDoc.DetectionRegistryValue = FirstNonBlank(jsonLoadedDoc.DetectionRegistryValue, AutoPackagePage._staticSelectedApp.DetectionRegistryValue);
+                    jsonLoadedDoc.DetectionRegKeyPath = ValueOrFallback(jsonLoadedDoc.DetectionRegKeyPath, AutoPackagePage._staticSelectedApp.DetectionRegKeyPath);
+                    jsonLoadedDoc.DetectionRegValueName = ValueOrFallback(jsonLoadedDoc.DetectionRegValueName, AutoPackagePage._staticSelectedApp.DetectionRegValueName);
+                    jsonLoadedDoc.DetectionRegDetectionMethod = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionRegDetectionMethod, jsonLoadedDoc.DetectionRegDetectionMethod);
+                    jsonLoadedDoc.DetectionRegOperator = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionRegOperator, jsonLoadedDoc.DetectionRegOperator);
+                    jsonLoadedDoc.DetectionRegistryValue = ValueOrFallback(jsonLoadedDoc.DetectionRegistryValue, AutoPackagePage._staticSelectedApp.DetectionRegistryValue);
             
                     // For every MSI field the app wins. The product code is overwritten here,
                     // which is why the pre-merge value was captured above.
-                    jsonLoadedDoc.DetectionMsiVersionCheck = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionMsiVersionCheck, jsonLoadedDoc.DetectionMsiVersionCheck);
-                    jsonLoadedDoc.DetectionMsiOperator = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionMsiOperator, jsonLoadedDoc.DetectionMsiOperator);
-                    jsonLoadedDoc.DetectionMsiValue = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionMsiValue, jsonLoadedDoc.DetectionMsiValue);
-                    jsonLoadedDoc.DetectionMsiProductCode = FirstNonBlank(AutoPackagePage._staticSelectedApp.DetectionMsiProductCode, jsonLoadedDoc.DetectionMsiProductCode);
+                    jsonLoadedDoc.DetectionMsiVersionCheck = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionMsiVersionCheck, jsonLoadedDoc.DetectionMsiVersionCheck);
+                    jsonLoadedDoc.DetectionMsiOperator = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionMsiOperator, jsonLoadedDoc.DetectionMsiOperator);
+                    jsonLoadedDoc.DetectionMsiValue = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionMsiValue, jsonLoadedDoc.DetectionMsiValue);
+                    jsonLoadedDoc.DetectionMsiProductCode = ValueOrFallback(AutoPackagePage._staticSelectedApp.DetectionMsiProductCode, jsonLoadedDoc.DetectionMsiProductCode);
             
                     jsonLoadedDoc.Description = AutoPackagePage._staticSelectedApp.Description ?? jsonLoadedDoc.Description;
                     jsonLoadedDoc.InformationURL = AutoPackagePage._staticSelectedApp.InformationURL ?? jsonLoadedDoc.InformationURL;
@@ -247,10 +254,9 @@ namespace SwiftPack.Views
                     AutoPackagePage._staticSelectedApp?.SourceAppName ?? "");
                 
                 // In prefill-only mode the settings JSON is not rebuilt here. On a full run it is
-                // built in memory, with saveToDisk false. Only bzk, through Save, writes it to
-                // disk.
+                // written only when publishing is configured; bzk, through Save, always writes it.
                 if (!prefillOnly)
-                    bzi.WriteIntuneAppSettingsJson(packageFolder, saveToDisk: false);
+                    bzi.WriteIntuneAppSettingsJson(packageFolder, alwaysWrite: false);
             
                 // The Publish tab's Save button re-runs the settings write for this package folder.
                 if (bzi._autoPublishPage != null)
@@ -266,17 +272,17 @@ namespace SwiftPack.Views
                     // The merged value is copied back only when it is not blank. Otherwise the app
                     // keeps its previous value, so a blank merge result cannot erase data on the
                     // app.
-                    AutoPackagePage._staticSelectedApp.DetectionFileFolderPath = NonBlankOrFallback(jsonLoadedDoc.DetectionFileFolderPath, AutoPackagePage._staticSelectedApp.DetectionFileFolderPath);
-                    AutoPackagePage._staticSelectedApp.DetectionFileFileName = NonBlankOrFallback(jsonLoadedDoc.DetectionFileFileName, AutoPackagePage._staticSelectedApp.DetectionFileFileName);
-                    AutoPackagePage._staticSelectedApp.DetectionFileValue = NonBlankOrFallback(jsonLoadedDoc.DetectionFileValue, AutoPackagePage._staticSelectedApp.DetectionFileValue);
-                    AutoPackagePage._staticSelectedApp.DetectionFileSizeValue = NonBlankOrFallback(jsonLoadedDoc.DetectionFileSizeValue, AutoPackagePage._staticSelectedApp.DetectionFileSizeValue);
-                    AutoPackagePage._staticSelectedApp.DetectionFileDateValue = NonBlankOrFallback(jsonLoadedDoc.DetectionFileDateValue, AutoPackagePage._staticSelectedApp.DetectionFileDateValue);
-                    AutoPackagePage._staticSelectedApp.DetectionFileTimeValue = NonBlankOrFallback(jsonLoadedDoc.DetectionFileTimeValue, AutoPackagePage._staticSelectedApp.DetectionFileTimeValue);
-                    AutoPackagePage._staticSelectedApp.DetectionRegKeyPath = NonBlankOrFallback(jsonLoadedDoc.DetectionRegKeyPath, AutoPackagePage._staticSelectedApp.DetectionRegKeyPath);
-                    AutoPackagePage._staticSelectedApp.DetectionRegValueName = NonBlankOrFallback(jsonLoadedDoc.DetectionRegValueName, AutoPackagePage._staticSelectedApp.DetectionRegValueName);
-                    AutoPackagePage._staticSelectedApp.DetectionRegistryValue = NonBlankOrFallback(jsonLoadedDoc.DetectionRegistryValue, AutoPackagePage._staticSelectedApp.DetectionRegistryValue);
-                    AutoPackagePage._staticSelectedApp.DetectionMsiProductCode = NonBlankOrFallback(jsonLoadedDoc.DetectionMsiProductCode, AutoPackagePage._staticSelectedApp.DetectionMsiProductCode);
-                    AutoPackagePage._staticSelectedApp.DetectionMsiValue = NonBlankOrFallback(jsonLoadedDoc.DetectionMsiValue, AutoPackagePage._staticSelectedApp.DetectionMsiValue);
+                    AutoPackagePage._staticSelectedApp.DetectionFileFolderPath = ValueOrFallback(jsonLoadedDoc.DetectionFileFolderPath, AutoPackagePage._staticSelectedApp.DetectionFileFolderPath);
+                    AutoPackagePage._staticSelectedApp.DetectionFileFileName = ValueOrFallback(jsonLoadedDoc.DetectionFileFileName, AutoPackagePage._staticSelectedApp.DetectionFileFileName);
+                    AutoPackagePage._staticSelectedApp.DetectionFileValue = ValueOrFallback(jsonLoadedDoc.DetectionFileValue, AutoPackagePage._staticSelectedApp.DetectionFileValue);
+                    AutoPackagePage._staticSelectedApp.DetectionFileSizeValue = ValueOrFallback(jsonLoadedDoc.DetectionFileSizeValue, AutoPackagePage._staticSelectedApp.DetectionFileSizeValue);
+                    AutoPackagePage._staticSelectedApp.DetectionFileDateValue = ValueOrFallback(jsonLoadedDoc.DetectionFileDateValue, AutoPackagePage._staticSelectedApp.DetectionFileDateValue);
+                    AutoPackagePage._staticSelectedApp.DetectionFileTimeValue = ValueOrFallback(jsonLoadedDoc.DetectionFileTimeValue, AutoPackagePage._staticSelectedApp.DetectionFileTimeValue);
+                    AutoPackagePage._staticSelectedApp.DetectionRegKeyPath = ValueOrFallback(jsonLoadedDoc.DetectionRegKeyPath, AutoPackagePage._staticSelectedApp.DetectionRegKeyPath);
+                    AutoPackagePage._staticSelectedApp.DetectionRegValueName = ValueOrFallback(jsonLoadedDoc.DetectionRegValueName, AutoPackagePage._staticSelectedApp.DetectionRegValueName);
+                    AutoPackagePage._staticSelectedApp.DetectionRegistryValue = ValueOrFallback(jsonLoadedDoc.DetectionRegistryValue, AutoPackagePage._staticSelectedApp.DetectionRegistryValue);
+                    AutoPackagePage._staticSelectedApp.DetectionMsiProductCode = ValueOrFallback(jsonLoadedDoc.DetectionMsiProductCode, AutoPackagePage._staticSelectedApp.DetectionMsiProductCode);
+                    AutoPackagePage._staticSelectedApp.DetectionMsiValue = ValueOrFallback(jsonLoadedDoc.DetectionMsiValue, AutoPackagePage._staticSelectedApp.DetectionMsiValue);
                 }
                 else if (prefillOnly && jsonLoadedDoc != null && AutoPackagePage._staticSelectedApp == null)
                 {
@@ -346,7 +352,7 @@ namespace SwiftPack.Views
             {
                 try
                 {
-                    bzi.WriteIntuneAppSettingsJson(packageFolder, saveToDisk: true);
+                    bzi.WriteIntuneAppSettingsJson(packageFolder, alwaysWrite: true);
                 }
                 catch (Exception ex)
                 {
@@ -397,7 +403,7 @@ namespace SwiftPack.Views
                         // A failure to show the dialog is ignored so that completion is still
                         // raised below.
                         AutoStatusDialog.Show(bzn.bzl.bzi, "Publish - Complete",
-                            emoji: "🚀", showOk: true,
+                            icon: "🚀", success: true,
                             rows: new List<(string, string, bool)>
                             {
                                 ("Time", $"Finished: {DateTime.Now:HH:mm:ss}", false),
@@ -413,98 +419,6 @@ namespace SwiftPack.Views
                 }
             }
        }
-
-        /// <summary>Context-menu items and edit commands for a text box.</summary>
-        private sealed class fa
-        {
-            public Style itemStyle;
-            public System.Windows.Controls.ContextMenu menu;
-            public System.Windows.Controls.TextBox tb;
-
-            /// <summary>
-            /// Builds one menu item with its own canExecute guard. The item's enabled state is
-            /// refreshed each time the menu opens. The check also runs again on click, because
-            /// state may change while the menu is open.
-            /// </summary>
-            internal System.Windows.Controls.MenuItem bzt(string header, string icon, string gesture,
-                Action action, Func<bool> canExecute)
-            {
-                var mi = new System.Windows.Controls.MenuItem
-                {
-                    Header = $"  {icon}  {header}",
-                    InputGestureText = gesture
-                };
-                if (itemStyle != null) mi.Style = itemStyle;
-                mi.Click += (_, __) =>
-                {
-                    if (canExecute()) action();
-                };
-                menu.Opened += (_, __) => mi.IsEnabled = canExecute();
-                return mi;
-            }
-
-            internal void bzu() => tb.Cut();
-
-            internal bool bzv() => !tb.IsReadOnly && tb.SelectionLength > 0;
-
-            internal void bzw() => tb.Copy();
-
-            internal bool bzx() => tb.SelectionLength > 0;
-
-            internal void bzy() => tb.Paste();
-
-            internal bool bzz() => !tb.IsReadOnly && System.Windows.Clipboard.ContainsText();
-
-            internal void caa() => tb.SelectAll();
-
-            internal bool cab() => !string.IsNullOrEmpty(tb.Text);
-
-            /// <summary>
-            /// Deletes the selection, or the single character after the caret when nothing is
-            /// selected. At the end of the text it does nothing.
-            /// </summary>
-            internal void cac()
-            {
-                if (tb.SelectionLength > 0)
-                {
-                    tb.SelectedText = "";
-                }
-                else if (tb.CaretIndex < tb.Text.Length)
-                {
-                    tb.Text = tb.Text.Remove(tb.CaretIndex, 1);
-                }
-            }
-
-            internal bool cad() =>
-                !tb.IsReadOnly && (tb.SelectionLength > 0 || tb.CaretIndex < tb.Text.Length);
-
-            internal void cae() => tb.Undo();
-
-            internal bool caf() => !tb.IsReadOnly && tb.CanUndo;
-
-            internal void cag() => tb.Redo();
-
-            internal bool cah() => !tb.IsReadOnly && tb.CanRedo;
-        }
-
-        /// <summary>Syncs a time box into the capturedValBox.Tag as "date time".</summary>
-        private sealed class fm
-        {
-            public System.Windows.Controls.TextBox capturedValBox;
-            public System.Windows.Controls.TextBox capturedTimeBox;
-
-            /// <summary>
-            /// Tag holds "date time", or just the date when the time is blank, for example
-            /// "2024-01-01 10:00". A blank date leaves Tag unchanged, so an older value may remain.
-            /// </summary>
-            internal void caw(object _, System.Windows.Controls.TextChangedEventArgs __)
-            {
-                string d = capturedValBox.Text.Trim();
-                string t = capturedTimeBox.Text.Trim();
-                if (!string.IsNullOrWhiteSpace(d))
-                    capturedValBox.Tag = d + (string.IsNullOrWhiteSpace(t) ? "" : " " + t);
-            }
-        }
 
         /// <summary>Captured state for building a PSADT package.</summary>
         private sealed class fo

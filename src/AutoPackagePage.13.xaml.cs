@@ -1,8 +1,5 @@
 using Microsoft.Win32;
-using Swift_Track.Helpers;
-using SwiftPack.Controls;
 using SwiftPack.Models;
-using SwiftPack.Services;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -137,16 +134,16 @@ public partial class AutoPackagePage : Page
                 // The transform is written next to the MSI with the same base name, e.g. "app.msi"
                 // gives "app.mst".
                 str7 = Path.ChangeExtension(str5, ".mst");
-                AutoPackagePage.ft mstState = new AutoPackagePage.ft();
+                AutoPackagePage.MstContext mstState = new AutoPackagePage.MstContext();
                 // A copy of the configured properties is built so adding the ARP flags below does
                 // not change the saved configuration.
                 mstState.mstProps = new List<AutoMstProperty>((IEnumerable<AutoMstProperty>)(this.cbu.cax._cfg.MSTProperties ?? new List<AutoMstProperty>()));
                 if (this.cbu.cax._cfg.AddNoModify)
-                    AutoPackagePage.avz("ARPNOMODIFY", "1", ref mstState);
+                    AutoPackagePage.AddMstPropertyIfMissing("ARPNOMODIFY", "1", ref mstState);
                 if (this.cbu.cax._cfg.AddNoRepair)
-                    AutoPackagePage.avz("ARPNOREPAIR", "1", ref mstState);
+                    AutoPackagePage.AddMstPropertyIfMissing("ARPNOREPAIR", "1", ref mstState);
                 if (this.cbu.cax._cfg.AddNoRemove)
-                    AutoPackagePage.avz("ARPNOREMOVE", "1", ref mstState);
+                    AutoPackagePage.AddMstPropertyIfMissing("ARPNOREMOVE", "1", ref mstState);
                 AutoPackagePage.CreateMstViaPs(str5, str7, mstState.mstProps, this.cbu.doRemDesktop, this.cbu.log);
                 if (File.Exists(str7))
                 {
@@ -308,6 +305,12 @@ public partial class AutoPackagePage : Page
         }
     }
 
+    /// <summary>MST properties collected for one transform.</summary>
+    private struct MstContext
+    {
+        public List<AutoMstProperty> mstProps;
+    }
+
     private sealed class fw
     {
         public Exception ex;
@@ -315,52 +318,6 @@ public partial class AutoPackagePage : Page
         internal void cbz()
         {
             this.cby.cax.ShowValidationDialog("Auto Package - Error", "Auto Package failed:\n\n" + this.ex.Message + "\n\nSee log for details.", "⛔");
-        }
-    }
-
-    private sealed class ga
-    {
-        public string filesDir;
-        public string content;
-        /// <summary>
-        /// Yields the path relative to the files folder, e.g. "C:\pkg\Files\sub\a.exe" gives
-        /// "sub\a.exe"; the full path must start with that folder.
-        /// </summary>
-        internal string cck(string full) => full.Substring(this.filesDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-
-        internal string[] ccl(string pattern)
-        {
-            if (!Directory.Exists(this.filesDir))
-                return Array.Empty<string>();
-            // Files in shallower folders come first, then by full path, so top-level installers
-            // are picked before nested ones.
-            string[] array = Directory.GetFiles(this.filesDir, pattern, SearchOption.AllDirectories).OrderBy<string, int>((Func<string, int>)(f => Path.GetDirectoryName(f).Length)).ThenBy<string, string>((Func<string, string>)(f => f)).ToArray<string>();
-            return array;
-        }
-
-        internal void ccm(ref AutoPackagePage.gb a)
-        {
-            // A comment block with no set lines is dropped.
-            if (a.blockSetLines.Count == 0)
-                a.blockComment.Clear();
-            else if (!a.blockSetLines.All<string>((Func<string, bool>)(l =>
-            {
-                Match match = Regex.Match(l, "-LiteralPath\\s+\"([^\"]+)\"", RegexOptions.IgnoreCase);
-                return match.Success && this.content.Contains(match.Groups[1].Value, StringComparison.OrdinalIgnoreCase);
-            })))
-            {
-                a.filteredArpLines.AddRange((IEnumerable<string>)a.blockComment);
-                a.filteredArpLines.AddRange((IEnumerable<string>)a.blockSetLines);
-                // A blank line separates kept blocks in the output.
-                a.filteredArpLines.Add("");
-                a.blockComment.Clear();
-                a.blockSetLines.Clear();
-            }
-            else
-            {
-                a.blockComment.Clear();
-                a.blockSetLines.Clear();
-            }
         }
     }
 
@@ -467,6 +424,47 @@ public partial class AutoPackagePage : Page
         public AutoPackagePage.ExeInstalledInfo reg;
         public object _;
         public AutoPackagePage.ge ccu;
+
+        /// <summary>
+        /// Runs on the UI thread with the probe's result: fills the EXE fields, marks the source
+        /// loaded and starts the silent-switch lookup. A result from an older load is dropped.
+        /// </summary>
+        internal void ccv()
+        {
+            AutoPackagePage page = this.ccu.ccs.ccp;
+            if (this.ccu.myGen != page._exeLoadGen)
+                return;
+            page.ExeTxtAppName.Text = this.exeName;
+            if (!string.IsNullOrWhiteSpace(this.vendor))
+                page.ExeTxtPublisher.Text = this.vendor;
+            page.ExeTxtAppVersion.Text = this.version;
+            if (string.IsNullOrWhiteSpace(page.ExeTxtAppRevision.Text))
+                page.ExeTxtAppRevision.Text = "01";
+            if (this.reg != null && page.ExeTxtCloseApps != null && string.IsNullOrWhiteSpace(page.ExeTxtCloseApps.Text))
+                page.ExeTxtCloseApps.Text = AutoPackagePage.DeriveCloseApps(this.reg);
+            page._sourceFullyLoaded = true;
+            new AutoPackagePage.gg
+            {
+                snapName = this.exeName,
+                snapPublisher = this.vendor,
+                snapVersion = this.version,
+                snapExeName = Path.GetFileName(this.ccu.ccs.resolved),
+                ccw = this
+            }.ccx();
+        }
+    }
+
+    // Probes the EXE (version info, then the installed-program entry) off the UI thread.
+    private void ExeRunProbeAndFill(string resolved, int myGen) =>
+        new ge { myGen = myGen, ccs = new gd { ccp = this, src = resolved, resolved = resolved } }.cct(null!);
+
+    // Shows the file's own product name at once, before the probe's fuller result arrives.
+    private void ExeLoadDisplayName(string resolved)
+    {
+        if (ExeTxtAppName == null || !string.IsNullOrWhiteSpace(ExeTxtAppName.Text)) return;
+        string name = "";
+        try { name = FileVersionInfo.GetVersionInfo(resolved).ProductName?.Trim() ?? ""; } catch { }
+        ExeTxtAppName.Text = string.IsNullOrWhiteSpace(name) ? Path.GetFileNameWithoutExtension(resolved) : name;
     }
 
     private sealed class gg
@@ -484,55 +482,10 @@ public partial class AutoPackagePage : Page
         }
     }
 
-    private sealed class go
-    {
-        public string filesDir;
-        public string content;
-        /// <summary>
-        /// Same relative-path rule as the MSI variant: the full path must start with the files
-        /// folder.
-        /// </summary>
-        internal string cdh(string full) => full.Substring(this.filesDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-
-        internal string[] cdi(string pattern)
-        {
-            if (!Directory.Exists(this.filesDir))
-                return Array.Empty<string>();
-            string[] array = Directory.GetFiles(this.filesDir, pattern, SearchOption.AllDirectories).OrderBy<string, int>((Func<string, int>)(f => Path.GetDirectoryName(f).Length)).ThenBy<string, string>((Func<string, string>)(f => f)).ToArray<string>();
-            return array;
-        }
-
-        /// <summary>
-        /// Same block filter as the MSI variant, applied to the EXE lists.
-        /// </summary>
-        internal void cdj(ref AutoPackagePage.gp a)
-        {
-            if (a.blockSetLinesE.Count == 0)
-                a.blockCommentE.Clear();
-            else if (!a.blockSetLinesE.All<string>((Func<string, bool>)(l =>
-            {
-                Match match = Regex.Match(l, "-LiteralPath\\s+\"([^\"]+)\"", RegexOptions.IgnoreCase);
-                return match.Success && this.content.Contains(match.Groups[1].Value, StringComparison.OrdinalIgnoreCase);
-            })))
-            {
-                a.filteredArpLinesE.AddRange((IEnumerable<string>)a.blockCommentE);
-                a.filteredArpLinesE.AddRange((IEnumerable<string>)a.blockSetLinesE);
-                a.filteredArpLinesE.Add("");
-                a.blockCommentE.Clear();
-                a.blockSetLinesE.Clear();
-            }
-            else
-            {
-                a.blockCommentE.Clear();
-                a.blockSetLinesE.Clear();
-            }
-        }
-    }
-
-    private sealed class gq
+    private sealed class ExeAutoPackageContext
     {
         public StringBuilder log;
-        public AutoPackagePage cdl;
+        public AutoPackagePage page;
         public bool doIntunewin;
         public string packageName;
         public string src;
@@ -557,22 +510,22 @@ public partial class AutoPackagePage : Page
         public Action cdn;
         public Func<bool> cdo;
         public Action cdp;
-        internal void cdq(string msg)
+        internal void Report(string msg)
         {
             // Each line is stamped with the local time, e.g. "[14:05:09] Step 1/12".
             string str = $"[{DateTime.Now:HH:mm:ss}] {msg}";
             this.log.AppendLine(str);
-            this.cdl.AppendPkgEventLog(str);
+            this.page.AppendPkgEventLog(str);
         }
 
-        internal void cdr() => this.cdl.Dispatcher.Invoke(new Action(this.cds));
+        internal void cdr() => this.page.Dispatcher.Invoke(new Action(this.cds));
 
-        internal void cds() => this.cdl.RaiseAutoFlowComplete();
+        internal void cds() => this.page.RaiseAutoFlowComplete();
 
         /// <summary>
         /// The Files folder follows the deployment script's folder and is created when missing.
         /// </summary>
-        internal string cdt()
+        internal string ResolveFilesPath()
         {
             string path = ((IEnumerable<string>)Directory.GetFiles(this.path1, "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories)).FirstOrDefault<string>();
             if (path != null)
@@ -589,22 +542,22 @@ public partial class AutoPackagePage : Page
 
         internal bool cdu()
         {
-            string str = this.cdl.ExeTxtTemplateFolder?.Text?.Trim();
+            string str = this.page.ExeTxtTemplateFolder?.Text?.Trim();
             return !string.IsNullOrWhiteSpace(str);
         }
 
-        internal void cdv()
+        internal void ShowFinished()
         {
-            this.cdl.SetBusy(false);
-            this.cdl._busy = false;
+            this.page.SetBusy(false);
+            this.page._busy = false;
             AutoFlowStatus.Set("CreatePackage", AutoFlowStatus.State.Ok);
-            this.cdl.ShowSuccessDialog(this.packageName, this.path1, this.cdl._logPath, this.cdl._createStartTime);
+            this.page.ShowSuccessDialog(this.packageName, this.path1, this.page._logPath, this.page._createStartTime);
         }
 
         internal void cdw()
         {
-            this.cdl.SetBusy(false);
-            this.cdl._busy = false;
+            this.page.SetBusy(false);
+            this.page._busy = false;
         }
     }
 
@@ -614,29 +567,29 @@ public partial class AutoPackagePage : Page
         public bool captureUninstall;
         public string captureInstallVal;
         public string captureUninstallVal;
-        public AutoPackagePage.gq cdx;
+        public AutoPackagePage.ExeAutoPackageContext cdx;
         public Action cdy;
         public Action cdz;
         internal void cea()
         {
             // The pending chain is taken and cleared at once so it runs at most once.
-            Action cdlPendingAfterExecuteChain = this.cdx.cdl._pendingAfterExecuteChain;
-            this.cdx.cdl._pendingAfterExecuteChain = (Action)null;
+            Action cdlPendingAfterExecuteChain = this.cdx.page._pendingAfterExecuteChain;
+            this.cdx.page._pendingAfterExecuteChain = (Action)null;
             if (this.captureInstall || this.captureUninstall)
             {
-                string path = ((IEnumerable<string>)Directory.GetFiles(this.cdx.cdl.LastCreatedPackageFolder, "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories)).FirstOrDefault<string>();
+                string path = ((IEnumerable<string>)Directory.GetFiles(this.cdx.page.LastCreatedPackageFolder, "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories)).FirstOrDefault<string>();
                 Action action = (Action)null;
                 // Publishing is queued after the uninstall only when no upload file is built and
                 // an uninstall test runs.
-                if (this.cdx.cdl._triggerPublishTab && !this.cdx.doIntunewin && this.captureUninstall)
+                if (this.cdx.page._triggerPublishTab && !this.cdx.doIntunewin && this.captureUninstall)
                 {
                     AutoPackagePage.gt gt = new AutoPackagePage.gt();
                     gt.ced = this;
-                    gt._cpf2 = this.cdx.cdl.LastCreatedPackageFolder;
-                    gt._cpn2 = this.cdx.cdl._publishCapAppName;
-                    gt._cpv2 = this.cdx.cdl._publishCapPublisher;
-                    gt._cpver2 = this.cdx.cdl._publishCapVersion;
-                    gt._cpd2 = this.cdx.cdl._publishCapDesc;
+                    gt._cpf2 = this.cdx.page.LastCreatedPackageFolder;
+                    gt._cpn2 = this.cdx.page._publishCapAppName;
+                    gt._cpv2 = this.cdx.page._publishCapPublisher;
+                    gt._cpver2 = this.cdx.page._publishCapVersion;
+                    gt._cpd2 = this.cdx.page._publishCapDesc;
                     action = new Action(gt.cef);
                 }
                 // Precedence for the follow-up: publish step, then the pending chain, then flow
@@ -645,18 +598,18 @@ public partial class AutoPackagePage : Page
                 Action actionB = this.captureInstall ? (this.cdz ?? (this.cdz = new Action(this.ceb))) : (Action)null;
                 if (!string.IsNullOrWhiteSpace(path))
                 {
-                    this.cdx.cdl.NavigateToExecuteTab(path, this.captureInstall ? this.captureInstallVal : "No", this.captureUninstall ? this.captureUninstallVal : "No", cdyOrDefault, actionB);
+                    this.cdx.page.NavigateToExecuteTab(path, this.captureInstall ? this.captureInstallVal : "No", this.captureUninstall ? this.captureUninstallVal : "No", cdyOrDefault, actionB);
                 }
                 else
                 {
                     // Without a script path the follow-up is parked, and the window's navigation
                     // method is called by name; a missing method or a failure is ignored.
-                    this.cdx.cdl._pendingAfterExecuteChain = cdyOrDefault;
-                    System.Windows.Window window = System.Windows.Window.GetWindow(this.cdx.cdl);
+                    this.cdx.page._pendingAfterExecuteChain = cdyOrDefault;
+                    System.Windows.Window window = System.Windows.Window.GetWindow(this.cdx.page);
                     if (window != null)
                     {
                         string method = this.captureInstall && this.captureUninstall ? "NavigateToExecutePackageAndInstallThenUninstall" : (this.captureInstall ? "NavigateToExecutePackageAndInstall" : "NavigateToExecutePackageAndUninstall");
-                        try { window.GetType().GetMethod(method)?.Invoke(window, new object[] { this.cdx.cdl.LastCreatedPackageFolder }); }
+                        try { window.GetType().GetMethod(method)?.Invoke(window, new object[] { this.cdx.page.LastCreatedPackageFolder }); }
                         catch (Exception ex) { }
                     }
                 }
@@ -664,19 +617,19 @@ public partial class AutoPackagePage : Page
             else if (cdlPendingAfterExecuteChain != null)
                 cdlPendingAfterExecuteChain();
             else
-                this.cdx.cdl.RaiseAutoFlowComplete();
+                this.cdx.page.RaiseAutoFlowComplete();
         }
 
-        internal void ceb() => this.cdx.cdl.Dispatcher.Invoke(new Action(this.cec));
+        internal void ceb() => this.cdx.page.Dispatcher.Invoke(new Action(this.cec));
 
         internal void cec()
         {
-            this.cdx.cdl.CaptureUninstallRegistryForDocument();
+            this.cdx.page.CaptureUninstallRegistryForDocument();
             // After the install capture, publishing opens only when an uninstall test also runs.
-            if ((this.cdx.doIntunewin || this.cdx.cdl._triggerPublishTab) && this.captureUninstall)
+            if ((this.cdx.doIntunewin || this.cdx.page._triggerPublishTab) && this.captureUninstall)
             {
-                this.cdx.cdl.NavigateToPublishTab(this.cdx.cdl.LastCreatedPackageFolder, this.cdx.cdl._publishCapAppName, this.cdx.cdl._publishCapPublisher, this.cdx.cdl._publishCapVersion, this.cdx.cdl._publishCapDesc, true);
-                this.cdx.cdl.ActivateTopTab("Execute");
+                this.cdx.page.NavigateToPublishTab(this.cdx.page.LastCreatedPackageFolder, this.cdx.page._publishCapAppName, this.cdx.page._publishCapPublisher, this.cdx.page._publishCapVersion, this.cdx.page._publishCapDesc, true);
+                this.cdx.page.ActivateTopTab("Execute");
             }
         }
     }
@@ -690,14 +643,14 @@ public partial class AutoPackagePage : Page
         public string _cpd2;
         public AutoPackagePage.gs ced;
         public Action cee;
-        internal void cef() => ced.cdx.cdl.Dispatcher.Invoke(new Action(this.ceg));
+        internal void cef() => ced.cdx.page.Dispatcher.Invoke(new Action(this.ceg));
 
-        internal void ceg() => ced.cdx.cdl.NavigateToPublishTab(_cpf2, _cpn2, _cpv2, _cpver2, _cpd2, false);
+        internal void ceg() => ced.cdx.page.NavigateToPublishTab(_cpf2, _cpn2, _cpv2, _cpver2, _cpd2, false);
     }
 
-    private sealed partial class gu
+    private sealed partial class ExeAutoPackageRun
     {
         public bool exeFlowCancelled;
-        public AutoPackagePage.gq ceh;
+        public AutoPackagePage.ExeAutoPackageContext ceh;
     }
 }

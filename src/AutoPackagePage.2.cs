@@ -315,7 +315,7 @@ public partial class AutoPackagePage : Page
                 if (addIss && issStems.Contains(exeStem)) continue; // ISS block handles this exe
 
                 var rel = Rel(exe);
-                var (installComment, uninstallLine) = LookupExeCommands(exe);
+                var (installComment, uninstallLine) = GetExeTitleAndUninstall(exe);
                 // Every EXE is installed with /S regardless of installer type. The uninstall
                 // arguments, by contrast, come from the registry.
                 var installArgs = " -ArgumentList '/S'";
@@ -332,7 +332,7 @@ public partial class AutoPackagePage : Page
                 if (!string.IsNullOrWhiteSpace(uninstallLine)
                     && !uninstallLine.Contains("msiexec", StringComparison.OrdinalIgnoreCase))
                 {
-                    var (unInstaller, unArgsRaw) = ParseUnEXEUninstallString(uninstallLine);
+                    var (unInstaller, unArgsRaw) = SplitUninstallString(uninstallLine);
                     // When the uninstall string has no arguments, /S is used as the silent switch,
                     // matching the install side.
                     var unArgs = string.IsNullOrWhiteSpace(unArgsRaw) ? "/S" : unArgsRaw;
@@ -364,7 +364,7 @@ public partial class AutoPackagePage : Page
             var relIss   = Rel(iss);
             var relSetup = Rel(setup);
             // Only the comment is taken. The ISS branch writes no uninstall line.
-            var (issInstComment, _) = LookupExeCommands(setup);
+            var (issInstComment, _) = GetExeTitleAndUninstall(setup);
             if (!string.IsNullOrEmpty(issInstComment))
                 installBlock.AppendLine(issInstComment);
             // The backtick-quotes are PowerShell escapes inside a double-quoted string, so the -f1
@@ -726,6 +726,39 @@ public partial class AutoPackagePage : Page
             }
         }
 
+        // Yields the path relative to the files folder, e.g. "C:\pkg\Files\sub\a.exe" gives
+        // "sub\a.exe"; the full path must start with that folder.
+        string Rel(string full) => full.Substring(filesDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+
+        string[] GetFiles(string pattern)
+        {
+            if (!Directory.Exists(filesDir))
+                return Array.Empty<string>();
+            // Files in shallower folders come first, then by full path, so top-level installers
+            // are picked before nested ones.
+            return Directory.GetFiles(filesDir, pattern, SearchOption.AllDirectories)
+                .OrderBy(f => Path.GetDirectoryName(f)!.Length).ThenBy(f => f).ToArray();
+        }
+
+        void FlushArpBlock(List<string> blockComment, List<string> blockSetLines, List<string> filteredArpLines)
+        {
+            // A comment block with no set lines is dropped, and so is a block whose keys the
+            // script already sets.
+            if (blockSetLines.Count > 0 && !blockSetLines.All(l =>
+            {
+                var match = System.Text.RegularExpressions.Regex.Match(l, "-LiteralPath\\s+\"([^\"]+)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                return match.Success && content.Contains(match.Groups[1].Value, StringComparison.OrdinalIgnoreCase);
+            }))
+            {
+                filteredArpLines.AddRange(blockComment);
+                filteredArpLines.AddRange(blockSetLines);
+                // A blank line separates kept blocks in the output.
+                filteredArpLines.Add("");
+            }
+            blockComment.Clear();
+            blockSetLines.Clear();
+        }
+
         // The short forms with a colon are replaced before the forms without one. "HKLM:\" does
         // not contain "HKLM\", so the order only avoids a double pass and does not change the
         // result.
@@ -739,5 +772,98 @@ public partial class AutoPackagePage : Page
         // produce identical encoding.
         File.WriteAllText(scriptPath, content, new UTF8Encoding(true));
 
+    }
+
+    /// <summary>
+    /// EXE-source variant of <see cref="PatchInvokeScript"/>: the installer the user chose runs with
+    /// its own install arguments and is removed through the chosen uninstaller (or the one the
+    /// registry names); every other file in Files\ is classified by PatchInvokeScript, which also
+    /// writes the ARP flags.
+    /// </summary>
+    private static void PatchInvokeScriptForExe(
+        string scriptPath, string exeInstallPath, string installArgs, string exeUninstallPath,
+        string uninstallArgs, StringBuilder log, string appName, string appVendor, string appVersion,
+        bool addMsi, bool addMst, bool addMsp, bool addExe, bool addBat, bool addIss, bool addReg,
+        bool addCer, bool addInf, AutoPackageConfig cfg)
+    {
+        if (!File.Exists(scriptPath)) return;
+        // The revision already written into the header is handed on, so it is not reset.
+        var revMatch = System.Text.RegularExpressions.Regex.Match(File.ReadAllText(scriptPath),
+            @"(?m)^\s*AppRevision\s*=\s*'([^']*)'", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        bool mainIsExe = exeInstallPath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+        PatchInvokeScript(scriptPath, "", "", "", "", log, appName, appVendor, appVersion,
+            revMatch.Success ? revMatch.Groups[1].Value : "", "", "",
+            addMsi, addMst, addMsp, addExe && !mainIsExe, addBat, addIss, addReg, addCer, addInf, cfg);
+        if (!mainIsExe || !addExe) return;
+
+        var content  = File.ReadAllText(scriptPath);
+        var filesDir = Path.Combine(Path.GetDirectoryName(scriptPath)!, "Files");
+        var copied   = Directory.Exists(filesDir)
+            ? Directory.GetFiles(filesDir, Path.GetFileName(exeInstallPath), SearchOption.AllDirectories).FirstOrDefault()
+            : null;
+        if (copied == null)
+        {
+            log.AppendLine($"  EXE {Path.GetFileName(exeInstallPath)} not found in Files\\ - install line skipped.");
+            return;
+        }
+        var rel = copied.Substring(filesDir.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var (comment, registryUninstall) = BuildRuleTags(exeInstallPath, appName, appVendor, appVersion);
+
+        var install = new StringBuilder();
+        install.AppendLine(comment.Replace("    # ", "    # Install "));
+        var instArgs = string.IsNullOrWhiteSpace(installArgs) ? "" : $" -ArgumentList '{installArgs.Replace("'", "''")}'";
+        install.AppendLine($"    Start-ADTProcess -FilePath \"$($adtSession.DirFiles)\\{rel}\"{instArgs} -WindowStyle \"Hidden\"");
+        content = InjectAfterComment(content, "## <Perform Installation tasks here>", install.ToString().TrimEnd(), log);
+        log.AppendLine($"  EXE Install: {rel} {installArgs}");
+
+        // The chosen uninstaller wins; otherwise the registry's, split into program and arguments.
+        string unInstaller = exeUninstallPath, unArgs = uninstallArgs;
+        if (string.IsNullOrWhiteSpace(unInstaller) && !string.IsNullOrWhiteSpace(registryUninstall)
+            && !registryUninstall.Contains("msiexec", StringComparison.OrdinalIgnoreCase))
+        {
+            var (program, args) = SplitUninstallString(registryUninstall);
+            unInstaller = program;
+            if (string.IsNullOrWhiteSpace(unArgs)) unArgs = args;
+        }
+        if (!string.IsNullOrWhiteSpace(unInstaller))
+        {
+            var uninstall = new StringBuilder();
+            uninstall.AppendLine(comment.Replace("    # ", "    # Uninstall "));
+            AppendGuardedExeUninstall(uninstall, ConvertToEnvSystemDrivePath(unInstaller),
+                string.IsNullOrWhiteSpace(unArgs) ? "" : $" -ArgumentList '{unArgs.Replace("'", "''")}'");
+            content = InjectAfterComment(content, "## <Perform Uninstallation tasks here>", uninstall.ToString().TrimEnd(), log);
+            log.AppendLine($"  EXE Uninstall: {unInstaller} {unArgs}");
+        }
+        File.WriteAllText(scriptPath, content, new UTF8Encoding(true));
+    }
+
+    /// <summary>File form of <see cref="PatchSessionParam"/>: patches one header value in the script on disk.</summary>
+    private static void PatchSessionParam_Static(string scriptPath, string paramName, string value, StringBuilder log)
+    {
+        if (!File.Exists(scriptPath)) return;
+        var content = File.ReadAllText(scriptPath);
+        File.WriteAllText(scriptPath, PatchSessionParam(content, paramName, value, log), new UTF8Encoding(true));
+    }
+
+    // Runs the uninstaller only while it is still on disk, so a product already removed some
+    // other way does not fail the uninstall.
+    private static void AppendGuardedExeUninstall(StringBuilder block, string unInstaller, string unLaunchArgs)
+    {
+        block.AppendLine($"    If(Test-Path \"{unInstaller}\"){{");
+        block.AppendLine($"        Start-ADTProcess -FilePath \"{unInstaller}\"{unLaunchArgs} -WindowStyle \"Hidden\"");
+        block.AppendLine("    }");
+    }
+
+    // A path on the system drive is written as $env:SystemDrive\..., so the script runs on
+    // machines whose system drive has another letter. Other paths are returned unchanged.
+    private static string ConvertToEnvSystemDrivePath(string fullPath)
+    {
+        if (fullPath.Length >= 3 && fullPath[1] == ':')
+        {
+            string systemDrive = (Environment.GetEnvironmentVariable("SystemDrive") ?? "C:").TrimEnd('\\');
+            if (char.ToUpperInvariant(fullPath[0]) == char.ToUpperInvariant(systemDrive[0]))
+                return "$env:SystemDrive" + fullPath.Substring(2);
+        }
+        return fullPath;
     }
 }

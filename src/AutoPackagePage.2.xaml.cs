@@ -199,7 +199,7 @@ namespace SwiftPack.Views
             _suppressVisibilityUpdate = false;
             // The change handler is attached only after the initial value is set, so loading the
             // config does not fire it.
-            WireComboChanged(CmbCreateMst, CmbCreateMst_Changed);
+            HookRadioButtonsChecked(CmbCreateMst, CmbCreateMst_Changed);
 
             // App vendor from Intune settings if available
             string vendorFromCfg = !string.IsNullOrWhiteSpace(c.IntuneSettings.IntuneAppVendor)
@@ -222,8 +222,8 @@ namespace SwiftPack.Views
                     if (ExeTxtUninstallCmd != null) ExeTxtUninstallCmd.Text = c.IntuneSettings.UninstallCommand;
                 }
                 // Show inputs if values loaded from config
-                UpdateCommandRowVisibility(useExistingInstaller: true);
-                UpdateExeCommandRowVisibility(useExistingInstaller: true);
+                UpdateCommandRowVisibility(show: true);
+                UpdateExeCommandRowVisibility(show: true);
             }
 
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,
@@ -521,7 +521,8 @@ namespace SwiftPack.Views
             }
         }
 
-        public void SetAfterCreateCallback(Action callback) => _onAfterCreateComplete = callback;
+        // The host runs the steps after Create itself, so this page's auto flow ends there.
+        public void SetAfterCreateCallback(Action callback) => _onAfterCreateComplete = () => { RaiseAutoFlowComplete(); callback(); };
 
         /// <summary>Called with the .intunewin path after a successful package run.</summary>
         public Action<string> OnIntunewinCreated { get; set; }

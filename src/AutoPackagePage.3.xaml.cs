@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
+using SwiftPack.Engine;
 
 namespace SwiftPack.Views;
 
@@ -406,7 +407,7 @@ public partial class AutoPackagePage : Page
 
             // Raising Click runs the same handlers as a user press. Nothing happens if the button
             // is missing or disabled, for example when the fields are still incomplete.
-            if (BtnCreate_Ctrl is Button btnCreate && btnCreate.IsEnabled)
+            if (BtnCreate is Button btnCreate && btnCreate.IsEnabled)
                 btnCreate.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         });
     }

@@ -10,9 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using SwiftPack.Utils;
-using SwiftPack.ViewModels;
-using SwiftPack.Wizards;
 using RichTextBox = System.Windows.Controls.RichTextBox;
 
 namespace SwiftPack.Views

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Microsoft.Win32;
-using SwiftPack.Services;
 using IOPath = System.IO.Path;
 
 namespace SwiftPack.Views

@@ -360,7 +360,7 @@ namespace SwiftPack.Views
                     try
                     {
                         WriteLine("Auto-prefill Detection (Publish) - capturing File/Registry/MSI before source uninstall…");
-                        NavigateToPublishTab(_packageRootPath, capName, capPub, capVer, capDesc, uninstallSourceNow: true);
+                        NavigateToPublishTab(_packageRootPath, capName, capPub, capVer, capDesc, prefillOnly: true);
 
                         // AutoDetection: capture detection info log
                         var autoDet = _staticSelectedApp;
@@ -528,6 +528,10 @@ namespace SwiftPack.Views
                                 WriteLine("Next: Publish deploy add-steps will run when the Publish tab opens.");
                                 WriteLine("--------------------------------------------------------------");
                             }
+                            try { ForwardSilentPhaseToDownload("EndSilentPhase", null); } catch { }
+                            AutoFlowStatus.Set(AutoFlowStatus.UninstallSource, exit == 0 ? AutoFlowStatus.State.Ok : AutoFlowStatus.State.Failed);
+                            // The chain waited for the uninstall; it goes on (or stops) now.
+                            TriggerAutoPackageComplete();
                         });
                     });
                 }
@@ -645,6 +649,12 @@ namespace SwiftPack.Views
                             var staticSelectedApp = _staticSelectedApp;
                             if (autoPage != null)
                             {
+                                // What follows the .intunewin: Publish when asked, else the flow
+                                // ends with it.
+                                _intunewinIsTerminus = !doPublishTab;
+                                autoPage.SetPendingAfterChain(doPublishTab
+                                    ? () => OpenPublishAfterIntunewin(pkgFolder, capName, capPub, capVer, capDesc)
+                                    : null);
                                 autoPage.IwAutoFillFromPublish(pkgFolder, iwPackageName, capPub, capVer, capDesc, startPackageCreationImmediately: true);
 
                                 // When Publish follows, this branch returns before the
@@ -715,6 +725,67 @@ namespace SwiftPack.Views
                 // right away.
                 TriggerAutoPackageComplete();
             }
+
+            // Lines of the completion chain go to the run's log file.
+            void WriteLine(string message)
+            {
+                try
+                {
+                    if (!string.IsNullOrWhiteSpace(logPath))
+                        File.AppendAllText(logPath, $"[{DateTime.Now:HH:mm:ss}] {message}{Environment.NewLine}");
+                }
+                catch { }
+            }
+
+            // Runs the one follow-up of Create: the after-create step (Execute, which then takes
+            // the queued IntuneWin/Publish chain), else IntuneWin/Publish, else the flow is
+            // complete. A failed source uninstall stops the chain.
+            void TriggerAutoPackageComplete()
+            {
+                if (uninstallFailed)
+                {
+                    WriteLine("Chain aborted: source uninstall failed - skipping Install package and all subsequent steps.");
+                    AbortAutoFlow();
+                    return;
+                }
+                if (afterCreate != null)
+                {
+                    Dispatcher.BeginInvoke(afterCreate, DispatcherPriority.Normal);
+                    return;
+                }
+                _pendingAfterExecuteChain = null;
+                if (intunewinThenPublish != null)
+                {
+                    Dispatcher.BeginInvoke(DispatcherPriority.Normal, intunewinThenPublish);
+                    return;
+                }
+                RaiseAutoFlowComplete();
+            }
+        }
+
+        // Set while the Publish step's deferred uninstall drives the IntuneWin fill, so Create
+        // does not start a second one.
+        private bool AutoFlowUninstallOwnsPublishNavigation { get; set; }
+
+        private static string TrimNullOrWhitespace(string? value) => (value ?? "").Trim();
+
+        // Opens Publish once the .intunewin exists. With Publish to Intune staged, publishing is
+        // the flow's last step: it starts when the page has settled, with the new .intunewin.
+        private void OpenPublishAfterIntunewin(string pkgFolder, string capName, string capPub, string capVer, string capDesc)
+        {
+            bool triggerPublish = _autoTriggerPublish, triggerSave = _autoTriggerSave;
+            _autoTriggerPublish = false;
+            _publishToIntuneIsTerminus = triggerPublish;
+            NavigateToPublishTab(pkgFolder, capName, capPub, capVer, capDesc);
+            var pg = _autoPublishPage;
+            if (!triggerPublish || pg == null) return;
+            string iwPath = _lastCreatedIntunewinPath;
+            Task.Delay(triggerSave ? 1500 : 800).ContinueWith(_ => Dispatcher.Invoke(() =>
+            {
+                if (!string.IsNullOrWhiteSpace(iwPath) && string.IsNullOrWhiteSpace(pg.IntunewinFilePath))
+                    pg.SetIntunewinFilePath(iwPath);
+                pg.TriggerPublishButton();
+            }));
         }
 
         // ─── Auto-fill IntuneWin tab from an uploaded script file ─────────────

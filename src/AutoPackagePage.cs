@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using SwiftPack.Core;
 
 namespace SwiftPack.Views
 {
@@ -159,7 +158,7 @@ namespace SwiftPack.Views
             catch { }
         }
 
-        // Read the product name from the AutoPackage log's "Application:" banner.
+        // Read the source location from the AutoPackage log (its SourcePath / EXE src / Folder: lines).
         // The log is named after the SOURCE installer ("AutoPackage_{Vendor}_{SourceAppName}_{version}.log"),
         // so look for that first - matching on SOURCE app name (e.g. "Plan 2 Desktop") rather than the
         // destination/Intune name (e.g. "Plan 2 Desktop (x64)") that the caller might pass. Then fall back to
@@ -209,7 +208,7 @@ namespace SwiftPack.Views
                 // is tried.
                 foreach (var c in candidates)
                 {
-                    var s = ExtractAppFromLog(c);
+                    var s = ReadSourceFolderFromFile(c);
                     if (!string.IsNullOrWhiteSpace(s)) return s;
                 }
 
@@ -234,7 +233,7 @@ namespace SwiftPack.Views
                             .OrderByDescending(p => File.GetLastWriteTimeUtc(p));
                         foreach (var cand in logs)
                         {
-                            var s = ExtractAppFromLog(cand);
+                            var s = ReadSourceFolderFromFile(cand);
                             if (!string.IsNullOrWhiteSpace(s)) return s;
                         }
                     }
@@ -423,7 +422,7 @@ namespace SwiftPack.Views
                     // The supersedence step follows the publish outcome.
                     if (AutoFlowStatus.IsWanted("AddSupersedence"))
                         AutoFlowStatus.Set("AddSupersedence",
-                            published ? AutoFlowStatus.State.Ok : AutoFlowStatus.State.Skipped);
+                            published ? AutoFlowStatus.State.Ok : AutoFlowStatus.State.None);
                     // Tell the user what actually went wrong: a failed Intune upload carries its own
                     // error line in the publish log.
                     if (!published)
@@ -551,6 +550,71 @@ namespace SwiftPack.Views
             catch { }
         }
 
+        // Lazily creates the AutoExecutePage.
+        private void EnsureAutoExecPageLoaded()
+        {
+            if (_autoExecPage != null) return;
+            _autoExecPage = new AutoExecutePage();
+            _autoExecPage.SetContext(new AutoIntunewinContext(this));
+            FrameExecute?.Navigate(_autoExecPage);
+        }
+
+        // Lazily creates the AutoDocumentPage.
+        private void EnsureAutoDocumentPageLoaded()
+        {
+            if (_autoDocumentPage != null) return;
+            _autoDocumentPage = new AutoDocumentPage();
+            FrameDocument?.Navigate(_autoDocumentPage);
+        }
+
+        // Fills the Document tab from the current package.
+        private void RefreshDocumentTab()
+        {
+            if (string.IsNullOrWhiteSpace(_docPackageLocation) && !string.IsNullOrWhiteSpace(_packageRootPath))
+                _docPackageLocation = _packageRootPath;
+            _autoDocumentPage?.Populate(BuildDocumentModel());
+        }
+
+        // The Document step's model: package and registry facts captured during the run, the
+        // Publish step's form, then the selected app for anything left blank.
+        private AutoDocumentPage.DocumentModel BuildDocumentModel()
+        {
+            AutoPackageAppEntry? sel = _staticSelectedApp;
+            var pub = _autoPublishPage;
+            bool exe = TabExe?.IsSelected == true;
+            string pkgName = (exe ? ExeTxtPackageName?.Text : TxtPackageName?.Text)?.Trim() ?? "";
+            if (string.IsNullOrWhiteSpace(pkgName) && !string.IsNullOrWhiteSpace(_docPackageLocation))
+                pkgName = Path.GetFileName(_docPackageLocation.TrimEnd('\\', '/'));
+            string source = ReadSourceLocationFromLog(sel, pkgName);
+            if (string.IsNullOrWhiteSpace(source)) source = exe ? _exePath : _msiPath;
+            var rules = pub?.DetectionRules ?? new List<AutoDetectionRule>();
+            return new AutoDocumentPage.DocumentModel
+            {
+                PackageName       = pkgName,
+                DisplayName       = ValueOrFallback(_docRegDisplayName, exe ? ExeTxtAppName?.Text : TxtAppName?.Text),
+                Publisher         = ValueOrFallback(_docRegPublisher, exe ? ExeTxtPublisher?.Text : TxtPublisher?.Text),
+                Version           = ValueOrFallback(_docRegVersion, exe ? ExeTxtAppVersion?.Text : TxtAppVersion?.Text),
+                SourceLocation    = source ?? "",
+                PackageLocation   = _docPackageLocation,
+                InstallLocation   = _docRegInstallLocation,
+                IntuneName        = ValueOrFallback(pub?.AppName, sel?.IntuneAppName),
+                IntunePublisher   = ValueOrFallback(pub?.AppVendor, sel?.IntuneAppVendor),
+                IntuneDescription = ValueOrFallback(pub?.Description, sel?.Description),
+                IntuneCategory    = ValueOrFallback(pub?.Category, sel?.IntuneCategory),
+                InstallCommand    = ValueOrFallback(pub?.InstallCmd, sel?.InstallCommand),
+                UninstallCommand  = ValueOrFallback(pub?.UninstallCmd, sel?.UninstallCommand),
+                InstallBehavior   = ValueOrFallback(pub?.InstallBehavior, sel?.InstallBehavior),
+                DetectionRule     = string.Join(", ", rules.Select(r => r.RuleType).Where(t => !string.IsNullOrWhiteSpace(t))),
+                Dependencies      = string.Join(", ", (sel?.Dependencies ?? new()).Select(d => d.AppName).Where(n => !string.IsNullOrWhiteSpace(n))),
+                Supersedence      = string.Join(", ", (sel?.Supersedences ?? new()).Select(d => d.AppName).Where(n => !string.IsNullOrWhiteSpace(n))),
+                Assignments       = string.Join(", ", new[] { sel?.AssignmentsRequired, sel?.AssignmentsAvailable }.Where(a => !string.IsNullOrWhiteSpace(a))),
+                AppOwnerEmail     = sel?.AppOwnerEmail ?? "",
+            };
+        }
+
+        // A name as it appears in the silent runner's log file name: trimmed, spaces removed.
+        private static string SanitizePathFragment(string value) => (value ?? "").Trim().Replace(" ", "");
+
         // Lazily creates the AutoIntunewinPage.
         private void EnsureIntunewinPageLoaded()
         {
@@ -560,6 +624,93 @@ namespace SwiftPack.Views
             _autoIntunewinPage = new AutoIntunewinPage();
             _autoIntunewinPage.SetContext(new AutoIntunewinContext(this));
             FrameIntunewin?.Navigate(_autoIntunewinPage);
+        }
+
+        // ── Auto flow: running state, end, and the hand-offs the step pages use ──
+
+        // Key under which a running auto flow holds MainWindow's tab lock (AppBusy).
+        private const string AutoFlowBusyKey = "Auto Package";
+
+        /// <summary>Marks the auto flow running: MainWindow locks the manual features until it ends.</summary>
+        internal void BeginAutoFlow()
+        {
+            AppBusy.SetAuto(AutoFlowBusyKey, true);
+            AutoFlowStatus.FlowRunning = true;
+        }
+
+        // Ends the auto flow: pending follow-ups are dropped and the tab lock is released.
+        private void EndAutoFlow()
+        {
+            _onAfterCreateComplete = null;
+            _pendingAfterExecuteChain = null;
+            _pendingAfterPublishUninstallExecute = null;
+            _intunewinIsTerminus = false;
+            _publishToIntuneIsTerminus = false;
+            AutoFlowStatus.Finish();
+            AppBusy.SetAuto(AutoFlowBusyKey, false);
+        }
+
+        /// <summary>The auto flow ran through its last step.</summary>
+        internal void RaiseAutoFlowComplete()
+        {
+            AppendPkgEventLog($"[{DateTime.Now:HH:mm:ss}] Auto flow complete.");
+            EndAutoFlow();
+        }
+
+        /// <summary>A step failed or was cancelled: the rest of the flow does not run.</summary>
+        internal void AbortAutoFlow()
+        {
+            AppendPkgEventLog($"[{DateTime.Now:HH:mm:ss}] Auto flow aborted.");
+            if (_busy) { _busy = false; SetBusy(false); }
+            EndAutoFlow();
+        }
+
+        /// <summary>The silent source phase ended without a package to build.</summary>
+        internal void NotifyAutoFlowFinishedNoChain() => EndAutoFlow();
+
+        /// <summary>
+        /// Calls <paramref name="method"/> (BeginSilentPhase / EndSilentPhase) on the Source Download
+        /// page in the Download frame, with <paramref name="arg"/> when the method takes one.
+        /// </summary>
+        public void ForwardSilentPhaseToDownload(string method, string? arg)
+        {
+            try
+            {
+                var page = FrameDownload?.Content;
+                var m = page?.GetType().GetMethod(method);
+                m?.Invoke(page, m.GetParameters().Length == 0 ? null : new object?[] { arg });
+            }
+            catch { }
+        }
+
+        /// <summary>Appends a line to the Package tab's event log; callable from any thread.</summary>
+        internal void AppendPkgEventLog(string line)
+        {
+            if (!Dispatcher.CheckAccess()) { Dispatcher.BeginInvoke(() => AppendPkgEventLog(line)); return; }
+            if (PkgEventLog == null) return;
+            PkgEventLog.AppendText(line + Environment.NewLine);
+            PkgEventLogScroller?.ScrollToEnd();
+        }
+
+        /// <summary>Keeps the .intunewin the IntuneWin step created, for Publish and the document.</summary>
+        internal void CaptureIntunewinPath(string intunewinPath)
+        {
+            _lastCreatedIntunewinPath = intunewinPath ?? "";
+            _docIntunewinPath = _lastCreatedIntunewinPath;
+            // Nothing follows the .intunewin: the flow ends with it.
+            if (_intunewinIsTerminus)
+            {
+                _intunewinIsTerminus = false;
+                RaiseAutoFlowComplete();
+            }
+        }
+
+        /// <summary>Hands out the follow-up queued after the Execute step once, then clears it.</summary>
+        internal Action? ConsumePendingAfterExecuteChain()
+        {
+            var chain = _pendingAfterExecuteChain;
+            _pendingAfterExecuteChain = null;
+            return chain;
         }
 
         /// <summary>Navigates to the Execute tab from outside the page (e.g. the Package tab) and configures it.</summary>
@@ -575,19 +726,20 @@ namespace SwiftPack.Views
 
             void NavigateToExecuteTabOnUi()
             {
-                // Index 3 is the Execute tab's position. Reordering the tabs changes what this
-                // selects.
-                SelectedTabIndex = 3;
-                CodicilSourceName.Text = scriptPath;
+                // Opening the Execute tab loads its step page.
+                ActivateTopTab("Execute");
+                var exec = _autoExecPage!;
+                exec.CodicilSourceName.Text = scriptPath;
                 // The template name is built from the argument, e.g. "CodicilInstallPackageYes".
                 // An unknown value finds no RadioButton and leaves the current choice unchanged.
-                var radioPkg = FindTemplate($"CodicilInstallPackage{installPackage}") as RadioButton;
+                var radioPkg = exec.FindTemplate($"CodicilInstallPackage{installPackage}") as RadioButton;
                 if (radioPkg != null) radioPkg.IsChecked = true;
-                var radioUnpkg = FindTemplate($"CodicilUninstallPackage{uninstallPackage}") as RadioButton;
+                var radioUnpkg = exec.FindTemplate($"CodicilUninstallPackage{uninstallPackage}") as RadioButton;
                 if (radioUnpkg != null) radioUnpkg.IsChecked = true;
                 // These replace any callbacks set by an earlier call, including with null.
                 _codicilOnAfterExecuteCallback = onAfterExecute;
                 _codicilOnAfterInstallCallback = onAfterInstall;
+                exec.Run(_codicilOnAfterExecuteCallback, _codicilOnAfterInstallCallback);
             }
         }
     }

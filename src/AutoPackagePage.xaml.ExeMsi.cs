@@ -56,6 +56,8 @@ public partial class AutoPackagePage
         // The download flag is cleared here so only this one run skips the overwrite prompt.
         _triggeredFromSourceDownload = false;
         _busy = true;
+        // From here on the auto flow runs until its chain ends.
+        BeginAutoFlow();
         _createStartTime = DateTime.Now;
         _createCts = new CancellationTokenSource();
         // The pause gate is opened so a pause left over from an earlier run cannot block the new
@@ -160,7 +162,8 @@ public partial class AutoPackagePage
         var captureUninstallVal = captureUninstall && uninstallMode.Equals("No", StringComparison.OrdinalIgnoreCase) ? "Administrator" : uninstallMode;
         // The callback captures path1 and the chosen modes now, so later edits to the form do not
         // change what runs after creation.
-        _onAfterCreateComplete = () => RunAfterCreateCapture(path1, captureInstall, captureInstallVal, captureUninstall, captureUninstallVal);
+        // A callback the host set through SetAfterCreateCallback is kept and runs instead.
+        _onAfterCreateComplete ??= () => RunAfterCreateCapture(path1, captureInstall, captureInstallVal, captureUninstall, captureUninstallVal);
 
         _triggerIntunewinTab = doIntunewin;
         _triggerPublishTab = doPublish;
@@ -218,4 +221,193 @@ public partial class AutoPackagePage
                 Dispatcher.Invoke(() => FinishExeCreate(path1, log));
         }
     }
+
+    /// <summary>
+    /// Create: runs the EXE flow when the EXE tab holds the loaded source, the MSI flow otherwise.
+    /// </summary>
+    private async void BtnCreate_Click(object sender, RoutedEventArgs e)
+    {
+        if (_busy) return;
+        // A source still loading has not filled the fields yet; a run started by the Source
+        // Download page has already waited for it.
+        bool exe = TabExe?.IsSelected == true;
+        if (!_sourceFullyLoaded && !_triggeredFromSourceDownload
+            && !string.IsNullOrWhiteSpace(exe ? ExeTxtSource?.Text : TxtSource?.Text))
+        {
+            ShowValidationDialog("Auto Package - Validation", "The source is still loading. Please wait a moment and try again.");
+            return;
+        }
+        if (exe)
+            await CreateExePackageAsync();
+        else
+            await CreateMsiPackageAsync();
+    }
+
+    /// <summary>
+    /// Validates the MSI source and package name, prepares the package folders and log,
+    /// then runs the MSI package creation flow in the background.
+    /// </summary>
+    private async Task CreateMsiPackageAsync()
+    {
+        var src = TxtSource?.Text.Trim() ?? "";
+        if (string.IsNullOrWhiteSpace(src) || (!File.Exists(src) && !Directory.Exists(src)))
+        {
+            ShowValidationDialog("Auto Package - Validation",
+                string.IsNullOrWhiteSpace(src)
+                    ? "Source file or folder is required. Please browse or drag-and-drop an MSI file or folder."
+                    : "Source path not found:\n" + src + "\n\nPlease browse to a valid file or folder.",
+                "⚠\uFE0F");
+            TxtSource?.Focus();
+            return;
+        }
+        if (TxtSourceError != null)
+            TxtSourceError.Visibility = Visibility.Collapsed;
+
+        var packageName = TxtPackageName?.Text.Trim() ?? "";
+        if (string.IsNullOrWhiteSpace(packageName))
+        {
+            ShowValidationDialog("Auto Package - Validation", "Package Name is empty. Please fill in the application info.", "⚠\uFE0F");
+            return;
+        }
+
+        var outputRoot = _cfg.ResolvedPackageOutputFolder;
+        if (_triggeredFromSourceDownload)
+            packageName = AutoIncrementRevisionUntilFree(outputRoot, false);
+        else if (Directory.Exists(Path.Combine(outputRoot, packageName)) && !ShowFolderExistsDialog(Path.Combine(outputRoot, packageName)))
+            return;
+
+        _triggeredFromSourceDownload = false;
+        _busy = true;
+        // From here on the auto flow runs until its chain ends.
+        BeginAutoFlow();
+        _createStartTime = DateTime.Now;
+        _createCts = new CancellationTokenSource();
+        _createPause.Set();
+        _creationPaused = false;
+        SetBusy(true);
+
+        packageName = TxtPackageName?.Text.Trim() ?? packageName;
+        var path1 = Path.Combine(outputRoot, packageName);
+        _packageRootPath = path1;
+        _logPath = Path.Combine(Path.GetTempPath(), "AutoPackage_" + packageName + ".log");
+        try { File.WriteAllText(_logPath, string.Empty); } catch { }
+        try { PkgEventLog?.Clear(); } catch { }
+
+        // Per-app settings win over the configuration, as in the EXE flow.
+        var selectedApp = _staticSelectedApp;
+        var createIntunewinSetting = selectedApp?.CreateIntunewin?.Trim() ?? "";
+        var doIntunewin = string.IsNullOrWhiteSpace(createIntunewinSetting)
+            ? _cfg.CreateIntunewin
+            : createIntunewinSetting.Equals("Yes", StringComparison.OrdinalIgnoreCase);
+        var publishSetting = selectedApp?.PublishToIntune?.Trim() ?? "";
+        var doPublish = (string.IsNullOrWhiteSpace(publishSetting) ? _cfg.PublishToIntune : publishSetting.Equals("Yes", StringComparison.OrdinalIgnoreCase))
+            || string.Equals(selectedApp?.PublishSettings?.Trim(), "Yes", StringComparison.OrdinalIgnoreCase);
+        string CaptureMode(string? appSetting, string? cfgSetting)
+        {
+            bool run = (!string.IsNullOrWhiteSpace(appSetting) && !appSetting.Equals("No", StringComparison.OrdinalIgnoreCase))
+                || (!string.IsNullOrWhiteSpace(cfgSetting) && cfgSetting != "No");
+            return !run ? "No" : string.Equals(appSetting?.Trim(), "System Context", StringComparison.OrdinalIgnoreCase) ? "System Context" : "Administrator";
+        }
+        var installMode = CaptureMode(selectedApp?.InstallPackage?.Trim(), _cfg.InstallPackage);
+        var uninstallMode = CaptureMode(selectedApp?.UninstallPackage?.Trim(), _cfg.UninstallPackage);
+
+        var run = new fo
+        {
+            log = new StringBuilder(), cax = this, doIntunewin = doIntunewin, token = _createCts.Token,
+            templateFolder = TxtTemplateFolder?.Text.Trim() ?? "", path1 = path1, path2 = path1,
+            intunePath = Path.Combine(path1, "Intune"), filesPath = Path.Combine(path1, "Files"), src = src,
+            msiFileName = Path.GetFileName(_msiPath), doMst = ComboIsYes(CmbCreateMst), doRemDesktop = ComboIsYes(CmbRemoveDesktop),
+            productCode = TxtProductCode?.Text.Trim() ?? "", closeApps = TxtCloseApps?.Text.Trim() ?? "",
+            appName = TxtAppName?.Text.Trim() ?? "", publisher = TxtPublisher?.Text.Trim() ?? "",
+            appVersion = TxtAppVersion?.Text.Trim() ?? "", appRevision = TxtAppRevision?.Text.Trim() ?? "01",
+            msiArgumentList = TxtMsiArgumentList?.Text.Trim() ?? "", additionalArgs = TxtAdditionalArgs?.Text.Trim() ?? "",
+            doPublish = doPublish, packageName = packageName, installCmd = TxtInstallCmd?.Text.Trim() ?? "",
+            uninstallCmd = TxtUninstallCmd?.Text.Trim() ?? "", groupName = _cfg.DeployGroupName,
+        };
+        // A callback the host set through SetAfterCreateCallback is kept and runs instead.
+        _onAfterCreateComplete ??= new fp
+        {
+            cbk = run, captureInstall = installMode != "No", captureInstallVal = installMode,
+            captureUninstall = uninstallMode != "No", captureUninstallVal = uninstallMode,
+        }.cbn;
+
+        _triggerIntunewinTab = doIntunewin;
+        _triggerPublishTab = doPublish;
+        _publishCapAppName = run.appName;
+        _publishCapPublisher = run.publisher;
+        _publishCapVersion = run.appVersion;
+        _publishCapDesc = selectedApp?.Description ?? _cfg.IntuneSettings?.Description ?? "";
+
+        var flow = new fs { cbu = run };
+        try
+        {
+            await Task.Run(flow.cbv);
+            if (flow.msiCancelled)
+                try { File.AppendAllText(_logPath, run.log.ToString()); } catch { }
+        }
+        catch (Exception ex)
+        {
+            run.cbc("❌ Fatal error: " + ex.Message);
+            try { File.AppendAllText(_logPath, run.log.ToString()); } catch { }
+            try { Dispatcher.Invoke(new fw { ex = ex, cby = run }.cbz); } catch { }
+        }
+        finally
+        {
+            _createCts?.Dispose();
+            _createCts = null;
+            _activeIntuneProc = null;
+            _creationPaused = false;
+            _createPause.Set();
+            // Only a run that did not reach its success dialog is still busy here.
+            if (_busy)
+                FinishExeCreate(path1, run.log);
+        }
+    }
+
+    // Runs the EXE flow's steps on the calling (worker) thread; true when it was cancelled.
+    private bool RunExeCreateFlow(string src, string packageName, string path1, string path2, string filesPath,
+        string intunePath, string exeInstallPath, string exeUninstallPath, string installArgs, string uninstallArgs,
+        string templateFolder, string appName, string appVendor, string appVersion, string appRevision,
+        string installCmd, string uninstallCmd, string exeCloseApps, bool doIntunewin, StringBuilder log,
+        Action<string> logLine, CancellationToken token)
+    {
+        var run = new ExeAutoPackageRun
+        {
+            ceh = new ExeAutoPackageContext
+            {
+                log = log, page = this, doIntunewin = doIntunewin, packageName = packageName, src = src,
+                exeInstallPath = exeInstallPath, path1 = path1, path2 = path2, token = token,
+                templateFolder = templateFolder, intunePath = intunePath, filesPath = filesPath,
+                appName = appName, appVendor = appVendor, appVersion = appVersion, appRevision = appRevision,
+                installArgs = installArgs, exeUninstallPath = exeUninstallPath, uninstallArgs = uninstallArgs,
+                exeCloseApps = exeCloseApps, installCmd = installCmd, uninstallCmd = uninstallCmd,
+            },
+        };
+        run.Execute();
+        return run.exeFlowCancelled;
+    }
+
+    private void ShowExeCreateError(Exception ex, string path1) =>
+        new ExeAutoPackageError { ex = ex, context = new ExeAutoPackageContext { page = this, path1 = path1 } }.ShowError();
+
+    // Ends a create run that stopped before its success dialog (cancelled or failed): the page
+    // leaves the busy state and the rest of the auto flow does not run.
+    private void FinishExeCreate(string path1, StringBuilder log)
+    {
+        SetBusy(false);
+        _busy = false;
+        AutoFlowStatus.Set(AutoFlowStatus.CreatePackage, AutoFlowStatus.State.Failed);
+        AppendPkgEventLog($"[{DateTime.Now:HH:mm:ss}] Create package stopped: {path1}");
+        AbortAutoFlow();
+    }
+
+    // After-create step of the EXE flow: the Execute capture passes, then the queued chain.
+    private void RunAfterCreateCapture(string path1, bool captureInstall, string captureInstallVal,
+        bool captureUninstall, string captureUninstallVal) =>
+        new gs
+        {
+            captureInstall = captureInstall, captureInstallVal = captureInstallVal,
+            captureUninstall = captureUninstall, captureUninstallVal = captureUninstallVal,
+            cdx = new ExeAutoPackageContext { page = this, path1 = path1, doIntunewin = _triggerIntunewinTab },
+        }.cea();
 }

@@ -18,12 +18,71 @@ using System.Windows.Threading;
 using System.Windows.Shell;
 using Wpf = System.Windows;
 using Forms = System.Windows.Forms;
-using DetectionRule = SwiftPack.Models.AutoDetectionRule;
 
 namespace SwiftPack.Views
 {
     public partial class AutoPackagePage : Page
     {
+        public AutoPackagePage()
+        {
+            _dataProvider = this;
+            InitializeComponent();
+            Loaded += OnLoaded;
+        }
+
+        // ── Instance state ──────────────────────────────────────────────
+        private AutoPackageConfig _cfg = new();
+        // Page that serves the local package backups and their icons (this page).
+        private readonly AutoPackagePage _dataProvider;
+
+        /// <summary>Package folder of the last Create run; MainWindow reads it for the follow-up steps.</summary>
+        public string LastCreatedPackageFolder { get; set; } = "";
+
+        private string _msiPath = "", _exePath = "", _exeUninstallPath = "", _logPath = "", _packageRootPath = "";
+        private string _jsonInstallArgs = "", _lastCreatedIntunewinPath = "", _autoLogoPerAppFolder = "";
+
+        // Values staged by the host (MainWindow / Source Download) for the next source load.
+        private string _pendingTemplateFolder = "", _pendingTemplateFolderUI = "";
+        private string _pendingAppName = "", _pendingAppVendor = "", _pendingAppVersion = "", _pendingCloseApps = "";
+        private string _pendingUninstallPath = "", _pendingInstallArgs = "", _pendingUninstallArgs = "";
+        private string _pendingMsiInstallArgs = "", _pendingMsiUninstallArgs = "";
+        private string _pendingCreateIntunewin = "", _pendingPublishToIntune = "", _pendingAutoPublishAfterUninstall = "";
+        private string _pendingAssignToGroup = "", _pendingDeploymentType = "", _pendingDetectionType = "";
+        private string _pendingDescription = "", _pendingGroupName = "";
+        private string _pendingDetTypeMSI = "", _pendingDetTypeFile = "", _pendingDetTypeRegistry = "", _pendingDetTypeScript = "";
+        private string _pendingRulesFormat = "";
+        private string _pendingDependency1 = "", _pendingDependency2 = "", _pendingDependency3 = "", _pendingDependency4 = "";
+        private string _pendingSupersedence1 = "", _pendingSupersedence2 = "", _pendingSupersedence3 = "", _pendingSupersedence4 = "";
+
+        // App values captured at Create time for the Publish step.
+        private string _publishCapAppName = "", _publishCapPublisher = "", _publishCapVersion = "", _publishCapDesc = "";
+
+        // Values gathered for the Document step.
+        private string _docPackageLocation = "", _docIntuneJsonPath = "", _docIntunewinPath = "";
+        private string _docRegDisplayName = "", _docRegPublisher = "", _docRegVersion = "", _docRegInstallLocation = "", _docRegInstallSource = "";
+
+        private bool _busy, _creationPaused, _initialized, _documentSuppressed, _sourceFullyLoaded, _pkgViewLockApplied;
+        private bool _suppressVisibilityUpdate, _suppressNameRebuild;
+        private bool _triggerPublishTab, _triggerIntunewinTab, _triggeredFromSourceDownload, _appTemplateFolderEnabled;
+        private bool _intunewinIsTerminus, _publishToIntuneIsTerminus, _publishActionHasDeferredUninstall;
+        private bool _publishDetWantMsi, _publishDetWantFile, _publishDetWantReg;
+        private int _msiLoadGen, _exeLoadGen;
+
+        private DateTime _createStartTime;
+        private CancellationTokenSource? _createCts;
+        // Open (set) while the create run may proceed; reset while it is paused.
+        private readonly ManualResetEventSlim _createPause = new(true);
+        private System.Diagnostics.Process? _activeIntuneProc;
+
+        private Action? _onAfterCreateComplete, _pendingAfterExecuteChain, _pendingAfterPublishUninstallExecute;
+        private Action? _codicilOnAfterExecuteCallback, _codicilOnAfterInstallCallback;
+
+        // Step pages, created on first use.
+        private AutoPublishPage? _autoPublishPage;
+        private AutoIntunewinPage? _autoIntunewinPage;
+        private AutoExecutePage? _autoExecPage;
+        private AutoDocumentPage? _autoDocumentPage;
+
         /// <summary>
         /// Step 3 – Creates AppSettings.json for Auto Mode using the same keys as the Manual
         /// PackagePage.SaveIntuneJson() output.
@@ -81,7 +140,7 @@ namespace SwiftPack.Views
                 var xml = _staticSelectedApp;
 
                 // Detection rules from Step 2 form
-                var rules    = pub?.DetectionRules ?? new List<DetectionRule>();
+                var rules    = pub?.DetectionRules ?? new List<AutoDetectionRule>();
                 // Only the first rule of each type is used; further rules of the same type are
                 // ignored when writing the file.
                 var msiRule  = rules.FirstOrDefault(r => r.RuleType == "MSI");
@@ -508,6 +567,45 @@ namespace SwiftPack.Views
                     // Reload documentation for the newly selected app entry
                     _autoPublishPage.LoadDocumentation();
             }
+
+            // Template-JSON merge, package fill, settings JSON, then the flow's own steps
+            // (tab switch, auto-save, completion, deferred uninstall).
+            new et
+            {
+                bzi = this, packageFolder = packageFolder, appName = appName, appVendor = appVendor,
+                appVersion = appVersion, description = description, prefillOnly = prefillOnly,
+            }.bzj();
+        }
+
+        // Intune settings carry the commands Base64-encoded (UTF-8).
+        private static string Base64Encode(string text) =>
+            string.IsNullOrEmpty(text) ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+
+        // The MSI ProductCode ({GUID}) named in an install command, or "".
+        private static string ExtractProductCode(string command)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(command ?? "", @"\{[0-9A-Fa-f]{8}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{4}-[0-9A-Fa-f]{12}\}");
+            return m.Success ? m.Value.ToUpperInvariant() : "";
+        }
+
+        // Folder holding the local package backups (<package folder>.zip): the package output folder.
+        private string GetLocalBackupPath() => _cfg.ResolvedPackageOutputFolder;
+
+        /// <summary>
+        /// Extracts the icon (Icon.png first, else the first .png/.ico/.jpg) from a package backup
+        /// zip into the temp folder and returns its path, or null when the zip holds none.
+        /// </summary>
+        private string? DownloadIconFromNetworkShare(string zipPath)
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(zipPath);
+            var icon = zip.Entries.FirstOrDefault(en => en.Name.Equals("Icon.png", StringComparison.OrdinalIgnoreCase))
+                ?? zip.Entries.FirstOrDefault(en => new[] { ".png", ".ico", ".jpg" }.Contains(Path.GetExtension(en.Name), StringComparer.OrdinalIgnoreCase));
+            if (icon == null) return null;
+            var dir = Path.Combine(Path.GetTempPath(), "SwiftPack_Icons", Path.GetFileNameWithoutExtension(zipPath));
+            Directory.CreateDirectory(dir);
+            var target = Path.Combine(dir, icon.Name);
+            System.IO.Compression.ZipFileExtensions.ExtractToFile(icon, target, true);
+            return target;
         }
 
         // ══════════════════════════════════════════════════════════════════
@@ -581,19 +679,29 @@ namespace SwiftPack.Views
             if (BtnTabDocument  != null) SetTabColors(BtnTabDocument,  isDocument);
         }
 
+        // Step tab buttons.
+        private void BtnTabDownload_Click(object sender, RoutedEventArgs e)  => ActivateTopTab("Download");
+        private void BtnTabPackage_Click(object sender, RoutedEventArgs e)   => ActivateTopTab("Package");
+        private void BtnTabExecute_Click(object sender, RoutedEventArgs e)   => ActivateTopTab("Execute");
+        private void BtnTabIntunewin_Click(object sender, RoutedEventArgs e) => ActivateTopTab("Intunewin");
+        private void BtnTabPublish_Click(object sender, RoutedEventArgs e)   => ActivateTopTab("Publish");
+        private void BtnTabDocument_Click(object sender, RoutedEventArgs e)  => ActivateTopTab("Document");
+
+        private void SwitchToPackageTab() => ActivateTopTab("Package");
+
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
             // Handlers are removed before being added because Loaded can fire more than once, for
             // example when the page is navigated back into view. Without this, each click would
             // run its handler repeatedly.
-            BtnCreate_Ctrl.Click -= BtnCreate_Click;
-            BtnCreate_Ctrl.Click += BtnCreate_Click;
-            BtnClearAll_Ctrl.Click -= BtnClearAll_Click;
-            BtnClearAll_Ctrl.Click += BtnClearAll_Click;
-            BtnRefresh_Ctrl.Click -= BtnRefresh_Click;
-            BtnRefresh_Ctrl.Click += BtnRefresh_Click;
-            BtnCancel_Ctrl.Click -= BtnCancel_Click;
-            BtnCancel_Ctrl.Click += BtnCancel_Click;
+            BtnCreate.Click -= BtnCreate_Click;
+            BtnCreate.Click += BtnCreate_Click;
+            BtnClearAll.Click -= BtnClearAll_Click;
+            BtnClearAll.Click += BtnClearAll_Click;
+            BtnRefresh.Click -= BtnRefresh_Click;
+            BtnRefresh.Click += BtnRefresh_Click;
+            BtnCancel.Click -= BtnCancel_Click;
+            BtnCancel.Click += BtnCancel_Click;
             ApplyPackageViewLock();
             if (!_initialized)
             {

@@ -96,6 +96,10 @@ namespace SwiftPack.Views
             token = _silentCts.Token;
         }
 
+        // The silent phase is the start of the auto flow: the tab lock holds from here to the
+        // flow's end (complete, abort, or finished with no package chain).
+        host.AutoPackagePage?.BeginAutoFlow();
+
         Task.Run(async () =>
         {
             void Log(string msg)
@@ -215,7 +219,7 @@ namespace SwiftPack.Views
                     // Besides 0, exit code 3010 also counts as success. A start failure always
                     // counts as failure whatever the exit code.
                     bool _instOk = !_instFailed && (_instExit == 0 || _instExit == 3010);
-                    AutoFlowStatus.Set("InstallSource", _instOk ? AutoFlowStatus.State.OK : AutoFlowStatus.State.Fail);
+                    AutoFlowStatus.Set("InstallSource", _instOk ? AutoFlowStatus.State.Ok : AutoFlowStatus.State.Failed);
                     Application.Current.Dispatcher.Invoke(() =>
                         AutoSilentRunner.ShowSilentSourceDialog(host.OwnerWindow, "Install Source Silently", _instOk, _instExit, _instStart,
                             Path.GetDirectoryName(downloadedFile) ?? "", logPath));
@@ -413,7 +417,7 @@ namespace SwiftPack.Views
                 {
                     // For uninstall, exit code 1605 also counts as success, besides 0 and 3010.
                     bool _uninOk = !_uninFailed && (_uninExit == 0 || _uninExit == 3010 || _uninExit == 1605);
-                    AutoFlowStatus.Set("UninstallSource", _uninOk ? AutoFlowStatus.State.OK : AutoFlowStatus.State.Fail);
+                    AutoFlowStatus.Set("UninstallSource", _uninOk ? AutoFlowStatus.State.Ok : AutoFlowStatus.State.Failed);
                     Application.Current.Dispatcher.Invoke(() =>
                         AutoSilentRunner.ShowSilentSourceDialog(host.OwnerWindow, "Uninstall Source Silently", _uninOk, _uninExit, _uninStart, "", logPath));
                 }

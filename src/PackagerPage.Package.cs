@@ -376,7 +376,7 @@ public partial class AutoPackagePage : Page
         {
             // BeginInvoke lets SetProgress be called from worker threads; the update is queued and
             // applied later on the UI thread.
-            PrgProgress_Ctrl.Value = val;
+            PrgProgress.Value = val;
         });
 
     /// <summary>
@@ -398,8 +398,8 @@ public partial class AutoPackagePage : Page
         AutoViewLock.Hide(HdrBtnBrowseFolder);
         AutoViewLock.Hide(HdrBtnCancelSource);
         // Lock must be EXCLUSIVE: while the view is locked, hide the other interactive bits.
-        AutoViewLock.Hide(BtnRefresh_Ctrl);
-        AutoViewLock.Hide(BtnClearAll_Ctrl);
+        AutoViewLock.Hide(BtnRefresh);
+        AutoViewLock.Hide(BtnClearAll);
 
         // Install-switch Cancel + Browse (not inside PkgContentCard).
         AutoViewLock.Hide(BtnBrowseTemplate);
@@ -416,7 +416,7 @@ public partial class AutoPackagePage : Page
         HideInlineClearButtons(PkgContentCard);
 
         // Create is hidden outright in this mode.
-        BtnCreate_Ctrl.Visibility = System.Windows.Visibility.Collapsed;
+        BtnCreate.Visibility = System.Windows.Visibility.Collapsed;
     }
 
     /// <summary>
@@ -442,10 +442,10 @@ public partial class AutoPackagePage : Page
 
     void SetBusy(bool busy)
     {
-        BtnCreate_Ctrl.IsEnabled = !busy;
-        BtnRefresh_Ctrl.IsEnabled = !busy;
-        BtnClearAll_Ctrl.IsEnabled = !busy;
-        BtnCancel_Ctrl.IsEnabled = busy;
+        BtnCreate.IsEnabled = !busy;
+        BtnRefresh.IsEnabled = !busy;
+        BtnClearAll.IsEnabled = !busy;
+        BtnCancel.IsEnabled = busy;
         HdrBtnBrowseFile.IsEnabled = !busy;
         HdrBtnBrowseFolder.IsEnabled = !busy;
         HdrBtnCancelSource.IsEnabled = !busy;
@@ -461,7 +461,7 @@ public partial class AutoPackagePage : Page
         // Lock all text input fields during busy (but ensure they are editable when idle)
         SetAllTextBoxesReadOnly(this, busy);
 
-        PrgProgress_Ctrl.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+        PrgProgress.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
         // The status text is cleared whenever busy changes, whether it is starting or ending.
         TxtStatus.Text = "";
     }
@@ -484,6 +484,23 @@ public partial class AutoPackagePage : Page
             }
             SetAllTextBoxesReadOnly(child, readOnly);
         }
+    }
+
+    [System.Runtime.InteropServices.DllImport("ntdll.dll")]
+    private static extern int NtSuspendProcess(IntPtr processHandle);
+
+    [System.Runtime.InteropServices.DllImport("ntdll.dll")]
+    private static extern int NtResumeProcess(IntPtr processHandle);
+
+    // Freezes / thaws every thread of the running child process while the cancel dialog is open.
+    private static void SuspendProcess(Process proc)
+    {
+        try { NtSuspendProcess(proc.Handle); } catch { }
+    }
+
+    private static void ResumeProcess(Process proc)
+    {
+        try { NtResumeProcess(proc.Handle); } catch { }
     }
 
     void BtnCancel_Click(object sender, RoutedEventArgs e)
