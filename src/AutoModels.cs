@@ -367,6 +367,13 @@ public class AutoIntuneSettings
     /// </summary>
     public class AutoPackageAppEntry
     {
+        // — Run state of an Auto Package sequence that opened Publish (not part of the entry's JSON) —
+        [JsonIgnore] public bool PublishOpenedFromAutoPackage { get; set; }
+        [JsonIgnore] public DateTime? PublishAutoSequenceExpiresAt { get; set; }
+        [JsonIgnore] public string? PublishPackageRootPath { get; set; }
+        [JsonIgnore] public string? PublishPackageDisplayHintPath { get; set; }
+        [JsonIgnore] public string? PackagingSetupPath { get; set; }
+
         // — Source metadata —
         public string Description { get; set; } = "";
         public string Developer { get; set; } = "";

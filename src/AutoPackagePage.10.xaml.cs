@@ -23,50 +23,50 @@ namespace SwiftPack.Views
         private static bool _localShowMessageBox = true;
 
         // Static backing for pending values.
-        private static string _staticPendingTemplateFolder                 = "";
-        private static bool   _staticPendingAppTemplateFolderEnabled       = false;
-        private static string _staticPendingCreateIntunewin                = "";
-        private static string _staticPendingPublishToIntune                = "";
-        private static string _staticPendingAssignToGroup                  = "";
-        private static string _staticPendingMsiInstallArgs                 = "";
-        private static string _staticPendingMsiUninstallArgs               = "";
-        private static string _staticPendingDeploymentType                 = "";
-        private static string _staticPendingDetectionType                  = "";
-        private static string _staticPendingDetTypeMSI                     = "";
-        private static string _staticPendingDetTypeFile                    = "";
-        private static string _staticPendingDetTypeRegistry                = "";
-        private static string _staticPendingDetTypeScript                  = "";
-        private static string _staticPendingRulesFormat                    = "";
-        private static string _staticPendingDescription                    = "";
-        private static string _staticPendingGroupName                      = "";
-        private static string _staticPendingDependency1                    = "";
-        private static string _staticPendingAutoInstallDependency1         = "No";
-        private static string _staticPendingDependency2                    = "";
-        private static string _staticPendingAutoInstallDependency2         = "No";
-        private static string _staticPendingDependency3                    = "";
-        private static string _staticPendingAutoInstallDependency3         = "No";
-        private static string _staticPendingDependency4                    = "";
-        private static string _staticPendingAutoInstallDependency4         = "No";
-        private static string _staticPendingSupersedence1                  = "";
-        private static string _staticPendingUninstallPreviousVersion1      = "No";
-        private static string _staticPendingSupersedence2                  = "";
-        private static string _staticPendingUninstallPreviousVersion2      = "No";
-        private static string _staticPendingSupersedence3                  = "";
-        private static string _staticPendingUninstallPreviousVersion3      = "No";
-        private static string _staticPendingSupersedence4                  = "";
-        private static string _staticPendingUninstallPreviousVersion4      = "No";
-        private static string _staticPendingPackageOutputFolder            = "";
-        private static string _staticPendingCreateMst                      = "";
-        private static string _staticPendingRemoveDesktopShortcut          = "";
-        private static string _staticPendingPackageTemplateFolder          = "";
-        private static string _staticPendingInstallPackage                 = "";
-        private static string _staticPendingUninstallPackage               = "";
-        private static string _staticPendingAddInstallName                 = "";
-        private static string _staticPendingAddInstallTitle                = "";
-        private static string _staticPendingAddNoModify                    = "";
-        private static string _staticPendingAddNoRepair                    = "";
-        private static string _staticPendingAddNoRemove                    = "";
-        private static AutoIntuneSettingsOverride? _staticPendingIntuneOverrides = null;
+        internal static string _staticPendingTemplateFolder                 = "";
+        internal static bool   _staticPendingAppTemplateFolderEnabled       = false;
+        internal static string _staticPendingCreateIntunewin                = "";
+        internal static string _staticPendingPublishToIntune                = "";
+        internal static string _staticPendingAssignToGroup                  = "";
+        internal static string _staticPendingMsiInstallArgs                 = "";
+        internal static string _staticPendingMsiUninstallArgs               = "";
+        internal static string _staticPendingDeploymentType                 = "";
+        internal static string _staticPendingDetectionType                  = "";
+        internal static string _staticPendingDetTypeMSI                     = "";
+        internal static string _staticPendingDetTypeFile                    = "";
+        internal static string _staticPendingDetTypeRegistry                = "";
+        internal static string _staticPendingDetTypeScript                  = "";
+        internal static string _staticPendingRulesFormat                    = "";
+        internal static string _staticPendingDescription                    = "";
+        internal static string _staticPendingGroupName                      = "";
+        internal static string _staticPendingDependency1                    = "";
+        internal static string _staticPendingAutoInstallDependency1         = "No";
+        internal static string _staticPendingDependency2                    = "";
+        internal static string _staticPendingAutoInstallDependency2         = "No";
+        internal static string _staticPendingDependency3                    = "";
+        internal static string _staticPendingAutoInstallDependency3         = "No";
+        internal static string _staticPendingDependency4                    = "";
+        internal static string _staticPendingAutoInstallDependency4         = "No";
+        internal static string _staticPendingSupersedence1                  = "";
+        internal static string _staticPendingUninstallPreviousVersion1      = "No";
+        internal static string _staticPendingSupersedence2                  = "";
+        internal static string _staticPendingUninstallPreviousVersion2      = "No";
+        internal static string _staticPendingSupersedence3                  = "";
+        internal static string _staticPendingUninstallPreviousVersion3      = "No";
+        internal static string _staticPendingSupersedence4                  = "";
+        internal static string _staticPendingUninstallPreviousVersion4      = "No";
+        internal static string _staticPendingPackageOutputFolder            = "";
+        internal static string _staticPendingCreateMst                      = "";
+        internal static string _staticPendingRemoveDesktopShortcut          = "";
+        internal static string _staticPendingPackageTemplateFolder          = "";
+        internal static string _staticPendingInstallPackage                 = "";
+        internal static string _staticPendingUninstallPackage               = "";
+        internal static string _staticPendingAddInstallName                 = "";
+        internal static string _staticPendingAddInstallTitle                = "";
+        internal static string _staticPendingAddNoModify                    = "";
+        internal static string _staticPendingAddNoRepair                    = "";
+        internal static string _staticPendingAddNoRemove                    = "";
+        internal static AutoIntuneSettingsOverride? _staticPendingIntuneOverrides = null;
 
         // Config file paths
         private static readonly string ConfigPath = Path.Combine(
@@ -171,7 +171,7 @@ namespace SwiftPack.Views
         }
 
         // App card currently selected for editing. Static so it survives page navigation.
-        private static AutoPackageAppEntry? _staticSelectedApp = null;
+        internal static AutoPackageAppEntry? _staticSelectedApp = null;
 
         private static bool _autoTriggerSave    = false;
         private static bool _autoTriggerPublish = false;
