@@ -1537,7 +1537,7 @@ namespace SwiftPack.Views
                     s.AppName = NzCtrl(CtrlText("ExeTxtAppName"), CtrlText("TxtAppName"),
                         needAppIdentFallback ? _pkgPage.LastAppName : "");
                 if (string.IsNullOrEmpty(s.AppVendor))
-                    s.AppVendor = NzCtrl(CtrlText("ExeTxtPublisher"), CtrlText("TxtAppVendor"),
+                    s.AppVendor = NzCtrl(CtrlText("ExeTxtPublisher"), CtrlText("TxtPublisher"),
                         needAppIdentFallback ? _pkgPage.LastAppVendor : "");
                 if (string.IsNullOrEmpty(s.AppVersion))
                     s.AppVersion = NzCtrl(CtrlText("ExeTxtAppVersion"), CtrlText("TxtAppVersion"),
