@@ -339,7 +339,7 @@ public partial class AutoPackagePage : Page
                     // The uninstaller path from the registry is converted before use so the
                     // emitted command refers to the system drive through the environment rather
                     // than a fixed letter.
-                    unInstaller = ConvertToEnvSystemDrivePath(unInstaller);
+                    unInstaller = CreatePackagePage.ConvertToEnvSystemDrivePath(unInstaller);
                     var unLaunchArgs = $" -ArgumentList '{unArgs}'";
                     if (!string.IsNullOrEmpty(installComment))
                         uninstallBlock.AppendLine(installComment.Replace("    # ", "    # Uninstall "));
@@ -829,7 +829,7 @@ public partial class AutoPackagePage : Page
         {
             var uninstall = new StringBuilder();
             uninstall.AppendLine(comment.Replace("    # ", "    # Uninstall "));
-            AppendGuardedExeUninstall(uninstall, ConvertToEnvSystemDrivePath(unInstaller),
+            AppendGuardedExeUninstall(uninstall, CreatePackagePage.ConvertToEnvSystemDrivePath(unInstaller),
                 string.IsNullOrWhiteSpace(unArgs) ? "" : $" -ArgumentList '{unArgs.Replace("'", "''")}'");
             content = InjectAfterComment(content, "## <Perform Uninstallation tasks here>", uninstall.ToString().TrimEnd(), log);
             log.AppendLine($"  EXE Uninstall: {unInstaller} {unArgs}");
@@ -852,18 +852,5 @@ public partial class AutoPackagePage : Page
         block.AppendLine($"    If(Test-Path \"{unInstaller}\"){{");
         block.AppendLine($"        Start-ADTProcess -FilePath \"{unInstaller}\"{unLaunchArgs} -WindowStyle \"Hidden\"");
         block.AppendLine("    }");
-    }
-
-    // A path on the system drive is written as $env:SystemDrive\..., so the script runs on
-    // machines whose system drive has another letter. Other paths are returned unchanged.
-    private static string ConvertToEnvSystemDrivePath(string fullPath)
-    {
-        if (fullPath.Length >= 3 && fullPath[1] == ':')
-        {
-            string systemDrive = (Environment.GetEnvironmentVariable("SystemDrive") ?? "C:").TrimEnd('\\');
-            if (char.ToUpperInvariant(fullPath[0]) == char.ToUpperInvariant(systemDrive[0]))
-                return "$env:SystemDrive" + fullPath.Substring(2);
-        }
-        return fullPath;
     }
 }

@@ -171,8 +171,8 @@ namespace SwiftPack.Views
                     ["Logo"]             = F(pub?.IconPath,                     xml?.Logo),
 
                     // ── Install / Uninstall ───────────────────────────────
-                    ["InstallCommand"]         = Base64Encode(F(pub?.InstallCmd,              xml?.InstallCommand)),
-                    ["UninstallCommand"]       = Base64Encode(F(pub?.UninstallCmd,            xml?.UninstallCommand)),
+                    ["InstallCommand"]         = IntuneAppSettingsJson.Base64Encode(F(pub?.InstallCmd,              xml?.InstallCommand)),
+                    ["UninstallCommand"]       = IntuneAppSettingsJson.Base64Encode(F(pub?.UninstallCmd,            xml?.UninstallCommand)),
                     ["AllowAvailableUninstall"]= F(pub?.AllowAvailableUninstall,              xml?.AllowAvailableUninstall),
                     ["InstallBehavior"]        = F(pub?.InstallBehavior,                      xml?.InstallBehavior),
                     ["InstallationTime"]       = F(pub?.InstallationTime,                     xml?.InstallationTime),
@@ -210,7 +210,7 @@ namespace SwiftPack.Views
                     ["DetectionFileSizeValue"]     = fileRule != null && (fileRule.FileCheck ?? "").Equals("Size in MB", StringComparison.OrdinalIgnoreCase)
                                                       ? (!string.IsNullOrWhiteSpace(pub?.DetectionFileSizeValue) ? pub.DetectionFileSizeValue : fileRule.FileValue)
                                                       : xml?.DetectionFileSizeValue ?? "",
-                    ["DetectionFileDateUtc"]       = BuildDetectionFileDateUtc(
+                    ["DetectionFileDateUtc"]       = IntuneAppSettingsJson.DetectionFileDateUtc(
                                                           fileRule?.FileCheck ?? xml?.DetectionFileDetectionMethod ?? "",
                                                           !string.IsNullOrWhiteSpace(pub?.DetectionFileDateValue) ? pub.DetectionFileDateValue : xml?.DetectionFileDateValue ?? "",
                                                           !string.IsNullOrWhiteSpace(pub?.DetectionFileTimeValue) ? pub.DetectionFileTimeValue : xml?.DetectionFileTimeValue ?? ""),
@@ -282,15 +282,7 @@ namespace SwiftPack.Views
                     }
                 }
 
-                var json = JsonSerializer.Serialize(data, new JsonSerializerOptions
-                {
-                    WriteIndented = true,
-                    Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
-                });
-
-                // A UTF-8 encoding without a byte-order mark is used, so the file starts directly
-                // with the opening brace.
-                File.WriteAllText(jsonPath, json, new UTF8Encoding(false));
+                IntuneAppSettingsJson.Write(jsonPath, data);
                 // These document paths and the status are set only after the write succeeds; any
                 // exception earlier skips them through the silent catch.
                 _docIntuneJsonPath = jsonPath; // set document path now that file is written
@@ -303,47 +295,6 @@ namespace SwiftPack.Views
             catch { /* non-critical — build is still usable without the settings file */ }
         }
 
-        /// <summary>
-        /// Converts a "MM-dd-yyyy h:mm:ss AM/PM" date + time string pair into the
-        /// "yyyy-MM-ddTHH:mm:ssZ" UTC format expected by the Graph API.
-        /// Returns "" on any parse failure so the caller can fall back to the entry value.
-        /// </summary>
-        private static string BuildDetectionFileDateUtc(string method, string dateStr, string timeStr)
-        {
-            try
-            {
-                // Only detection methods starting with "Date" get a UTC timestamp; every other
-                // file method writes "" under this key.
-                if (string.IsNullOrWhiteSpace(method) ||
-                    !method.StartsWith("Date", StringComparison.OrdinalIgnoreCase)) return "";
-                if (string.IsNullOrWhiteSpace(dateStr)) return "";
-                // The outer Trim drops the trailing space left when the time is blank, so
-                // date-only input still matches an exact format.
-                var combined = (dateStr.Trim() + " " + (timeStr ?? "").Trim()).Trim();
-                string[] fmts = {
-                    "MM/dd/yyyy hh:mm:ss tt", "MM/dd/yyyy h:mm:ss tt",
-                    "MM-dd-yyyy hh:mm:ss tt", "MM-dd-yyyy h:mm:ss tt",
-                    "MM/dd/yyyy HH:mm:ss",    "MM-dd-yyyy HH:mm:ss",
-                    "MM/dd/yyyy",             "MM-dd-yyyy"
-                };
-                // Exact formats are tried first with invariant culture so month-first input never
-                // depends on the machine's locale; current-culture parsing is only a fallback. For
-                // example "03-15-2024 2:05:00 PM" matches "MM-dd-yyyy h:mm:ss tt". An empty time
-                // leaves just the date, which the date-only formats accept as midnight.
-                if (!DateTime.TryParseExact(combined, fmts,
-                        System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.AssumeLocal, out var dt) &&
-                    !DateTime.TryParse(combined, System.Globalization.CultureInfo.CurrentCulture,
-                        System.Globalization.DateTimeStyles.AssumeLocal, out dt))
-                    return "";
-                // AssumeLocal makes parsed values local, so this converts local wall-clock time to
-                // UTC. On a machine at UTC+2, 15 March 2024 14:05:00 becomes
-                // "2024-03-15T12:05:00Z".
-                var utc = dt.Kind == DateTimeKind.Utc ? dt : dt.ToUniversalTime();
-                return utc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
-            }
-            catch { return ""; }
-        }
 
         /// <summary>
         /// Navigates to the Publish Settings tab after Step 1 completes.
@@ -576,10 +527,6 @@ namespace SwiftPack.Views
                 appVersion = appVersion, description = description, prefillOnly = prefillOnly,
             }.bzj();
         }
-
-        // Intune settings carry the commands Base64-encoded (UTF-8).
-        private static string Base64Encode(string text) =>
-            string.IsNullOrEmpty(text) ? "" : Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
         // The MSI ProductCode ({GUID}) named in an install command, or "".
         private static string ExtractProductCode(string command)

@@ -443,7 +443,7 @@ namespace SwiftPack.Views
             lines.Add("    }");
         }
 
-        private static string ConvertToEnvSystemDrivePath(string fullPath)
+        internal static string ConvertToEnvSystemDrivePath(string fullPath)
         {
             // Only drive-letter paths such as "C:\x" are rewritten. UNC and relative paths are
             // returned unchanged.
