@@ -325,7 +325,7 @@ namespace SwiftPack.Views
                 var ci = c; int ix = x, iy = y, iw = w, ih = h;
                 // A click selects the control in the tree and starts a move rather than a resize.
                 // Capturing the mouse keeps the drag going outside the visual.
-                visual.MouseLeftButtonDown += (s2, e2) => { ci.IsSelected = true; _dlgDragItem = ci; _dlgResizing = false; _dlgDragStart = e2.GetPosition(DlgCanvas); _dlgDragX = ix; _dlgDragY = iy; _dlgDragW = iw; _dlgDragH = ih; DlgCanvas.CaptureMouse(); e2.Handled = true; };
+                visual.MouseLeftButtonDown += (s2, e2) => { ci.IsSelected = true; DlgCanvas.Focus(); _dlgDragItem = ci; _dlgResizing = false; _dlgDragStart = e2.GetPosition(DlgCanvas); _dlgDragX = ix; _dlgDragY = iy; _dlgDragW = iw; _dlgDragH = ih; DlgCanvas.CaptureMouse(); e2.Handled = true; };
             }
             // The count covers every child, including stacked ones not drawn and rows with no
             // data.
