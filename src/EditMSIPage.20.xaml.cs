@@ -476,6 +476,14 @@ namespace SwiftPack.Views
 
         // Users/groups (Domain\User) with a set of rights, rendered as the
         // access mask LockPermissions wants.
+        // Applies a setting (an attached property, say) to an element inside an initialiser and
+        // hands the element back.
+        private static T Stamp<T>(T element, Action<T> apply) where T : UIElement
+        {
+            apply(element);
+            return element;
+        }
+
         private void ShowPermissionsDialog(string lockObject, string tableName, string display)
         {
             if (_msiPath.Length == 0) return;

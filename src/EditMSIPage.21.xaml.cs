@@ -644,12 +644,19 @@ namespace SwiftPack.Views
             Grid.SetRow(lData, 1); Grid.SetColumn(lData, 0); Grid.SetRow(bDataField, 1); Grid.SetColumn(bDataField, 1);
             grid.Children.Add(lData); grid.Children.Add(bDataField);
 
-            bName.LostFocus += (_, __) => ApplyRegEditor(bName, bData, curType);
-            bData.LostFocus += (_, __) => ApplyRegEditor(bName, bData, curType);
+            // The editor's state, shared with the write-back handlers.
+            var reg = new RegEditorScope { page = this, lblFg = lblFg, nameBox = bName, dataBox = bData, curType = curType };
+            bName.LostFocus += reg.OnNameEdited;
+            bData.LostFocus += reg.OnDataEdited;
 
             RegValueEditorHost.Content = grid;
             _regEditorLoading = false;
         }
+
+        // Ties the text colour of content shown on its own in the editor host to the theme, so it
+        // follows a theme switch.
+        private static void ThemeFloatContent(FrameworkElement content) =>
+            content.SetResourceReference(System.Windows.Documents.TextElement.ForegroundProperty, "TextSecondaryBrush");
 
         private void RegDeleteValue_Click(object sender, RoutedEventArgs e)
         {

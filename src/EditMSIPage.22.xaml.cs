@@ -710,5 +710,23 @@ namespace SwiftPack.Views
             ScEditorHost.Content = grid;
             _scEditorLoading = false;
         }
+
+        // The target picker of a shortcut: the files of its own component, or every file of the
+        // package when that component has none. Returns "[#key]", or null when cancelled.
+        private string PickShortcutTarget(string component)
+        {
+            var ft = EnsureTableCached("File");
+            var own = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (ft != null && ft.Data.Columns.Contains("Component_"))
+                foreach (DataRow r in ft.Data.Rows)
+                    if (r.RowState != DataRowState.Deleted && string.Equals(Cv(r["Component_"]), component, StringComparison.OrdinalIgnoreCase))
+                        own.Add("[#" + Cv(r["File"]) + "]");
+            var files = PackageFiles().Where(f => own.Contains(f.key)).ToList();
+            return files.Count > 0 ? PickFromPackage("Select a file", files, null, null, "") : PickFileFromPackage("Select a file", "");
+        }
+
+        // An Icon-table key, picked from the package's icons or added from disk.
+        private string PickIconKey(string current = "") =>
+            PickFromPackage("Select an icon", PackageIcons(), AddIconFromDisk, IconPreview, current);
     }
 }

@@ -58,6 +58,44 @@ namespace SwiftPack.Views
             return list;
         }
 
+        // A dialog row: the label above, the field below, both across the two columns.
+        private static void NdAddField(Grid g, ref int row, string label, FrameworkElement field)
+        {
+            g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var lbl = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+                Margin = new Thickness(0, 10, 0, 4) };
+            Grid.SetRow(lbl, row); Grid.SetColumn(lbl, 0); Grid.SetColumnSpan(lbl, 2);
+            g.Children.Add(lbl);
+            row++;
+            g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(field, row); Grid.SetColumn(field, 0); Grid.SetColumnSpan(field, 2);
+            g.Children.Add(field);
+            row++;
+        }
+
+        // A dialog row on one line: the label in the narrow first column, the field beside it.
+        private static void NdAddField(Grid g, int row, string label, FrameworkElement field)
+        {
+            g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var lbl = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 8, 4) };
+            field.Margin = new Thickness(0, 4, 0, 4);
+            Grid.SetRow(lbl, row); Grid.SetColumn(lbl, 0);
+            Grid.SetRow(field, row); Grid.SetColumn(field, 1);
+            g.Children.Add(lbl);
+            g.Children.Add(field);
+        }
+
+        // An option checkbox of a dialog.
+        private static CheckBox NdAddCheck(string label, bool on) => new CheckBox
+        {
+            Content = label, IsChecked = on, FontSize = 12,
+            Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+            Margin = new Thickness(0, 4, 20, 4), VerticalContentAlignment = VerticalAlignment.Center,
+        };
+
         private CustomActionData PromptCustomAction(string title, CustomActionData init)
         {
             var win = BuildNewDialog(title);
@@ -90,7 +128,7 @@ namespace SwiftPack.Views
             // ---------- Source ----------
             var (srcBorder, srcBox) = MakeRoundedField(
                 init.Source, inputBg, borderCol, fg, false,
-                () => SplitFlags(CaType(typeBox)).Action ? "Control" : "File", "\U0001F4C2", "Browse");
+                () => PickCaSource(CaType(typeBox)), "\U0001F4C2", "Browse");
             TextBlock srcLbl = new TextBlock {
                 Text = "Source" + (CaSourceKind(init.BaseType) is { Length: > 0 } k && k != "None"
                     ? "  (" + k + " key)" : ""),

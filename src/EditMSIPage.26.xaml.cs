@@ -330,16 +330,16 @@ namespace SwiftPack.Views
                                "No custom actions", MessageBoxButton.OK, MessageBoxImage.Information);
                     return null;
                 }
-                return PickCustomActionDialog("Choose an action", choices);
+                return PickFromPackage("Choose an action", choices, null, null, "");
             }
             var (acE, acBox) = MakeRoundedField(sr.Action, bg, bd, fg, false, pick, "📁", "Browse"); Row("Action", acE);
             var (seqE, seqBox) = MakeRoundedField(sr.Seq, bg, bd, fg, false, null, "📁", "Browse"); Row("Sequence #", seqE);
             var (condE, condBox) = MakeRoundedField(sr.Condition, bg, bd, fg, true, null, "📁", "Browse"); Row("Condition", condE);
             // Every field commits on focus loss. The Action field also reselects by its new text,
             // because a rename changes the name used to find the row.
-            acBox.LostFocus += (_, __) => { CommitSeqFromEditor(); RefreshSeqList(); SelectSeqByAction(acBox.Text.Trim()); };
-            seqBox.LostFocus += (_, __) => { CommitSeqFromEditor(); RefreshSeqList(); };
-            condBox.LostFocus += (_, __) => { CommitSeqFromEditor(); RefreshSeqList(); };
+            acBox.LostFocus += (_, __) => { CommitSeqFromEditor(acBox, seqBox, condBox); RefreshSeqList(); SelectSeqByAction(acBox.Text.Trim()); };
+            seqBox.LostFocus += (_, __) => { CommitSeqFromEditor(acBox, seqBox, condBox); RefreshSeqList(); };
+            condBox.LostFocus += (_, __) => { CommitSeqFromEditor(acBox, seqBox, condBox); RefreshSeqList(); };
             SeqEditorHost.Content = g;
             _seqEditorLoading = false;
         }
@@ -432,7 +432,7 @@ namespace SwiftPack.Views
                                "No custom actions", MessageBoxButton.OK, MessageBoxImage.Information);
                     return null;
                 }
-                return PickCustomActionDialog("Choose an action", customActions);
+                return PickFromPackage("Choose an action", customActions, null, null, "");
             }
             (Border ab, TextBox at) = MakeRoundedField(action, bg, bd, fg, false, pick, "📁", "Browse");
             acBox = at; NdAddField(cg, r++, "Action", ab);

@@ -75,6 +75,23 @@ namespace SwiftPack.Views
             }
             UpgEditorHost.Content = grid;
             _upgEditorLoading = false;
+
+            // Any field that is left or ticked writes the whole form back to the row.
+            void UpgEditor_Changed(object sender, RoutedEventArgs e) => WriteUpgEditor(item, new UpgradeData
+            {
+                UpgradeCode = codeBox.Text.Trim(),
+                ActionProperty = apBox.Text.Trim(),
+                VersionMin = minBox.Text.Trim(),
+                VersionMax = maxBox.Text.Trim(),
+                Language = langBox.Text.Trim(),
+                Remove = remBox.Text.Trim(),
+                MigrateFeatures = cMig.IsChecked == true,
+                OnlyDetect = cDet.IsChecked == true,
+                IgnoreRemoveFailure = cIgn.IsChecked == true,
+                MinInclusive = cMinI.IsChecked == true,
+                MaxInclusive = cMaxI.IsChecked == true,
+                LanguagesExclusive = cLangX.IsChecked == true
+            });
         }
 
         // Select the list item under the right-click so the menu acts on it.

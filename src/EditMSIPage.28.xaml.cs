@@ -624,5 +624,28 @@ namespace SwiftPack.Views
                 row["Attributes"] = newAv.ToString();
             }
         }
+
+        // Adds a row to a table of the package, creating the table when it is missing, and returns
+        // it. Its first key column gets a key no other row uses; the other columns start empty, as
+        // a row added in the grid does. Null when the table cannot be had.
+        private DataRow? NewTableRow(string table)
+        {
+            var st = EnsureTableOrCreate(table);
+            if (st == null || st.Data.Columns.Count == 0) return null;
+            var row = st.Data.NewRow();
+            foreach (DataColumn col in st.Data.Columns) row[col] = "";
+            string keyCol = st.KeyCols.Count > 0 ? st.KeyCols[0] : st.Data.Columns[0].ColumnName;
+            row[keyCol] = UniqueKey(st.Data, keyCol, "New" + table);
+            st.Data.Rows.Add(row);
+            UpdateEditCount();
+            return row;
+        }
+
+        // Live rows of a table (those not deleted in this session); 0 when the package lacks it.
+        private int RowCount(string table)
+        {
+            var st = EnsureTableCached(table);
+            return st == null ? 0 : st.Data.Rows.Cast<DataRow>().Count(r => r.RowState != DataRowState.Deleted);
+        }
     }
 }

@@ -58,6 +58,19 @@ namespace SwiftPack.Views
             var iconBrush = new SolidColorBrush(Color.FromRgb(0x4C, 0x9A, 0xFF));
 
             var items = new List<TreeViewItem>();
+            // One tree item per folder, with the number of files in it and below it; the flat list
+            // keeps them in display order for the preselection below.
+            void NdFillInstallTree(InstallDirNode node, ItemCollection into)
+            {
+                var header = new StackPanel { Orientation = Orientation.Horizontal };
+                header.Children.Add(new TextBlock { Text = "\uE8B7", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = iconBrush, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
+                header.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(node.Display) ? node.Key : node.Display, VerticalAlignment = VerticalAlignment.Center });
+                if (node.Files > 0) header.Children.Add(new TextBlock { Text = "  " + node.Files, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center });
+                var item = new TreeViewItem { Header = header, Tag = node };
+                items.Add(item);
+                into.Add(item);
+                foreach (var child in node.Children) NdFillInstallTree(child, item.Items);
+            }
             foreach (var node in dirs) NdFillInstallTree(node, tree.Items);
             var treeView = RoundWrapControl(tree, boxBg, boxBdr);
             host.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -318,7 +331,7 @@ namespace SwiftPack.Views
 
                     // Delete only marks the row for deletion, so the row stays in the table until
                     // commit. The rebuild removes its card and renumbers the rest.
-                    var del = NdMakeOutlineButton("➖", onClick: () => { st.MarkedDelete.Add(row); UpdateEditCount(); RebuildList(); RefreshApplyVisibility(); });
+                    var del = NdMakeOutlineButton("➖", onClick: () => { st.MarkedDelete.Add(row); UpdateEditCount(); RebuildList(); RefreshLaunchConditionField(); });
                     del.FontSize = 11; del.MinHeight = 22; del.Padding = new Thickness(10, 2, 10, 2);
                     del.VerticalAlignment = VerticalAlignment.Top;
                     del.Margin = new Thickness(8, 4, 0, 0);
@@ -520,7 +533,7 @@ namespace SwiftPack.Views
                     st.Data.Rows.Add(row);
                     UpdateEditCount();
                     RebuildList();
-                    RefreshApplyVisibility();
+                    RefreshLaunchConditionField();
                     if (cards.Count > 0) Highlight(cards[cards.Count - 1].cond);
                     // Background priority lets layout run first. The new card then exists when the
                     // view scrolls to the end and focuses it.
@@ -672,6 +685,58 @@ namespace SwiftPack.Views
             win.ContentRendered += (_, __) => { condBox.Focus(); condBox.CaretIndex = condBox.Text?.Length ?? 0; };
             win.ShowDialog();
             return result;
+        }
+
+        // A button drawn as an outline in the theme's border colour.
+        private static Button MakeOutlineButton(string content) => new Button
+        {
+            Content = content, FontSize = 12, Cursor = Cursors.Hand, Padding = new Thickness(12, 4, 12, 4),
+            Background = Brushes.Transparent, BorderThickness = new Thickness(1),
+            BorderBrush = Application.Current.TryFindResource("BorderMainBrush") as Brush ?? Brushes.Gray,
+            Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+        };
+
+        // An outline button of a dialog that runs onClick when pressed.
+        private static Button NdMakeOutlineButton(string content, Action onClick)
+        {
+            var b = MakeOutlineButton(content);
+            b.Click += (_, __) => onClick();
+            return b;
+        }
+
+        // A one-line text box in the theme's input colours.
+        private static TextBox InputBox(string text) => new TextBox
+        {
+            Text = text ?? "", FontSize = 12, Padding = new Thickness(8, 5, 8, 5),
+            Background = Application.Current.TryFindResource("InputBgBrush") as Brush ?? Brushes.White,
+            BorderBrush = Application.Current.TryFindResource("BorderMainBrush") as Brush ?? Brushes.Gray,
+            Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+            VerticalContentAlignment = VerticalAlignment.Center,
+        };
+
+        // The input for one condition expression: monospaced, wrapping, with room below for the
+        // message line.
+        private static TextBox CondInputBox(string text)
+        {
+            var box = InputBox(text);
+            box.FontFamily = new FontFamily("Consolas");
+            box.TextWrapping = TextWrapping.Wrap;
+            box.Margin = new Thickness(0, 0, 0, 6);
+            return box;
+        }
+
+        // Hands a wheel turn to the nearest scroll viewer around the control under the mouse;
+        // false when there is none.
+        private static bool TryScrollOuter(MouseWheelEventArgs e)
+        {
+            for (var d = e.Source is DependencyObject s ? VisualTreeHelper.GetParent(s) : null; d != null; d = VisualTreeHelper.GetParent(d))
+                if (d is ScrollViewer sv)
+                {
+                    sv.ScrollToVerticalOffset(sv.VerticalOffset - e.Delta / 3.0);
+                    e.Handled = true;
+                    return true;
+                }
+            return false;
         }
     }
 }

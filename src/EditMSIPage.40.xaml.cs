@@ -120,16 +120,5 @@ namespace SwiftPack.Views
             ShowMetaForm();
             LoadPackage();
         }
-
-        // Wires the editing events of a custom property row
-        private void AttachPropertyRowHandlers(Button deleteButton, TextBox nameBox, TextBox valueBox)
-        {
-            // These handlers are added each time this runs, so a row wired twice will fire each
-            // event twice.
-            deleteButton.Click += PropDelete_Click;
-            nameBox.LostFocus += PropName_Lost;
-            nameBox.KeyDown += PropName_KeyDown;
-            valueBox.LostFocus += PropValue_Lost;
-        }
     }
 }

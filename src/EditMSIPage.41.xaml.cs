@@ -407,5 +407,16 @@ public partial class EditMSIPage : Page
     /// original event is then marked handled so it stops routing.
     /// </summary>
     private static void InvokeHandler(Action<object, RoutedEventArgs> h, object sender, RoutedEventArgs e) { h(sender, new RoutedEventArgs()); e.Handled = true; }
+
+    // Wires the editing events of a custom property row
+    private void AttachPropertyRowHandlers(Button deleteButton, TextBox nameBox, TextBox valueBox)
+    {
+        // These handlers are added each time this runs, so a row wired twice will fire each
+        // event twice.
+        deleteButton.Click += PropDelete_Click;
+        nameBox.LostFocus += PropName_Lost;
+        nameBox.KeyDown += PropName_KeyDown;
+        valueBox.LostFocus += PropValue_Lost;
+    }
     #endregion
 }

@@ -867,7 +867,7 @@ namespace SwiftPack.Views
             }
         }
 
-        private sealed partial class qp
+        private sealed partial class CertEditorScope
         {
             public System.Windows.Controls.Grid grid;
 

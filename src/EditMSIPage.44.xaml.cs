@@ -14,11 +14,12 @@ namespace SwiftPack.Views
         // ---- certificate editor ----------------------------------------------------------------------
         private sealed partial class CertEditorScope
         {
-            internal void OnCertFieldChanged()
+            // commit false only draws the preview, leaving the rows as they are.
+            internal void OnCertFieldChanged(bool commit = true)
             {
                 // The loading flag suppresses writes while the fields are being filled from the
                 // existing row. With no add row there is nothing to update.
-                if (dqr._certEditorLoading || item.AddRow == null) return;
+                if (page._certEditorLoading || item.AddRow == null) return;
                 var data = new CertData
                 {
                     Key = item.Key,
@@ -41,8 +42,11 @@ namespace SwiftPack.Views
                     if (r.Table.Columns.Contains("Target")) r["Target"] = target;
                     if (r.Table.Columns.Contains("Type")) r["Type"] = t.ToString();
                 }
-                Set(item.AddRow, addCmd); Set(item.DelRow, delCmd);
-                dqr.UpdateEditCount();
+                if (commit)
+                {
+                    Set(item.AddRow, addCmd); Set(item.DelRow, delCmd);
+                    page.UpdateEditCount();
+                }
                 // When the store tag is not listed, FirstOrDefault yields a default tuple whose
                 // Item2 is null, and the raw tag is shown instead.
                 string storeName = CertStores.FirstOrDefault(x => x.Item1 == data.Store).Item2;
@@ -63,12 +67,26 @@ namespace SwiftPack.Views
             internal void OnStoreSelectionChanged(object sender, SelectionChangedEventArgs e) => OnCertFieldChanged();
         }
 
+        // One labelled row of a detail form: the label in column 0, the field in column 1.
+        private static void AddDetailRow(Grid grid, ref int rr, string label, UIElement field, Brush lblFg)
+        {
+            // The row definition is added before the children are placed at rr. rr then
+            // advances, so each call takes the next row.
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var lbl = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
+                Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = VerticalAlignment.Top };
+            if (field is FrameworkElement fe) fe.Margin = new Thickness(0, 4, 0, 4);
+            Grid.SetRow(lbl, rr); Grid.SetColumn(lbl, 0);
+            Grid.SetRow(field, rr); Grid.SetColumn(field, 1);
+            grid.Children.Add(lbl);
+            grid.Children.Add(field);
+            rr++;
+        }
+
         // ---- driver editor ---------------------------------------------------------------------------
         private sealed class DriverEditorScope
         {
-            public Grid grid;
             public Brush lblFg;
-            public int rr;
             public EditMSIPage page;
             public DrvItem item;
             public DrvData d0;
@@ -76,21 +94,6 @@ namespace SwiftPack.Views
             public CheckBox cSub;
             public CheckBox cRemove;
             public TextBlock cmdText;
-
-            internal void AddField(string label, FrameworkElement field)
-            {
-                // The row definition is added before the children are placed at rr. rr then
-                // advances, so each call takes the next row.
-                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                var lbl = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
-                    Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = VerticalAlignment.Top };
-                field.Margin = new Thickness(0, 4, 0, 4);
-                Grid.SetRow(lbl, rr); Grid.SetColumn(lbl, 0);
-                Grid.SetRow(field, rr); Grid.SetColumn(field, 1);
-                grid.Children.Add(lbl);
-                grid.Children.Add(field);
-                rr++;
-            }
 
             internal TextBlock Note(string t) =>
                 new TextBlock { Text = t, FontSize = 11, Foreground = lblFg, TextWrapping = TextWrapping.Wrap };
@@ -234,7 +237,7 @@ namespace SwiftPack.Views
             public RoutedEventHandler checkedHandler;
             public RoutedEventHandler uncheckedHandler;
 
-            internal void AddField(string label, FrameworkElement field)
+            internal void AddRow(string label, FrameworkElement field)
             {
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 var lbl = new TextBlock { Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = lblFg,
@@ -250,7 +253,7 @@ namespace SwiftPack.Views
             internal TextBlock Note(string t) =>
                 new TextBlock { Text = t, FontSize = 11, Foreground = lblFg, TextWrapping = TextWrapping.Wrap };
 
-            internal ComboBox Combo((string Tag, string Text)[] opts, string current)
+            internal ComboBox MakeCombo((string Tag, string Text)[] opts, string current)
             {
                 var box = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4),
                     Background = boxBg, Foreground = valFg, BorderBrush = boxBdr };
@@ -263,9 +266,9 @@ namespace SwiftPack.Views
                 return box;
             }
 
-            internal string PickProgram() => page.PickFileFromPackage("Select a file", d0.Program);
+            internal string BrowseProgram() => page.PickFileFromPackage("Select a file", d0.Program);
 
-            internal void OnFwFieldChanged()
+            internal void UpdateCommands()
             {
                 if (page._fwEditorLoading || item.AddRow == null) return;
                 var selDir = (dirBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as string ?? "in";
@@ -299,13 +302,13 @@ namespace SwiftPack.Views
                     + "\n\nCustomAction type 3106, source SystemFolder, deferred without impersonation";
             }
 
-            internal void OnFieldTextChanged(object sender, TextChangedEventArgs e) => OnFwFieldChanged();
+            internal void OnTextChanged(object sender, TextChangedEventArgs e) => UpdateCommands();
 
-            internal void OnFieldSelectionChanged(object sender, SelectionChangedEventArgs e) => OnFwFieldChanged();
+            internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e) => UpdateCommands();
 
-            internal void OnFieldChecked(object sender, RoutedEventArgs e) => OnFwFieldChanged();
+            internal void OnChecked(object sender, RoutedEventArgs e) => UpdateCommands();
 
-            internal void OnFieldUnchecked(object sender, RoutedEventArgs e) => OnFwFieldChanged();
+            internal void OnUnchecked(object sender, RoutedEventArgs e) => UpdateCommands();
         }
 
         // ---- permissions dialog ----------------------------------------------------------------------
@@ -487,7 +490,7 @@ namespace SwiftPack.Views
         }
 
         // ---- value editor ----------------------------------------------------------------------------
-        private sealed partial class ValueEditorScope
+        private sealed partial class RegEditorScope
         {
             public Brush lblFg;
             public EditMSIPage page;

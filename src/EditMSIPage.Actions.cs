@@ -54,7 +54,7 @@ public partial class EditMSIPage
         TextBlock srcTypeText = new() { Text = CaSourceKind(SelectedBaseType()), FontSize = 12, Foreground = fg };
         AddRow("Source type", srcTypeText);
 
-        (Border srcField, TextBox srcBox) = MakeRoundedField(data.Source, inputBg, border, fg, false, () => SelectedBaseType() == 50 ? PickCaFile() : null, "📁", "Browse");
+        (Border srcField, TextBox srcBox) = MakeRoundedField(data.Source, inputBg, border, fg, false, () => PickCaSource(SelectedBaseType()), "📁", "Browse");
         AddRow("Source", srcField);
 
         (Border tgtField, TextBox tgtBox) = MakeRoundedField(data.Target, inputBg, border, fg, true, null, "📁", "Browse");

@@ -147,12 +147,14 @@ public partial class EditMSIPage
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         int rr = 0;
         void Add(string key, UIElement ctl) => AddDetailRow(grid, ref rr, key, ctl, labelFg);
+        // The editor's state, shared with the change handlers below.
+        var drv = new DriverEditorScope { page = this, lblFg = labelFg, item = item };
 
         if (item.Kind == DrvKind.Foreign)
         {
             Add("Custom action", new TextBlock { Text = Col(item.AddRow!, "Action"), FontSize = 12, Foreground = fg, TextWrapping = TextWrapping.Wrap });
             Add("Command", new TextBlock { Text = Col(item.AddRow!, "Target"), FontSize = 11, FontFamily = new FontFamily("Consolas"), Foreground = fg, TextWrapping = TextWrapping.Wrap });
-            Add("", Note("This package already installs a driver through its own custom action. Edit it under Custom actions."));
+            Add("", drv.Note("This package already installs a driver through its own custom action. Edit it under Custom actions."));
             DrvEditorHost.Content = grid;
             _drvEditorLoading = false;
             return;
@@ -194,21 +196,22 @@ public partial class EditMSIPage
             Add("Raw", rawText);
             // DIFxApp's row is inert without MsiProcessDrivers, which the DIFxApp merge module adds.
             if (!HasDifxProcessDrivers())
-                Add("", Note("This package has no MsiProcessDrivers custom action, which is what DIFxApp uses to act on this table. Without the DIFxApp merge module these rows are inert. Installing through pnputil above avoids the dependency entirely."));
+                Add("", drv.Note("This package has no MsiProcessDrivers custom action, which is what DIFxApp uses to act on this table. Without the DIFxApp merge module these rows are inert. Installing through pnputil above avoids the dependency entirely."));
 
-            compBox.SelectionChanged += (_, _) => drvDifxChanged();
-            compBox.LostFocus += (_, _) => drvDifxChanged();
-            seqB.TextChanged += (_, _) => drvDifxChanged();
+            var difx = new DriverFlagsScope { boxes = boxes, flags = flags, row = row, compBox = compBox, seqB = seqB, rawText = rawText, driver = drv };
+            compBox.SelectionChanged += difx.OnComponentSelectionChanged;
+            compBox.LostFocus += difx.OnComponentLostFocus;
+            seqB.TextChanged += difx.OnSequenceTextChanged;
             foreach (var (box, _) in boxes)
             {
-                box.Checked += (_, _) => drvDifxChanged();
-                box.Unchecked += (_, _) => drvDifxChanged();
+                box.Checked += difx.OnFlagChecked;
+                box.Unchecked += difx.OnFlagUnchecked;
             }
             DrvEditorHost.Content = grid;
             _drvEditorLoading = false;
             // Called once after loading ends so the Raw line shows the current row without waiting
             // for an edit.
-            drvDifxChanged();
+            difx.OnFlagsFieldChanged();
             return;
         }
 
@@ -217,9 +220,10 @@ public partial class EditMSIPage
         // The removal checkbox reflects whether a removal row exists, not anything stored in the
         // install command.
         d0.RemoveOnUninstall = item.DelRow is not null;
+        drv.d0 = d0;
 
         var (infWrap, infTb) = MakeRoundedField(d0.Inf, inputBg, border, fg,
-            picker: pickDriverInf, pickerGlyph: "📁", pickerTip: "Browse");
+            picker: drv.PickInf, pickerGlyph: "📁", pickerTip: "Browse");
         var infB = infTb;
         infTb.ToolTip = "Path to the .inf on the target machine. Directory properties and [#FileKey] references both work: the command line is resolved when the install script is written.";
         Add("INF file", infWrap);
@@ -234,15 +238,16 @@ public partial class EditMSIPage
         var cmdText = new TextBlock { FontSize = 11, FontFamily = new FontFamily("Consolas"), Foreground = labelFg, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         Add("Commands", cmdText);
 
-        infB.TextChanged += drvInfChanged;
-        cSub.Checked += drvInfChanged;
-        cSub.Unchecked += drvInfChanged;
-        cRemove.Checked += drvRemoveChanged;
-        cRemove.Unchecked += drvRemoveChanged;
+        (drv.infB, drv.cSub, drv.cRemove, drv.cmdText) = (infB, cSub, cRemove, cmdText);
+        infB.TextChanged += drv.OnInfTextChanged;
+        cSub.Checked += drv.OnSubdirsChecked;
+        cSub.Unchecked += drv.OnSubdirsUnchecked;
+        cRemove.Checked += drv.OnRemoveChecked;
+        cRemove.Unchecked += drv.OnRemoveUnchecked;
 
         DrvEditorHost.Content = grid;
         _drvEditorLoading = false;
-        UpdateDrvCommands();
+        drv.OnDrvFieldChanged();
     }
 
     // ============================================================

@@ -50,7 +50,7 @@ namespace SwiftPack.Views
             NdAddRow(r++, "Visibility in the feature tree", RoundWrapControl(visCombo, boxBg, boxBdr));
 
             var (dirCtl, dirBox) = MakeRoundedField(init.Directory, boxBg, boxBdr,
-                valFg, false, () => PickFromPackage("Browse Directories", DirectoryChoices()),
+                valFg, false, () => PickFromPackage("Browse Directories", PackageDirs()),
                 pickerGlyph: "📁", pickerTip: "Browse");
             NdAddRow(r++, "Default directory (optional)", dirCtl);
 
@@ -69,6 +69,10 @@ namespace SwiftPack.Views
             Grid.SetRow(icon, r); Grid.SetColumn(icon, 0);
             cg.Children.Add(icon);
             FeatureData? result = null;
+            // What the dialog hands back: a field's text without surrounding spaces, a combo's
+            // chosen value (its Tag).
+            string GetRoundText(TextBox box) => (box.Text ?? "").Trim();
+            string? Tag(ComboBox combo) => (combo.SelectedItem as ComboBoxItem)?.Tag as string;
 
             var btns = NdMakeButtons(btnStyle,
                 ("✔ OK", () => { result = new FeatureData {
@@ -80,6 +84,22 @@ namespace SwiftPack.Views
             titleBox.Loaded += (_, _) => { titleBox.Focus(); titleBox.SelectAll(); };
             win.ShowDialog();
             return result;
+        }
+
+        /// <summary>A combo of (value, label) items, the value carried in each item's Tag;
+        /// the item whose value matches current is selected, else the first.</summary>
+        static ComboBox MakeRoundCombo((string val, string lbl)[] items, string current)
+        {
+            var box = new ComboBox
+            {
+                FontSize = 12, Padding = new Thickness(8, 4, 8, 4), BorderThickness = new Thickness(0),
+                Background = Brushes.Transparent,
+                Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+            };
+            foreach (var (val, lbl) in items) box.Items.Add(new ComboBoxItem { Content = lbl, Tag = val });
+            int idx = Array.FindIndex(items, x => string.Equals(x.val, current, StringComparison.OrdinalIgnoreCase));
+            box.SelectedIndex = idx >= 0 ? idx : 0;
+            return box;
         }
 
         // ---------- relational key helpers ----------

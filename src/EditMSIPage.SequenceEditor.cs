@@ -45,6 +45,23 @@ namespace SwiftPack.Views
             var seqBox = CaTextBox(row != null && row.Table.Columns.Contains("Sequence") ? Cv(row["Sequence"]) : "");
             var condBox = CaTextBox(row != null && row.Table.Columns.Contains("Condition") ? Cv(row["Condition"]) : "");
 
+            Row("Action", CaBrowseField(acBox, PickAction));
+            Row("Sequence", seqBox);
+            Row("Condition", condBox);
+
+            // Writes happen only on lost focus, so a value typed and never left is not saved.
+            acBox.LostFocus += (s, e) => CommitSeqFromEditor(acBox, seqBox, condBox);
+            seqBox.LostFocus += (s, e) => CommitSeqFromEditor(acBox, seqBox, condBox);
+            condBox.LostFocus += (s, e) => CommitSeqFromEditor(acBox, seqBox, condBox);
+            return grid;
+        }
+
+        /// <summary>
+        /// Writes the inline sequence editor's boxes back to the selected sequence row. A box whose
+        /// text already matches the row writes nothing.
+        /// </summary>
+        private void CommitSeqFromEditor(TextBox acBox, TextBox seqBox, TextBox condBox)
+        {
             // Renames the action, refusing a name another row of the table already uses.
             void CommitAction()
             {
@@ -119,15 +136,9 @@ namespace SwiftPack.Views
                 UpdateEditCount();
             }
 
-            Row("Action", CaBrowseField(acBox, PickAction));
-            Row("Sequence", seqBox);
-            Row("Condition", condBox);
-
-            // Writes happen only on lost focus, so a value typed and never left is not saved.
-            acBox.LostFocus += (s, e) => CommitAction();
-            seqBox.LostFocus += (s, e) => CommitSequence();
-            condBox.LostFocus += (s, e) => CommitCondition();
-            return grid;
+            CommitAction();
+            CommitSequence();
+            CommitCondition();
         }
     }
 }

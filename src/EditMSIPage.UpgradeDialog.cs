@@ -84,27 +84,7 @@ namespace SwiftPack.Views
                 LanguagesExclusive = cLangX.IsChecked == true,
             };
 
-            void Write()
-            {
-                // Skipped while the editor is being filled, so loading a row doesn't count as an
-                // edit.
-                if (_upgEditorLoading || _upgEditRow == null) return;
-                var d = Read();
-                // A failed write is ignored, and the list entry is still refreshed from the form
-                // values.
-                try { WriteUpgradeData(_upgEditRow, d); }
-                catch { }
-                UpdateEditCount();
-                // The title prefers ActionProperty, then UpgradeCode, then "(upgrade)". The code
-                // is added to the detail only when both exist.
-                string title = d.ActionProperty.Length > 0 ? d.ActionProperty
-                             : d.UpgradeCode.Length > 0 ? d.UpgradeCode : "(upgrade)";
-                // Range text and arrow are read from the row, not the form, so they show whatever
-                // was actually stored.
-                string detail = UpgRangeText(_upgEditRow)
-                              + (d.ActionProperty.Length > 0 && d.UpgradeCode.Length > 0 ? "   ·   " + d.UpgradeCode : "");
-                item.Update(title, detail, UpgArrow(_upgEditRow));
-            }
+            void Write() => WriteUpgEditor(item, Read());
 
             foreach (var tb in new[] { codeBox, apBox, minBox, maxBox, langBox, remBox })
                 tb.LostFocus += (s, e) => Write();
@@ -116,12 +96,75 @@ namespace SwiftPack.Views
             return grid;
         }
 
-        // State of the major-upgrade modal.
-        private sealed partial class tl
+        // Writes the upgrade editor's values to the row being edited and refreshes its list entry.
+        private void WriteUpgEditor(UpgItem item, UpgradeData d)
         {
-            public Grid cg;
-            public Brush lblFg;
-            public int r;
+            // Skipped while the editor is being filled, so loading a row doesn't count as an
+            // edit.
+            if (_upgEditorLoading || _upgEditRow == null) return;
+            // A failed write is ignored, and the list entry is still refreshed from the form
+            // values.
+            try { WriteUpgradeData(_upgEditRow, d); }
+            catch { }
+            UpdateEditCount();
+            // The title prefers ActionProperty, then UpgradeCode, then "(upgrade)". The code
+            // is added to the detail only when both exist.
+            string title = d.ActionProperty.Length > 0 ? d.ActionProperty
+                         : d.UpgradeCode.Length > 0 ? d.UpgradeCode : "(upgrade)";
+            // Range text and arrow are read from the row, not the form, so they show whatever
+            // was actually stored.
+            string detail = UpgRangeText(_upgEditRow)
+                          + (d.ActionProperty.Length > 0 && d.UpgradeCode.Length > 0 ? "   ·   " + d.UpgradeCode : "");
+            item.Update(title, detail, UpgArrow(_upgEditRow));
+        }
+
+        /// <summary>
+        /// A dialog field. Each call adds two grid rows, one for the label and one for the field,
+        /// so r advances by two. A required field's label is marked with an asterisk.
+        /// </summary>
+        private static void AddNewRow(Grid cg, ref int r, string text, FrameworkElement field, bool required = false)
+        {
+            cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var l = new TextBlock { Text = required ? text + " *" : text, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                                    Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+                                    Margin = new Thickness(0, r == 0 ? 0 : 10, 0, 4) };
+            Grid.SetRow(l, r); Grid.SetColumn(l, 0); Grid.SetColumnSpan(l, 2); cg.Children.Add(l);
+            r++;
+            cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Grid.SetRow(field, r); Grid.SetColumn(field, 0); Grid.SetColumnSpan(field, 2); cg.Children.Add(field);
+            r++;
+        }
+
+        // An Upgrade attribute flag as a checkbox.
+        private static CheckBox MakeUpgCheck(string label, bool on) => new CheckBox
+        {
+            Content = label, IsChecked = on, FontSize = 12,
+            Foreground = Application.Current.TryFindResource("TextPrimaryBrush") as Brush ?? Brushes.Black,
+            Width = 230, Margin = new Thickness(0, 4, 12, 4),
+            VerticalContentAlignment = VerticalAlignment.Center,
+        };
+
+        // One labelled row of the inline upgrade editor, appended below the rows already there.
+        private static void DockRow(Grid grid, string label, FrameworkElement field)
+        {
+            int rr = grid.RowDefinitions.Count;
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var l = new TextBlock
+            {
+                Text = label, FontSize = 11, FontWeight = FontWeights.SemiBold,
+                Foreground = Application.Current.TryFindResource("TextSecondaryBrush") as Brush ?? Brushes.Gray,
+                Margin = new Thickness(0, 9, 8, 0), VerticalAlignment = VerticalAlignment.Top,
+            };
+            field.Margin = new Thickness(0, 4, 0, 4);
+            Grid.SetRow(l, rr); Grid.SetColumn(l, 0);
+            Grid.SetRow(field, rr); Grid.SetColumn(field, 1);
+            grid.Children.Add(l);
+            grid.Children.Add(field);
+        }
+
+        // State of the major-upgrade modal.
+        private sealed partial class UpgradeDialogState
+        {
             public UpgradeData? result;
             public TextBox codeBox;
             public TextBox apBox;
@@ -136,29 +179,6 @@ namespace SwiftPack.Views
             public CheckBox cMaxI;
             public CheckBox cLangX;
             public Window win;
-
-            /// <summary>
-            /// Each call adds two grid rows, one for the label and one for the field, so r advances
-            /// by two.
-            /// </summary>
-            internal void Field(string text, FrameworkElement field, bool first = false)
-            {
-                cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                var l = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeights.SemiBold,
-                                        Foreground = lblFg, Margin = new Thickness(0, first ? 0 : 10, 0, 4) };
-                Grid.SetRow(l, r); Grid.SetColumn(l, 0); Grid.SetColumnSpan(l, 2); cg.Children.Add(l);
-                r++;
-                cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                Grid.SetRow(field, r); Grid.SetColumn(field, 0); Grid.SetColumnSpan(field, 2); cg.Children.Add(field);
-                r++;
-            }
-
-            internal CheckBox MkCb(string label, bool on) => new CheckBox
-            {
-                Content = label, IsChecked = on, Foreground = lblFg, FontSize = 12,
-                Width = 250, Margin = new Thickness(0, 4, 12, 4),
-                VerticalContentAlignment = VerticalAlignment.Center,
-            };
         }
     }
 }

@@ -25,13 +25,17 @@ public partial class EditMSIPage
             return label;
         }
 
+        // Ties a label's colour to the theme's secondary text brush, so it follows a theme switch.
+        private static void ApplyLabelStyle(TextBlock label) =>
+            label.SetResourceReference(TextBlock.ForegroundProperty, "TextSecondaryBrush");
+
         // Writes the change back to the row — no separate save button.
         internal void UpdateRow()
         {
             // While the editor is filling its boxes from a row, their change events fire too; the
             // loading flag keeps those from writing the half-filled values back into the row.
-            if (dto._regEditorLoading || dto._regEditRow == null) return;
-            var row = dto._regEditRow.Row;
+            if (page._regEditorLoading || page._regEditRow == null) return;
+            var row = page._regEditRow.Row;
             try
             {
                 // Each column is checked first so a table without Name or Value is left alone
@@ -42,8 +46,8 @@ public partial class EditMSIPage
             catch { /* the row has been dropped or the schema changed; leave it as it is */ }
             // The edit count and the row's refresh run even when the write failed, so the page
             // always reflects whatever state the row ended up in.
-            dto.UpdateEditCount();
-            dto._regEditRow.Refresh();
+            page.UpdateEditCount();
+            page._regEditRow.Refresh();
         }
 
         internal void OnNameEdited(object sender, RoutedEventArgs e) => UpdateRow();

@@ -105,6 +105,21 @@ public partial class EditMSIPage
 
     // --- Custom action editor ---
 
+    // The base type code carried in the selected item's Tag; 18 when nothing is chosen.
+    private static int CaType(ComboBox typeBox)
+        => (typeBox.SelectedItem as ComboBoxItem)?.Tag is int t ? t : 18;
+
+    // Browses for a source of the kind the chosen type reads from; null for kinds
+    // that have nothing to pick.
+    private string PickCaSource(int baseType) => CaSourceKind(baseType) switch
+    {
+        "File"      => PickFromPackage("Select a file", KeysFrom("File", "File"), null, null, ""),
+        "Directory" => PickFromPackage("Select a directory", PackageDirs(), null, null, ""),
+        "Property"  => PickFromPackage("Select a property", KeysFrom("Property", "Property"), null, null, ""),
+        "Binary"    => PickFromPackage("Select a binary", KeysFrom("Binary", "Name"), AddBinaryFromDisk, null, ""),
+        _           => null,
+    };
+
     // State of the inline custom action editor: type, source, execution, return handling,
     // scheduling and the action's place in the four sequence tables.
     private sealed partial class CustomActionEditorScope
@@ -160,19 +175,9 @@ public partial class EditMSIPage
         internal bool IsCurrentType((int, string, string) x) => x.Item1 == data.BaseType;
 
         // The base type code carried in the selected item's Tag; 18 when nothing is chosen.
-        internal int SelectedType()
-            => (typeBox.SelectedItem as ComboBoxItem)?.Tag is int t ? t : 18;
+        internal int SelectedType() => CaType(typeBox);
 
-        // Browses for a source of the kind the chosen type reads from; null for kinds
-        // that have nothing to pick.
-        internal string PickSource() => CaSourceKind(SelectedType()) switch
-        {
-            "File"      => page.PickFromPackage("Select a file", page.KeysFrom("File", "File"), null, null, ""),
-            "Directory" => page.PickFromPackage("Select a directory", page.PackageDirs(), null, null, ""),
-            "Property"  => page.PickFromPackage("Select a property", page.KeysFrom("Property", "Property"), null, null, ""),
-            "Binary"    => page.PickFromPackage("Select a binary", page.KeysFrom("Binary", "Name"), page.AddBinaryFromDisk, null, ""),
-            _           => null,
-        };
+        internal string PickSource() => page.PickCaSource(SelectedType());
 
         internal bool IsCurrentExec((string, string, bool, bool) x)
             => x.Item2 == data.Execution && x.Item3 == data.NoImpersonate && x.Item4 == data.TSAware;

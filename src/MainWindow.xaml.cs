@@ -398,6 +398,8 @@ public partial class EditMSIPage : Page {
                 Grid.SetRow(el, rr); Grid.SetColumn(el, 1); grid.Children.Add(el);
                 rr++;
             }
+            // The editor's state, shared with the change handlers below.
+            var cert = new CertEditorScope { page = this, grid = grid, lblFg = lblFg, item = item };
 
             // A carried certificate is a stream in the database; this editor
             // writes SQL, so it can remove one but not replace it -- and says so
@@ -406,8 +408,8 @@ public partial class EditMSIPage : Page {
             if (item.Kind == CertKind.Signing)
             {
                 field("Key",       new TextBlock { Text = item.Key, FontSize = 12, Foreground = inputFg });
-                field("Used for",  (FrameworkElement)MakeReadOnlyBox(CertUsage(item.Key)));
-                field("", (FrameworkElement)MakeReadOnlyBox("The certificate itself is a binary stream in MsiDigitalCertificate. SwiftPack writes table rows as SQL, which cannot carry a stream, so a certificate can be removed here but not added. To add one, import it with Orca or re-sign the package with the tool that produced it."));
+                field("Used for",  (FrameworkElement)cert.Hint(CertUsage(item.Key)));
+                field("", (FrameworkElement)cert.Hint("The certificate itself is a binary stream in MsiDigitalCertificate. SwiftPack writes table rows as SQL, which cannot carry a stream, so a certificate can be removed here but not added. To add one, import it with Orca or re-sign the package with the tool that produced it."));
                 CertEditorHost.Content = grid;
                 _certEditorLoading = false;
                 return;
@@ -417,7 +419,7 @@ public partial class EditMSIPage : Page {
             {
                 field("Custom action", new TextBlock { Text = Col(item.AddRow, "Action"), FontSize = 12, Foreground = inputFg, TextWrapping = TextWrapping.Wrap });
                 field("Command",       new TextBlock { Text = Col(item.AddRow, "Target"), FontSize = 11, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Foreground = inputFg, TextWrapping = TextWrapping.Wrap });
-                field("", (FrameworkElement)MakeReadOnlyBox("This package already installs a certificate through its own custom action. Edit it under Custom actions; this view manages only the ones it wrote itself."));
+                field("", (FrameworkElement)cert.Hint("This package already installs a certificate through its own custom action. Edit it under Custom actions; this view manages only the ones it wrote itself."));
                 CertEditorHost.Content = grid;
                 _certEditorLoading = false;
                 return;
@@ -427,14 +429,15 @@ public partial class EditMSIPage : Page {
             // Remove-by is read from the removal command's second quoted value, which is where
             // BuildCertDel puts it; with no removal row it is empty.
             d0.RemoveBy = item.DelRow is null ? "" : ParseCertCommand(item.Key, Col(item.DelRow, "Target")).File;
+            cert.d0 = d0;
 
-            var (fileRow, fileB) = MakeRoundedField(d0.File, inputBg, inputBdr, inputFg, false, () => PickFileFromPackage("Select a file", ""), "📁", "Browse");
+            var (fileRow, fileB) = MakeRoundedField(d0.File, inputBg, inputBdr, inputFg, false, cert.PickFile, "📁", "Browse");
             fileB.ToolTip = "Path to the .cer on the target machine. Directory properties and [#FileKey] references both work: the command line is resolved when the install script is written.";
             field("Certificate file", fileRow);
 
             var storeBox = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4), Background = inputBg, Foreground = inputFg, BorderBrush = inputBdr };
             foreach (var (tag, label) in CertStores) storeBox.Items.Add(new ComboBoxItem { Content = label, Tag = tag });
-            var si = Array.FindIndex(CertStores, s => s.Item1 == d0.Store);
+            var si = Array.FindIndex(CertStores, cert.MatchesInitialStore);
             // An unknown store falls back to the first listed entry.
             storeBox.SelectedIndex = si >= 0 ? si : 0;
             field("Store", RoundWrapControl(storeBox, inputBg, inputBdr));
@@ -454,15 +457,16 @@ public partial class EditMSIPage : Page {
             var cmdText = new TextBlock { FontSize = 11, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Foreground = lblFg, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
             field("Commands", cmdText);
 
-            fileB.TextChanged += (_, _) => CertCommit();
-            remB.TextChanged  += (_, _) => CertCommit();
-            storeBox.SelectionChanged += (_, _) => CertCommit();
-            scopeBox.SelectionChanged += (_, _) => CertCommit();
+            (cert.fileB, cert.storeBox, cert.scopeBox, cert.remB, cert.cmdText) = (fileB, storeBox, scopeBox, remB, cmdText);
+            fileB.TextChanged += cert.OnFileTextChanged;
+            remB.TextChanged  += cert.OnRemoveByTextChanged;
+            storeBox.SelectionChanged += cert.OnStoreSelectionChanged;
+            scopeBox.SelectionChanged += cert.OnScopeSelectionChanged;
 
             CertEditorHost.Content = grid;
             _certEditorLoading = false;
             // The preview is drawn once here, since the change handlers only fire on later edits.
-            CertPreview();
+            cert.OnCertFieldChanged(commit: false);
         }
 
         // -------------------------------------------------------------

@@ -99,7 +99,7 @@ namespace SwiftPack.Views
 
             // Target + Browse pick the file (or feature) to shortcut.
             var (tgtBrd, tgtBox) = MakeRoundedField(init.Target, itemBrush, bdr,
-                valFg, readOnly: false, picker: () => BrowseShortcutTarget(),
+                valFg, readOnly: false, picker: () => PickFileFromPackage("Select a file", init.Target),
                 pickerGlyph: "📁");
             AddDlgRow("Target (e.g. [#FileKey] or a feature name)", tgtBrd);
 
@@ -216,7 +216,7 @@ namespace SwiftPack.Views
             Border wkBrd;
             (wkBrd, wkBox) = MakeRoundedField(init.WorkingDir, itemBrush, bdr,
                 valFg, readOnly: false,
-                picker: () => BrowseDirTo(wkBox.Text),
+                picker: () => PickDirectoryKey("Select a folder", wkBox.Text),
                 pickerGlyph: "📁");
             AddDlgRow("Working directory (a directory key or property)", wkBrd);
 
@@ -242,7 +242,7 @@ namespace SwiftPack.Views
             Border iconBrd;
             (iconBrd, iconBox) = MakeRoundedField(init.Icon, itemBrush, bdr,
                 valFg, readOnly: false,
-                picker: () => BrowseIconTo(iconBox.Text),
+                picker: () => PickIconKey(iconBox.Text),
                 pickerGlyph: "📁");
             AddDlgRow("Icon (Icon-table key, optional)", iconBrd);
             var (idxBrd, idxBox) = MakeRoundedField(init.IconIndex, itemBrush, bdr,
@@ -664,7 +664,7 @@ namespace SwiftPack.Views
             TextBox dirBox = null!;
             Border dirBrd;
             (dirBrd, dirBox) = MakeRoundedField(d.Directory, boxBg, boxBdr, valFg, readOnly: false,
-                picker: () => BrowseDirTo(dirBox.Text), pickerGlyph: "📁");
+                picker: () => PickDirectoryKey("Select a folder", dirBox.Text), pickerGlyph: "📁");
             AddDlgRow("Directory", dirBrd);
             var instCombo = AddItemCombo(new (string, string)[] {
                 ("Local", "Install locally"), ("Source", "Run from source"), ("Advertise", "Advertised (install on demand)"),
