@@ -4,7 +4,8 @@ using Xunit;
 namespace SwiftPack.Tests;
 
 /// <summary>The licence jobs, through LicenseClient as the sign-in windows and the heartbeat call it.</summary>
-public class LicenceTests : IClassFixture<LicenceServerFixture>
+[Collection("Licence server")]
+public class LicenceTests
 {
     public LicenceTests(LicenceServerFixture server) { }
 
