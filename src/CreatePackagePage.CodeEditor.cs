@@ -839,12 +839,28 @@ namespace SwiftPack.Views
             else if (resetIndex || _searchIndex < 0) _searchIndex = 0;
             else _searchIndex = Math.Min(_searchIndex, _searchMatches.Count - 1);
             ApplySearchHighlights(_lastSearchTerm);
-            if (resetIndex && _searchIndex >= 0)
-            {
-                _savedSelStartLine = _savedSelEndLine = _searchMatches[_searchIndex];
-                EnsureScriptLineVisible(_searchMatches[_searchIndex]);
-                HighlightCurrentLine();
-            }
+            if (resetIndex && _searchIndex >= 0) ShowSearchMatch();
+        }
+
+        // Brings the current match's line into view and marks it as the selected line.
+        private void ShowSearchMatch()
+        {
+            _savedSelStartLine = _savedSelEndLine = _searchMatches[_searchIndex];
+            EnsureScriptLineVisible(_searchMatches[_searchIndex]);
+            HighlightCurrentLine();
+        }
+
+        // ── Script search box: typing searches; Enter goes to the next match, asking at the end ──
+        private void TxtScriptSearch_TextChanged(object sender, TextChangedEventArgs e) => RunSearch(TxtScriptSearch.Text.Trim(), true);
+
+        private void TxtScriptSearch_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.Key != Key.Enter || _searchMatches.Count == 0) return;
+            e.Handled = true;
+            if (_searchIndex + 1 >= _searchMatches.Count &&
+                !ShowSearchWrapDialog("Search completed. Do you want to search again?")) return;
+            _searchIndex = (_searchIndex + 1) % _searchMatches.Count;
+            ShowSearchMatch();
         }
 
         private void ApplySearchHighlights(string term)
