@@ -53,6 +53,9 @@ namespace SwiftPack.Views
         public void LoadSession(CreateDocumentSession s)
         {
             _session = s;
+            // The session keeps some values only under a sibling name (the .intunewin's path, the
+            // vendor, the group); those fill the document's field when its own is empty.
+            static string Or(string value, string fallback) => string.IsNullOrEmpty(value) ? fallback : value;
             _model.PackageName = s.PackageName;
             _model.ApplicationName = s.AppName;
             _model.ApplicationVendor = s.AppVendor;
@@ -70,10 +73,10 @@ namespace SwiftPack.Views
             _model.ApplicationOwner = s.AppOwnerName;
             _model.Department = s.DepartmentName;
             _model.Country = s.Country;
-            _model.IntunewinFileName = s.IntunewinFileName;
+            _model.IntunewinFileName = Or(s.IntunewinFileName, Path.GetFileName(s.IntunewinPath));
             _model.IntunewinFileSize = s.IntunewinFileSize;
             _model.IntuneName = s.AppName;
-            _model.Publisher = s.Publisher;
+            _model.Publisher = Or(s.Publisher, s.AppVendor);
             _model.IntuneVersion = s.AppVersion;
             _model.CategoryName = s.CategoryName;
             _model.Description = s.Description;
@@ -85,7 +88,7 @@ namespace SwiftPack.Views
             _model.Dependencies = s.Dependencies;
             _model.Supersedence = s.Supersedence;
             _model.DeploymentType = s.DeploymentType;
-            _model.AssignmentGroup = s.AssignmentGroup;
+            _model.AssignmentGroup = Or(s.AssignmentGroup, s.GroupName);
             _model.RollbackPlan = s.RollbackPlan;
             _model.KnownIssues = s.KnownIssues;
             _model.AdditionalInfo = s.AdditionalInformation;

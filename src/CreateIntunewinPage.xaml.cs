@@ -100,6 +100,8 @@ namespace SwiftPack.Views
             TxtStatus.Text = "Created " + path;
             OnIntunewinCreated?.Invoke(path);
             new IntunewinSuccessDialog(path, Path.GetDirectoryName(path)!, logPath, start) { Owner = Window.GetWindow(this) }.ShowDialog();
+            // The main window then prefills Publish with the new package and shows it.
+            (Window.GetWindow(this) as MainWindow)?.NavigateToPublishDeploy(path);
         }
 
         // Shows a custom-drawn "decision prompt" icon (a blue question mark)
