@@ -69,11 +69,6 @@ namespace SwiftPack.Views
         {
             var missing = GetMissingMandatoryFields();
             if (missing.Count > 0) { ShowMandatoryFieldsDialog(missing); return; }
-            if (!_isSignedIn)
-            {
-                ShowThemedMessage("Sign in required", "⚠", "amber", "Sign in to Intune first, then publish.");
-                return;
-            }
             BtnPublish.IsEnabled = false;
             ShowTab(9);
             AppendLog("=== Publish to Intune: " + TxtAppName.Text.Trim() + " ===");
