@@ -521,8 +521,9 @@ namespace SwiftPack.Views
             }
         }
 
-        // The host runs the steps after Create itself, so this page's auto flow ends there.
-        public void SetAfterCreateCallback(Action callback) => _onAfterCreateComplete = () => { RaiseAutoFlowComplete(); callback(); };
+        // The host runs the steps after Create itself (its Document step included), so this
+        // page's auto flow ends there.
+        public void SetAfterCreateCallback(Action callback) => _onAfterCreateComplete = () => { EndAutoFlow(); callback(); };
 
         /// <summary>Called with the .intunewin path after a successful package run.</summary>
         public Action<string> OnIntunewinCreated { get; set; }

@@ -645,6 +645,7 @@ namespace SwiftPack.Views
                         {
                             iwTimer!.Stop();
                             var iwPackageName = TrimNullOrWhitespace(capName);
+                            EnsureIntunewinPageLoaded();
                             var autoPage = _autoIntunewinPage;
                             var staticSelectedApp = _staticSelectedApp;
                             if (autoPage != null)
@@ -710,8 +711,8 @@ namespace SwiftPack.Views
                     iwTimer.Start();
                 };
             }
-            // Handed to NavigateToIntunewinTabAndCreate, which passes it to the IntuneWin page and
-            // clears it there.
+            // Taken (and cleared) by the after-create step, which runs it after the Execute
+            // passes; without one, TriggerAutoPackageComplete runs it itself.
             _pendingAfterExecuteChain = intunewinThenPublish;
             afterCreate = _onAfterCreateComplete;
 

@@ -653,6 +653,10 @@ namespace SwiftPack.Views
         /// <summary>The auto flow ran through its last step.</summary>
         internal void RaiseAutoFlowComplete()
         {
+            // The Document step closes the flow: the documents the settings ask for, then the
+            // Documents folder's logs kept or removed by CopyLogsToDocuments.
+            GeneratePackageDocuments(AppendPkgEventLog);
+            EnforceCopyLogsToDocuments(AppendPkgEventLog);
             AppendPkgEventLog($"[{DateTime.Now:HH:mm:ss}] Auto flow complete.");
             EndAutoFlow();
         }

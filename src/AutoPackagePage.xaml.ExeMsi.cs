@@ -241,6 +241,13 @@ public partial class AutoPackagePage
             await CreateExePackageAsync();
         else
             await CreateMsiPackageAsync();
+        // A triggered run clears this flag once it starts; still set, the run stopped at
+        // validation, so the auto flow waiting on it (and the host's callback) ends here.
+        if (_triggeredFromSourceDownload)
+        {
+            _triggeredFromSourceDownload = false;
+            EndAutoFlow();
+        }
     }
 
     /// <summary>

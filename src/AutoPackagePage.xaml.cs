@@ -319,8 +319,8 @@ namespace SwiftPack.Views
             // Lazy-load AutoPublishPage if not yet loaded
             if (FramePublish.Content == null && !prefillOnly)
             {
-                // Create page instance (fast, non-blocking)
-                _autoPublishPage ??= new AutoPublishPage();
+                // Create page instance (fast, non-blocking), with its context and publish callback
+                EnsureAutoPublishPageLoaded();
                 // The page is navigated into the frame only on first use and not in prefill-only
                 // mode. The prefill below still runs whenever the page instance already exists.
                 FramePublish.Navigate(_autoPublishPage);

@@ -36,6 +36,13 @@ namespace SwiftPack.Views
             }
         }
 
+    // A cancelled run ends the auto flow it began; a newer run that replaced it keeps its own.
+    private static void EndCancelledFlow(IAutoSilentHost host, CancellationToken token)
+    {
+        lock (_silentLock) { if (_silentCts == null || _silentCts.Token != token) return; }
+        Application.Current?.Dispatcher.Invoke(() => { try { host.AutoPackagePage?.AbortAutoFlow(); } catch { } });
+    }
+
     /// <summary>
     /// Runs the installer and the uninstaller silently, then optionally triggers AutoPackage.
     /// The log is written to <paramref name="unifiedLogPath"/>, or to the temp folder when none is given.
@@ -153,6 +160,7 @@ namespace SwiftPack.Views
                 {
                     Log("Install cancelled before start.");
                     Application.Current.Dispatcher.Invoke(() => host.EndSilentPhase());
+                    EndCancelledFlow(host, token);
                     return;
                 }
 
@@ -258,6 +266,7 @@ namespace SwiftPack.Views
                 if (token.IsCancellationRequested)
                 {
                     Log("Aborting silent run after install cancellation.");
+                    EndCancelledFlow(host, token);
                     return;
                 }
             }
@@ -272,6 +281,7 @@ namespace SwiftPack.Views
                 if (token.IsCancellationRequested)
                 {
                     Log("Uninstall cancelled before start.");
+                    EndCancelledFlow(host, token);
                     return;
                 }
 
@@ -366,6 +376,7 @@ namespace SwiftPack.Views
                 if (token.IsCancellationRequested)
                 {
                     Log("Uninstall cancelled before launch.");
+                    EndCancelledFlow(host, token);
                     return;
                 }
 
@@ -425,6 +436,7 @@ namespace SwiftPack.Views
                 if (token.IsCancellationRequested)
                 {
                     Log("Aborting silent run after uninstall cancellation.");
+                    EndCancelledFlow(host, token);
                     return;
                 }
             }

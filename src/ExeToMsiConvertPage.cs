@@ -14,15 +14,20 @@ internal static class ExeToMsiConvertPage
     public static int RunAppUninstallerSilently(string uninstallerPath, string arguments, string packageFolder)
     {
         var dir = Path.GetDirectoryName(uninstallerPath);
-        using var process = Process.Start(new ProcessStartInfo(uninstallerPath, arguments ?? "")
+        // A missing uninstaller or a declined elevation makes Start throw: not started either.
+        try
         {
-            UseShellExecute = true,
-            Verb = "runas",
-            WindowStyle = ProcessWindowStyle.Hidden,
-            WorkingDirectory = !string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir) ? dir : packageFolder ?? "",
-        });
-        if (process == null) return -1;
-        process.WaitForExit();
-        return process.ExitCode;
+            using var process = Process.Start(new ProcessStartInfo(uninstallerPath, arguments ?? "")
+            {
+                UseShellExecute = true,
+                Verb = "runas",
+                WindowStyle = ProcessWindowStyle.Hidden,
+                WorkingDirectory = !string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir) ? dir : packageFolder ?? "",
+            });
+            if (process == null) return -1;
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+        catch (System.ComponentModel.Win32Exception) { return -1; }
     }
 }
