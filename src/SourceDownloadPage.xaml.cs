@@ -270,6 +270,10 @@ namespace SwiftPack.Views
                     SetIfBlank(e, $"UninstallPreviousVersion{i + 1}", sup?.UninstallPreviousVersion, "No");
                 }
             }
+            // The configured apps are the Intune app list that the Publish prefill looks an app up in.
+            var appList = SwiftPack.Services.MainWindowViewModel.Instance.IntuneAppList;
+            appList.Clear();
+            appList.AddRange(_entries.Select(CopyTo<SwiftPack.Services.IntuneAppEntry>));
             try
             {
                 if (File.Exists(StatePath))
