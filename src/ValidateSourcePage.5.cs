@@ -59,16 +59,16 @@ public partial class ValidateSourcePage : Page
 
     private static readonly SolidColorBrush HighlightBrush = new SolidColorBrush(Color.FromRgb(0x33, 0x90, 0xC5));
 
-    /// <summary>
-    /// Registers the item under its Category|DisplayPath|Value key, so a later item with the same
-    /// key replaces an earlier one. Manual items skip the exclusion filter; everything else is
-    /// dropped when IsExcluded says so.
-    /// </summary>
     // Exclusions and manual entries of the loaded .svr (LoadSnapItems fills them).
     private HashSet<string> _excludedKeys = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, string> _manualFileSrc = new(StringComparer.OrdinalIgnoreCase);
     private HashSet<string> _manualRegKeys = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// Registers the item under its Category|DisplayPath|Value key, so a later item with the same
+    /// key replaces an earlier one. Manual items skip the exclusion filter; everything else is
+    /// dropped when IsExcluded says so.
+    /// </summary>
     private void AddSafe(SnapItem item)
     {
         bool isManualFile = item.Category == "File" && _manualFileSrc.ContainsKey(item.DisplayPath);

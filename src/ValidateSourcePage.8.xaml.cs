@@ -310,8 +310,8 @@ public partial class ValidateSourcePage : Page
             string ownAppNorm = new string((pName ?? "").ToLowerInvariant().Where(c2 => char.IsLetterOrDigit(c2)).ToArray());
             // Drops the captured Add/Remove Programs values that belong to this app. The installed
             // product writes its own entry, and the same predicate is counted on the next line
-            // only for the log.
-            var regItems = items.Where(i => i.Category=="Registry" && !(i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm))).ToList();
+            // only for the log. Unnamed and "(Default)" values are not authored either.
+            var regItems = items.Where(i => i.Category=="Registry" && !string.IsNullOrEmpty(i.Value) && i.Value != "(Default)" && !(i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm))).ToList();
             int regSkippedAlreadyArp = items.Count(i => i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm));
             if (regSkippedAlreadyArp > 0) L($"  skipped {regSkippedAlreadyArp} ARP/Uninstall registry value(s) for this app to avoid a duplicate Add/Remove entry");
             if (regItems.Count > 0)
