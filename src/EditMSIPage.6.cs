@@ -373,6 +373,11 @@ namespace SwiftPack.Views
             // This is posted at Loaded priority because the ScrollViewers sit inside control
             // templates, and those templates may not be applied yet when this handler runs.
             Dispatcher.BeginInvoke(new Action(SetupTouchScrolling), DispatcherPriority.Loaded);
+            // The grids and lists start hidden (form view, closed bottom panel) and get their
+            // ScrollViewers only when first shown, so the setup runs again whenever one appears.
+            if (!_panWired)
+                foreach (UIElement host in new UIElement[] { GridRows, LstTables, LstValidation, LstTransform })
+                    host.IsVisibleChanged += (_, _) => Dispatcher.BeginInvoke(new Action(SetupTouchScrolling), DispatcherPriority.Loaded);
         }
 
         // ─── Drag-to-pan scrolling ───
@@ -385,15 +390,15 @@ namespace SwiftPack.Views
                 sv.PanningMode = PanningMode.Both;
                 sv.PanningRatio = 1;
                 sv.PanningDeceleration = 0.001;
-                // The handlers are attached only on the first call, so running this setup again on
-                // a later Loaded event does not double every pan step. The panning properties are
-                // still set again each time.
-                if (!_panWired)
-                {
-                    sv.PreviewMouseLeftButtonDown += OnPanDown;
-                    sv.PreviewMouseMove += OnPanMove;
-                    sv.PreviewMouseLeftButtonUp += OnPanUp;
-                }
+                // A viewer exists only once its control has been shown, so this setup runs again
+                // later; each viewer's handlers are taken off before they are attached, so a
+                // repeated setup does not double every pan step.
+                sv.PreviewMouseLeftButtonDown -= OnPanDown;
+                sv.PreviewMouseMove -= OnPanMove;
+                sv.PreviewMouseLeftButtonUp -= OnPanUp;
+                sv.PreviewMouseLeftButtonDown += OnPanDown;
+                sv.PreviewMouseMove += OnPanMove;
+                sv.PreviewMouseLeftButtonUp += OnPanUp;
             }
             _panWired = true;
         }
