@@ -328,10 +328,11 @@ namespace SwiftPack.Views
                     AllowTrailingCommas         = true
                 };
                 var entry = JsonSerializer.Deserialize<AutoPackageAppEntry>(jsonRaw, jOpts);
-                // Only these two field names are known. Any other name gives "".
+                // Only these field names are known. Any other name gives "".
                 return field switch
                 {
                     "UninstallPath"                => entry?.UninstallPath?.Trim() ?? "",
+                    "SilentInstallParameterEXE"    => entry?.SilentInstallParameterEXE?.Trim() ?? "",
                     "SilentUninstallParameterEXE"  => entry?.SilentUninstallParameterEXE?.Trim() ?? "",
                     _                              => ""
                 };
