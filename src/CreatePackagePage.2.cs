@@ -107,10 +107,13 @@ namespace SwiftPack.Views
                 var vals = ReadPsadtDefaults(path);
                 // The script is searched for a second time here, separately from
                 // ReadPsadtDefaults. With several matches, the first file the search returns is
-                // used.
-                string? ps1 = Directory
+                // used. A folder with an unreadable subfolder (typing "C:\" passes the drive root)
+                // gives no script, as in ReadPsadtDefaults: a throw here would end the program.
+                string? ps1 = null;
+                try { ps1 = Directory
                     .GetFiles(path, "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories)
-                    .FirstOrDefault();
+                    .FirstOrDefault(); }
+                catch { }
                 // Invoke-AppDeployToolkit.ps1 is PSADT's main deployment script. Load it into the editor so the user can view
                 // and modify the actual install logic, not just generate a synthetic wrapper.
                 dispatcher.BeginInvoke(() =>

@@ -229,9 +229,14 @@ namespace SwiftPack.Views
             }
             // Wiring is deferred to Loaded because the visual tree must exist for the recursive
             // TextBox walk. AttachAutoSaveHandlers runs last, so the default return-code rows and
-            // detection rules built just before it do not trigger a save.
+            // detection rules built just before it do not trigger a save. A page is loaded again
+            // each time it is navigated to: later visits keep the return codes and handlers and
+            // only redraw the detection rules, whose Enabled flags Auto-fill sets without a redraw.
+            bool wired = false;
             Loaded += (_, _) =>
             {
+                if (wired) { RebuildDetectionRuleUI(); return; }
+                wired = true;
                 InitDefaultReturnCodes();
                 TxtIntunewinPath.TextChanged += TxtIntunewinPath_TextChanged;
                 TxtAppName.TextChanged  += (_, _) => UpdatePublishButton();
