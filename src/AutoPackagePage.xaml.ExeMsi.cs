@@ -16,56 +16,9 @@ public partial class AutoPackagePage
     /// </summary>
     private async Task CreateExePackageAsync()
     {
-        // An empty or whitespace-only source, or a path that is neither a file nor a folder, stops
-        // here before any busy state is set, so nothing needs undoing.
-        var src = ExeTxtSource?.Text.Trim() ?? "";
-        if (string.IsNullOrWhiteSpace(src) || (!File.Exists(src) && !Directory.Exists(src)))
-        {
-            ShowValidationDialog("Auto Package - Validation",
-                string.IsNullOrWhiteSpace(src)
-                    ? "Source file or folder is required. Please browse or drag-and-drop an installer file or folder."
-                    : "Source path not found:\n" + src + "\n\nPlease browse to a valid file or folder.",
-                "⚠\uFE0F");
-            ExeTxtSource?.Focus();
+        if (!TryStartCreate(ExeTxtSource, ExeTxtSourceError, ExeTxtPackageName, "an installer", true, out var src, out var packageName))
             return;
-        }
-        if (ExeTxtSourceError != null)
-            ExeTxtSourceError.Visibility = Visibility.Collapsed;
-
-        var packageName = ExeTxtPackageName?.Text.Trim() ?? "";
-        if (string.IsNullOrWhiteSpace(packageName))
-        {
-            ShowValidationDialog("Auto Package - Validation", "Package Name is empty. Please fill in the application info.", "⚠\uFE0F");
-            return;
-        }
-
-        var outputRoot = _cfg.ResolvedPackageOutputFolder;
-        if (_triggeredFromSourceDownload)
-        {
-            // A download-triggered run picks a free revision itself, so the overwrite prompt in
-            // the other branch is never shown for it.
-            packageName = AutoIncrementRevisionUntilFree(outputRoot, true);
-        }
-        else
-        {
-            var existingFolder = Path.Combine(outputRoot, packageName);
-            if (Directory.Exists(existingFolder) && !ShowFolderExistsDialog(existingFolder))
-                return;
-        }
-
-        // The download flag is cleared here so only this one run skips the overwrite prompt.
-        _triggeredFromSourceDownload = false;
-        _busy = true;
-        // From here on the auto flow runs until its chain ends.
-        BeginAutoFlow();
-        _createStartTime = DateTime.Now;
-        _createCts = new CancellationTokenSource();
-        // The pause gate is opened so a pause left over from an earlier run cannot block the new
-        // background flow.
-        _createPause.Set();
-        _creationPaused = false;
         var token = _createCts.Token;
-        SetBusy(true);
 
         var outputFolder = _cfg.ResolvedPackageOutputFolder;
         // The name is read again from the text box, so a revision applied above reaches the folder
@@ -251,47 +204,75 @@ public partial class AutoPackagePage
     }
 
     /// <summary>
-    /// Validates the MSI source and package name, prepares the package folders and log,
-    /// then runs the MSI package creation flow in the background.
+    /// The start both create flows share: validates the source and package name, settles the
+    /// package folder (a download-triggered run takes a free revision), then marks the page busy
+    /// and the auto flow running. False when validation stopped the run.
     /// </summary>
-    private async Task CreateMsiPackageAsync()
+    private bool TryStartCreate(System.Windows.Controls.TextBox? sourceBox, System.Windows.Controls.TextBlock? sourceError, System.Windows.Controls.TextBox? nameBox, string kind, bool exe,
+                                out string src, out string packageName)
     {
-        var src = TxtSource?.Text.Trim() ?? "";
+        // An empty or whitespace-only source, or a path that is neither a file nor a folder, stops
+        // here before any busy state is set, so nothing needs undoing.
+        src = sourceBox?.Text.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(src) || (!File.Exists(src) && !Directory.Exists(src)))
         {
             ShowValidationDialog("Auto Package - Validation",
                 string.IsNullOrWhiteSpace(src)
-                    ? "Source file or folder is required. Please browse or drag-and-drop an MSI file or folder."
+                    ? "Source file or folder is required. Please browse or drag-and-drop " + kind + " file or folder."
                     : "Source path not found:\n" + src + "\n\nPlease browse to a valid file or folder.",
                 "⚠\uFE0F");
-            TxtSource?.Focus();
-            return;
+            sourceBox?.Focus();
+            packageName = "";
+            return false;
         }
-        if (TxtSourceError != null)
-            TxtSourceError.Visibility = Visibility.Collapsed;
+        if (sourceError != null)
+            sourceError.Visibility = Visibility.Collapsed;
 
-        var packageName = TxtPackageName?.Text.Trim() ?? "";
+        packageName = nameBox?.Text.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(packageName))
         {
             ShowValidationDialog("Auto Package - Validation", "Package Name is empty. Please fill in the application info.", "⚠\uFE0F");
-            return;
+            return false;
         }
 
         var outputRoot = _cfg.ResolvedPackageOutputFolder;
         if (_triggeredFromSourceDownload)
-            packageName = AutoIncrementRevisionUntilFree(outputRoot, false);
-        else if (Directory.Exists(Path.Combine(outputRoot, packageName)) && !ShowFolderExistsDialog(Path.Combine(outputRoot, packageName)))
-            return;
+        {
+            // A download-triggered run picks a free revision itself, so the overwrite prompt in
+            // the other branch is never shown for it.
+            packageName = AutoIncrementRevisionUntilFree(outputRoot, exe);
+        }
+        else
+        {
+            var existingFolder = Path.Combine(outputRoot, packageName);
+            if (Directory.Exists(existingFolder) && !ShowFolderExistsDialog(existingFolder))
+                return false;
+        }
 
+        // The download flag is cleared here so only this one run skips the overwrite prompt.
         _triggeredFromSourceDownload = false;
         _busy = true;
         // From here on the auto flow runs until its chain ends.
         BeginAutoFlow();
         _createStartTime = DateTime.Now;
         _createCts = new CancellationTokenSource();
+        // The pause gate is opened so a pause left over from an earlier run cannot block the new
+        // background flow.
         _createPause.Set();
         _creationPaused = false;
         SetBusy(true);
+        return true;
+    }
+
+    /// <summary>
+    /// Validates the MSI source and package name, prepares the package folders and log,
+    /// then runs the MSI package creation flow in the background.
+    /// </summary>
+    private async Task CreateMsiPackageAsync()
+    {
+        if (!TryStartCreate(TxtSource, TxtSourceError, TxtPackageName, "an MSI", false, out var src, out var packageName))
+            return;
+        var outputRoot = _cfg.ResolvedPackageOutputFolder;
 
         packageName = TxtPackageName?.Text.Trim() ?? packageName;
         var path1 = Path.Combine(outputRoot, packageName);

@@ -92,7 +92,7 @@ namespace SwiftPack.Views
 
             var iconBrush = new SolidColorBrush(Color.FromRgb(76, 154, 255));
             var items = new List<TreeViewItem>();
-            foreach (var n in tree) AddNode(n, treeView.Items);
+            foreach (var n in tree) AddInstallDirNode(n, treeView.Items, items, iconBrush);
 
             var pickGrid = new Grid { Height = 320 };
             pickGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) });
@@ -226,22 +226,6 @@ namespace SwiftPack.Views
                 control.Resources[SystemColors.InactiveSelectionHighlightTextBrushKey] = Brushes.White;
             }
 
-            void AddNode(InstallDirNode node, ItemCollection into)
-            {
-                var header = new StackPanel { Orientation = Orientation.Horizontal };
-                header.Children.Add(new TextBlock { Text = "\uE8B7", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = iconBrush, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
-                header.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(node.Display) ? node.Key : node.Display, VerticalAlignment = VerticalAlignment.Center });
-                // The count is left out for folders with no files beneath them, rather than
-                // showing a 0.
-                if (node.Files > 0) header.Children.Add(new TextBlock { Text = "  " + node.Files, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center });
-                var item = new TreeViewItem { Header = header, Tag = node };
-                // The flat list is filled depth-first in tree order. The preselection searches
-                // below rely on that order, so "first folder with files" means the first one in
-                // display order.
-                items.Add(item);
-                into.Add(item);
-                foreach (var child in node.Children) AddNode(child, item.Items);
-            }
 
             void ShowFiles(InstallDirNode node)
             {
@@ -296,7 +280,7 @@ namespace SwiftPack.Views
             tree0.Resources[SystemColors.InactiveSelectionHighlightTextBrushKey] = Brushes.White;
             var iconBrush = new SolidColorBrush(Color.FromRgb(76, 154, 255));
             var items = new List<TreeViewItem>();
-            foreach (var n in tree) AddNode(n, tree0.Items);
+            foreach (var n in tree) AddInstallDirNode(n, tree0.Items, items, iconBrush);
             var treeCard = RoundWrapControl(tree0, boxBg, boxBdr);
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(treeCard, r); Grid.SetColumn(treeCard, 0); Grid.SetColumnSpan(treeCard, 2); cg.Children.Add(treeCard); r++;
@@ -345,18 +329,6 @@ namespace SwiftPack.Views
             tree0.MouseDoubleClick += (_, _) => { if (tree0.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { result = n.Key; win.DialogResult = true; win.Close(); } };
             win.ShowDialog();
             return result;
-
-            void AddNode(InstallDirNode node, ItemCollection into)
-            {
-                var header = new StackPanel { Orientation = Orientation.Horizontal };
-                header.Children.Add(new TextBlock { Text = "\uE8B7", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = iconBrush, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
-                header.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(node.Display) ? node.Key : node.Display, VerticalAlignment = VerticalAlignment.Center });
-                if (node.Files > 0) header.Children.Add(new TextBlock { Text = "  " + node.Files, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center });
-                var item = new TreeViewItem { Header = header, Tag = node };
-                items.Add(item);
-                into.Add(item);
-                foreach (var child in node.Children) AddNode(child, item.Items);
-            }
 
             TextBox NdBind(string label, string tip)
             {
@@ -497,6 +469,24 @@ namespace SwiftPack.Views
                 }
             outList.Sort((a, b) => string.Compare(a.display, b.display, StringComparison.OrdinalIgnoreCase));
             return outList;
+        }
+
+        /// <summary>One tree item per install folder, with the number of files in and below it.</summary>
+        private static void AddInstallDirNode(InstallDirNode node, ItemCollection into, List<TreeViewItem> items, Brush iconBrush)
+        {
+            var header = new StackPanel { Orientation = Orientation.Horizontal };
+            header.Children.Add(new TextBlock { Text = "\uE8B7", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = iconBrush, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
+            header.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(node.Display) ? node.Key : node.Display, VerticalAlignment = VerticalAlignment.Center });
+            // The count is left out for folders with no files beneath them, rather than
+            // showing a 0.
+            if (node.Files > 0) header.Children.Add(new TextBlock { Text = "  " + node.Files, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center });
+            var item = new TreeViewItem { Header = header, Tag = node };
+            // The flat list is filled depth-first in tree order. The callers' preselection
+            // searches rely on that order, so "first folder with files" means the first one in
+            // display order.
+            items.Add(item);
+            into.Add(item);
+            foreach (var child in node.Children) AddInstallDirNode(child, item.Items, items, iconBrush);
         }
     }
 }

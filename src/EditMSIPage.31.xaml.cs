@@ -58,20 +58,8 @@ namespace SwiftPack.Views
             var iconBrush = new SolidColorBrush(Color.FromRgb(0x4C, 0x9A, 0xFF));
 
             var items = new List<TreeViewItem>();
-            // One tree item per folder, with the number of files in it and below it; the flat list
-            // keeps them in display order for the preselection below.
-            void NdFillInstallTree(InstallDirNode node, ItemCollection into)
-            {
-                var header = new StackPanel { Orientation = Orientation.Horizontal };
-                header.Children.Add(new TextBlock { Text = "\uE8B7", FontFamily = new FontFamily("Segoe MDL2 Assets"), Foreground = iconBrush, Margin = new Thickness(0, 0, 6, 0), VerticalAlignment = VerticalAlignment.Center });
-                header.Children.Add(new TextBlock { Text = string.IsNullOrEmpty(node.Display) ? node.Key : node.Display, VerticalAlignment = VerticalAlignment.Center });
-                if (node.Files > 0) header.Children.Add(new TextBlock { Text = "  " + node.Files, Opacity = 0.6, VerticalAlignment = VerticalAlignment.Center });
-                var item = new TreeViewItem { Header = header, Tag = node };
-                items.Add(item);
-                into.Add(item);
-                foreach (var child in node.Children) NdFillInstallTree(child, item.Items);
-            }
-            foreach (var node in dirs) NdFillInstallTree(node, tree.Items);
+            // The flat list keeps the items in display order for the preselection below.
+            foreach (var node in dirs) AddInstallDirNode(node, tree.Items, items, iconBrush);
             var treeView = RoundWrapControl(tree, boxBg, boxBdr);
             host.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(treeView, r); Grid.SetColumn(treeView, 0); Grid.SetColumnSpan(treeView, 2);
