@@ -43,7 +43,8 @@ namespace SwiftPack.Views
                 installExperience              = new { runAsAccount = scope },
                 minimumSupportedWindowsRelease = MapMinOs(minOs),
                 applicableArchitectures        = string.Join(",", arch),
-                detectionRules                 = rules
+                detectionRules                 = rules,
+                returnCodes                    = BuildReturnCodesJson()
             };
 
             // The JSON is serialized from an anonymous object, so each property name is sent
@@ -51,7 +52,7 @@ namespace SwiftPack.Views
             // which a C# name cannot carry.
             var requestJson = JsonSerializer.Serialize(body).Replace("\"odataType\":", "\"@odata.type\":", StringComparison.Ordinal);
             var content = new StringContent(requestJson, Encoding.UTF8, "application/json");
-            var resp = await http.PostAsync("https://graph.microsoft.com/v1.0/deviceAppManagement/mobileApps", content);
+            var resp = await http.PostAsync("https://graph.microsoft.com/beta/deviceAppManagement/mobileApps", content);
             var json = await resp.Content.ReadAsStringAsync();
             // The response body is read before the status check so the service's error text ends
             // up in the exception message.
@@ -159,6 +160,27 @@ namespace SwiftPack.Views
                         ["detectionValue"]       = cmp ? r.RegValueData.Trim() : null
                     });
                 }
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// The returnCodes list of the Win32 app: one entry per Return codes row whose code is a
+        /// number, with the row's type in the service's spelling.
+        /// </summary>
+        private List<Dictionary<string, object>> BuildReturnCodesJson()
+        {
+            var list = new List<Dictionary<string, object>>();
+            foreach (var row in ReturnCodesPanel.Children.OfType<Grid>())
+            {
+                var code = row.Children.OfType<TextBox>().FirstOrDefault()?.Text.Trim();
+                if (!int.TryParse(code, out var n)) continue;
+                string type = ((row.Children.OfType<ComboBox>().FirstOrDefault()?.SelectedItem as ComboBoxItem)?.Content?.ToString()) switch
+                {
+                    "Failed" => "failed", "Soft reboot" => "softReboot", "Hard reboot" => "hardReboot",
+                    "Retry" => "retry", _ => "success"
+                };
+                list.Add(new() { ["returnCode"] = n, ["type"] = type });
             }
             return list;
         }
