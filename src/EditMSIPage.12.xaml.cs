@@ -239,9 +239,10 @@ namespace SwiftPack.Views
             string colName = hit.Item3;
             LstTables.SelectedItem = table;
             LstTables.ScrollIntoView(table);              // make the focused table visible in the narrow list
-            if (_tables.TryGetValue(table, out TableState st) && newRow < st.Data.DefaultView.Count)
+            // The hit indexes Rows, which a sort or a deleted row does not keep in view order.
+            if (_tables.TryGetValue(table, out TableState st) && newRow < st.Data.Rows.Count
+                && st.Data.DefaultView.Cast<DataRowView>().FirstOrDefault(v => v.Row == st.Data.Rows[newRow]) is DataRowView dataRow)
             {
-                var dataRow = st.Data.DefaultView[newRow];
                 GridRows.UnselectAll();                    // drop the previous selection
                 var col = GridRows.Columns.FirstOrDefault(c =>
                     string.Equals(c.Header as string, colName, StringComparison.OrdinalIgnoreCase));

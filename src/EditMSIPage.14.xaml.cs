@@ -742,19 +742,19 @@ namespace SwiftPack.Views
         {
             var rows = new List<DataRow>();
             // An entry stands only for its own row, and a deleted row gives an empty list. The
-            // root never maps to rows.
+            // root never maps to rows; a file maps to every row of it, whatever its section.
             if (it.Level == IniLevel.Entry) { if (it.Row != null && it.Row.RowState != DataRowState.Deleted) rows.Add(it.Row); return rows; }
             if (it.Level == IniLevel.Root) return rows;
             var st = _iniSt ?? EnsureTableCached("IniFile");
             if (st != null)
                 foreach (DataRow r in st.Data.Rows)
                     if (r.RowState != DataRowState.Deleted
-                        && Cv(r["FileName"]) == it.FileName && Cv(r["Section"]) == it.Section)
+                        && Cv(r["FileName"]) == it.FileName && (it.Level == IniLevel.File || Cv(r["Section"]) == it.Section))
                         rows.Add(r);
             if (_iniRemoveSt != null)
                 foreach (DataRow r in _iniRemoveSt.Data.Rows)
                     if (r.RowState != DataRowState.Deleted
-                        && Cv(r["FileName"]) == it.FileName && Cv(r["Section"]) == it.Section)
+                        && Cv(r["FileName"]) == it.FileName && (it.Level == IniLevel.File || Cv(r["Section"]) == it.Section))
                         rows.Add(r);
             return rows;
         }

@@ -317,9 +317,10 @@ namespace SwiftPack.Views
                     };
                     tagWrap.SnapsToDevicePixels = true;
 
-                    // Delete only marks the row for deletion, so the row stays in the table until
-                    // commit. The rebuild removes its card and renumbers the rest.
-                    var del = NdMakeOutlineButton("➖", onClick: () => { st.MarkedDelete.Add(row); UpdateEditCount(); RebuildList(); RefreshLaunchConditionField(); });
+                    // A row added in this session is removed at once; any other is only marked for
+                    // deletion and stays in the table until commit. The rebuild removes its card and
+                    // renumbers the rest.
+                    var del = NdMakeOutlineButton("➖", onClick: () => { if (row.RowState == DataRowState.Added) row.Delete(); else st.MarkedDelete.Add(row); UpdateEditCount(); RebuildList(); RefreshLaunchConditionField(); });
                     del.FontSize = 11; del.MinHeight = 22; del.Padding = new Thickness(10, 2, 10, 2);
                     del.VerticalAlignment = VerticalAlignment.Top;
                     del.Margin = new Thickness(8, 4, 0, 0);

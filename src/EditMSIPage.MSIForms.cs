@@ -527,13 +527,13 @@ namespace SwiftPack.Views
                 long ft = 0;
                 foreach (var kv in _summaryEdits)
                 {
-                    // Property 1 (code page), 14 (schema) and 15 (word count) are numeric in the
-                    // stream; a value that does not parse as an integer is skipped rather than
-                    // written as text.
+                    // Property 1 (code page, VT_I2), 14 (schema) and 15 (word count, VT_I4) are
+                    // numeric in the stream; a value that does not parse as an integer is skipped
+                    // rather than written as text.
                     if (kv.Key == 1 || kv.Key == 14 || kv.Key == 15)
                     {
                         if (int.TryParse(kv.Value, out int n))
-                            MsiApi.MsiSummaryInfoSetPropertyW(hSummary, kv.Key, 3u, n, ref ft, null);
+                            MsiApi.MsiSummaryInfoSetPropertyW(hSummary, kv.Key, kv.Key == 1 ? 2u : 3u, n, ref ft, null);
                     }
                     else
                     {
