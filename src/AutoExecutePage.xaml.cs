@@ -62,15 +62,14 @@ namespace SwiftPack.Views
             var cts = _cts = new CancellationTokenSource();
             TxtExecLog.Clear();
             if (!File.Exists(script)) { Log("Package script not found: " + script); return; }
-            string dir = Path.GetDirectoryName(script)!;
             bool ok = true;
             if (install != "No")
             {
-                ok = await Deploy(dir, "Install", install, cts.Token);
+                ok = await Deploy(script, "Install", install, cts.Token);
                 if (ok && !cts.IsCancellationRequested) onAfterInstall?.Invoke();
             }
             if (ok && uninstall != "No" && !cts.IsCancellationRequested)
-                ok = await Deploy(dir, "Uninstall", uninstall, cts.Token);
+                ok = await Deploy(script, "Uninstall", uninstall, cts.Token);
             if (cts.IsCancellationRequested) return;
             if (ok) onAfterExecute?.Invoke();
             else _ctx?.NotifyAutoFlowAborted();
@@ -81,13 +80,14 @@ namespace SwiftPack.Views
             (FindTemplate($"Codicil{pass}PackageSystemContext") as RadioButton)?.IsChecked == true ? "System Context"
             : (FindTemplate($"Codicil{pass}PackageAdministrator") as RadioButton)?.IsChecked == true ? "Administrator" : "No";
 
-        private async Task<bool> Deploy(string dir, string mode, string context, CancellationToken token)
+        private async Task<bool> Deploy(string script, string mode, string context, CancellationToken token)
         {
+            string dir = Path.GetDirectoryName(script)!;
             var start = DateTime.Now;
             int exit;
             try
             {
-                exit = await Task.Run(() => PsadtDeployRunner.Run(dir, mode, context == "System Context",
+                exit = await Task.Run(() => PsadtDeployRunner.Run(script, mode, context == "System Context",
                     s => Dispatcher.InvokeAsync(() => Log(s)), token));
             }
             catch (Exception ex) { Log("⚠ " + ex.Message); exit = -1; }

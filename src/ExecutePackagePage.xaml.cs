@@ -81,7 +81,7 @@ namespace SwiftPack.Views
                     var start = DateTime.Now;
                     void Log(string line) => Dispatcher.BeginInvoke(new Action(() => { TxtOutput.AppendText(line + "\n"); TxtOutput.ScrollToEnd(); }));
                     int code;
-                    try { code = await Task.Run(() => PsadtDeployRunner.Run(scriptDir, mode, system, Log)); }
+                    try { code = await Task.Run(() => PsadtDeployRunner.Run(script, mode, system, Log)); }
                     catch (Exception ex) { Log(ex.Message); code = -1; }
 
                     string logPath = PsadtDeployRunner.FindLog(scriptDir, mode, start);

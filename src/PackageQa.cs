@@ -82,6 +82,7 @@ namespace SwiftPack.Views
             if (Get("DetectionTypeMSI") == "Yes" && Get("DetectionMsiProductCode") != "") rules.Add("MSI " + Get("DetectionMsiProductCode"));
             if (Get("DetectionTypeFile") == "Yes" && Get("DetectionFileFolderPath") != "") rules.Add("File " + Get("DetectionFileFolderPath"));
             if (Get("DetectionTypeRegistry") == "Yes" && Get("DetectionRegKeyPath") != "") rules.Add("Registry " + Get("DetectionRegKeyPath"));
+            if (Get("RulesFormat").Contains("script", StringComparison.OrdinalIgnoreCase) && Get("DetectionScriptFile") != "") rules.Add("Script " + Get("DetectionScriptFile"));
             return rules.Count > 0
                 ? new("Detection", "Detection rules", Pass, string.Join("; ", rules))
                 : new("Detection", "Detection rules", Fail, "No complete detection rule in " + json);

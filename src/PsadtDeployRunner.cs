@@ -8,32 +8,33 @@ using System.Threading;
 namespace SwiftPack.Views
 {
     /// <summary>
-    /// Runs a package's Invoke-AppDeployToolkit.ps1 with -DeploymentType Install or Uninstall
-    /// through PowerShell, and finds the toolkit log that run wrote. One runner for the Auto
-    /// Package Execute step and the Execute Package page.
+    /// Runs a package's deployment script (Invoke-AppDeployToolkit.ps1 unless another is chosen)
+    /// with -DeploymentType Install or Uninstall through PowerShell, and finds the toolkit log
+    /// that run wrote. One runner for the Auto Package Execute step and the Execute Package page.
     /// </summary>
     public static class PsadtDeployRunner
     {
         public const string ScriptName = "Invoke-AppDeployToolkit.ps1";
 
-        public static string Arguments(string deploymentType) =>
-            $"-ExecutionPolicy Bypass -NonInteractive -WindowStyle Hidden -File \"{ScriptName}\" -DeploymentType {deploymentType}";
+        public static string Arguments(string deploymentType, string scriptName = ScriptName) =>
+            $"-ExecutionPolicy Bypass -NonInteractive -WindowStyle Hidden -File \"{scriptName}\" -DeploymentType {deploymentType}";
 
         /// <summary>The command line, run from the script's folder, that installs or uninstalls the package.</summary>
-        public static string CommandLine(string deploymentType) => "powershell.exe " + Arguments(deploymentType);
+        public static string CommandLine(string deploymentType, string scriptName = ScriptName) => "powershell.exe " + Arguments(deploymentType, scriptName);
 
         /// <summary>The toolkit's success codes: 0, 3010 (soft reboot) and 1641 (hard reboot).</summary>
         public static bool IsSuccess(int exitCode) => exitCode is 0 or 3010 or 1641;
 
         /// <summary>
-        /// Runs the deployment in the script's folder and returns the exit code; -1 when cancelled.
+        /// Runs the deployment script in its folder and returns the exit code; -1 when cancelled.
         /// In system context the run goes through a one-off scheduled task under SYSTEM, whose
         /// result is the exit code.
         /// </summary>
-        public static int Run(string scriptDir, string deploymentType, bool systemContext,
+        public static int Run(string scriptPath, string deploymentType, bool systemContext,
                               Action<string> log, CancellationToken token = default)
         {
-            string args = Arguments(deploymentType);
+            string scriptDir = Path.GetDirectoryName(scriptPath)!, scriptName = Path.GetFileName(scriptPath);
+            string args = Arguments(deploymentType, scriptName);
             var psi = new ProcessStartInfo("powershell.exe", args)
             {
                 WorkingDirectory       = scriptDir,
@@ -57,7 +58,7 @@ namespace SwiftPack.Views
                 psi.Arguments = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -EncodedCommand "
                               + Convert.ToBase64String(Encoding.Unicode.GetBytes(ps));
             }
-            log($"{(systemContext ? "[SYSTEM] " : "")}{CommandLine(deploymentType)}  (in {scriptDir})");
+            log($"{(systemContext ? "[SYSTEM] " : "")}{CommandLine(deploymentType, scriptName)}  (in {scriptDir})");
 
             using var proc = Process.Start(psi)!;
             proc.OutputDataReceived += (_, e) => { if (e.Data != null) log(e.Data); };

@@ -31,4 +31,17 @@ public class PackageQaTests
         Assert.False(File.Exists(Path.Combine(root, "Documents", "QA_Report.html")));
         Assert.Contains("\"Uninstall\",\"Fail\",\"Exit code 1603", File.ReadAllText(Path.Combine(root, "QA_Report.csv")));
     }
+
+    [Fact]
+    public void Qa_AcceptsTheDetectionScriptThatPublishNames()
+    {
+        var root = Directory.CreateTempSubdirectory("qa").FullName;
+        Directory.CreateDirectory(Path.Combine(root, "Intune"));
+        File.WriteAllText(Path.Combine(root, "Intune", "Acme_Tool_1.0_01.json"),
+            "{\"RulesFormat\":\"Use a custom detection script\",\"DetectionScriptFile\":\"C:\\\\Scripts\\\\detect.ps1\"}");
+
+        var detection = PackageQa.Run(root, null).Single(c => c.Check == "Detection rules");
+        Assert.Equal(PackageQa.Pass, detection.Result);
+        Assert.Equal(@"Script C:\Scripts\detect.ps1", detection.Details);
+    }
 }

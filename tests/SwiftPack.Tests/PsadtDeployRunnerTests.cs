@@ -36,4 +36,16 @@ public class PsadtDeployRunnerTests
         Assert.Equal(named, PsadtDeployRunner.FindLog(dir, "install", since));
         Assert.Equal(newest, PsadtDeployRunner.FindLog(dir, "Uninstall", since));
     }
+
+    [Fact]
+    public void Run_RunsTheChosenScript_InItsFolder()
+    {
+        string dir = Directory.CreateTempSubdirectory("psadt").FullName;
+        var lines = new List<string>();
+        // Without powershell.exe (as on Linux) the start fails after the command line is logged.
+        try { PsadtDeployRunner.Run(Path.Combine(dir, "Deploy-Application.ps1"), "Install", false, lines.Add); }
+        catch (System.ComponentModel.Win32Exception) { }
+
+        Assert.Equal($"powershell.exe -ExecutionPolicy Bypass -NonInteractive -WindowStyle Hidden -File \"Deploy-Application.ps1\" -DeploymentType Install  (in {dir})", lines[0]);
+    }
 }
