@@ -207,9 +207,9 @@ namespace SwiftPack.Views
             win.ShowDialog();
         }
 
-        // The decision-prompt icon and the primary button look are the Create Intunewin page's.
-        private static TextBlock ApDecisionIcon() => CreateIntunewinPage.CiDecisionIcon();
+        // The decision-prompt icon and the primary button look are the Create Package page's.
+        private static TextBlock ApDecisionIcon() => CreatePackagePage.NdDecisionIcon();
 
-        private static void ApApplyPrimaryLook(Button b) => CreateIntunewinPage.CiApplyPrimaryLook(b);
+        private static void ApApplyPrimaryLook(Button b) => CreatePackagePage.NdApplyPrimaryLook(b);
     }
 }

@@ -184,7 +184,7 @@ namespace SwiftPack.Views
         }
 
         // Blue primary fill button for Yes/Continue — uses DlgBtn blue colours
-        private static void NdApplyPrimaryLook(Button b)
+        internal static void NdApplyPrimaryLook(Button b)
         {
             var blueBg     = Application.Current.TryFindResource("DlgBtnBlueBgBrush")     as Brush
                              ?? new SolidColorBrush(Color.FromRgb(0x42, 0x9B, 0xF5));
@@ -223,7 +223,7 @@ namespace SwiftPack.Views
             b.Template = tpl;
         }
 
-        private static TextBlock NdDecisionIcon() => new TextBlock
+        internal static TextBlock NdDecisionIcon() => new TextBlock
         {
             Text = "❓", FontSize = 22,
             Foreground = new SolidColorBrush(Color.FromRgb(0x42, 0x9B, 0xF5)),

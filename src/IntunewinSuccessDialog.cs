@@ -199,7 +199,7 @@ public class IntunewinSuccessDialog : Window
 
         // The icon shares row 6 with the button panel, sitting in the narrow 62-pixel label
         // column.
-        var imgDecision = CreateIntunewinPage.CiDecisionIcon();
+        var imgDecision = CreatePackagePage.NdDecisionIcon();
         Grid.SetRow(imgDecision, 6);
         Grid.SetColumn(imgDecision, 0);
 
@@ -211,7 +211,7 @@ public class IntunewinSuccessDialog : Window
             Height = 28, Padding = new Thickness(6, 0, 6, 0), Margin = new Thickness(0, 0, 4, 0),
             Style = smallBtnStyle
         };
-        CreateIntunewinPage.CiApplyPrimaryLook(btnOpenFolder);
+        CreatePackagePage.NdApplyPrimaryLook(btnOpenFolder);
         btnOpenFolder.Click += BtnOpenFolder_Click;
         var btnOpenLog = new System.Windows.Controls.Button
         {

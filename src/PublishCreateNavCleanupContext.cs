@@ -10,12 +10,6 @@ public static class PublishCreateNavCleanupContext
     private static readonly object _lock = new();
     private static string _tabId = "", _packageFolder = "";
 
-    /// <summary>Sets the context; a blank tab id clears it.</summary>
-    public static void Set(string tabId, string packageFolder)
-    {
-        lock (_lock) { _tabId = tabId ?? ""; _packageFolder = packageFolder ?? ""; }
-    }
-
     /// <summary>True when a context is set, with its tab id and package folder.</summary>
     public static bool GetTabAndPackageFolder(out string tabId, out string packageFolder)
     {
