@@ -88,7 +88,7 @@ namespace SwiftPack.Views
         private static string[] Tokens(string? list)
             => (list ?? "").Split(new[] { ',', ';', ' ', '|' }, StringSplitOptions.RemoveEmptyEntries);
 
-        private static bool Is(string? value, string expected)
+        internal static bool Is(string? value, string expected)
             => string.Equals(value?.Trim(), expected, StringComparison.OrdinalIgnoreCase);
     }
 }

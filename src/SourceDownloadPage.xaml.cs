@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -117,53 +116,6 @@ namespace SwiftPack.Views
             await FetchAndHandOnAsync(due, scheduled: true);
         }
 
-        /// <summary>
-        /// After a silent install, fills the registry detection of the staged app from the
-        /// uninstall entry whose DisplayName matches appName, without writing any file.
-        /// </summary>
-        public void FillDetectionFromRegistryByNameNoPersist(string appName)
-        {
-            var app = AutoPackagePage._staticSelectedApp;
-            if (app == null || string.IsNullOrWhiteSpace(appName)) return;
-            (string KeyPath, string Version, bool Wow)? best = null;
-            foreach (var (hive, root, path, wow) in new[]
-            {
-                (Registry.LocalMachine, "HKEY_LOCAL_MACHINE", @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", false),
-                (Registry.LocalMachine, "HKEY_LOCAL_MACHINE", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall", true),
-                (Registry.CurrentUser, "HKEY_CURRENT_USER", @"Software\Microsoft\Windows\CurrentVersion\Uninstall", false),
-            })
-            {
-                try
-                {
-                    using var key = hive.OpenSubKey(path);
-                    if (key == null) continue;
-                    foreach (var sub in key.GetSubKeyNames())
-                    {
-                        using var k = key.OpenSubKey(sub);
-                        string name = (k?.GetValue("DisplayName") as string ?? "").Trim();
-                        if (name.IndexOf(appName.Trim(), StringComparison.OrdinalIgnoreCase) < 0) continue;
-                        // The 32-bit view is written as the 64-bit path with the 32-bit flag, as
-                        // Intune reads it. An exact name wins over one that only contains it.
-                        var hit = ($@"{root}\{path.Replace(@"WOW6432Node\", "")}\{sub}", k?.GetValue("DisplayVersion") as string ?? "", wow);
-                        if (best == null || name.Equals(appName.Trim(), StringComparison.OrdinalIgnoreCase)) best = hit;
-                    }
-                }
-                catch { }
-            }
-            if (best is not { } found) return;
-            if (string.IsNullOrWhiteSpace(app.DetectionRegKeyPath))
-            {
-                app.DetectionRegKeyPath = found.KeyPath;
-                app.DetectionRegValueName = "DisplayVersion";
-                app.DetectionRegDetectionMethod = "Version comparison";
-                app.DetectionRegOperator = F(app.DetectionRegOperator, "Equal to");
-                app.DetectionReg32Bit = found.Wow ? "Yes" : "No";
-            }
-            if (app.DetectionRegKeyPath.Equals(found.KeyPath, StringComparison.OrdinalIgnoreCase)
-                && app.DetectionRegValueName.Equals("DisplayVersion", StringComparison.OrdinalIgnoreCase))
-                app.DetectionRegistryValue = found.Version;
-        }
-
         // ---------------- View ----------------
 
         public sealed record SourceRow(DownloadSourceEntry Entry, string Vendor, string Name, string Source,
@@ -177,10 +129,10 @@ namespace SwiftPack.Views
             LstSources.ItemsSource = _entries.Select(e =>
             {
                 var st = State(e);
-                string schedule = Is(e.AutoDownloadSource, "Yes")
+                string schedule = DownloadSchedule.Is(e.AutoDownloadSource, "Yes")
                     ? string.Join(" ", new[] { e.DownloadFrequency, e.DownloadOccurrence, e.DownloadScheduleDays,
                           e.DownloadScheduleMonth, e.DownloadScheduleDate, e.DownloadScheduleTime,
-                          Is(e.DownloadFrequency, "Hours") ? e.DownloadScheduleHour : "" }
+                          DownloadSchedule.Is(e.DownloadFrequency, "Hours") ? e.DownloadScheduleHour : "" }
                           .Where(s => !string.IsNullOrWhiteSpace(s)))
                     : "Off";
                 return new SourceRow(e, e.SourceAppVendor, e.SourceAppName, e.ApiType, schedule,
@@ -335,7 +287,7 @@ namespace SwiftPack.Views
             _running = true;
             try
             {
-                if (Is(e.ApiType, "manual")) { SetStatus(e, "Manual source - nothing to fetch"); return; }
+                if (DownloadSchedule.Is(e.ApiType, "manual")) { SetStatus(e, "Manual source - nothing to fetch"); return; }
                 SetStatus(e, "Checking...");
                 var info = await CheckAsync(e);
                 st.LastCheck = DateTime.Now;
@@ -409,7 +361,7 @@ namespace SwiftPack.Views
                         version = doc.RootElement.EnumerateArray()
                             .Where(x => x.GetProperty("type").GetString() == "dir")
                             .Select(x => x.GetProperty("name").GetString() ?? "")
-                            .OrderByDescending(VersionKey, StringComparer.Ordinal).FirstOrDefault() ?? "";
+                            .OrderByDescending(WingetCatalog.VersionSortKey, StringComparer.Ordinal).FirstOrDefault() ?? "";
                     }
                     info.Version = version;
                     info.PageUrl = $"https://github.com/microsoft/winget-pkgs/tree/master/{dir}/{version}";
@@ -476,15 +428,10 @@ namespace SwiftPack.Views
             bool OfType(DownloadLink l) => l.Type.Equals(type, StringComparison.OrdinalIgnoreCase);
             var pick = links.FirstOrDefault(l => OfType(l) && l.Arch.Equals(arch, StringComparison.OrdinalIgnoreCase))
                     ?? links.FirstOrDefault(l => OfType(l) && l.Arch.Length == 0);
-            if (pick == null && !Is(e.LockDownloadPreference, "Yes"))
+            if (pick == null && !DownloadSchedule.Is(e.LockDownloadPreference, "Yes"))
                 pick = links.FirstOrDefault(OfType) ?? links.FirstOrDefault(l => l.Type is "EXE" or "MSI");
             return pick;
         }
-
-        /// <summary>Pads each numeric part so that ordinal order is version order ("1.10" after "1.9").</summary>
-        private static string VersionKey(string v)
-            => string.Join(".", v.Split('.', '-', '+').Select(p =>
-                new string(p.TakeWhile(char.IsDigit).ToArray()).PadLeft(12, '0')));
 
         // ---------------- Handing on ----------------
 
@@ -507,19 +454,19 @@ namespace SwiftPack.Views
             string appName = F(e.AppName, e.SourceAppName), vendor = F(e.AppVendor, e.SourceAppVendor);
             string appVersion = F(version, e.AppVersion, e.SourceAppVersion);
             string template = F(e.PSADTTemplateFolder, _config.PSADTTemplateFolder);
-            bool doInstallPkg = Is(e.InstallPackage, "Yes"), doUninstallPkg = Is(e.UninstallPackage, "Yes");
+            bool doInstallPkg = DownloadSchedule.Is(e.InstallPackage, "Yes"), doUninstallPkg = DownloadSchedule.Is(e.UninstallPackage, "Yes");
 
-            if (Is(e.InstallSourceSilently, "Yes") || Is(e.UninstallSourceSilently, "Yes"))
+            if (DownloadSchedule.Is(e.InstallSourceSilently, "Yes") || DownloadSchedule.Is(e.UninstallSourceSilently, "Yes"))
             {
                 host.RunPsadtCommandAndThenAutoPackage(
-                    Is(e.InstallSourceSilently, "Yes") ? F(e.SourceInstallCommand, $"\"{file}\" {installArgs}".Trim()) : "",
-                    Is(e.UninstallSourceSilently, "Yes") ? F(e.SourceUninstallCommand, $"\"{file}\" {uninstallArgs}".Trim()) : "",
+                    DownloadSchedule.Is(e.InstallSourceSilently, "Yes") ? F(e.SourceInstallCommand, $"\"{file}\" {installArgs}".Trim()) : "",
+                    DownloadSchedule.Is(e.UninstallSourceSilently, "Yes") ? F(e.SourceUninstallCommand, $"\"{file}\" {uninstallArgs}".Trim()) : "",
                     appName, e.SourceAppName, vendor, appVersion, e.CloseApps, e.UninstallPath, template, file,
-                    Is(e.CreatePackage, "Yes"), doInstallPkg, doUninstallPkg, installArgs, uninstallArgs, "",
+                    DownloadSchedule.Is(e.CreatePackage, "Yes"), doInstallPkg, doUninstallPkg, installArgs, uninstallArgs, "",
                     e.CopyLogsToDocuments, e.CopyCSVToDocuments, e.CopyHtmlToDocuments, e.CopytxtToDocuments, e.CopydocxToDocuments);
                 SetStatus(e, "Downloaded " + appVersion + " - silent install/uninstall started");
             }
-            else if (Is(e.CreatePackage, "Yes"))
+            else if (DownloadSchedule.Is(e.CreatePackage, "Yes"))
             {
                 if (!msi) host.AutoPackagePage.SetInstallUninstallArgs(installArgs, uninstallArgs);
                 host.NavigateAndTriggerAutoPackage(file, vendor, appName, e.CloseApps, doInstallPkg, doUninstallPkg,
@@ -588,7 +535,7 @@ namespace SwiftPack.Views
             AutoPackagePage._staticPendingAddNoModify = e.AddNoModify;
             AutoPackagePage._staticPendingAddNoRepair = e.AddNoRepair;
             AutoPackagePage._staticPendingAddNoRemove = e.AddNoRemove;
-            AutoShowMessageBox.Value = !Is(e.ShowMessageBox, "No");
+            AutoShowMessageBox.Value = !DownloadSchedule.Is(e.ShowMessageBox, "No");
             // The silent run writes the installed program's Icon.png into the per-app folder; it
             // becomes the app's logo unless one is configured.
             AutoSilentRunner.PendingPerAppFolder = F(e.PackageTemplateFolder, Path.GetDirectoryName(file));
@@ -613,8 +560,5 @@ namespace SwiftPack.Views
 
         private static string F(params string?[] values)
             => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";
-
-        private static bool Is(string? value, string expected)
-            => string.Equals(value?.Trim(), expected, StringComparison.OrdinalIgnoreCase);
     }
 }

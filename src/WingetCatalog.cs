@@ -277,7 +277,7 @@ namespace SwiftPack.Views {
         /// gives 000000000001.000000000010.000000000000, which sorts above
         /// 000000000001.000000000009 for "1.9".
         /// </summary>
-        private static string VersionSortKey(string v) {
+        internal static string VersionSortKey(string v) {
             var parts = v.Split('.', '-', '+');
             return string.Join(".", parts.Select(p => {
                 string digits = new string(p.TakeWhile(char.IsDigit).ToArray());
