@@ -60,6 +60,8 @@ public partial class AutoDocumentPage : Page
         /// Not shown in either table and not written to any document.
         /// </summary>
         public string UatUsers = "";
+        /// <summary>Rows beyond the two tables (the Document page's other fields), written as a third table when any.</summary>
+        public List<(string label, string value)> MoreRows = new();
     }
 
     public AutoDocumentPage()
@@ -314,6 +316,7 @@ public partial class AutoDocumentPage : Page
 
         Table("PACKAGE DETAILS", PackageRows(m));
         Table("INTUNE DETAILS", IntuneRows(m));
+        if (m.MoreRows.Count > 0) Table("OTHER DETAILS", m.MoreRows);
         return sb.ToString();
     }
 
@@ -393,7 +396,7 @@ public partial class AutoDocumentPage : Page
     }
 
     /// <summary>Writes a minimal WordprocessingML package: a title, the
-    /// generation time and the two detail tables.</summary>
+    /// generation time and the detail tables.</summary>
     private static void WriteDocx(DocumentModel m, string path)
     {
         // If the delete fails, Package.Open with FileMode.Create still tries to truncate the file
@@ -418,6 +421,12 @@ public partial class AutoDocumentPage : Page
         body.Append(DocxParagraph("", false, 22));
         body.Append(DocxParagraph("Intune Details", true, 26));
         body.Append(DocxTable(IntuneRows(m)));
+        if (m.MoreRows.Count > 0)
+        {
+            body.Append(DocxParagraph("", false, 22));
+            body.Append(DocxParagraph("Other Details", true, 26));
+            body.Append(DocxTable(m.MoreRows));
+        }
 
         // The closing w:sectPr gives the document default section settings after the last table.
         string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +

@@ -255,6 +255,9 @@ public partial class AutoPackagePage
         // From here on the auto flow runs until its chain ends.
         BeginAutoFlow();
         _createStartTime = DateTime.Now;
+        // The document's package folder and registry facts are per run: they are filled again
+        // for this package, so a later run of the session never documents an earlier package.
+        _docPackageLocation = _docRegDisplayName = _docRegPublisher = _docRegVersion = _docRegInstallLocation = _docRegInstallSource = "";
         _createCts = new CancellationTokenSource();
         // The pause gate is opened so a pause left over from an earlier run cannot block the new
         // background flow.

@@ -12,7 +12,7 @@ namespace SwiftPack.Views
     /// </summary>
     public partial class CreateDocumentPage : Page
     {
-        /// <summary>Where the documents go for this run; null = the user's Documents folder.</summary>
+        /// <summary>Where the documents go for this run, taken by the page's next export; null = the user's Documents folder.</summary>
         public static string? RuntimeDocumentsFolder { get; set; }
         /// <summary>Yes/No for this run; null = write that format.</summary>
         public static string? RuntimeCopyTxtOverride { get; set; }
@@ -20,6 +20,8 @@ namespace SwiftPack.Views
 
         private CreateDocumentModel _model = new();
         private CreateDocumentSession? _session;
+        // The Documents folder the page last took from RuntimeDocumentsFolder, for its later exports.
+        private string? _documentsFolder;
 
         /// <summary>One editable row: a string property of the model, shown by its name.</summary>
         public sealed class FieldRow
@@ -112,8 +114,11 @@ namespace SwiftPack.Views
             ShowModel();
         }
 
-        /// <summary>Writes the document as .txt and .docx into RuntimeDocumentsFolder, or Documents.</summary>
-        public void AutoExportToDocuments()
+        /// <summary>
+        /// Writes the document as .txt and .docx into RuntimeDocumentsFolder, or Documents. The run's
+        /// copy options choose the formats unless the user asked for the export.
+        /// </summary>
+        public void AutoExportToDocuments(bool userRequest = false)
         {
             var m = _model;
             var doc = new AutoDocumentPage.DocumentModel
@@ -139,17 +144,48 @@ namespace SwiftPack.Views
                 Assignments = m.AssignmentGroup,
                 AppOwnerEmail = _session?.AppOwnerEmail ?? "",
                 UatUsers = string.Join(", ", m.UatUsers),
+                // The page's other rows, so every field it offers to edit is written.
+                MoreRows = new()
+                {
+                    ("Source Media Location", m.SourceMediaLocation),
+                    ("Package Created By", m.PackageCreatedBy),
+                    ("Package Validated By", m.PackageValidatedBy),
+                    ("Close Applications", m.CloseApplications),
+                    ("Shortcuts", m.Shortcuts),
+                    ("MSI log path", m.MsiLogPath),
+                    ("Request ID", m.RequestId),
+                    ("Requestor Name", m.RequestorName),
+                    ("Application Owner", m.ApplicationOwner),
+                    ("Department", m.Department),
+                    ("Country", m.Country),
+                    ("Intunewin File Name", m.IntunewinFileName),
+                    ("Intunewin File Size", m.IntunewinFileSize),
+                    ("Intune Version", m.IntuneVersion),
+                    ("Operating System", m.OperatingSystem),
+                    ("Deployment Type", m.DeploymentType),
+                    ("Package Completed On", m.PackageCompletedOn),
+                    ("Rollback Plan", m.RollbackPlan),
+                    ("Known Issues", m.KnownIssues),
+                    ("Additional Info", m.AdditionalInfo),
+                },
             };
-            var folder = !string.IsNullOrWhiteSpace(RuntimeDocumentsFolder)
-                ? RuntimeDocumentsFolder!
+            // A handed-over folder is taken, so it never waits for another package; the page keeps
+            // it for its later exports until the next hand-over.
+            if (!string.IsNullOrWhiteSpace(RuntimeDocumentsFolder))
+            {
+                _documentsFolder = RuntimeDocumentsFolder;
+                RuntimeDocumentsFolder = null;
+            }
+            var folder = !string.IsNullOrWhiteSpace(_documentsFolder)
+                ? _documentsFolder!
                 : Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            static bool Want(string? flag) => flag == null || flag.Equals("Yes", StringComparison.OrdinalIgnoreCase);
+            bool Want(string? flag) => userRequest || flag == null || flag.Equals("Yes", StringComparison.OrdinalIgnoreCase);
             var created = AutoDocumentPage.GenerateDocuments(doc, folder, Want(RuntimeCopyTxtOverride), Want(RuntimeCopyDocxOverride),
                 s => Dispatcher.BeginInvoke(new Action(() => TxtStatus.Text = s)));
             TxtStatus.Text = created.Count > 0 ? "Wrote " + string.Join(", ", created) : "No document written to " + folder;
         }
 
-        private void BtnExport_Click(object sender, RoutedEventArgs e) => AutoExportToDocuments();
+        private void BtnExport_Click(object sender, RoutedEventArgs e) => AutoExportToDocuments(userRequest: true);
 
         private void BtnClear_Click(object sender, RoutedEventArgs e) => ClearAllFields();
     }

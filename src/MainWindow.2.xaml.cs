@@ -555,9 +555,10 @@ namespace SwiftPack.Views
                         _execInstallCompleted = false;
                     }
 
-                    // Ensure Document page can auto-discover the deployed package + logs.
-                    var packageRoot = ValidatePackagePage.PendingPackageFolder?.Trim() ?? "";
-                    if (string.IsNullOrEmpty(packageRoot) && !string.IsNullOrEmpty(scriptPath))
+                    // Ensure Document page can auto-discover the deployed package + logs. The package
+                    // is this deployment's, handed over for Perform QA and the Document page to take.
+                    var packageRoot = "";
+                    if (!string.IsNullOrEmpty(scriptPath))
                     {
                         var toolkitFolder = Path.GetDirectoryName(scriptPath) ?? "";
                         if (!string.IsNullOrEmpty(toolkitFolder))
@@ -566,8 +567,7 @@ namespace SwiftPack.Views
                             ValidatePackagePage.PendingPackageFolder = packageRoot;
                     }
 
-                    if (string.IsNullOrEmpty(CreateDocumentPage.RuntimeDocumentsFolder)
-                        && !string.IsNullOrEmpty(packageRoot))
+                    if (!string.IsNullOrEmpty(packageRoot))
                     {
                         CreateDocumentPage.RuntimeDocumentsFolder = Path.Combine(packageRoot, "Documents");
                     }
@@ -1526,6 +1526,10 @@ namespace SwiftPack.Views
                         packageRootFolder = Directory.GetParent(Path.GetDirectoryName(sourcePs1) ?? "")?.FullName;
                 }
             }
+
+            // The resolved package root is the document's package location; an Auto Package log's
+            // Path1 stands only when none is resolved.
+            if (!string.IsNullOrEmpty(packageRootFolder)) s.PackageRootFolder = packageRootFolder;
 
             // The Create Package identity is used as a last resort only when no package root was
             // found.

@@ -23,8 +23,11 @@ namespace SwiftPack.Views
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            // A handed-over package is taken once, so a later visit keeps the user's folder and
+            // the next deployment hands over its own package.
             if (!string.IsNullOrWhiteSpace(PendingPackageFolder))
                 TxtPackageFolder.Text = PendingPackageFolder;
+            PendingPackageFolder = null;
         }
 
         private void BtnBrowsePackage_Click(object sender, RoutedEventArgs e)
