@@ -44,6 +44,20 @@ namespace SwiftPack.Views
     }
 
     /// <summary>
+    /// Per-run copy-to-Documents overrides. An empty / null value clears the override so the run
+    /// falls back to the default checkbox state.
+    /// </summary>
+    public static void SetCopyToDocumentsOverrides(string? copyLogsToDocuments, string? copyCsvToDocuments,
+        string? copyHtmlToDocuments, string? copyTxtToDocuments, string? copyDocxToDocuments)
+    {
+        ExecutePackageConfig.RuntimeCopyLogsOverride = string.IsNullOrWhiteSpace(copyLogsToDocuments) ? null : copyLogsToDocuments;
+        ValidatePackagePage.RuntimeCopyCSVOverride  = string.IsNullOrWhiteSpace(copyCsvToDocuments)  ? null : copyCsvToDocuments;
+        ValidatePackagePage.RuntimeCopyHtmlOverride = string.IsNullOrWhiteSpace(copyHtmlToDocuments) ? null : copyHtmlToDocuments;
+        CreateDocumentPage.RuntimeCopyTxtOverride   = string.IsNullOrWhiteSpace(copyTxtToDocuments)  ? null : copyTxtToDocuments;
+        CreateDocumentPage.RuntimeCopyDocxOverride  = string.IsNullOrWhiteSpace(copyDocxToDocuments) ? null : copyDocxToDocuments;
+    }
+
+    /// <summary>
     /// Runs the installer and the uninstaller silently, then optionally triggers AutoPackage.
     /// The log is written to <paramref name="unifiedLogPath"/>, or to the temp folder when none is given.
     /// </summary>
@@ -66,14 +80,7 @@ namespace SwiftPack.Views
         string copyTxtToDocuments = "",
         string copyDocxToDocuments = "")
     {
-        // ── Per-run copy-to-Documents overrides ──────────────
-        // An empty / null value clears the override so the run falls back to the
-        // default checkbox state.
-        ExecutePackageConfig.RuntimeCopyLogsOverride = string.IsNullOrWhiteSpace(copyLogsToDocuments) ? null : copyLogsToDocuments;
-        ValidatePackagePage.RuntimeCopyCSVOverride  = string.IsNullOrWhiteSpace(copyCsvToDocuments)  ? null : copyCsvToDocuments;
-        ValidatePackagePage.RuntimeCopyHtmlOverride = string.IsNullOrWhiteSpace(copyHtmlToDocuments) ? null : copyHtmlToDocuments;
-        CreateDocumentPage.RuntimeCopyTxtOverride   = string.IsNullOrWhiteSpace(copyTxtToDocuments)  ? null : copyTxtToDocuments;
-        CreateDocumentPage.RuntimeCopyDocxOverride  = string.IsNullOrWhiteSpace(copyDocxToDocuments) ? null : copyDocxToDocuments;
+        SetCopyToDocumentsOverrides(copyLogsToDocuments, copyCsvToDocuments, copyHtmlToDocuments, copyTxtToDocuments, copyDocxToDocuments);
 
         // No folder → Documents default.
         CreateDocumentPage.RuntimeDocumentsFolder = null;

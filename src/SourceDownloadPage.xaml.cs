@@ -469,14 +469,9 @@ namespace SwiftPack.Views
             else if (DownloadSchedule.Is(e.CreatePackage, "Yes"))
             {
                 if (!msi) host.AutoPackagePage.SetInstallUninstallArgs(installArgs, uninstallArgs);
-                // The entry's copy-to-Documents settings hold for this run as they do for a silent
-                // run (AutoSilentRunner.Run); a blank one falls back to the saved setting.
-                static string? Run(string? v) => string.IsNullOrWhiteSpace(v) ? null : v;
-                ExecutePackageConfig.RuntimeCopyLogsOverride = Run(e.CopyLogsToDocuments);
-                ValidatePackagePage.RuntimeCopyCSVOverride = Run(e.CopyCSVToDocuments);
-                ValidatePackagePage.RuntimeCopyHtmlOverride = Run(e.CopyHtmlToDocuments);
-                CreateDocumentPage.RuntimeCopyTxtOverride = Run(e.CopytxtToDocuments);
-                CreateDocumentPage.RuntimeCopyDocxOverride = Run(e.CopydocxToDocuments);
+                // The entry's copy-to-Documents settings hold for this run as they do for a silent run.
+                AutoSilentRunner.SetCopyToDocumentsOverrides(e.CopyLogsToDocuments, e.CopyCSVToDocuments,
+                    e.CopyHtmlToDocuments, e.CopytxtToDocuments, e.CopydocxToDocuments);
                 host.NavigateAndTriggerAutoPackage(file, vendor, appName, e.CloseApps, doInstallPkg, doUninstallPkg,
                     template, appVersion, e.UninstallPath);
                 SetStatus(e, "Downloaded " + appVersion + " - packaging started");
