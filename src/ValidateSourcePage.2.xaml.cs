@@ -59,7 +59,7 @@ namespace SwiftPack.Views
                     _lastDiagPath = captureToStop.DiagPath ?? "";
                     // LoadSnapItems runs on the UI thread and refills _allItems. The summary line
                     // below reads _allItems, so it must come after this call returns.
-                    Dispatcher.Invoke(() => LoadSnapItems(captureToStop.OutputPath));
+                    Dispatcher.Invoke(() => { _loadingStopSnapshot = true; LoadSnapItems(captureToStop.OutputPath); _loadingStopSnapshot = false; });
                     try
                     {
                         var sb = new System.Text.StringBuilder();
@@ -566,6 +566,8 @@ namespace SwiftPack.Views
 
         // Live rows already handled in this run, by their captured key (before a System-context rewrite).
         private readonly HashSet<string> _liveSeenKeys = new(StringComparer.OrdinalIgnoreCase);
+        // Set while the stop loads the capture's snapshot, whose rows then take AddItemIfNew's rules.
+        private bool _loadingStopSnapshot;
 
         /// <summary>
         /// Adds a live-captured row unless its key is already there (the user's choice on it stays).

@@ -67,10 +67,12 @@ public partial class ValidateSourcePage : Page
     /// <summary>
     /// Registers the item under its Category|DisplayPath|Value key, so a later item with the same
     /// key replaces an earlier one. Manual items skip the exclusion filter; everything else is
-    /// dropped when IsExcluded says so.
+    /// dropped when IsExcluded says so. At a capture's stop the rows take the live rules of
+    /// AddItemIfNew instead, so the rows shown during the run and the user's choices on them stay.
     /// </summary>
     private void AddSafe(SnapItem item)
     {
+        if (_loadingStopSnapshot) { AddItemIfNew(item); return; }
         bool isManualFile = item.Category == "File" && _manualFileSrc.ContainsKey(item.DisplayPath);
         string manualKey = $"{item.Category}|{item.DisplayPath}|{item.Value}";
         bool isManualReg = item.Category == "Registry" && _manualRegKeys.Contains(manualKey);

@@ -135,6 +135,12 @@ namespace SwiftPack.Views
                 foreach (string cert in snap.Certificates ?? new()) {
                     AddSafe(new SnapItem { Category = "Certificate", DisplayPath = cert });
                 }
+                // At a capture's stop MergeNewEnvVars takes the environment changes as during the
+                // run (with their scope and the exclusions); a saved .svr's rows are read here.
+                if (!_loadingStopSnapshot)
+                    foreach (var env in snap.EnvVars ?? new()) {
+                        AddSafe(new SnapItem { Category = "EnvVar", DisplayPath = env.Name, Value = env.Value });
+                    }
             } catch { }
         }
 
@@ -569,8 +575,13 @@ namespace SwiftPack.Views
                 if (header.Role == GridViewColumnHeaderRole.Padding) return;
 
                 // Resolve the column's binding property name so the comparator below can
-                // sort by reflection without hard-coding every column on every list.
-                if (header.Column?.DisplayMemberBinding is not System.Windows.Data.Binding binding) return;
+                // sort by reflection without hard-coding every column on every list. A column that
+                // shows its text through a cell template (the All list) names it in the template's
+                // TextBlock binding.
+                var binding = header.Column?.DisplayMemberBinding as System.Windows.Data.Binding
+                    ?? (header.Column?.CellTemplate?.LoadContent() is TextBlock cell
+                        ? System.Windows.Data.BindingOperations.GetBinding(cell, TextBlock.TextProperty) : null);
+                if (binding == null) return;
                 string propName = binding.Path?.Path ?? "";
                 if (propName.Length == 0) return;
 

@@ -660,7 +660,7 @@ namespace SwiftPack
                         // any other number is written as digits, and a missing or non-integer
                         // value gives "".
                         var startStr = start is int st
-                            ? st switch { 2 => "Auto", 3 => "Manual", 4 => "Disabled", _ => st.ToString() }
+                            ? st switch { 2 => "Automatic", 3 => "Manual", 4 => "Disabled", _ => st.ToString() }
                             : "";
 
                         _services[svcName] = new QaService
