@@ -571,6 +571,9 @@ namespace SwiftPack.Views
             // Who: a list of names, each with its own remove button, and Add user
             // below it.
             PermEntry current = null;
+            // The dialog scope gives each name its Domain field, and adds or removes one right
+            // when a box is ticked or cleared; it follows the selected name through showRights.
+            var perm = new PermissionsDialogScope { fullMask = fullMask, valFg = valFg, boxBdr = boxBdr };
             // One Border per row, highlighted for the selected name.
             var rowBorders = new List<(PermEntry Entry, Border Bdr)>();
             var namesPanel = new StackPanel();
@@ -664,13 +667,15 @@ namespace SwiftPack.Views
                     {
                         ColumnDefinitions =
                         {
+                            new ColumnDefinition { Width = GridLength.Auto },
                             new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) },
                             new ColumnDefinition { Width = GridLength.Auto },
                         },
                         Children =
                         {
-                            nametb,
-                            (FrameworkElement)Stamp(remove, t => Grid.SetColumn(t, 1)),
+                            perm.DomainBox(e),
+                            Stamp(nametb, t => Grid.SetColumn(t, 1)),
+                            (FrameworkElement)Stamp(remove, t => Grid.SetColumn(t, 2)),
                         },
                     };
                     namesPanel.Children.Add(item);
@@ -703,7 +708,6 @@ namespace SwiftPack.Views
 
             var rightsPanel = new StackPanel { Margin = new Thickness(2) };
             var named = new List<(CheckBox Box, int Mask)>();
-            bool syncing = false;
             void addRight(string label, int mask, string desc)
             {
                 var cb = new CheckBox
@@ -727,22 +731,26 @@ namespace SwiftPack.Views
 
             showRights = e =>
             {
+                perm.current = e;
                 // Changing boxes while binding another row's state would write
                 // that row, or clear this one's, on the way.
-                if (syncing) return;
-                syncing = true;
+                if (perm.syncing) return;
+                perm.syncing = true;
                 int m = e == null ? 0 : e.Permission;
                 foreach (var (box, mask) in named)
                     box.IsChecked = (m & mask) == mask && (mask != fullMask || m == fullMask);
                 maskText.Text = (e == null || e.Permission == 0)
                     ? "Rights: none (entry ignored)"
                     : "Rights mask: " + e.Permission + " (0x" + e.Permission.ToString("X") + ")";
-                syncing = false;
+                perm.syncing = false;
             };
+            perm.showRights = showRights;
             foreach (var (box, mask) in named)
-                box.Checked += (_, __) => { if (!syncing && current != null) current.Permission = mask; maskText.Text = "Rights mask: " + current?.Permission + " (0x" + current?.Permission.ToString("X") + ")"; };
-            foreach (var (box, mask) in named)
-                box.Unchecked += (_, __) => { if (!syncing && current != null) current.Permission = 0; maskText.Text = "Rights: none (entry ignored)"; };
+            {
+                var toggle = new PermRightToggle { mask = mask, dialog = perm };
+                box.Checked += toggle.OnChecked;
+                box.Unchecked += toggle.OnUnchecked;
+            }
 
 
             var rightsBdr = new Border

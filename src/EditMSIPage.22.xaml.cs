@@ -703,9 +703,15 @@ namespace SwiftPack.Views
             // The target path preview follows every keystroke, but the row is written only when
             // the field loses focus.
             tgtBox.TextChanged += (_, _) => tgtPathBox.Text = ShortcutTargetPath(row, tgtBox.Text ?? "");
-            // The Advertise choice is never read by Apply, so changing it writes back only the
-            // other fields as they stand.
-            advBox.SelectionChanged += (_, _) => Apply();
+            // Changing Advertise rewrites Target (the feature, or [#keyfile]) and writes the row;
+            // when that isn't possible the combo snaps back.
+            var sc = new ShortcutEditorScope
+            {
+                page = this, data = data, nameBox = nameBox, tgtBox = tgtBox, argBox = argBox, descBox = descBox,
+                wkBox = wkBox, iconBox = iconBox, idxBox = idxBox, showBox = showBox, tgtPathBox = tgtPathBox,
+                advBox = advBox, scComp = scComp,
+            };
+            advBox.SelectionChanged += sc.OnAdvertiseChanged;
 
             ScEditorHost.Content = grid;
             _scEditorLoading = false;

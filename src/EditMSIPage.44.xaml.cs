@@ -384,12 +384,7 @@ namespace SwiftPack.Views
                     };
                     DockPanel.SetDock(removeBtn, Dock.Right);
                     dock.Children.Add(removeBtn);
-                    var domBox = new TextBox { Text = entry.Domain, Width = 150, FontSize = 12, Foreground = valFg,
-                        Background = Brushes.Transparent, BorderBrush = boxBdr, BorderThickness = new Thickness(0, 0, 1, 0),
-                        Padding = new Thickness(4, 2, 4, 2), VerticalContentAlignment = VerticalAlignment.Center,
-                        ToolTip = "Domain or machine name. Leave blank for Everyone, Administrators, and other well-known names, which Windows Installer resolves on its own." };
-                    // Edits go straight into the entry, untrimmed, on every keystroke.
-                    domBox.TextChanged += (s, e) => entry.Domain = domBox.Text;
+                    var domBox = DomainBox(entry);
                     DockPanel.SetDock(domBox, Dock.Left);
                     dock.Children.Add(domBox);
                     var userBox = new TextBox { Text = entry.User, FontSize = 12, Foreground = valFg,
@@ -408,6 +403,18 @@ namespace SwiftPack.Views
                     namesPanel.Children.Add(row);
                 }
                 HighlightCurrent();
+            }
+
+            // One name's Domain field.
+            internal TextBox DomainBox(PermEntry entry)
+            {
+                var domBox = new TextBox { Text = entry.Domain, Width = 150, FontSize = 12, Foreground = valFg,
+                    Background = Brushes.Transparent, BorderBrush = boxBdr, BorderThickness = new Thickness(0, 0, 1, 0),
+                    Padding = new Thickness(4, 2, 4, 2), VerticalContentAlignment = VerticalAlignment.Center,
+                    ToolTip = "Domain or machine name. Leave blank for Everyone, Administrators, and other well-known names, which Windows Installer resolves on its own." };
+                // Edits go straight into the entry, untrimmed, on every keystroke.
+                domBox.TextChanged += (s, e) => entry.Domain = domBox.Text;
+                return domBox;
             }
 
             internal void OnAddClick(object sender, RoutedEventArgs e)

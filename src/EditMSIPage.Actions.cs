@@ -205,8 +205,23 @@ public partial class EditMSIPage
         }
 
         // The name is written only on lost focus, so typing does not rename the row and re-key the
-        // sequence lookups on every keystroke.
-        acBox.LostFocus += (_, _) => WriteBack();
+        // sequence lookups on every keystroke. CommitActionName refuses an empty name and moves
+        // the action's sequence rows to the new name with it.
+        CustomActionEditorScope caScope = new()
+        {
+            page = this, acBox = acBox, srcBox = srcBox, tgtBox = tgtBox, typeBox = typeBox, execBox = execBox, execOpts = execOpts,
+            retBox = retBox, retOpts = retOpts, schedBox = schedBox, c64 = c64, cHide = cHide, cPatch = cPatch,
+        };
+        acBox.LostFocus += (_, _) =>
+        {
+            if (!caScope.CommitActionName())
+            {
+                return;
+            }
+
+            acBox.Text = data.Action = Cv(row["Action"]);
+            Reflect(data);
+        };
         srcBox.TextChanged += (_, _) => WriteBack();
         tgtBox.TextChanged += (_, _) => WriteBack();
         typeBox.SelectionChanged += (_, _) =>

@@ -90,10 +90,16 @@ public partial class EditMSIPage
             }
             catch { /* the row has been dropped; nothing to write into */ }
             // The count and subtitle update even when the write failed.
+            ShowCommitted(d.Title);
+        }
+
+        // Counts the edit and shows the title beside the key in the tree whenever the two differ.
+        internal void ShowCommitted(string title)
+        {
             page.UpdateEditCount();
             if (page._featEditNode != null)
-                page._featEditNode.Subtitle = d.Title.Length > 0 &&
-                    !string.Equals(d.Title, page._featEditNode.Key, StringComparison.Ordinal) ? d.Title : "";
+                page._featEditNode.Subtitle = title.Length > 0 &&
+                    !string.Equals(title, page._featEditNode.Key, StringComparison.Ordinal) ? title : "";
         }
 
         internal void OnCommit(object sender, RoutedEventArgs e) => Commit();

@@ -143,8 +143,8 @@ namespace SwiftPack.Views
             void TargetEdited()
             {
                 var target = tgtBox.Text.Trim();
-                // While the target drives Advertise, advSyncing stops AdvEdited from writing a
-                // feature name back into Target. Without it, each edit would feed back into the
+                // While the target drives Advertise, advSyncing stops the Advertise handler from
+                // rewriting Target. Without it, each edit would feed back into the
                 // other.
                 advSyncing = true;
                 advBox.SelectedIndex = IsFeatureName(target) ? 1 : 0;
@@ -179,29 +179,13 @@ namespace SwiftPack.Views
                 }
             }
 
-            // Switching Advertise on by hand points the Target at the feature
-            // that installs the chosen component.
-            void AdvEdited()
-            {
-                // Only a hand-made switch to "Yes" acts here, and only when Target is not already
-                // a feature name.
-                if (advSyncing || advBox.SelectedIndex != 1 || IsFeatureName(tgtBox.Text.Trim())) return;
-                var comp = compBox.Text.Trim();
-                var fc = EnsureTableCached("FeatureComponents");
-                if (fc is null) return;
-                // The first live FeatureComponents row for the component decides the feature. A
-                // component shared by several features takes the first one found.
-                foreach (DataRow row in fc.Data.Rows)
-                    if (row.RowState != DataRowState.Deleted
-                        && string.Equals(Cv(row["Component_"]), comp, StringComparison.OrdinalIgnoreCase))
-                    {
-                        tgtBox.Text = Cv(row["Feature_"]);
-                        return;
-                    }
-            }
+            // Switching Advertise by hand rewrites Target from the chosen component: "Yes" names
+            // the feature that installs it, "No" its key file as [#key]; when neither is found the
+            // scope warns and the combo snaps back.
+            var advScope = new ShortcutDialogScope { page = this, title = title, advBox = advBox, tgtBox = tgtBox, compBox = compBox };
 
             tgtBox.TextChanged += (_, __) => TargetEdited();
-            advBox.SelectionChanged += (_, __) => AdvEdited();
+            advBox.SelectionChanged += (s, e) => { if (!advSyncing) advScope.OnAdvertiseChanged(s, e); };
 
             // Shared with the new page: Arguments / Description / WorkingDir.
             var (argBrd, argBox) = MakeRoundedField(init.Arguments, itemBrush, bdr,
@@ -718,6 +702,8 @@ namespace SwiftPack.Views
                     else if (inst == "Advertise") attr |= 4;
                     row["Attributes"] = attr;
                 }
+                // The pending-edit count and the tree's subtitle follow the row at once.
+                new FeatureEditorScope { page = this }.ShowCommitted(titleBox.Text);
             }
 
             // Edit IN PLACE on the real Feature row, committing on focus loss
