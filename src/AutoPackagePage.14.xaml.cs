@@ -171,7 +171,8 @@ namespace SwiftPack.Views
                 try { ForwardSilentPhaseToDownload("BeginSilentPhase", "uninstall"); } catch { }
 
                 DateTime _ux2Start = DateTime.Now;
-                var up = Process.Start(psi);
+                Process up = null;
+                try { up = Process.Start(psi); } catch { }
                 if (up != null)
                 {
                     Task.Run(() =>
