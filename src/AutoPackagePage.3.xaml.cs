@@ -278,8 +278,8 @@ public partial class AutoPackagePage : Page
             // trigger.
             _appTemplateFolderEnabled = _staticPendingAppTemplateFolderEnabled;
             _staticPendingAppTemplateFolderEnabled = false;
-            // Runs for any non-null value, so an empty string blanks both template folder boxes.
-            if (_pendingTemplateFolderUI != null)
+            // Runs only for a non-blank value, so an empty string leaves both template folder boxes as they are.
+            if (!string.IsNullOrWhiteSpace(_pendingTemplateFolderUI))
             {
                 if (TxtTemplateFolder    != null) TxtTemplateFolder.Text    = _pendingTemplateFolderUI;
                 if (ExeTxtTemplateFolder != null) ExeTxtTemplateFolder.Text = _pendingTemplateFolderUI;
