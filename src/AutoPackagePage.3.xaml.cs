@@ -489,10 +489,10 @@ public partial class AutoPackagePage : Page
         // An existing file is judged only by its extension, without opening it.
         if (System.IO.File.Exists(src))
             return src.EndsWith(".msi", StringComparison.OrdinalIgnoreCase);
-        // Searches every subfolder, so a large tree can take a while. The call runs on the calling
-        // (UI) thread.
+        // Searches every subfolder, skipping unreadable ones, so a large tree can take a while.
+        // The call runs on the calling (UI) thread.
         if (System.IO.Directory.Exists(src))
-            return System.IO.Directory.GetFiles(src, "*.msi", System.IO.SearchOption.AllDirectories).Any();
+            return System.IO.Directory.EnumerateFiles(src, "*.msi", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Any();
         return false;
     }
 

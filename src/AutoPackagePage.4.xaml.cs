@@ -394,11 +394,18 @@ namespace SwiftPack.Views
 
             if (Directory.Exists(src))
             {
-                // Searches all subfolders and takes the first match. Directory.GetFiles does not
-                // guarantee an order, so with several MSIs the choice is not fixed.
-                var found = Directory.GetFiles(src, "*.msi",
-                    SearchOption.AllDirectories).FirstOrDefault();
-                if (found != null) return found;
+                // Searches all subfolders lazily, stops at the first match and skips folders that
+                // cannot be read. Enumeration does not guarantee an order, so with several MSIs
+                // the choice is not fixed.
+                try
+                {
+                    var found = Directory.EnumerateFiles(src, "*.msi",
+                        new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
+                        .FirstOrDefault();
+                    if (found != null) return found;
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
             }
             return "";
         }
