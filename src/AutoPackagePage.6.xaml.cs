@@ -276,11 +276,11 @@ namespace SwiftPack.Views
             else if (System.IO.Directory.Exists(src))
                 resolved = System.IO.Directory.GetFiles(src, "*.exe", System.IO.SearchOption.TopDirectoryOnly).FirstOrDefault()
                         ?? System.IO.Directory.GetFiles(src, "*.msi", System.IO.SearchOption.TopDirectoryOnly).FirstOrDefault()
-                        ?? System.IO.Directory.GetFiles(src, "*.exe", System.IO.SearchOption.AllDirectories).FirstOrDefault()
-                        ?? System.IO.Directory.GetFiles(src, "*.msi", System.IO.SearchOption.AllDirectories).FirstOrDefault()
+                        ?? System.IO.Directory.EnumerateFiles(src, "*.exe", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault()
+                        ?? System.IO.Directory.EnumerateFiles(src, "*.msi", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault()
                         ?? System.IO.Directory.GetFiles(src, "*.ps1", System.IO.SearchOption.TopDirectoryOnly).FirstOrDefault()
                         ?? System.IO.Directory.GetFiles(src, "*.cmd", System.IO.SearchOption.TopDirectoryOnly).FirstOrDefault()
-                        ?? System.IO.Directory.GetFiles(src, "*.ps1", System.IO.SearchOption.AllDirectories).FirstOrDefault()
+                        ?? System.IO.Directory.EnumerateFiles(src, "*.ps1", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).FirstOrDefault()
                         ?? "";
 
             // A path that resolves to nothing leaves the earlier _exePath and fields in place.
