@@ -340,10 +340,10 @@ namespace SwiftPack.Views
         private bool HasInvokeScript()
         {
             // The search covers every subfolder, so a large template tree makes this slower; a
-            // missing folder gives false with no error.
+            // missing folder or a bare drive root gives false, and unreadable subfolders are skipped.
             string folder = TxtTemplateFolder.Text.Trim();
-            if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return false;
-            return Directory.GetFiles(folder, "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories).Any();
+            if (string.IsNullOrWhiteSpace(folder) || folder.TrimEnd('\\', '/').Length <= 2 || !Directory.Exists(folder)) return false;
+            return Directory.EnumerateFiles(folder, "Invoke-AppDeployToolkit.ps1", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Any();
         }
 
         // ══════════════════════════════════════════════════════════════════

@@ -536,8 +536,9 @@ namespace SwiftPack.Views
             if (ExeTxtCloseApps == null) return;
             var folder = ExeTxtTemplateFolder?.Text.Trim() ?? "";
             bool hasTemplate = !string.IsNullOrWhiteSpace(folder)
+                && folder.TrimEnd('\\', '/').Length > 2   // a bare drive root is never searched
                 && Directory.Exists(folder)
-                && Directory.GetFiles(folder, "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories).Any();
+                && Directory.EnumerateFiles(folder, "Invoke-AppDeployToolkit.ps1", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Any();
             ExeTxtCloseApps.IsEnabled = hasTemplate;
             ExeTxtCloseApps.Opacity   = hasTemplate ? 1.0 : 0.45;
             ExeTxtCloseApps.Tag = "";
