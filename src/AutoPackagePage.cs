@@ -31,7 +31,9 @@ namespace SwiftPack.Views
                     if (uninst.Length == 0) return "";
                     string exe = uninst.StartsWith("\"")
                         ? uninst.Substring(1, Math.Max(0, uninst.IndexOf('"', 1) - 1))
-                        : uninst.Split(' ')[0];
+                        : (uninst.IndexOf(".exe", StringComparison.OrdinalIgnoreCase) is int ix && ix > 0
+                            ? uninst.Substring(0, ix + 4)
+                            : uninst.Split(' ')[0]);
                     // Any parse failure ends in the catch and returns "", so callers only ever see
                     // a folder or an empty string.
                     return System.IO.Path.GetDirectoryName(exe) ?? "";
