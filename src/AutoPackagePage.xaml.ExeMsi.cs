@@ -53,12 +53,13 @@ public partial class AutoPackagePage
         {
             // Search order: an EXE, then an MSI at the top level, then both in subfolders, then
             // PowerShell scripts; the first match wins, and the stored path is the last fallback.
+            var recurse = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 };
             exeInstallPath = Directory.GetFiles(src, "*.exe", SearchOption.TopDirectoryOnly).FirstOrDefault()
                 ?? Directory.GetFiles(src, "*.msi", SearchOption.TopDirectoryOnly).FirstOrDefault()
-                ?? Directory.GetFiles(src, "*.exe", SearchOption.AllDirectories).FirstOrDefault()
-                ?? Directory.GetFiles(src, "*.msi", SearchOption.AllDirectories).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.exe", recurse).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.msi", recurse).FirstOrDefault()
                 ?? Directory.GetFiles(src, "*.ps1", SearchOption.TopDirectoryOnly).FirstOrDefault()
-                ?? Directory.GetFiles(src, "*.ps1", SearchOption.AllDirectories).FirstOrDefault()
+                ?? Directory.GetFiles(src, "*.ps1", recurse).FirstOrDefault()
                 ?? _exePath;
         }
         else
