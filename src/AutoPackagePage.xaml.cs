@@ -186,8 +186,8 @@ namespace SwiftPack.Views
                     ["RulesFormat"]                = F(pub?.RulesFormat, xml?.RulesFormat),
 
                     ["DetectionTypeMSI"]           = msiRule != null ? "Yes" : "No",
-                    ["DetectionTypeFile"]          = xml?.DetectionTypeFile ?? "No",
-                    ["DetectionTypeRegistry"]      = xml?.DetectionTypeRegistry ?? "No",
+                    ["DetectionTypeFile"]          = fileRule != null ? "Yes" : xml?.DetectionTypeFile ?? "No",
+                    ["DetectionTypeRegistry"]      = regRule != null ? "Yes" : xml?.DetectionTypeRegistry ?? "No",
 
                     // MSI detection
                     ["DetectionMsiProductCode"]    = msiRule?.MsiProductCode ?? xml?.DetectionMsiProductCode ?? "",
