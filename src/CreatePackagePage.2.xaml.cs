@@ -548,7 +548,8 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
         }
 
         /// <summary>
-        /// Post-insert: re-reads content from disk if available and inserts into the editor.
+        /// Post-insert: inserts into the editor text (the file on disk only when the editor is
+        /// empty) and writes the result to the script file.
         /// </summary>
         private int InsertShortcutLines(string commentLine, string cmdLine, int dropLine)
         {
@@ -564,8 +565,8 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                 try
                 {
                     string diskContent = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false)).Replace("\r\n", "\n").Replace("\r", "\n");
-                    // The longer of the editor text and the file on disk is kept as the base.
-                    if (diskContent.Length > scriptContent.Length) scriptContent = diskContent;
+                    // The editor text is the base. The file on disk is used only when the editor is empty.
+                    if (scriptContent.Length == 0) scriptContent = diskContent;
                 }
                 catch { }
             }
@@ -686,9 +687,8 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
         /// </summary>
         private int ProcessDroppedFiles(string[] files, int dropLine)
         {
-            // The editor text is saved to the script file before processing. Later inserts compare
-            // the editor with the file and keep the longer text, so they start from the current
-            // edits.
+            // The editor text is saved to the script file before processing. Later inserts use
+            // the editor text as their base, so they start from the current edits.
             if (_createdScriptPath != null && TxtScript != null)
             {
                 try
