@@ -618,6 +618,9 @@ namespace SwiftPack.Views
                     var issRelPath = filesFolder != null
                         ? Path.GetRelativePath(filesFolder, exePath)
                         : Path.GetFileName(exePath);
+                    if (issRelPath.StartsWith("..", StringComparison.Ordinal)
+                        || Path.IsPathRooted(issRelPath))
+                        issRelPath = Path.GetFileName(exePath);
                     var issDirFiles = $"$($adtSession.DirFiles)\\{issRelPath}";
 
                     installComment = "    # Install " + issAppText;
