@@ -439,8 +439,9 @@ namespace SwiftPack.Views
                 else
                 {
                     // On a non-blank line the command is inserted as a new line after it.
-                    newText = text.Substring(0, addCaretAbsEnd) + cmd + Environment.NewLine + (addCaretAbsEnd < text.Length ? text.Substring(addCaretAbsEnd) : "");
-                    insertAt = addCaretAbsEnd + cmd.Length + Environment.NewLine.Length;
+                    string addSep = addCaretAbsEnd == text.Length && !text.EndsWith("\n") ? Environment.NewLine : "";
+                    newText = text.Substring(0, addCaretAbsEnd) + addSep + cmd + Environment.NewLine + (addCaretAbsEnd < text.Length ? text.Substring(addCaretAbsEnd) : "");
+                    insertAt = addCaretAbsEnd + addSep.Length + cmd.Length + Environment.NewLine.Length;
                 }
                 TxtScript.Text = newText;
                 TxtScript.IsReadOnly = true;
@@ -701,7 +702,7 @@ namespace SwiftPack.Views
                     // Only the first match of the tag is returned. A section ends at the next
                     // line-leading ".X" tag or at the end of the block.
                     foreach (Match m in Regex.Matches(block,
-                        @"\." + tag + @"\s*\r?\n(.*?)(?=\s*\.[A-Z]|\z)",
+                        @"\." + tag + @"\s*\r?\n(.*?)(?=\n\s*\.[A-Z]|\z)",
                         RegexOptions.IgnoreCase | RegexOptions.Singleline))
                         return m.Groups[1].Value.Trim();
                     return "";
@@ -709,10 +710,10 @@ namespace SwiftPack.Views
 
                 IEnumerable<string> GetNamedSections(string tag)
                 {
-                    // The parameter name must be followed directly by "\n". Each entry ends at the
-                    // next tag, at a line starting with '#' or at the end of the block.
+                    // The parameter name must be followed directly by a line break. Each entry ends
+                    // at the next tag, at a line starting with '#' or at the end of the block.
                     foreach (Match m in Regex.Matches(block,
-                        @"\." + tag + @":?\s+(\S+)\n(.*?)(?=\n\s*\.[A-Z]|\n\s*#|\z)",
+                        @"\." + tag + @":?\s+(\S+)\r?\n(.*?)(?=\n\s*\.[A-Z]|\n\s*#|\z)",
                         RegexOptions.IgnoreCase | RegexOptions.Singleline))
                         yield return $"[{m.Groups[1].Value.Trim()}]\n{m.Groups[2].Value.Trim()}";
                 }
@@ -730,7 +731,7 @@ namespace SwiftPack.Views
                 }
 
                 var exMatches = Regex.Matches(block,
-                    @"\.EXAMPLE\s*\r?\n(.*?)(?=\s*\.[A-Z]|\z)",
+                    @"\.EXAMPLE\s*\r?\n(.*?)(?=\n\s*\.[A-Z]|\z)",
                     RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (exMatches.Count > 0)
                 {
