@@ -317,6 +317,9 @@ namespace SwiftPack.Views
             // A trailing newline is added if missing. Inserting at the end of line s then leaves
             // the inserted text on its own line, s + 1.
             string toInsert = text.EndsWith("\n") ? text : text + "\n";
+            // On the last line there is no "\n" after line s, so the break goes before the text
+            // instead.
+            if (s >= lines.Length - 1) toInsert = "\n" + toInsert.Substring(0, toInsert.Length - 1);
             // The flag is set while the text is assigned and the editor is briefly writable. The
             // finally block clears it even if an assignment throws.
             _flushingToScript = true;
