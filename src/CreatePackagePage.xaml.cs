@@ -457,10 +457,11 @@ namespace SwiftPack.Views
                     if (inStr && c == '\\' && i + 1 < json.Length)
                     {
                         char next = json[i + 1];
-                        // Any path segment starting with one of these letters keeps its single
-                        // backslash. For example, "C:\new" stays as the newline escape \n instead
-                        // of being doubled.
-                        bool valid = next is '"' or '\\' or '/' or 'b' or 'f' or 'n' or 'r' or 't' or 'u';
+                        // Only a quote, backslash, slash or \u followed by four hex digits is kept
+                        // as an escape. Any other single backslash, such as in "C:\new", is doubled.
+                        bool valid = next is '"' or '\\' or '/'
+                            || (next == 'u' && i + 5 < json.Length && Uri.IsHexDigit(json[i + 2]) && Uri.IsHexDigit(json[i + 3])
+                                && Uri.IsHexDigit(json[i + 4]) && Uri.IsHexDigit(json[i + 5]));
                         // The valid escape pair is copied and i skips the second character, so a
                         // run such as \\ is never reprocessed as two separate backslashes.
                         if (valid) { sanitized.Append(c); sanitized.Append(next); i++; }
