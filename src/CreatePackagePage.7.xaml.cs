@@ -89,11 +89,14 @@ namespace SwiftPack.Views
                         if (IsArrayParam(p) && val.StartsWith("(") && val.EndsWith(")"))
                         {
                             // Example: "('a', \"b\")" becomes "a, b". Quotes are stripped from
-                            // each item and empty items are dropped.
+                            // each item, '' inside a single-quoted item becomes ', and empty items
+                            // are dropped.
                             val = val.Substring(1, val.Length - 2);
                             // normalise ', ' separator for reassembly
                             val = string.Join(", ",
-                                val.Split(',').Select(s => s.Trim().Trim('\'', '"')).Where(s => !string.IsNullOrEmpty(s)));
+                                val.Split(',').Select(s => s.Trim())
+                                    .Select(s => s.Length > 1 && s[0] == '\'' && s[^1] == '\'' ? s[1..^1].Replace("''", "'") : s.Trim('\'', '"'))
+                                    .Where(s => !string.IsNullOrEmpty(s)));
                         }
 
                         if (ctrl is TextBox tb2)

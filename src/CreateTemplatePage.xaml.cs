@@ -26,6 +26,7 @@ namespace SwiftPack.Views
                 // its scrollbar settings. Without this, the next function's rows would be added to
                 // a PanelParams that is not on screen.
                 _col2ScrollViewer.Content                  = PanelParams;
+                _col2ScrollViewer.Height                   = double.NaN;
                 _col2ScrollViewer.VerticalScrollBarVisibility   = ScrollBarVisibility.Auto;
                 _col2ScrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             }
@@ -95,22 +96,22 @@ namespace SwiftPack.Views
                     // reset never happens.
                     _col2ScrollViewer = sv;
                     sv.Content = wrapper;
-                    // Scrollbars are hidden so that the inner TextBox scrolls itself instead of
-                    // growing the outer viewer.
+                    // The vertical scrollbar is hidden and horizontal scrolling is disabled, so the
+                    // inner TextBox scrolls and wraps itself instead of growing the outer viewer.
                     sv.VerticalScrollBarVisibility   = ScrollBarVisibility.Hidden;
-                    sv.HorizontalScrollBarVisibility = ScrollBarVisibility.Hidden;
+                    sv.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
 
-                    // Push ScrollViewer height to its actual height each time Col2 resizes,
-                    // overriding the ScrollViewer's natural content height.
+                    // Push ScrollViewer height to its actual height each time Col2 resizes while the
+                    // script box is shown, overriding the ScrollViewer's natural content height.
                     sv.SizeChanged += (_, _) =>
                     {
                         double h = sv.ActualHeight;
-                        if (h > 0) sv.Height = h;
+                        if (h > 0 && sv.Content == wrapper) sv.Height = h;
                     };
-                    sv.Loaded += (_, _) => { if (sv.ActualHeight > 0) sv.Height = sv.ActualHeight; };
+                    sv.Loaded += (_, _) => { if (sv.ActualHeight > 0 && sv.Content == wrapper) sv.Height = sv.ActualHeight; };
                     // A third attempt queued at Loaded priority, because ActualHeight is still 0
                     // until layout has run.
-                    Dispatcher.InvokeAsync(() => { if (sv.ActualHeight > 0) sv.Height = sv.ActualHeight; },
+                    Dispatcher.InvokeAsync(() => { if (sv.ActualHeight > 0 && sv.Content == wrapper) sv.Height = sv.ActualHeight; },
                         System.Windows.Threading.DispatcherPriority.Loaded);
                 }
                 else
@@ -333,7 +334,7 @@ namespace SwiftPack.Views
                 .Where(s => !string.IsNullOrEmpty(s))
                 .Select(s => pathMode == 2 ? MakePortableDestination(s)
                            : pathMode == 1 ? MakePortable(s) : s)
-                .Select(s => pathMode == 0 ? $"'{s}'" : $"\"{s}\"")
+                .Select(s => pathMode == 0 ? $"'{s.Replace("'", "''")}'" : $"\"{s}\"")
                 .ToList();
 
             // A single item is emitted bare rather than as a one-element array. For example, "a,
