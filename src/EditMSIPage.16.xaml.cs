@@ -241,11 +241,15 @@ namespace SwiftPack.Views
             if (st == null) return;
             string name = PromptText("New Attribute", "Attribute name", "Attribute");
             if (string.IsNullOrWhiteSpace(name)) return;
+            foreach (DataRow r in st.Data.Rows)
+                if (r.RowState != DataRowState.Deleted
+                    && string.Equals(Col(r, keyCol), Col(item.Row, ownerCol), StringComparison.Ordinal)
+                    && string.Equals(Col(r, "Attribute"), name.Trim(), StringComparison.Ordinal))
+                { MstMessage(name.Trim() + " already exists.", "New Attribute", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             var nr = st.Data.NewRow();
             nr[keyCol] = Col(item.Row, ownerCol);
             nr["Attribute"] = name.Trim();
-            // The new row is only added, with no check for an existing attribute of the same name
-            // on the same owner.
+            // The new row is added only when the same owner has no attribute of the same name.
             st.Data.Rows.Add(nr);
             UpdateEditCount();
             BindOdbcAttributes(item);
@@ -413,11 +417,16 @@ namespace SwiftPack.Views
             string nm = PromptText("New Control", "Control name", "MyControl");
             if (string.IsNullOrWhiteSpace(nm)) return;
             string key = SanitizeKey(nm.Trim());
+            foreach (DataRow r in ctlSt.Data.Rows)
+                if (r.RowState != DataRowState.Deleted
+                    && string.Equals(Col(r, "Dialog_"), it.DialogName, StringComparison.Ordinal)
+                    && string.Equals(Col(r, "Control"), key, StringComparison.Ordinal))
+                { MstMessage(key + " already exists.", "New Control", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
             var nr = ctlSt.Data.NewRow();
             void S(string cn, string v) { if (ctlSt.Data.Columns.Contains(cn)) nr[cn] = v; }
             // Dialog_ takes the tree node's DialogName, which is the Dialog key as stored. It
-            // never takes a display title. Unlike new dialogs, the control name is not checked for
-            // an existing row.
+            // never takes a display title. Like new dialogs, the control name is checked above for
+            // an existing row in the same dialog.
             S("Dialog_", it.DialogName); S("Control", key);
             S("Type", "Text");
             S("X", "10"); S("Y", "10"); S("Width", "100"); S("Height", "17");
