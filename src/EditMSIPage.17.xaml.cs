@@ -392,11 +392,12 @@ namespace SwiftPack.Views
             // When the schedule code is not in TaskSchedules, sch is the default tuple. HasMod and
             // HasStart are then false, so /mo, /st and /sd are left out.
             var sch = TaskSchedules.FirstOrDefault(x => x.Code == d.Schedule);
-            // With arguments, the program is wrapped in \" inside the outer quotes, so schtasks
-            // receives "prog" args as one /tr value. Without arguments, the program is simply
-            // quoted. Quotes inside Arguments are not escaped.
-            string cmd = d.Arguments.Trim().Length > 0
-                ? "\"\\\"" + d.Program + "\\\" " + d.Arguments.Trim() + "\""
+            // With arguments, or when the program contains a space, the program is wrapped in \"
+            // inside the outer quotes, so schtasks receives "prog" args as one /tr value. Otherwise
+            // the program is simply quoted. Quotes inside Arguments are written as \".
+            string args = d.Arguments.Trim().Replace("\"", "\\\"");
+            string cmd = args.Length > 0 || d.Program.Contains(' ')
+                ? "\"\\\"" + d.Program + "\\\"" + (args.Length > 0 ? " " + args : "") + "\""
                 : "\"" + d.Program + "\"";
             var b = new StringBuilder("schtasks.exe /create /f");
             b.Append(" /tn \"").Append(d.TaskName).Append('"');
