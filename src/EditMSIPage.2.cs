@@ -68,6 +68,7 @@ namespace SwiftPack.Views
             // Edits are applied to a throwaway copy of the open package so the package on disk is
             // never changed by saving a transform; the unique name keeps concurrent saves apart.
             string tempView = Path.Combine(Path.GetTempPath(), "SwiftPackMst_" + Guid.NewGuid().ToString("N") + ".msi");
+            string tempMst = Path.ChangeExtension(tempView, ".mst");
 
             dynamic installer = null;
             dynamic original = null;
@@ -96,13 +97,10 @@ namespace SwiftPack.Views
                 // comparison.
                 original = installer.OpenDatabase(_transformOriginalMsi, 0);
 
-                if (File.Exists(outMst))
-                    File.Delete(outMst);
-
                 // GenerateTransform returns false when the edited copy and the original have no
-                // differences; the transform file is then left unwritten, so the old one deleted
-                // above stays gone and the applied path is not updated.
-                if (!(bool)copy.GenerateTransform(original, outMst))
+                // differences; the transform file is then left unwritten, so any existing one
+                // stays as it was and the applied path is not updated.
+                if (!(bool)copy.GenerateTransform(original, tempMst))
                 {
                     TxtStatus.Text = "No differences from the original MSI - nothing to save as a transform.";
                     MstMessage("The current state matches the original MSI, so there is nothing to save as a transform.", "Save", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -111,7 +109,8 @@ namespace SwiftPack.Views
 
                 // Summary info is written after the transform exists, using zero error and
                 // validation flags.
-                copy.CreateTransformSummaryInfo(original, outMst, 0, 0);
+                copy.CreateTransformSummaryInfo(original, tempMst, 0, 0);
+                File.Copy(tempMst, outMst, true);
 
                 _appliedMstPath = outMst;
                 _saveSucceeded = true;
@@ -142,6 +141,7 @@ namespace SwiftPack.Views
                 // Failure to delete the temp copy is ignored so it cannot hide the save result or
                 // a save error.
                 try { if (File.Exists(tempView)) File.Delete(tempView); } catch { }
+                try { if (File.Exists(tempMst)) File.Delete(tempMst); } catch { }
             }
         }
 

@@ -54,6 +54,7 @@ namespace SwiftPack.Views
             // Work on a reopen so GenerateTransform compares the current edited state
             // against a pristine base, then remove that reopen.
             string reopenPath = Path.Combine(Path.GetTempPath(), "SwiftPackMst_" + Guid.NewGuid().ToString("N") + ".msi");
+            string tempMst = Path.ChangeExtension(reopenPath, ".mst");
             bool ok = false;
             dynamic? installer = null, baseDb = null, reopenDb = null;
 
@@ -85,13 +86,12 @@ namespace SwiftPack.Views
                 EmbedAddedFiles(reopenDb, installer, false);
                 reopenDb.Commit();
 
-                // Any existing file is removed first so the transform is written fresh rather than
-                // merged with older content; ConfirmOverwrite has already asked about it.
-                if (File.Exists(mstPath)) File.Delete(mstPath);
+                // The transform is written fresh to a temp file and copied over any existing one
+                // only once it is complete; ConfirmOverwrite has already asked about it.
                 // GenerateTransform returns false when the two databases hold no table
                 // differences, so this branch ends without any .mst and leaves ok false, which
                 // skips the success message and the switch to transform view.
-                if (!(bool)reopenDb.GenerateTransform(baseDb, mstPath))
+                if (!(bool)reopenDb.GenerateTransform(baseDb, tempMst))
                 {
                     TxtStatus.Text = "No differences between the MSI and your edits - an empty transform has nothing to record, so no .mst was written.";
                     MstMessage("There are no differences to capture - the tables match the original MSI, so an empty transform was not written." +
@@ -101,7 +101,8 @@ namespace SwiftPack.Views
                 }
 
                 // Write the summary information of the new transform.
-                reopenDb.CreateTransformSummaryInfo(baseDb, mstPath, 0, 0);
+                reopenDb.CreateTransformSummaryInfo(baseDb, tempMst, 0, 0);
+                File.Copy(tempMst, mstPath, true);
 
                 TxtStatus.Text = _viewingTransform
                     ? $"Second-layer MST created: {mstPath} ({PendingEditCount()} new row edit(s)). It applies on top of the already-applied transform."
@@ -134,6 +135,7 @@ namespace SwiftPack.Views
                 // A failed delete is swallowed so cleanup never turns a created transform into an
                 // error.
                 try { if (File.Exists(reopenPath)) File.Delete(reopenPath); } catch { /* reopen still locked — harmless leak */ }
+                try { if (File.Exists(tempMst)) File.Delete(tempMst); } catch { }
             }
 
             // The success message is shown after the finally block, so the wait cursor is cleared
