@@ -667,7 +667,7 @@ namespace SwiftPack.Views
             // the node's list.
             if (vr.Row.RowState != DataRowState.Deleted) vr.Row.Delete();
             node?.Values.Remove(vr.Row);
-            UpdateEditCount();
+            if (node != null) RegRefreshAfterEdit(node); else UpdateEditCount();
             if (node != null) RefreshRegValues(node);
         }
     }

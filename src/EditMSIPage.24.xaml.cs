@@ -398,6 +398,8 @@ namespace SwiftPack.Views
             // The check avoids calling Delete on a row that is already deleted.
             if (row.Row.RowState != DataRowState.Deleted) row.Row.Delete();
             UpdateEditCount();
+            // The main registry tree may still list the deleted row, so it is rebuilt when next shown.
+            if (onReg) { _regRoots = null; _regTreeBuiltFor = "\0"; }
             if (onFiles) ShowComponentFiles(_detailComp); else ShowComponentRegistry(_detailComp);
             TxtStatus.Text = onFiles ? "Deleted file." : "Deleted registry value.";
         }
