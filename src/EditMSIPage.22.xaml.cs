@@ -679,9 +679,9 @@ namespace SwiftPack.Views
 
             void Apply()
             {
-                // Apply writes to whichever node is being edited when focus leaves a field, and it
-                // does nothing during loading or once the editor has been cleared.
-                if (_scEditorLoading || _scEditNode?.ScRow == null) return;
+                // Apply writes only to the node this editor was built for, and it does nothing
+                // during loading, once the editor has been cleared, or after another node is shown.
+                if (_scEditorLoading || !ReferenceEquals(_scEditNode, leaf) || _scEditNode?.ScRow == null) return;
                 data.Name = nameBox.Text ?? "";
                 data.Target = tgtBox.Text ?? "";
                 data.Arguments = argBox.Text ?? "";
