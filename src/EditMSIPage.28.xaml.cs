@@ -25,7 +25,7 @@ namespace SwiftPack.Views
         {
             // With no FeatureComponents table, only the Feature rows are deleted.
             if (fcSt != null)
-                foreach (DataRow r in fcSt.Data.Rows)
+                foreach (DataRow r in fcSt.Data.Rows.Cast<DataRow>().ToList())
                     if (r.RowState != DataRowState.Deleted &&
                         string.Equals(Cv(r["Feature_"]), n.Key, StringComparison.OrdinalIgnoreCase))
                         r.Delete();
@@ -230,7 +230,7 @@ namespace SwiftPack.Views
             var fc = EnsureTableCached("FeatureComponents");
             // Only the link rows are deleted. The Component row stays in the package.
             if (fc != null)
-                foreach (DataRow r in fc.Data.Rows)
+                foreach (DataRow r in fc.Data.Rows.Cast<DataRow>().ToList())
                     if (r.RowState != DataRowState.Deleted &&
                         string.Equals(Cv(r["Feature_"]), feat.Key, StringComparison.OrdinalIgnoreCase) &&
                         string.Equals(Cv(r["Component_"]), compNode.ComponentKey, StringComparison.OrdinalIgnoreCase))
