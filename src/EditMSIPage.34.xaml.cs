@@ -15,16 +15,19 @@ namespace SwiftPack.Views
 {
     public partial class EditMSIPage : Page
     {
+        private bool? _saveEnabledBeforeBusy, _createEnabledBeforeBusy;
+
         private void SetTransformBusy(bool busy)
         {
             AppBusy.SetManual("Edit MSI (transform)", busy);
+            if (busy) { _saveEnabledBeforeBusy = BtnSaveMsi.IsEnabled; _createEnabledBeforeBusy = BtnCreateMst.IsEnabled; }
             BtnOpenMsi.IsEnabled = !busy;
             BtnViewMst.IsEnabled = !busy;
-            // While busy, every button below is disabled. When busy ends, Save and Create stay
-            // enabled only if they already were, unless a transform is being viewed, in which case
-            // they are enabled.
-            BtnSaveMsi.IsEnabled = !busy && (_viewingTransform || BtnSaveMsi.IsEnabled);
-            BtnCreateMst.IsEnabled = !busy && (_viewingTransform || BtnCreateMst.IsEnabled);
+            // While busy, every button below is disabled. When busy ends, Save and Create go back
+            // to the state they had before busy began, unless a transform is being viewed, in which
+            // case they are enabled.
+            BtnSaveMsi.IsEnabled = !busy && (_viewingTransform || (_saveEnabledBeforeBusy ?? BtnSaveMsi.IsEnabled));
+            BtnCreateMst.IsEnabled = !busy && (_viewingTransform || (_createEnabledBeforeBusy ?? BtnCreateMst.IsEnabled));
             // Add and Delete are never re-enabled here; they come back only if some other code
             // enables them.
             BtnAddRow.IsEnabled = !busy && BtnAddRow.IsEnabled;
