@@ -41,7 +41,7 @@ public partial class EditMSIPage : Page
         {
             // A 10-pixel spacer goes before every section except the first, so the grid never
             // starts with an empty row.
-            if (rr > 0) grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(10) });
+            if (rr > 0) { grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(10) }); rr++; }
             var tb = new TextBlock
             {
                 Text = t,
@@ -576,7 +576,7 @@ public partial class EditMSIPage : Page
             string pk = Col(item.Row, parentKeyCol);
             var st = EnsureTableCached(attrTable);
             if (st != null)
-                foreach (DataRow r in st.Data.Rows)
+                foreach (DataRow r in st.Data.Rows.Cast<DataRow>().ToList())
                     if (r.RowState != DataRowState.Deleted && string.Equals(Col(r, attrKeyCol), pk, StringComparison.OrdinalIgnoreCase))
                         r.Delete();
         }
