@@ -63,9 +63,10 @@ namespace SwiftPack.Views
                 foreach (DataRow r in st.Data.Rows.Cast<DataRow>().ToList())
                 {
                     var stmts = new List<string>();
-                    // Rows marked for deletion are deleted even if they were also added or
-                    // modified, and a delete uses the original key values so a row whose key was
-                    // edited is still found.
+                    // Rows marked for deletion are deleted even if they were also modified, and a
+                    // delete uses the original key values so a row whose key was edited is still
+                    // found. An added row marked for deletion was never written, so it is skipped.
+                    if (r.RowState == DataRowState.Added && st.MarkedDelete.Contains(r)) continue;
                     if (st.MarkedDelete.Contains(r) || r.RowState == DataRowState.Deleted)
                         stmts.Add("DELETE FROM `" + table + "` WHERE " + SqlKeyWhere(st, r));
                     else if (r.RowState == DataRowState.Added)
