@@ -366,7 +366,7 @@ namespace SwiftPack.Views
                 int attrs = int.TryParse(Cv(crow["Attributes"]), out int v) ? v : 0;
                 // Example: Attributes 0x100 with a registry key path becomes 0x104; switching back
                 // to a file gives 0x100 again.
-                attrs = isReg ? attrs | 4 : attrs & ~4;
+                attrs = isReg ? attrs | 4 : attrs & ~4 & ~32;
                 crow["Attributes"] = attrs.ToString();
             }
             UpdateEditCount();

@@ -287,6 +287,9 @@ public partial class EditMSIPage
         { TxtStatus.Text = fr.LongName + " is already the key path for " + comp + "."; return; }
         if (!ConfirmReplaceKeyPath(cr, "Set Key Path")) return;
         cr["KeyPath"] = fileKey;
+        if (cr.Table.Columns.Contains("Attributes")
+            && int.TryParse(Cv(cr["Attributes"]), out int attrs) && (attrs & (4 | 32)) != 0)
+            cr["Attributes"] = (attrs & ~4 & ~32).ToString();
         UpdateEditCount();
         if (_dirFileRows != null) { MarkKeyPathFiles(_dirFileRows); }
         TxtStatus.Text = $"Key path for {comp} set to {fr.LongName}.";
@@ -363,6 +366,7 @@ public partial class EditMSIPage
     {
         var parent = SelectedDir();
         if (parent == null) return;
+        if (parent.DirRow == null) { MstMessage("A folder cannot be created here.", "Create Folder", MessageBoxButton.OK, MessageBoxImage.Information); return; }
         TableState? st = EnsureTableCached("Directory");
         if (st == null) { MstMessage("This MSI has no Directory table.", "Create Folder", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         string? name = PromptText("Create Folder", "Name", "New Folder");
