@@ -682,7 +682,13 @@ public partial class EditMSIPage
             case "REG_DWORD":
                 return "#" + data.Trim();
             case "REG_MULTI_SZ":
-                return data.Replace("\r\n", "\n").Replace("\n", "[~]");
+            {
+                string ms = data.Replace("\r\n", "\n").Replace("\n", "[~]");
+                // A single string still needs "[~]" marks, or it would be read back as REG_SZ. They
+                // go on both sides: "[~]a[~]" replaces the value, while "a[~]" would be prepended
+                // to an existing one.
+                return ms.Contains("[~]") ? ms : "[~]" + ms + "[~]";
+            }
             default: // REG_SZ and anything else
                 // A string starting with "#" is doubled to "##" so DecodeRegValue reads it back as
                 // REG_SZ and not a number.
