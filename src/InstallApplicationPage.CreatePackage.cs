@@ -333,14 +333,15 @@ namespace SwiftPack.Views
             // until the user answers — so the items copied so far stay
             // untouched and in place.
             _createPause.Reset();
-            // The dialog is modal, so the worker stays parked on the pause event until the user
-            // answers.
+            // The dialog is modal, so a worker in the copy loop stays parked on the pause event
+            // until the user answers. Later steps do not wait on it, so the run can finish while
+            // the dialog is open and clear _createCts.
             if (ShowCancelCreationDialog())
             {
                 // _createPause stays reset. The worker is blocked in pause.Wait(token), which
                 // throws OperationCanceledException once the token is cancelled, so it leaves the
                 // copy loop without copying another item.
-                _createCts.Cancel();
+                _createCts?.Cancel();
                 // Leave the paused state set so the worker unwinds promptly and
                 // every file copied so far stays in place.
             }

@@ -522,7 +522,7 @@ public partial class AutoPackagePage : Page
             // The process is resumed before Cancel so that it is not left suspended once creation
             // is being cancelled.
             if (proc != null && !proc.HasExited) ResumeProcess(proc);
-            _createCts.Cancel();
+            _createCts?.Cancel();
             _creationPaused = false;
         }
         else
