@@ -604,7 +604,9 @@ namespace SwiftPack.Views
                 // field can change before the task runs.
                 _ = System.Threading.Tasks.Task.Run(() =>
                 {
-                    var toolkitScript = SafeGetFiles(capturedRoot, "Invoke-AppDeployToolkit.ps1")
+                    // Never search a drive root - it blocks on inaccessible OS dirs and may find another package's script.
+                    bool capturedIsDriveRoot = (capturedRoot ?? "").TrimEnd('\\', '/').Length <= 2;
+                    var toolkitScript = capturedIsDriveRoot ? null : SafeGetFiles(capturedRoot!, "Invoke-AppDeployToolkit.ps1")
                         .OrderByDescending(File.GetLastWriteTime)
                         .FirstOrDefault();
                     Dispatcher.BeginInvoke(new Action(() =>
@@ -1496,6 +1498,7 @@ namespace SwiftPack.Views
             }
 
             if (string.IsNullOrEmpty(sourcePs1) && !string.IsNullOrEmpty(_lastIntunewinPackageRoot)
+                && _lastIntunewinPackageRoot.TrimEnd('\\', '/').Length > 2
                 && Directory.Exists(_lastIntunewinPackageRoot))
             {
                 sourcePs1 = SafeGetFiles(_lastIntunewinPackageRoot, "Invoke-AppDeployToolkit.ps1")
