@@ -346,7 +346,7 @@ public partial class EditMSIPage : Page {
                 {
                     var st = EnsureTableCached(t);
                     if (st is null || !st.Data.Columns.Contains("DigitalCertificate_")) continue;
-                    foreach (DataRow r in st.Data.Rows)
+                    foreach (DataRow r in st.Data.Rows.Cast<DataRow>().ToList())
                         if (r.RowState != DataRowState.Deleted && string.Equals(Col(r, "DigitalCertificate_"), item.Key, System.StringComparison.OrdinalIgnoreCase))
                             r.Delete();
                 }
