@@ -831,11 +831,11 @@ namespace SwiftPack.Views
                 {
                     fileView = dbType.InvokeMember("OpenView",
                         System.Reflection.BindingFlags.InvokeMethod, null, db,
-                        new object[] { "SELECT FileName FROM File WHERE FileName LIKE '%.exe'" });
+                        new object[] { "SELECT FileName FROM File" });
                     var vt = fileView.GetType();
                     vt.InvokeMember("Execute", System.Reflection.BindingFlags.InvokeMethod, null, fileView, null);
                     string lastExe = "";
-                    // Every row is read and each non-blank name overwrites the previous one. The
+                    // Every row is read and each name ending in .exe overwrites the previous one. The
                     // exe that survives is therefore the last one the view returns, not the first
                     // one.
                     while (true)
@@ -850,7 +850,7 @@ namespace SwiftPack.Views
                         // For "PROG~1.EXE|Program.exe" this takes "Program.exe". A value without
                         // '|' is used as it is.
                         string fname = fileRaw.Contains('|') ? fileRaw.Split('|')[1] : fileRaw;
-                        if (!string.IsNullOrWhiteSpace(fname)) lastExe = fname;
+                        if (!string.IsNullOrWhiteSpace(fname) && fname.Trim().EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) lastExe = fname;
                     }
                     // If the File table has no .exe rows, or reading it fails before this line,
                     // mainExe stays "". ProductCode and install dir are still returned.
