@@ -378,8 +378,8 @@ namespace SwiftPack.Views
 
             MenuItem MkItem(string icon, string text, string shortcut, Action action, Func<bool>? canDo = null)
             {
-                // Enabled state is evaluated once, when the menu is built for the box. Later
-                // changes to selection, clipboard or read-only state are not reflected.
+                // Enabled state is evaluated when the menu is built and again each time it opens,
+                // so changes to selection, clipboard or read-only state are reflected.
                 bool enabled = canDo == null || canDo();
                 var mi = new MenuItem { IsEnabled = enabled, Style = itemStyle, Opacity = enabled ? 1.0 : 0.4 };
                 var panel = new DockPanel { Width = double.NaN };
@@ -400,9 +400,15 @@ namespace SwiftPack.Views
                 panel.Children.Add(iconBlock);
                 panel.Children.Add(new TextBlock { Text = text, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
                 mi.Header = panel;
-                // Disabled items get no Click handler, so their action cannot run even if the item
-                // is enabled later.
-                if (enabled) mi.Click += (_, _) => action();
+                // Every item gets its Click handler; a disabled item raises no Click, so its action
+                // only runs once it is enabled.
+                mi.Click += (_, _) => action();
+                menu.Opened += (_, _) =>
+                {
+                    bool on = canDo == null || canDo();
+                    mi.IsEnabled = on;
+                    mi.Opacity = on ? 1.0 : 0.4;
+                };
                 return mi;
             }
 
