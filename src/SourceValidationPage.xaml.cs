@@ -98,6 +98,7 @@ namespace SwiftPack.Views
         private bool AddFirewallRegistry(string ruleName)
         {
             if (_firewallRegDone.Contains(ruleName)) return false;
+            bool any = false;
             try
             {
                 using var fw = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules");
@@ -117,17 +118,17 @@ namespace SwiftPack.Views
                         _firewallRegDone.Add(ruleName);
                         var ri = new SnapItem { Category = "Registry", DisplayPath = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules", Value = vn, Data = raw, DataType = "REG_SZ" };
                         string k = ri.Category + "|" + ri.DisplayPath + "|" + ri.Value;
-                        // An item key already present means nothing new was added, so the result
-                        // is false even though the rule was matched.
-                        if (_allItems.ContainsKey(k)) return false;
+                        // An item key already present adds nothing new, so that value does not
+                        // count toward the result even though the rule was matched.
+                        if (_allItems.ContainsKey(k)) continue;
                         _allItems[k] = ri;
                         LogAction(@"Firewall registry captured: HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules\" + vn);
-                        return true;
+                        any = true;
                     }
                 }
             }
             catch { }
-            return false;
+            return any;
         }
 
         private bool MergeServiceRegistry()
