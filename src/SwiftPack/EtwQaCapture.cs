@@ -107,6 +107,8 @@ namespace SwiftPack
         private Dictionary<string, string> _regEnvBefore = new();
         private Dictionary<string, string> _regSvcBefore = new();
         private Dictionary<string, string> _regUninstallBefore = new();
+        private Dictionary<string, string> _regKeywordBefore = new(StringComparer.OrdinalIgnoreCase);
+        private bool _snapKeywordOnly;
 
         /// <summary>
         /// Each Live property returns a copy taken at the moment of the call. It can be read while
@@ -202,6 +204,7 @@ namespace SwiftPack
             _regEnvBefore = SnapshotEnvVarRegistry();
             _regSvcBefore = SnapshotServiceRegistry();
             _regUninstallBefore = SnapshotUninstallRegistry();
+            SnapshotKeywordRegistry();
 
             _cts = new CancellationTokenSource();
             StartFileWatchers();
@@ -570,6 +573,24 @@ namespace SwiftPack
             return snap;
         }
 
+        private void SnapshotKeywordRegistry()
+        {
+            _regKeywordBefore = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            try
+            {
+                var kw = System.IO.Path.GetFileNameWithoutExtension(_exeName).Split(' ')[0];
+                kw = Regex.Replace(kw, @"[\d._-]+$", "").Trim();
+                if (kw.Length >= 4)
+                {
+                    _snapKeywordOnly = true;
+                    ScanRegistryForKeyword(Registry.LocalMachine, @"SOFTWARE", @"HKEY_LOCAL_MACHINE\SOFTWARE", kw, 0);
+                    ScanRegistryForKeyword(Registry.CurrentUser, @"SOFTWARE", @"HKEY_CURRENT_USER\SOFTWARE", kw, 0);
+                }
+            }
+            catch { }
+            finally { _snapKeywordOnly = false; }
+        }
+
         private Dictionary<string, string> SnapshotServiceRegistry()
         {
             var snap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -866,6 +887,10 @@ namespace SwiftPack
                         var val = key.GetValue(valName);
                         if (val == null) continue;
                         var entryKey = displayPath + "|" + valName;
+                        // Binary data is compared by content; RegDataToString gives only its type name.
+                        var snapData = val is byte[] bytes ? Convert.ToHexString(bytes) : RegDataToString(val);
+                        if (_snapKeywordOnly) { _regKeywordBefore[entryKey] = snapData; continue; }
+                        if (_regKeywordBefore.TryGetValue(entryKey, out var beforeData) && beforeData == snapData) continue;
                         // Entries already present are left as they are, so values taken from the
                         // uninstall scans are never overwritten by this keyword scan.
                         if (!_registry.ContainsKey(entryKey))
