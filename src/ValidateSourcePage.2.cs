@@ -86,7 +86,8 @@ namespace SwiftPack.Views
                             return "";
                         }
                         doc.Load(file);
-                        return (Pick("Author"), Pick("Description"), Pick("Command"));
+                        string args = Pick("Arguments");
+                        return (Pick("Author"), Pick("Description"), args.Length == 0 ? Pick("Command") : Pick("Command") + " " + args);
                     }
                 }
             }
