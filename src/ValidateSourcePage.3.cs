@@ -214,17 +214,16 @@ public partial class ValidateSourcePage
         _treeLabelTbs.Clear();
         _treeLabelNodes.Clear();
 
-        // Items of every category are grouped here, not only shortcuts, each grouped by its full
-        // DisplayPath.
-        var filtered = _allItems.Values.Where(i => MatchesSearch(i, search)).ToList();
+        // Only shortcut items are grouped here, each grouped by its full DisplayPath.
+        var filtered = _allItems.Values.Where(i => i.Category == "Shortcut" && MatchesSearch(i, search)).ToList();
         var groups = filtered.GroupBy(i => i.DisplayPath)
                              .OrderBy(g => g.Key);
         foreach (var group in groups)
         {
-            // Each group header checks itself when any item under that path is included, or when
-            // there are no such items at all.
+            // Each group header checks itself when any item in the group is included.
             var dirNode = MakeTreeNode(group.Key, null, "📁", isFolder: true,
-                                       registerHighlight: false, parentPathForCheck: group.Key);
+                                       registerHighlight: false, parentPathForCheck: group.Key,
+                                       initialCheckedOverride: group.Any(i => i.IsIncluded));
 
             foreach (var item in group.OrderBy(i => i.Value))
             {
