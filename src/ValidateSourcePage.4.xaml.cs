@@ -366,7 +366,7 @@ namespace SwiftPack.Views
                 // "C:\Users\name\AppData\x" maps to
                 // "%SystemRoot%\System32\config\systemprofile\AppData\x".
                 int i = p.IndexOf(@"\Users\", StringComparison.OrdinalIgnoreCase);
-                if (i >= 0)
+                if (i >= 0 && IsCurrentUserProfileItem(item))
                 {
                     string rest = p.Substring(i + @"\Users\".Length);
                     int s = rest.IndexOf('\\');
@@ -376,9 +376,8 @@ namespace SwiftPack.Views
                     string d = string.IsNullOrEmpty(sub) ? def : Path.Combine(def, sub);
                     LogAction($"System context: {item.Category} {p} -> {d}");
                     item.DisplayPath = d;
-                    // SourceOnDisk follows the new path only when it was already set, so items
-                    // without an on-disk source stay without one.
-                    if (!string.IsNullOrEmpty(item.SourceOnDisk)) item.SourceOnDisk = d;
+                    // SourceOnDisk keeps the path the file was copied to, so the copy is still
+                    // found on disk.
                     _sysSkippedCount++;
                     return true;
                 }
