@@ -25,11 +25,13 @@ namespace SwiftPack.Views
                 string uninstallPath;
                 string uninstallArgs;
                 if (!string.IsNullOrWhiteSpace(regUninstall)) {
-                    // The registry value is used whole as the executable path after trimming
-                    // spaces and surrounding quotes; the recorded command then becomes its
-                    // arguments.
-                    uninstallPath = regUninstall.Trim().Trim('"');
-                    uninstallArgs = uninstallCmd.Trim();
+                    // The registry value is split into its executable path and its own
+                    // arguments, the same way as the recorded command.
+                    (uninstallPath, uninstallArgs) = SplitPathAndArgs(regUninstall);
+                    // MsiExec.exe /I{code} opens the maintenance dialog; /X removes the product.
+                    if (Path.GetFileName(uninstallPath).Equals("msiexec.exe", StringComparison.OrdinalIgnoreCase)
+                        && uninstallArgs.StartsWith("/I", StringComparison.OrdinalIgnoreCase))
+                        uninstallArgs = "/X" + uninstallArgs.Substring(2);
                 } else if (!string.IsNullOrWhiteSpace(uninstallCmd)) {
                     (uninstallPath, uninstallArgs) = SplitPathAndArgs(uninstallCmd);
                 } else {
