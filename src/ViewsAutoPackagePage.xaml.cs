@@ -135,10 +135,10 @@ public partial class AutoPackagePage : Page
                 : null;
             if (script != null)
             {
-                PatchSessionParam_Static(script, "AppName", "'" + ceh.appName + "'", ceh.log);
-                PatchSessionParam_Static(script, "AppVendor", "'" + ceh.appVendor + "'", ceh.log);
-                PatchSessionParam_Static(script, "AppVersion", "'" + ceh.appVersion + "'", ceh.log);
-                PatchSessionParam_Static(script, "AppRevision", "'" + ceh.appRevision + "'", ceh.log);
+                PatchSessionParam_Static(script, "AppName", "'" + ceh.appName?.Replace("'", "''") + "'", ceh.log);
+                PatchSessionParam_Static(script, "AppVendor", "'" + ceh.appVendor?.Replace("'", "''") + "'", ceh.log);
+                PatchSessionParam_Static(script, "AppVersion", "'" + ceh.appVersion?.Replace("'", "''") + "'", ceh.log);
+                PatchSessionParam_Static(script, "AppRevision", "'" + ceh.appRevision?.Replace("'", "''") + "'", ceh.log);
                 PatchSessionParam_Static(script, "AppScriptDate", $"'{DateTime.Now:yyyy-MM-dd}'", ceh.log);
 
                 var cfg = ceh.page._cfg;
@@ -153,9 +153,9 @@ public partial class AutoPackagePage : Page
                     if (!string.IsNullOrWhiteSpace(installName))
                     {
                         if (cfg.AddInstallName)
-                            PatchSessionParam_Static(script, "InstallName", "'" + installName + "'", ceh.log);
+                            PatchSessionParam_Static(script, "InstallName", "'" + installName.Replace("'", "''") + "'", ceh.log);
                         if (cfg.AddInstallTitle)
-                            PatchSessionParam_Static(script, "InstallTitle", "'" + installName + "'", ceh.log);
+                            PatchSessionParam_Static(script, "InstallTitle", "'" + installName.Replace("'", "''") + "'", ceh.log);
                     }
                 }
 
