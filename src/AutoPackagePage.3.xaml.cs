@@ -278,8 +278,8 @@ public partial class AutoPackagePage : Page
             // trigger.
             _appTemplateFolderEnabled = _staticPendingAppTemplateFolderEnabled;
             _staticPendingAppTemplateFolderEnabled = false;
-            // Runs for any non-null value, so an empty string blanks both template folder boxes.
-            if (_pendingTemplateFolderUI != null)
+            // Runs only for a non-blank value, so an empty string leaves both template folder boxes as they are.
+            if (!string.IsNullOrWhiteSpace(_pendingTemplateFolderUI))
             {
                 if (TxtTemplateFolder    != null) TxtTemplateFolder.Text    = _pendingTemplateFolderUI;
                 if (ExeTxtTemplateFolder != null) ExeTxtTemplateFolder.Text = _pendingTemplateFolderUI;
@@ -489,10 +489,10 @@ public partial class AutoPackagePage : Page
         // An existing file is judged only by its extension, without opening it.
         if (System.IO.File.Exists(src))
             return src.EndsWith(".msi", StringComparison.OrdinalIgnoreCase);
-        // Searches every subfolder, so a large tree can take a while. The call runs on the calling
-        // (UI) thread.
+        // Searches every subfolder, skipping unreadable ones, so a large tree can take a while.
+        // The call runs on the calling (UI) thread.
         if (System.IO.Directory.Exists(src))
-            return System.IO.Directory.GetFiles(src, "*.msi", System.IO.SearchOption.AllDirectories).Any();
+            return System.IO.Directory.EnumerateFiles(src, "*.msi", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }).Any();
         return false;
     }
 

@@ -366,7 +366,7 @@ namespace SwiftPack.Views
                 int attrs = int.TryParse(Cv(crow["Attributes"]), out int v) ? v : 0;
                 // Example: Attributes 0x100 with a registry key path becomes 0x104; switching back
                 // to a file gives 0x100 again.
-                attrs = isReg ? attrs | 4 : attrs & ~4;
+                attrs = isReg ? attrs | 4 : attrs & ~4 & ~32;
                 crow["Attributes"] = attrs.ToString();
             }
             UpdateEditCount();
@@ -398,6 +398,8 @@ namespace SwiftPack.Views
             // The check avoids calling Delete on a row that is already deleted.
             if (row.Row.RowState != DataRowState.Deleted) row.Row.Delete();
             UpdateEditCount();
+            // The main registry tree may still list the deleted row, so it is rebuilt when next shown.
+            if (onReg) { _regRoots = null; _regTreeBuiltFor = "\0"; }
             if (onFiles) ShowComponentFiles(_detailComp); else ShowComponentRegistry(_detailComp);
             TxtStatus.Text = onFiles ? "Deleted file." : "Deleted registry value.";
         }
