@@ -13,8 +13,9 @@ namespace SwiftPack.Views
 {
     public partial class AutoPackagePage : Page
     {
-        // Builds the path..., appname... lines on the fly based on actual installed inf
-        internal static (string PathTag, string NameTag) BuildRuleTags(string exePath, string uiName, string uiVendor, string uiVer)
+        // Builds the "# vendor name version" comment line and the registry uninstall command
+        // on the fly based on actual installed info
+        internal static (string NameComment, string UninstallCommand) BuildRuleTags(string exePath, string uiName, string uiVendor, string uiVer)
         {
             // Preference order is UI name, then vendor, then the exe file name without its
             // extension.
@@ -31,11 +32,11 @@ namespace SwiftPack.Views
                 var nameTag = "    # " + string.Join(" ", nameParts);
 
                 // The quiet uninstall command is preferred so removal can run without prompts.
-                string pathVal = !string.IsNullOrWhiteSpace(installed.QuietUninstallString)
+                string uninstallCommand = !string.IsNullOrWhiteSpace(installed.QuietUninstallString)
                     ? installed.QuietUninstallString
                     : installed.UninstallString;
 
-                return (nameTag, pathVal);
+                return (nameTag, uninstallCommand);
             }
 
             string publisher = "", product = "", version = "";

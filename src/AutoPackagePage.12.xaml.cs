@@ -19,9 +19,9 @@ namespace SwiftPack.Views
     public partial class AutoPackagePage : Page
     {
         /// <summary>Prefills the Publish page from the package and template metadata, then opens the Publish tab.</summary>
-        private sealed partial class et
+        private sealed partial class PublishPrefill
         {
-            public AutoPackagePage bzi;
+            public AutoPackagePage page;
             public string packageFolder;
             public string appName;
             public string appVendor;
@@ -35,20 +35,21 @@ namespace SwiftPack.Views
             /// Intune settings. If the Publish page still fails to load, nothing is prefilled and
             /// no navigation happens.
             /// </summary>
-            internal void bzj()
+            internal void Run()
             {
-                // Created up front so the deferred save closure (ew) and the deferred uninstall
-                // (eu) share the same state object and reach this instance through it.
-                var uninstallState = new eu { bzl = this };
-                bzi.EnsureAutoPublishPageLoaded();
-                if (bzi._autoPublishPage == null)
+                // Created up front so the deferred save (DeferredPublishSave) and the deferred
+                // uninstall (DeferredUninstall) share the same state object and reach this
+                // instance through it.
+                var uninstallState = new DeferredUninstall { prefill = this };
+                page.EnsureAutoPublishPageLoaded();
+                if (page._autoPublishPage == null)
                     return;
             
                 // Pull any existing metadata JSON from the pending template folder.
                 var jsonLoadedDoc = (AutoPackageAppEntry)null;
                 try
                 {
-                    var tplSources = bzi._pendingTemplateFolder;
+                    var tplSources = page._pendingTemplateFolder;
                     if (!string.IsNullOrWhiteSpace(tplSources) && Directory.Exists(tplSources))
                     {
                         // Only the first JSON file that Directory.GetFiles returns is read. The
@@ -174,7 +175,7 @@ namespace SwiftPack.Views
                 {
                     // Only the Exe tab restores the pre-merge MSI product code, and only when the
                     // merge left the field blank. On other tabs a blank code becomes "".
-                    if (bzi.TabExe?.IsSelected == true)
+                    if (page.TabExe?.IsSelected == true)
                     {
                         if (string.IsNullOrWhiteSpace(jsonLoadedDoc.DetectionMsiProductCode) && !string.IsNullOrWhiteSpace(capturedMsiProductCode))
                             jsonLoadedDoc.DetectionMsiProductCode = capturedMsiProductCode;
@@ -205,14 +206,14 @@ namespace SwiftPack.Views
                 }
             
                 // Configured Intune settings win over the package's own name/vendor/version.
-                AutoIntuneSettings intuneCfgPreset = bzi._cfg.IntuneSettings;
+                AutoIntuneSettings intuneCfgPreset = page._cfg.IntuneSettings;
                 var pending = AutoPackagePage._staticPendingIntuneOverrides;
             
                 // A non-blank configured name, vendor or version overrides the package's own
                 // value. A blank configured value falls back to the package.
-                string intuneAppName = !string.IsNullOrWhiteSpace(bzi._cfg.IntuneSettings.IntuneAppName) ? bzi._cfg.IntuneSettings.IntuneAppName : appName;
-                string intuneAppVendor = !string.IsNullOrWhiteSpace(bzi._cfg.IntuneSettings.IntuneAppVendor) ? bzi._cfg.IntuneSettings.IntuneAppVendor : appVendor;
-                string intuneAppVersion = !string.IsNullOrWhiteSpace(bzi._cfg.IntuneSettings.IntuneAppVersion) ? bzi._cfg.IntuneSettings.IntuneAppVersion : appVersion;
+                string intuneAppName = !string.IsNullOrWhiteSpace(page._cfg.IntuneSettings.IntuneAppName) ? page._cfg.IntuneSettings.IntuneAppName : appName;
+                string intuneAppVendor = !string.IsNullOrWhiteSpace(page._cfg.IntuneSettings.IntuneAppVendor) ? page._cfg.IntuneSettings.IntuneAppVendor : appVendor;
+                string intuneAppVersion = !string.IsNullOrWhiteSpace(page._cfg.IntuneSettings.IntuneAppVersion) ? page._cfg.IntuneSettings.IntuneAppVersion : appVersion;
             
                 // Exactly four slots each. A null document or a null slot gives "", so the arrays
                 // always have length 4.
@@ -236,8 +237,8 @@ namespace SwiftPack.Views
             
                 // The detection preferences must be set before AutoFillFromPackage, which fills
                 // the detection fields.
-                bzi._autoPublishPage.SetDetectionWants(bzi._publishDetWantMsi, bzi._publishDetWantFile, bzi._publishDetWantReg);
-                bzi._autoPublishPage.AutoFillFromPackage(
+                page._autoPublishPage.SetDetectionWants(page._publishDetWantMsi, page._publishDetWantFile, page._publishDetWantReg);
+                page._autoPublishPage.AutoFillFromPackage(
                     packageFolder,
                     intuneAppName,
                     intuneAppVendor,
@@ -254,16 +255,17 @@ namespace SwiftPack.Views
                     AutoPackagePage._staticSelectedApp?.SourceAppName ?? "");
                 
                 // In prefill-only mode the settings JSON is not rebuilt here. On a full run it is
-                // written only when publishing is configured; bzk, through Save, always writes it.
+                // written only when publishing is configured; SaveSettings, through Save, always
+                // writes it.
                 if (!prefillOnly)
-                    bzi.WriteIntuneAppSettingsJson(packageFolder, alwaysWrite: false);
+                    page.WriteIntuneAppSettingsJson(packageFolder, alwaysWrite: false);
             
                 // The Publish tab's Save button re-runs the settings write for this package folder.
-                if (bzi._autoPublishPage != null)
+                if (page._autoPublishPage != null)
                 {
                     // The Save handler is replaced on every call, so Save always targets the
                     // packageFolder captured by this instance.
-                    bzi._autoPublishPage.OnSaveRequested = bzk;
+                    page._autoPublishPage.OnSaveRequested = SaveSettings;
                 }
             
                 // Prefill only: copy the merged detection fields back into the selected app.
@@ -296,43 +298,43 @@ namespace SwiftPack.Views
                 if (prefillOnly)
                     return;
 
-                bzi.ActivateTopTab("Publish");
+                page.ActivateTopTab("Publish");
             
-                if (AutoPackagePage._autoTriggerSave && bzi._autoPublishPage != null)
+                if (AutoPackagePage._autoTriggerSave && page._autoPublishPage != null)
                 {
                     // The flag is cleared before the delay is scheduled, so a repeat call during
                     // the 500 ms window cannot queue a second save.
-                    var saveTrigger = new ew { bzn = uninstallState };
+                    var saveTrigger = new DeferredPublishSave { uninstallState = uninstallState };
                     AutoPackagePage._autoTriggerSave = false;
 
-                    saveTrigger.pg = bzi._autoPublishPage;
+                    saveTrigger.pg = page._autoPublishPage;
                     try
                     {
-                        File.AppendAllText(bzi._logPath,
+                        File.AppendAllText(page._logPath,
                             $"[{DateTime.Now:HH:mm:ss}] TriggerSave - PublishSettings=Yes{Environment.NewLine}");
                     }
                     catch { }
 
                     // Defer 500ms so AutoFillFromPackage + ActivateTopTab settle before Publish reads its fields.
-                    Task.Delay(500).ContinueWith(saveTrigger.bzp);
+                    Task.Delay(500).ContinueWith(saveTrigger.SaveOnDispatcher);
                 }
-                else if (!bzi._publishToIntuneIsTerminus)
+                else if (!page._publishToIntuneIsTerminus)
                 {
-                    // With auto-save, completion is raised later by bzq instead. When publishing
+                    // With auto-save, completion is raised later by Save instead. When publishing
                     // is the terminal step, completion is not raised here at all.
-                    bzi.RaiseAutoFlowComplete();
+                    page.RaiseAutoFlowComplete();
                 }
 
                 // The pending uninstall is taken from the page and then cleared, so it fires at
                 // most once per pending action.
-                uninstallState.pendingUninstall = bzi._pendingAfterPublishUninstallExecute;
-                bzi._pendingAfterPublishUninstallExecute = null;
+                uninstallState.pendingUninstall = page._pendingAfterPublishUninstallExecute;
+                page._pendingAfterPublishUninstallExecute = null;
         
                 if (uninstallState.pendingUninstall != null)
                 {
                     try
                     {
-                        File.AppendAllText(bzi._logPath,
+                        File.AppendAllText(page._logPath,
                             $"[{DateTime.Now:HH:mm:ss}] Firing deferred UninstallPackage after Publish tab opened{Environment.NewLine}");
                     }
                     catch { }
@@ -340,7 +342,7 @@ namespace SwiftPack.Views
                     // The 800 ms delay is longer than the 500 ms save delay, so the uninstall is
                     // normally dispatched after the auto-save. The order comes from timing only
                     // and is not enforced.
-                    Task.Delay(800).ContinueWith(uninstallState.bzm);
+                    Task.Delay(800).ContinueWith(uninstallState.RunOnDispatcher);
                 }
             }
 
@@ -348,61 +350,60 @@ namespace SwiftPack.Views
             /// Handler for the Publish Save button. It writes the settings to disk, and any
             /// exception is shown as a dialog rather than rethrown.
             /// </summary>
-            internal void bzk()
+            internal void SaveSettings()
             {
                 try
                 {
-                    bzi.WriteIntuneAppSettingsJson(packageFolder, alwaysWrite: true);
+                    page.WriteIntuneAppSettingsJson(packageFolder, alwaysWrite: true);
                 }
                 catch (Exception ex)
                 {
-                    bzi.ShowValidationDialog("Auto Package - Save",
+                    page.ShowValidationDialog("Auto Package - Save",
                         $"Save failed: {ex.Message}", "⛔");
                 }
             }
         }
 
         /// <summary>Holds the deferred uninstall action and runs it on the page's dispatcher.</summary>
-        private sealed class eu
+        private sealed class DeferredUninstall
         {
             public System.Action pendingUninstall;
-            public AutoPackagePage.et bzl;
+            public AutoPackagePage.PublishPrefill prefill;
 
-            internal void bzm(Task _)
+            internal void RunOnDispatcher(Task _)
             {
                 // Invoke is synchronous and runs on the UI thread, because the task continuation
                 // comes from the thread pool.
-                bzl.bzi.Dispatcher.Invoke(pendingUninstall);
+                prefill.page.Dispatcher.Invoke(pendingUninstall);
             }
         }
 
         /// <summary>Deferred Publish save: triggers the save, shows the completion dialog and signals flow completion.</summary>
-        private sealed class ew
+        private sealed class DeferredPublishSave
         {
             public AutoPublishPage pg;
-            public AutoPackagePage.eu bzn;
-            public System.Action bzo;
+            public AutoPackagePage.DeferredUninstall uninstallState;
 
-            internal void bzp(Task _)
+            internal void SaveOnDispatcher(Task _)
             {
-                bzn.bzl.bzi.Dispatcher.Invoke(bzq);
+                uninstallState.prefill.page.Dispatcher.Invoke(Save);
             }
 
             /// <summary>
             /// Runs on the dispatcher. If publishing is the terminal step, this skips both the
             /// completion dialog and the flow-completion signal.
             /// </summary>
-            internal void bzq()
+            internal void Save()
             {
                 pg.TriggerSave();
                 
-                if (AutoShowMessageBox.Value && !bzn.bzl.bzi._publishToIntuneIsTerminus)
+                if (AutoShowMessageBox.Value && !uninstallState.prefill.page._publishToIntuneIsTerminus)
                 {
                     try
                     {
                         // A failure to show the dialog is ignored so that completion is still
                         // raised below.
-                        AutoStatusDialog.Show(bzn.bzl.bzi, "Publish - Complete",
+                        AutoStatusDialog.Show(uninstallState.prefill.page, "Publish - Complete",
                             icon: "🚀", success: true,
                             rows: new List<(string, string, bool)>
                             {
@@ -413,18 +414,18 @@ namespace SwiftPack.Views
                     }
                     catch { }
                 }
-                if (!bzn.bzl.bzi._publishToIntuneIsTerminus)
+                if (!uninstallState.prefill.page._publishToIntuneIsTerminus)
                 {
-                    bzn.bzl.bzi.RaiseAutoFlowComplete();
+                    uninstallState.prefill.page.RaiseAutoFlowComplete();
                 }
             }
        }
 
         /// <summary>Captured state for building a PSADT package.</summary>
-        private sealed class fo
+        private sealed class MsiAutoPackageContext
         {
             public System.Text.StringBuilder log;
-            public AutoPackagePage cax;
+            public AutoPackagePage page;
             public bool doIntunewin;
             public System.Threading.CancellationToken token;
             public string templateFolder;
@@ -449,89 +450,85 @@ namespace SwiftPack.Views
             public string installCmd;
             public string uninstallCmd;
             public string groupName;
-            public Action cay;
-            public Action caz;
-            public Func<bool> cba;
-            public Action cbb;
+            public Action completeFlowAction;
 
             /// <summary>
             /// Each line goes both to the local build log and to the page's event log, prefixed
             /// with HH:mm:ss.
             /// </summary>
-            internal void cbc(string msg)
+            internal void Report(string msg)
             {
                 var line = $"[{DateTime.Now:HH:mm:ss}] {msg}";
                 log.AppendLine(line);
-                cax.AppendPkgEventLog(line);
+                page.AppendPkgEventLog(line);
             }
 
-            internal void cbd() => cax.Dispatcher.Invoke(cbe);
+            internal void CompleteFlowOnDispatcher() => page.Dispatcher.Invoke(CompleteFlow);
 
-            internal void cbe() => cax.RaiseAutoFlowComplete();
+            internal void CompleteFlow() => page.RaiseAutoFlowComplete();
 
             /// <summary>
             /// Returns the Files folder next to the first Invoke-AppDeployToolkit.ps1 found
             /// anywhere under path1, creating it if needed. If no script is found, it uses
             /// path1\Files. Directory.CreateDirectory does nothing when the folder already exists.
             /// </summary>
-            internal string cbf()
+            internal string ResolveFilesPath()
             {
-                string invokePs2 = Directory.GetFiles(path1, "Invoke-AppDeployToolkit.ps1",
+                string deployScript = Directory.GetFiles(path1, "Invoke-AppDeployToolkit.ps1",
                     SearchOption.AllDirectories).FirstOrDefault();
-                if (invokePs2 != null)
+                if (deployScript != null)
                 {
-                    var mod = Path.Combine(Path.GetDirectoryName(invokePs2) ?? path1, "Files");
-                    if (!Directory.Exists(mod)) Directory.CreateDirectory(mod);
-                    return mod;
+                    var filesDir = Path.Combine(Path.GetDirectoryName(deployScript) ?? path1, "Files");
+                    if (!Directory.Exists(filesDir)) Directory.CreateDirectory(filesDir);
+                    return filesDir;
                 }
                 var fallback = Path.Combine(path1, "Files");
                 Directory.CreateDirectory(fallback);
                 return fallback;
             }
 
-            internal bool cbg() => !string.IsNullOrWhiteSpace(cax.TxtTemplateFolder?.Text?.Trim());
+            internal bool HasTemplateFolderText() => !string.IsNullOrWhiteSpace(page.TxtTemplateFolder?.Text?.Trim());
 
-            internal void cbh()
+            internal void ShowFinished()
             {
-                cax.SetBusy(false);
+                page.SetBusy(false);
                 // The busy state is cleared both through SetBusy and on the field directly.
-                cax._busy = false;
+                page._busy = false;
                 AutoFlowStatus.Set("CreatePackage", AutoFlowStatus.State.Ok);
-                cax.ShowSuccessDialog(packageName, path1, cax._logPath, cax._createStartTime);
+                page.ShowSuccessDialog(packageName, path1, page._logPath, page._createStartTime);
             }
 
-            internal void cbi() => cax.AbortAutoFlow();
+            internal void AbortFlow() => page.AbortAutoFlow();
 
-            internal void cbj()
+            internal void ClearBusy()
             {
-                cax.SetBusy(false);
-                cax._busy = false;
+                page.SetBusy(false);
+                page._busy = false;
             }
         }
 
         /// <summary>Execute/Publish chain for the install and uninstall capture passes.</summary>
-        private sealed class fp
+        private sealed class MsiCaptureChain
         {
             public bool captureInstall;
             public bool captureUninstall;
             public string captureInstallVal;
             public string captureUninstallVal;
-            public AutoPackagePage.fo cbk;
-            public System.Action cbl;
-            public System.Action cbm;
+            public AutoPackagePage.MsiAutoPackageContext context;
+            public System.Action afterInstallCaptureAction;
 
             /// <summary>
             /// Takes ownership of any queued after-execute chain and clears it, so the chain runs
             /// only once.
             /// </summary>
-            internal void cbn()
+            internal void Run()
             {
-                var prev = cbk.cax._pendingAfterExecuteChain;
-                cbk.cax._pendingAfterExecuteChain = null;
+                var prev = context.page._pendingAfterExecuteChain;
+                context.page._pendingAfterExecuteChain = null;
     
                 if (captureInstall || captureUninstall)
                 {
-                    var execPs2 = Directory.GetFiles(cbk.cax.LastCreatedPackageFolder,
+                    var executeScript = Directory.GetFiles(context.page.LastCreatedPackageFolder,
                         "Invoke-AppDeployToolkit.ps1", SearchOption.AllDirectories).FirstOrDefault();
         
                     // After the uninstall pass, open the Publish tab with the metadata captured now.
@@ -539,38 +536,38 @@ namespace SwiftPack.Views
                     // The uninstall pass navigates to Publish only when Publish was requested, no
                     // .intunewin was made, and uninstall capture is on. The metadata is
                     // snapshotted now, so later changes to the capture fields do not affect it.
-                    if (cbk.cax._triggerPublishTab && !cbk.doIntunewin && captureUninstall)
+                    if (context.page._triggerPublishTab && !context.doIntunewin && captureUninstall)
                     {
-                        var publishNav = new fq
+                        var publishNav = new MsiPublishAfterUninstall
                         {
-                            cbq = this,
-                            capturedPkgFolder = cbk.cax.LastCreatedPackageFolder,
-                            capturedPubAppName = cbk.cax._publishCapAppName,
-                            capturedPubPublisher = cbk.cax._publishCapPublisher,
-                            capturedPubVersion = cbk.cax._publishCapVersion,
-                            capturedPubDesc = cbk.cax._publishCapDesc,
+                            chain = this,
+                            capturedPkgFolder = context.page.LastCreatedPackageFolder,
+                            capturedPubAppName = context.page._publishCapAppName,
+                            capturedPubPublisher = context.page._publishCapPublisher,
+                            capturedPubVersion = context.page._publishCapVersion,
+                            capturedPubDesc = context.page._publishCapDesc,
                         };
-                        uninstallCompleteCb = publishNav.cbs;
+                        uninstallCompleteCb = publishNav.OpenPublishTabOnDispatcher;
                     }
         
                     // Precedence is the Publish navigation, then the prior chain, then a cached
-                    // flow-completion action. The `??=` caches cbd so the same delegate is reused
-                    // on later calls.
+                    // flow-completion action. The `??=` caches CompleteFlowOnDispatcher so the same
+                    // delegate is reused on later calls.
                     var final =
                         uninstallCompleteCb
                         ?? prev
-                        ?? (cbk.caz ??= cbk.cbd);
+                        ?? (context.completeFlowAction ??= context.CompleteFlowOnDispatcher);
         
-                    if (!string.IsNullOrWhiteSpace(execPs2))
+                    if (!string.IsNullOrWhiteSpace(executeScript))
                     {
-                        // The install callback is cached in cbm through `??=`, so one delegate
-                        // instance is reused.
+                        // The install callback is cached in afterInstallCaptureAction through `??=`,
+                        // so one delegate instance is reused.
                         Action installCompleteCb = captureInstall
-                            ? (cbm ??= cbo)
+                            ? (afterInstallCaptureAction ??= AfterInstallCaptureOnDispatcher)
                             : null;
             
                         // An argument of "No" disables that capture pass.
-                        cbk.cax.NavigateToExecuteTab(execPs2,
+                        context.page.NavigateToExecuteTab(executeScript,
                             captureInstall ? captureInstallVal : "No",
                             captureUninstall ? captureUninstallVal : "No",
                             final, installCompleteCb);
@@ -578,12 +575,12 @@ namespace SwiftPack.Views
                     else
                     {
                         // Fallback: invoke the main window's Execute navigation by name.
-                        cbk.cax._pendingAfterExecuteChain = final;
+                        context.page._pendingAfterExecuteChain = final;
                         // Without the script, the chain is parked on the page and the window
                         // method is looked up by name through reflection. If the window is
                         // missing, or the method is not found, nothing runs and the parked chain
                         // stays pending.
-                        var win = Window.GetWindow(cbk.cax);
+                        var win = Window.GetWindow(context.page);
                         if (win != null)
                         {
                             string methodName = captureInstall && captureUninstall
@@ -594,7 +591,7 @@ namespace SwiftPack.Views
                             try
                             {
                                 win.GetType().GetMethod(methodName)
-                                    ?.Invoke(win, new object[] { cbk.cax.LastCreatedPackageFolder });
+                                    ?.Invoke(win, new object[] { context.page.LastCreatedPackageFolder });
                             }
                             catch (Exception) { }
                         }
@@ -606,52 +603,51 @@ namespace SwiftPack.Views
                 }
                 else
                 {
-                    cbk.cax.RaiseAutoFlowComplete();
+                    context.page.RaiseAutoFlowComplete();
                 }
             }
 
-            internal void cbo() => cbk.cax.Dispatcher.Invoke(cbp);
+            internal void AfterInstallCaptureOnDispatcher() => context.page.Dispatcher.Invoke(AfterInstallCapture);
 
             /// <summary>
             /// After the install pass, the uninstall registry is recorded first. If uninstall
             /// capture will follow, Publish is prefilled with its final argument set to true and
             /// the Execute tab is brought back to the front.
             /// </summary>
-            internal void cbp()
+            internal void AfterInstallCapture()
             {
-                cbk.cax.CaptureUninstallRegistryForDocument();
-                if ((cbk.doIntunewin || cbk.cax._triggerPublishTab) && captureUninstall)
+                context.page.CaptureUninstallRegistryForDocument();
+                if ((context.doIntunewin || context.page._triggerPublishTab) && captureUninstall)
                 {
-                    cbk.cax.NavigateToPublishTab(
-                        cbk.cax.LastCreatedPackageFolder,
-                        cbk.cax._publishCapAppName,
-                        cbk.cax._publishCapPublisher,
-                        cbk.cax._publishCapVersion,
-                        cbk.cax._publishCapDesc,
+                    context.page.NavigateToPublishTab(
+                        context.page.LastCreatedPackageFolder,
+                        context.page._publishCapAppName,
+                        context.page._publishCapPublisher,
+                        context.page._publishCapVersion,
+                        context.page._publishCapDesc,
                         true);
-                    cbk.cax.ActivateTopTab("Execute");
+                    context.page.ActivateTopTab("Execute");
                 }
             }
         }
 
         /// <summary>Navigates to the Publish tab with the captured metadata fields once the Execute pass completes.</summary>
-        private sealed class fq
+        private sealed class MsiPublishAfterUninstall
         {
             public string capturedPkgFolder;
             public string capturedPubAppName;
             public string capturedPubPublisher;
             public string capturedPubVersion;
             public string capturedPubDesc;
-            public AutoPackagePage.fp cbq;
-            public System.Action cbr;
+            public AutoPackagePage.MsiCaptureChain chain;
 
-            internal void cbs() => cbq.cbk.cax.Dispatcher.Invoke(cbt);
+            internal void OpenPublishTabOnDispatcher() => chain.context.page.Dispatcher.Invoke(OpenPublishTab);
 
-            internal void cbt()
+            internal void OpenPublishTab()
             {
                 // The final argument false requests full navigation. This differs from the prefill
-                // call in cbp, which passes true.
-                cbq.cbk.cax.NavigateToPublishTab(
+                // call in AfterInstallCapture, which passes true.
+                chain.context.page.NavigateToPublishTab(
                     capturedPkgFolder,
                     capturedPubAppName,
                     capturedPubPublisher,
@@ -662,10 +658,10 @@ namespace SwiftPack.Views
         }
 
         /// <summary>Installer scan pass outcome.</summary>
-        private sealed partial class fs
+        private sealed partial class MsiAutoPackageRun
         {
             public bool msiCancelled;
-            public AutoPackagePage.fo cbu;
+            public AutoPackagePage.MsiAutoPackageContext context;
         }
     }
 }

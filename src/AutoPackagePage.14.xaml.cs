@@ -19,7 +19,7 @@ namespace SwiftPack.Views
     public partial class AutoPackagePage : Page
     {
         // ── Source uninstall finished: report result, clean up on failure, continue the flow ──
-        private void OnUninstallSourceCompleted(Task<int> t, string exeC, string argsC, DateTime _uninSrcStart,
+        private void OnUninstallSourceCompleted(Task<int> t, string exeC, string argsC, DateTime uninstallStart,
             string pkgC, Action<string> log, Action continueAutoFlow)
         {
             Dispatcher.Invoke(() =>
@@ -50,37 +50,37 @@ namespace SwiftPack.Views
                     // run.
                     try
                     {
-                        var _uEnd = DateTime.Now;
-                        var _uDur = _uEnd - _uninSrcStart;
+                        var finished = DateTime.Now;
+                        var elapsed = finished - uninstallStart;
                         // Duration text picks the largest fitting unit: 125 s shows "2m 5s", 42.7
                         // s shows "42s", 0.35 s shows "350ms".
-                        string uDurStr = _uDur.TotalMinutes >= 1
-                            ? $"{(int)_uDur.TotalMinutes}m {_uDur.Seconds}s"
-                            : _uDur.TotalSeconds >= 1
-                                ? $"{(int)_uDur.TotalSeconds}s"
-                                : $"{(int)_uDur.TotalMilliseconds}ms";
+                        string uDurStr = elapsed.TotalMinutes >= 1
+                            ? $"{(int)elapsed.TotalMinutes}m {elapsed.Seconds}s"
+                            : elapsed.TotalSeconds >= 1
+                                ? $"{(int)elapsed.TotalSeconds}s"
+                                : $"{(int)elapsed.TotalMilliseconds}ms";
                         string uPathShow;
                         if (Path.GetFileName(exeC).Equals("msiexec.exe",    StringComparison.OrdinalIgnoreCase) ||
                             Path.GetFileName(exeC).Equals("msiexec",        StringComparison.OrdinalIgnoreCase))
                         {
                             // Show human-readable msiexec command
-                            string _ua = argsC;
-                            int _xi = argsC.IndexOf("/x", StringComparison.OrdinalIgnoreCase);
-                            if (_xi >= 0) {
-                                string _após = argsC.Substring(_xi);
+                            string shownArgs = argsC;
+                            int switchPos = argsC.IndexOf("/x", StringComparison.OrdinalIgnoreCase);
+                            if (switchPos >= 0) {
+                                string fromSwitch = argsC.Substring(switchPos);
                                 // Searching from index 3 skips the "/x" switch and the space after
                                 // it, so for "/x {GUID} /qn" the result is "/x {GUID}". With no
                                 // later space the whole tail is shown.
-                                int _e = _após.IndexOf(' ', 3);
-                                _ua = _e > 0 ? _após.Substring(0, _e) : _após;
+                                int end = fromSwitch.IndexOf(' ', 3);
+                                shownArgs = end > 0 ? fromSwitch.Substring(0, end) : fromSwitch;
                             }
-                            uPathShow = ("msiexec " + _ua).Trim();
+                            uPathShow = ("msiexec " + shownArgs).Trim();
                         }
                         else uPathShow = exeC;
 
                         var uItems = new List<(string Key, string Value, bool Highlight)>
                         {
-                            ("Time",      $"Started: {_uninSrcStart:HH:mm:ss}  Finished: {_uEnd:HH:mm:ss}  Duration: {uDurStr}", false),
+                            ("Time",      $"Started: {uninstallStart:HH:mm:ss}  Finished: {finished:HH:mm:ss}  Duration: {uDurStr}", false),
                             ("Path",      uPathShow, false),
                             ("Exit Code", code.ToString(), true),
                         };
@@ -170,7 +170,7 @@ namespace SwiftPack.Views
                 // it, including the branch where Start returns null.
                 try { ForwardSilentPhaseToDownload("BeginSilentPhase", "uninstall"); } catch { }
 
-                DateTime _ux2Start = DateTime.Now;
+                DateTime started = DateTime.Now;
                 Process up = null;
                 try { up = Process.Start(psi); } catch { }
                 if (up != null)
@@ -197,7 +197,7 @@ namespace SwiftPack.Views
                             try
                             {
                                 var finished = DateTime.Now;
-                                var elapsed = finished - _ux2Start;
+                                var elapsed = finished - started;
                                 string elapsedText = elapsed.TotalMinutes >= 1
                                     ? $"{(int)elapsed.TotalMinutes}m {elapsed.Seconds}s"
                                     : elapsed.TotalSeconds >= 1
@@ -227,7 +227,7 @@ namespace SwiftPack.Views
                                     ok,
                                     new List<(string Key, string Value, bool Highlight)>
                                     {
-                                        ("Time",      $"Started: {_ux2Start:HH:mm:ss}  Finished: {finished:HH:mm:ss}  Duration: {elapsedText}", false),
+                                        ("Time",      $"Started: {started:HH:mm:ss}  Finished: {finished:HH:mm:ss}  Duration: {elapsedText}", false),
                                         ("Path",      shownPath, false),
                                         ("Exit Code", code.ToString(), true),
                                     });

@@ -303,9 +303,9 @@ public partial class AutoPackagePage
         var installMode = CaptureMode(selectedApp?.InstallPackage?.Trim(), _cfg.InstallPackage);
         var uninstallMode = CaptureMode(selectedApp?.UninstallPackage?.Trim(), _cfg.UninstallPackage);
 
-        var run = new fo
+        var run = new MsiAutoPackageContext
         {
-            log = new StringBuilder(), cax = this, doIntunewin = doIntunewin, token = _createCts.Token,
+            log = new StringBuilder(), page = this, doIntunewin = doIntunewin, token = _createCts.Token,
             templateFolder = TxtTemplateFolder?.Text.Trim() ?? "", path1 = path1, path2 = path1,
             intunePath = Path.Combine(path1, "Intune"), filesPath = Path.Combine(path1, "Files"), src = src,
             msiFileName = Path.GetFileName(_msiPath), doMst = ComboIsYes(CmbCreateMst), doRemDesktop = ComboIsYes(CmbRemoveDesktop),
@@ -317,11 +317,11 @@ public partial class AutoPackagePage
             uninstallCmd = TxtUninstallCmd?.Text.Trim() ?? "", groupName = _cfg.DeployGroupName,
         };
         // A callback the host set through SetAfterCreateCallback is kept and runs instead.
-        _onAfterCreateComplete ??= new fp
+        _onAfterCreateComplete ??= new MsiCaptureChain
         {
-            cbk = run, captureInstall = installMode != "No", captureInstallVal = installMode,
+            context = run, captureInstall = installMode != "No", captureInstallVal = installMode,
             captureUninstall = uninstallMode != "No", captureUninstallVal = uninstallMode,
-        }.cbn;
+        }.Run;
 
         _triggerIntunewinTab = doIntunewin;
         _triggerPublishTab = doPublish;
@@ -330,18 +330,18 @@ public partial class AutoPackagePage
         _publishCapVersion = run.appVersion;
         _publishCapDesc = selectedApp?.Description ?? _cfg.IntuneSettings?.Description ?? "";
 
-        var flow = new fs { cbu = run };
+        var flow = new MsiAutoPackageRun { context = run };
         try
         {
-            await Task.Run(flow.cbv);
+            await Task.Run(flow.Execute);
             if (flow.msiCancelled)
                 try { File.AppendAllText(_logPath, run.log.ToString()); } catch { }
         }
         catch (Exception ex)
         {
-            run.cbc("❌ Fatal error: " + ex.Message);
+            run.Report("❌ Fatal error: " + ex.Message);
             try { File.AppendAllText(_logPath, run.log.ToString()); } catch { }
-            try { Dispatcher.Invoke(new fw { ex = ex, cby = run }.cbz); } catch { }
+            try { Dispatcher.Invoke(new MsiAutoPackageError { ex = ex, context = run }.ShowError); } catch { }
         }
         finally
         {
@@ -365,7 +365,7 @@ public partial class AutoPackagePage
     {
         var run = new ExeAutoPackageRun
         {
-            ceh = new ExeAutoPackageContext
+            context = new ExeAutoPackageContext
             {
                 log = log, page = this, doIntunewin = doIntunewin, packageName = packageName, src = src,
                 exeInstallPath = exeInstallPath, path1 = path1, path2 = path2, token = token,
@@ -396,10 +396,10 @@ public partial class AutoPackagePage
     // After-create step of the EXE flow: the Execute capture passes, then the queued chain.
     private void RunAfterCreateCapture(string path1, bool captureInstall, string captureInstallVal,
         bool captureUninstall, string captureUninstallVal) =>
-        new gs
+        new ExeCaptureChain
         {
             captureInstall = captureInstall, captureInstallVal = captureInstallVal,
             captureUninstall = captureUninstall, captureUninstallVal = captureUninstallVal,
-            cdx = new ExeAutoPackageContext { page = this, path1 = path1, doIntunewin = _triggerIntunewinTab },
-        }.cea();
+            context = new ExeAutoPackageContext { page = this, path1 = path1, doIntunewin = _triggerIntunewinTab },
+        }.Run();
 }

@@ -521,11 +521,11 @@ namespace SwiftPack.Views
 
             // Template-JSON merge, package fill, settings JSON, then the flow's own steps
             // (tab switch, auto-save, completion, deferred uninstall).
-            new et
+            new PublishPrefill
             {
-                bzi = this, packageFolder = packageFolder, appName = appName, appVendor = appVendor,
+                page = this, packageFolder = packageFolder, appName = appName, appVendor = appVendor,
                 appVersion = appVersion, description = description, prefillOnly = prefillOnly,
-            }.bzj();
+            }.Run();
         }
 
         // The MSI ProductCode ({GUID}) named in an install command, or "".
