@@ -190,13 +190,13 @@ namespace SwiftPack.Views
 
                 // Same GUID used by more than one component (ICE08-like).
                 token.ThrowIfCancellationRequested();
-                if (needed.TryGetValue("Component", out var comp2) && comp2.HasColumn("Component") && comp2.HasColumn("ComponentId") && !comp2.Capped)
+                if (needed.TryGetValue("Component", out var compForGuids) && compForGuids.HasColumn("Component") && compForGuids.HasColumn("ComponentId") && !compForGuids.Capped)
                 {
-                    var idIdx = comp2.ColIndex("ComponentId"); var nameIdx = comp2.ColIndex("Component");
+                    var idIdx = compForGuids.ColIndex("ComponentId"); var nameIdx = compForGuids.ColIndex("Component");
                     // GUIDs are compared without case, so the same GUID in upper and lower case
                     // still counts as shared.
                     var seen = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var row in comp2.Rows)
+                    foreach (var row in compForGuids.Rows)
                     {
                         var id = row[idIdx].Trim(); if (id.Length == 0) continue;
                         if (seen.TryGetValue(id, out var other))
@@ -212,7 +212,7 @@ namespace SwiftPack.Views
 
                 // Component.KeyPath must name an actual File or Registry row (ICE-like).
                 token.ThrowIfCancellationRequested();
-                if (needed.TryGetValue("Component", out var comp3) && comp3.HasColumn("Component") && comp3.HasColumn("KeyPath") && !comp3.Capped)
+                if (needed.TryGetValue("Component", out var compForKeyPaths) && compForKeyPaths.HasColumn("Component") && compForKeyPaths.HasColumn("KeyPath") && !compForKeyPaths.Capped)
                 {
                     var files = new HashSet<string>(StringComparer.Ordinal);
                     if (needed.TryGetValue("File", out var ft) && ft.HasColumn("File") && !ft.Capped)
@@ -224,8 +224,8 @@ namespace SwiftPack.Views
                     // key path check is skipped rather than flagging every component.
                     if (files.Count > 0 || regs.Count > 0)
                     {
-                        var keyIdx = comp3.ColIndex("KeyPath"); var nameIdx = comp3.ColIndex("Component");
-                        foreach (var row in comp3.Rows)
+                        var keyIdx = compForKeyPaths.ColIndex("KeyPath"); var nameIdx = compForKeyPaths.ColIndex("Component");
+                        foreach (var row in compForKeyPaths.Rows)
                         {
                             var kp = row[keyIdx].Trim(); if (kp.Length == 0) continue;
                             if (!(files.Contains(kp) || regs.Contains(kp)))
@@ -413,13 +413,13 @@ namespace SwiftPack.Views
         /// </summary>
         private static TableSnapshot? SnapshotTableNative(uint hDb, string table, int cap, System.Threading.CancellationToken token)
         {
-            uint hView = 0, hCols = 0, hKeys = 0, hRec = 0;
+            uint hView = 0, hCols = 0, hTypes = 0, hRec = 0;
             try
             {
                 if (MsiApi.MsiDatabaseOpenViewW(hDb, "SELECT * FROM `" + table + "`", out hView) != 0) return null;
                 if (MsiApi.MsiViewExecute(hView, 0) != 0) return null;
-                if (MsiApi.MsiViewGetColumnInfo(hView, 0, out hCols) != 0) return null;
-                if (MsiApi.MsiViewGetColumnInfo(hView, 1, out hKeys) != 0) return null;
+                if (MsiApi.MsiViewGetColumnInfo(hView, MsiApi.MSICOLINFO_NAMES, out hCols) != 0) return null;
+                if (MsiApi.MsiViewGetColumnInfo(hView, MsiApi.MSICOLINFO_TYPES, out hTypes) != 0) return null;
 
                 uint fieldCount = MsiApi.MsiRecordGetFieldCount(hCols);
                 if (fieldCount == 0) return null;
@@ -430,7 +430,7 @@ namespace SwiftPack.Views
                 for (int i = 1; i <= fieldCount; i++)
                 {
                     var name = MsiGetString(hCols, (uint)i);
-                    var typeStr = MsiGetString(hKeys, (uint)i);
+                    var typeStr = MsiGetString(hTypes, (uint)i);
                     var kind = char.ToLowerInvariant(typeStr.Length > 0 ? typeStr[0] : 's');
                     // The type letters are folded into three kinds. 'i'/'j' become integer,
                     // 'v'/'o' become binary (stream or object), and everything else is string.
@@ -492,7 +492,7 @@ namespace SwiftPack.Views
             {
                 if (hRec != 0) MsiApi.MsiCloseHandle(hRec);
                 if (hCols != 0) MsiApi.MsiCloseHandle(hCols);
-                if (hKeys != 0) MsiApi.MsiCloseHandle(hKeys);
+                if (hTypes != 0) MsiApi.MsiCloseHandle(hTypes);
                 // The view is closed before its handle is released.
                 if (hView != 0) { MsiApi.MsiViewClose(hView); MsiApi.MsiCloseHandle(hView); }
             }

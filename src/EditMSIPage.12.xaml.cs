@@ -235,29 +235,29 @@ namespace SwiftPack.Views
             _searchIndex = ((idx % _searchHits.Count) + _searchHits.Count) % _searchHits.Count;
             var hit = _searchHits[_searchIndex];
             string table = hit.Item1;
-            int newRow = hit.Item2;
+            int rowIndex = hit.Item2;
             string colName = hit.Item3;
             LstTables.SelectedItem = table;
             LstTables.ScrollIntoView(table);              // make the focused table visible in the narrow list
             // The hit indexes Rows, which a sort or a deleted row does not keep in view order.
-            if (_tables.TryGetValue(table, out TableState st) && newRow < st.Data.Rows.Count
-                && st.Data.DefaultView.Cast<DataRowView>().FirstOrDefault(v => v.Row == st.Data.Rows[newRow]) is DataRowView dataRow)
+            if (_tables.TryGetValue(table, out TableState st) && rowIndex < st.Data.Rows.Count
+                && st.Data.DefaultView.Cast<DataRowView>().FirstOrDefault(v => v.Row == st.Data.Rows[rowIndex]) is DataRowView rowView)
             {
                 GridRows.UnselectAll();                    // drop the previous selection
                 var col = GridRows.Columns.FirstOrDefault(c =>
                     string.Equals(c.Header as string, colName, StringComparison.OrdinalIgnoreCase));
                 if (col != null)
                 {
-                    GridRows.ScrollIntoView(dataRow, col);
+                    GridRows.ScrollIntoView(rowView, col);
                     // The highlight is deferred to Background priority because the row and cell
                     // containers exist only after ScrollIntoView has virtualized and laid them
                     // out. Called synchronously, ContainerFromItem would return null for rows that
                     // were off screen.
-                    Dispatcher.BeginInvoke(new Action(() => HighlightCell(dataRow, col)), System.Windows.Threading.DispatcherPriority.Background);
+                    Dispatcher.BeginInvoke(new Action(() => HighlightCell(rowView, col)), System.Windows.Threading.DispatcherPriority.Background);
                 }
                 else
                 {
-                    GridRows.ScrollIntoView(dataRow);
+                    GridRows.ScrollIntoView(rowView);
                 }
             }
             UpdateSearchNavUI();
@@ -280,7 +280,7 @@ namespace SwiftPack.Views
             {
                 TxtSearchCount.Text = "0/0";
                 TxtSearchCount.Visibility = Visibility.Visible;
-                TxtSearchCount.Foreground = (Brush)Brushes.OrangeRed;        // search text but no matches
+                TxtSearchCount.Foreground = Brushes.OrangeRed;        // search text but no matches
             }
         }
 
@@ -304,20 +304,20 @@ namespace SwiftPack.Views
             bool result = false;
             var win = BuildNewDialog("Search");
             win.Width = 360; win.MaxWidth = 360;
-            var (_, root, fgBrush, mutedBrush, labelBrush, sbrBrush, btnStyle) = BuildNewDialogShell(win, "Search");
+            var (_, content, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, "Search");
             int r = 0;
-            NdAddRow(root, r++, "Status", message, labelBrush, fgBrush, mutedBrush, sbrBrush, false);
-            NdAddSpacer(root, r++, 8);
+            NdAddRow(content, r++, "Status", message, lblFg, boxBg, boxBdr, valFg, false);
+            NdAddSpacer(content, r++, 8);
 
-            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });      // action row
-            var warn = NdDecisionIcon();
-            Grid.SetRow(warn, r); Grid.SetColumn(warn, 0);
-            root.Children.Add(warn);
+            content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });      // action row
+            var decisionIcon = NdDecisionIcon();
+            Grid.SetRow(decisionIcon, r); Grid.SetColumn(decisionIcon, 0);
+            content.Children.Add(decisionIcon);
 
             var actions = NdMakeButtons(btnStyle, ("✔ Yes", () => { result = true; win.Close(); }),
                                                   ("✕ No", () => { result = false; win.Close(); }));
             Grid.SetRow(actions, r); Grid.SetColumn(actions, 1);
-            root.Children.Add(actions);
+            content.Children.Add(actions);
 
             win.ShowDialog();
             return result;
@@ -541,14 +541,14 @@ namespace SwiftPack.Views
                 }
                 else
                 {
-                    var nr = st.Data.NewRow();
+                    var newRow = st.Data.NewRow();
                     // Every column is filled with an empty string first, so a new row never
                     // carries DBNull into columns the config does not supply.
-                    foreach (DataColumn c in st.Data.Columns) nr[c] = "";
-                    nr[nameCol] = prop;
-                    nr[valCol] = value;
-                    st.Data.Rows.Add(nr);
-                    lastTouched = nr;
+                    foreach (DataColumn c in st.Data.Columns) newRow[c] = "";
+                    newRow[nameCol] = prop;
+                    newRow[valCol] = value;
+                    st.Data.Rows.Add(newRow);
+                    lastTouched = newRow;
                     added++;
                 }
             }
@@ -580,9 +580,9 @@ namespace SwiftPack.Views
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 // Select and scroll to the last row that was added or updated.
-                if (lastTouched != null && GridRows.ItemsSource is System.Data.DataView pdv)
+                if (lastTouched != null && GridRows.ItemsSource is System.Data.DataView view)
                 {
-                    foreach (System.Data.DataRowView drv in pdv)
+                    foreach (System.Data.DataRowView drv in view)
                     {
                         if (ReferenceEquals(drv.Row, lastTouched))
                         {

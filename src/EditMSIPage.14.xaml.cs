@@ -96,69 +96,61 @@ namespace SwiftPack.Views
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             int rr = 0;
 
-            var d0 = it.InstallRow != null ? ReadSvcRow(it.InstallRow) : null;
+            var installData = it.InstallRow != null ? ReadSvcRow(it.InstallRow) : null;
             TextBox? dispBox = null, descBox = null, argBox = null, acctBox = null, pwdBox = null,
                      grpBox = null, depBox = null, svcNameBox = null;
             ComboBox? compBox = null, procBox = null, startBox = null, errBox = null;
             CheckBox? cInteractive = null, cVital = null;
 
-            if (d0 != null)
+            if (installData != null)
             {
                 // ---- Install settings
                 SvcHeading("Install settings");
 
-                var (n1b, dispBox_) = MakeRoundedField(d0.Name, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-                svcNameBox = dispBox_;
+                (var nameBorder, svcNameBox) = MakeRoundedField(installData.Name, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
                 svcNameBox.ToolTip = "The service name Windows registers, as used by sc.exe and net start. Not the friendly name shown in services.msc.";
-                SvcRow("Service name", n1b, true);
-                var (n2b, dispBox_2) = MakeRoundedField(d0.DisplayName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-                dispBox = dispBox_2;
-                SvcRow("Display name", n2b);
-                var (n3b, descBox_) = MakeRoundedField(d0.Description, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
-                descBox = descBox_;
-                SvcRow("Description", n3b);
+                SvcRow("Service name", nameBorder, true);
+                (var dispBorder, dispBox) = MakeRoundedField(installData.DisplayName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                SvcRow("Display name", dispBorder);
+                (var descBorder, descBox) = MakeRoundedField(installData.Description, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
+                SvcRow("Description", descBorder);
 
                 // Component is a free-typed name in the column and almost always one
                 // of the package's own, so it is offered as a combo but not locked to
                 // the list - a component the grid does not know about yet is a real thing.
                 compBox = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4), IsEditable = true,
-                    Background = boxBg, Foreground = valFg, BorderBrush = boxBdr, Text = d0.Component };
+                    Background = boxBg, Foreground = valFg, BorderBrush = boxBdr, Text = installData.Component };
                 foreach (var (key, _) in KeysFrom("Component", "Component")) compBox.Items.Add(key);
                 compBox.ToolTip = "The service executable must be this component's key path.";
                 SvcRow("Component", RoundWrapControl(compBox, boxBg, boxBdr), true);
 
-                var (n4b, argBox_) = MakeRoundedField(d0.Arguments, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-                argBox = argBox_;
-                SvcRow("Arguments", n4b);
+                (var argBorder, argBox) = MakeRoundedField(installData.Arguments, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                SvcRow("Arguments", argBorder);
 
                 // 16 means own process and 32 means shared process; any value other than
                 // OwnProcess is shown as shared.
-                procBox = SvcChoiceCombo(new[] { (16, "Runs in its own process"), (32, "Shares a process with other services") }, d0.OwnProcess ? 16 : 32);
+                procBox = SvcChoiceCombo(new[] { (16, "Runs in its own process"), (32, "Shares a process with other services") }, installData.OwnProcess ? 16 : 32);
                 SvcRow("Service type", RoundWrapControl(procBox, boxBg, boxBdr), true);
-                startBox = SvcChoiceCombo(new[] { (2, "Automatic (starts at boot)"), (3, "Manual (started on demand)"), (4, "Disabled") }, d0.StartType);
+                startBox = SvcChoiceCombo(new[] { (2, "Automatic (starts at boot)"), (3, "Manual (started on demand)"), (4, "Disabled") }, installData.StartType);
                 SvcRow("Start type", RoundWrapControl(startBox, boxBg, boxBdr), true);
-                errBox = SvcChoiceCombo(new[] { (0, "Ignore a start failure"), (1, "Log a start failure and carry on"), (3, "Critical: restart or fail the boot") }, d0.ErrorControl);
+                errBox = SvcChoiceCombo(new[] { (0, "Ignore a start failure"), (1, "Log a start failure and carry on"), (3, "Critical: restart or fail the boot") }, installData.ErrorControl);
                 SvcRow("On failure", RoundWrapControl(errBox, boxBg, boxBdr), true);
 
-                var (n5b, acctBox_) = MakeRoundedField(d0.StartName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-                acctBox = acctBox_;
+                (var acctBorder, acctBox) = MakeRoundedField(installData.StartName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
                 acctBox.ToolTip = "Blank runs as LocalSystem. Otherwise DOMAIN\\User, NT AUTHORITY\\LocalService or NT AUTHORITY\\NetworkService.";
-                SvcRow("Run as", n5b);
-                var (n6b, pwdBox_) = MakeRoundedField(d0.Password, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-                pwdBox = pwdBox_;
-                SvcRow("Password", n6b);
-                var (n7b, grpBox_) = MakeRoundedField(d0.LoadOrderGroup, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-                grpBox = grpBox_;
-                SvcRow("Load order group", n7b);
-                var (n8b, depBox_) = MakeRoundedField(d0.Dependencies, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
-                depBox = depBox_;
+                SvcRow("Run as", acctBorder);
+                (var pwdBorder, pwdBox) = MakeRoundedField(installData.Password, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                SvcRow("Password", pwdBorder);
+                (var grpBorder, grpBox) = MakeRoundedField(installData.LoadOrderGroup, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+                SvcRow("Load order group", grpBorder);
+                (var depBorder, depBox) = MakeRoundedField(installData.Dependencies, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
                 depBox.ToolTip = "One per line. Prefix a load-order group with + to depend on the group rather than on a service. Stored as a [~] separated list.";
-                SvcRow("Depends on", n8b);
+                SvcRow("Depends on", depBorder);
 
                 // WrapPanel rather than two rows: the field column is one narrow
                 // column and two checkboxes side by side need nowhere near it.
-                cInteractive = SvcCheck("Can interact with the desktop", d0.Interactive);
-                cVital = SvcCheck("Failure to start is fatal", d0.Vital);
+                cInteractive = SvcCheck("Can interact with the desktop", installData.Interactive);
+                cVital = SvcCheck("Failure to start is fatal", installData.Vital);
                 var opts = new WrapPanel();
                 opts.Children.Add(cInteractive);
                 opts.Children.Add(cVital);
@@ -174,25 +166,24 @@ namespace SwiftPack.Views
             SvcHeading("Control settings");
             // With no control row, the defaults carry only the service name, so every event box
             // starts unchecked.
-            var c0 = it.ControlRow == null
+            var controlData = it.ControlRow == null
                 ? new SvcCtlData { Name = it.Name }
                 : ReadSvcCtlRow(it.ControlRow!);
 
-            var cStartI = SvcCheck("Start on install", c0.StartInstall);
-            var cStopI = SvcCheck("Stop on install", c0.StopInstall);
-            var cDelI = SvcCheck("Delete on install", c0.DeleteInstall);
-            var cStartU = SvcCheck("Start on uninstall", c0.StartUninstall);
-            var cStopU = SvcCheck("Stop on uninstall", c0.StopUninstall);
-            var cDelU = SvcCheck("Delete on uninstall", c0.DeleteUninstall);
-            var colPanel = new WrapPanel();
-            foreach (var cb in new[] { cStartI!, cStopI!, cDelI!, cStartU!, cStopU!, cDelU! }) colPanel.Children.Add(cb);
-            SvcRow("Events", colPanel);
+            var cStartI = SvcCheck("Start on install", controlData.StartInstall);
+            var cStopI = SvcCheck("Stop on install", controlData.StopInstall);
+            var cDelI = SvcCheck("Delete on install", controlData.DeleteInstall);
+            var cStartU = SvcCheck("Start on uninstall", controlData.StartUninstall);
+            var cStopU = SvcCheck("Stop on uninstall", controlData.StopUninstall);
+            var cDelU = SvcCheck("Delete on uninstall", controlData.DeleteUninstall);
+            var eventsPanel = new WrapPanel();
+            foreach (var cb in new[] { cStartI!, cStopI!, cDelI!, cStartU!, cStopU!, cDelU! }) eventsPanel.Children.Add(cb);
+            SvcRow("Events", eventsPanel);
 
-            var (n9b, ctlArgB_) = MakeRoundedField(c0.Arguments, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
-            var ctlArgB = ctlArgB_;
-            ctlArgB.ToolTip = "Passed to the service when it is started. One per line; stored as a [~] list.";
-            SvcRow("Start arguments", n9b);
-            var cWait = SvcCheck("Wait for the service to settle", c0.Wait);
+            var (ctlArgBorder, ctlArgBox) = MakeRoundedField(controlData.Arguments, boxBg, boxBdr, valFg, true, null, "📁", "Browse");
+            ctlArgBox.ToolTip = "Passed to the service when it is started. One per line; stored as a [~] list.";
+            SvcRow("Start arguments", ctlArgBorder);
+            var cWait = SvcCheck("Wait for the service to settle", controlData.Wait);
             SvcRow("", cWait);
 
             // Only the first control row for a name is edited here. The count tells the user that
@@ -213,7 +204,7 @@ namespace SwiftPack.Views
 
             // Handlers are attached only after every field holds its loaded value, so filling the
             // form does not fire change events.
-            foreach (var tb in new[] { svcNameBox, dispBox, descBox, argBox, acctBox, pwdBox, grpBox, depBox, ctlArgB })
+            foreach (var tb in new[] { svcNameBox, dispBox, descBox, argBox, acctBox, pwdBox, grpBox, depBox, ctlArgBox })
                 if (tb != null) tb.TextChanged += SvcField_Changed;
             foreach (var cb in new[] { compBox, procBox, startBox, errBox })
                 if (cb != null) cb.SelectionChanged += (_, _) => SvcSettingChanged();
@@ -263,8 +254,8 @@ namespace SwiftPack.Views
                     Background = boxBg, Foreground = valFg, BorderBrush = boxBdr };
                 foreach (var (val, text) in opts)
                     c.Items.Add(new ComboBoxItem { Content = text, Tag = val });
-                int idx2 = Array.FindIndex(opts, x => x.Val == current);
-                c.SelectedIndex = idx2 >= 0 ? idx2 : 0;
+                int idx = Array.FindIndex(opts, x => x.Val == current);
+                c.SelectedIndex = idx >= 0 ? idx : 0;
                 return c;
             }
 
@@ -285,7 +276,7 @@ namespace SwiftPack.Views
                 // Without an install row, the control row keeps the loaded name.
                 string name = it.Name;
                 // The install row is only rewritten when both the row and its loaded data exist.
-                if (it.InstallRow is not null && d0 is not null)
+                if (it.InstallRow is not null && installData is not null)
                 {
                     // A blank service name keeps the loaded one.
                     name = svcNameBox.Text.Trim();
@@ -296,7 +287,7 @@ namespace SwiftPack.Views
                     // ErrorControl 1.
                     var data = new SvcData
                     {
-                        Key = d0.Key,
+                        Key = installData.Key,
                         Name = name,
                         DisplayName = dispBox.Text.Trim(),
                         Description = descBox.Text.Trim(),
@@ -320,12 +311,12 @@ namespace SwiftPack.Views
                 {
                     var ctl = new SvcCtlData
                     {
-                        Key = c0.Key,
+                        Key = controlData.Key,
                         Name = name,
                         // With an install row the Component box above is the source of truth.
                         Component = it.InstallRow is not null && compBox is not null
-                            ? compBox.Text.Trim() : c0.Component,
-                        Arguments = ctlArgB.Text,
+                            ? compBox.Text.Trim() : controlData.Component,
+                        Arguments = ctlArgBox.Text,
                         StartInstall   = cStartI.IsChecked == true, StopInstall   = cStopI.IsChecked == true, DeleteInstall   = cDelI.IsChecked == true,
                         StartUninstall = cStartU.IsChecked == true, StopUninstall = cStopU.IsChecked == true, DeleteUninstall = cDelU.IsChecked == true,
                         Wait = cWait.IsChecked == true,

@@ -30,20 +30,20 @@ namespace SwiftPack.Views
             var val = PromptText("Rename", label, cur);
             // An empty or whitespace answer leaves the name as it was.
             if (string.IsNullOrWhiteSpace(val)) return;
-            var nv = val.Trim();
+            var newName = val.Trim();
             // This comparison is ordinal, so a change only in letter case still goes ahead, and
             // the duplicate check lets it through.
-            if (nv == cur) return;
+            if (newName == cur) return;
 
             // Two keys with one name would both write a line.
             // Sections are allowed to repeat.
             if (it.Level == IniLevel.Entry
                 && IniNamesInUse("Key", it.FileName, it.Section)
-                       .Contains(nv)
-                && !string.Equals(nv, cur, StringComparison.OrdinalIgnoreCase))
+                       .Contains(newName)
+                && !string.Equals(newName, cur, StringComparison.OrdinalIgnoreCase))
             {
                 MstMessage(
-                    $"[{it.Section}] already has a key called “{nv}” in {it.FileName}. "
+                    $"[{it.Section}] already has a key called “{newName}” in {it.FileName}. "
                     + "Two entries for one key write the same line twice.",
                     "Rename", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -55,16 +55,16 @@ namespace SwiftPack.Views
             // it.
             foreach (var row in rows)
                 if (row.Table.Columns.Contains(col))
-                    row[col] = nv;
+                    row[col] = newName;
             UpdateEditCount();
             ShowIniForm(st);
             // The tree is rebuilt, so the node is found again by name. The new name is used for
             // the renamed level and the old names for the levels above it. For a file or section
             // the key is "", so the path is expanded but usually nothing is selected.
             SelectIniEntry(
-                it.Level == IniLevel.File ? nv : it.FileName,
-                it.Level == IniLevel.Section ? nv : it.Section,
-                it.Level == IniLevel.Entry ? nv : "");
+                it.Level == IniLevel.File ? newName : it.FileName,
+                it.Level == IniLevel.Section ? newName : it.Section,
+                it.Level == IniLevel.Entry ? newName : "");
         }
 
         private void IniDelete_Click(object sender, RoutedEventArgs e)
@@ -200,9 +200,9 @@ namespace SwiftPack.Views
             };
             foreach (var (v, t) in actions)
                 actBox.Items.Add(new ComboBoxItem { Content = t, Tag = v });
-            int ai = Array.FindIndex(actions, a => d.Action == a.Item1);
+            int actionIdx = Array.FindIndex(actions, a => d.Action == a.Item1);
             // An action value not in the list shows as the first entry, value 0.
-            actBox.SelectedIndex = ai >= 0 ? ai : 0;
+            actBox.SelectedIndex = actionIdx >= 0 ? actionIdx : 0;
             AddRow(grid, ref r, "Action", RoundWrapControl(actBox, bg, brd));
 
             var compBox = new ComboBox
@@ -358,22 +358,22 @@ namespace SwiftPack.Views
                         // A Root that does not parse leaves root at 0.
                         int.TryParse(Col(l, "Root"), out var root);
                         d.RegRoot = root; d.RegKey = Col(l, "Key"); d.RegName = Col(l, "Name");
-                        int.TryParse(Col(l, "Type"), out var ty);
+                        int.TryParse(Col(l, "Type"), out var type);
                         // Bit 16 of Type is kept as the Reg64 flag and the rest is the type. For
                         // example, Type 18 gives Reg64 = true and RegType = 2.
-                        d.Reg64 = (ty & 16) != 0; d.RegType = ty & ~16;
+                        d.Reg64 = (type & 16) != 0; d.RegType = type & ~16;
                         break;
                     case "ini":
                         d.IniFile = Col(l, "FileName"); d.IniSection = Col(l, "Section");
                         d.IniKey = Col(l, "Key");
                         // An unparsable or empty Type reads as 1, not 0.
-                        d.IniType = int.TryParse(Col(l, "Type"), out var it2) ? it2 : 1;
+                        d.IniType = int.TryParse(Col(l, "Type"), out var iniType) ? iniType : 1;
                         d.IniField = Col(l, "Field");
                         break;
                     case "comp":
                         d.CompId = Col(l, "ComponentId");
                         // Same fallback as the INI type: an unreadable Type becomes 1.
-                        d.CompType = int.TryParse(Col(l, "Type"), out var ct) ? ct : 1;
+                        d.CompType = int.TryParse(Col(l, "Type"), out var compType) ? compType : 1;
                         break;
                     default:
                         d.DrParent = Col(l, "Parent"); d.DrPath = Col(l, "Path");
@@ -519,10 +519,10 @@ namespace SwiftPack.Views
         private void SrchMenu_Opened(object sender, RoutedEventArgs e)
         {
             var it = SrchTree?.SelectedItem as SearchItem;
-            bool item = it != null && !it.IsRoot;
+            bool editing = it != null && !it.IsRoot;
             // New is offered only when no search is selected. Delete is offered only on a search.
-            SetMenuItemEnabled(MiSrchNew, !item);
-            SetMenuItemEnabled(MiSrchDelete, item);
+            SetMenuItemEnabled(MiSrchNew, !editing);
+            SetMenuItemEnabled(MiSrchDelete, editing);
         }
 
         private void SrchNew_Click(object sender, RoutedEventArgs e)
@@ -541,16 +541,16 @@ namespace SwiftPack.Views
             if (string.IsNullOrWhiteSpace(name)) return;
 
             // Upper-cased so the property is a public one.
-            var sp = SanitizeKey(name.Trim()).ToUpperInvariant();
+            var property = SanitizeKey(name.Trim()).ToUpperInvariant();
 
             // The Signature value is what ties the three bricks together. Reusing an
             // existing Signature row would write to a value another search depends on.
-            var sig = UniqueKey(loc.Data, "Signature_", SanitizeKey("sig_" + sp));
+            var sig = UniqueKey(loc.Data, "Signature_", SanitizeKey("sig_" + property));
 
             // The AppSearch row and the locator row must carry the same sig, or the search would
             // appear as two half-built nodes.
             var ar = appSt.Data.NewRow();
-            ar["Property"] = sp; ar["Signature_"] = sig;
+            ar["Property"] = property; ar["Signature_"] = sig;
             appSt.Data.Rows.Add(ar);
 
             // A blank registry search under HKLM\Software.

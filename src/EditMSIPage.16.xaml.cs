@@ -37,7 +37,7 @@ namespace SwiftPack.Views
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             int rr = 0;
-            void Ov(string label, UIElement input)
+            void AddRow(string label, UIElement input)
             {
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 var lbl = new TextBlock
@@ -57,16 +57,16 @@ namespace SwiftPack.Views
             };
 
             // Description. On drivers it is the key the data sources use to name their driver.
-            (Border descBorder, TextBox descB) = MakeRoundedField(Col(row, "Description"), inputBg, inputBrd, inputFg, false, null, "📁", "Browse");
+            (Border descBorder, TextBox descBox) = MakeRoundedField(Col(row, "Description"), inputBg, inputBrd, inputFg, false, null, "📁", "Browse");
             // DSNs name a driver by its description rather than its key, so renaming a driver
             // silently unlinks them.
-            if (item.Kind == OdbcKind.Driver) descB.ToolTip = "Data sources point at a driver by this text, so changing it breaks any DSN that names the old description.";
-            Ov("Description", descBorder);
+            if (item.Kind == OdbcKind.Driver) descBox.ToolTip = "Data sources point at a driver by this text, so changing it breaks any DSN that names the old description.";
+            AddRow("Description", descBorder);
 
             // Component.
             var compBox = Combo(Col(row, "Component_"));
             foreach (var (key, _) in KeysFrom("Component", "Component")) compBox.Items.Add(key);
-            Ov("Component", RoundWrapControl(compBox, inputBg, inputBrd));
+            AddRow("Component", RoundWrapControl(compBox, inputBg, inputBrd));
 
             // Driver-side file references.
             ComboBox fileBox = null, setupBox = null, drvBox = null, regBox = null;
@@ -76,11 +76,11 @@ namespace SwiftPack.Views
                 fileBox = Combo(Col(row, "File_"));
                 foreach (string k in fileKeys) fileBox.Items.Add(k);
                 fileBox.ToolTip = "The driver DLL, as a key from the File table.";
-                Ov("Driver file", RoundWrapControl(fileBox, inputBg, inputBrd));
+                AddRow("Driver file", RoundWrapControl(fileBox, inputBg, inputBrd));
                 setupBox = Combo(Col(row, "File_Setup"));
                 foreach (string k in fileKeys) setupBox.Items.Add(k);
                 setupBox.ToolTip = "Setup DLL. Blank means the driver file handles setup itself.";
-                Ov("Setup file", RoundWrapControl(setupBox, inputBg, inputBrd));
+                AddRow("Setup file", RoundWrapControl(setupBox, inputBg, inputBrd));
             }
             else
             {
@@ -97,7 +97,7 @@ namespace SwiftPack.Views
                             if (d != null && d.Length > 0) drvBox.Items.Add(d);
                         }
                 drvBox.ToolTip = "Matched against the driver's Description text, not its key. It may also name a driver already installed on the machine.";
-                Ov("Uses driver", RoundWrapControl(drvBox, inputBg, inputBrd));
+                AddRow("Uses driver", RoundWrapControl(drvBox, inputBg, inputBrd));
                 regBox = new ComboBox
                 {
                     FontSize = 12, Padding = new Thickness(8, 4, 8, 4),
@@ -107,11 +107,11 @@ namespace SwiftPack.Views
                 regBox.Items.Add(new ComboBoxItem { Content = "Per user", Tag = 1 });
                 // Any value other than "1", including blank, shows as per machine.
                 regBox.SelectedIndex = Col(row, "Registration") == "1" ? 1 : 0;
-                Ov("Registration", RoundWrapControl(regBox, inputBg, inputBrd));
+                AddRow("Registration", RoundWrapControl(regBox, inputBg, inputBrd));
             }
 
             // Wire the write-back.
-            descB.TextChanged += OdbcEdit_Changed;
+            descBox.TextChanged += OdbcEdit_Changed;
             // The array can hold nulls, because the driver and data-source branches each create
             // only some of these boxes.
             foreach (var c in new[] { compBox, fileBox, setupBox, drvBox, regBox })
@@ -135,7 +135,7 @@ namespace SwiftPack.Views
                 {
                     return;
                 }
-                Set("Description", descB.Text.Trim(), true);
+                Set("Description", descBox.Text.Trim(), true);
                 Set("Component_", compBox.Text.Trim(), true);
                 if (fileBox != null)
                 {
@@ -178,7 +178,7 @@ namespace SwiftPack.Views
                     }
                     summary = "driver: " + (driver.Length > 0 ? driver : "not set") + scope;
                 }
-                item.Update(descB.Text.Trim(), summary);
+                item.Update(descBox.Text.Trim(), summary);
             }
 
             void Set(string col, string value, bool @required = false)
@@ -204,7 +204,7 @@ namespace SwiftPack.Views
             // previous item.
             _odbcAttrView = null;
             if (OdbcAttrGrid == null || item.Row == null) return;
-            var (table, filterCol, keyCol) = OdbcAttrTarget(item.Kind);
+            var (table, keyCol, parentKeyCol) = OdbcAttrTarget(item.Kind);
             // Here an empty table name stands for "no attribute table".
             if (table.Length == 0)                        // translators carry no attributes.
             {
@@ -216,10 +216,10 @@ namespace SwiftPack.Views
             }
             var st = EnsureTableOrCreate(table);
             if (st == null) { OdbcAttrGrid.ItemsSource = null; return; }
-            string key = Col(item.Row, keyCol);
+            string key = Col(item.Row, parentKeyCol);
             _odbcAttrView = new DataView(st.Data)
             {
-                RowFilter = filterCol + " = " + SqlLit(key),
+                RowFilter = keyCol + " = " + SqlLit(key),
                 Sort = "Attribute"
             };
             OdbcAttrGrid.ItemsSource = _odbcAttrView;
@@ -233,9 +233,7 @@ namespace SwiftPack.Views
         {
             var item = OdbcTree?.SelectedItem as OdbcItem;
             if (item?.Row == null) return;
-            // This tuple is named differently from the one in BindOdbcAttributes, so check
-            // OdbcAttrTarget's element order before relying on either set of names.
-            var (table, keyCol, ownerCol) = OdbcAttrTarget(item.Kind);
+            var (table, keyCol, parentKeyCol) = OdbcAttrTarget(item.Kind);
             if (table.Length == 0) return;
             var st = EnsureTableOrCreate(table);
             if (st == null) return;
@@ -243,14 +241,14 @@ namespace SwiftPack.Views
             if (string.IsNullOrWhiteSpace(name)) return;
             foreach (DataRow r in st.Data.Rows)
                 if (r.RowState != DataRowState.Deleted
-                    && string.Equals(Col(r, keyCol), Col(item.Row, ownerCol), StringComparison.Ordinal)
+                    && string.Equals(Col(r, keyCol), Col(item.Row, parentKeyCol), StringComparison.Ordinal)
                     && string.Equals(Col(r, "Attribute"), name.Trim(), StringComparison.Ordinal))
                 { MstMessage(name.Trim() + " already exists.", "New Attribute", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            var nr = st.Data.NewRow();
-            nr[keyCol] = Col(item.Row, ownerCol);
-            nr["Attribute"] = name.Trim();
+            var newRow = st.Data.NewRow();
+            newRow[keyCol] = Col(item.Row, parentKeyCol);
+            newRow["Attribute"] = name.Trim();
             // The new row is added only when the same owner has no attribute of the same name.
-            st.Data.Rows.Add(nr);
+            st.Data.Rows.Add(newRow);
             UpdateEditCount();
             BindOdbcAttributes(item);
         }
@@ -313,7 +311,7 @@ namespace SwiftPack.Views
             // later one wins the dictionary slot.
             var dlgItems = new Dictionary<string, DlgItem>(StringComparer.OrdinalIgnoreCase);
             var dlgs = new List<DlgItem>();                       // sorted by name before they go into the tree.
-            int nCtl = 0;
+            int controlCount = 0;
             foreach (DataRow r in dlgSt.Data.Rows)
             {
                 if (r.RowState == DataRowState.Deleted) continue;
@@ -336,11 +334,11 @@ namespace SwiftPack.Views
                     if (dlgItems.TryGetValue(dlgName, out var parent))
                     {
                         parent.Children.Add(new DlgItem(DlgKind.Control, Col(r, "Control"), Col(r, "Type")) { Row = r, DialogName = dlgName });
-                        nCtl++;
+                        controlCount++;
                     }
                 }
             dlgs.Sort((a, b) => string.Compare(a.Name, b.Name, StringComparison.OrdinalIgnoreCase));
-            var root = new DlgItem(DlgKind.Root, "Dialogs", $"{dlgs.Count} dialog(s), {nCtl} control(s)") { IsExpanded = true };
+            var root = new DlgItem(DlgKind.Root, "Dialogs", $"{dlgs.Count} dialog(s), {controlCount} control(s)") { IsExpanded = true };
             foreach (var d in dlgs) root.Children.Add(d);
             if (DlgTree != null) DlgTree.ItemsSource = new System.Collections.ObjectModel.ObservableCollection<DlgItem> { root };
             if (DlgCount != null) DlgCount.Text = root.Summary;
@@ -381,28 +379,28 @@ namespace SwiftPack.Views
         {
             var dlgSt = _dlgSt ?? EnsureTableOrCreate("Dialog");
             if (dlgSt == null) return;
-            string nm = PromptText("New Dialog", "Dialog name", "MyDialog");
-            if (string.IsNullOrWhiteSpace(nm)) return;
-            string key = SanitizeKey(nm.Trim());
+            string name = PromptText("New Dialog", "Dialog name", "MyDialog");
+            if (string.IsNullOrWhiteSpace(name)) return;
+            string key = SanitizeKey(name.Trim());
             if (FindLiveRow(dlgSt, "Dialog", key) != null) { MstMessage(key + " already exists.", "New Dialog", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            var nr = dlgSt.Data.NewRow();
-            void S(string cn, string v) { if (dlgSt.Data.Columns.Contains(cn)) nr[cn] = v; }
+            var newRow = dlgSt.Data.NewRow();
+            void Put(string col, string v) { if (dlgSt.Data.Columns.Contains(col)) newRow[col] = v; }
             // Uniqueness is checked against the sanitized key rather than the typed name, so two
             // inputs that sanitize alike collide here. The lookup presumably skips deleted rows,
             // which lets a deleted name be reused.
-            nr["Dialog"] = key;
-            // Columns missing from this table's schema are skipped by S, so a reduced Dialog table
+            newRow["Dialog"] = key;
+            // Columns missing from this table's schema are skipped by Put, so a reduced Dialog table
             // still accepts the row.
-            S("HCentering", "50"); S("VCentering", "50");
-            S("Width", "370"); S("Height", "270");
+            Put("HCentering", "50"); Put("VCentering", "50");
+            Put("Width", "370"); Put("Height", "270");
             // Attributes 3 is bits 1 and 2 together. The inline comment gives their meaning for
             // this table.
-            S("Attributes", "3");            // visible + modal.
-            S("Title", key);
+            Put("Attributes", "3");            // visible + modal.
+            Put("Title", key);
             // An empty Control_First is written so the new row has a value in that column, even
             // though no control exists yet to point it at.
-            S("Control_First", "");
-            dlgSt.Data.Rows.Add(nr);
+            Put("Control_First", "");
+            dlgSt.Data.Rows.Add(newRow);
             UpdateEditCount(); ShowDialogsForm(dlgSt);
             // Passing a null control selects the dialog node itself without expanding it.
             SelectDlgNode(key, null);
@@ -414,24 +412,24 @@ namespace SwiftPack.Views
             if (it == null || it.Kind != DlgKind.Dialog) return;
             var ctlSt = EnsureTableOrCreate("Control");
             if (ctlSt == null) return;
-            string nm = PromptText("New Control", "Control name", "MyControl");
-            if (string.IsNullOrWhiteSpace(nm)) return;
-            string key = SanitizeKey(nm.Trim());
+            string name = PromptText("New Control", "Control name", "MyControl");
+            if (string.IsNullOrWhiteSpace(name)) return;
+            string key = SanitizeKey(name.Trim());
             foreach (DataRow r in ctlSt.Data.Rows)
                 if (r.RowState != DataRowState.Deleted
                     && string.Equals(Col(r, "Dialog_"), it.DialogName, StringComparison.Ordinal)
                     && string.Equals(Col(r, "Control"), key, StringComparison.Ordinal))
                 { MstMessage(key + " already exists.", "New Control", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-            var nr = ctlSt.Data.NewRow();
-            void S(string cn, string v) { if (ctlSt.Data.Columns.Contains(cn)) nr[cn] = v; }
+            var newRow = ctlSt.Data.NewRow();
+            void Put(string col, string v) { if (ctlSt.Data.Columns.Contains(col)) newRow[col] = v; }
             // Dialog_ takes the tree node's DialogName, which is the Dialog key as stored. It
             // never takes a display title. Like new dialogs, the control name is checked above for
             // an existing row in the same dialog.
-            S("Dialog_", it.DialogName); S("Control", key);
-            S("Type", "Text");
-            S("X", "10"); S("Y", "10"); S("Width", "100"); S("Height", "17");
-            S("Attributes", "3");                // visible + enabled.
-            ctlSt.Data.Rows.Add(nr);
+            Put("Dialog_", it.DialogName); Put("Control", key);
+            Put("Type", "Text");
+            Put("X", "10"); Put("Y", "10"); Put("Width", "100"); Put("Height", "17");
+            Put("Attributes", "3");                // visible + enabled.
+            ctlSt.Data.Rows.Add(newRow);
             // A rebuild is needed because the tree is built from table rows rather than updated in
             // place. _dlgSt is the Dialog table the tree was built from.
             UpdateEditCount(); ShowDialogsForm(_dlgSt);

@@ -516,7 +516,7 @@ namespace SwiftPack.Views
                 row["Action"] = action;
                 // Every task action gets the same Type, with SystemFolder as Source and the
                 // schtasks command as Target.
-                if (st.Data.Columns.Contains("Type")) row["Type"] = 3106.ToString();
+                if (st.Data.Columns.Contains("Type")) row["Type"] = TaskCaType.ToString();
                 if (st.Data.Columns.Contains("Source")) row["Source"] = "SystemFolder";
                 if (st.Data.Columns.Contains("Target")) row["Target"] = target;
                 st.Data.Rows.Add(row);

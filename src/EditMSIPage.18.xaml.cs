@@ -295,9 +295,9 @@ namespace SwiftPack.Views
                 // attribute is set.
                 string bt = type.ToLowerInvariant();
                 bool isButton = bt == "pushbutton";
-                bool usesFronticon = isButton && (attrs & 0xC0000) != 0;
+                bool usesBitmapOrIcon = isButton && (attrs & 0xC0000) != 0;
                 string imgNote = "";
-                System.Windows.Media.ImageSource img = (bt is "bitmap" or "icon") || usesFronticon
+                System.Windows.Media.ImageSource img = (bt is "bitmap" or "icon") || usesBitmapOrIcon
                     ? BinaryImage(text, out imgNote) : null;
                 var visual = BuildControlVisual(type, text, c.Name, w * s, h * s, visible, isSel, fg, muted, bdr, selBrush, img);
                 // Positions scale with the zoom and sit below the 20-pixel title bar.

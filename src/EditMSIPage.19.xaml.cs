@@ -77,7 +77,7 @@ namespace SwiftPack.Views
                     TextWrapping = TextWrapping.Wrap
                 });
                 ctx.AddRow("", ctx.Note("This package already changes the firewall through its own custom action. Edit it under Custom actions."));
-                (this.FwEditorHost as ContentControl).Content = ctx.grid;
+                this.FwEditorHost.Content = ctx.grid;
                 // This return skips the handler wiring and the UpdateCommands call at the end, so
                 // nothing in this view writes back.
                 this._fwEditorLoading = false;
@@ -86,14 +86,14 @@ namespace SwiftPack.Views
             if (ctx.item.Kind == FwKind.Wix)
             {
                 DataRow addRow = ctx.item.AddRow;
-                int num;
+                int parsedProtocol;
                 // A Protocol value that is missing or not a number becomes 0. That value matches
                 // neither 6 nor 17, so it is shown as "not set".
-                int protocol = (int.TryParse(EditMSIPage.Col(addRow, "Protocol"), out num) ? num : 0);
-                int num2;
+                int protocol = (int.TryParse(EditMSIPage.Col(addRow, "Protocol"), out parsedProtocol) ? parsedProtocol : 0);
+                int parsedProfile;
                 // A Profile value that cannot be parsed falls back to FwProfileAll, so an empty
                 // Profile column reads as "all profiles" rather than as none.
-                int prof = (int.TryParse(EditMSIPage.Col(addRow, "Profile"), out num2) ? num2 : EditMSIPage.FwProfileAll);
+                int prof = (int.TryParse(EditMSIPage.Col(addRow, "Profile"), out parsedProfile) ? parsedProfile : EditMSIPage.FwProfileAll);
                 ctx.AddRow("Name", new TextBlock
                 {
                     Text = EditMSIPage.Col(addRow, "Name"),
@@ -113,29 +113,28 @@ namespace SwiftPack.Views
                     FontSize = 12.0,
                     Foreground = ctx.valFg
                 });
-                string label = "Protocol";
-                string obj;
+                string protocolText;
                 // Only 6 and 17 get a name. Every other number, including a real protocol number,
                 // is shown as "not set".
-                if (protocol != 17)
+                if (protocol != EditMSIPage.FwProtoUdp)
                 {
-                    if (protocol == 6)
+                    if (protocol == EditMSIPage.FwProtoTcp)
                     {
-                        obj = "TCP (6)";
+                        protocolText = "TCP (6)";
                     }
                     else
                     {
-                        obj = "not set";
+                        protocolText = "not set";
                     }
                 }
                 else
                 {
-                    obj = "UDP (17)";
+                    protocolText = "UDP (17)";
                 }
-                TextBlock textBlock = new TextBlock { Text = obj };
+                TextBlock textBlock = new TextBlock { Text = protocolText };
                 textBlock.FontSize = 12.0;
                 textBlock.Foreground = ctx.valFg;
-                ctx.AddRow(label, textBlock);
+                ctx.AddRow("Protocol", textBlock);
                 ctx.AddRow("Remote", new TextBlock
                 {
                     Text = EditMSIPage.Col(addRow, "RemoteAddresses"),
@@ -145,10 +144,10 @@ namespace SwiftPack.Views
                 // Lists the name of each FwProfiles entry whose Bit is set in prof. A mask with no
                 // known bit gives an empty string, which the next row shows as "none (n)". For
                 // example, a prof of 0 is shown as "none (0)".
-                string text = ((prof == EditMSIPage.FwProfileAll) ? "all profiles" : string.Join(", ", EditMSIPage.FwProfiles.Where(x => (prof & x.Bit) != 0).Select(x => x.Name)));
+                string profilesText = ((prof == EditMSIPage.FwProfileAll) ? "all profiles" : string.Join(", ", EditMSIPage.FwProfiles.Where(x => (prof & x.Bit) != 0).Select(x => x.Name)));
                 ctx.AddRow("Profiles", new TextBlock
                 {
-                    Text = ((text.Length > 0) ? text : ("none (" + prof.ToString() + ")")),
+                    Text = ((profilesText.Length > 0) ? profilesText : ("none (" + prof.ToString() + ")")),
                     FontSize = 12.0,
                     Foreground = ctx.valFg
                 });
@@ -169,7 +168,7 @@ namespace SwiftPack.Views
                 {
                     ctx.AddRow("", ctx.Note("Written by the WiX firewall extension. Shown here for reference; delete it and author a netsh rule if you need to change it."));
                 }
-                (this.FwEditorHost as ContentControl).Content = ctx.grid;
+                this.FwEditorHost.Content = ctx.grid;
                 this._fwEditorLoading = false;
                 return;
             }
@@ -178,11 +177,11 @@ namespace SwiftPack.Views
             ctx.d0 = EditMSIPage.ParseFwCommand(ctx.item.Key, EditMSIPage.Col(ctx.item.AddRow, "Target"));
             // The "📁" glyph and "Browse" label are passed in every MakeRoundedField call. Only the
             // Program field passes a browse callback.
-            ValueTuple<Border, TextBox> valueTuple = EditMSIPage.MakeRoundedField(ctx.d0.Name, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, null, "📁", "Browse");
-            Border item2 = valueTuple.Item1;
-            ctx.nameB = valueTuple.Item2;
+            ValueTuple<Border, TextBox> field = EditMSIPage.MakeRoundedField(ctx.d0.Name, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, null, "📁", "Browse");
+            Border nameWrap = field.Item1;
+            ctx.nameB = field.Item2;
             ctx.nameB.ToolTip = "The rule name Windows shows, and what the uninstall command matches on.";
-            ctx.AddRow("Rule name", item2);
+            ctx.AddRow("Rule name", nameWrap);
             ctx.dirBox = ctx.MakeCombo(new ValueTuple<string, string>[]
             {
                 new ValueTuple<string, string>("in", "Inbound"),
@@ -195,11 +194,11 @@ namespace SwiftPack.Views
                 new ValueTuple<string, string>("block", "Block the connection")
             }, ctx.d0.Action);
             ctx.AddRow("Action", EditMSIPage.RoundWrapControl(ctx.actBox, ctx.boxBg, ctx.boxBdr));
-            valueTuple = EditMSIPage.MakeRoundedField(ctx.d0.Program, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, new Func<string>(ctx.BrowseProgram), "📁", "Browse");
-            Border item3 = valueTuple.Item1;
-            ctx.progB = valueTuple.Item2;
+            field = EditMSIPage.MakeRoundedField(ctx.d0.Program, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, ctx.BrowseProgram, "📁", "Browse");
+            Border programWrap = field.Item1;
+            ctx.progB = field.Item2;
             ctx.progB.ToolTip = "Optional. Restricts the rule to one executable. Directory properties and [#FileKey] references both work.";
-            ctx.AddRow("Program", item3);
+            ctx.AddRow("Program", programWrap);
             ctx.protoBox = ctx.MakeCombo(new ValueTuple<string, string>[]
             {
                 new ValueTuple<string, string>("any", "Any protocol"),
@@ -209,22 +208,22 @@ namespace SwiftPack.Views
             ctx.AddRow("Protocol", EditMSIPage.RoundWrapControl(ctx.protoBox, ctx.boxBg, ctx.boxBdr));
             // The port field's Border is kept in ctx as portF, unlike the other field borders.
             // This lets ctx reach the whole field later, for example when the protocol changes.
-            valueTuple = EditMSIPage.MakeRoundedField(ctx.d0.Ports, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, null, "📁", "Browse");
-            ctx.portF = valueTuple.Item1;
-            ctx.portB = valueTuple.Item2;
+            field = EditMSIPage.MakeRoundedField(ctx.d0.Ports, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, null, "📁", "Browse");
+            ctx.portF = field.Item1;
+            ctx.portB = field.Item2;
             ctx.portB.ToolTip = "One port, a list like 80,443, or a range like 5000-5010.";
             ctx.AddRow("Local ports", ctx.portF);
-            valueTuple = EditMSIPage.MakeRoundedField(ctx.d0.RemoteIp, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, null, "📁", "Browse");
-            Border item4 = valueTuple.Item1;
-            ctx.ripB = valueTuple.Item2;
+            field = EditMSIPage.MakeRoundedField(ctx.d0.RemoteIp, ctx.boxBg, ctx.boxBdr, ctx.valFg, false, null, "📁", "Browse");
+            Border remoteWrap = field.Item1;
+            ctx.ripB = field.Item2;
             ctx.ripB.ToolTip = "any, localsubnet, or an address or range.";
-            ctx.AddRow("Remote address", item4);
+            ctx.AddRow("Remote address", remoteWrap);
             // The three profile boxes share a width of 110 so they line up in the WrapPanel as
             // columns.
             ctx.cDomain = new CheckBox
             {
                 Content = "Domain",
-                IsChecked = new bool?(ctx.d0.Domain),
+                IsChecked = ctx.d0.Domain,
                 Foreground = ctx.valFg,
                 FontSize = 12.0,
                 Width = 110.0,
@@ -233,7 +232,7 @@ namespace SwiftPack.Views
             ctx.cPrivate = new CheckBox
             {
                 Content = "Private",
-                IsChecked = new bool?(ctx.d0.Private),
+                IsChecked = ctx.d0.Private,
                 Foreground = ctx.valFg,
                 FontSize = 12.0,
                 Width = 110.0,
@@ -242,7 +241,7 @@ namespace SwiftPack.Views
             ctx.cPublic = new CheckBox
             {
                 Content = "Public",
-                IsChecked = new bool?(ctx.d0.Public),
+                IsChecked = ctx.d0.Public,
                 Foreground = ctx.valFg,
                 FontSize = 12.0,
                 Width = 110.0,
@@ -257,17 +256,17 @@ namespace SwiftPack.Views
             ctx.cEnabled = new CheckBox
             {
                 Content = "Rule is enabled",
-                IsChecked = new bool?(ctx.d0.Enabled),
+                IsChecked = ctx.d0.Enabled,
                 Foreground = ctx.valFg,
                 FontSize = 12.0,
                 Margin = new Thickness(0.0, 6.0, 0.0, 6.0)
             };
             ctx.AddRow("", ctx.cEnabled);
             // Description is the only field created with the multiline flag set to true.
-            valueTuple = EditMSIPage.MakeRoundedField(ctx.d0.Description, ctx.boxBg, ctx.boxBdr, ctx.valFg, true, null, "📁", "Browse");
-            Border item5 = valueTuple.Item1;
-            ctx.descB = valueTuple.Item2;
-            ctx.AddRow("Description", item5);
+            field = EditMSIPage.MakeRoundedField(ctx.d0.Description, ctx.boxBg, ctx.boxBdr, ctx.valFg, true, null, "📁", "Browse");
+            Border descWrap = field.Item1;
+            ctx.descB = field.Item2;
+            ctx.AddRow("Description", descWrap);
             // A read-only preview that UpdateCommands fills in. It is styled in the secondary
             // label colour so it reads as derived output, not as an input.
             ctx.cmdText = new TextBlock
@@ -298,7 +297,7 @@ namespace SwiftPack.Views
             }
             // Checked and Unchecked are separate events, so both must be wired to catch every
             // toggle of the profile and enabled boxes.
-            foreach (CheckBox checkBox2 in new CheckBox[]
+            foreach (CheckBox checkBox in new CheckBox[]
             {
                 ctx.cDomain,
                 ctx.cPrivate,
@@ -306,10 +305,10 @@ namespace SwiftPack.Views
                 ctx.cEnabled
             })
             {
-                checkBox2.Checked += ctx.OnChecked;
-                checkBox2.Unchecked += ctx.OnUnchecked;
+                checkBox.Checked += ctx.OnChecked;
+                checkBox.Unchecked += ctx.OnUnchecked;
             }
-            (this.FwEditorHost as ContentControl).Content = ctx.grid;
+            this.FwEditorHost.Content = ctx.grid;
             // The loading flag is cleared before UpdateCommands runs. This lets the first command
             // preview run as a normal update.
             this._fwEditorLoading = false;
@@ -328,14 +327,13 @@ namespace SwiftPack.Views
             {
                 return;
             }
-            string text;
+            string tag;
             // A missing or non-string Tag becomes "" and falls through to the table path with no
             // table name. That path ends at the placeholder.
-            if ((text = listBoxItem.Tag as string) == null)
+            if ((tag = listBoxItem.Tag as string) == null)
             {
-                text = "";
+                tag = "";
             }
-            string tag = text;
             if (this.FormProductScroll != null)
             {
                 this.FormProductScroll.Visibility = Visibility.Collapsed;
@@ -444,7 +442,7 @@ namespace SwiftPack.Views
                 this.ShowSequencesForm();
                 return;
             }
-            string text2 = EditMSIPage.CategoryLabel(listBoxItem);
+            string categoryLabel = EditMSIPage.CategoryLabel(listBoxItem);
             // The merge module group has its own form. It is checked before the generic "group:"
             // prefix, which would otherwise catch it.
             if (tag == "group:mergemod")
@@ -462,7 +460,7 @@ namespace SwiftPack.Views
             {
                 this._placeholderTable = "";
                 // Skips the six characters of "group:". For example, "group:ui" passes "ui" on.
-                this.ShowTableGroup(tag.Substring(6), text2);
+                this.ShowTableGroup(tag.Substring(6), categoryLabel);
                 return;
             }
             if (this.FormGroupStripHost != null)
@@ -471,25 +469,25 @@ namespace SwiftPack.Views
             }
             // Only a "table:" prefix yields a table name. Any other tag leaves the name empty,
             // which ends at the placeholder.
-            string text3 = tag.StartsWith("table:") ? tag.Substring(6) : "";
+            string tableName = tag.StartsWith("table:") ? tag.Substring(6) : "";
             // The name is saved before it is remapped, so BtnGoTables_Click jumps to the table the
             // user picked, such as Firewall, and not to CustomAction.
-            this._placeholderTable = text3;
+            this._placeholderTable = tableName;
             // These four categories have no table of their own and are stored as CustomAction
             // rows. The data is loaded from CustomAction, while the form is still chosen by the
             // original tag further down.
-            if (string.Equals(text3, "ScheduledTasks", StringComparison.OrdinalIgnoreCase) || string.Equals(text3, "Certificates", StringComparison.OrdinalIgnoreCase) || string.Equals(text3, "Drivers", StringComparison.OrdinalIgnoreCase) || string.Equals(text3, "Firewall", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(tableName, "ScheduledTasks", StringComparison.OrdinalIgnoreCase) || string.Equals(tableName, "Certificates", StringComparison.OrdinalIgnoreCase) || string.Equals(tableName, "Drivers", StringComparison.OrdinalIgnoreCase) || string.Equals(tableName, "Firewall", StringComparison.OrdinalIgnoreCase))
             {
-                text3 = "CustomAction";
+                tableName = "CustomAction";
             }
-            EditMSIPage.TableState state = ((text3.Length > 0) ? this.EnsureTableCached(text3) : null);
-            bool flag = false;
+            EditMSIPage.TableState state = ((tableName.Length > 0) ? this.EnsureTableCached(tableName) : null);
+            bool createdEmpty = false;
             // If the package lacks the table, an empty one is made from a known column layout.
-            // flag records this so the status line can say that saving will create the table.
-            if (state == null && text3.Length > 0)
+            // createdEmpty records this so the status line can say that saving will create the table.
+            if (state == null && tableName.Length > 0)
             {
-                state = this.CreateEmptyStandardTable(text3);
-                flag = state != null;
+                state = this.CreateEmptyStandardTable(tableName);
+                createdEmpty = state != null;
             }
             // The table was neither loaded nor created. Every list, tree and editor host is
             // detached, so no view keeps showing or editing rows from the previous table.
@@ -521,7 +519,7 @@ namespace SwiftPack.Views
                 }
                 if (this.RegValueEditorHost != null)
                 {
-                    (this.RegValueEditorHost as ContentControl).Content = null;
+                    this.RegValueEditorHost.Content = null;
                 }
                 if (this.ScTree != null)
                 {
@@ -529,7 +527,7 @@ namespace SwiftPack.Views
                 }
                 if (this.ScEditorHost != null)
                 {
-                    (this.ScEditorHost as ContentControl).Content = null;
+                    this.ScEditorHost.Content = null;
                 }
                 if (this.FeatTree != null)
                 {
@@ -545,7 +543,7 @@ namespace SwiftPack.Views
                 }
                 if (this.CaEditorHost != null)
                 {
-                    (this.CaEditorHost as ContentControl).Content = null;
+                    this.CaEditorHost.Content = null;
                 }
                 if (this.SeqList != null)
                 {
@@ -553,7 +551,7 @@ namespace SwiftPack.Views
                 }
                 if (this.SeqEditorHost != null)
                 {
-                    (this.SeqEditorHost as ContentControl).Content = null;
+                    this.SeqEditorHost.Content = null;
                 }
                 if (this.UpgList != null)
                 {
@@ -561,7 +559,7 @@ namespace SwiftPack.Views
                 }
                 if (this.UpgEditorHost != null)
                 {
-                    (this.UpgEditorHost as ContentControl).Content = null;
+                    this.UpgEditorHost.Content = null;
                 }
                 if (this.FormPlaceholder != null)
                 {
@@ -571,11 +569,11 @@ namespace SwiftPack.Views
                 {
                     // An empty _msiPath means no package is open, so the message asks for one
                     // instead of reporting a missing table.
-                    this.FormPlaceholderText.Text = ((this._msiPath.Length != 0) ? ("This package has no " + text2 + " table, and SwiftPack does not have its column layout to create one.") : ("Open an MSI to edit " + text2 + "."));
+                    this.FormPlaceholderText.Text = ((this._msiPath.Length != 0) ? ("This package has no " + categoryLabel + " table, and SwiftPack does not have its column layout to create one.") : ("Open an MSI to edit " + categoryLabel + "."));
                 }
                 return;
             }
-            if (string.Equals(text3, "Property", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(tableName, "Property", StringComparison.OrdinalIgnoreCase))
             {
                 this._formGridTable = "Property";
                 // The filter starts from an empty search, so every property is listed. The sort is
@@ -602,19 +600,19 @@ namespace SwiftPack.Views
                     this.FormPropsPanel.Visibility = Visibility.Visible;
                 }
             }
-            else if (string.Equals(text3, "File", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "File", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowFilesForm(state);
             }
-            else if (string.Equals(text3, "Registry", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "Registry", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowRegistryForm(state);
             }
-            else if (string.Equals(text3, "Shortcut", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "Shortcut", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowShortcutsForm(state);
             }
-            else if (string.Equals(text3, "Feature", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "Feature", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowFeaturesForm(state);
             }
@@ -634,35 +632,35 @@ namespace SwiftPack.Views
             {
                 this.ShowFirewallForm(state, null);
             }
-            else if (string.Equals(text3, "CustomAction", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "CustomAction", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowCustomActionsForm(state);
             }
-            else if (string.Equals(text3, "Upgrade", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "Upgrade", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowUpgradeForm(state);
             }
-            else if (string.Equals(text3, "Environment", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "Environment", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowEnvironmentForm(state);
             }
-            else if (string.Equals(text3, "ServiceInstall", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "ServiceInstall", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowServicesForm(state);
             }
-            else if (string.Equals(text3, "IniFile", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "IniFile", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowIniForm(state);
             }
-            else if (string.Equals(text3, "AppSearch", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "AppSearch", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowSearchForm(state);
             }
-            else if (string.Equals(text3, "ODBCDriver", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "ODBCDriver", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowOdbcForm(state);
             }
-            else if (string.Equals(text3, "Dialog", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(tableName, "Dialog", StringComparison.OrdinalIgnoreCase))
             {
                 this.ShowDialogsForm(state);
             }
@@ -671,14 +669,14 @@ namespace SwiftPack.Views
                 // Any table without a dedicated form is shown in the generic grid. _formGridTable
                 // is what FormGrid_AutoGeneratingColumn uses to look up column kinds and
                 // references.
-                this._formGridTable = text3;
+                this._formGridTable = tableName;
                 this._gridView = new DataView(state.Data);
                 this.FormGrid.ItemsSource = this._gridView;
                 if (this.TxtGridFilter != null)
                 {
                     this.TxtGridFilter.Text = "";
                 }
-                this.FormGridTitle.Text = text3 + " - " + this._gridView.Count.ToString() + " row(s)";
+                this.FormGridTitle.Text = tableName + " - " + this._gridView.Count.ToString() + " row(s)";
                 if (this.FormGridPanel != null)
                 {
                     this.FormGridPanel.Visibility = Visibility.Visible;
@@ -686,9 +684,9 @@ namespace SwiftPack.Views
             }
             // Only a table created empty just now gets this note. Nothing is written to the
             // package until Save or Create MST.
-            if (flag && this.TxtStatus != null)
+            if (createdEmpty && this.TxtStatus != null)
             {
-                this.TxtStatus.Text = text2 + ": this package has no " + text3 + " table yet. Adding anything here creates it when you Save or Create MST.";
+                this.TxtStatus.Text = categoryLabel + ": this package has no " + tableName + " table yet. Adding anything here creates it when you Save or Create MST.";
             }
         }
 
@@ -723,33 +721,33 @@ namespace SwiftPack.Views
             {
                 e.Column.IsReadOnly = true;
             }
-            string text;
-            string text2;
-            bool flag = TryGetColumnReference(this._formGridTable, e.PropertyName, out text, out text2);
-            if (flag)
+            string refTable;
+            string refColumn;
+            bool hasReference = TryGetColumnReference(this._formGridTable, e.PropertyName, out refTable, out refColumn);
+            if (hasReference)
             {
                 // ForeignKeyChoices reads _currentTable, so the grid's table is swapped in just
                 // for this call. The saved value is put back straight after, so the tables view
                 // keeps its own selection.
                 string currentTable = this._currentTable;
                 this._currentTable = this._formGridTable;
-                List<string> list = this.ForeignKeyChoices(text, text2, e.PropertyName);
+                List<string> choices = this.ForeignKeyChoices(refTable, refColumn, e.PropertyName);
                 this._currentTable = currentTable;
                 // With no choices, the plain text column stays, so a combo never opens empty.
-                if (list.Count > 0)
+                if (choices.Count > 0)
                 {
-                    FrameworkElementFactory frameworkElementFactory = new FrameworkElementFactory(typeof(TextBlock));
-                    frameworkElementFactory.SetBinding(TextBlock.TextProperty, new Binding(e.PropertyName));
-                    frameworkElementFactory.SetValue(FrameworkElement.MarginProperty, new Thickness(6.0, 0.0, 6.0, 0.0));
-                    frameworkElementFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-                    FrameworkElementFactory frameworkElementFactory2 = new FrameworkElementFactory(typeof(ComboBox));
+                    FrameworkElementFactory cellFactory = new FrameworkElementFactory(typeof(TextBlock));
+                    cellFactory.SetBinding(TextBlock.TextProperty, new Binding(e.PropertyName));
+                    cellFactory.SetValue(FrameworkElement.MarginProperty, new Thickness(6.0, 0.0, 6.0, 0.0));
+                    cellFactory.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                    FrameworkElementFactory editFactory = new FrameworkElementFactory(typeof(ComboBox));
                     // The combo is editable and bound TwoWay on each keystroke. This lets a value
                     // that is not in the list still be typed and saved.
-                    frameworkElementFactory2.SetValue(ComboBox.IsEditableProperty, true);
-                    frameworkElementFactory2.SetValue(ItemsControl.IsTextSearchEnabledProperty, true);
-                    frameworkElementFactory2.SetValue(ItemsControl.ItemsSourceProperty, list);
-                    frameworkElementFactory2.SetValue(FrameworkElement.MarginProperty, new Thickness(0.0));
-                    frameworkElementFactory2.SetBinding(ComboBox.TextProperty, new Binding(e.PropertyName)
+                    editFactory.SetValue(ComboBox.IsEditableProperty, true);
+                    editFactory.SetValue(ItemsControl.IsTextSearchEnabledProperty, true);
+                    editFactory.SetValue(ItemsControl.ItemsSourceProperty, choices);
+                    editFactory.SetValue(FrameworkElement.MarginProperty, new Thickness(0.0));
+                    editFactory.SetBinding(ComboBox.TextProperty, new Binding(e.PropertyName)
                     {
                         Mode = BindingMode.TwoWay,
                         UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
@@ -759,35 +757,35 @@ namespace SwiftPack.Views
                         Header = e.PropertyName,
                         CellTemplate = new DataTemplate
                         {
-                            VisualTree = frameworkElementFactory
+                            VisualTree = cellFactory
                         },
                         CellEditingTemplate = new DataTemplate
                         {
-                            VisualTree = frameworkElementFactory2
+                            VisualTree = editFactory
                         },
                         SortMemberPath = e.PropertyName
                     };
                 }
             }
-            string text3;
+            string colType;
             // A type string of one character or less gets no tooltip.
-            if (tableState.ColType.TryGetValue(e.PropertyName, out text3) && text3.Length > 1)
+            if (tableState.ColType.TryGetValue(e.PropertyName, out colType) && colType.Length > 1)
             {
-                string text4 = (e.PropertyName + "  (" + text3 + ")");
+                string tip = (e.PropertyName + "  (" + colType + ")");
                 if (tableState.KeyCols.Contains(e.PropertyName, StringComparer.OrdinalIgnoreCase))
                 {
-                    text4 += "\nPart of the primary key.";
+                    tip += "\nPart of the primary key.";
                 }
                 // NullableCols is matched case-sensitively here, while KeyCols above ignores case.
-                text4 += (tableState.NullableCols.Contains(e.PropertyName) ? "\nOptional." : "\nRequired.");
-                if (flag)
+                tip += (tableState.NullableCols.Contains(e.PropertyName) ? "\nOptional." : "\nRequired.");
+                if (hasReference)
                 {
-                    text4 = string.Concat(new string[] { text4, "\nRefers to ", text, ".", text2, "." });
+                    tip = string.Concat(new string[] { tip, "\nRefers to ", refTable, ".", refColumn, "." });
                 }
                 // The new style is based on the grid's own header style, so adding the tooltip
                 // keeps the themed look.
                 Style style = new Style(typeof(DataGridColumnHeader), this.FormGrid.ColumnHeaderStyle);
-                style.Setters.Add(new Setter(FrameworkElement.ToolTipProperty, text4));
+                style.Setters.Add(new Setter(FrameworkElement.ToolTipProperty, tip));
                 e.Column.HeaderStyle = style;
             }
         }

@@ -161,10 +161,9 @@ public partial class EditMSIPage
         }
         if (incomplete != null)
         {
-            var leaving = incomplete;
             // The check is deferred to Background priority so it runs after the grid has finished
             // moving the current cell, not in the middle of the change.
-            Dispatcher.BeginInvoke(new Action(() => CheckRowOnLeave(leaving)), DispatcherPriority.Background);
+            Dispatcher.BeginInvoke(new Action(() => CheckRowOnLeave(incomplete)), DispatcherPriority.Background);
         }
         // The watched row is the current one only while it is still a new, added row.
         _watchedAddedRow = current != null && current.RowState == DataRowState.Added ? current : null;
@@ -412,7 +411,7 @@ public partial class EditMSIPage
             _transformOriginalMsi = ""; _appliedMstPath = ""; _diffKeys = new(StringComparer.OrdinalIgnoreCase); _diffComputed = new(StringComparer.OrdinalIgnoreCase);
             _appliedTransformChanges = new(); _watchedAddedRow = null;
             ClearValidation(); ClearTransformChanges(); _transformAutoShown = false;
-            if (TabValidation is { } _tbv) _tbv.IsChecked = true;   // Open always returns to Validation.
+            if (TabValidation is { } validationTab) validationTab.IsChecked = true;   // Open always returns to Validation.
             TxtMsiPath.Text = _msiPath;
             LstTables.ItemsSource = BuildTableListing(tableNames);
 
@@ -456,8 +455,8 @@ public partial class EditMSIPage
                 {
                     // The first table is loaded right away so the grid is not empty.
                     _currentTable = first;
-                    var st0 = LoadTable(first);
-                    if (st0 != null) { _tables[first] = st0; GridRows.ItemsSource = st0.Data.DefaultView; }
+                    var firstState = LoadTable(first);
+                    if (firstState != null) { _tables[first] = firstState; GridRows.ItemsSource = firstState.Data.DefaultView; }
                 }
             }
 
@@ -523,8 +522,8 @@ public partial class EditMSIPage
             : rows.Count == 1 ? "1 module recorded" : $"{rows.Count} modules recorded";
         // Merging writes the whole open database, so the controls only arm once there is an MSI and it is not a view
         bool editable = _msiPath.Length > 0 && !_viewingTransform;
-        foreach (UIElement that in new UIElement[] { MmBrowse, MmDirectory, MmFeature, MmMedia, MmLanguage, MmMerge })
-            if (that != null) that.IsEnabled = editable;
+        foreach (UIElement control in new UIElement[] { MmBrowse, MmDirectory, MmFeature, MmMedia, MmLanguage, MmMerge })
+            if (control != null) control.IsEnabled = editable;
     }
 
     private void MmBrowse_Click(object sender, RoutedEventArgs e)

@@ -101,9 +101,9 @@ namespace SwiftPack.Views
         /// nothing on the Features page would install it.</summary>
         private string? FindOrCreateComponent(string dirKey)
         {
-            var reg = EnsureTableCached("Component");
-            if (reg == null) return null;
-            var t = reg.Data;
+            var compSt = EnsureTableCached("Component");
+            if (compSt == null) return null;
+            var t = compSt.Data;
 
             // This reuse check runs before any row is created. Without it, every new file would
             // add another Component to the same folder.
@@ -149,9 +149,9 @@ namespace SwiftPack.Views
         /// already installs into that folder, or else to the first Feature.</summary>
         private string? CreateComponentForFile(string fileName, string dirKey)
         {
-            var reg = EnsureTableCached("Component");
-            if (reg == null || !reg.Data.Columns.Contains("Component")) return null;
-            var t = reg.Data;
+            var compSt = EnsureTableCached("Component");
+            if (compSt == null || !compSt.Data.Columns.Contains("Component")) return null;
+            var t = compSt.Data;
 
             bool Taken(string k)
             {
@@ -538,8 +538,8 @@ namespace SwiftPack.Views
             var prompt = PromptRegValue("New Value", "", "REG_SZ", "");
             if (prompt == null) return;
             string name = prompt.Value.Item1;
-            string dataText = prompt.Value.Item2;
-            string type = prompt.Value.Item3;
+            string type = prompt.Value.Item2;
+            string dataText = prompt.Value.Item3;
 
             var row = regTs.Data.NewRow();
             // A value with no name, the key's default value, takes its key name from the node's
@@ -549,7 +549,7 @@ namespace SwiftPack.Views
             if (regTs.Data.Columns.Contains("Root")) row["Root"] = node.Root.ToString();
             if (regTs.Data.Columns.Contains("Key")) row["Key"] = node.FullPath;
             if (regTs.Data.Columns.Contains("Name")) row["Name"] = name;
-            if (regTs.Data.Columns.Contains("Value")) row["Value"] = EncodeRegValue(dataText, type);
+            if (regTs.Data.Columns.Contains("Value")) row["Value"] = EncodeRegValue(type, dataText);
             if (regTs.Data.Columns.Contains("Component_")) row["Component_"] = comp;
             regTs.Data.Rows.Add(row);
             // The row is also added to the node, so the tree shows it without a rebuild.

@@ -435,7 +435,7 @@ namespace SwiftPack.Views
             // Bit 0x400 marks an in-script (deferred) action; without it the action runs
             // immediately.
             if ((type & 0x400) == 0) return "Immediate";
-            if ((type & SvcInteractive) == 0) // not rollback: plain deferred or commit
+            if ((type & 0x100) == 0) // not rollback: plain deferred or commit
             {
                 // Bit 0x200 together with 0x400 is shown as commit.
                 return (type & 0x200) == 0 ? "Deferred" : "Deferred (commit)";

@@ -381,10 +381,10 @@ namespace SwiftPack.Views
                 if (action.Length == 0) continue;
                 string ss = Cv(r["Sequence"]);
                 string cond = hasCond ? Cv(r["Condition"]) : "";
-                // Rows whose Sequence is empty or not an integer get FwProfileAll as their sort
+                // Rows whose Sequence is empty or not an integer get int.MaxValue as their sort
                 // key; OrderBy is stable, so rows sharing a key keep their table order.
                 if (int.TryParse(ss, out int num)) { }
-                else num = FwProfileAll;
+                else num = int.MaxValue;
                 rows.Add((num, new SeqRow(r, ss, action, cond)));
             }
             var inOrder = new ObservableCollection<SeqRow>(rows.OrderBy(x => x.Num).Select(x => x.Row));

@@ -434,12 +434,12 @@ namespace SwiftPack.Views
                 }
                 return PickFromPackage("Choose an action", customActions, null, null, "");
             }
-            (Border ab, TextBox at) = MakeRoundedField(action, bg, bd, fg, false, pick, "📁", "Browse");
-            acBox = at; NdAddField(cg, r++, "Action", ab);
-            (Border sb, TextBox st2) = MakeRoundedField(seq, bg, bd, fg, false, null, "📁", "Browse");
-            seqBox = st2; NdAddField(cg, r++, "Sequence #", sb);
-            (Border cb2, TextBox ct) = MakeRoundedField(condition, bg, bd, fg, true, null, "📁", "Browse");
-            condBox = ct; NdAddField(cg, r++, "Condition", cb2);
+            (Border acWrap, acBox) = MakeRoundedField(action, bg, bd, fg, false, pick, "📁", "Browse");
+            NdAddField(cg, r++, "Action", acWrap);
+            (Border seqWrap, seqBox) = MakeRoundedField(seq, bg, bd, fg, false, null, "📁", "Browse");
+            NdAddField(cg, r++, "Sequence #", seqWrap);
+            (Border condWrap, condBox) = MakeRoundedField(condition, bg, bd, fg, true, null, "📁", "Browse");
+            NdAddField(cg, r++, "Condition", condWrap);
 
             NdAddSpacer(cg, r++, 8);
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -473,7 +473,7 @@ namespace SwiftPack.Views
             string Cl(string k) => r.Table.Columns.Contains(k) && r[k] != DBNull.Value ? (r[k].ToString() ?? "") : "";
             string min = Cl("VersionMin"), max = Cl("VersionMax");
             int attr = int.TryParse(Cl("Attributes"), out var a) ? a : 0;
-            bool incMin = (attr & SvcInteractive) != 0, incMax = (attr & 0x200) != 0;
+            bool incMin = (attr & 0x100) != 0, incMax = (attr & 0x200) != 0;
             // With no bounds on either side, the rule matches any version.
             if (min.Length == 0 && max.Length == 0) return "any version";
             if (min.Length > 0 && max.Length > 0)

@@ -326,10 +326,10 @@ namespace SwiftPack.Views
         private void FeatTree_MenuOpening(object sender, ContextMenuEventArgs e)
         {
             // Suppress the context menu on the registry and shortcuts category nodes.
-            var full_menu = SelectedFeat();
+            var sel = SelectedFeat();
             // Marking the event handled stops the context menu from opening at all for these
             // nodes.
-            if (full_menu != null && (full_menu.Kind == FeatNodeKind.RegistryCat || full_menu.Kind == FeatNodeKind.ShortcutsCat)) e.Handled = true;  // No context menu for these, just selecting them to see the contents
+            if (sel != null && (sel.Kind == FeatNodeKind.RegistryCat || sel.Kind == FeatNodeKind.ShortcutsCat)) e.Handled = true;  // No context menu for these, just selecting them to see the contents
         }
 
         private DataRow? ComponentRow(string comp)

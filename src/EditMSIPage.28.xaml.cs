@@ -301,7 +301,7 @@ namespace SwiftPack.Views
                 cr[col] = v.Length > 0 || required ? v : DBNull.Value;
             }
 
-            void TgAttr(int bit)
+            void ToggleAttr(int bit)
             {
                 // XOR toggles only the one bit. Setting it twice restores the original value.
                 attr ^= bit;
@@ -326,11 +326,11 @@ namespace SwiftPack.Views
                     if (cr.Table.Columns.Contains("Attributes")) cr["Attributes"] = attr.ToString();
                     break;
                 }
-                case "Permanent": TgAttr(16); break;
-                case "Never overwrite": TgAttr(SvcEvtUninstallDelete); break;
-                case "64-bit": TgAttr(SvcInteractive); break;
-                case "Uninstall on supersedence": TgAttr(1024); break;
-                case "Shared component": TgAttr(2048); break;
+                case "Permanent": ToggleAttr(16); break;
+                case "Never overwrite": ToggleAttr(128); break;
+                case "64-bit": ToggleAttr(256); break;
+                case "Uninstall on supersedence": ToggleAttr(1024); break;
+                case "Shared component": ToggleAttr(2048); break;
                 case "Attributes (raw value)":
                 {
                     string? v = PromptText("Edit raw Attributes", "Attributes", attr.ToString());
@@ -432,8 +432,8 @@ namespace SwiftPack.Views
                 Permanent = (attrV & 0x10) != 0,
                 Odbc = (attrV & 0x20) != 0,
                 Transitive = (attrV & 0x40) != 0,
-                NeverOverwrite = (attrV & SvcEvtUninstallDelete) != 0,
-                Bit64 = (attrV & SvcInteractive) != 0,
+                NeverOverwrite = (attrV & 0x80) != 0,
+                Bit64 = (attrV & 0x100) != 0,
                 DisableReflection = (attrV & 0x200) != 0,
                 UninstallOnSupersede = (attrV & 0x400) != 0,
                 Shared = (attrV & 0x800) != 0
@@ -460,8 +460,8 @@ namespace SwiftPack.Views
             if (d.Permanent) attr |= 16;
             if (d.Odbc) attr |= 32;
             if (d.Transitive) attr |= 64;
-            if (d.NeverOverwrite) attr |= SvcEvtUninstallDelete;
-            if (d.Bit64) attr |= SvcInteractive;
+            if (d.NeverOverwrite) attr |= 128;
+            if (d.Bit64) attr |= 256;
             if (d.DisableReflection) attr |= 512;
             if (d.UninstallOnSupersede) attr |= 1024;
             if (d.Shared) attr |= 2048;
@@ -474,7 +474,7 @@ namespace SwiftPack.Views
         private ComponentData? PromptComponent(string title, ComponentData init)
         {
             var win = BuildNewDialog(title);
-            var (_, cg, btnBg, btnBorder, lblFg, fieldFg, btnStyle) = BuildNewDialogShell(win, title);
+            var (_, cg, fieldBg, fieldBorder, lblFg, fieldFg, btnStyle) = BuildNewDialogShell(win, title);
             win.Width = 520; win.MaxWidth = 520;
             int r = 0;
             ComponentData? result = null;
@@ -501,29 +501,29 @@ namespace SwiftPack.Views
 
             TextBox dirBx = null!;
             Border dirFieldBd;
-            (dirFieldBd, dirBx) = MakeRoundedField(init.Directory, btnBg, btnBorder, fieldFg, false, () =>
+            (dirFieldBd, dirBx) = MakeRoundedField(init.Directory, fieldBg, fieldBorder, fieldFg, false, () =>
             {
-                var fc = EnsureTableCached("Directory");
+                var dirSt = EnsureTableCached("Directory");
                 var pick = Utils.RowListPicker.Pick(win, "Select Directory",
-                    fc == null ? null : fc.Data, "Directory", "DefaultDir", dirBx.Text.Trim(),
-                    fc == null ? null : () => NewTableRow("Directory")?["Directory"]?.ToString(),
+                    dirSt == null ? null : dirSt.Data, "Directory", "DefaultDir", dirBx.Text.Trim(),
+                    dirSt == null ? null : () => NewTableRow("Directory")?["Directory"]?.ToString(),
                     () => RowCount("Directory"));
                 // Cancelling the picker keeps the current text.
                 return pick ?? dirBx.Text.Trim();
             }, "📁", "Browse");
             AddField("Destination", dirFieldBd, true);
-            var (idFieldBd, idBx) = MakeRoundedField(init.ComponentId, btnBg, btnBorder, fieldFg, false, null, "📁", "Browse");
+            var (idFieldBd, idBx) = MakeRoundedField(init.ComponentId, fieldBg, fieldBorder, fieldFg, false, null, "📁", "Browse");
             AddField("Component GUID", idFieldBd, false);
-            var (kpFieldBd, kpBx) = MakeRoundedField(init.KeyPath, btnBg, btnBorder, fieldFg, false, null, "📁", "Browse");
+            var (kpFieldBd, kpBx) = MakeRoundedField(init.KeyPath, fieldBg, fieldBorder, fieldFg, false, null, "📁", "Browse");
             AddField("Key path", kpFieldBd, false);
-            var (condFieldBd, condBx) = MakeRoundedField(init.Condition, btnBg, btnBorder, fieldFg, false, null, "📁", "Browse");
+            var (condFieldBd, condBx) = MakeRoundedField(init.Condition, fieldBg, fieldBorder, fieldFg, false, null, "📁", "Browse");
             AddField("Condition (optional)", condFieldBd, false);
-            var locBox = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4), Background = btnBg, Foreground = fieldFg, BorderBrush = btnBorder };
+            var locBox = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4), Background = fieldBg, Foreground = fieldFg, BorderBrush = fieldBorder };
             foreach (var (val, disp) in new[] { ("Local", "Run local"), ("Source", "Run from source"), ("Optional", "Optional (local or source)") })
                 locBox.Items.Add(new ComboBoxItem { Content = disp, Tag = val });
             int li = Array.FindIndex(new[] { "Local", "Source", "Optional" }, v => v == init.Location);
             locBox.SelectedIndex = li >= 0 ? li : 0;
-            AddField("Install location", RoundWrapControl(locBox, btnBg, btnBorder), false);
+            AddField("Install location", RoundWrapControl(locBox, fieldBg, fieldBorder), false);
             var cPerm = NewChk("Permanent", init.Permanent);
             var cNever = NewChk("Never overwrite", init.NeverOverwrite);
             var c64 = NewChk("64-bit", init.Bit64);

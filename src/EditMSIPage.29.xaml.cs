@@ -58,7 +58,7 @@ namespace SwiftPack.Views
 
             // Rendered through the App's resource + OS theme dictionaries.
             var win = BuildNewDialog(title);
-            var (_, grid, boxBg, boxBdr, lblFg, valFg, buttons) = BuildNewDialogShell(win, title);
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, title);
             // Setting MaxWidth equal to Width keeps the dialog from growing past the width of the
             // two panes.
             win.Width = 760; win.MaxWidth = 760;
@@ -180,7 +180,7 @@ namespace SwiftPack.Views
             grid.Children.Add(icon);
 
             string result = null;
-            var row = NdMakeButtons(buttons,
+            var row = NdMakeButtons(btnStyle,
                 ("✔ OK", () => {
                     // A selected folder holding exactly one file is enough to pick that file, even
                     // with nothing selected in the list.
@@ -259,7 +259,7 @@ namespace SwiftPack.Views
             // it scrolls within, not a full-width gallery.
             // Rendered through the App's resource + OS theme dictionaries.
             var win = BuildNewDialog(title);
-            var (_, cg, boxBg, boxBdr, lblFg, valFg, buttons) = BuildNewDialogShell(win, title);
+            var (_, cg, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, title);
             win.Width = 560; win.MaxWidth = 560;
             int r = 0;
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -269,34 +269,34 @@ namespace SwiftPack.Views
 
             // Semi-transparent accent for the selection, so the label text
             // stays readable.
-            var tree0 = new TreeView();
-            tree0.Height = 300; tree0.FontSize = 12; tree0.Foreground = valFg;
-            tree0.Background = Brushes.Transparent; tree0.BorderThickness = new Thickness(0); tree0.Padding = new Thickness(4);
-            tree0.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
+            var folderTree = new TreeView();
+            folderTree.Height = 300; folderTree.FontSize = 12; folderTree.Foreground = valFg;
+            folderTree.Background = Brushes.Transparent; folderTree.BorderThickness = new Thickness(0); folderTree.Padding = new Thickness(4);
+            folderTree.SetValue(ScrollViewer.HorizontalScrollBarVisibilityProperty, ScrollBarVisibility.Auto);
             var selBg = new SolidColorBrush(Color.FromArgb(0x55, 0x6C, 0x63, 0xFF));
-            tree0.Resources[SystemColors.HighlightBrushKey] = selBg;
-            tree0.Resources[SystemColors.InactiveSelectionHighlightBrushKey] = selBg;
-            tree0.Resources[SystemColors.HighlightTextBrushKey] = Brushes.White;
-            tree0.Resources[SystemColors.InactiveSelectionHighlightTextBrushKey] = Brushes.White;
+            folderTree.Resources[SystemColors.HighlightBrushKey] = selBg;
+            folderTree.Resources[SystemColors.InactiveSelectionHighlightBrushKey] = selBg;
+            folderTree.Resources[SystemColors.HighlightTextBrushKey] = Brushes.White;
+            folderTree.Resources[SystemColors.InactiveSelectionHighlightTextBrushKey] = Brushes.White;
             var iconBrush = new SolidColorBrush(Color.FromRgb(76, 154, 255));
             var items = new List<TreeViewItem>();
-            foreach (var n in tree) AddInstallDirNode(n, tree0.Items, items, iconBrush);
-            var treeCard = RoundWrapControl(tree0, boxBg, boxBdr);
+            foreach (var n in tree) AddInstallDirNode(n, folderTree.Items, items, iconBrush);
+            var treeCard = RoundWrapControl(folderTree, boxBg, boxBdr);
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             Grid.SetRow(treeCard, r); Grid.SetColumn(treeCard, 0); Grid.SetColumnSpan(treeCard, 2); cg.Children.Add(treeCard); r++;
 
             NdAddSpacer(cg, r++, 8);
             var keyBox = NdBind("Folder", "The Directory-table key, which is the value this field takes.");
             var pathBox = NdBind("Resolves to", "Where that key installs to.");
-            tree0.SelectedItemChanged += (_, _) => {
-                if (tree0.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { keyBox.Text = n.Key; pathBox.Text = n.Bracketed; }
+            folderTree.SelectedItemChanged += (_, _) => {
+                if (folderTree.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { keyBox.Text = n.Key; pathBox.Text = n.Bracketed; }
             };
 
             var cur = (current ?? "").Trim();
             TreeViewItem start = null;
             if (cur.Length > 0)
                 foreach (var n in items) if (n.Tag is InstallDirNode node && string.Equals(node.Key, cur, StringComparison.OrdinalIgnoreCase)) { start = n; break; }
-            foreach (var n in tree0.Items.OfType<TreeViewItem>()) n.IsExpanded = true;
+            foreach (var n in folderTree.Items.OfType<TreeViewItem>()) n.IsExpanded = true;
             if (start != null)
             {
                 for (var p = start.Parent as TreeViewItem; p != null; p = p.Parent as TreeViewItem) p.IsExpanded = true;
@@ -316,17 +316,17 @@ namespace SwiftPack.Views
             cg.Children.Add(icon);
 
             string result = null;
-            var row = NdMakeButtons(buttons,
+            var row = NdMakeButtons(btnStyle,
                 ("✔ OK", () => {
                     // With no folder selected, the dialog stays open and shows a hint instead.
-                    if (tree0.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { result = n.Key; win.DialogResult = true; win.Close(); }
+                    if (folderTree.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { result = n.Key; win.DialogResult = true; win.Close(); }
                     else MstMessage("Pick a folder first.", title, MessageBoxButton.OK, MessageBoxImage.Information);
                 }),
                 ("✕ Cancel", () => { win.DialogResult = false; win.Close(); }));
             Grid.SetRow(row, r); Grid.SetColumn(row, 1);
             cg.Children.Add(row);
             // double-click is a valid tree gesture for picking
-            tree0.MouseDoubleClick += (_, _) => { if (tree0.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { result = n.Key; win.DialogResult = true; win.Close(); } };
+            folderTree.MouseDoubleClick += (_, _) => { if (folderTree.SelectedItem is TreeViewItem ti && ti.Tag is InstallDirNode n) { result = n.Key; win.DialogResult = true; win.Close(); } };
             win.ShowDialog();
             return result;
 
@@ -368,12 +368,12 @@ namespace SwiftPack.Views
                     if (key.Length == 0) continue;
                     string fn = Cv(r["FileName"]);
                     int bar = fn.IndexOf('|');
-                    string shortN = bar >= 0 ? fn.Substring(bar + 1) : fn;
+                    string longName = bar >= 0 ? fn.Substring(bar + 1) : fn;
                     string comp = hasComp ? Cv(r["Component_"]) : "";
                     // For example, a file "app.exe" in component "Main" with key "app.exe" shows
                     // "app.exe   [#app.exe]   Main". A row with an empty file name shows its key
                     // instead.
-                    string disp = (shortN.Length > 0 ? shortN : key) + "   [#" + key + "]" + (comp.Length > 0 ? "   " + comp : "");
+                    string disp = (longName.Length > 0 ? longName : key) + "   [#" + key + "]" + (comp.Length > 0 ? "   " + comp : "");
                     outList.Add(("[#" + key + "]", disp));
                 }
             // Sorted by display text, so the list reads by file name rather than by key.

@@ -374,9 +374,9 @@ public partial class EditMSIPage
             compBox.Items.Add(key);
         Add("Component", RoundWrapControl(compBox, boxBg, boxBdr), true);
 
-        var actBox = RadioGroup(new[] { ("=", "Set the value (create it if absent)"), ("+", "Create only if it does not already exist"), ("!", "Remove the variable during install") }, data.Action);
+        var actBox = ChoiceCombo(new[] { ("=", "Set the value (create it if absent)"), ("+", "Create only if it does not already exist"), ("!", "Remove the variable during install") }, data.Action);
         Add("On install", RoundWrapControl(actBox, boxBg, boxBdr));
-        var partBox = RadioGroup(new[] { ("all", "Replace the whole value"), ("last", "Append to the existing value"), ("first", "Prepend to the existing value") }, data.Part);
+        var partBox = ChoiceCombo(new[] { ("all", "Replace the whole value"), ("last", "Append to the existing value"), ("first", "Prepend to the existing value") }, data.Part);
         var partWrap = RoundWrapControl(partBox, boxBg, boxBdr);
         Add("Placement", partWrap);
         var (sepBorder, sepBox) = MakeRoundedField(data.Separator, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
@@ -425,12 +425,12 @@ public partial class EditMSIPage
         // are wired.
         EnvEditorHost.Content = grid;
         _envEditorLoading = false;
-        RefreshEnvGlyphs(data);
+        RefreshEnvEditor(data);
 
         // Adds one item per option and selects the first option whose tag equals current. If
         // no tag matches, the first item is selected, so an unknown stored value shows as the
         // first option.
-        ComboBox RadioGroup((string, string)[] opts, string current)
+        ComboBox ChoiceCombo((string, string)[] opts, string current)
         {
             var cb = new ComboBox
             {
@@ -485,7 +485,7 @@ public partial class EditMSIPage
         // only to "=", the separator applies only to "=" with a part other than "all", and the
         // value box is disabled for "!". It then refreshes the encoded preview and the
         // selected tree item.
-        void RefreshEnvGlyphs(EnvData d)
+        void RefreshEnvEditor(EnvData d)
         {
             bool isSet = d.Action == "=";
             partBox.IsEnabled = isSet;
@@ -532,7 +532,7 @@ public partial class EditMSIPage
         void MarkRowDirty(DataRow r)
         {
             UpdateEditCount();
-            RefreshEnvGlyphs(ReadEnvRow(r));
+            RefreshEnvEditor(ReadEnvRow(r));
         }
     }
 

@@ -407,7 +407,7 @@ namespace SwiftPack.Views
             Grid.SetRow(blurb, 0); Grid.SetColumn(blurb, 0); Grid.SetColumnSpan(blurb, 3);
             builder.Children.Add(blurb);
 
-            void AddInsertRow(int row, string name, string tip, IEnumerable<string> items, bool lastColumnGlobalIsOperators)
+            void AddInsertRow(int row, string name, string tip, IEnumerable<string> items, bool operatorsOnly)
             {
                 var lb = new TextBlock {
                     Text = name, FontSize = 11, FontWeight = FontWeights.SemiBold,
@@ -416,22 +416,22 @@ namespace SwiftPack.Views
                 Grid.SetRow(lb, row); Grid.SetColumn(lb, 0);
                 builder.Children.Add(lb);
 
-                var items2 = new List<string>(items);
+                var itemList = new List<string>(items);
                 var combo = new ComboBox {
                     Height = 32, MinWidth = 260, FontSize = 12, MaxDropDownHeight = 260,
                     Background = boxBg, BorderBrush = boxBdr, Foreground = valFg,
-                    IsEditable = !lastColumnGlobalIsOperators, IsTextSearchEnabled = true,
+                    IsEditable = !operatorsOnly, IsTextSearchEnabled = true,
                     StaysOpenOnEdit = false, ToolTip = tip
                 };
                 ScrollViewer.SetHorizontalScrollBarVisibility(combo, ScrollBarVisibility.Disabled);
                 // The operator picker is not editable, so only listed operators can be inserted.
                 // The property picker also accepts typed names.
-                if (!lastColumnGlobalIsOperators) {
+                if (!operatorsOnly) {
                     combo.Resources.Add(SystemColors.WindowBrushKey, Brushes.Transparent);
                     combo.Resources.Add(SystemColors.ControlBrushKey, Brushes.Transparent);
-                    combo.ItemsSource = items2;
+                    combo.ItemsSource = itemList;
                 } else {
-                    combo.ItemsSource = items2;
+                    combo.ItemsSource = itemList;
                 }
 
                 var ins = MakeOutlineButton("Insert");
@@ -447,11 +447,10 @@ namespace SwiftPack.Views
                 combo.SelectionChanged += (_, __) => {
                     ins.IsEnabled = combo.SelectedItem != null || !string.IsNullOrWhiteSpace(combo.Text);
                 };
-                var comboHandle = combo;
                 // When the picker is closed and not focused, the wheel must not change its
                 // selection. The scroll goes to the outer view, or is swallowed if there is none.
                 combo.PreviewMouseWheel += (sw, ew) => {
-                    if (comboHandle.IsDropDownOpen || comboHandle.IsKeyboardFocusWithin) return;
+                    if (combo.IsDropDownOpen || combo.IsKeyboardFocusWithin) return;
                     if (!TryScrollOuter(ew)) ew.Handled = true;
                 };
                 ins.Click += (_, __) => {

@@ -266,8 +266,8 @@ namespace SwiftPack.Views
                 if (table.IndexOf('`') >= 0) return null;
                 if (MsiApi.MsiDatabaseOpenViewW(hDb, "SELECT * FROM `" + table + "`", out hView) != 0) return null;
                 if (MsiApi.MsiViewExecute(hView, 0) != 0) return null;
-                if (MsiApi.MsiViewGetColumnInfo(hView, 0 /* MSICOLINFO_NAMES */, out hNames) != 0) return null;
-                if (MsiApi.MsiViewGetColumnInfo(hView, 1 /* MSICOLINFO_TYPES */, out hTypes) != 0) return null;
+                if (MsiApi.MsiViewGetColumnInfo(hView, MsiApi.MSICOLINFO_NAMES, out hNames) != 0) return null;
+                if (MsiApi.MsiViewGetColumnInfo(hView, MsiApi.MSICOLINFO_TYPES, out hTypes) != 0) return null;
                 int ncol = (int)MsiApi.MsiRecordGetFieldCount(hNames);
                 if (ncol <= 0) return null;
                 var result = new TableSnap();

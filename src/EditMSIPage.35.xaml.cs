@@ -94,9 +94,8 @@ namespace SwiftPack.Views {
             EditMSIPage.TableState mediaTable = EnsureTableCached("Media");
             int maxSequence = MaxIntInColumn(fileTable.Data, "Sequence");
             int maxLastSequence = mediaTable != null ? MaxIntInColumn(mediaTable.Data, "LastSequence") : 0;
-            int ct = (mediaTable != null) ? MaxIntInColumn(mediaTable.Data, "DiskId") : 0;
+            int diskId = (mediaTable != null) ? MaxIntInColumn(mediaTable.Data, "DiskId") : 0;
             int nextSequence = System.Math.Max(maxSequence, maxLastSequence) + 1;
-            int diskId = ct;
             foreach (System.Collections.Generic.KeyValuePair<EditMSIPage.FileMedia, System.Collections.Generic.List<System.ValueTuple<string, string>>> group in byMedia) {
                 System.Collections.Generic.List<System.ValueTuple<string, string>> files = group.Value;
                 for (int j = 0; j < files.Count; j++) {
@@ -188,13 +187,13 @@ namespace SwiftPack.Views {
             int wordCount;
             // Property 15 is Word_Count. Bit value 2 marks compressed sources, so an edited value
             // of 2 or 3 reads as compressed.
-            if (_summaryEdits.TryGetValue(15u, out edited) && int.TryParse(edited, out wordCount)) {
+            if (_summaryEdits.TryGetValue(MsiApi.PID_WORDCOUNT, out edited) && int.TryParse(edited, out wordCount)) {
                 return (wordCount & 2) != 0;
             }
             try {
                 string stored;
                 int storedWordCount;
-                if (ReadSummary(_msiPath).TryGetValue(15u, out stored) && int.TryParse(stored, out storedWordCount)) {
+                if (ReadSummary(_msiPath).TryGetValue(MsiApi.PID_WORDCOUNT, out stored) && int.TryParse(stored, out storedWordCount)) {
                     return (storedWordCount & 2) != 0;
                 }
             } catch {

@@ -64,11 +64,11 @@ namespace SwiftPack.Views
                 // The copy is taken from _msiPath even on a transform view, so the reopen starts
                 // from the same package the base is opened from.
                 File.Copy(_msiPath, reopenPath, true);
-                var ro = File.GetAttributes(reopenPath);
+                var attrs = File.GetAttributes(reopenPath);
                 // A read-only source yields a read-only copy, which could not be opened for
                 // editing or deleted afterwards; only that flag is cleared and the other
                 // attributes are kept.
-                File.SetAttributes(reopenPath, ro & ~FileAttributes.ReadOnly);
+                File.SetAttributes(reopenPath, attrs & ~FileAttributes.ReadOnly);
 
                 // Open the MSI read-only as the transform BASE — never the edited reopen.
                 installer = NewInstaller();

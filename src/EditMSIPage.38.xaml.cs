@@ -14,18 +14,18 @@ namespace SwiftPack.Views
             string title = string.IsNullOrEmpty(caption) ? "SwiftPack Studio" : caption;
 
             var win = BuildNewDialog(title);
-            var (_, content, accent, textBrush, warnBrush, itemBg, btnStyle) = BuildNewDialogShell(win, title);
+            var (_, content, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, title);
 
             int row = 0;
-            NdAddRow(content, row++, "Warning", text, warnBrush, accent, textBrush, itemBg, false);
+            NdAddRow(content, row++, "Warning", text, lblFg, boxBg, boxBdr, valFg, false);
             NdAddSpacer(content, row++, 8d);
 
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var dup = NdDecisionIcon();
+            var decisionIcon = NdDecisionIcon();
             // Nothing bumps the row here, so the icon (column 0) and the buttons (column 1) share
             // one row.
-            Grid.SetRow(dup, row); Grid.SetColumn(dup, 0);
-            content.Children.Add(dup);
+            Grid.SetRow(decisionIcon, row); Grid.SetColumn(decisionIcon, 0);
+            content.Children.Add(decisionIcon);
 
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
@@ -59,17 +59,16 @@ namespace SwiftPack.Views
                              : (buttons == MessageBoxButton.YesNo ? "Action" : "Status");
 
             var win = BuildNewDialog(title);
-            var (_, content, accent, textBrush, warnBrush, itemBg, btnStyle) = BuildNewDialogShell(win, title);
+            var (_, content, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, title);
 
             int row = 0;
-            // The warning brush is used for every kind of label, not just warnings.
-            NdAddRow(content, row++, kindLabel, text, warnBrush, accent, textBrush, itemBg, false);
+            NdAddRow(content, row++, kindLabel, text, lblFg, boxBg, boxBdr, valFg, false);
             NdAddSpacer(content, row++, 8d);
 
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var dup = NdDecisionIcon();
-            Grid.SetRow(dup, row); Grid.SetColumn(dup, 0);
-            content.Children.Add(dup);
+            var decisionIcon = NdDecisionIcon();
+            Grid.SetRow(decisionIcon, row); Grid.SetColumn(decisionIcon, 0);
+            content.Children.Add(decisionIcon);
 
             content.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 

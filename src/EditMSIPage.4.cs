@@ -89,10 +89,10 @@ public partial class EditMSIPage : Page
         }
 
         Sec("Result");
-        var (propBox, propB) = MakeRoundedField(d.Property, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(propB, "The property the search writes into. Clearing it removes the AppSearch row, " +
+        var (propBorder, propBox) = MakeRoundedField(d.Property, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(propBox, "The property the search writes into. Clearing it removes the AppSearch row, " +
                                          "which leaves the search defined but never run.");
-        Row("Sets property", propBox, null);
+        Row("Sets property", propBorder, null);
 
         var kindBox = new ComboBox { FontSize = 12, Padding = new Thickness(8, 4, 8, 4), Background = boxBg, Foreground = valFg, BorderBrush = boxBdr };
         foreach (var (id, _, cond) in SearchKinds)
@@ -112,11 +112,11 @@ public partial class EditMSIPage : Page
         // order could change without changing what is written.
         var rootBox = AddCombo(new[] { (0, "HKEY_CLASSES_ROOT"), (1, "HKEY_CURRENT_USER"), (2, "HKEY_LOCAL_MACHINE"), (3, "HKEY_USERS") }, d.RegRoot);
         Row("Root", RoundWrapControl(rootBox, boxBg, boxBdr), "reg");
-        var (rkeyBox, rkeyB) = MakeRoundedField(d.RegKey, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Key", rkeyBox, "reg");
-        var (rnameBox, rnameB) = MakeRoundedField(d.RegName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(rnameB, "Value name. Blank reads the key's default value.");
-        Row("Value name", rnameBox, "reg");
+        var (rkeyBorder, rkeyBox) = MakeRoundedField(d.RegKey, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Key", rkeyBorder, "reg");
+        var (rnameBorder, rnameBox) = MakeRoundedField(d.RegName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(rnameBox, "Value name. Blank reads the key's default value.");
+        Row("Value name", rnameBorder, "reg");
         // The list is ordered for reading, not by value, which is why each entry carries its value
         // in Tag.
         var rtypeBox = AddCombo(new[] { (2, "Take the value as it is"), (1, "The value is a path to a file"), (0, "The value is a path to a directory") }, d.RegType);
@@ -131,50 +131,50 @@ public partial class EditMSIPage : Page
         };
         Row("", cReg64, "reg");
 
-        var (ifileBox, ifileB) = MakeRoundedField(d.IniFile, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("File name", ifileBox, "ini");
-        var (isecBox, isecB) = MakeRoundedField(d.IniSection, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Section", isecBox, "ini");
-        var (ikeyBox, ikeyB) = MakeRoundedField(d.IniKey, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Key", ikeyBox, "ini");
-        var (ifldBox, ifldB) = MakeRoundedField(d.IniField, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(ifldB, "Which comma-separated field of the value to read. 0 or blank takes the whole line.");
-        Row("Field", ifldBox, "ini");
+        var (ifileBorder, ifileBox) = MakeRoundedField(d.IniFile, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("File name", ifileBorder, "ini");
+        var (isecBorder, isecBox) = MakeRoundedField(d.IniSection, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Section", isecBorder, "ini");
+        var (ikeyBorder, ikeyBox) = MakeRoundedField(d.IniKey, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Key", ikeyBorder, "ini");
+        var (ifldBorder, ifldBox) = MakeRoundedField(d.IniField, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(ifldBox, "Which comma-separated field of the value to read. 0 or blank takes the whole line.");
+        Row("Field", ifldBorder, "ini");
         var itypeBox = AddCombo(new[] { (2, "Take the value as it is"), (1, "The value is a path to a file"), (0, "The value is a path to a directory") }, d.IniType);
         Row("Value holds", RoundWrapControl(itypeBox, boxBg, boxBdr), "ini");
 
-        var (cidBox, cidB) = MakeRoundedField(d.CompId, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(cidB, "The component GUID to look up, not a component key from this package.");
-        Row("Component ID", cidBox, "comp");
+        var (cidBorder, cidBox) = MakeRoundedField(d.CompId, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(cidBox, "The component GUID to look up, not a component key from this package.");
+        Row("Component ID", cidBorder, "comp");
         var ctypeBox = AddCombo(new[] { (1, "Its key file"), (0, "Its directory") }, d.CompType);
         Row("Find", RoundWrapControl(ctypeBox, boxBg, boxBdr), "comp");
 
-        var (dparBox, dparB) = MakeRoundedField(d.DrParent, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(dparB, "Signature of another search to start from, or a property name. Blank " +
+        var (dparBorder, dparBox) = MakeRoundedField(d.DrParent, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(dparBox, "Signature of another search to start from, or a property name. Blank " +
                                          "searches the whole system, which is slow.");
-        Row("Start from", dparBox, "dir");
-        var (dpathBox, dpathB) = MakeRoundedField(d.DrPath, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Path", dpathBox, "dir");
-        var (ddepBox, ddepB) = MakeRoundedField(d.DrDepth, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(ddepB, "How many subdirectory levels below the path to search. Blank or 0 " +
+        Row("Start from", dparBorder, "dir");
+        var (dpathBorder, dpathBox) = MakeRoundedField(d.DrPath, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Path", dpathBorder, "dir");
+        var (ddepBorder, ddepBox) = MakeRoundedField(d.DrDepth, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(ddepBox, "How many subdirectory levels below the path to search. Blank or 0 " +
                                          "means the path itself.");
-        Row("Depth", ddepBox, "dir");
+        Row("Depth", ddepBorder, "dir");
 
         Sec("Match only a file like this (optional)");
-        var (sfnBox, sfnB) = MakeRoundedField(d.FileName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        ToolTipService.SetToolTip(sfnB, "Leave every field here blank and no Signature row is written, which " +
+        var (sfnBorder, sfnBox) = MakeRoundedField(d.FileName, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        ToolTipService.SetToolTip(sfnBox, "Leave every field here blank and no Signature row is written, which " +
                                         "means anything found counts as a match.");
-        Row("File name", sfnBox, null);
-        var (minvBox, minvB) = MakeRoundedField(d.MinVersion, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Min version", minvBox, null);
-        var (maxvBox, maxvB) = MakeRoundedField(d.MaxVersion, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Max version", maxvBox, null);
-        var (minsBox, minsB) = MakeRoundedField(d.MinSize, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Min size", minsBox, null);
-        var (maxsBox, maxsB) = MakeRoundedField(d.MaxSize, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Max size", maxsBox, null);
-        var (langBox, langB) = MakeRoundedField(d.Languages, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
-        Row("Languages", langBox, null);
+        Row("File name", sfnBorder, null);
+        var (minvBorder, minvBox) = MakeRoundedField(d.MinVersion, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Min version", minvBorder, null);
+        var (maxvBorder, maxvBox) = MakeRoundedField(d.MaxVersion, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Max version", maxvBorder, null);
+        var (minsBorder, minsBox) = MakeRoundedField(d.MinSize, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Min size", minsBorder, null);
+        var (maxsBorder, maxsBox) = MakeRoundedField(d.MaxSize, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Max size", maxsBorder, null);
+        var (langBorder, langBox) = MakeRoundedField(d.Languages, boxBg, boxBdr, valFg, false, null, "📁", "Browse");
+        Row("Languages", langBorder, null);
 
         var cCcp = new CheckBox
         {
@@ -199,8 +199,8 @@ public partial class EditMSIPage : Page
         // The handlers are attached after every control has its first value, so filling the form
         // does not fire SearchChanged.
         kindBox.SelectionChanged += delegate { UpdateKindControls(); };
-        foreach (var tb in new[] { propB, rkeyB, rnameB, ifileB, isecB, ikeyB, ifldB, cidB, dparB, dpathB, ddepB,
-                                   sfnB, minvB, maxvB, minsB, maxsB, langB })
+        foreach (var tb in new[] { propBox, rkeyBox, rnameBox, ifileBox, isecBox, ikeyBox, ifldBox, cidBox, dparBox, dpathBox, ddepBox,
+                                   sfnBox, minvBox, maxvBox, minsBox, maxsBox, langBox })
             tb.TextChanged += delegate { SearchChanged(); };
         foreach (var cb in new[] { rootBox, rtypeBox, itypeBox, ctypeBox })
             cb.SelectionChanged += delegate { SearchChanged(); };
@@ -215,7 +215,7 @@ public partial class EditMSIPage : Page
         SrchEditorHost.Content = grid;
         UpdateKindControls();
         _srchEditorLoading = false;
-        UpdateEditorToggle();
+        UpdateTablesPreview();
 
         // With no selection, the kind is treated as "reg".
         string CurrentKind() => (kindBox.SelectedItem as ComboBoxItem)?.Tag as string ?? "reg";
@@ -288,8 +288,8 @@ public partial class EditMSIPage : Page
                         // types fall back to 1.
                         int root = ((rootBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 2;
                         locator.Set("Root", root.ToString(), true);
-                        locator.Set("Key", rkeyB.Text.Trim(), true);
-                        locator.Set("Name", rnameB.Text.Trim(), false);
+                        locator.Set("Key", rkeyBox.Text.Trim(), true);
+                        locator.Set("Name", rnameBox.Text.Trim(), false);
                         int regType = ((rtypeBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 2;
                         // The 64-bit checkbox ORs 16 into the chosen type. A selected type of
                         // 2 with the box checked is stored as 18.
@@ -300,10 +300,10 @@ public partial class EditMSIPage : Page
 
                 case "ini":
                     {
-                        locator.Set("FileName", ifileB.Text.Trim(), true);
-                        locator.Set("Section", isecB.Text.Trim(), true);
-                        locator.Set("Key", ikeyB.Text.Trim(), true);
-                        locator.Set("Field", ifldB.Text.Trim(), false);
+                        locator.Set("FileName", ifileBox.Text.Trim(), true);
+                        locator.Set("Section", isecBox.Text.Trim(), true);
+                        locator.Set("Key", ikeyBox.Text.Trim(), true);
+                        locator.Set("Field", ifldBox.Text.Trim(), false);
                         int iniType = ((itypeBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 1;
                         locator.Set("Type", iniType.ToString(), false);
                         break;
@@ -311,20 +311,20 @@ public partial class EditMSIPage : Page
 
                 case "comp":
                     {
-                        locator.Set("ComponentId", cidB.Text.Trim(), true);
+                        locator.Set("ComponentId", cidBox.Text.Trim(), true);
                         int compType = ((ctypeBox.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag as int?) ?? 1;
                         locator.Set("Type", compType.ToString(), false);
                         break;
                     }
 
                 default:
-                    locator.Set("Parent", dparB.Text.Trim(), false);
-                    locator.Set("Path", dpathB.Text.Trim(), false);
-                    locator.Set("Depth", ddepB.Text.Trim(), false);
+                    locator.Set("Parent", dparBox.Text.Trim(), false);
+                    locator.Set("Path", dpathBox.Text.Trim(), false);
+                    locator.Set("Depth", ddepBox.Text.Trim(), false);
                     break;
             }
 
-            string property = propB.Text.Trim();
+            string property = propBox.Text.Trim();
             // The cached AppSearch table is used when present. If it is missing and cannot be
             // created, a non-empty property is silently not written.
             EditMSIPage.TableState appSearch = _srchAppSt ?? EnsureTableOrCreate("AppSearch");
@@ -354,7 +354,7 @@ public partial class EditMSIPage : Page
             }
             // A Signature row exists only while at least one constraint field holds non-blank
             // text. Clearing all six fields deletes it, so any match is accepted.
-            bool constrained = new string[] { sfnB.Text, minvB.Text, maxvB.Text, minsB.Text, maxsB.Text, langB.Text }.Any(x => x.Trim().Length > 0);
+            bool constrained = new string[] { sfnBox.Text, minvBox.Text, maxvBox.Text, minsBox.Text, maxsBox.Text, langBox.Text }.Any(x => x.Trim().Length > 0);
             EditMSIPage.TableState signatures = EnsureTableOrCreate("Signature");
             if (!constrained)
             {
@@ -375,12 +375,12 @@ public partial class EditMSIPage : Page
                     item.SignatureRow = sigRow;
                 }
                 LocatorWriter s = new LocatorWriter { lr = item.SignatureRow };
-                s.Set("FileName", sfnB.Text.Trim(), true);
-                s.Set("MinVersion", minvB.Text.Trim(), false);
-                s.Set("MaxVersion", maxvB.Text.Trim(), false);
-                s.Set("MinSize", minsB.Text.Trim(), false);
-                s.Set("MaxSize", maxsB.Text.Trim(), false);
-                s.Set("Languages", langB.Text.Trim(), false);
+                s.Set("FileName", sfnBox.Text.Trim(), true);
+                s.Set("MinVersion", minvBox.Text.Trim(), false);
+                s.Set("MaxVersion", maxvBox.Text.Trim(), false);
+                s.Set("MinSize", minsBox.Text.Trim(), false);
+                s.Set("MaxSize", maxsBox.Text.Trim(), false);
+                s.Set("Languages", langBox.Text.Trim(), false);
             }
             // A CCPSearch row is added only on the transition to checked while no row is held,
             // and removed only on the transition to unchecked. Repeated commits in the same
@@ -409,13 +409,13 @@ public partial class EditMSIPage : Page
             UpdateEditCount();
             EditMSIPage.SearchData found = ReadSearch(item);
             item.Update(signature, EditMSIPage.SearchSummary(item, found));
-            UpdateEditorToggle();
+            UpdateTablesPreview();
         }
 
         // Shows which rows the search now has in each of its tables.
-        void UpdateEditorToggle()
+        void UpdateTablesPreview()
         {
-            string property = propB.Text.Trim();
+            string property = propBox.Text.Trim();
             string signature = item.Signature;
             string table = EditMSIPage.SearchKinds.First(k => k.Item1 == CurrentKind()).Item2;
             // The locator table name is padded to 11 characters so the four lines of the raw

@@ -17,17 +17,17 @@ namespace SwiftPack.Views
         private void ReadFileAndMediaState(HashSet<string> fileKeys, ref int maxSeq, ref int maxDisk)
         {
             dynamic installer = null;
-            dynamic dbOpen = null;
+            dynamic db = null;
             dynamic view = null;
             dynamic rec = null;
             try
             {
                 installer = NewInstaller();
-                dbOpen = installer.OpenDatabase(_msiPath, 0);
+                db = installer.OpenDatabase(_msiPath, 0);
 
                 try
                 {
-                    view = dbOpen.OpenView("SELECT `File`,`Sequence` FROM `File`");
+                    view = db.OpenView("SELECT `File`,`Sequence` FROM `File`");
                     view.Execute();
                     while ((rec = view.Fetch()) != null)
                     {
@@ -47,7 +47,7 @@ namespace SwiftPack.Views
                 {
                     // Media.LastSequence also feeds maxSeq, so new sequences start above both
                     // tables even if they disagree.
-                    view = dbOpen.OpenView("SELECT `DiskId`,`LastSequence` FROM `Media`");
+                    view = db.OpenView("SELECT `DiskId`,`LastSequence` FROM `Media`");
                     view.Execute();
                     while ((rec = view.Fetch()) != null)
                     {
@@ -66,7 +66,7 @@ namespace SwiftPack.Views
                 try { if (view != null) view.Close(); } catch { }
                 Release(rec);
                 Release(view);
-                Release(dbOpen);
+                Release(db);
                 Release(installer);
             }
         }

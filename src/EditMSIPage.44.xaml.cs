@@ -32,7 +32,7 @@ namespace SwiftPack.Views
                 // The machine store uses type 3106, which the preview below describes as deferred
                 // without impersonation. The user store uses CertCaUser, which it describes as
                 // impersonated. The add and delete rows always get the same type.
-                int t = data.MachineStore ? 3106 : CertCaUser;
+                int t = data.MachineStore ? CertCaSystem : CertCaUser;
                 void Set(DataRow r, string target)
                 {
                     if (r == null) return;
@@ -114,7 +114,7 @@ namespace SwiftPack.Views
                 {   // turn the uninstall dispatcher on
                     var row = ca.Data.NewRow();
                     row["Action"] = DrvDelPrefix + d.Key;
-                    if (ca.Data.Columns.Contains("Type")) row["Type"] = 3106.ToString();
+                    if (ca.Data.Columns.Contains("Type")) row["Type"] = DrvCaType.ToString();
                     if (ca.Data.Columns.Contains("Source")) row["Source"] = "SystemFolder";
                     if (ca.Data.Columns.Contains("Target")) row["Target"] = BuildDrvDel(d);
                     ca.Data.Rows.Add(row);
@@ -436,22 +436,22 @@ namespace SwiftPack.Views
                 named.Add((box, mask));
             }
 
-            internal void ShowRights(PermEntry e2)
+            internal void ShowRights(PermEntry entry)
             {
                 // Setting IsChecked below raises Checked/Unchecked, which would call SetRight. The
                 // flag makes SetRight return early so refreshing the boxes does not rewrite the
                 // permission.
                 syncing = true;
-                bool has = e2 != null;
+                bool has = entry != null;
                 foreach (var (box, mask) in named)
                 {
                     box.IsEnabled = has;
                     // A box is checked only when every bit of its mask is present, because a mask
                     // may span several bits. Example: permission 0x3 checks a 0x1 box but not a
                     // 0x7 box.
-                    box.IsChecked = has && (e2.Permission & mask) == mask;
+                    box.IsChecked = has && (entry.Permission & mask) == mask;
                 }
-                maskText.Text = has ? $"Permission = {e2.Permission} (0x{e2.Permission:X8})" : "Select a name to set its rights.";
+                maskText.Text = has ? $"Permission = {entry.Permission} (0x{entry.Permission:X8})" : "Select a name to set its rights.";
                 syncing = false;
             }
 

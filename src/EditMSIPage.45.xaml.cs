@@ -44,7 +44,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnLoaded(object a, RoutedEventArgs b)
+            internal void OnLoaded(object sender, RoutedEventArgs e)
             {
                 codeBox.Focus();
             }
@@ -145,7 +145,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnLoaded(object a, RoutedEventArgs b)
+            internal void OnLoaded(object sender, RoutedEventArgs e)
             {
                 dirBox.Focus();
             }
@@ -231,7 +231,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnLoaded(object a, RoutedEventArgs b)
+            internal void OnLoaded(object sender, RoutedEventArgs e)
             {
                 // The title is selected before focusing, so typing replaces the whole title.
                 titleBox.SelectAll();
@@ -282,7 +282,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnDoubleClick(object a, MouseButtonEventArgs b)
+            internal void OnDoubleClick(object sender, MouseButtonEventArgs e)
             {
                 AcceptSelected();
             }
@@ -312,7 +312,7 @@ namespace SwiftPack.Views;
                     : key + "\n" + size;
             }
 
-            internal void OnSelectionChanged(object a, SelectionChangedEventArgs b)
+            internal void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 UpdatePreview();
             }
@@ -415,12 +415,12 @@ namespace SwiftPack.Views;
                 box.Text = "";
             }
 
-            internal void OnTreeSelectionChanged(object a, RoutedPropertyChangedEventArgs<object> ev)
+            internal void OnTreeSelectionChanged(object sender, RoutedPropertyChangedEventArgs<object> ev)
             {
                 ShowFiles((ev.NewValue as TreeViewItem)?.Tag as InstallDirNode);
             }
 
-            internal void OnListSelectionChanged(object a, SelectionChangedEventArgs b)
+            internal void OnListSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 var row = list.SelectedItem as FileRow;
                 // The box shows the file key wrapped as "[#key]", the same text that Accept
@@ -450,7 +450,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnDoubleClick(object a, MouseButtonEventArgs b)
+            internal void OnDoubleClick(object sender, MouseButtonEventArgs e)
             {
                 // Double-click only accepts when a file row is selected. A double-click on empty
                 // list space therefore does nothing instead of raising the message box.
@@ -557,7 +557,7 @@ namespace SwiftPack.Views;
                 return value;
             }
 
-            internal void OnTreeSelectionChanged(object a, RoutedPropertyChangedEventArgs<object> ev)
+            internal void OnTreeSelectionChanged(object sender, RoutedPropertyChangedEventArgs<object> ev)
             {
                 var node = (ev.NewValue as TreeViewItem)?.Tag as InstallDirNode;
                 // Clearing on deselection leaves the key box empty, so Accept refuses instead of
@@ -586,7 +586,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnDoubleClick(object a, MouseButtonEventArgs b)
+            internal void OnDoubleClick(object sender, MouseButtonEventArgs e)
             {
                 // Same guard as Accept, so a double-click with no folder selected does not raise
                 // the message box.
@@ -635,7 +635,7 @@ namespace SwiftPack.Views;
                 return item;
             }
 
-            internal void OnTreeSelectionChanged(object a, RoutedPropertyChangedEventArgs<object> ev)
+            internal void OnTreeSelectionChanged(object sender, RoutedPropertyChangedEventArgs<object> ev)
             {
                 // Only a node selection overwrites the box. Deselecting leaves the current text in
                 // place.
@@ -660,7 +660,7 @@ namespace SwiftPack.Views;
                 win.Close();
             }
 
-            internal void OnKeyDown(object a, KeyEventArgs ev)
+            internal void OnKeyDown(object sender, KeyEventArgs ev)
             {
                 // Enter accepts the current text. Other keys are left to the text box.
                 if (ev.Key == Key.Enter)

@@ -123,12 +123,12 @@ public sealed class FileRow : INotifyPropertyChanged
     {
         get
         {
-            var a = Component;
-            var s = FormatSize(Get("FileSize"));
+            var comp = Component;
+            var size = FormatSize(Get("FileSize"));
             // With both parts present this gives e.g. "Comp1  ·  1.5 KB"; with one missing only
             // the other shows, and with neither the result is "".
-            if (a.Length > 0 && s.Length > 0) return a + "  ·  " + s;
-            return a.Length > 0 ? a : s;
+            if (comp.Length > 0 && size.Length > 0) return comp + "  ·  " + size;
+            return comp.Length > 0 ? comp : size;
         }
     }
 
@@ -136,14 +136,14 @@ public sealed class FileRow : INotifyPropertyChanged
     {
         // Non-numeric, empty or negative sizes show as blank rather than "0 B".
         if (!long.TryParse(raw, out var n) || n < 0) return "";
-        string[] u = { "B", "KB", "MB", "GB", "TB" };
+        string[] units = { "B", "KB", "MB", "GB", "TB" };
         double v = n;
         int i = 0;
         // Divides by 1024 until under 1024 or at TB, so 1536 gives "1.5 KB", 1023 gives "1023 B",
         // and anything past TB stays in TB (e.g. "2048 TB").
-        while (v >= 1024 && i < u.Length - 1) { v /= 1024; i++; }
+        while (v >= 1024 && i < units.Length - 1) { v /= 1024; i++; }
         // Bytes print the exact integer; larger units use one optional decimal.
-        return i == 0 ? $"{n} B" : $"{v:0.#} {u[i]}";
+        return i == 0 ? $"{n} B" : $"{v:0.#} {units[i]}";
     }
 
     public string Version

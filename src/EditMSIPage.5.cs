@@ -38,7 +38,7 @@ namespace SwiftPack.Views
 
         // Writes every edited table back to the open database: deleted rows are removed,
         // added rows inserted and changed rows updated. Stream columns are left out.
-        private void ApplyTableEdits(dynamic dbMod)
+        private void ApplyTableEdits(dynamic db)
         {
             foreach ((string table, TableState st) in _tables.Select(kv => (kv.Key, kv.Value)))
             {
@@ -46,16 +46,16 @@ namespace SwiftPack.Views
                 // if it already exists the failure is ignored.
                 if (st.CreateSql.Length > 0 && st.Data.Rows.Cast<DataRow>().Any(r => r.RowState == DataRowState.Added))
                 {
-                    // folMod is declared outside the try so the finally block can close and
+                    // createView is declared outside the try so the finally block can close and
                     // release it even when OpenView or Execute throws.
-                    dynamic folMod = null;
+                    dynamic createView = null;
                     try
                     {
-                        folMod = dbMod.OpenView(st.CreateSql);
-                        folMod.Execute();
+                        createView = db.OpenView(st.CreateSql);
+                        createView.Execute();
                     }
                     catch { }
-                    finally { try { folMod?.Close(); } catch { } Release(folMod); }
+                    finally { try { createView?.Close(); } catch { } Release(createView); }
                 }
 
                 // The rows are copied to a list first so the loop reads a fixed set while
@@ -117,11 +117,11 @@ namespace SwiftPack.Views
                     }
                     foreach (string sql in stmts)
                     {
-                        dynamic fol = null;
+                        dynamic view = null;
                         // Each statement gets its own view, and a failure here is not caught, so
                         // the remaining edits are not applied once one statement fails.
-                        try { fol = dbMod.OpenView(sql); fol.Execute(); }
-                        finally { try { fol?.Close(); } catch { } Release(fol); }
+                        try { view = db.OpenView(sql); view.Execute(); }
+                        finally { try { view?.Close(); } catch { } Release(view); }
                     }
                 }
             }

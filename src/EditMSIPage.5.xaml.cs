@@ -18,13 +18,13 @@ namespace SwiftPack.Views {
 
         // Give every file the merge added a sequence number after the project's own files, keeping their relative order.
         private int SequenceMergedFiles(HashSet<string> before, int maxSeq, int maxDisk, bool embedCab, string tempCab) {
-            dynamic installer = null, session = null, view = null, rec = null;
+            dynamic installer = null, db = null, view = null, rec = null;
             try {
                 installer = NewInstaller();
-                session = installer.OpenDatabase(_msiPath, 1);   // read-write
+                db = installer.OpenDatabase(_msiPath, 1);   // read-write
 
                 var inserts = new List<(string File, int Sequence)>();
-                view = session.OpenView("SELECT `File`,`Sequence` FROM `File`");
+                view = db.OpenView("SELECT `File`,`Sequence` FROM `File`");
                 view.Execute();
                 while ((rec = view.Fetch()) != null) {
                     string f = (string)rec.StringData(1);
@@ -36,7 +36,7 @@ namespace SwiftPack.Views {
                 Release(view); view = null;
 
                 // No merged files to sequence → leave the MSI as the merger built it.
-                if (inserts.Count == 0) { session.Commit(); return 0; }
+                if (inserts.Count == 0) { db.Commit(); return 0; }
 
                 // Sorting by the merger's own sequence keeps the merged files in their original
                 // relative order; an unparsable Sequence counts as 0 and so sorts first.
@@ -48,7 +48,7 @@ namespace SwiftPack.Views {
                     next += 1;
                     // The file key is escaped with Esc because it is spliced into the SQL text
                     // instead of bound as a parameter.
-                    view = session.OpenView("UPDATE `File` SET `Sequence` = " + next +
+                    view = db.OpenView("UPDATE `File` SET `Sequence` = " + next +
                         " WHERE `File` = '" + Esc(file) + "'");
                     view.Execute();
                     view.Close();
@@ -63,7 +63,7 @@ namespace SwiftPack.Views {
                 string stored = embedCab ? "#" + cab : cab;
                 // LastSequence takes the last number handed out, so this Media row covers exactly
                 // the range maxSeq+1 through next.
-                view = session.OpenView("INSERT INTO `Media` (`DiskId`, `LastSequence`, `Cabinet`) " +
+                view = db.OpenView("INSERT INTO `Media` (`DiskId`, `LastSequence`, `Cabinet`) " +
                     "VALUES (" + (maxDisk + 1) + ", " + next + ", '" + Esc(stored) + "')");
                 view.Execute();
                 view.Close();
@@ -79,7 +79,7 @@ namespace SwiftPack.Views {
                     // be written as a SQL literal.
                     rec = installer.CreateRecord(1);
                     rec.SetStream(1, tempCab);
-                    view = session.OpenView("INSERT INTO `_Streams` (`Name`, `Data`) VALUES ('" + Esc(cab) + "', ?)");
+                    view = db.OpenView("INSERT INTO `_Streams` (`Name`, `Data`) VALUES ('" + Esc(cab) + "', ?)");
                     view.Execute(rec);
                     view.Close();
                     Release(view); view = null;
@@ -94,7 +94,7 @@ namespace SwiftPack.Views {
 
                 // Nothing is saved before this Commit; an exception anywhere above leaves the MSI
                 // unchanged on disk.
-                session.Commit();
+                db.Commit();
                 return inserts.Count;
             } finally {
                 // The view may still be open here if an exception fired mid-query, and a failing
@@ -102,7 +102,7 @@ namespace SwiftPack.Views {
                 try { if (view != null) view.Close(); } catch { }
                 Release(rec);
                 Release(view);
-                Release(session);
+                Release(db);
                 Release(installer);
             }
         }

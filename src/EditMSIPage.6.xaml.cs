@@ -17,18 +17,18 @@ namespace SwiftPack.Views
     {
         private void SetEditingLocked(bool locked)
         {
-            bool editBase = !locked;
-            _editingUnlocked = editBase;
+            bool unlocked = !locked;
+            _editingUnlocked = unlocked;
             GridRows.IsReadOnly = locked;
             // Row buttons also need form mode off and a table selected; UpdateRowButtonState then
             // refines them.
-            BtnAddRow.IsEnabled = editBase && !_formMode && !string.IsNullOrWhiteSpace(_currentTable);
-            BtnDeleteRow.IsEnabled = editBase && !_formMode && !string.IsNullOrWhiteSpace(_currentTable);
+            BtnAddRow.IsEnabled = unlocked && !_formMode && !string.IsNullOrWhiteSpace(_currentTable);
+            BtnDeleteRow.IsEnabled = unlocked && !_formMode && !string.IsNullOrWhiteSpace(_currentTable);
             UpdateRowButtonState();
-            BtnRemoveDesktop.IsEnabled = editBase;
-            BtnApplyProps.IsEnabled = editBase;
-            BtnCreateMst.IsEnabled = editBase;
-            BtnSaveMsi.IsEnabled = editBase;
+            BtnRemoveDesktop.IsEnabled = unlocked;
+            BtnApplyProps.IsEnabled = unlocked;
+            BtnCreateMst.IsEnabled = unlocked;
+            BtnSaveMsi.IsEnabled = unlocked;
             // These only inspect or export, so they follow the lock but not the form-mode or table
             // conditions.
             BtnViewMst.IsEnabled = !locked;
@@ -36,7 +36,7 @@ namespace SwiftPack.Views
             if (BtnViewChanges != null) BtnViewChanges.IsEnabled = !locked;
             BtnExportPanel.IsEnabled = !locked;
             // Category items stay disabled while no file is loaded or editing is locked.
-            bool loaded = editBase && _msiPath.Length > 0;
+            bool loaded = unlocked && _msiPath.Length > 0;
             if (LstCategories != null)
                 foreach (object ci in LstCategories.Items)
                     if (ci is ListBoxItem li) li.IsEnabled = loaded;
@@ -126,7 +126,7 @@ namespace SwiftPack.Views
             // only in case both appear.
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var list = new List<string>();
-            void add(TableState t, string col)
+            void AddValues(TableState t, string col)
             {
                 if (t == null || !(t.Data.Columns.IndexOf(col) is int index && index >= 0)) return;
                 for (int r = 0; r < t.RowCount; r++)
@@ -138,11 +138,11 @@ namespace SwiftPack.Views
                     if (s.Length > 0 && seen.Add(s)) list.Add(s);
                 }
             }
-            add(EnsureTableCached(refTable), refColumn);
+            AddValues(EnsureTableCached(refTable), refColumn);
             // The edited table's own values are added so a value already in use remains selectable
             // even when the referenced table lacks it.
             if (_currentTable.Length > 0 && _tables.TryGetValue(_currentTable, out TableState own))
-                add(own, ownColumn);
+                AddValues(own, ownColumn);
             list.Sort(StringComparer.OrdinalIgnoreCase);
             return list;
         }
@@ -170,9 +170,9 @@ namespace SwiftPack.Views
                     // to LONGCHAR.
                     default:  dataType = size > 0 && size <= 255 ? $"CHAR({size})" : "LONGCHAR"; break;
                 }
-                string null_ = char.IsUpper(type[0]) ? "" : " NOT NULL";
+                string notNull = char.IsUpper(type[0]) ? "" : " NOT NULL";
                 string loc = kind == 'l' ? " LOCALIZABLE" : "";
-                parts.Add("`" + name + "` " + dataType + null_ + loc);
+                parts.Add("`" + name + "` " + dataType + notNull + loc);
             }
             string pk = string.Join(", ", cols.Where(c => c.key).Select(c => "`" + c.name + "`"));
             // Key columns are listed in schema order, which sets the primary key order.
@@ -371,7 +371,7 @@ namespace SwiftPack.Views
             // charCount then holds the length without the terminator, so one is added before
             // retrying.
             uint rc = MsiApi.MsiRecordGetStringW(hRec, field, builder, ref charCount);
-            if (rc == 234)
+            if (rc == MsiApi.ERROR_MORE_DATA)
             {
                 charCount++;
                 builder.EnsureCapacity((int)charCount);
@@ -380,7 +380,7 @@ namespace SwiftPack.Views
             }
             // Any other failure yields an empty string rather than throwing, so callers cannot
             // tell a failed read from an empty field.
-            return rc == 0 ? builder.ToString() : "";
+            return rc == MsiApi.ERROR_SUCCESS ? builder.ToString() : "";
         }
     }
 }

@@ -17,18 +17,18 @@ public partial class EditMSIPage : Page
 
     private static TableState BuildTableStateNative(string msiPath, string table)
     {
-        uint DB=0, view=0, colRec=0, typeRec=0;
+        uint db=0, view=0, colRec=0, typeRec=0;
         try {
             // A backtick would end the quoted table name early in the query, so such names are
             // rejected before the database is opened.
             if (table != null && table.Contains('`')) return null;
-            if (MsiApi.MsiOpenDatabaseW(msiPath, IntPtr.Zero, out DB)!=0) return null;
-            if (MsiApi.MsiDatabaseOpenViewW(DB, "SELECT * FROM `"+table+"`", out view)!=0) return null;
+            if (MsiApi.MsiOpenDatabaseW(msiPath, IntPtr.Zero, out db)!=0) return null;
+            if (MsiApi.MsiDatabaseOpenViewW(db, "SELECT * FROM `"+table+"`", out view)!=0) return null;
             if (MsiApi.MsiViewExecute(view, 0)!=0) return null;
             var ts = new TableState();
             // Get column names
-            if (MsiApi.MsiViewGetColumnInfo(view, 0, out colRec)!=0) return null;
-            if (MsiApi.MsiViewGetColumnInfo(view, 1, out typeRec)!=0) return null;
+            if (MsiApi.MsiViewGetColumnInfo(view, MsiApi.MSICOLINFO_NAMES, out colRec)!=0) return null;
+            if (MsiApi.MsiViewGetColumnInfo(view, MsiApi.MSICOLINFO_TYPES, out typeRec)!=0) return null;
             int cols = (int)MsiApi.MsiRecordGetFieldCount(colRec);
             if (cols<=0) return null;
             var kinds = new char[cols+1];
@@ -48,9 +48,9 @@ public partial class EditMSIPage : Page
             }
             // Get primary keys
             uint pkRec;
-            if (MsiApi.MsiDatabaseGetPrimaryKeysW(DB,table,out pkRec)==0 && pkRec!=0) {
-                int pkc=(int)MsiApi.MsiRecordGetFieldCount(pkRec);
-                for(int i=1;i<=pkc;i++) ts.KeyCols.Add(MsiGetString(pkRec,(uint)i));
+            if (MsiApi.MsiDatabaseGetPrimaryKeysW(db,table,out pkRec)==0 && pkRec!=0) {
+                int keyCount=(int)MsiApi.MsiRecordGetFieldCount(pkRec);
+                for(int i=1;i<=keyCount;i++) ts.KeyCols.Add(MsiGetString(pkRec,(uint)i));
                 MsiApi.MsiCloseHandle(pkRec);
             }
             // If the database reports no primary keys, the first column acts as the key, so rows
@@ -58,28 +58,28 @@ public partial class EditMSIPage : Page
             if (ts.KeyCols.Count==0 && ts.Data.Columns.Count>0)
                 ts.KeyCols.Add(ts.Data.Columns[0].ColumnName);
             // Fetch rows
-            int rc=0;
+            int rowCount=0;
             // Only the first 5000 rows are read, and RowCount counts just those.
-            while (rc<5000) {
+            while (rowCount<5000) {
                 uint row;
                 if (MsiApi.MsiViewFetch(view,out row)!=0 || row==0) break;
                 var vals=new object[cols];
                 for(int c=1;c<=cols;c++)
                     vals[c-1] = kinds[c]=='v'?"(binary)" : MsiGetString(row,(uint)c);
                 ts.Data.Rows.Add(vals);
-                MsiApi.MsiCloseHandle(row); rc++;
+                MsiApi.MsiCloseHandle(row); rowCount++;
             }
             // Accepting the changes marks the loaded rows as unchanged, so only later edits count
             // as changes.
             ts.Data.AcceptChanges();
-            ts.RowCount = rc;
+            ts.RowCount = rowCount;
             return ts;
         } catch { return null; }
         finally {
             if (colRec!=0)  MsiApi.MsiCloseHandle(colRec);
             if (typeRec!=0) MsiApi.MsiCloseHandle(typeRec);
             if (view!=0)    { MsiApi.MsiViewClose(view); MsiApi.MsiCloseHandle(view); }
-            if (DB!=0)      MsiApi.MsiCloseHandle(DB);
+            if (db!=0)      MsiApi.MsiCloseHandle(db);
         }
     }
 }

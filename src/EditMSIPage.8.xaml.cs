@@ -51,8 +51,8 @@ namespace SwiftPack.Views
                 try
                 {
                     dynamic pkObj = db.PrimaryKeys[table];
-                    int pc = (int)pkObj.FieldCount;
-                    for (int i = 1; i <= pc; i++) ts.KeyCols.Add((string)pkObj.StringData(i));
+                    int keyCount = (int)pkObj.FieldCount;
+                    for (int i = 1; i <= keyCount; i++) ts.KeyCols.Add((string)pkObj.StringData(i));
                     Release(pkObj);
                 }
                 catch { }

@@ -279,13 +279,13 @@ namespace SwiftPack.Views
             try
             {
                 string keyNeeded = st.KeyCols.Count > 0 ? string.Join(", ", st.KeyCols) : "the required";
-                var r = MstMessage(
+                var answer = MstMessage(
                     $"A newly added row in “{_currentTable}” is incomplete - {keyNeeded} value(s) must be filled in.\n\n" +
                     "Click Yes to delete this empty row, or No to go back and fill it in.",
                     "Incomplete row", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 // Deleting an Added row removes it from the table outright rather than leaving a
                 // Deleted-state row.
-                if (r == MessageBoxResult.Yes) { bad.Delete(); DeferRefreshVisuals(); }
+                if (answer == MessageBoxResult.Yes) { bad.Delete(); DeferRefreshVisuals(); }
                 else if (GridRows.ItemsSource is DataView dv)
                 {
                     foreach (DataRowView drv in dv)
@@ -369,8 +369,8 @@ namespace SwiftPack.Views
             // The pasted row is found by reference in the view so it can be selected and scrolled
             // into view.
             if (GridRows.ItemsSource is DataView dv)
-                foreach (DataRowView drvp in dv)
-                    if (drvp.Row == row) { GridRows.SelectedItem = drvp; GridRows.ScrollIntoView(drvp); break; }
+                foreach (DataRowView rowView in dv)
+                    if (rowView.Row == row) { GridRows.SelectedItem = rowView; GridRows.ScrollIntoView(rowView); break; }
                 DeferRefreshVisuals();
         UpdateEditCount();
         }

@@ -74,7 +74,7 @@ public partial class EditMSIPage
         // Both the driver and firewall actions use this type with SystemFolder as the source, so
         // the Target command runs from the system folder; EnsureSystemFolderDirectories is called
         // first so that directory row exists.
-        if (caSt.Data.Columns.Contains("Type")) row["Type"] = "3106"; // exe from a directory, deferred, no impersonation
+        if (caSt.Data.Columns.Contains("Type")) row["Type"] = DrvCaType.ToString(); // exe from a directory, deferred, no impersonation
         if (caSt.Data.Columns.Contains("Source")) row["Source"] = "SystemFolder";
         if (caSt.Data.Columns.Contains("Target")) row["Target"] = BuildDrvAdd(d);
         caSt.Data.Rows.Add(row);
@@ -136,11 +136,11 @@ public partial class EditMSIPage
         // returns.
         _drvEditorLoading = true;
 
-        static Brush B(string key, Brush fb) => (Application.Current.TryFindResource(key) as Brush) ?? fb;
-        var inputBg = B("InputBgBrush", Brushes.White);
-        var border = B("BorderMainBrush", Brushes.Gray);
-        var fg = B("TextPrimaryBrush", Brushes.Black);
-        var labelFg = B("TextSecondaryBrush", Brushes.Gray);
+        static Brush ThemeBrush(string key, Brush fallback) => (Application.Current.TryFindResource(key) as Brush) ?? fallback;
+        var inputBg = ThemeBrush("InputBgBrush", Brushes.White);
+        var border = ThemeBrush("BorderMainBrush", Brushes.Gray);
+        var fg = ThemeBrush("TextPrimaryBrush", Brushes.Black);
+        var labelFg = ThemeBrush("TextSecondaryBrush", Brushes.Gray);
 
         var grid = new Grid { Margin = new Thickness(12, 10, 12, 10) };
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });
@@ -173,10 +173,9 @@ public partial class EditMSIPage
             compBox.ToolTip = "The component holding the driver's INF. Its key path should be the INF.";
             Add("Component", RoundWrapControl(compBox, inputBg, border));
 
-            var (seqWrap, seqTb) = MakeRoundedField(Col(row, "Sequence"), inputBg, border, fg,
+            var (seqWrap, seqB) = MakeRoundedField(Col(row, "Sequence"), inputBg, border, fg,
                 picker: null, pickerGlyph: "📁", pickerTip: "Browse");
-            var seqB = seqTb;
-            seqTb.ToolTip = "Order among the package's driver packages. Blank leaves it unordered.";
+            seqB.ToolTip = "Order among the package's driver packages. Blank leaves it unordered.";
             Add("Sequence", seqWrap);
 
             // One checkbox per documented flag.
@@ -222,10 +221,9 @@ public partial class EditMSIPage
         d0.RemoveOnUninstall = item.DelRow is not null;
         drv.d0 = d0;
 
-        var (infWrap, infTb) = MakeRoundedField(d0.Inf, inputBg, border, fg,
+        var (infWrap, infB) = MakeRoundedField(d0.Inf, inputBg, border, fg,
             picker: drv.PickInf, pickerGlyph: "📁", pickerTip: "Browse");
-        var infB = infTb;
-        infTb.ToolTip = "Path to the .inf on the target machine. Directory properties and [#FileKey] references both work: the command line is resolved when the install script is written.";
+        infB.ToolTip = "Path to the .inf on the target machine. Directory properties and [#FileKey] references both work: the command line is resolved when the install script is written.";
         Add("INF file", infWrap);
 
         var cSub = new CheckBox { Content = "Also search subfolders for INFs", IsChecked = d0.Subdirs, Foreground = fg, FontSize = 12, Margin = new Thickness(0, 6, 0, 6) };
@@ -414,7 +412,7 @@ public partial class EditMSIPage
                 // Protocol 6 shows as TCP and 17 as UDP; any other or missing value shows as any
                 // protocol.
                 var proto = int.TryParse(Col(row, "Protocol"), out var pn) ? pn : 0;
-                var protoText = proto switch { 6 => "TCP", 17 => "UDP", _ => "any protocol" };
+                var protoText = proto switch { FwProtoTcp => "TCP", FwProtoUdp => "UDP", _ => "any protocol" };
                 wixNode.Children.Add(new FwItem(FwKind.Wix, Col(row, "Name") is { Length: > 0 } n ? n : key,
                     $"{protoText}" + (Col(row, "Port") is { Length: > 0 } p ? "  ·  port " + p : ""))
                 { AddRow = row, Key = key });
@@ -476,7 +474,7 @@ public partial class EditMSIPage
         {
             var row = caSt.Data.NewRow();
             row["Action"] = action;
-            if (caSt.Data.Columns.Contains("Type")) row["Type"] = "3106";
+            if (caSt.Data.Columns.Contains("Type")) row["Type"] = FwCaType.ToString();
             if (caSt.Data.Columns.Contains("Source")) row["Source"] = "SystemFolder";
             if (caSt.Data.Columns.Contains("Target")) row["Target"] = target;
             caSt.Data.Rows.Add(row);

@@ -4,7 +4,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-#pragma warning disable CS0168, CS0219
 
 namespace SwiftPack.Views
 {
@@ -56,7 +55,7 @@ namespace SwiftPack.Views
             /// <summary>
             /// Section heading spanning both columns. Only the first row has no top gap.
             /// </summary>
-            internal void Y(string text)
+            internal void AddHeading(string text)
             {
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 var h = new TextBlock { Text = text, FontSize = 11, FontWeight = FontWeights.Bold, Foreground = valFg,
@@ -75,8 +74,8 @@ namespace SwiftPack.Views
                     Background = boxBg, Foreground = valFg, BorderBrush = boxBdr };
                 foreach (var (val, text) in opts)
                     c.Items.Add(new ComboBoxItem { Content = text, Tag = val });
-                int idx2 = Array.FindIndex(opts, x => x.Val == current);
-                c.SelectedIndex = idx2 >= 0 ? idx2 : 0;
+                int idx = Array.FindIndex(opts, x => x.Val == current);
+                c.SelectedIndex = idx >= 0 ? idx : 0;
                 return c;
             }
         }

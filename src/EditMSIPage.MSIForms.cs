@@ -81,7 +81,7 @@ namespace SwiftPack.Views
             }
             if (tb == FsLanguage)
             {
-                SetSummary(7, TemplateWithLanguage(value));
+                SetSummary(MsiApi.PID_TEMPLATE, TemplateWithLanguage(value));
                 return;
             }
             if (tb == FsPackageCode)
@@ -97,8 +97,8 @@ namespace SwiftPack.Views
                             "Package code", MessageBoxButton.OK, MessageBoxImage.Warning);
                         // On a bad GUID the field goes back to the pending value, or to the stored
                         // one when nothing is pending, and nothing is recorded.
-                        if (!_summaryEdits.TryGetValue(9, out string previous))
-                            _summaryOriginal.TryGetValue(9, out previous);
+                        if (!_summaryEdits.TryGetValue(MsiApi.PID_REVNUMBER, out string previous))
+                            _summaryOriginal.TryGetValue(MsiApi.PID_REVNUMBER, out previous);
                         tb.Text = previous ?? "";
                         return;
                     }
@@ -107,7 +107,7 @@ namespace SwiftPack.Views
                     code = "{" + guid.ToString().ToUpperInvariant() + "}";
                 }
                 tb.Text = code;
-                SetSummary(9, code);
+                SetSummary(MsiApi.PID_REVNUMBER, code);
                 return;
             }
 
@@ -172,7 +172,7 @@ namespace SwiftPack.Views
                 if (int.TryParse(tok.Trim(), out int id)) current.Add(id);
 
             Window win = BuildNewDialog("Languages");
-            var (_, grid, cardBg, border, mutedFg, valFg, bodyFont) = BuildNewDialogShell(win, "Languages");
+            var (_, grid, cardBg, border, mutedFg, valFg, btnStyle) = BuildNewDialogShell(win, "Languages");
             win.Width    = 470;
             win.MaxWidth = 470;
 
@@ -219,7 +219,7 @@ namespace SwiftPack.Views
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var dIcon = NdDecisionIcon();
             Grid.SetRow(dIcon, row); Grid.SetColumn(dIcon, 0); grid.Children.Add(dIcon);
-            var btnRow = NdMakeButtons(bodyFont, ("✔ OK", () =>
+            var btnRow = NdMakeButtons(btnStyle, ("✔ OK", () =>
             {
                 var picked = new List<int>();
                 foreach (var (id, cb) in checks) if (cb.IsChecked == true) picked.Add(id);
@@ -228,7 +228,7 @@ namespace SwiftPack.Views
                 FsLanguage.Text = string.Join(",", picked);
                 // A field commits when it loses focus; the button has taken the focus, so
                 // the change has to be applied directly as well.
-                SetSummary(7, TemplateWithLanguage(FsLanguage.Text));
+                SetSummary(MsiApi.PID_TEMPLATE, TemplateWithLanguage(FsLanguage.Text));
                 win.DialogResult = true; win.Close();
             }), ("✕ Cancel", () => { win.DialogResult = false; win.Close(); }));
             Grid.SetRow(btnRow, row); Grid.SetColumn(btnRow, 1); grid.Children.Add(btnRow);
@@ -245,7 +245,7 @@ namespace SwiftPack.Views
             // rewritten to.
             string code = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
             FsPackageCode.Text = code;
-            SetSummary(9, code);
+            SetSummary(MsiApi.PID_REVNUMBER, code);
         }
 
         private void BtnRegenProduct_Click(object sender, RoutedEventArgs e)
@@ -283,14 +283,14 @@ namespace SwiftPack.Views
                 _summaryOriginal[pid] = value ?? "";
             }
 
-            FsTitle.Text    = _summaryOriginal[2];
-            FsSubject.Text  = _summaryOriginal[3];
-            FsAuthor.Text   = _summaryOriginal[4];
-            FsKeywords.Text = _summaryOriginal[5];
-            FsComments.Text = _summaryOriginal[6];
-            FsSchema.Text   = _summaryOriginal[14];
-            if (FsPackageCode != null) FsPackageCode.Text = _summaryOriginal[9];
-            if (FsLanguage != null) FsLanguage.Text = SummaryLanguage(_summaryOriginal[7]);
+            FsTitle.Text    = _summaryOriginal[MsiApi.PID_TITLE];
+            FsSubject.Text  = _summaryOriginal[MsiApi.PID_SUBJECT];
+            FsAuthor.Text   = _summaryOriginal[MsiApi.PID_AUTHOR];
+            FsKeywords.Text = _summaryOriginal[MsiApi.PID_KEYWORDS];
+            FsComments.Text = _summaryOriginal[MsiApi.PID_COMMENTS];
+            FsSchema.Text   = _summaryOriginal[MsiApi.PID_PAGECOUNT];
+            if (FsPackageCode != null) FsPackageCode.Text = _summaryOriginal[MsiApi.PID_REVNUMBER];
+            if (FsLanguage != null) FsLanguage.Text = SummaryLanguage(_summaryOriginal[MsiApi.PID_TEMPLATE]);
 
             // The caller may already hold the loading flag, so its earlier value is restored
             // instead of being cleared, which would let the selection events below write edits
@@ -305,7 +305,7 @@ namespace SwiftPack.Views
                     foreach (var (id, name) in SummaryCodePages)
                         FsCodePage.Items.Add(id.ToString() + " - " + name);
                     int index = -1;
-                    if (int.TryParse(_summaryOriginal[1], out int codePage))
+                    if (int.TryParse(_summaryOriginal[MsiApi.PID_CODEPAGE], out int codePage))
                     {
                         for (int i = 0; i < SummaryCodePages.Length; i++)
                         {
@@ -331,7 +331,7 @@ namespace SwiftPack.Views
                         FsPlatform.Items.Add(label);
                         _platformValues.Add(value);
                     }
-                    string platform = SummaryPlatform(_summaryOriginal[7]);
+                    string platform = SummaryPlatform(_summaryOriginal[MsiApi.PID_TEMPLATE]);
                     int index = -1;
                     for (int i = 0; i < _platformValues.Count; i++)
                     {
@@ -351,8 +351,8 @@ namespace SwiftPack.Views
                 // Bit 8 of the stored word count picks choice 1, otherwise choice 0; a value that
                 // does not parse leaves nothing selected.
                 if (FsUac != null)
-                    FsUac.SelectedIndex = int.TryParse(_summaryOriginal[15], out int bits)
-                        ? ((bits & 8) != 0 ? 1 : 0)
+                    FsUac.SelectedIndex = int.TryParse(_summaryOriginal[MsiApi.PID_WORDCOUNT], out int bits)
+                        ? ((bits & MsiApi.SUMINFO_NO_ELEVATE) != 0 ? 1 : 0)
                         : -1;
             }
             finally { _loadingForm = wasLoading; }
@@ -374,7 +374,7 @@ namespace SwiftPack.Views
             int space = sel.IndexOf(' ');
             // The number is read up to the first space of the "id - name" entry.
             if (int.TryParse(space > 0 ? sel.Substring(0, space) : sel, out int cp))
-                SetSummary(1, cp.ToString());
+                SetSummary(MsiApi.PID_CODEPAGE, cp.ToString());
         }
 
         // The Template value is "platform;languageIDs".
@@ -398,8 +398,8 @@ namespace SwiftPack.Views
             // The language and platform halves are edited separately, so each one is rebuilt from
             // the Template as it stands with the other half's pending edit, not from the stored
             // value.
-            _summaryOriginal.TryGetValue(7, out string stored);
-            return _summaryEdits.TryGetValue(7, out string edited) ? edited : (stored ?? "");
+            _summaryOriginal.TryGetValue(MsiApi.PID_TEMPLATE, out string stored);
+            return _summaryEdits.TryGetValue(MsiApi.PID_TEMPLATE, out string edited) ? edited : (stored ?? "");
         }
         private string TemplateWithLanguage(string language)
         {
@@ -420,7 +420,7 @@ namespace SwiftPack.Views
             // step.
             if (sel < 0 || sel >= _platformValues.Count) return;
             string platform = _platformValues[sel];
-            SetSummary(7, TemplateWithPlatform(platform));
+            SetSummary(MsiApi.PID_TEMPLATE, TemplateWithPlatform(platform));
 
             // Reports the new platform; a 64-bit choice gets a reminder about the components.
             bool is64 = platform.Equals("x64", StringComparison.OrdinalIgnoreCase)
@@ -436,15 +436,15 @@ namespace SwiftPack.Views
         private void FsUac_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_loadingForm || FsUac == null || FsUac.SelectedIndex < 0) return;
-            _summaryOriginal.TryGetValue(15, out string stored);
+            _summaryOriginal.TryGetValue(MsiApi.PID_WORDCOUNT, out string stored);
             int bits = 0;
             // A missing or unreadable stored value counts as 0, so only bit 8 can end up set.
             if (!int.TryParse(stored, out bits)) bits = 0;
             // The new word count is built from the stored value, not a pending one, keeping every
             // other bit as read. For example, stored 2 with choice 1 gives 10, and stored 10 with
             // choice 0 gives 2.
-            int want = FsUac.SelectedIndex == 1 ? (bits | 8) : (bits & ~8);
-            SetSummary(15, want.ToString());
+            int want = FsUac.SelectedIndex == 1 ? (bits | MsiApi.SUMINFO_NO_ELEVATE) : (bits & ~MsiApi.SUMINFO_NO_ELEVATE);
+            SetSummary(MsiApi.PID_WORDCOUNT, want.ToString());
         }
 
         // ── summary information file I/O ───────────────────────────────────────────────
@@ -468,14 +468,13 @@ namespace SwiftPack.Views
                     // data) when the value does not fit.
                     uint rc = MsiApi.MsiSummaryInfoGetPropertyW(hSummary, pid, out uint type, out int iValue,
                         ref ft, null, ref len);
-                    // 2 = VT_I2, 3 = VT_I4, 30 = VT_LPSTR
-                    if (type == 2u || type == 3u)
+                    if (type == MsiApi.VT_I2 || type == MsiApi.VT_I4)
                         result[pid] = iValue.ToString();
-                    else if (type == 30u)
+                    else if (type == MsiApi.VT_LPSTR)
                     {
                         // A string that fits in an empty buffer can return 0 rather than 234, so
                         // both codes lead to the second read.
-                        if (rc == 234u || rc == 0)
+                        if (rc == MsiApi.ERROR_MORE_DATA || rc == 0)
                         {
                             // Room for the terminating null character, which the reported length
                             // leaves out.
@@ -530,14 +529,14 @@ namespace SwiftPack.Views
                     // Property 1 (code page, VT_I2), 14 (schema) and 15 (word count, VT_I4) are
                     // numeric in the stream; a value that does not parse as an integer is skipped
                     // rather than written as text.
-                    if (kv.Key == 1 || kv.Key == 14 || kv.Key == 15)
+                    if (kv.Key == MsiApi.PID_CODEPAGE || kv.Key == MsiApi.PID_PAGECOUNT || kv.Key == MsiApi.PID_WORDCOUNT)
                     {
                         if (int.TryParse(kv.Value, out int n))
-                            MsiApi.MsiSummaryInfoSetPropertyW(hSummary, kv.Key, kv.Key == 1 ? 2u : 3u, n, ref ft, null);
+                            MsiApi.MsiSummaryInfoSetPropertyW(hSummary, kv.Key, kv.Key == MsiApi.PID_CODEPAGE ? MsiApi.VT_I2 : MsiApi.VT_I4, n, ref ft, null);
                     }
                     else
                     {
-                        MsiApi.MsiSummaryInfoSetPropertyW(hSummary, kv.Key, 30u, 0, ref ft, kv.Value);
+                        MsiApi.MsiSummaryInfoSetPropertyW(hSummary, kv.Key, MsiApi.VT_LPSTR, 0, ref ft, kv.Value);
                     }
                 }
                 // Nothing set above reaches the file until this persist call; closing the handle

@@ -140,13 +140,13 @@ public partial class EditMSIPage
             if (row.RowState == DataRowState.Deleted) continue;
             // Only rows under the same hive move; an equal path under another root is left alone.
             if (ParseRoot(Cv(row["Root"])) != n.Root) continue;
-            string kk = Cv(row["Key"]);
+            string keyPath = Cv(row["Key"]);
             // The prefix test includes the trailing backslash, so renaming "Foo" does not touch a
             // sibling "Foobar".
-            if (string.Equals(kk, oldPath, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(keyPath, oldPath, StringComparison.OrdinalIgnoreCase))
                 row["Key"] = newPath;
-            else if (kk.StartsWith(oldPath + "\\", StringComparison.OrdinalIgnoreCase))
-                row["Key"] = newPath + kk.Substring(oldPath.Length);
+            else if (keyPath.StartsWith(oldPath + "\\", StringComparison.OrdinalIgnoreCase))
+                row["Key"] = newPath + keyPath.Substring(oldPath.Length);
         }
         // The row keys are already rewritten above; this brings the tree paths into line with
         // them, recursing so every descendant follows.
@@ -462,7 +462,7 @@ public partial class EditMSIPage
         int root = int.MinValue;
         string key = "";
         int added = 0;
-        int skippedNested = 0;
+        int skippedUnsupported = 0;
         bool keyHadValue = false; // a key with no values still gets a marker row, so an empty key survives the round trip
         bool keyHasMarker = false;
 
@@ -483,9 +483,9 @@ public partial class EditMSIPage
             }
         }
 
-        foreach (string raw_ in lines)
+        foreach (string line in lines)
         {
-            string t = raw_.Trim();
+            string t = line.Trim();
             if (t.Length == 0 || t.StartsWith(";") || t.StartsWith("Windows Registry Editor", StringComparison.OrdinalIgnoreCase) || t.Equals("REGEDIT4", StringComparison.OrdinalIgnoreCase)) continue;
 
             if (t.StartsWith("[") && t.EndsWith("]"))
@@ -505,7 +505,7 @@ public partial class EditMSIPage
                 keyHasMarker = false;
                 // An unknown hive leaves root as int.MinValue, so every value line under it is
                 // skipped by the check further down until the next known header.
-                if (root == int.MinValue) { skippedNested++; continue; }
+                if (root == int.MinValue) { skippedUnsupported++; continue; }
                 // A deleted key ([-Hive\Path]) becomes a "-" row at its own path.
                 if (deleted && key.Length > 0)
                 {
@@ -536,7 +536,7 @@ public partial class EditMSIPage
 
             if (valuePart == "-") continue; // value deletions are skipped
             var (type, data, ok) = ParseRegData(valuePart);
-            if (!ok) { skippedNested++; continue; }
+            if (!ok) { skippedUnsupported++; continue; }
             DataRow row = regSt.Data.NewRow();
             // With an empty name (the default value, "@") the key path seeds the row identifier
             // instead; UniqueKey keeps repeats distinct.
@@ -554,7 +554,7 @@ public partial class EditMSIPage
 
         if (added == 0)
         {
-            MstMessage(skippedNested > 0
+            MstMessage(skippedUnsupported > 0
                 ? "Nothing was imported. The file may use unsupported hives."
                 : "Nothing was imported.",
                 "Import Registry", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -566,8 +566,8 @@ public partial class EditMSIPage
         _regTreeBuiltFor = "\0"; // forces the tree to be rebuilt
         ShowRegistryForm(regSt);
         UpdateEditCount();
-        TxtStatus.Text = skippedNested > 0
-            ? $"Imported {added} registry entries, skipped {skippedNested} unsupported."
+        TxtStatus.Text = skippedUnsupported > 0
+            ? $"Imported {added} registry entries, skipped {skippedUnsupported} unsupported."
             : $"Imported {added} registry entries.";
     }
 

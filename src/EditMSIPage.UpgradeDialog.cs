@@ -35,7 +35,7 @@ namespace SwiftPack.Views
                 rr++;
             }
 
-            CheckBox MkCb(string label, bool on) => new CheckBox
+            CheckBox MakeCheck(string label, bool on) => new CheckBox
             {
                 Content = label, IsChecked = on, Foreground = lblFg, FontSize = 12,
                 Width = 230, Margin = new Thickness(0, 4, 12, 4),
@@ -55,12 +55,12 @@ namespace SwiftPack.Views
             Row("Language", langBox);
             Row("Remove", remBox);
 
-            var cMig = MkCb("Migrate features from the prior version", init.MigrateFeatures);
-            var cDet = MkCb("Detect only (don't remove the prior product)", init.OnlyDetect);
-            var cIgn = MkCb("Ignore failures while removing the prior", init.IgnoreRemoveFailure);
-            var cMinI = MkCb("VersionMin is inclusive (>=)", init.MinInclusive);
-            var cMaxI = MkCb("VersionMax is inclusive (<=)", init.MaxInclusive);
-            var cLangX = MkCb("LanguagesExclusive (excludes the listed languages)", init.LanguagesExclusive);
+            var cMig = MakeCheck("Migrate features from the prior version", init.MigrateFeatures);
+            var cDet = MakeCheck("Detect only (don't remove the prior product)", init.OnlyDetect);
+            var cIgn = MakeCheck("Ignore failures while removing the prior", init.IgnoreRemoveFailure);
+            var cMinI = MakeCheck("VersionMin is inclusive (>=)", init.MinInclusive);
+            var cMaxI = MakeCheck("VersionMax is inclusive (<=)", init.MaxInclusive);
+            var cLangX = MakeCheck("LanguagesExclusive (excludes the listed languages)", init.LanguagesExclusive);
             var flags = new WrapPanel();
             // The checkbox arrays here and in the handlers below must list the same controls, or a
             // flag can be shown but never written.

@@ -202,8 +202,8 @@ namespace SwiftPack.Views
             }
             else
             {
-                int err = _validation.Count(i => i.Severity == "Error"), war = _validation.Count(i => i.Severity == "Warning");
-                TxtPanelSummary.Text = _validation.Count == 0 ? "" : $"{err} error(s), {war} warning(s).";
+                int err = _validation.Count(i => i.Severity == "Error"), warn = _validation.Count(i => i.Severity == "Warning");
+                TxtPanelSummary.Text = _validation.Count == 0 ? "" : $"{err} error(s), {warn} warning(s).";
             }
         }
 
@@ -241,7 +241,7 @@ namespace SwiftPack.Views
                     // Snapshot keys and rows are joined with the unit separator \x1F; keys are
                     // shown with "/".
                     if (!oMap.TryGetValue(kv.Key, out var ov)) changes.Add(new TransformChange { Action = "Add", Table = t, RowKey = kv.Key.Replace('\x1F', '/'), Column = "", Change = "(new) " + FirstNonKeyValue(kv.Value, cols, keyCols) });
-                    else if (ov != kv.Value) AddModifyRowsStatic(changes, t, kv.Key, ov, kv.Value, cols);
+                    else if (ov != kv.Value) AddModifyRows(changes, t, kv.Key, ov, kv.Value, cols);
                 }
                 foreach (var kv in oMap)
                     if (!nMap.ContainsKey(kv.Key)) changes.Add(new TransformChange { Action = "Delete", Table = t, RowKey = kv.Key.Replace('\x1F', '/'), Column = "", Change = "(removed)" });
@@ -293,7 +293,7 @@ namespace SwiftPack.Views
             SortTransformChanges();
         }
 
-        static void AddModifyRowsStatic(List<TransformChange> changes, string table, string key, string origRow, string tranRow, List<string> cols)
+        static void AddModifyRows(List<TransformChange> changes, string table, string key, string origRow, string tranRow, List<string> cols)
         {
             var o = origRow.Split('\x1F'); var n = tranRow.Split('\x1F');
             // Rows of different lengths are padded with empty values so extra columns on either

@@ -9,7 +9,7 @@ using System.Windows.Media;
 
 namespace SwiftPack.Views;
 
-// EditMsiPage — the editor page for the package's raw Windows Installer tables.
+// EditMSIPage — the editor page for the package's raw Windows Installer tables.
 public partial class EditMSIPage
 {
     // --- Feature editor wiring and commit ---

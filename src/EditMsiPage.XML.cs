@@ -10,7 +10,7 @@ using System.Windows.Media;
 
 namespace SwiftPack.Views;
 
-// EditMsiPage — the editor page for the package's raw Windows Installer tables.
+// EditMSIPage — the editor page for the package's raw Windows Installer tables.
 public partial class EditMSIPage
 {
     // --- Shortcut tree selection ---

@@ -4,7 +4,7 @@ using WpfControls = System.Windows.Controls;
 namespace SwiftPack.Views
 {
     /// <summary>
-    /// Node kinds for the framework features tree.
+    /// Node kinds for the firewall rules tree.
     /// </summary>
     public enum FwKind
     {

@@ -59,7 +59,7 @@ namespace SwiftPack.Views
 
             // The shared dialog shell supplies the content grid, the theme's
             // field / border / label / value brushes and the button style.
-            var (_, cg, itemBrush, bdr, lblFg, valFg, areaStyle) = BuildNewDialogShell(win, title);
+            var (_, cg, itemBrush, bdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, title);
 
             // ---- The Shortcut Details form ----
             win.Width = win.MaxWidth = 480;
@@ -243,7 +243,7 @@ namespace SwiftPack.Views
 
             ShortcutData? result = null;
             // result stays null unless OK is pressed. Cancel or closing the window returns null.
-            var btns = NdMakeButtons(areaStyle, ("✔ OK", () => {
+            var btns = NdMakeButtons(btnStyle, ("✔ OK", () => {
                 result = new ShortcutData {
                     Name = nameBox.Text,
                     Directory = (locBox.SelectedItem as ComboBoxItem)?.Tag as string ?? init.Directory,
@@ -610,8 +610,7 @@ namespace SwiftPack.Views
                 grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 var lb = new TextBlock { Text = label.ToUpperInvariant(), FontSize = 11, Foreground = lblFg, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 10, 0) };
                 Grid.SetRow(lb, rr); Grid.SetColumn(lb, 0); grid.Children.Add(lb);
-                var vControl = valueEl;
-                Grid.SetRow(vControl, rr); Grid.SetColumn(vControl, 1); grid.Children.Add(vControl);
+                Grid.SetRow(valueEl, rr); Grid.SetColumn(valueEl, 1); grid.Children.Add(valueEl);
                 // Each row is followed by a 1px divider row, so the counter moves by two.
                 grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1) });
                 var div = new Border { Background = boxBdr, Opacity = 0.4 }; Grid.SetRow(div, rr + 1); Grid.SetColumn(div, 0); Grid.SetColumnSpan(div, 2); grid.Children.Add(div);
