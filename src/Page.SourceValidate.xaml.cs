@@ -18,28 +18,28 @@ namespace SwiftPack.Views
             TextBox srcTb = null, destTb = null;
             // The local functions are declared after the return statement, but C# lets them be
             // called earlier. Enter and Escape in either box act like the OK and Cancel buttons.
-            srcTb  = cgRow("Source", t => t.KeyDown += (_, e) => { if (e.Key == Key.Return) dest_OK(); if (e.Key == Key.Escape) dest_Cancel(); },
+            srcTb  = AddTextRow("Source", t => t.KeyDown += (_, e) => { if (e.Key == Key.Return) OkClick(); if (e.Key == Key.Escape) CancelClick(); },
                 defaultDest: false);
-            destTb = cgRow("Destination",
-                t => t.KeyDown += (_, e) => { if (e.Key == Key.Return) dest_OK(); if (e.Key == Key.Escape) dest_Cancel(); },
+            destTb = AddTextRow("Destination",
+                t => t.KeyDown += (_, e) => { if (e.Key == Key.Return) OkClick(); if (e.Key == Key.Escape) CancelClick(); },
                 defaultDest: true);
-            // This caller-supplied destination replaces the placeholder path that cgRow puts in
+            // This caller-supplied destination replaces the placeholder path that AddTextRow puts in
             // the destination box.
             if (!string.IsNullOrEmpty(initialDirectory)) destTb.Text = initialDirectory;
 
-            // The row counter is shared with cgRow, which advances it once per field. The icon and
+            // The row counter is shared with AddTextRow, which advances it once per field. The icon and
             // the button bar therefore land on the row after the spacer.
-            SvNdAddSpacer(cg, r++, 6);
+            SvAddSpacer(cg, r++, 6);
             (string Source, string Dest)? result = null;
 
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var iconBtn = SvNdDecisionIcon();
-            Grid.SetRow(iconBtn, r); Grid.SetColumn(iconBtn, 0);
-            cg.Children.Add(iconBtn);
+            var decIcon = SvDecisionIcon();
+            Grid.SetRow(decIcon, r); Grid.SetColumn(decIcon, 0);
+            cg.Children.Add(decIcon);
 
-            var btnBar = SvNdMakeButtons(btnStyle,
-                ("✔ OK",    dest_OK),
-                ("✕ Cancel", dest_Cancel));
+            var btnBar = SvMakeButtons(btnStyle,
+                ("✔ OK",    OkClick),
+                ("✕ Cancel", CancelClick));
             Grid.SetRow(btnBar, r); Grid.SetColumn(btnBar, 1);
             cg.Children.Add(btnBar);
 
@@ -48,12 +48,12 @@ namespace SwiftPack.Views
             dlg.ShowDialog();
             return result;
 
-            TextBox cgRow(string label, Action<TextBox> onEnter, bool defaultDest = false)
+            TextBox AddTextRow(string label, Action<TextBox> onEnter, bool defaultDest = false)
             {
-                SvNdAddLabel(cg, r, label, lblFg, 4);
+                SvAddLabel(cg, r, label, lblFg, 4);
                 var box = new TextBox
                 {
-                    Style = SourceValidatePage.SourcePageRes<Style>("FormTextBox"),
+                    Style = SourceValidationResources.Find<Style>("FormTextBox"),
                     Text = defaultDest ? (isFolder ? @"C:\" : @"C:\file.txt") : "",
                     Margin = new Thickness(0, 0, 0, 2)
                 };
@@ -65,7 +65,7 @@ namespace SwiftPack.Views
                 return box;
             }
 
-            void dest_OK()
+            void OkClick()
             {
                 // Both values are trimmed before checking and returning. Existence is checked only
                 // for the source, and the destination is accepted as any non-empty text.
@@ -82,7 +82,7 @@ namespace SwiftPack.Views
                 result = (src, dst);
                 dlg.Close();
             }
-            void dest_Cancel() => dlg.Close();
+            void CancelClick() => dlg.Close();
         }
 
         private string PickFolderRaw(string title)
@@ -112,7 +112,7 @@ namespace SwiftPack.Views
 
             int r = 0;
 
-            cgLabel("Hive");
+            AddLabel("Hive");
             var (hiveBorder, hive) = SvRoundedComboBox();
             hiveBorder.Margin = new Thickness(0, 2, 0, 2);
             foreach (var h in new[] { "HKEY_LOCAL_MACHINE", "HKEY_CURRENT_USER",
@@ -130,23 +130,23 @@ namespace SwiftPack.Views
             Grid.SetRow(hiveBorder, r); Grid.SetColumn(hiveBorder, 1);
             cg.Children.Add(hiveBorder); r++;
 
-            cgLabel("Key path");
-            // cgBox adds its row at the current index but does not advance the counter, so each
-            // call is followed by an explicit r++. cgLabel must use the same r before that
+            AddLabel("Key path");
+            // AddTextBox adds its row at the current index but does not advance the counter, so each
+            // call is followed by an explicit r++. AddLabel must use the same r before that
             // increment so the label and the box share a row.
-            var keyTb = cgBox();
+            var keyTb = AddTextBox();
             r++;
             if (!string.IsNullOrEmpty(defaultKeyPath)) keyTb.Text = defaultKeyPath;
 
-            cgLabel("Value name");
-            var nameTb = cgBox();
+            AddLabel("Value name");
+            var nameTb = AddTextBox();
             r++;
 
-            cgLabel("Value data");
-            var dataTb = cgBox();
+            AddLabel("Value data");
+            var dataTb = AddTextBox();
             r++;
 
-            cgLabel("Type");
+            AddLabel("Type");
             var (typeBorder, typeCombo) = SvRoundedComboBox();
             typeBorder.Margin = new Thickness(0, 2, 0, 2);
             foreach (var t in new[] { "REG_SZ", "REG_EXPAND_SZ", "REG_DWORD",
@@ -157,15 +157,15 @@ namespace SwiftPack.Views
             Grid.SetRow(typeBorder, r); Grid.SetColumn(typeBorder, 1);
             cg.Children.Add(typeBorder); r++;
 
-            SvNdAddSpacer(cg, r++, 4);
+            SvAddSpacer(cg, r++, 4);
             (string Hive, string Subkey, string Name, string Data, string Type)? result = null;
 
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var addIconBtn = SvNdDecisionIcon();
-            Grid.SetRow(addIconBtn, r); Grid.SetColumn(addIconBtn, 0);
-            cg.Children.Add(addIconBtn);
+            var decIcon = SvDecisionIcon();
+            Grid.SetRow(decIcon, r); Grid.SetColumn(decIcon, 0);
+            cg.Children.Add(decIcon);
 
-            var btnBar = SvNdMakeButtons(btnStyle,
+            var btnBar = SvMakeButtons(btnStyle,
                 ("✔ Add",    () => {
                     var kp = keyTb.Text.Trim();
                     if (string.IsNullOrEmpty(kp))
@@ -186,16 +186,16 @@ namespace SwiftPack.Views
             dlg.ShowDialog();
             return result;
 
-            void cgLabel(string text)
+            void AddLabel(string text)
             {
-                SvNdAddLabel(cg, r, text, lblFg, 0);
+                SvAddLabel(cg, r, text, lblFg, 0);
             }
 
-            TextBox cgBox()
+            TextBox AddTextBox()
             {
                 var tb = new TextBox
                 {
-                    Style       = SourceValidatePage.SourcePageRes<Style>("FormTextBox"),
+                    Style       = SourceValidationResources.Find<Style>("FormTextBox"),
                     Margin      = new Thickness(0, 2, 0, 2)
                 };
                 cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -215,24 +215,24 @@ namespace SwiftPack.Views
             // Confirmation dialog
             bool confirmed = false;
             var dlg = SvBuildDialog("Source Validation - Clear Capture");
-            var (_, cg, panelBg, lblBg, lblFg, valueFg, btnStyle) =
+            var (_, cg, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 SvBuildDialogShell(dlg, "Source Validation - Clear Capture", "🗑");
 
             int r = 0;
-            SvNdAddRow(cg, r++, "Clear",
+            SvAddRow(cg, r++, "Clear",
                 "Clear all captured data?\nThis removes all files, registry, services and other captured items.",
-                lblFg, panelBg, lblBg, valueFg);
-            SvNdAddSpacer(cg, r++, 4);
+                lblFg, boxBg, boxBdr, valFg);
+            SvAddSpacer(cg, r++, 4);
 
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var iconBtn = SvNdDecisionIcon();
-            Grid.SetRow(iconBtn, r); Grid.SetColumn(iconBtn, 0);
-            cg.Children.Add(iconBtn);
+            var decIcon = SvDecisionIcon();
+            Grid.SetRow(decIcon, r); Grid.SetColumn(decIcon, 0);
+            cg.Children.Add(decIcon);
 
             // This adds a second auto row, but the button bar is placed in row r next to the icon,
             // so that extra row stays empty.
             cg.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var btnBar = SvNdMakeButtons(btnStyle,
+            var btnBar = SvMakeButtons(btnStyle,
                 ("✔ Clear",  () => { confirmed = true;  dlg.Close(); }),
                 ("✕ Cancel", () => { confirmed = false; dlg.Close(); }));
             Grid.SetRow(btnBar, r); Grid.SetColumn(btnBar, 1);

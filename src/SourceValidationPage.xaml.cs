@@ -134,13 +134,13 @@ namespace SwiftPack.Views
         private bool MergeServiceRegistry()
         {
             bool any = false;
-            foreach (var snVal in _allItems.Values
+            foreach (var serviceName in _allItems.Values
                 .Where(i => i.Category == "Service" && !string.IsNullOrEmpty(i.DisplayPath))
                 .Select(i => i.DisplayPath)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList())
             {
-                if (!_serviceRegDone.Contains(snVal) && AddServiceRegistry(snVal)) any = true;
+                if (!_serviceRegDone.Contains(serviceName) && AddServiceRegistry(serviceName)) any = true;
             }
             return any;
         }
@@ -292,7 +292,7 @@ namespace SwiftPack.Views
                 // Certificate items and their registry companions are always filed under
                 // LocalMachine. certutil -addstore without -user targets the machine stores.
                 string storeDisplay = "LocalMachine\\" + storeName;
-                string dir2 = Path.GetDirectoryName(certPath) ?? "";
+                string certDir = Path.GetDirectoryName(certPath) ?? "";
 
                 // Import via certutil (fast, non-interactive).
                 bool imported = false;
@@ -308,12 +308,12 @@ namespace SwiftPack.Views
                         {
                             UseShellExecute  = true,
                             Verb             = "runas",
-                            WorkingDirectory = dir2,
+                            WorkingDirectory = certDir,
                         };
                     }
                     else
                     {
-                        psi = BuildSystemContextPsi("certutil.exe", $"-addstore {storeName} \"{certPath}\"", dir2);
+                        psi = BuildSystemContextPsi("certutil.exe", $"-addstore {storeName} \"{certPath}\"", certDir);
                     }
                     // A null start info ends the import silently, with no list entry and no
                     // message.

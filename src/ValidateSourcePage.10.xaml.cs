@@ -232,7 +232,7 @@ namespace SwiftPack.Views
             string roamApp   = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
             string common    = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
 
-            ( string Member, string Prefix )[] candidates =
+            ( string Root, string Property )[] candidates =
             {
                 (localAppD, "LocalAppDataFolder"),
                 (roamApp,   "AppDataFolder"),
@@ -242,17 +242,17 @@ namespace SwiftPack.Views
             };
             // The first match in list order wins, so the order of the candidates array decides the
             // result whenever two roots could both match.
-            foreach ((string member, string prefix) in candidates)
+            foreach ((string root, string property) in candidates)
             {
                 // An empty path must be skipped, because StartsWith("") is true for every string
                 // and would map every folder to that entry.
-                if (string.IsNullOrEmpty(member)) continue;
+                if (string.IsNullOrEmpty(root)) continue;
                 // The comparison ignores case, so a path typed as "c:\program files\App" still
                 // matches the root "C:\Program Files". The returned Root is the matched folder
                 // string as reported by the system, not the caller's spelling, so callers that
                 // strip it off should use the length of Root.
-                if (absoluteFolder.StartsWith(member, System.StringComparison.OrdinalIgnoreCase))
-                    return (prefix, member);
+                if (absoluteFolder.StartsWith(root, System.StringComparison.OrdinalIgnoreCase))
+                    return (property, root);
             }
             return (null, null);
         }

@@ -111,7 +111,7 @@ public partial class ValidateSourcePage : Page
             Background               = Brushes.Transparent
         };
         // Column 0 is a fixed 80 px label column and column 1 takes the rest. Rows added by
-        // SvNdAddRow rely on this two-column layout.
+        // SvAddRow rely on this two-column layout.
         cp.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
         cp.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         Grid.SetRow(cp, 1);
@@ -125,16 +125,16 @@ public partial class ValidateSourcePage : Page
                      ?? new SolidColorBrush(Color.FromRgb(0xDD,0xDF,0xEA));
         var txtPri = Application.Current.TryFindResource("TextPrimaryBrush")  as Brush
                      ?? new SolidColorBrush(Color.FromRgb(0x1A,0x1D,0x2E));
-        var lblFg  = Application.Current.TryFindResource("TextPrimaryBrush")  as Brush
+        var valFg  = Application.Current.TryFindResource("TextPrimaryBrush")  as Brush
                      ?? new SolidColorBrush(Color.FromRgb(0x1A,0x1D,0x2E));
         // This is null when the resource is absent. A null Style on the buttons leaves them with
         // the default button look.
         var sec    = Application.Current.TryFindResource("SecondaryButtonStyle") as Style;
 
-        return (root, cp, winBg, bdrMain, txtPri, lblFg, sec!);
+        return (root, cp, winBg, bdrMain, txtPri, valFg, sec!);
     }
 
-    private static void SvNdAddRow(Grid g, int row,
+    private static void SvAddRow(Grid g, int row,
                                     string label, string value,
                                     Brush lblFg, Brush boxBg, Brush boxBdr, Brush valFg,
                                     bool mono = true, bool wrap = false, double maxHeight = 0,
@@ -215,12 +215,12 @@ public partial class ValidateSourcePage : Page
         };
         Grid.SetRow(msgBorder, r); Grid.SetColumn(msgBorder, 0); Grid.SetColumnSpan(msgBorder, 2);
         cp.Children.Add(msgBorder); r++;
-        SvNdAddSpacer(cp, r++, 4);
+        SvAddSpacer(cp, r++, 4);
         cp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var hint = SvNdDecisionIcon();
-        Grid.SetRow(hint, r); Grid.SetColumn(hint, 0); cp.Children.Add(hint);
-        var hintGrid = SvNdMakeButtons(sec, ("✔ OK", () => dlg.Close()));
-        Grid.SetRow(hintGrid, r); Grid.SetColumn(hintGrid, 1); cp.Children.Add(hintGrid);
+        var decIcon = SvDecisionIcon();
+        Grid.SetRow(decIcon, r); Grid.SetColumn(decIcon, 0); cp.Children.Add(decIcon);
+        var btns = SvMakeButtons(sec, ("✔ OK", () => dlg.Close()));
+        Grid.SetRow(btns, r); Grid.SetColumn(btns, 1); cp.Children.Add(btns);
         dlg.ShowDialog();
     }
 
@@ -248,14 +248,14 @@ public partial class ValidateSourcePage : Page
         };
         Grid.SetRow(msgBorder, r); Grid.SetColumn(msgBorder, 0); Grid.SetColumnSpan(msgBorder, 2);
         cp.Children.Add(msgBorder); r++;
-        SvNdAddSpacer(cp, r++, 4);
+        SvAddSpacer(cp, r++, 4);
         cp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var hint2 = SvNdDecisionIcon();
-        Grid.SetRow(hint2, r); Grid.SetColumn(hint2, 0); cp.Children.Add(hint2);
+        var decIcon = SvDecisionIcon();
+        Grid.SetRow(decIcon, r); Grid.SetColumn(decIcon, 0); cp.Children.Add(decIcon);
         // Cancel sits on the left and continue on the right. The default continue label holds ✔
         // and gets the primary look. A custom continueLabel without ✔ makes the first button,
         // cancel, primary instead.
-        var btns = SvNdMakeButtons(sec,
+        var btns = SvMakeButtons(sec,
             (cancelLabel,   () => { result = false; dlg.Close(); }),
             (continueLabel, () => { result = true;  dlg.Close(); }));
         Grid.SetRow(btns, r); Grid.SetColumn(btns, 1); cp.Children.Add(btns);
@@ -264,7 +264,7 @@ public partial class ValidateSourcePage : Page
         return result;
     }
 
-    private static void SvNdAddSpacer(Grid g, int row, double h = 8)
+    private static void SvAddSpacer(Grid g, int row, double h = 8)
     {
         // A spacer is an empty row of fixed height and still takes a row index. That is why
         // callers advance their row counter for it.
@@ -272,7 +272,7 @@ public partial class ValidateSourcePage : Page
     }
 
     // Caption in column 0 of an existing row; the caller adds the row with its input.
-    private static void SvNdAddLabel(Grid g, int row, string text, Brush fg, double top)
+    private static void SvAddLabel(Grid g, int row, string text, Brush fg, double top)
     {
         var lbl = new TextBlock {
             Text = text, FontSize = 11, FontWeight = FontWeights.SemiBold,
@@ -377,7 +377,7 @@ public partial class ValidateSourcePage : Page
 
     // ── Button row ─────────────────────────────────────────────────────────
     // The first button whose label holds '✔' (else the first button) gets the primary look
-    private static System.Windows.Controls.Primitives.UniformGrid SvNdMakeButtons(
+    private static System.Windows.Controls.Primitives.UniformGrid SvMakeButtons(
         Style sec, params (string label, Action action)[] buttons)
     {
         // Index 0 is the fallback when no label holds ✔. An empty array yields a grid with no
@@ -403,7 +403,7 @@ public partial class ValidateSourcePage : Page
                              i == buttons.Length - 1 ? new Thickness(4, 0, 0, 0) :
                              new Thickness(4, 0, 4, 0)
             };
-            if (i == primaryIdx) SvNdApplyPrimaryLook(btn);
+            if (i == primaryIdx) SvApplyPrimaryLook(btn);
             // Copies the action into a local because the loop variable i is shared by all
             // iterations. A lambda reading buttons[i] would see the final i, which is out of
             // range.

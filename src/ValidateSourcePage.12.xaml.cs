@@ -15,7 +15,7 @@ namespace SwiftPack.Views
         /// present and falling back to fixed colours otherwise, so it still renders when no theme
         /// dictionary is loaded.
         /// </summary>
-        private static void SvNdApplyPrimaryLook(Button b)
+        private static void SvApplyPrimaryLook(Button b)
         {
             var bg  = Application.Current.TryFindResource("DlgBtnBlueBgBrush")   as Brush
                       ?? new SolidColorBrush(Color.FromRgb(0x42, 0x9B, 0xF5));
@@ -55,7 +55,7 @@ namespace SwiftPack.Views
             b.Template = t;
         }
 
-        private static TextBlock SvNdDecisionIcon()
+        private static TextBlock SvDecisionIcon()
             => new TextBlock
             {
                 Text = "❓", FontSize = 22,
@@ -73,20 +73,20 @@ namespace SwiftPack.Views
             bool result = false;
             var win = SvBuildDialog("Source Validation - Search");
             win.Width = 360; win.MaxWidth = 360;
-            var (_, body, brushA, brushB, brushC, brushD, btnStyle) = SvBuildDialogShell(win, "Source Validation - Search", "🔬");
+            var (_, body, boxBg, boxBdr, lblFg, valFg, btnStyle) = SvBuildDialogShell(win, "Source Validation - Search", "🔬");
             // Row indices are handed out in order, so rows must be added in the same order they
             // are numbered here.
             int rowIdx = 0;
-            SvNdAddRow(body, rowIdx++, "Status", message, brushC, brushA, brushB, brushD, false, false, 0, false);
-            SvNdAddSpacer(body, rowIdx++, 8);
+            SvAddRow(body, rowIdx++, "Status", message, lblFg, boxBg, boxBdr, valFg, false, false, 0, false);
+            SvAddSpacer(body, rowIdx++, 8);
             // The icon and the buttons share the same row index, one in column 0 and one in column
             // 1, so only one row is read by them; the second Auto row added below stays empty.
             body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var dIcon = SvNdDecisionIcon();
+            var dIcon = SvDecisionIcon();
             Grid.SetRow(dIcon, rowIdx); Grid.SetColumn(dIcon, 0);
             body.Children.Add(dIcon);
             body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var btnGrid = SvNdMakeButtons(btnStyle, ("✔ Yes", () => { result = true; win.Close(); }),
+            var btnGrid = SvMakeButtons(btnStyle, ("✔ Yes", () => { result = true; win.Close(); }),
                                                     ("✕ No",  () => { result = false; win.Close(); }));
             Grid.SetRow(btnGrid, rowIdx); Grid.SetColumn(btnGrid, 1);
             body.Children.Add(btnGrid);
@@ -210,7 +210,7 @@ namespace SwiftPack.Views
             Grid.SetRow(btnWrap, 2);
             // The question icon is reused here for a plain message, so an information dialog also
             // shows a question mark.
-            var vsIcon = SvNdDecisionIcon();
+            var vsIcon = SvDecisionIcon();
             Grid.SetColumn(vsIcon, 0);
             btnWrap.Children.Add(vsIcon);
             var rightStack = new StackPanel
@@ -231,7 +231,7 @@ namespace SwiftPack.Views
                 VerticalAlignment   = VerticalAlignment.Center,
                 IsDefault           = true
             };
-            SvNdApplyPrimaryLook(okBtn);
+            SvApplyPrimaryLook(okBtn);
             okBtn.Click += (_, __) => win.Close();
             rightStack.Children.Add(okBtn);
             btnWrap.Children.Add(rightStack);

@@ -253,7 +253,7 @@ namespace SwiftPack.Views
         }
 
         /// <summary>Enumerate realized installs (subkeys of each Uninstall hive) with key write times.</summary>
-        private static List<(string Hive, string SubKey, string DisplayName, string Publisher, string DisplayVersion, string RegPath, DateTime WriteTime)> EnumInstalledApps()
+        private static List<(string Scope, string SubKey, string DisplayName, string Publisher, string DisplayVersion, string RegPath, DateTime WriteTime)> EnumInstalledApps()
         {
             var list = new List<(string, string, string, string, string, string, DateTime)>();
             foreach (var scope in AppScopes)
@@ -305,7 +305,7 @@ namespace SwiftPack.Views
             // One second earlier than now, so a key written within the same second as mark-in
             // still compares as after the baseline.
             _appBaselineUtc = DateTime.UtcNow.AddSeconds(-1);
-            try { _appBaseline = new HashSet<string>(EnumInstalledApps().Select(a => a.Hive + "|" + a.SubKey), StringComparer.OrdinalIgnoreCase); }
+            try { _appBaseline = new HashSet<string>(EnumInstalledApps().Select(a => a.Scope + "|" + a.SubKey), StringComparer.OrdinalIgnoreCase); }
             catch { _appBaseline = new HashSet<string>(StringComparer.OrdinalIgnoreCase); }
         }
 
@@ -316,23 +316,23 @@ namespace SwiftPack.Views
         private bool MergeNewApps()
         {
             if (_appBaseline == null) return false;
-            List<(string Hive, string SubKey, string DisplayName, string Publisher, string DisplayVersion, string RegPath, DateTime WriteTime)> now;
+            List<(string Scope, string SubKey, string DisplayName, string Publisher, string DisplayVersion, string RegPath, DateTime WriteTime)> now;
             try { now = EnumInstalledApps(); } catch { return false; }
             bool changed = false;
-            foreach (var (hive, sub, dn, pub, dv, regPath, writeTime) in now)
+            foreach (var (scope, sub, dn, pub, dv, regPath, writeTime) in now)
             {
-                bool isNew = !_appBaseline.Contains(hive + "|" + sub);
+                bool isNew = !_appBaseline.Contains(scope + "|" + sub);
                 // A pre-existing key counts as updated when its last-write time is past the
                 // baseline; with the one-second margin, a write just before mark-in can still
                 // count.
                 bool isUpdated = writeTime > _appBaselineUtc;
                 if (!isNew && !isUpdated) continue;
-                string key = "InstalledApp|" + hive + "|" + sub;
+                string key = "InstalledApp|" + scope + "|" + sub;
                 // First capture wins; later polls never refresh the row, so a newer DisplayVersion
                 // shows only after the row is cleared.
                 if (_allItems.ContainsKey(key)) continue;
-                _allItems[key] = new SnapItem { Category = "InstalledApp", DisplayPath = dn, Value = pub, Data = dv, DataType = hive, SourceOnDisk = regPath, IsIncluded = true };
-                LogAction($"Application {(isNew ? "registered" : "updated")}: {dn} {dv} [{hive}]");
+                _allItems[key] = new SnapItem { Category = "InstalledApp", DisplayPath = dn, Value = pub, Data = dv, DataType = scope, SourceOnDisk = regPath, IsIncluded = true };
+                LogAction($"Application {(isNew ? "registered" : "updated")}: {dn} {dv} [{scope}]");
                 changed = true;
             }
             return changed;
@@ -398,7 +398,7 @@ namespace SwiftPack.Views
         /// </summary>
         private void SnapshotOdbcBaseline()
         {
-            try { _odbcBaseline = new HashSet<string>(EnumOdbcDataSources().Select(d => d.Name + "|" + d.Driver), StringComparer.OrdinalIgnoreCase); }
+            try { _odbcBaseline = new HashSet<string>(EnumOdbcDataSources().Select(d => d.Scope + "|" + d.Name), StringComparer.OrdinalIgnoreCase); }
             catch { _odbcBaseline = new HashSet<string>(StringComparer.OrdinalIgnoreCase); }
         }
 
@@ -411,28 +411,28 @@ namespace SwiftPack.Views
         private bool MergeNewOdbc()
         {
             if (_odbcBaseline == null) return false;
-            List<(string Name, string Driver, string Dsn, string Source)> now;
+            List<(string Scope, string Name, string Driver, string RegistryPath)> now;
             try { now = EnumOdbcDataSources(); } catch { return false; }
-            // Keyed Value|DisplayPath, i.e. Name|Driver, the same shape as k below, so a surviving
+            // Keyed Value|DisplayPath, i.e. Scope|Name, the same shape as k below, so a surviving
             // DSN keeps its include choice.
             var prevIncluded = _allItems.Values.Where(i => i.Category == "Odbc")
                 .GroupBy(i => i.Value + "|" + i.DisplayPath, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.First().IsIncluded, StringComparer.OrdinalIgnoreCase);
 
             var fresh = new List<(string Key, SnapItem Item)>();
-            foreach (var (name, driver, dsn, source) in now)
+            foreach (var (scope, name, driver, regPath) in now)
             {
-                string k = name + "|" + driver;
-                // Baseline is Name|Driver, so renaming a DSN or switching its driver counts as a
-                // new entry.
+                string k = scope + "|" + name;
+                // Baseline is Scope|Name, so renaming a DSN or moving it to another scope counts
+                // as a new entry.
                 if (_odbcBaseline.Contains(k)) continue; // pre-existing - not ours
-                var item = new SnapItem { Category = "Odbc", DisplayPath = driver, Value = name, Data = dsn, DataType = source, IsIncluded = prevIncluded.TryGetValue(k, out var prev) ? prev : true };
+                var item = new SnapItem { Category = "Odbc", DisplayPath = name, Value = scope, Data = driver, DataType = regPath, IsIncluded = prevIncluded.TryGetValue(k, out var prev) ? prev : true };
                 fresh.Add(("Odbc|" + k, item));
             }
 
             var existingKeys = _allItems.Where(kv => kv.Value.Category == "Odbc").Select(kv => kv.Key).ToList();
             var newKeySet = new HashSet<string>(fresh.Select(r => r.Key));
-            // Same reconcile as scheduled tasks: only a change in the set of Name|Driver keys
+            // Same reconcile as scheduled tasks: only a change in the set of Scope|Name keys
             // triggers a rebuild; edits to an existing DSN's details are not picked up.
             bool changed = newKeySet.Count != existingKeys.Count || existingKeys.Any(k => !newKeySet.Contains(k));
             if (!changed) return false;

@@ -291,10 +291,10 @@ namespace SwiftPack.Views
         /// </summary>
         private static string BuildStandardBaseName(string vendor, string name, string version)
         {
-            string San(string s) =>
+            string Sanitise(string s) =>
                 string.IsNullOrWhiteSpace(s) ? "" :
                 Path.GetInvalidFileNameChars().Aggregate(s, (acc, c) => acc.Replace(c, '_')).Replace(" ", "").Trim().Trim('_');
-            var parts = new[] { San(vendor), San(name), San(version) }.Where(p => !string.IsNullOrEmpty(p)).ToArray();
+            var parts = new[] { Sanitise(vendor), Sanitise(name), Sanitise(version) }.Where(p => !string.IsNullOrEmpty(p)).ToArray();
             return parts.Length == 0 ? "ValidateSource" : string.Join("_", parts);
         }
 
@@ -439,7 +439,7 @@ namespace SwiftPack.Views
         private void ShowCaptureCompleteDialog(int total)
         {
             var win = SvBuildDialog("Source Validation - Capture Complete");
-            var (outer, root, bgBrush, textBrush, mutedBrush, borderBrush, btnStyle) =
+            var (root, cp, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 SvBuildDialogShell(win, "Source Validation - Capture Complete", "🔬");
 
             int r = 0;
@@ -459,35 +459,35 @@ namespace SwiftPack.Views
                 ? $"Started: {_captureStartTime:HH:mm:ss}  Finished: {now:HH:mm:ss}  Duration: {durationText}"
                 : $"Finished: {now:HH:mm:ss}";
 
-            SvNdAddRow(root, r++, "Time", timeText, mutedBrush,
-                bgBrush, textBrush, borderBrush, wrap: true);
-            SvNdAddSpacer(root, r++, 8);
+            SvAddRow(cp, r++, "Time", timeText, lblFg,
+                boxBg, boxBdr, valFg, wrap: true);
+            SvAddSpacer(cp, r++, 8);
 
             string sourcePath = !string.IsNullOrEmpty(_lastSnapPath) ? _lastSnapPath : "-";
-            SvNdAddRow(root, r++, "Path", sourcePath, mutedBrush,
-                bgBrush, textBrush, borderBrush);
-            SvNdAddSpacer(root, r++, 8);
+            SvAddRow(cp, r++, "Path", sourcePath, lblFg,
+                boxBg, boxBdr, valFg);
+            SvAddSpacer(cp, r++, 8);
 
             string logPath = !string.IsNullOrEmpty(_lastLogPath) ? _lastLogPath : "-";
-            SvNdAddRow(root, r++, "Log", logPath, mutedBrush,
-                bgBrush, textBrush, borderBrush);
+            SvAddRow(cp, r++, "Log", logPath, lblFg,
+                boxBg, boxBdr, valFg);
 
-            SvNdAddSpacer(root, r++, 4);
+            SvAddSpacer(cp, r++, 4);
             if (_runSystemContext && _sysSkippedCount > 0)
             {
-                SvNdAddRow(root, r++, "System",
+                SvAddRow(cp, r++, "System",
                     $"{_sysSkippedCount} current-user item(s) handled for System context (user-profile noise dropped; HKCU/user writes shown at their SYSTEM location). See the log for the full list.",
-                    mutedBrush, bgBrush, textBrush, borderBrush);
-                SvNdAddSpacer(root, r++, 4);
+                    lblFg, boxBg, boxBdr, valFg);
+                SvAddSpacer(cp, r++, 4);
             }
 
-            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var iconDec = SvNdDecisionIcon();
+            cp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var iconDec = SvDecisionIcon();
             Grid.SetRow(iconDec, r); Grid.SetColumn(iconDec, 0);
-            root.Children.Add(iconDec);
+            cp.Children.Add(iconDec);
 
             // Open Path | Open Log | Close
-            root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            cp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             // The buttons are offered only for files that exist now. A deleted snapshot or an
             // unwritten log gets no button.
             bool hasPath = !string.IsNullOrEmpty(_lastSnapPath) && File.Exists(_lastSnapPath);
@@ -510,9 +510,9 @@ namespace SwiftPack.Views
                 }));
             buttons.Add(("✕ Close", () => win.Close()));
 
-            var btnGrid = SvNdMakeButtons(btnStyle, buttons.ToArray());
+            var btnGrid = SvMakeButtons(btnStyle, buttons.ToArray());
             Grid.SetRow(btnGrid, r); Grid.SetColumn(btnGrid, 1);
-            root.Children.Add(btnGrid);
+            cp.Children.Add(btnGrid);
 
             // When message boxes are globally turned off, the dialog still opens but closes
             // itself. Background priority queues the close behind the pending layout and render
@@ -691,7 +691,7 @@ namespace SwiftPack.Views
             _driverPayloadDone.Clear();
         }
 
-        private static List<(string Name, string Driver, string Path, string RegistryPath)> EnumOdbcDataSources()
+        private static List<(string Scope, string Name, string Driver, string RegistryPath)> EnumOdbcDataSources()
         {
             var result = new List<(string, string, string, string)>();
             foreach (var (scope, hive, view, path) in OdbcScopes)

@@ -444,7 +444,7 @@ public partial class ValidateSourcePage
 
         // Select and highlight the node on right-click so the context menu knows
         // what it is operating on.
-        node.MouseRightButtonDown += (sender2, e) =>
+        node.MouseRightButtonDown += (_, e) =>
         {
             if (_selectedTreeNode != null && _selectedTreeNode != node)
                 SetNodeHighlight(_selectedTreeNode, false);
@@ -514,7 +514,7 @@ public partial class ValidateSourcePage
         node.ContextMenu = nodeMenu;
 
         // Select and highlight the node on right-click.
-        node.MouseRightButtonDown += (sender2, e) =>
+        node.MouseRightButtonDown += (_, e) =>
         {
             if (_selectedTreeNode != null && _selectedTreeNode != node)
                 SetNodeHighlight(_selectedTreeNode, false);

@@ -308,20 +308,20 @@ public partial class ValidateSourcePage : Page
     {
         string? chosen = null;
         var dlg = SvBuildDialog("Source Validation - Overwrite");
-        var (_, cg, boxBg, boxBdr, lblFg, valFg, boxStyle) =
+        var (_, cg, boxBg, boxBdr, lblFg, valFg, btnStyle) =
             SvBuildDialogShell(dlg, "Source Validation - Overwrite", "⚠️");
 
-        int ndRow = 0;
-        SvNdAddRow(cg, ndRow++, "Overwrite", $"A file already exists:\n{defaultPath}\n\nOverwrite it, choose a new name with Browse, or cancel?", lblFg, boxBg, boxBdr, valFg);
-        SvNdAddSpacer(cg, ndRow++);
+        int row = 0;
+        SvAddRow(cg, row++, "Overwrite", $"A file already exists:\n{defaultPath}\n\nOverwrite it, choose a new name with Browse, or cancel?", lblFg, boxBg, boxBdr, valFg);
+        SvAddSpacer(cg, row++);
 
         cg.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
-        var decIcon = SvNdDecisionIcon();
-        System.Windows.Controls.Grid.SetRow(decIcon, ndRow);
+        var decIcon = SvDecisionIcon();
+        System.Windows.Controls.Grid.SetRow(decIcon, row);
         System.Windows.Controls.Grid.SetColumn(decIcon, 0);
         cg.Children.Add(decIcon);
 
-        var btns = SvNdMakeButtons(boxStyle,
+        var btns = SvMakeButtons(btnStyle,
             ("✔ Overwrite", () => { chosen = defaultPath; dlg.Close(); }),
             ("📂 Browse", () =>
             {
@@ -351,7 +351,7 @@ public partial class ValidateSourcePage : Page
                 }
             }),
             ("✕ Cancel", () => { chosen = null; dlg.Close(); }));
-        System.Windows.Controls.Grid.SetRow(btns, ndRow);
+        System.Windows.Controls.Grid.SetRow(btns, row);
         System.Windows.Controls.Grid.SetColumn(btns, 1);
         cg.Children.Add(btns);
 
@@ -381,21 +381,21 @@ public partial class ValidateSourcePage : Page
         bool save = false;
         // Source Validation styled with its exclusive icon (replaces the stock MessageBox).
         var dlg = SvBuildDialog("Source Validation - Unsaved Changes");
-        var (_, cg, boxBg, boxBdr, lblFg, valFg, boxStyle) =
+        var (_, cg, boxBg, boxBdr, lblFg, valFg, btnStyle) =
             SvBuildDialogShell(dlg, "Source Validation - Unsaved Changes", "💾");
 
-        int ndRow = 0;
-        SvNdAddRow(cg, ndRow++, "Save", "You have unsaved changes to the capture. Save them to the .svr?", lblFg, boxBg, boxBdr, valFg);
-        SvNdAddSpacer(cg, ndRow++);
+        int row = 0;
+        SvAddRow(cg, row++, "Save", "You have unsaved changes to the capture. Save them to the .svr?", lblFg, boxBg, boxBdr, valFg);
+        SvAddSpacer(cg, row++);
         cg.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
-        var decIcon = SvNdDecisionIcon();
-        System.Windows.Controls.Grid.SetRow(decIcon, ndRow);
+        var decIcon = SvDecisionIcon();
+        System.Windows.Controls.Grid.SetRow(decIcon, row);
         System.Windows.Controls.Grid.SetColumn(decIcon, 0);
         cg.Children.Add(decIcon);
-        var btns = SvNdMakeButtons(boxStyle,
+        var btns = SvMakeButtons(btnStyle,
             ("✔ Save", () => { save = true; dlg.Close(); }),
             ("✕ Don't Save", () => { save = false; dlg.Close(); }));
-        System.Windows.Controls.Grid.SetRow(btns, ndRow);
+        System.Windows.Controls.Grid.SetRow(btns, row);
         System.Windows.Controls.Grid.SetColumn(btns, 1);
         cg.Children.Add(btns);
         dlg.ShowDialog();
@@ -570,7 +570,7 @@ public partial class ValidateSourcePage : Page
         (string AppName, string AppVendor, string AppVersion)? result = null;
         var win = SvBuildDialog("Source Validation - Create MSI");
 
-        var (_, cg, boxBg, boxBdr, lblFg, valFg, boxStyle) =
+        var (_, cg, boxBg, boxBdr, lblFg, valFg, btnStyle) =
             SvBuildDialogShell(win, "Source Validation - Create MSI", "📦");
 
         // Form rows.
@@ -579,14 +579,14 @@ public partial class ValidateSourcePage : Page
         var tbVendor  = Input(row++, "App Vendor",  vendor);
         var tbVersion = Input(row++, "App Version", version);
 
-        SvNdAddSpacer(cg, row++);
+        SvAddSpacer(cg, row++);
         cg.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
-        var decIcon = SvNdDecisionIcon();
+        var decIcon = SvDecisionIcon();
         System.Windows.Controls.Grid.SetRow(decIcon, row);
         System.Windows.Controls.Grid.SetColumn(decIcon, 0);
         cg.Children.Add(decIcon);
         cg.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
-        var btns = SvNdMakeButtons(boxStyle,
+        var btns = SvMakeButtons(btnStyle,
             ("✔ Create", OkClick),
             ("✕ Cancel", CancelClick));
         System.Windows.Controls.Grid.SetRow(btns, row);
@@ -596,9 +596,7 @@ public partial class ValidateSourcePage : Page
         win.ShowDialog();
         // Null means cancel, including closing the window; otherwise the edited values come back
         // as typed.
-        return result is null
-            ? (((string AppName, string AppVendor, string AppVersion)?)null)
-            : (result.Value.AppName, result.Value.AppVendor, result.Value.AppVersion);
+        return result;
 
         TextBox Input(int row, string label, string value)
         {

@@ -26,12 +26,12 @@ namespace SwiftPack.Views
 
             // Include also checks ancestors, so an included node never sits under an excluded
             // parent. Exclude only cascades downward and leaves parents as they are.
-            var mi1 = new MenuItem { Header = "✓  Include" }; mi1.Click += (_, _) => { SetIncludedCascade(node, true); CheckParentsUpward(node); UpdateSummary(); AutoSaveQasnap(); };
-            var mi2 = new MenuItem { Header = "✕  Exclude" }; mi2.Click += (_, _) => { SetIncludedCascade(node, false); UpdateSummary(); AutoSaveQasnap(); };
-            var mi3 = new MenuItem { Header = "▼  Expand" }; mi3.Click += (_, _) => { ExpandCollapseNode(node, true); };
-            var mi4 = new MenuItem { Header = "▲  Collapse" }; mi4.Click += (_, _) => { ExpandCollapseNode(node, false); };
+            var miInclude = new MenuItem { Header = "✓  Include" }; miInclude.Click += (_, _) => { SetIncludedCascade(node, true); CheckParentsUpward(node); UpdateSummary(); AutoSaveQasnap(); };
+            var miExclude = new MenuItem { Header = "✕  Exclude" }; miExclude.Click += (_, _) => { SetIncludedCascade(node, false); UpdateSummary(); AutoSaveQasnap(); };
+            var miExpand = new MenuItem { Header = "▼  Expand" }; miExpand.Click += (_, _) => { ExpandCollapseNode(node, true); };
+            var miCollapse = new MenuItem { Header = "▲  Collapse" }; miCollapse.Click += (_, _) => { ExpandCollapseNode(node, false); };
 
-            menu.Items.Add(mi1); menu.Items.Add(mi2); menu.Items.Add(new Separator()); menu.Items.Add(mi3); menu.Items.Add(mi4);
+            menu.Items.Add(miInclude); menu.Items.Add(miExclude); menu.Items.Add(new Separator()); menu.Items.Add(miExpand); menu.Items.Add(miCollapse);
             // When the menu closes, selection and focus go back to the node only if it is still
             // the selected one. A different selection made meanwhile is left alone.
             menu.Closed += (_, _) =>
@@ -553,19 +553,19 @@ namespace SwiftPack.Views
         /// <summary>Write a manually specified registry value to the live registry and record it.</summary>
         private void BtnAddRegistry_Click(object s, RoutedEventArgs e)
         {
-            var (hive, sub) = NodeRegistryPathFromSender(s);
-            var loc = ShowAddRegistryDialog(hive, sub);
+            var (nodeHive, nodeSubKey) = NodeRegistryPathFromSender(s);
+            var loc = ShowAddRegistryDialog(nodeHive, nodeSubKey);
             if (loc == null) return;
 
-            string hive2 = loc.Value.Hive, subKey = loc.Value.Subkey, valueName = loc.Value.Name, data = loc.Value.Data, regType = loc.Value.Type;
+            string hive = loc.Value.Hive, subKey = loc.Value.Subkey, valueName = loc.Value.Name, data = loc.Value.Data, regType = loc.Value.Type;
             // A hive typed into the subkey field is stripped, so a pasted full path works. The
             // hive always comes from its own field.
             subKey = StripHivePrefix(subKey).Trim('\\');
             // An empty subkey leaves the display path as the bare hive name.
-            string displayPath = hive2 + (string.IsNullOrEmpty(subKey) ? "" : @"\" + subKey);
+            string displayPath = hive + (string.IsNullOrEmpty(subKey) ? "" : @"\" + subKey);
 
             string why;
-            if (!WriteLiveRegistry(hive2, subKey, valueName, data, regType, out why))
+            if (!WriteLiveRegistry(hive, subKey, valueName, data, regType, out why))
             {
                 SvShowMessage("Add Registry", $"Could not write to the registry:\n{why}\n\nWriting to HKEY_LOCAL_MACHINE requires running the app as administrator.", "⚠\uFE0F");
                 return;

@@ -96,9 +96,9 @@ public partial class ValidateSourcePage : Page
 
         // Same composite key as manualKey, and the same key used for _allItems and excludedKeys,
         // so an exclusion made earlier still applies to the re-captured row.
-        string akey = $"{item.Category}|{item.DisplayPath}|{item.Value}";
-        if (_excludedKeys.Contains(akey)) item.IsIncluded = false;
-        _allItems[akey] = item;
+        string key = $"{item.Category}|{item.DisplayPath}|{item.Value}";
+        if (_excludedKeys.Contains(key)) item.IsIncluded = false;
+        _allItems[key] = item;
     }
     /// <summary>
     /// Stuffs spare width into one column so the header and the cell content underneath stretch together.

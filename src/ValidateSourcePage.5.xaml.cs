@@ -297,15 +297,15 @@ public partial class ValidateSourcePage : Page
             return;
         }
 
-        // curCharIdx is the occurrence number of the current match within this cell, despite its
-        // name; -1 means the current match lies elsewhere, so every hit in this cell is yellow.
-        int curCharIdx = -1;
+        // curOccIdx is the occurrence number of the current match within this cell; -1 means the
+        // current match lies elsewhere, so every hit in this cell is yellow.
+        int curOccIdx = -1;
         if (_searchMatchIdx >= 0 && _searchMatchIdx < _searchMatches.Count)
         {
-            var (curItem, curCharIndex, curFieldName) = _searchMatches[_searchMatchIdx];
+            var (curItem, matchOccIdx, curFieldName) = _searchMatches[_searchMatchIdx];
             if (curItem == item && curFieldName == fieldName)
             {
-                curCharIdx = curCharIndex;
+                curOccIdx = matchOccIdx;
             }
         }
 
@@ -325,7 +325,7 @@ public partial class ValidateSourcePage : Page
 
             // The current match is orange and every other match is yellow; black text keeps both
             // readable regardless of the theme foreground.
-            var hlBrush = (occ == curCharIdx) ? _hlOrange : _hlYellow;
+            var hlBrush = (occ == curOccIdx) ? _hlOrange : _hlYellow;
             tb.Inlines.Add(new Run(text.Substring(idx, q.Length))
             {
                 Background = hlBrush,

@@ -120,11 +120,11 @@ public partial class ValidateSourcePage : Page
         // Lowercase distinctive words of a label (>=4 chars, not generic install/version
         // words, not purely numeric) — the marks by which an app key is recognized as
         // belonging to a given source install.
-        string[] SigWords(string en) => en.Split(new[] { ' ', '-', '_', '.', '(', ')' }, StringSplitOptions.RemoveEmptyEntries)
-            .Where(ev => ev.Length >= 4
-                && !new[] { "setup", "install", "installer", "free", "trial", "version", "portable", "update" }.Contains(ev.ToLowerInvariant())
-                && !System.Text.RegularExpressions.Regex.IsMatch(ev, @"^\d[\d.]*$"))
-            .Select(ex => ex.ToLowerInvariant()).ToArray();
+        string[] SigWords(string label) => label.Split(new[] { ' ', '-', '_', '.', '(', ')' }, StringSplitOptions.RemoveEmptyEntries)
+            .Where(w => w.Length >= 4
+                && !new[] { "setup", "install", "installer", "free", "trial", "version", "portable", "update" }.Contains(w.ToLowerInvariant())
+                && !System.Text.RegularExpressions.Regex.IsMatch(w, @"^\d[\d.]*$"))
+            .Select(w => w.ToLowerInvariant()).ToArray();
         // Lower-casing here lets the hint regex and the signature words work on lower-case text.
         var srcName   = Path.GetFileNameWithoutExtension(srcPath).ToLowerInvariant();
         var srcExt    = Path.GetExtension(srcPath).ToLowerInvariant();
@@ -220,9 +220,9 @@ public partial class ValidateSourcePage : Page
                         using var sk = root.OpenSubKey(subName);
                         if (sk == null) continue;
                         var dn = sk.GetValue("DisplayName") as string ?? "";
-                        var ds = sk.GetValue("Publisher") as string ?? "";
+                        var pub = sk.GetValue("Publisher") as string ?? "";
                         var dv = sk.GetValue("DisplayVersion") as string ?? "";
-                        var id = sk.GetValue("InstallDate") as string ?? "";
+                        var installDate = sk.GetValue("InstallDate") as string ?? "";
                         // Entries with no DisplayName are never candidates, whatever their key
                         // name.
                         if (string.IsNullOrWhiteSpace(dn)) continue;
@@ -287,12 +287,12 @@ public partial class ValidateSourcePage : Page
                         if (score < 5)
                         {
                             // weak matches published by Microsoft/Windows are skipped
-                            if (ds.StartsWith("Microsoft", StringComparison.OrdinalIgnoreCase) ||
-                                ds.StartsWith("Windows", StringComparison.OrdinalIgnoreCase))
+                            if (pub.StartsWith("Microsoft", StringComparison.OrdinalIgnoreCase) ||
+                                pub.StartsWith("Windows", StringComparison.OrdinalIgnoreCase))
                                 continue;
                         }
                         if (score > 0)
-                            candidates.Add((dn, ds, dv, score, id));
+                            candidates.Add((dn, pub, dv, score, installDate));
                     }
                     catch { }
                 }

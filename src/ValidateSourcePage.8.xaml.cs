@@ -21,26 +21,26 @@ public partial class ValidateSourcePage : Page
         string baseName = BuildStandardBaseName(appVendor, appName, appVersion);
         // The log lives in the temp folder and is keyed by vendor/name/version, so each build of
         // the same app overwrites its previous log.
-        string _logPath = Path.Combine(Path.GetTempPath(), "CreateMSI_" + baseName + ".log");
+        string logPath = Path.Combine(Path.GetTempPath(), "CreateMSI_" + baseName + ".log");
         // The log is started fresh, as UTF-8 without a BOM. A logging failure is swallowed and
         // never stops the build.
-        try { File.WriteAllText(_logPath,
+        try { File.WriteAllText(logPath,
             "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] === CreateMsi START  out=" + outputDir + "  name=" + productName + " ===" + Environment.NewLine,
             new System.Text.UTF8Encoding(false)); } catch { }
         // Every log write is best-effort. This helper is also passed to AuthorMinimalUi so its
         // steps land in the same log.
-        void L(string m) { try { File.AppendAllText(_logPath, "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + m + Environment.NewLine, new System.Text.UTF8Encoding(false)); } catch { } }
+        void Log(string m) { try { File.AppendAllText(logPath, "[" + DateTime.Now.ToString("HH:mm:ss.fff") + "] " + m + Environment.NewLine, new System.Text.UTF8Encoding(false)); } catch { } }
         // The outcome of a build step goes to the footer and the log; the caller's progress
         // window closes through HideProgressOverlay (UI thread).
-        void ShowStepFooter(int step, string message) { SetFooterStatus(message); L("footer (step " + step + "): " + message); }
+        void ShowStepFooter(int step, string message) { SetFooterStatus(message); Log("footer (step " + step + "): " + message); }
         void HideProgressOverlay() { try { progressWin?.Close(); } catch { } }
         // The built package's snapshot is the current capture, written in the .svr format.
         void WriteSnapshotFromCurrentMsi(string qasnapPath) => WriteQasnap(qasnapPath, false);
         try
         {
-            L("collect included items");
+            Log("collect included items");
             // Clears per-build directory state left over from a previous run.
-            _pmDirIdByPath.Clear(); _pmDirCounter = 0;
+            _programMenuDirIdByPath.Clear(); _programMenuDirCounter = 0;
             var items = _allItems.Values.Where(i => i.IsIncluded).ToList();
             // Identity fields: an explicit value wins; otherwise the captured ARP registry
             // values (DisplayName / DisplayVersion / Publisher) are used.
@@ -58,7 +58,7 @@ public partial class ValidateSourcePage : Page
             pVer = SanitiseMsiVersion(pVer);
             string pMfr  = string.IsNullOrWhiteSpace(appVendor)  ? (arpVendor  ?? "Unknown")   : appVendor;
             if (string.IsNullOrWhiteSpace(pMfr)) pMfr = "Unknown";
-            L($"metadata: name='{pName}' ver='{pVer}' mfr='{pMfr}'");
+            Log($"metadata: name='{pName}' ver='{pVer}' mfr='{pMfr}'");
 
             // A new ProductCode on every build, while UpgradeCode stays stable. Each build is a
             // distinct product found through the Upgrade table.
@@ -70,13 +70,13 @@ public partial class ValidateSourcePage : Page
             string upgradeCode  = StableUpgradeGuid(pName, pMfr);
             // Used as the package code in summary information, so every built file is unique.
             string revisionGuid = NewGuidBraced();
-            L("UpgradeCode (stable for '" + pName + "'/'" + pMfr + "'): " + upgradeCode);
+            Log("UpgradeCode (stable for '" + pName + "'/'" + pMfr + "'): " + upgradeCode);
             string msiPath = Path.Combine(outputDir, productName + ".msi");
             // The database is opened in Create mode below, so an old package is removed first. A
             // locked file is left in place and the error surfaces from Create.
             if (File.Exists(msiPath)) { try { File.Delete(msiPath); } catch { } }
 
-            L("stage payload");
+            Log("stage payload");
             string payloadDir = Path.Combine(outputDir, productName + "_payload");
             // The payload is restaged from scratch so files from an earlier build cannot end up in
             // the cab.
@@ -106,7 +106,7 @@ public partial class ValidateSourcePage : Page
                 }
                 catch (Exception ex) { skipped.Add(item.DisplayPath + "  — " + ex.Message); }
             }
-            if (skipped.Count>0) { L($"skipped {skipped.Count} file(s):"); foreach (var s in skipped) L("  SKIP "+s); }
+            if (skipped.Count>0) { Log($"skipped {skipped.Count} file(s):"); foreach (var s in skipped) Log("  SKIP "+s); }
             // With no staged files there is nothing to cab, so the build stops before any database
             // is created.
             if (fileRows.Count==0)
@@ -117,16 +117,16 @@ public partial class ValidateSourcePage : Page
                 return;
             }
 
-            L($"build cab from {fileRows.Count} files");
+            Log($"build cab from {fileRows.Count} files");
             string cabPath = Path.Combine(payloadDir, "payload.cab");
-            if (!BuildCab(payloadDir, fileRows, cabPath, _logPath))
+            if (!BuildCab(payloadDir, fileRows, cabPath, logPath))
             { Dispatcher.Invoke(() => ShowStepFooter(0,"Could not build the payload cab - see details below.")); Dispatcher.Invoke(() => HideProgressOverlay());
               VsStyledMessage(null, "Create MSI", "Failed to build payload cabinet (makecab).\nMSI not created.", "⚠"); return; }
 
-            L("create DTF database");
+            Log("create DTF database");
             using (var db = new WixToolset.Dtf.WindowsInstaller.Database(msiPath, WixToolset.Dtf.WindowsInstaller.DatabaseOpenMode.Create))
             {
-            L("schema");
+            Log("schema");
             // Core schema failures are not caught and abort the whole build through the outer
             // catch. Only the standard empty tables below are tolerated.
             foreach (var ddl in MsiSchemaDdl()) db.Execute(ddl);
@@ -135,10 +135,10 @@ public partial class ValidateSourcePage : Page
             foreach (var ddl in MsiStandardEmptyTablesDdl())
             {
                 try { db.Execute(ddl); stdOk++; }
-                catch (Exception stdEx) { stdSkip++; L("  standard table skipped (" + stdEx.Message + "): " + ddl); }
+                catch (Exception stdEx) { stdSkip++; Log("  standard table skipped (" + stdEx.Message + "): " + ddl); }
             }
-            L("standard tables: " + stdOk + " created" + (stdSkip > 0 ? ", " + stdSkip + " skipped" : ""));
-            L("property table");
+            Log("standard tables: " + stdOk + " created" + (stdSkip > 0 ? ", " + stdSkip + " skipped" : ""));
+            Log("property table");
             InsertProperty(db, "ProductName", pName);
             InsertProperty(db, "ProductVersion", pVer);
             InsertProperty(db, "ProductCode", productCode);
@@ -151,7 +151,7 @@ public partial class ValidateSourcePage : Page
             InsertProperty(db, "ALLUSERS",       "1");
 
             // Directory roots (canonical names referenced by file paths starting with these tokens)
-            L("directory roots");
+            Log("directory roots");
             // TARGETDIR is the required root. The "." default dirs leave the standard folder names
             // to resolve to their system locations.
             InsertDirectory(db, "TARGETDIR",            null, "SourceDir");
@@ -237,7 +237,7 @@ public partial class ValidateSourcePage : Page
             // Single flat feature
             InsertFeature(db, "MainFeature", pName);
 
-            L("components/files");
+            Log("components/files");
             // File sequences start at 1 and increase by one per file. Media LastSequence relies on
             // this.
             int seq = 1;
@@ -256,7 +256,7 @@ public partial class ValidateSourcePage : Page
             }
             // Application icon, used by Add/Remove Programs (ARPPRODUCTICON), taken from
             // one of the staged executables.
-            L("icon");
+            Log("icon");
             string iconStreamName = null;          // fixed MSI icon id when set
             try
             {
@@ -290,36 +290,36 @@ public partial class ValidateSourcePage : Page
                     iconStreamName = "appicon.exe";
                     InsertIcon(db, iconStreamName, chosenExe.Value.sourceAbs);
                     InsertProperty(db, "ARPPRODUCTICON", iconStreamName);
-                    L("  icon from " + Path.GetFileName(chosenExe.Value.sourceAbs) + " → " + iconStreamName);
+                    Log("  icon from " + Path.GetFileName(chosenExe.Value.sourceAbs) + " → " + iconStreamName);
                 }
                 else
                 {
                     iconStreamName = null;
-                    L("  no exe available for icon");
+                    Log("  no exe available for icon");
                 }
             }
             catch (Exception iex)
             {
                 // Icon embed is best-effort — never abort the build over the icon.
                 iconStreamName = null;
-                L("  icon skipped: " + iex.Message);
+                Log("  icon skipped: " + iex.Message);
             }
 
             // Registry rows go to one synthesized component under ProgramFiles64Folder.
-            L("registry");
-            string ownAppNorm = new string((pName ?? "").ToLowerInvariant().Where(c2 => char.IsLetterOrDigit(c2)).ToArray());
+            Log("registry");
+            string ownAppNorm = new string((pName ?? "").ToLowerInvariant().Where(char.IsLetterOrDigit).ToArray());
             // Drops the captured Add/Remove Programs values that belong to this app. The installed
             // product writes its own entry, and the same predicate is counted on the next line
             // only for the log. Unnamed and "(Default)" values are not authored either.
-            var regItems = items.Where(i => i.Category=="Registry" && !string.IsNullOrEmpty(i.Value) && i.Value != "(Default)" && !(i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm))).ToList();
-            int regSkippedAlreadyArp = items.Count(i => i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipArpForeignRegistry(i.DisplayPath ?? i.Data, ownAppNorm));
-            if (regSkippedAlreadyArp > 0) L($"  skipped {regSkippedAlreadyArp} ARP/Uninstall registry value(s) for this app to avoid a duplicate Add/Remove entry");
+            var regItems = items.Where(i => i.Category=="Registry" && !string.IsNullOrEmpty(i.Value) && i.Value != "(Default)" && !(i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipOwnArpRegistry(i.DisplayPath ?? i.Data, ownAppNorm))).ToList();
+            int regSkippedAlreadyArp = items.Count(i => i.Category=="Registry" && CoreLib.MsiSanitizeCore.SkipOwnArpRegistry(i.DisplayPath ?? i.Data, ownAppNorm));
+            if (regSkippedAlreadyArp > 0) Log($"  skipped {regSkippedAlreadyArp} ARP/Uninstall registry value(s) for this app to avoid a duplicate Add/Remove entry");
             if (regItems.Count > 0)
             {
                 InsertComponent(db, "cReg", NewGuidBraced(), "ProgramFiles64Folder", null);
                 InsertFeatureComponent(db, "MainFeature", "cReg");
                 // Registry hive codes: 0=HKCR, 1=HKCU, 2=HKLM, 3=HKU
-                int rc2=0;
+                int regIndex=0;
                 foreach (var r in regItems)
                 {
                     // Anything not recognised as HKLM, HKCR or HKU, including HKEY_CURRENT_USER,
@@ -330,13 +330,13 @@ public partial class ValidateSourcePage : Page
                     // Strips the hive segment. For example, "HKEY_LOCAL_MACHINE\Software\Foo"
                     // becomes "Software\Foo".
                     string subKey = string.Join("\\", r.DisplayPath.Split('\\').Skip(1));
-                    InsertRegistry(db, "r" + (rc2++).ToString(), hive, subKey, r.Value, r.Data, "cReg");
+                    InsertRegistry(db, "r" + (regIndex++).ToString(), hive, subKey, r.Value, r.Data, "cReg");
                 }
             }
 
             // Shortcuts: each row needs a target in the File table and a component with a
             // registry key path. Items in shortcuts list (Category="Shortcut") come from .lnk parsing.
-            L("shortcuts");
+            Log("shortcuts");
             var lnkItems = items.Where(i => i.Category=="Shortcut").ToList();
             if (lnkItems.Count > 0)
             {
@@ -467,7 +467,7 @@ public partial class ValidateSourcePage : Page
                         }
                         else
                         {
-                            L($"    icon extract failed ({Path.GetFileName(iconFile)},{iconIndex}) → product fallback");
+                            Log($"    icon extract failed ({Path.GetFileName(iconFile)},{iconIndex}) → product fallback");
                             return (iconStreamName, 0);
                         }
                     }
@@ -480,12 +480,12 @@ public partial class ValidateSourcePage : Page
                         InsertIcon(msiDb, newIconId, storedFile);
                         var entry = (newIconId, storedIndex);
                         iconCache[sourceKey] = entry;
-                        L($"    icon source {Path.GetFileName(iconFile)},{iconIndex} → {newIconId} (idx {storedIndex})");
+                        Log($"    icon source {Path.GetFileName(iconFile)},{iconIndex} → {newIconId} (idx {storedIndex})");
                         return entry;
                     }
                     catch (Exception ex)
                     {
-                        L("    icon source failed (" + Path.GetFileName(iconFile) + "): " + ex.Message);
+                        Log("    icon source failed (" + Path.GetFileName(iconFile) + "): " + ex.Message);
                         return (iconStreamName, 0);
                     }
                 }
@@ -511,11 +511,11 @@ public partial class ValidateSourcePage : Page
                     if (string.IsNullOrEmpty(targetKey))
                     {
                         var fuzzy = fileRows.FirstOrDefault(fr => Path.GetFileNameWithoutExtension(fr.FileName).Equals(scBaseName, StringComparison.OrdinalIgnoreCase));
-                        if (fuzzy != null) { targetKey = fuzzy.Key; L("  shortcut '" + scBaseName + "' matched staged file by base name → " + fuzzy.FileName); }
+                        if (fuzzy != null) { targetKey = fuzzy.Key; Log("  shortcut '" + scBaseName + "' matched staged file by base name → " + fuzzy.FileName); }
                     }
                     if (string.IsNullOrEmpty(targetKey))
                     {
-                        L($"  shortcut SKIP (no staged target): {sc.DisplayPath}  (resolved target='{lnkTargetAbs}')");
+                        Log($"  shortcut SKIP (no staged target): {sc.DisplayPath}  (resolved target='{lnkTargetAbs}')");
                         continue;
                     }
                     string fullFolder = Path.GetDirectoryName(sc.DisplayPath) ?? "";
@@ -545,10 +545,10 @@ public partial class ValidateSourcePage : Page
                             string icoName = "ico" + scIconCounter++ + ".ico";
                             InsertIcon(db, icoName, icoOut);
                             scIconName = icoName; scIconIndex = 0;
-                            L("    icon source SHELL(displayed) → " + icoName);
+                            Log("    icon source SHELL(displayed) → " + icoName);
                         }
                     }
-                    catch (Exception exShSc) { L("    shell icon failed: " + exShSc.Message); }
+                    catch (Exception shellIconEx) { Log("    shell icon failed: " + shellIconEx.Message); }
                     if (scIconName == null)
                     {
                         // scIconCounter is passed by ref, so icon names chosen here continue the
@@ -564,7 +564,7 @@ public partial class ValidateSourcePage : Page
                         arguments:     lnkArgs,
                         iconId:        scIconName,
                         iconIndex:     scIconIndex);
-                    L($"  shortcut: '{scBaseName}' in {shortcutsDir} → [#{targetKey}]" +
+                    Log($"  shortcut: '{scBaseName}' in {shortcutsDir} → [#{targetKey}]" +
                       (string.IsNullOrWhiteSpace(lnkArgs)     ? "" : $" args='{lnkArgs}'") +
                       (string.IsNullOrEmpty(scIconName)       ? "" : $" icon={scIconName},{scIconIndex}"));
                 }
@@ -572,7 +572,7 @@ public partial class ValidateSourcePage : Page
 
             // Service registrations: walk Service items and map their binary source file
             // to the component created above, then emit a ServiceInstall row.
-            L("services");
+            Log("services");
             var svcItems = items.Where(i => i.Category=="Service").ToList();
             int svcCount = 0;
             foreach (var sv in svcItems)
@@ -601,7 +601,7 @@ public partial class ValidateSourcePage : Page
                 svcCount++;
             }
 
-            L("media + sequences");
+            Log("media + sequences");
             // LastSequence is seq - 1, which equals the number of File rows because File sequences
             // run 1..N. The "#" prefix names a stream inside the package; it must match the name
             // imported by ImportCabStream.
@@ -614,20 +614,20 @@ public partial class ValidateSourcePage : Page
             // IMPORTANT: properties referenced in these conditions must also be whitelisted
             // in SecureCustomProperties.
             InsertProperty(db, "SecureCustomProperties", "SWP_OLDERFOUND;SWP_NEWERFOUND");
-            L("upgrade table authored");
+            Log("upgrade table authored");
             // Standard MSI InstallExecuteSequence.
             foreach (var (name, cond, order) in InstallExecuteSequenceRows())
                 InsertSequence(db, "InstallExecuteSequence", name, cond, order);
             // Minimal InstallUISequence.
             foreach (var (name, cond, order) in InstallUISequenceRows())
                 InsertSequence(db, "InstallUISequence", name, cond, order);
-            L(AuthorMinimalUi(db, L)
+            Log(AuthorMinimalUi(db, Log)
                 ? "minimal UI authored (ProgressDlg / ExitDialog / FatalError / UserExit)"
                 : "minimal UI NOT authored - package installs silently");
 
-            L("summary information");
+            Log("summary information");
             var si = db.SummaryInfo;
-            si.CodePage  = (short)1252;
+            si.CodePage  = 1252;
             si.Title     = pName;
             si.Subject   = pName;
             si.Author    = pMfr;
@@ -637,14 +637,14 @@ public partial class ValidateSourcePage : Page
             si.RevisionNumber   = revisionGuid;
             si.PageCount = 200;                 // minimum MSI version (Windows Installer 2.0)
             si.WordCount = 2;                   // bit0=long filenames, bit1=compressed
-            L("summary set");
-            L("import cab stream");
+            Log("summary set");
+            Log("import cab stream");
             // The stream is imported inside the open database before Commit, under the same name
             // the Media row references.
             ImportCabStream(db, cabPath, "payload.cab");
-            L("commit");
+            Log("commit");
             db.Commit();
-            L("commit done");
+            Log("commit done");
             }
             // Write a snapshot of the built package next to it. Best-effort - a failure
             // never fails the built MSI.
@@ -654,24 +654,24 @@ public partial class ValidateSourcePage : Page
                 // This runs after the using block has closed the database, so the snapshot reads
                 // the committed package.
                 Dispatcher.Invoke(() => WriteSnapshotFromCurrentMsi(qasnapPath));
-                L("qasnap written: " + qasnapPath);
+                Log("qasnap written: " + qasnapPath);
                 // Remove the previously recorded snapshot superseded by this one.
                 try
                 {
                     if (!string.IsNullOrEmpty(_lastSnapPath)
                         && !string.Equals(_lastSnapPath, qasnapPath, StringComparison.OrdinalIgnoreCase)
                         && File.Exists(_lastSnapPath))
-                    { File.Delete(_lastSnapPath); L("removed stale capture qasnap: " + _lastSnapPath); }
+                    { File.Delete(_lastSnapPath); Log("removed stale capture qasnap: " + _lastSnapPath); }
                 }
-                catch (Exception delEx) { L("stale qasnap cleanup skipped: " + delEx.Message); }
+                catch (Exception delEx) { Log("stale qasnap cleanup skipped: " + delEx.Message); }
                 // Remembered so the next build can delete this snapshot if its path differs.
                 _lastSnapPath = qasnapPath;
             }
-            catch (Exception snEx) { L("qasnap write skipped: " + snEx.Message); }
+            catch (Exception snEx) { Log("qasnap write skipped: " + snEx.Message); }
             // The payload folder is removed only after the cab has been embedded. Deleting it
             // earlier would leave nothing to import.
-            try { if (Directory.Exists(payloadDir)) { Directory.Delete(payloadDir, true); L("payload folder deleted"); } }
-            catch (Exception exPc) { L("payload cleanup skipped: " + exPc.Message); }
+            try { if (Directory.Exists(payloadDir)) { Directory.Delete(payloadDir, true); Log("payload folder deleted"); } }
+            catch (Exception cleanupEx) { Log("payload cleanup skipped: " + cleanupEx.Message); }
             Dispatcher.Invoke(() => HideProgressOverlay());
             // Success is judged only by whether the MSI file exists on disk.
             if (File.Exists(msiPath))
@@ -681,22 +681,22 @@ public partial class ValidateSourcePage : Page
                 Dispatcher.Invoke(() =>
                 {
                     ShowStepFooter(0, "MSI created");
-                    ShowMsiResultDialog(msiPath, _logPath, skippedCopy, null);
+                    ShowMsiResultDialog(msiPath, logPath, skippedCopy, null);
                 });
             }
             else
                 Dispatcher.Invoke(() => { ShowStepFooter(0, "MSI creation failed - see details below.");
-                    ShowMsiResultDialog(msiPath, _logPath, skipped.ToList(), "MSI authoring completed but file not found on disk."); });
+                    ShowMsiResultDialog(msiPath, logPath, skipped.ToList(), "MSI authoring completed but file not found on disk."); });
         }
         catch (Exception ex)
         {
             // Any unhandled step failure is logged with its stack and reported in the footer. The
             // overlay is hidden here because the early returns are not reached.
-            L("EXCEPTION: " + ex.GetType().Name + ": " + ex.Message);
-            L("STACK: " + ex.StackTrace);
+            Log("EXCEPTION: " + ex.GetType().Name + ": " + ex.Message);
+            Log("STACK: " + ex.StackTrace);
             Dispatcher.Invoke(() => ShowStepFooter(0, "MSI creation failed - see details below."));
             Dispatcher.Invoke(() => HideProgressOverlay());
-            Dispatcher.Invoke(() => ShowMsiResultDialog("", _logPath, new List<string>(), ex.Message));
+            Dispatcher.Invoke(() => ShowMsiResultDialog("", logPath, new List<string>(), ex.Message));
         }
     }
 }

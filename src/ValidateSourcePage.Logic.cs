@@ -90,17 +90,17 @@ namespace SwiftPack.Views
                         foreach (var el in mrArr.EnumerateArray())
                         {
                             var key = el.TryGetProperty("Key",   out var k) ? k.GetString() ?? "" : "";
-                            var v   = el.TryGetProperty("Value", out var v2) ? v2.GetString() ?? "" : "";
+                            var value = el.TryGetProperty("Value", out var v) ? v.GetString() ?? "" : "";
                             // Manual registry entries are stored as "Registry|key|value", e.g. key
                             // "HKLM\Soft\App" with value "Ver" becomes
                             // "Registry|HKLM\Soft\App|Ver".
-                            if (!string.IsNullOrEmpty(key)) _manualRegKeys.Add($"Registry|{key}|{v}");
+                            if (!string.IsNullOrEmpty(key)) _manualRegKeys.Add($"Registry|{key}|{value}");
                         }
 
                     // Recover the .qasnap's stored AppName/AppVendor/AppVersion too.
-                    string appName   = doc.RootElement.TryGetProperty("AppName",    out var anEl) ? anEl.GetString() ?? "" : "";
-                    string appVendor = doc.RootElement.TryGetProperty("AppVendor",  out var avEl) ? avEl.GetString() ?? "" : "";
-                    string appVersion = doc.RootElement.TryGetProperty("AppVersion", out var aversEl) ? aversEl.GetString() ?? "" : "";
+                    string appName   = doc.RootElement.TryGetProperty("AppName",    out var nameEl) ? nameEl.GetString() ?? "" : "";
+                    string appVendor = doc.RootElement.TryGetProperty("AppVendor",  out var vendorEl) ? vendorEl.GetString() ?? "" : "";
+                    string appVersion = doc.RootElement.TryGetProperty("AppVersion", out var versionEl) ? versionEl.GetString() ?? "" : "";
                     // The stored app info replaces the current one only when at least one of the
                     // three fields is non-blank.
                     if (!string.IsNullOrWhiteSpace(appName) || !string.IsNullOrWhiteSpace(appVendor) || !string.IsNullOrWhiteSpace(appVersion))

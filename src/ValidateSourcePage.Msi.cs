@@ -22,22 +22,22 @@ public partial class ValidateSourcePage : Page
         string title = "Source Validation - " + (success ? "MSI Created" : "MSI Error");
         var win = SvBuildDialog(title);
 
-        // The shell grid has a label column (0) and a value column (1). The rows below are
+        // The content grid has a label column (0) and a value column (1). The rows below are
         // numbered in order, so adding a row means bumping row++ to keep the order.
-        var (root, shell, textCol, okColor, accent, errColor, btnStyle) =
+        var (root, cp, boxBg, boxBdr, lblFg, valFg, btnStyle) =
             SvBuildDialogShell(win, title, "📦");
 
         int row = 0;
 
         if (success)
         {
-            SvNdAddRow(shell, row++, "MSI", msiPath, accent, textCol, okColor, errColor, isOk: true);
-            SvNdAddSpacer(shell, row++);
+            SvAddRow(cp, row++, "MSI", msiPath, lblFg, boxBg, boxBdr, valFg, isOk: true);
+            SvAddSpacer(cp, row++);
 
             // Skipped block (scrollable)
             if (skipped.Count == 0)
             {
-                SvNdAddRow(shell, row++, "Files", "All included files were packaged.", accent, textCol, okColor, errColor);
+                SvAddRow(cp, row++, "Files", "All included files were packaged.", lblFg, boxBg, boxBdr, valFg);
             }
             else
             {
@@ -45,29 +45,29 @@ public partial class ValidateSourcePage : Page
                 // block. maxHeight caps the block at 220 so a long list scrolls instead of growing
                 // the dialog.
                 string skippedText = string.Join("\n\n", skipped);
-                SvNdAddRow(shell, row++, $"Skipped ({skipped.Count})", skippedText,
-                    accent, textCol, okColor, errColor, isOk: true, mono: true, maxHeight: 220, wrap: true);
+                SvAddRow(cp, row++, $"Skipped ({skipped.Count})", skippedText,
+                    lblFg, boxBg, boxBdr, valFg, isOk: true, mono: true, maxHeight: 220, wrap: true);
             }
-            SvNdAddSpacer(shell, row++);
+            SvAddSpacer(cp, row++);
         }
         else
         {
-            SvNdAddRow(shell, row++, "Error", error ?? "Unknown error.",
-                accent, textCol, okColor, errColor);
-            SvNdAddSpacer(shell, row++);
+            SvAddRow(cp, row++, "Error", error ?? "Unknown error.",
+                lblFg, boxBg, boxBdr, valFg);
+            SvAddSpacer(cp, row++);
         }
 
-        SvNdAddRow(shell, row++, "Log", string.IsNullOrEmpty(logPath) ? "-" : logPath,
-            accent, textCol, okColor, errColor);
+        SvAddRow(cp, row++, "Log", string.IsNullOrEmpty(logPath) ? "-" : logPath,
+            lblFg, boxBg, boxBdr, valFg);
 
-        SvNdAddSpacer(shell, row++, 4);
+        SvAddSpacer(cp, row++, 4);
         // The icon and the button panel share this last row: icon in column 0, buttons in column
         // 1. The row after it is spare space.
-        shell.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        var icon = SvNdDecisionIcon();
+        cp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var icon = SvDecisionIcon();
         Grid.SetRow(icon, row); Grid.SetColumn(icon, 0);
-        shell.Children.Add(icon);
-        shell.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        cp.Children.Add(icon);
+        cp.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         var buttons = new List<(string, Action)>();
         if (success)
@@ -78,9 +78,9 @@ public partial class ValidateSourcePage : Page
             buttons.Add(("📄 Open Log", () => { try { Process.Start(new ProcessStartInfo(logPath) { UseShellExecute = true }); } catch (Exception) { } }));
         buttons.Add(("✕ Close", () => win.Close()));
 
-        var btnPanel = SvNdMakeButtons(btnStyle, buttons.ToArray());
+        var btnPanel = SvMakeButtons(btnStyle, buttons.ToArray());
         Grid.SetRow(btnPanel, row); Grid.SetColumn(btnPanel, 1);
-        shell.Children.Add(btnPanel);
+        cp.Children.Add(btnPanel);
 
         win.ShowDialog();
     }
@@ -210,11 +210,11 @@ public partial class ValidateSourcePage : Page
             // The cache is keyed by the cumulative relative path, so "Acme" and "Acme\Tools" each
             // get one row across all shortcuts. Ids run pm0, pm1 and so on, and the counter is
             // never reset here.
-            if (!_pmDirIdByPath.TryGetValue(accum, out string? dirId))
+            if (!_programMenuDirIdByPath.TryGetValue(accum, out string? dirId))
             {
-                dirId = "pm" + (_pmDirCounter++);
+                dirId = "pm" + (_programMenuDirCounter++);
                 InsertDirectory(db, dirId, parent, MsiSafeDefaultDir(seg));
-                _pmDirIdByPath[accum] = dirId;
+                _programMenuDirIdByPath[accum] = dirId;
             }
             parent = dirId;
         }

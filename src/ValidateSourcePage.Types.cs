@@ -50,9 +50,9 @@ namespace SwiftPack.Views
     internal class ShellLink { }
 
     /// <summary>Resource lookup for the code-built Source Validation dialogs; null when the key is absent.</summary>
-    internal static class SourceValidatePage
+    internal static class SourceValidationResources
     {
-        internal static T SourcePageRes<T>(string key) where T : class
+        internal static T Find<T>(string key) where T : class
             => Application.Current?.TryFindResource(key) as T;
     }
 
@@ -80,7 +80,7 @@ namespace SwiftPack.CoreLib
         /// its own Add/Remove entry). Both names are compared as lowercase letters and digits;
         /// either containing the other counts, and an empty name never matches.
         /// </summary>
-        internal static bool SkipArpForeignRegistry(string path, string ownAppNorm)
+        internal static bool SkipOwnArpRegistry(string path, string ownAppNorm)
         {
             int idx = (path ?? "").IndexOf("\\Uninstall\\", StringComparison.OrdinalIgnoreCase);
             if (idx < 0 || string.IsNullOrEmpty(ownAppNorm))

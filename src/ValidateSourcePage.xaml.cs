@@ -170,8 +170,8 @@ namespace SwiftPack.Views
 
         private bool _runSystemContext;
 
-        private int _pmDirCounter;
-        private readonly Dictionary<string, string> _pmDirIdByPath = new(StringComparer.OrdinalIgnoreCase);
+        private int _programMenuDirCounter;
+        private readonly Dictionary<string, string> _programMenuDirIdByPath = new(StringComparer.OrdinalIgnoreCase);
 
         // ════════════════════════════════════════════════════════════════
         // Source Validation sort state (per-ListView column sort)
@@ -242,7 +242,7 @@ namespace SwiftPack.Views
             // selection is kept.
             for (var v = originalEl; v != null; v = VisualTreeHelper.GetParent(v))
             {
-                if (v == (DependencyObject)fc) { inFocusedTb = true; break; }
+                if (v == fc) { inFocusedTb = true; break; }
             }
 
             if (!inFocusedTb)

@@ -150,7 +150,7 @@ namespace SwiftPack
         /// </summary>
         private static string BuildInitialBaseName(string exeName)
         {
-            string San(string s)
+            string Sanitise(string s)
             {
                 if (string.IsNullOrWhiteSpace(s)) return "";
                 foreach (var ch in Path.GetInvalidFileNameChars()) s = s.Replace(ch, '_');
@@ -181,12 +181,12 @@ namespace SwiftPack
 
             // Blank parts are dropped before joining. For example, company "Vendor Co", product
             // "My App" and version "1.2.0" give "VendorCo_MyApp_1.2.0".
-            var parts = new[] { San(company ?? ""), San(product ?? ""), San(version ?? "") }
+            var parts = new[] { Sanitise(company ?? ""), Sanitise(product ?? ""), Sanitise(version ?? "") }
                         .Where(p => !string.IsNullOrEmpty(p))
                         .ToArray();
 
             if (parts.Length == 0)
-                return San(Path.GetFileNameWithoutExtension(exeName));
+                return Sanitise(Path.GetFileNameWithoutExtension(exeName));
 
             return string.Join("_", parts);
         }
@@ -253,17 +253,17 @@ namespace SwiftPack
             {
                 // Pass 1: flat scan of directories that had install-time FileRecords.
                 // Catches loose files dropped into Program Files root, desktop, AppData, etc.
-                var losseDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                var looseDirs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 // Pass 1 uses the parent folders of files the watchers already saw. Each folder is
                 // listed only at its top level, without recursion.
                 foreach (var filePath in _files.Keys)
                 {
                     var dir = System.IO.Path.GetDirectoryName(filePath);
                     if (!string.IsNullOrEmpty(dir) && Directory.Exists(dir))
-                        losseDirs.Add(dir);
+                        looseDirs.Add(dir);
                 }
-                File.AppendAllText(_diagPath, $"[{DateTime.Now:HH:mm:ss}] ScanInstallDirectories: {losseDirs.Count} targeted dirs\n");
-                foreach (var dir in losseDirs)
+                File.AppendAllText(_diagPath, $"[{DateTime.Now:HH:mm:ss}] ScanInstallDirectories: {looseDirs.Count} targeted dirs\n");
+                foreach (var dir in looseDirs)
                 {
                     try
                     {
@@ -703,30 +703,30 @@ namespace SwiftPack
                 var pcClean = _msiProductCode.Trim('{', '}').ToUpperInvariant();
                 var section3Log = new System.Text.StringBuilder();
                 section3Log.AppendLine($"[{DateTime.Now:HH:mm:ss}] Section3: pcClean={pcClean}, beforeCount={_regUninstallBefore.Count}");
-                foreach (var (uRoot2, uKeyPath2) in new[] {
+                foreach (var (uRoot, uKeyPath) in new[] {
                     (Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
                     (Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall") })
                 {
-                    using var uKey2 = uRoot2.OpenSubKey(uKeyPath2);
-                    if (uKey2 == null) continue;
-                    foreach (var sub in uKey2.GetSubKeyNames())
+                    using var uKey = uRoot.OpenSubKey(uKeyPath);
+                    if (uKey == null) continue;
+                    foreach (var sub in uKey.GetSubKeyNames())
                     {
-                        bool isNew2 = !_regUninstallBefore.ContainsKey(sub);
-                        bool matchesPC2 = !string.IsNullOrEmpty(pcClean)
+                        bool isNew = !_regUninstallBefore.ContainsKey(sub);
+                        bool matchesPC = !string.IsNullOrEmpty(pcClean)
                                           && sub.Trim('{','}').ToUpperInvariant() == pcClean;
-                        if (matchesPC2) section3Log.AppendLine($"  MSI match found: sub={sub} isNew={isNew2}");
+                        if (matchesPC) section3Log.AppendLine($"  MSI match found: sub={sub} isNew={isNew}");
 
                         // The same rule as in the poller: a key must be new or match the
                         // ProductCode, and a key with no DisplayName is skipped. The results
                         // overwrite the poller's entries for the same key and value name.
-                        if (!isNew2 && !matchesPC2) continue;
-                        using var sk = uKey2.OpenSubKey(sub);
+                        if (!isNew && !matchesPC) continue;
+                        using var sk = uKey.OpenSubKey(sub);
                         if (sk == null) continue;
                         var displayName = sk.GetValue("DisplayName") as string ?? "";
                         if (string.IsNullOrEmpty(displayName)) continue;
                         section3Log.AppendLine($"  Capturing uninstall entry: {displayName} [{sub}]");
-                        var prefix = uRoot2 == Registry.CurrentUser ? "HKEY_CURRENT_USER" : "HKEY_LOCAL_MACHINE";
-                        var keyPath = $"{prefix}\\{uKeyPath2}\\{sub}";
+                        var prefix = uRoot == Registry.CurrentUser ? "HKEY_CURRENT_USER" : "HKEY_LOCAL_MACHINE";
+                        var keyPath = $"{prefix}\\{uKeyPath}\\{sub}";
                         foreach (var valName in sk.GetValueNames())
                         {
                             var val = sk.GetValue(valName);
@@ -774,31 +774,31 @@ namespace SwiftPack
                 if (exeKeyword.Length >= 3)
                 {
                     File.AppendAllText(_diagPath, $"[{DateTime.Now:HH:mm:ss}] Section3b: MSI fallback scan, keyword='{exeKeyword}'\n");
-                    foreach (var (uRoot2b, uKeyPath2b) in new[] {
+                    foreach (var (uRoot, uKeyPath) in new[] {
                         (Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
                         (Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall") })
                     {
-                        using var uKey2b = uRoot2b.OpenSubKey(uKeyPath2b);
-                        if (uKey2b == null) continue;
-                        foreach (var sub in uKey2b.GetSubKeyNames())
+                        using var uKey = uRoot.OpenSubKey(uKeyPath);
+                        if (uKey == null) continue;
+                        foreach (var sub in uKey.GetSubKeyNames())
                         {
                             // Only subkeys whose names were absent before the install are
                             // considered. Unlike Section 3, this pass does not use the
                             // ProductCode.
                             if (_regUninstallBefore.ContainsKey(sub)) continue;
-                            using var sk = uKey2b.OpenSubKey(sub);
+                            using var sk = uKey.OpenSubKey(sub);
                             if (sk == null) continue;
                             var dn = sk.GetValue("DisplayName") as string ?? "";
                             // Matching is by case-insensitive substring of DisplayName, so a
                             // keyword of "myapp" also captures "MyApp Helper". An entry with no
                             // DisplayName never matches a keyword of three or more characters.
                             if (dn.IndexOf(exeKeyword, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                            var fullKey3b = $"{uRoot2b}\\{uKeyPath2b}\\{sub}";
+                            var fullKey = $"{uRoot}\\{uKeyPath}\\{sub}";
                             // Skips a key that Section 3 or the polling loop has already captured.
                             // RegistryKey.ToString() returns the hive name, such as
-                            // "HKEY_LOCAL_MACHINE", so fullKey3b uses the same "HIVE\path\sub"
+                            // "HKEY_LOCAL_MACHINE", so fullKey uses the same "HIVE\path\sub"
                             // form as those entries and the prefix test can match them.
-                            if (_registry.Keys.Any(k => k.StartsWith(fullKey3b, StringComparison.OrdinalIgnoreCase))) continue;
+                            if (_registry.Keys.Any(k => k.StartsWith(fullKey, StringComparison.OrdinalIgnoreCase))) continue;
                             File.AppendAllText(_diagPath, $"[{DateTime.Now:HH:mm:ss}] Section3b: Capturing fallback entry '{dn}' [{sub}]\n");
                             foreach (var valName in sk.GetValueNames())
                             {
@@ -813,9 +813,9 @@ namespace SwiftPack
                                     RegistryValueKind.ExpandString => "REG_EXPAND_SZ",
                                     _ => "REG_SZ"
                                 };
-                                _registry[fullKey3b + "|" + valName] = new QaRegEntry
+                                _registry[fullKey + "|" + valName] = new QaRegEntry
                                 {
-                                    Key = fullKey3b,
+                                    Key = fullKey,
                                     Value = string.IsNullOrEmpty(valName) ? "(Default)" : valName,
                                     Data = RegDataToString(val),
                                     Type = kind
@@ -1117,12 +1117,12 @@ namespace SwiftPack
             var snap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             try
             {
-                foreach (var (root2, path2) in new[] {
+                foreach (var (root, path) in new[] {
                     (Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
                     (Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"),
                     (Registry.CurrentUser,  @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall") })
                 {
-                    using var k = root2.OpenSubKey(path2);
+                    using var k = root.OpenSubKey(path);
                     if (k == null) continue;
                     foreach (var sub in k.GetSubKeyNames())
                         snap[sub] = sub;
