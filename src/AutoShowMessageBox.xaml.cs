@@ -290,18 +290,18 @@ namespace SwiftPack.Views
                          ?? new SolidColorBrush(Color.FromRgb(0x42, 0x9B, 0xF5));
             Brush fg   = System.Windows.Application.Current.TryFindResource("DlgBtnBlueFgBrush") as Brush
                          ?? Brushes.White;
-            Brush hb   = System.Windows.Application.Current.TryFindResource("DlgBtnBlueBorderBrush") as Brush
+            Brush bdr  = System.Windows.Application.Current.TryFindResource("DlgBtnBlueBorderBrush") as Brush
                          ?? bg;
             b.Background      = bg;
             b.Foreground      = fg;
-            b.BorderBrush     = hb;
+            b.BorderBrush     = bdr;
             b.BorderThickness = new Thickness(1);
             b.Cursor          = Cursors.Hand;
             // Replace the template with a plain opaque rounded rect.
             var tpl = new ControlTemplate(typeof(Button));
             var border = new FrameworkElementFactory(typeof(Border));
             border.SetValue(Border.BackgroundProperty, bg);
-            border.SetValue(Border.BorderBrushProperty, hb);
+            border.SetValue(Border.BorderBrushProperty, bdr);
             border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
             var cp = new FrameworkElementFactory(typeof(ContentPresenter));

@@ -729,8 +729,7 @@ namespace SwiftPack.Views
                     if (_exes.Length > 0)
                     {
                         // Pick the largest EXE.
-                        string _best = _exes.OrderByDescending(f => new FileInfo(f).Length).First();
-                        return _best;
+                        return _exes.OrderByDescending(f => new FileInfo(f).Length).First();
                     }
                 }
                 catch { }

@@ -21,7 +21,7 @@ public partial class CreatePackagePage : Page
     {
         string icon  = success ? "✅" : "❌";
         string title = success ? $"{deployType} Completed Successfully" : $"{deployType} Failed";
-        string ht    = success
+        string headerTheme = success
             ? (deployType == "Install" ? "green"
                : deployType == "Uninstall" ? "amber" : "blue")
             : "red";
@@ -34,20 +34,20 @@ public partial class CreatePackagePage : Page
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-        var header = MakeDialogHeaderThemed(icon, title, ht, () => win.Close());
+        var header = MakeDialogHeaderThemed(icon, title, headerTheme, () => win.Close());
         Grid.SetRow(header, 0);
 
         var body = new StackPanel();
         body.Margin = new Thickness(22, 14, 22, 6);
 
-        string fgKey = ht switch { "green"=>"DlgHdrGreenFg","amber"=>"DlgHdrAmberFg",
+        string fgKey = headerTheme switch { "green"=>"DlgHdrGreenFg","amber"=>"DlgHdrAmberFg",
                                    "blue" =>"DlgHdrBlueFg", "red" =>"DlgHdrRedFg",
                                    _       =>"DlgHdrNeutralFg" };
         Color hdrFg = (Application.Current.TryFindResource(fgKey) as Color? ?? Color.FromRgb(234,237,245));
 
         var exitRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0,0,0,6) };
         exitRow.Children.Add(new TextBlock { Text = "Exit Code:", FontSize = 11,
-            Width = 80, Foreground = TC("TextSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
+            Width = 80, Foreground = ResourceBrush("TextSecondaryBrush"), VerticalAlignment = VerticalAlignment.Center });
         exitRow.Children.Add(new TextBlock { Text = exitCode.ToString(),
             FontSize = 12, FontFamily = new FontFamily("Consolas"),
             FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(hdrFg), VerticalAlignment = VerticalAlignment.Center });
@@ -55,17 +55,17 @@ public partial class CreatePackagePage : Page
 
         if (exitCode == 3010)
         {
-            var rebootNote = new Border { Background = TC("RebootWarnBgBrush"),
+            var rebootNote = new Border { Background = ResourceBrush("RebootWarnBgBrush"),
                 CornerRadius = new CornerRadius(3), Padding = new Thickness(10,6,10,6), Margin = new Thickness(0,4,0,0),
                 Child = new TextBlock { Text = "⚠  Reboot required to complete the installation.", FontSize = 11,
-                    Foreground = TC("RebootWarnFgBrush"), TextWrapping = TextWrapping.Wrap } };
+                    Foreground = ResourceBrush("RebootWarnFgBrush"), TextWrapping = TextWrapping.Wrap } };
             body.Children.Add(rebootNote);
         }
 
         if (!success && !string.IsNullOrEmpty(error))
         {
             var errTx = new TextBlock { Text = error, FontSize = 10, FontFamily = new FontFamily("Consolas"),
-                Foreground = TC("AccentRedBrush"), TextWrapping = TextWrapping.Wrap,
+                Foreground = ResourceBrush("AccentRedBrush"), TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0,6,0,0), MaxHeight = 60 };
             body.Children.Add(errTx);
         }
@@ -87,12 +87,12 @@ public partial class CreatePackagePage : Page
         body.Children.Add(new TextBlock
         {
             Text       = logFile != null ? $"Log: {Path.GetFileName(logFile)}" : $"Log folder: {logDir}",
-            FontSize   = 10, Foreground = TC("DlgInfoTextBrush"),
+            FontSize   = 10, Foreground = ResourceBrush("DlgInfoTextBrush"),
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,6,0,0)
         });
 
-        var footer = new Border { BorderBrush = TC("DlgBorderBrush"), BorderThickness = new Thickness(0,1,0,0),
-                                   Padding = new Thickness(20,12,20,12), Background = TC("") };
+        var footer = new Border { BorderBrush = ResourceBrush("DlgBorderBrush"), BorderThickness = new Thickness(0,1,0,0),
+                                   Padding = new Thickness(20,12,20,12), Background = ResourceBrush("") };
         var btns   = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var viewLog = DlgBtnStyled("📄 Open Log", "blue", 130);
         viewLog.Click += (_, _2) => {
@@ -132,13 +132,13 @@ public partial class CreatePackagePage : Page
         if (!_scriptDirty || string.IsNullOrEmpty(_createdScriptPath)) return true;
         var answer = SaveChangesResult.Cancel;
         var win = BuildNewDialog("Create Package - Unsaved Changes");
-        var (_, grid, valueFg, rowLine, labelFg, hdrBrush, btnStyle) =
+        var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) =
             BuildNewDialogShell(win, "Create Package - Unsaved Changes");
         int row = 0;
-        NdAddRow(grid, row++, "Script", _createdScriptPath, labelFg, valueFg, rowLine, hdrBrush, wrap: true);
+        NdAddRow(grid, row++, "Script", _createdScriptPath, lblFg, boxBg, boxBdr, valFg, wrap: true);
         NdAddSpacer(grid, row++, 8);
         NdAddRow(grid, row++, "Action", "The script has unsaved changes. Save them before closing?",
-            labelFg, valueFg, rowLine, hdrBrush, isMono: false);
+            lblFg, boxBg, boxBdr, valFg, isMono: false);
         NdAddSpacer(grid, row++, 8);
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var icon = NdDecisionIcon();
@@ -373,8 +373,8 @@ public partial class CreatePackagePage : Page
         var lineH = 16.0; // fallback matches TextBox LineHeight
         try
         {
-            var pt = TxtScript.GetCharacterIndexFromLineIndex(Math.Max(0, GetCaretLine()));
-            var rect = TxtScript.GetRectFromCharacterIndex(pt);
+            var charIdx = TxtScript.GetCharacterIndexFromLineIndex(Math.Max(0, GetCaretLine()));
+            var rect = TxtScript.GetRectFromCharacterIndex(charIdx);
             if (rect != System.Windows.Rect.Empty && rect.Height > 1) lineH = rect.Height;
         }
         catch { /* ignored */ }

@@ -73,7 +73,7 @@ namespace SwiftPack.Views
                 dlg.SetTitle(title);
                 uint opts;
                 dlg.GetOptions(out opts);
-                dlg.SetOptions(opts | FOS_PICKFOLDERS | FOS_FORCEFILESYSTEM | 8u); // FOS_NOREADONLYRETURN
+                dlg.SetOptions(opts | FOS_PICKFOLDERS | FOS_FORCEFILESYSTEM | FOS_NOCHANGEDIR);
                 // Exactly one trailing separator is added so a drive root parses as a folder, for
                 // example "C:\".
                 string startPath = GetSystemDrive().TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -239,9 +239,9 @@ namespace SwiftPack.Views
             var win = BuildNewDialog("Create Package - " + title);
             win.Width = 460;
             win.MaxWidth = 460;
-            var (root, grid, dimBrush, btnFg, colBrush, btnBg, btnStyle) = BuildNewDialogShell(win, title);
+            var (root, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, title);
             int row = 0;
-            NdAddRow(grid, row++, "Source", info, colBrush, dimBrush, btnFg, btnBg);
+            NdAddRow(grid, row++, "Source", info, lblFg, boxBg, boxBdr, valFg);
             NdAddSpacer(grid, row++, 8);
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var dChoice = NdDecisionIcon();
@@ -266,7 +266,7 @@ namespace SwiftPack.Views
                     {
                         var dlg = (IFileDialog)new FileOpenDialogClass();
                         dlg.SetTitle(genericMode ? "Select Source Folder" : "Select Font Folder");
-                        dlg.GetOptions(out uint opts); dlg.SetOptions(opts | FOS_PICKFOLDERS | FOS_FORCEFILESYSTEM | 8u);
+                        dlg.GetOptions(out uint opts); dlg.SetOptions(opts | FOS_PICKFOLDERS | FOS_FORCEFILESYSTEM | FOS_NOCHANGEDIR);
                         var guid = typeof(IShellItem).GUID; SHCreateItemFromParsingName(seedDir, IntPtr.Zero, ref guid, out IShellItem psi); dlg.SetFolder(psi);
                         if (dlg.Show(IntPtr.Zero) == 0)
                         {
@@ -525,11 +525,11 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
             if (!exists) return true;
             bool addAgain = false;
             var win = BuildNewDialog("Create Package - Add Command");
-            var (root, grid, dimBrush, btnFg, colBrush, btnBg, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
+            var (root, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
             int row = 0;
-            NdAddRow(grid, row++, "Command", needle, colBrush, dimBrush, btnFg, btnBg, bold: true);
+            NdAddRow(grid, row++, "Command", needle, lblFg, boxBg, boxBdr, valFg, bold: true);
             NdAddSpacer(grid, row++, 8);
-            NdAddRow(grid, row++, "Action", "This command already exists in the script. Add it again?", colBrush, dimBrush, btnFg, btnBg);
+            NdAddRow(grid, row++, "Action", "This command already exists in the script. Add it again?", lblFg, boxBg, boxBdr, valFg);
             NdAddSpacer(grid, row++, 8);
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var dChoice = NdDecisionIcon();
@@ -587,10 +587,10 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
             allLines.InsertRange(dropLine + 1, block);
             // This is the index of the inserted comment line. In the example above it is 7, or 6
             // when line 5 was already blank.
-            int dirLineIndex = prevBlank ? dropLine + 1 : dropLine + 2;
-            ReplaceScriptLines(allLines.ToArray(), dirLineIndex);
+            int commentLineIndex = prevBlank ? dropLine + 1 : dropLine + 2;
+            ReplaceScriptLines(allLines.ToArray(), commentLineIndex);
             // The selection covers the comment and command lines just added.
-            _savedSelStartLine = dirLineIndex; _savedSelEndLine = dirLineIndex + 1;
+            _savedSelStartLine = commentLineIndex; _savedSelEndLine = commentLineIndex + 1;
             HighlightCurrentLine(); MarkScriptDirty();
             if (_createdScriptPath != null)
             {
@@ -600,7 +600,7 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
             }
             // The return value is the command line's index. The next insert checks that line,
             // finds it non-blank, and adds its own separator.
-            return dirLineIndex + 1;
+            return commentLineIndex + 1;
         }
 
         /// <summary>
@@ -755,9 +755,9 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                     var remFolder = ConfirmAddRemoveCommand(rawPath, files.Length > 1);
                     if (!remFolder.add)
                     {
-                        // A refusal with yes-to-all stops the whole drop. The remaining items are
+                        // A refusal with cancel-all stops the whole drop. The remaining items are
                         // skipped, and so is the blocked-types dialog.
-                        if (remFolder.yesToAll)
+                        if (remFolder.cancelAll)
                         {
                             return dropLine;
                         }
@@ -776,7 +776,7 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                     var remFile = ConfirmAddRemoveCommand(rawPath, files.Length > 1);
                     if (!remFile.add)
                     {
-                        if (remFile.yesToAll)
+                        if (remFile.cancelAll)
                         {
                             return dropLine;
                         }
@@ -814,9 +814,9 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                 {
                     if (!IsInsidePackageFilesFolder(rawPath))
                     {
-                        var (placed, done) = ShowFileActionDialog(rawPath, dropLine, files.Length > 1);
+                        var (placed, answer) = ShowFileActionDialog(rawPath, dropLine, files.Length > 1);
                         dropLine = placed;
-                        if (done == FileActionResult.Cancel) return dropLine;
+                        if (answer == FileActionResult.Cancel) return dropLine;
                         continue;
                     }
                     dropLine = InsertFilesInstallLine(rawPath, dropLine);
@@ -831,7 +831,7 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                     }
                     else
                     {
-                        if (rem.yesToAll)
+                        if (rem.cancelAll)
                         {
                             return dropLine;
                         }

@@ -453,7 +453,7 @@ namespace SwiftPack.Views
             string installCmd;
             // When this is true, the specialised snippet has already written the lines, and the
             // generic insert below is skipped.
-            bool appInstalled = false; // true when a specialised snippet replaces the standard insert
+            bool snippetApplied = false; // true when a specialised snippet replaces the standard insert
 
             switch (ext)
             {
@@ -505,33 +505,33 @@ namespace SwiftPack.Views
                     // Built-in switch hints from filename / registry — pre-fill the ArgumentList.
                     string exePublisher = exeReg?.Publisher ?? vCompany;
                     string exeDisplayNm = exeReg?.DisplayName ?? vProduct;
-                    var (builtInExeSwitches, builtInExeLabel) =
+                    var (builtInExeSwitches, builtInExeUninstall) =
                         MatchBuiltInSwitches((fileName + " " + exeDisplayNm + " " + exePublisher).ToLowerInvariant());
                     // With no built-in switch match, "/S" is written as the argument list.
                     string exeArgList = string.IsNullOrEmpty(builtInExeSwitches) ? "/S" : builtInExeSwitches;
 
                     installComment = "    # Install " + exeAppText;
                     installCmd     = $"    Start-ADTProcess -FilePath \"{dirFiles}\" -ArgumentList '{exeArgList}' -WindowStyle \"Hidden\"";
-                    appInstalled   = ApplyFilesExeSnippet(exeAppText, installComment, installCmd, dirFiles, dropLine,
-                                        builtInExeLabel, exeReg);
+                    snippetApplied = ApplyFilesExeSnippet(exeAppText, installComment, installCmd, dirFiles, dropLine,
+                                        builtInExeUninstall, exeReg);
                     break;
 
                 // MSI commands are written without checking the MSI toggle.
                 case ".msi":
                 {
-                    var (msiCode, msiName, msiFallbackVer, msiFallbackPub) = ReadMsiAllProperties(filePath);
+                    var (msiCode, msiMfr, msiProduct, msiVersion) = ReadMsiAllProperties(filePath);
                     var msiReg = !string.IsNullOrWhiteSpace(msiCode) ? LookupInstalledByProductCode(msiCode) : null;
 
                     string msiAppText = msiReg != null
                         ? BuildAppComment("", msiReg.Publisher, msiReg.DisplayName, msiReg.DisplayVersion)
                             .TrimStart('#', ' ').Trim()
-                        : BuildAppComment(msiCode, msiName, msiFallbackVer, msiFallbackPub)
+                        : BuildAppComment(msiCode, msiMfr, msiProduct, msiVersion)
                             .TrimStart('#', ' ').Trim();
                     if (string.IsNullOrWhiteSpace(msiAppText)) msiAppText = fileName;
 
                     installComment = "    # Install " + msiAppText;
                     installCmd     = $"    Start-ADTMsiProcess -Action 'Install' -FilePath \"{dirFiles}\"";
-                    appInstalled   = ApplyMsiSnippet(msiAppText, installComment, installCmd, dirFiles, dropLine,
+                    snippetApplied = ApplyMsiSnippet(msiAppText, installComment, installCmd, dirFiles, dropLine,
                                          msiCode, msiReg);
                     break;
                 }
@@ -552,14 +552,14 @@ namespace SwiftPack.Views
                     // Otherwise nothing is inserted and dropLine is returned unchanged.
                     if (!File.Exists(msiPath)) return dropLine;
 
-                    var (mstMsiCode, mstMsiName, mstMsiFallbackVer, mstMsiFallbackPub) =
+                    var (mstMsiCode, mstMsiMfr, mstMsiProduct, mstMsiVersion) =
                         ReadMsiAllProperties(msiPath);
                     var mstMsiReg = !string.IsNullOrWhiteSpace(mstMsiCode) ? LookupInstalledByProductCode(mstMsiCode) : null;
 
                     string mstAppText = mstMsiReg != null
                         ? BuildAppComment("", mstMsiReg.Publisher, mstMsiReg.DisplayName, mstMsiReg.DisplayVersion)
                             .TrimStart('#', ' ').Trim()
-                        : BuildAppComment(mstMsiCode, mstMsiName, mstMsiFallbackVer, mstMsiFallbackPub)
+                        : BuildAppComment(mstMsiCode, mstMsiMfr, mstMsiProduct, mstMsiVersion)
                             .TrimStart('#', ' ').Trim();
                     // The install line targets the companion MSI with this file as the transform,
                     // and the uninstall line uses the MSI's product code.
@@ -575,7 +575,7 @@ namespace SwiftPack.Views
 
                     installComment = "    # Install " + mstAppText;
                     installCmd     = $"    Start-ADTMsiProcess -Action 'Install' -FilePath \"{mstDirFiles}\" -Transforms \"{dirFiles}\"";
-                    appInstalled   = ApplyMsiSnippet(mstAppText, installComment, installCmd, mstDirFiles, dropLine,
+                    snippetApplied = ApplyMsiSnippet(mstAppText, installComment, installCmd, mstDirFiles, dropLine,
                                          mstMsiCode, mstMsiReg);
                     break;
                 }
@@ -627,11 +627,11 @@ namespace SwiftPack.Views
                     // -f1 takes the response-file path directly after it with no space, quoted
                     // with backtick escapes for PowerShell.
                     installCmd     = $"    Start-ADTProcess -FilePath \"{issDirFiles}\" -ArgumentList \"-s -f1`\"{dirFiles}`\"\" -WindowStyle \"Hidden\"";
-                    // Add built-in switch label to .iss install params
-                    var (_, issBiLabel) = MatchBuiltInSwitches(
+                    // Built-in uninstall switch for the .iss install
+                    var (_, issUninstallSwitch) = MatchBuiltInSwitches(
                         (Path.GetFileName(exePath) + " " + issAppText).ToLowerInvariant());
-                    appInstalled   = ApplyFilesExeSnippet(issAppText, installComment, installCmd, dirFiles, dropLine,
-                                         issBiLabel, issReg);
+                    snippetApplied = ApplyFilesExeSnippet(issAppText, installComment, installCmd, dirFiles, dropLine,
+                                         issUninstallSwitch, issReg);
                     break;
                 }
 
@@ -652,7 +652,7 @@ namespace SwiftPack.Views
 
                     installComment = "    # Install " + certDisplay;
                     installCmd     = $"    Start-ADTProcess -FilePath \"certutil.exe\" -ArgumentList \"-addstore TrustedPublisher `\"{dirFiles}`\"\" -WindowStyle \"Hidden\"";
-                    appInstalled   = ApplyCerSnippet(certDisplay, certSerial, installComment, installCmd, dirFiles, dropLine);
+                    snippetApplied = ApplyCerSnippet(certDisplay, certSerial, installComment, installCmd, dirFiles, dropLine);
                     break;
                 }
 
@@ -660,7 +660,7 @@ namespace SwiftPack.Views
                     if (!addInfCmd) return dropLine;
                     installComment = "    # Install " + fileName;
                     installCmd     = $"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/add-driver `\"{dirFiles}`\" /install /force\" -WindowStyle \"Hidden\" -IgnoreExitCodes '512'";
-                    appInstalled   = ApplyInfSnippet(fileName, installComment, installCmd, dirFiles, dropLine);
+                    snippetApplied = ApplyInfSnippet(fileName, installComment, installCmd, dirFiles, dropLine);
                     break;
 
                 case ".reg":
@@ -691,7 +691,7 @@ namespace SwiftPack.Views
                     break;
             }
 
-            if (appInstalled)
+            if (snippetApplied)
                 return dropLine; // specialised snippet already inserted the lines
 
             // InsertShortcutLines returns the next drop position, and that position is passed on

@@ -36,7 +36,7 @@ namespace SwiftPack.Views
             var secBtnStyle = Application.Current.TryFindResource("SecondaryButtonStyle") as Style;
 
             var titleBarBrush = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63));
-            var cwin = new Window
+            var win = new Window
             {
                 Width               = 560,
                 SizeToContent       = SizeToContent.Height,
@@ -62,7 +62,7 @@ namespace SwiftPack.Views
                     BlurRadius = 16, ShadowDepth = 2, Opacity = 0.18, Color = Colors.Black
                 }
             };
-            cwin.Content = outerBorder;
+            win.Content = outerBorder;
 
             // Inner grid (title bar + body + footer)
             var innerGrid = new Grid();
@@ -78,7 +78,7 @@ namespace SwiftPack.Views
                 CornerRadius    = new CornerRadius(10, 10, 0, 0),
                 Padding         = new Thickness(16, 6, 12, 6),
             };
-            titleBarBorder.MouseLeftButtonDown += (_, _) => cwin.DragMove();
+            titleBarBorder.MouseLeftButtonDown += (_, _) => win.DragMove();
 
             var titleBarGrid = new Grid();
             titleBarGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -201,13 +201,13 @@ namespace SwiftPack.Views
             bool finished = false;
 
             // miniClose acts as cancel button while working
-            miniClose.Click += (_, _) => { cts.Cancel(); cwin.Close(); };
+            miniClose.Click += (_, _) => { cts.Cancel(); win.Close(); };
             // Before the sweep finishes, Cancel only requests a stop and disables itself. The
             // window stays open so the partial result can be reported, and the button closes it
             // once finished is set.
             closeBtn.Click  += (_, _) =>
             {
-                if (finished) { cwin.Close(); return; }
+                if (finished) { win.Close(); return; }
                 cts.Cancel();
                 closeBtn.IsEnabled = false;
                 closeBtn.Content   = "Stopping…";
@@ -238,7 +238,7 @@ namespace SwiftPack.Views
                 status.Text = $"Reading manifests  {pr.done:N0} of {pr.total:N0}{eta}";
             });
 
-            cwin.Loaded += async (_, _) =>
+            win.Loaded += async (_, _) =>
             {
                 try
                 {
@@ -262,7 +262,7 @@ namespace SwiftPack.Views
                     closeBtn.Content   = "✔  Close";
                     // The body grew with the path box and the Open Folder button, so the height is
                     // sized to the content again.
-                    cwin.SizeToContent = SizeToContent.Height;
+                    win.SizeToContent = SizeToContent.Height;
 
                     // The handler is attached only after a successful sweep, once the path is
                     // known. The button is hidden until then.
@@ -282,7 +282,7 @@ namespace SwiftPack.Views
                 }
             };
 
-            cwin.ShowDialog();
+            win.ShowDialog();
             // ShowDialog blocks until the window closes. Cancelling afterwards stops a sweep still
             // running if the window was closed some other way, for example through the title-bar
             // close.

@@ -43,17 +43,17 @@ namespace SwiftPack.Views
             // dialog still renders without the app theme loaded.
             var windowBg = Application.Current.TryFindResource("WindowBgBrush")
                                as Brush ?? Brushes.White;
-            var border0 = Application.Current.TryFindResource("BorderMainBrush")
+            var outerBdr = Application.Current.TryFindResource("BorderMainBrush")
                                as Brush ?? Brushes.LightGray;
-            var dark1 = Application.Current.TryFindResource("InputBgBrush")
+            var msgBg = Application.Current.TryFindResource("InputBgBrush")
                                as Brush ?? new SolidColorBrush(Color.FromRgb(240, 241, 248));
             // Same resource key as the outer border, but with a different fallback colour, so the
             // two borders only differ when the theme lacks BorderMainBrush.
-            var border1 = Application.Current.TryFindResource("BorderMainBrush")
+            var msgBdr = Application.Current.TryFindResource("BorderMainBrush")
                                as Brush ?? new SolidColorBrush(Color.FromRgb(221, 223, 234));
-            var dark2 = Application.Current.TryFindResource("TextPrimaryBrush")
+            var msgFg = Application.Current.TryFindResource("TextPrimaryBrush")
                                as Brush ?? Brushes.Black;
-            var goldBtn = Application.Current.TryFindResource("SecondaryButtonStyle") as Style;
+            var secBtnStyle = Application.Current.TryFindResource("SecondaryButtonStyle") as Style;
 
             var hdrBg = new SolidColorBrush(Color.FromRgb(83, 86, 99));
 
@@ -77,7 +77,7 @@ namespace SwiftPack.Views
             var outerBorder = new Border
             {
                 Background = windowBg,
-                BorderBrush = border0,
+                BorderBrush = outerBdr,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(10),
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
@@ -152,8 +152,8 @@ namespace SwiftPack.Views
 
             var msgBorder = new Border
             {
-                Background = dark1,
-                BorderBrush = border1,
+                Background = msgBg,
+                BorderBrush = msgBdr,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6),
                 Padding = new Thickness(12, 10, 12, 10),
@@ -164,7 +164,7 @@ namespace SwiftPack.Views
                 Text = message,
                 FontSize = 12,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = dark2,
+                Foreground = msgFg,
             };
             Grid.SetRow(msgBorder, 1);
             outerGrid.Children.Add(msgBorder);
@@ -188,7 +188,7 @@ namespace SwiftPack.Views
             var okBtn = new Button
             {
                 Content = "✔  OK",
-                Style = goldBtn,
+                Style = secBtnStyle,
                 Height = 30,
                 Padding = new Thickness(16, 0, 16, 0),
                 VerticalAlignment = VerticalAlignment.Center,
@@ -221,7 +221,7 @@ namespace SwiftPack.Views
             win.Width = 440;
             win.MaxWidth = 440;
 
-            var (_, contentGrid, windowBg, generalBg, dark1, dark2, goldBtn) =
+            var (_, contentGrid, boxBg, boxBdr, lblFg, valFg, secBtn) =
                 BuildNewDialogShell(win, "Create Package - New");
 
             // Each helper takes the next row index and bumps it; the icon and the button bar share
@@ -229,7 +229,7 @@ namespace SwiftPack.Views
             int row = 0;
             NdAddRow(contentGrid, row++, "Status",
                 "This will clear all fields and start a new package, restoring default settings from CreatePackage.json. Continue?",
-                dark1, windowBg, generalBg, dark2, false);
+                lblFg, boxBg, boxBdr, valFg, false);
 
             NdAddSpacer(contentGrid, row++, 8);
 
@@ -242,7 +242,7 @@ namespace SwiftPack.Views
             contentGrid.Children.Add(newConfirmImg);
 
             contentGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var btnBar = NdMakeButtons(goldBtn, new[]
+            var btnBar = NdMakeButtons(secBtn, new[]
             {
                 ("✔ Yes", (Action)(() => { confirmed = true;  win.Close(); })),
                 ("✕ No",  (Action)(() => { confirmed = false; win.Close(); })),

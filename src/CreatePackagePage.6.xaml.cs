@@ -344,8 +344,6 @@ namespace SwiftPack.Views
             bool alreadySelected = currentCmd != null &&
                 string.Equals(currentCmd.Name, "Add-PSScript", StringComparison.OrdinalIgnoreCase);
 
-            string capturedContent = content;
-
             // When the selection changes, SelectionChanged rebuilds the panel and would overwrite
             // values injected now. Parsing is therefore deferred to Loaded priority, after the
             // rebuild.
@@ -358,7 +356,7 @@ namespace SwiftPack.Views
                 // completes before we inject the line params on top.
                 Dispatcher.InvokeAsync(() =>
                 {
-                    ParseAndPopulateParamsFromLine(capturedContent);
+                    ParseAndPopulateParamsFromLine(content);
                 }, System.Windows.Threading.DispatcherPriority.Loaded);
             }
             else
@@ -368,7 +366,7 @@ namespace SwiftPack.Views
                 TxtParamHeader.Text = addPSScript.Name;
                 TxtParamHeader.SetResourceReference(TextBlock.ForegroundProperty, "NavIconIntuneFgBrush");
                 TxtParamPlaceholder.Visibility = Visibility.Collapsed;
-                ParseAndPopulateParamsFromLine(capturedContent);
+                ParseAndPopulateParamsFromLine(content);
             }
         }
 

@@ -688,12 +688,12 @@ namespace SwiftPack.Views
                 if (funcIdx < 0) return "";
 
                 // Find the first <# … #> block after the function keyword
-                int blockEnd = content.IndexOf("<#", funcIdx);
-                if (blockEnd < 0) return "";
-                int blockClose = content.IndexOf("#>", blockEnd + 2);
+                int blockOpen = content.IndexOf("<#", funcIdx);
+                if (blockOpen < 0) return "";
+                int blockClose = content.IndexOf("#>", blockOpen + 2);
                 if (blockClose < 0) return "";
 
-                var block = content.Substring(blockEnd + 2, blockClose - blockEnd - 2);
+                var block = content.Substring(blockOpen + 2, blockClose - blockOpen - 2);
                 var sb    = new StringBuilder();
                 sb.AppendLine("═══════════════════════════════════════════════════════════════");
                 sb.AppendLine("  " + funcName);

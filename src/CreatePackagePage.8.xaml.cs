@@ -256,11 +256,11 @@ namespace SwiftPack.Views
             bodyGrid.Children.Add(decIcon);
             bodyGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             // The '✔' in "Yes" makes it the blue primary button.
-            var actUG = NdMakeButtons(secBtn!,
+            var btnBar = NdMakeButtons(secBtn!,
                 ("✔ Yes", () => { result = true;  win.Close(); }),
                 ("✕ No",  () => { result = false; win.Close(); }));
-            Grid.SetRow(actUG, row); Grid.SetColumn(actUG, 1);
-            bodyGrid.Children.Add(actUG);
+            Grid.SetRow(btnBar, row); Grid.SetColumn(btnBar, 1);
+            bodyGrid.Children.Add(btnBar);
 
             // ShowDialog blocks until the window closes. `result` holds the value set by whichever
             // button closed it, or false if the title-bar ✕ was used.

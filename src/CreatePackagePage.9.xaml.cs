@@ -192,7 +192,7 @@ public partial class CreatePackagePage : Page
     /// comment line for it. When an installed entry is found, its (quiet) uninstall string is split
     /// into the executable path and its arguments; MSI (msiexec) uninstall strings are left out.
     /// </summary>
-    private static (string CommentText, string Switches, string Switches64, CpInstalledInfo? Info) LookupInstalledByExe(string exePath)
+    private static (string CommentText, string UninstallExe, string UninstallArgs, CpInstalledInfo? Info) LookupInstalledByExe(string exePath)
     {
         // 1) Publisher, product and version from the EXE's version info.
         string exeComment      = "";
@@ -248,8 +248,8 @@ public partial class CreatePackagePage : Page
             exeComment = "# " + Path.GetFileName(exePath);
 
         // 3) Split the uninstall command, preferring QuietUninstallString.
-        string switches   = "";
-        string switches64 = "";
+        string uninstallExe  = "";
+        string uninstallArgs = "";
         if (installed is not null)
         {
             string raw = !string.IsNullOrWhiteSpace(installed.QuietUninstallString)
@@ -265,8 +265,8 @@ public partial class CreatePackagePage : Page
                     // both outputs empty.
                     if (end > 1)
                     {
-                        switches   = raw[1..end];
-                        switches64 = raw[(end + 1)..].Trim();
+                        uninstallExe  = raw[1..end];
+                        uninstallArgs = raw[(end + 1)..].Trim();
                     }
                 }
                 else
@@ -277,21 +277,19 @@ public partial class CreatePackagePage : Page
                     int exeIdx = raw.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
                     if (exeIdx >= 0)
                     {
-                        // Despite the names, switches holds the executable path and switches64 the
-                        // arguments.
-                        switches   = raw[..(exeIdx + 4)];
-                        switches64 = raw[(exeIdx + 4)..].Trim();
+                        uninstallExe  = raw[..(exeIdx + 4)];
+                        uninstallArgs = raw[(exeIdx + 4)..].Trim();
                     }
                 }
             }
         }
 
-        return (exeComment, switches, switches64, installed);
+        return (exeComment, uninstallExe, uninstallArgs, installed);
     }
 
     internal static Button MakeTopBarButton(string txt, int w = 36)
     {
-        // TC resolves a themed brush by resource key; the button is transparent and borderless so
+        // ResourceBrush resolves a themed brush by resource key; the button is transparent and borderless so
         // only its text shows on the bar.
         var b = new Button
         {
@@ -301,7 +299,7 @@ public partial class CreatePackagePage : Page
             FontSize        = 14,
             Background      = System.Windows.Media.Brushes.Transparent,
             BorderThickness = new Thickness(0),
-            Foreground      = TC("TextSecondaryBrush"),
+            Foreground      = ResourceBrush("TextSecondaryBrush"),
             Cursor          = System.Windows.Input.Cursors.Hand,
             FontWeight      = System.Windows.FontWeights.Bold,
         };

@@ -55,8 +55,8 @@ namespace SwiftPack.Views
                     $"    # Remove Desktop file - {name}",
                     $"    Remove-ADTFile -Path \"$envPublic\\Desktop\\{name}\"");
 
-            // ── Eq comment + Remove command per zone ──────────
-            string eq;
+            // ── Comment + Remove command per zone ─────────────
+            string comment;
             // Branch order matters: Public is tested before ProgramData and the Start Menu, and
             // those before the Users root. Public sits under the Users root, so testing Users
             // first would send Public paths to the per-profile command.
@@ -75,7 +75,7 @@ namespace SwiftPack.Views
                     : $"$envPublic\\{rel}\\{name}";
                 // Public paths use the per-profile remover rather than Remove-ADTFile, unlike the
                 // Desktop fast path above.
-                eq     = $"    # Remove file - {name}";
+                comment = $"    # Remove file - {name}";
                 remove = $"    Remove-ADTFileFromUserProfiles -Path \"{fullPath}\"";
             }
             // $envProgramData  (C:\ProgramData)
@@ -99,7 +99,7 @@ namespace SwiftPack.Views
                 string fileType = (PathStartsWith(folderTrimmed, commonPrograms)
                                 || PathStartsWith(folderTrimmed, commonStartMenu))
                     ? "Start Menu file" : "file";
-                eq     = $"    # Remove {fileType} - {name}";
+                comment = $"    # Remove {fileType} - {name}";
                 remove = $"    Remove-ADTFile -Path \"$envSystemDrive{fullPath}\"";
             }
             // $envUserProfile  (C:\Users\{user})
@@ -114,7 +114,7 @@ namespace SwiftPack.Views
                 // emitted.
                 string rel   = firstSep >= 0 ? afterUsers.Substring(firstSep + 1) : "";
                 string fullPath = string.IsNullOrEmpty(rel) ? name : $"{rel.TrimEnd('\\')}\\{name}";
-                eq     = $"    # Remove User Profile file - {name}";
+                comment = $"    # Remove User Profile file - {name}";
                 remove = $"    Remove-ADTFileFromUserProfiles -Path \"{fullPath}\"";
             }
             // Plain local path
@@ -130,18 +130,18 @@ namespace SwiftPack.Views
                 string relDrive = root.Length > 0
                     ? $"$envSystemDrive{fullPath.Substring(root.Length - 1)}"
                     : fullPath;
-                eq     = $"    # Remove file - {name}";
+                comment = $"    # Remove file - {name}";
                 remove = $"    Remove-ADTFile -Path \"{relDrive}\"";
             }
 
             // Both strings carry four leading spaces so they drop straight into an indented script
             // block.
-            return (eq, remove);
+            return (comment, remove);
         }
 
         /// <summary>
         /// Builds the two-line "Remove" block for an entire folder.
-        /// Line 1 = Eq comment, Line 2 = Remove-*Folder command.
+        /// Line 1 = comment, Line 2 = Remove-*Folder command.
         /// Mirrors <see cref="BuildFileRemoveLines"/> but omits the file name.
         /// </summary>
         private static (string comment, string cmd) BuildFolderRemoveLines(string folderPath)
@@ -166,7 +166,7 @@ namespace SwiftPack.Views
             string systemDriveRoot = (System.IO.Path.GetPathRoot(System.Environment.GetFolderPath(System.Environment.SpecialFolder.System)) ?? "C:\\").TrimEnd('\\', '/');
 
             // The comment line is the same in every zone; only the remove command varies.
-            string eq = $"    # Remove folder - {folderName}";
+            string comment = $"    # Remove folder - {folderName}";
 
             // Unlike the file variant, the first branch here tests the common desktop and its
             // subfolders, not the whole Public root. Other Public folders fall through to the
@@ -221,7 +221,7 @@ namespace SwiftPack.Views
                 remove = $"    Remove-ADTFolder -Path \"{relDrive}\"";
             }
 
-            return (eq, remove);
+            return (comment, remove);
         }
 
         // ════════════════════════════════════════════════════════

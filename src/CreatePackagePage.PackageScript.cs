@@ -14,7 +14,7 @@ using Path = System.IO.Path;
 
 namespace SwiftPack.Views
 {
-    // Step 3 methods — script, package creation, dialogs, mouse events.
+    // Script, package creation, dialogs, mouse events.
     // Declared inside the same namespace as the main CreatePackagePage.cs partial class.
     public partial class CreatePackagePage : System.Windows.Controls.Page
     {
@@ -109,8 +109,8 @@ namespace SwiftPack.Views
             _savedSelEndLine   = clicked;
             _dragLine          = -1;
             _arrowAnchorLine   = -1;
-            var savedSCV = ScriptScrollViewer?.VerticalOffset ?? 0;
-            var savedSCH = ScriptScrollViewer?.HorizontalOffset ?? 0;
+            var savedVOffset = ScriptScrollViewer?.VerticalOffset ?? 0;
+            var savedHOffset = ScriptScrollViewer?.HorizontalOffset ?? 0;
             int cIdx2 = TxtScript.GetCharacterIndexFromLineIndex(clicked);
             _flushingToScript = true;
             try   { TxtScript.CaretIndex = cIdx2; TxtScript.SelectionLength = 0; }
@@ -122,8 +122,8 @@ namespace SwiftPack.Views
             if (ScriptScrollViewer != null)
                 Dispatcher.InvokeAsync(() =>
                 {
-                    ScriptScrollViewer.ScrollToVerticalOffset(savedSCV);
-                    ScriptScrollViewer.ScrollToHorizontalOffset(savedSCH);
+                    ScriptScrollViewer.ScrollToVerticalOffset(savedVOffset);
+                    ScriptScrollViewer.ScrollToHorizontalOffset(savedHOffset);
                 }, System.Windows.Threading.DispatcherPriority.Loaded);
         }
 
@@ -305,7 +305,7 @@ namespace SwiftPack.Views
         }
 
         // ======================================================================
-        // STEP 3 — LIVE INLINE SCRIPT MANIPULATION
+        // LIVE INLINE SCRIPT MANIPULATION
         // ======================================================================
 
         private void MarkScriptDirty()
@@ -335,7 +335,7 @@ namespace SwiftPack.Views
         {
             // Sanitise dialog log filename using same rules as Intune/Windows filenames:
             // remove invalid chars AND spaces, trim trailing underscores
-            string DialogSan(string s)
+            string SanitizeLogNamePart(string s)
             {
                 foreach (char c in Path.GetInvalidFileNameChars())
                     s = s.Replace(c, '_');
@@ -343,10 +343,10 @@ namespace SwiftPack.Views
             }
             var logNameParts = new[]
             {
-                DialogSan(TxtAppVendor?.Text.Trim()   ?? ""),
-                DialogSan(TxtAppName?.Text.Trim()      ?? ""),
-                DialogSan(TxtAppVersion?.Text.Trim()   ?? ""),
-                DialogSan(TxtAppRevision?.Text.Trim()  ?? ""),
+                SanitizeLogNamePart(TxtAppVendor?.Text.Trim()   ?? ""),
+                SanitizeLogNamePart(TxtAppName?.Text.Trim()      ?? ""),
+                SanitizeLogNamePart(TxtAppVersion?.Text.Trim()   ?? ""),
+                SanitizeLogNamePart(TxtAppRevision?.Text.Trim()  ?? ""),
             }.Where(p => !string.IsNullOrEmpty(p)).ToArray();
             string logNameBase = logNameParts.Length > 0
                 ? string.Join("_", logNameParts)
@@ -369,7 +369,7 @@ namespace SwiftPack.Views
             catch { logFile = ""; }
 
             var win    = BuildNewDialog("Create Package - Complete");
-            var (_, grid, valueFg, rowLine, labelFg, hdrBrush, btnStyle) =
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 BuildNewDialogShell(win, "Create Package - Complete");
 
             int gridRow = 0;
@@ -384,16 +384,16 @@ namespace SwiftPack.Views
                 : elapsed.TotalSeconds >= 1
                     ? $"{(int)elapsed.TotalSeconds}s"
                     : $"{(int)elapsed.TotalMilliseconds}ms";
-            string timeStr2 = _pkgCreateStartTime != DateTime.MinValue
+            string timeStr = _pkgCreateStartTime != DateTime.MinValue
                 ? $"Started: {_pkgCreateStartTime:HH:mm:ss}  Finished: {finishedAt:HH:mm:ss}  Duration: {elapsedStr}"
                 : $"Finished: {finishedAt:HH:mm:ss}";
-            NdAddRow(grid, gridRow++, "Time", timeStr2, labelFg, valueFg, rowLine, hdrBrush, wrap: true);
+            NdAddRow(grid, gridRow++, "Time", timeStr, lblFg, boxBg, boxBdr, valFg, wrap: true);
             NdAddSpacer(grid, gridRow++, 8);
-            NdAddRow(grid, gridRow++, "Path", pkgRoot, labelFg, valueFg, rowLine, hdrBrush, wrap: true);
+            NdAddRow(grid, gridRow++, "Path", pkgRoot, lblFg, boxBg, boxBdr, valFg, wrap: true);
             NdAddSpacer(grid, gridRow++, 8);
             if (!string.IsNullOrEmpty(logFile))
             { 
-                NdAddRow(grid, gridRow++, "Log", logFile, labelFg, valueFg, rowLine, hdrBrush, wrap: true);
+                NdAddRow(grid, gridRow++, "Log", logFile, lblFg, boxBg, boxBdr, valFg, wrap: true);
                 NdAddSpacer(grid, gridRow++, 8);
             }
 
@@ -419,12 +419,9 @@ namespace SwiftPack.Views
                 NdAddRow(grid, gridRow++, "Note",
                     "Commands are added automatically. Please review both install and uninstall " +
                     "sections and make any necessary changes before deploying the application.",
-                    labelFg, valueFg, rowLine, hdrBrush, wrap: false);
+                    lblFg, boxBg, boxBdr, valFg, wrap: false);
                 NdAddSpacer(grid, gridRow++, 8);
             }
-
-            // Capture log path before button definitions
-            string capturedLogFile = logFile;
 
             // Separate Grid rows for the buttons: icon in col 0, buttons in col 1
             grid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
@@ -445,7 +442,7 @@ namespace SwiftPack.Views
                 catch { }
             }), ("📄 Open Log", () =>
             {
-                try { Process.Start(new ProcessStartInfo(capturedLogFile) { UseShellExecute = true }); }
+                try { Process.Start(new ProcessStartInfo(logFile) { UseShellExecute = true }); }
                 catch { }
             }), ("✕ Close", () => { win.Close(); ActivateTab(true); }));
 
@@ -479,24 +476,24 @@ namespace SwiftPack.Views
             var win = BuildNewDialog("Create Package - Required Fields Missing");
             win.Width    = 360;
             win.MaxWidth = 360;
-            var (_, vgrid, vvalueFg, vrowLine, vlabelFg, vhdrBrush, vbtnStyle) =
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 BuildNewDialogShell(win, "Create Package - Required Fields Missing");
-            int vgridRow = 0;
+            int gridRow = 0;
             foreach (string f in fields)
             {
-                NdAddRow(vgrid, vgridRow++, "Missing", f, vlabelFg, vvalueFg, vrowLine, vhdrBrush);
-                NdAddSpacer(vgrid, vgridRow++, 8);
+                NdAddRow(grid, gridRow++, "Missing", f, lblFg, boxBg, boxBdr, valFg);
+                NdAddSpacer(grid, gridRow++, 8);
             }
-            vgrid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
+            grid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
             var vDecIcon = NdDecisionIcon();
-            Grid.SetRow(vDecIcon, vgridRow);
+            Grid.SetRow(vDecIcon, gridRow);
             Grid.SetColumn(vDecIcon, 0);
-            vgrid.Children.Add(vDecIcon);
-            vgrid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
-            var okBtns = NdMakeButtons(vbtnStyle, ("✔ OK", () => win.Close()));
-            Grid.SetRow(okBtns, vgridRow);
+            grid.Children.Add(vDecIcon);
+            grid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
+            var okBtns = NdMakeButtons(btnStyle, ("✔ OK", () => win.Close()));
+            Grid.SetRow(okBtns, gridRow);
             Grid.SetColumn(okBtns, 1);
-            vgrid.Children.Add(okBtns);
+            grid.Children.Add(okBtns);
             win.ShowDialog();
         }
 
@@ -506,16 +503,16 @@ namespace SwiftPack.Views
             var win = BuildNewDialog("Create Package - " + title);
             win.Width    = 360;
             win.MaxWidth = 360;
-            var (_, igrid, ivalueFg, irowLine, ilabelFg, ihdrBrush, ibtnStyle) =
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 BuildNewDialogShell(win, "Create Package - " + title);
-            int igridRow = 0;
-            NdAddRow(igrid, igridRow++, label, message, ilabelFg, ivalueFg, irowLine, ihdrBrush, isMono: false);
-            NdAddSpacer(igrid, igridRow++, 8);
-            igrid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
-            var okBtns = NdMakeButtons(ibtnStyle, ("✔ OK", () => win.Close()));
-            Grid.SetRow(okBtns, igridRow);
+            int gridRow = 0;
+            NdAddRow(grid, gridRow++, label, message, lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(grid, gridRow++, 8);
+            grid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
+            var okBtns = NdMakeButtons(btnStyle, ("✔ OK", () => win.Close()));
+            Grid.SetRow(okBtns, gridRow);
             Grid.SetColumn(okBtns, 1);
-            igrid.Children.Add(okBtns);
+            grid.Children.Add(okBtns);
             win.ShowDialog();
         }
 
@@ -524,20 +521,20 @@ namespace SwiftPack.Views
         {
             bool result = false;
             var win = BuildNewDialog("Create Package - Folder Exists");
-            var (_, fgrid, flabelFg2, frowLine, flabelFg, fhdrBrush, fbtnStyle) =
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 BuildNewDialogShell(win, "Create Package - Folder Exists");
-            int fgridRow = 0;
-            NdAddRow(fgrid, fgridRow++, "Path",   pkgRoot, flabelFg, flabelFg2, frowLine, fhdrBrush, wrap: true);
-            NdAddSpacer(fgrid, fgridRow++, 8);
-            NdAddRow(fgrid, fgridRow++, "Action", "Folder already exists. Do you want to overwrite it?",
-                flabelFg, flabelFg2, frowLine, fhdrBrush);
-            NdAddSpacer(fgrid, fgridRow++, 8);
-            fgrid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
+            int gridRow = 0;
+            NdAddRow(grid, gridRow++, "Path",   pkgRoot, lblFg, boxBg, boxBdr, valFg, wrap: true);
+            NdAddSpacer(grid, gridRow++, 8);
+            NdAddRow(grid, gridRow++, "Action", "Folder already exists. Do you want to overwrite it?",
+                lblFg, boxBg, boxBdr, valFg);
+            NdAddSpacer(grid, gridRow++, 8);
+            grid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
             var fDecIcon = NdDecisionIcon();
-            Grid.SetRow(fDecIcon, fgridRow);
+            Grid.SetRow(fDecIcon, gridRow);
             Grid.SetColumn(fDecIcon, 0);
-            fgrid.Children.Add(fDecIcon);
-            var ynBtns = NdMakeButtons(fbtnStyle,
+            grid.Children.Add(fDecIcon);
+            var ynBtns = NdMakeButtons(btnStyle,
                 ("📁 Open Path", () =>
                 {
                     try { Process.Start("explorer.exe", pkgRoot); }
@@ -545,9 +542,9 @@ namespace SwiftPack.Views
                 }),
                 ("✔ Yes", () => { result = true;  win.Close(); }),
                 ("✕ No",  () => { result = false; win.Close(); }));
-            Grid.SetRow(ynBtns, fgridRow);
+            Grid.SetRow(ynBtns, gridRow);
             Grid.SetColumn(ynBtns, 1);
-            fgrid.Children.Add(ynBtns);
+            grid.Children.Add(ynBtns);
             win.ShowDialog();
             return result;
         }
@@ -556,33 +553,33 @@ namespace SwiftPack.Views
         private void ShowTemplateScriptMissingDialog(string templatePath)
         {
             var win = BuildNewDialog("Create Package - Script Not Found");
-            var (_, tgrid, tvalueFg, trowLine, tlabelFg, thdrBrush, tbtnStyle) =
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, btnStyle) =
                 BuildNewDialogShell(win, "Create Package - Script Not Found");
-            int tgridRow = 0;
-            NdAddRow(tgrid, tgridRow++, "Missing", "Invoke-AppDeployToolkit.ps1",
-                tlabelFg, tvalueFg, trowLine, thdrBrush, wrap: true);
-            NdAddSpacer(tgrid, tgridRow++, 8);
-            NdAddRow(tgrid, tgridRow++, "Path", templatePath, tlabelFg, tvalueFg, trowLine, thdrBrush, wrap: true);
-            NdAddSpacer(tgrid, tgridRow++, 8);
-            NdAddRow(tgrid, tgridRow++, "Action",
+            int gridRow = 0;
+            NdAddRow(grid, gridRow++, "Missing", "Invoke-AppDeployToolkit.ps1",
+                lblFg, boxBg, boxBdr, valFg, wrap: true);
+            NdAddSpacer(grid, gridRow++, 8);
+            NdAddRow(grid, gridRow++, "Path", templatePath, lblFg, boxBg, boxBdr, valFg, wrap: true);
+            NdAddSpacer(grid, gridRow++, 8);
+            NdAddRow(grid, gridRow++, "Action",
                 $"Package not created. Copy the PSADT template items to {templatePath}, then click Create again.",
-                tlabelFg, tvalueFg, trowLine, thdrBrush, wrap: false);
-            NdAddSpacer(tgrid, tgridRow++, 8);
-            tgrid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
+                lblFg, boxBg, boxBdr, valFg, wrap: false);
+            NdAddSpacer(grid, gridRow++, 8);
+            grid.RowDefinitions.Add(new RowDefinition(){Height = GridLength.Auto});
             var tDecIcon = NdDecisionIcon();
-            Grid.SetRow(tDecIcon, tgridRow);
+            Grid.SetRow(tDecIcon, gridRow);
             Grid.SetColumn(tDecIcon, 0);
-            tgrid.Children.Add(tDecIcon);
-            var tBtns = NdMakeButtons(tbtnStyle,
+            grid.Children.Add(tDecIcon);
+            var tBtns = NdMakeButtons(btnStyle,
                 ("📁 Open Path", () =>
                 {
                     try { Process.Start("explorer.exe", $"\"{templatePath}\""); }
                     catch { }
                 }),
                 ("✔ OK", () => win.Close()));
-            Grid.SetRow(tBtns, tgridRow);
+            Grid.SetRow(tBtns, gridRow);
             Grid.SetColumn(tBtns, 1);
-            tgrid.Children.Add(tBtns);
+            grid.Children.Add(tBtns);
             win.ShowDialog();
         }
 
@@ -607,7 +604,7 @@ namespace SwiftPack.Views
             {
                 Text         = $"{fileName} is currently open in another application.",
                 FontSize     = 13, FontWeight = FontWeights.SemiBold,
-                Foreground   = TC("TextPrimaryBrush"),
+                Foreground   = ResourceBrush("TextPrimaryBrush"),
                 TextWrapping = TextWrapping.Wrap,
                 Margin       = new Thickness(0, 0, 0, 8)
             });
@@ -616,17 +613,17 @@ namespace SwiftPack.Views
             {
                 Text         = "Please close the file in your editor, then click Continue to proceed - or click Cancel to abort.",
                 FontSize     = 12,
-                Foreground   = TC("TextSecondaryBrush"),
+                Foreground   = ResourceBrush("TextSecondaryBrush"),
                 TextWrapping = TextWrapping.Wrap
             });
 
             // Buttons: [✖ Cancel | ✔ Continue]
             var btnBorder = new Border
             {
-                BorderBrush     = TC("DlgBorderBrush"),
+                BorderBrush     = ResourceBrush("DlgBorderBrush"),
                 BorderThickness = new Thickness(0, 1, 0, 0),
                 Padding         = new Thickness(20, 12, 20, 12),
-                Background      = TC("")
+                Background      = ResourceBrush("")
             };
             var btnPanel = new StackPanel
             {
@@ -635,10 +632,10 @@ namespace SwiftPack.Views
             };
             var cancelBtn = DlgBtnStyled("✕ Cancel", "neutral", 110);
             cancelBtn.Click += (_, _) => { result = false; win.Close(); };
-            var retryBtn  = DlgBtnStyled("✔ Continue", "green", 120);
-            retryBtn.Click  += (_, _) => { result = true;  win.Close(); };
+            var continueBtn  = DlgBtnStyled("✔ Continue", "green", 120);
+            continueBtn.Click  += (_, _) => { result = true;  win.Close(); };
             btnPanel.Children.Add(cancelBtn);
-            btnPanel.Children.Add(retryBtn);
+            btnPanel.Children.Add(continueBtn);
             btnBorder.Child = btnPanel;
 
             Grid.SetRow(body,      1);
@@ -647,7 +644,7 @@ namespace SwiftPack.Views
             grid.Children.Add(body);
             grid.Children.Add(btnBorder);
 
-            var rootBorder = MakeDialogRoot(win); System.Windows.Controls.Border outerBorder = rootBorder;
+            var outerBorder = MakeDialogRoot(win);
             outerBorder.Child = grid;
             win.Content       = outerBorder;
             win.ShowDialog();
@@ -665,7 +662,7 @@ namespace SwiftPack.Views
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner  = Window.GetWindow(this),
                 ResizeMode = ResizeMode.NoResize,
-                Background = TC("WindowBgBrush"),
+                Background = ResourceBrush("WindowBgBrush"),
                 WindowStyle = WindowStyle.None,
                 AllowsTransparency = true,
             };
@@ -679,8 +676,8 @@ namespace SwiftPack.Views
             win.Background = Brushes.Transparent;
             return new Border
             {
-                Background      = TC("WindowBgBrush"),
-                BorderBrush     = TC("DlgBorderBrush"),
+                Background      = ResourceBrush("WindowBgBrush"),
+                BorderBrush     = ResourceBrush("DlgBorderBrush"),
                 BorderThickness = new Thickness(1),
                 CornerRadius    = new CornerRadius(10),
             };
@@ -707,7 +704,7 @@ namespace SwiftPack.Views
             var bar = new Border
             {
                 Background      = new SolidColorBrush(Color.FromArgb(0x33, fg.R, fg.G, fg.B)),
-                BorderBrush     = TC("DlgBorderBrush"),
+                BorderBrush     = ResourceBrush("DlgBorderBrush"),
                 BorderThickness = new Thickness(0, 0, 0, 1),
                 CornerRadius    = new CornerRadius(10, 10, 0, 0),
                 Padding         = new Thickness(18, 0, 10, 0),

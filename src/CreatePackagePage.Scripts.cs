@@ -27,12 +27,7 @@ public partial class CreatePackagePage
         CreatePackageConfig? cfg = null)
     {
         // Convert absolute Files\ path to $adtSession-relative path for Deploy scripts
-        string DR(string rel) => @"$($adtSession.DirFiles)\" + rel;
-
-        string MsiComment(string msiPath, string fn, string mfr, string gv, string lp)
-        {
-            return BuildAppComment(fn, mfr, gv, lp);
-        }
+        string DirFilesPath(string rel) => @"$($adtSession.DirFiles)\" + rel;
 
         static void NormaliseTrailingBlank(List<string> lst)
         {
@@ -108,8 +103,8 @@ public partial class CreatePackagePage
             var dir       = Path.GetDirectoryName(msiFile)!;
             var nameNoExt = Path.GetFileNameWithoutExtension(msiFile);
             var fileName  = Path.GetFileName(msiFile);
-            var (prodCode, mfr, dispName, langVal) = ReadMsiAllProperties(msiFile);
-            var comment   = MsiComment(msiFile, prodCode, mfr, dispName, langVal);
+            var (prodCode, mfr, dispName, version) = ReadMsiAllProperties(msiFile);
+            var comment   = BuildAppComment(prodCode, mfr, dispName, version);
             var msiName   = string.IsNullOrWhiteSpace(comment) ? fileName
                             : comment.TrimStart('#', ' ').Trim();
 
@@ -124,15 +119,15 @@ public partial class CreatePackagePage
 
             installCmds.Add($"    # Install {msiName}");
             if (string.IsNullOrEmpty(mstRel))
-                installCmds.Add($"    Start-ADTMsiProcess -Action 'Install' -FilePath \"{DR(rel)}\"");
+                installCmds.Add($"    Start-ADTMsiProcess -Action 'Install' -FilePath \"{DirFilesPath(rel)}\"");
             else
-                installCmds.Add($"    Start-ADTMsiProcess -Action 'Install' -FilePath \"{DR(rel)}\" -Transforms \"{DR(mstRel)}\"");
+                installCmds.Add($"    Start-ADTMsiProcess -Action 'Install' -FilePath \"{DirFilesPath(rel)}\" -Transforms \"{DirFilesPath(mstRel)}\"");
             installCmds.Add("");
 
             uninstCmds.Add($"    # Uninstall {msiName}");
             // Use ProductCode when available — guarantees exact match, no ambiguity
             var uninstCmd = string.IsNullOrEmpty(prodCode)
-                ? $"    Start-ADTMsiProcess -Action 'Uninstall' -FilePath \"{DR(rel)}\""
+                ? $"    Start-ADTMsiProcess -Action 'Uninstall' -FilePath \"{DirFilesPath(rel)}\""
                 : $"    Start-ADTMsiProcess -Action 'Uninstall' -ProductCode \"{prodCode}\"";
             uninstCmds.Add(uninstCmd);
             uninstCmds.Add("");
@@ -146,7 +141,7 @@ public partial class CreatePackagePage
             var rel      = GetRelativePath(filesDir, mspFile);
             var fileName = Path.GetFileName(mspFile);
             installCmds.Add($"    # Install {fileName}");
-            installCmds.Add($"    Start-ADTMsiProcess -Action 'Patch' -FilePath \"{DR(rel)}\"");
+            installCmds.Add($"    Start-ADTMsiProcess -Action 'Patch' -FilePath \"{DirFilesPath(rel)}\"");
             installCmds.Add("");
             log.Add($"MSP: {rel}");
         }
@@ -168,7 +163,7 @@ public partial class CreatePackagePage
             var fileName = Path.GetFileName(exeFile);
             var lower    = fileName.ToLowerInvariant();
 
-            var (guiComment, comDetectedUninstall, syncExit, exeInstalled) = LookupInstalledByExe(exeFile);
+            var (guiComment, detectedUninstallExe, detectedUninstallArgs, exeInstalled) = LookupInstalledByExe(exeFile);
 
             var (defaultInstallArgs, defaultUninstallArgs) = MatchBuiltInSwitches(lower);
             var effectiveInstallArgs = !string.IsNullOrWhiteSpace(manualInstallArgs) ? manualInstallArgs
@@ -180,7 +175,7 @@ public partial class CreatePackagePage
                 installCmds.Add($"    # Install {guiComment.TrimStart('#', ' ').Trim()}");
             else
                 installCmds.Add($"    # Install {fileName}");
-            installCmds.Add($"    Start-ADTProcess -FilePath \"{DR(rel)}\"{installSuffix} -WindowStyle \"Hidden\"");
+            installCmds.Add($"    Start-ADTProcess -FilePath \"{DirFilesPath(rel)}\"{installSuffix} -WindowStyle \"Hidden\"");
             installCmds.Add("");
 
             // Determine uninstall command: manual source first, then detected ARP uninstall path
@@ -197,22 +192,22 @@ public partial class CreatePackagePage
                 var uninstallSuffix        = string.IsNullOrEmpty(effectiveUninstallArgs) ? ""
                                              : $" -ArgumentList '{effectiveUninstallArgs}'";
                 if (isFile)
-                    uninstLine = $"    Start-ADTProcess -FilePath \"{DR(uninstFile)}\"{uninstallSuffix} -WindowStyle \"Hidden\"";
+                    uninstLine = $"    Start-ADTProcess -FilePath \"{DirFilesPath(uninstFile)}\"{uninstallSuffix} -WindowStyle \"Hidden\"";
                 else
                 {
                     effectiveUninstallPath = ConvertToEnvSystemDrivePath(manualUninstallSource);
                     uninstLine = $"    Start-ADTProcess -FilePath \"{effectiveUninstallPath}\"{uninstallSuffix} -WindowStyle \"Hidden\"";
                 }
             }
-            else if (!string.IsNullOrWhiteSpace(comDetectedUninstall))
+            else if (!string.IsNullOrWhiteSpace(detectedUninstallExe))
             {
-                var comExe = ConvertToEnvSystemDrivePath(comDetectedUninstall);
+                var detectedExePath = ConvertToEnvSystemDrivePath(detectedUninstallExe);
                 var effectiveUninstallArgs = !string.IsNullOrWhiteSpace(defaultUninstallArgs) ? defaultUninstallArgs
-                                             : !string.IsNullOrWhiteSpace(syncExit) ? syncExit
+                                             : !string.IsNullOrWhiteSpace(detectedUninstallArgs) ? detectedUninstallArgs
                                              : "/S";  // safe EXE default
                 var argSuffix = string.IsNullOrEmpty(effectiveUninstallArgs) ? "" : $" -ArgumentList '{effectiveUninstallArgs.Trim()}'";
-                effectiveUninstallPath = comExe;
-                uninstLine = $"    Start-ADTProcess -FilePath \"{comExe}\"{argSuffix} -WindowStyle \"Hidden\"";
+                effectiveUninstallPath = detectedExePath;
+                uninstLine = $"    Start-ADTProcess -FilePath \"{detectedExePath}\"{argSuffix} -WindowStyle \"Hidden\"";
             }
             else
                 uninstLine = "";
@@ -242,25 +237,25 @@ public partial class CreatePackagePage
             var compiledRel   = GetRelativePath(filesDir, compiledExeFull);
             var compiledName  = Path.GetFileName(compiledExeFull);
 
-            var (gc, issCom, declaredSyncExit, _) = LookupInstalledByExe(compiledExeFull);
+            var (issComment, issUninstallExe, issUninstallArgs, _) = LookupInstalledByExe(compiledExeFull);
 
-            var issGuiRaw = !string.IsNullOrEmpty(gc) ? gc.TrimStart('#', ' ').Trim() : compiledName;
+            var issGuiRaw = !string.IsNullOrEmpty(issComment) ? issComment.TrimStart('#', ' ').Trim() : compiledName;
 
             installCmds.Add($"    # Install {issGuiRaw}");
-            installCmds.Add($"    Start-ADTProcess -FilePath \"{DR(compiledRel)}\" -ArgumentList \"-s -f1`\"{DR(issRel)}`\"\" -WindowStyle \"Hidden\"");
+            installCmds.Add($"    Start-ADTProcess -FilePath \"{DirFilesPath(compiledRel)}\" -ArgumentList \"-s -f1`\"{DirFilesPath(issRel)}`\"\" -WindowStyle \"Hidden\"");
             installCmds.Add("");
 
-            /* Determine uninstall using the captured ARP uninstall path (issCom).
+            /* Determine uninstall using the captured ARP uninstall path (issUninstallExe).
                Declared uninstall args take priority; the built-in switch is the fallback.
                If no uninstall path was captured, no uninstall line is added. */
-            if (!string.IsNullOrWhiteSpace(issCom))
+            if (!string.IsNullOrWhiteSpace(issUninstallExe))
             {
                 var (_, dArgs) = MatchBuiltInSwitches(compiledName.ToLowerInvariant());
-                var effectiveUninstallArgs = !string.IsNullOrWhiteSpace(declaredSyncExit) ? declaredSyncExit
+                var effectiveUninstallArgs = !string.IsNullOrWhiteSpace(issUninstallArgs) ? issUninstallArgs
                                              : dArgs;
                 var issArgSuffix = string.IsNullOrEmpty(effectiveUninstallArgs) ? ""
                                    : $" -ArgumentList '{effectiveUninstallArgs.Trim()}'";
-                var issExeRel   = ConvertToEnvSystemDrivePath(issCom);
+                var issExeRel   = ConvertToEnvSystemDrivePath(issUninstallExe);
 
                 uninstCmds.Add($"    # Uninstall {issGuiRaw}");
                 AddGuardedUninstall(uninstCmds, issExeRel,
@@ -279,7 +274,7 @@ public partial class CreatePackagePage
             var rel      = GetRelativePath(filesDir, batFile);
             var fileName = Path.GetFileName(batFile);
             installCmds.Add($"    # Run {fileName}");
-            installCmds.Add($"    Start-ADTProcess -FilePath \"{DR(rel)}\" -WindowStyle \"Hidden\"");
+            installCmds.Add($"    Start-ADTProcess -FilePath \"{DirFilesPath(rel)}\" -WindowStyle \"Hidden\"");
             installCmds.Add("");
             log.Add($"BAT: {rel}");
         }
@@ -291,7 +286,7 @@ public partial class CreatePackagePage
             var rel      = GetRelativePath(filesDir, ps1File);
             var fileName = Path.GetFileName(ps1File);
             installCmds.Add($"    # Run {fileName}");
-            installCmds.Add($"    Start-ADTProcess -FilePath \"$envSystemDrive\\Windows\\System32\\WindowsPowerShell\\v1.0\\powershell.exe\" -ArgumentList \"-ExecutionPolicy Bypass -NoProfile -File `\"{DR(rel)}`\"\" -WindowStyle \"Hidden\"");
+            installCmds.Add($"    Start-ADTProcess -FilePath \"$envSystemDrive\\Windows\\System32\\WindowsPowerShell\\v1.0\\powershell.exe\" -ArgumentList \"-ExecutionPolicy Bypass -NoProfile -File `\"{DirFilesPath(rel)}`\"\" -WindowStyle \"Hidden\"");
             installCmds.Add("");
             log.Add($"PS1: {rel}");
         }
@@ -363,12 +358,12 @@ public partial class CreatePackagePage
             var fileName = Path.GetFileName(infFile);
 
             installCmds.Add($"    # Install {fileName}");
-            installCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/add-driver `\"{DR(rel)}`\" /install /force\" -WindowStyle \"Hidden\" -IgnoreExitCodes '512'");
+            installCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/add-driver `\"{DirFilesPath(rel)}`\" /install /force\" -WindowStyle \"Hidden\" -IgnoreExitCodes '512'");
             installCmds.Add("");
 
             // Always add uninstall line
             uninstCmds.Add($"    # Uninstall {fileName}");
-            uninstCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver `\"{DR(rel)}`\" /uninstall /force\" -WindowStyle \"Hidden\"");
+            uninstCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver `\"{DirFilesPath(rel)}`\" /uninstall /force\" -WindowStyle \"Hidden\"");
             uninstCmds.Add("");
             log.Add($"INF: {rel}");
         }

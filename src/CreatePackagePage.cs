@@ -12,24 +12,24 @@ namespace SwiftPack.Views
 {
     public partial class CreatePackagePage : Page
     {
-        private (bool add, bool yesToAll) ConfirmAddRemoveCommand(string path, bool multiple)
+        private (bool add, bool cancelAll) ConfirmAddRemoveCommand(string path, bool multiple)
         {
             // A path that exists as a directory and not as a file is labelled "folder". Anything
             // else, including a missing path, is labelled "file".
             string itemType = Directory.Exists(path) && !File.Exists(path) ? "folder" : "file";
             bool add = false; bool stop = false;
             var win = BuildNewDialog("Create Package - Add Command");
-            var (_, body, accentBrush, borderBrush, labelBg, textBrush, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
-            int r2 = 0;
-            NdAddRow(body, r2++, "Path", path, labelBg, accentBrush, borderBrush, textBrush, isMono: true);
-            NdAddSpacer(body, r2++, 8);
-            NdAddRow(body, r2++, "Action", "Add a command to remove this " + itemType + "?", labelBg, accentBrush, borderBrush, textBrush, isMono: false);
-            NdAddSpacer(body, r2++, 8);
-            NdAddRow(body, r2++, "Note", "A command will be added automatically. Please review it and make any necessary changes before deploying the application.", labelBg, accentBrush, borderBrush, textBrush, isMono: false);
-            NdAddSpacer(body, r2++, 8);
+            var (_, body, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
+            int row = 0;
+            NdAddRow(body, row++, "Path", path, lblFg, boxBg, boxBdr, valFg, isMono: true);
+            NdAddSpacer(body, row++, 8);
+            NdAddRow(body, row++, "Action", "Add a command to remove this " + itemType + "?", lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(body, row++, 8);
+            NdAddRow(body, row++, "Note", "A command will be added automatically. Please review it and make any necessary changes before deploying the application.", lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(body, row++, 8);
             body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var decIcon = NdDecisionIcon();
-            Grid.SetRow(decIcon, r2); Grid.SetColumn(decIcon, 0); body.Children.Add(decIcon);
+            Grid.SetRow(decIcon, row); Grid.SetColumn(decIcon, 0); body.Children.Add(decIcon);
             var btnPanel = multiple
                 ? NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; stop = false; win.Close(); }),
@@ -38,7 +38,7 @@ namespace SwiftPack.Views
                 : NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; stop = false; win.Close(); }),
                     ("✕ Cancel", () => { add = false; stop = false; win.Close(); }));
-            Grid.SetRow(btnPanel, r2); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
+            Grid.SetRow(btnPanel, row); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
             // Closing the window by its frame leaves add and stop at false, which is the same as
             // No. Cancel in a multi-item drop sets stop, so the caller ends the drop.
             win.ShowDialog(); return (add, stop);
@@ -47,17 +47,17 @@ namespace SwiftPack.Views
         {
             bool add = false;
             var win = BuildNewDialog("Create Package - Add Command");
-            var (_, body, accentBrush, borderBrush, labelBg, textBrush, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
-            int r2 = 0;
-            NdAddRow(body, r2++, "Path", path, labelBg, accentBrush, borderBrush, textBrush, isMono: true);
-            NdAddSpacer(body, r2++, 8);
-            NdAddRow(body, r2++, "Action", "Add a command to execute this file?", labelBg, accentBrush, borderBrush, textBrush, isMono: false);
-            NdAddSpacer(body, r2++, 8);
-            NdAddRow(body, r2++, "Note", "A command will be added automatically. Please review it and make any necessary changes before deploying the application.", labelBg, accentBrush, borderBrush, textBrush, isMono: false);
-            NdAddSpacer(body, r2++, 8);
+            var (_, body, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
+            int row = 0;
+            NdAddRow(body, row++, "Path", path, lblFg, boxBg, boxBdr, valFg, isMono: true);
+            NdAddSpacer(body, row++, 8);
+            NdAddRow(body, row++, "Action", "Add a command to execute this file?", lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(body, row++, 8);
+            NdAddRow(body, row++, "Note", "A command will be added automatically. Please review it and make any necessary changes before deploying the application.", lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(body, row++, 8);
             body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var decIcon = NdDecisionIcon();
-            Grid.SetRow(decIcon, r2); Grid.SetColumn(decIcon, 0); body.Children.Add(decIcon);
+            Grid.SetRow(decIcon, row); Grid.SetColumn(decIcon, 0); body.Children.Add(decIcon);
             var btnPanel = multiple
                 ? NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; win.Close(); }),
@@ -66,7 +66,7 @@ namespace SwiftPack.Views
                 : NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; win.Close(); }),
                     ("✕ Cancel", () => { add = false; win.Close(); }));
-            Grid.SetRow(btnPanel, r2); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
+            Grid.SetRow(btnPanel, row); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
             // Closing by the window frame returns false.
             win.ShowDialog(); return add;
         }
@@ -77,38 +77,38 @@ namespace SwiftPack.Views
             // afterwards.
             bool rbRemoveChecked = true;
             var win = BuildNewDialog("Create Package - Add Command");
-            var (_, body, accentBrush, borderBrush, labelBg, textBrush, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
-            int r2 = 0;
-            NdAddRow(body, r2++, "Path", filePath, labelBg, accentBrush, borderBrush, textBrush, isMono: true);
-            NdAddSpacer(body, r2++, 8);
-            NdAddRow(body, r2++, "Action", "Add a command to remove or execute this file?", labelBg, accentBrush, borderBrush, textBrush, isMono: false);
-            NdAddSpacer(body, r2++, 8);
+            var (_, body, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
+            int row = 0;
+            NdAddRow(body, row++, "Path", filePath, lblFg, boxBg, boxBdr, valFg, isMono: true);
+            NdAddSpacer(body, row++, 8);
+            NdAddRow(body, row++, "Action", "Add a command to remove or execute this file?", lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(body, row++, 8);
             body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var fileIcon = new TextBlock { Text = "📄", FontSize = 20, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
-            Grid.SetRow(fileIcon, r2); Grid.SetColumn(fileIcon, 0); body.Children.Add(fileIcon);
+            Grid.SetRow(fileIcon, row); Grid.SetColumn(fileIcon, 0); body.Children.Add(fileIcon);
             var choicePanel = new StackPanel { Orientation = Orientation.Vertical, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 4, 0, 4) };
-            var rbRemove = new RadioButton { Content = "Remove file", IsChecked = true, Foreground = textBrush, FontSize = 12, Margin = new Thickness(0, 0, 0, 6) };
-            var rbExecute = new RadioButton { Content = "Execute file", IsChecked = false, Foreground = textBrush, FontSize = 12 };
+            var rbRemove = new RadioButton { Content = "Remove file", IsChecked = true, Foreground = valFg, FontSize = 12, Margin = new Thickness(0, 0, 0, 6) };
+            var rbExecute = new RadioButton { Content = "Execute file", IsChecked = false, Foreground = valFg, FontSize = 12 };
             rbRemove.Checked += (_, _) => { rbRemoveChecked = true; };
             rbExecute.Checked += (_, _) => { rbRemoveChecked = false; };
             choicePanel.Children.Add(rbRemove);
             choicePanel.Children.Add(rbExecute);
             var choiceBorder = new Border
             {
-                Background = accentBrush,
-                BorderBrush = borderBrush,
+                Background = boxBg,
+                BorderBrush = boxBdr,
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(8, 6, 8, 6),
                 Child = choicePanel
             };
-            Grid.SetRow(choiceBorder, r2); Grid.SetColumn(choiceBorder, 1); body.Children.Add(choiceBorder);
-            r2++;
-            NdAddRow(body, r2++, "Note", "A command will be added automatically. Please review it and make any necessary changes before deploying the application.", labelBg, accentBrush, borderBrush, textBrush, isMono: false);
-            NdAddSpacer(body, r2++, 8);
+            Grid.SetRow(choiceBorder, row); Grid.SetColumn(choiceBorder, 1); body.Children.Add(choiceBorder);
+            row++;
+            NdAddRow(body, row++, "Note", "A command will be added automatically. Please review it and make any necessary changes before deploying the application.", lblFg, boxBg, boxBdr, valFg, isMono: false);
+            NdAddSpacer(body, row++, 8);
             body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             var decIcon = NdDecisionIcon();
-            Grid.SetRow(decIcon, r2); Grid.SetColumn(decIcon, 0); body.Children.Add(decIcon);
+            Grid.SetRow(decIcon, row); Grid.SetColumn(decIcon, 0); body.Children.Add(decIcon);
             var btnPanel = multiple
                 ? NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { result = FileActionResult.Yes; win.Close(); }),
@@ -117,7 +117,7 @@ namespace SwiftPack.Views
                 : NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { result = FileActionResult.Yes; win.Close(); }),
                     ("✕ Cancel", () => { result = FileActionResult.Cancel; win.Close(); }));
-            Grid.SetRow(btnPanel, r2); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
+            Grid.SetRow(btnPanel, row); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
             win.ShowDialog();
             // Lines are inserted only on Yes. No and Cancel return dropLine unchanged, and the
             // caller tells them apart by the result.
@@ -162,7 +162,7 @@ namespace SwiftPack.Views
                 // $envSystemDrive\Tools\a.exe.
                 string sysRoot = Path.GetPathRoot(filePath) ?? ""; adtPath = sysRoot.Length > 0 ? "$envSystemDrive" + filePath.Substring(sysRoot.Length - 1) : filePath;
             }
-            string powerShellExePath2 = "$envSystemDrive\\Windows\\System32\\WindowsPowerShell\\v1.0\\powershell.exe";
+            string powerShellExePath = "$envSystemDrive\\Windows\\System32\\WindowsPowerShell\\v1.0\\powershell.exe";
             // User-context paths get the AsUser variants so the command runs in the logged-on
             // user's session.
             string startPx = isUserCtx ? "Start-ADTProcessAsUser" : "Start-ADTProcess";
@@ -291,9 +291,9 @@ namespace SwiftPack.Views
                         {
                             string uRelIssExe = Path.GetDirectoryName(trimmedFilePath)!.Substring(userProfilePath.Length).TrimStart(Path.DirectorySeparatorChar);
                             int uSepExe = uRelIssExe.IndexOf(Path.DirectorySeparatorChar); string uAfterUserExe = uSepExe >= 0 ? uRelIssExe.Substring(uSepExe + 1) : "";
-                            string uBase2 = string.IsNullOrEmpty(uAfterUserExe) ? "$envUserProfile" : "$envUserProfile\\" + uAfterUserExe;
-                            string issExePx = uBase2 + "\\" + nameNoExt + ".exe";
-                            string issIssPx = uBase2 + "\\" + fileName;
+                            string uBase = string.IsNullOrEmpty(uAfterUserExe) ? "$envUserProfile" : "$envUserProfile\\" + uAfterUserExe;
+                            string issExePx = uBase + "\\" + nameNoExt + ".exe";
+                            string issIssPx = uBase + "\\" + fileName;
                             // The backticks escape the inner quotes inside the PowerShell
                             // double-quoted string, so the response-file path stays quoted in the
                             // argument list. -s runs silently and -f1 names the response file.
@@ -346,7 +346,7 @@ namespace SwiftPack.Views
                     appCommentBody = "    # Run " + fileName;
                     // The PowerShell path is given explicitly, and the script runs with Bypass and
                     // NoProfile so local policy and profiles do not interfere.
-                    finalCmd = $"    {startPx} -FilePath \"{powerShellExePath2}\" -ArgumentList \"-ExecutionPolicy Bypass -NoProfile -File `\"{adtPath}`\"\" -WindowStyle \"Hidden\"";
+                    finalCmd = $"    {startPx} -FilePath \"{powerShellExePath}\" -ArgumentList \"-ExecutionPolicy Bypass -NoProfile -File `\"{adtPath}`\"\" -WindowStyle \"Hidden\"";
                     break;
 
                 default: // .exe
@@ -383,9 +383,8 @@ namespace SwiftPack.Views
                     // together. When nothing matches, the command falls back to /S.
                     var (exeBuiltIn, _) = MatchBuiltInSwitches($"{fileName} {nameForSw} {pubForSw}".ToLowerInvariant());
                     if (string.IsNullOrEmpty(exeBuiltIn)) exeBuiltIn = "/S";
-                    string silentSw = exeBuiltIn;
                     appCommentBody = "    # Install " + exeComment.TrimStart('#', ' ').Trim();
-                    finalCmd = $"    {startPx} -FilePath \"{adtPath}\" -ArgumentList '{silentSw}' -WindowStyle \"Hidden\"";
+                    finalCmd = $"    {startPx} -FilePath \"{adtPath}\" -ArgumentList '{exeBuiltIn}' -WindowStyle \"Hidden\"";
                     break;
             }
             // Every case that did not return early ends here. The early returns insert nothing.
@@ -541,8 +540,8 @@ namespace SwiftPack.Views
                 {
                     // Config is re-read here too, so the close-apps setting reflects the latest
                     // saved state.
-                    var addMainApp = ReadCreatePackageConfigFresh() ?? _cfg!;
-                    if (CreatePackageConfig.Flag(addMainApp.AddCloseAppsCommandToPs1))
+                    var closeAppsCfg = ReadCreatePackageConfigFresh() ?? _cfg!;
+                    if (CreatePackageConfig.Flag(closeAppsCfg.AddCloseAppsCommandToPs1))
                     {
                         // The main executable from the registry entry names the process to close.
                         // Otherwise the name is taken from the dropped path.

@@ -522,9 +522,9 @@ namespace SwiftPack.Views
         {
             // The fixed install-folder copy wins over the copy next to the assembly whenever it
             // exists.
-            var pCI      = @"C:\Program Files\Solvelix\SwiftPack Studio\Templates\CreatePackage.json";
-            if (File.Exists(pCI))
-                return pCI;
+            var installedPath = @"C:\Program Files\Solvelix\SwiftPack Studio\Templates\CreatePackage.json";
+            if (File.Exists(installedPath))
+                return installedPath;
 
             return Path.Combine(
                 Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "",

@@ -141,7 +141,7 @@ namespace SwiftPack.Views
                 };
                 varNameLabel.Inlines.Add(new System.Windows.Documents.Run("Variable")
                 {
-                    FontWeight = FontWeights.SemiBold, Foreground = TC("TextPrimaryBrush")
+                    FontWeight = FontWeights.SemiBold, Foreground = ResourceBrush("TextPrimaryBrush")
                 });
                 Grid.SetColumn(varNameLabel, 0);
                 labelGrid.Children.Add(varNameLabel);
@@ -153,7 +153,7 @@ namespace SwiftPack.Views
                 var dollarPfx = new TextBlock
                 {
                     Text = "$", FontSize = 11, FontWeight = FontWeights.Normal,
-                    Foreground = TC("TextPrimaryBrush"), VerticalAlignment = VerticalAlignment.Center,
+                    Foreground = ResourceBrush("TextPrimaryBrush"), VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 0, 2, 0)
                 };
                 Grid.SetColumn(dollarPfx, 0);

@@ -10,10 +10,10 @@ namespace SwiftPack.Views
     internal static class DialogHelpers
     {
         /// <summary>Border thickness of the dialog card (EditMSIPage's default dialog unit scale).</summary>
-        private const double DlgUnitScaleDefault = 1.5;
+        private const double CardBorderThickness = 1.5;
 
         /// <summary>Gets a SolidColorBrush from app resources, with a gray fallback.</summary>
-        internal static System.Windows.Media.SolidColorBrush TC(string key)
+        internal static System.Windows.Media.SolidColorBrush ResourceBrush(string key)
             => Application.Current.TryFindResource(key) as System.Windows.Media.SolidColorBrush
                ?? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Gray);
 
@@ -35,9 +35,9 @@ namespace SwiftPack.Views
                 Width             = width,
                 Height            = 32,
                 Margin            = new Thickness(0, 0, 8, 0),
-                Background        = TC(bg),
-                Foreground        = TC(fg),
-                BorderBrush       = TC(border),
+                Background        = ResourceBrush(bg),
+                Foreground        = ResourceBrush(fg),
+                BorderBrush       = ResourceBrush(border),
                 BorderThickness   = new Thickness(1),
                 FontSize          = 12,
                 FontWeight        = System.Windows.FontWeights.SemiBold,
@@ -48,8 +48,8 @@ namespace SwiftPack.Views
             // Background and BorderBrush set on the button above.
             var tmpl = new ControlTemplate(typeof(Button));
             var borderEl = new FrameworkElementFactory(typeof(Border));
-            borderEl.SetValue(Border.BackgroundProperty, TC(bg));
-            borderEl.SetValue(Border.BorderBrushProperty, TC(border));
+            borderEl.SetValue(Border.BackgroundProperty, ResourceBrush(bg));
+            borderEl.SetValue(Border.BorderBrushProperty, ResourceBrush(border));
             borderEl.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             borderEl.SetValue(Border.CornerRadiusProperty, new System.Windows.CornerRadius(6));
             var cpEl = new FrameworkElementFactory(typeof(ContentPresenter));
@@ -95,7 +95,7 @@ namespace SwiftPack.Views
             {
                 Background = appBg,
                 BorderBrush = border,
-                BorderThickness = new Thickness(DlgUnitScaleDefault),
+                BorderThickness = new Thickness(CardBorderThickness),
                 CornerRadius = new CornerRadius(10),
                 Effect = new System.Windows.Media.Effects.DropShadowEffect
                 {

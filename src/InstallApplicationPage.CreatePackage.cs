@@ -99,7 +99,7 @@ namespace SwiftPack.Views
 
             // BeginInvoke queues the update without waiting, so progress reporting never blocks
             // the worker.
-            void Rep(int pct, string label) => disp.BeginInvoke(() =>
+            void ReportProgress(int pct, string label) => disp.BeginInvoke(() =>
             {
                 PkgProgressBar.Value = pct;
                 TxtProgressLabel.Text = label;
@@ -125,7 +125,7 @@ namespace SwiftPack.Views
                     token.ThrowIfCancellationRequested();
 
                     // Step 1 — Create package root folder
-                    Rep(5, "Creating package folder...");
+                    ReportProgress(5, "Creating package folder...");
                     Directory.CreateDirectory(pkgRoot);
                     actionLog.Add("[STEP 1] Package folder created: " + pkgRoot);
 
@@ -134,7 +134,7 @@ namespace SwiftPack.Views
                     // Step 2 — Copy PSADT template into package folder directly.
                     // "Package" subfolder is only added when Invoke-AppDeployToolkit.ps1
                     // sits directly in the chosen template folder.
-                    Rep(20, "Copying template...");
+                    ReportProgress(20, "Copying template...");
                     var srcScript = FindDeploymentPs1(templatePath);
                     var scriptDir = srcScript != null
                         ? (Path.GetDirectoryName(srcScript) ?? templatePath)
@@ -157,7 +157,7 @@ namespace SwiftPack.Views
                     token.ThrowIfCancellationRequested();
 
                     // Step 3 — Find script
-                    Rep(50, "Locating Invoke-AppDeployToolkit.ps1...");
+                    ReportProgress(50, "Locating Invoke-AppDeployToolkit.ps1...");
                     // Search again under pkgRoot rather than reusing srcScript, because contentDst
                     // may have added a "Package" level. Every later step is keyed to this copied
                     // script's folder.
@@ -192,7 +192,7 @@ namespace SwiftPack.Views
                         token.ThrowIfCancellationRequested();
 
                         // Step 4 — Copy source files
-                        Rep(65, "Copying source files...");
+                        ReportProgress(65, "Copying source files...");
                         if (!string.IsNullOrWhiteSpace(sourcePath) && Directory.Exists(sourcePath))
                         {
                             CopyDir(sourcePath, filesDir, token, _createPause);
@@ -225,7 +225,7 @@ namespace SwiftPack.Views
                     token.ThrowIfCancellationRequested();
 
                     // Step 5 — Patch var values only
-                    Rep(85, "Patching script...");
+                    ReportProgress(85, "Patching script...");
                     if (scriptPath != null)
                     {
                         PatchScript(Path.GetDirectoryName(scriptPath)!, patches);
@@ -262,7 +262,7 @@ namespace SwiftPack.Views
                     actionLog.Add(new string('-', 60));
                     actionLog.Add("Package creation completed successfully at " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
 
-                    Rep(100, "Done!");
+                    ReportProgress(100, "Done!");
                     // This short pause lets the 100% state show before the panel is hidden.
                     Thread.Sleep(300);
                 }
@@ -357,15 +357,15 @@ namespace SwiftPack.Views
             bool confirmed = false;
             var win = BuildNewDialog("Create Package - Cancel Creation");
             win.Width = 360; win.MaxWidth = 360;
-            var (_, grid, border, txtFg, txtFgBold, labelBrush, footerBtnStyle) =
+            var (_, grid, boxBg, boxBdr, lblFg, valFg, footerBtnStyle) =
                 BuildNewDialogShell(win, "Create Package - Cancel Creation");
 
             int row = 0;
             NdAddRow(grid, row++, "Status", "Package creation is in progress.",
-                txtFgBold, border, txtFg, labelBrush, false);
+                lblFg, boxBg, boxBdr, valFg, false);
             NdAddSpacer(grid, row++, 8);
             NdAddRow(grid, row++, "Action", "Do you want to cancel it?",
-                txtFgBold, border, txtFg, labelBrush, false);
+                lblFg, boxBg, boxBdr, valFg, false);
             NdAddSpacer(grid, row++, 8);
             grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
             var iconCancel = NdDecisionIcon();
@@ -374,12 +374,12 @@ namespace SwiftPack.Views
             grid.Children.Add(iconCancel);
 
             grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
-            var bgCancel = NdMakeButtons(footerBtnStyle,
+            var btnBar = NdMakeButtons(footerBtnStyle,
                 ("✔ Yes", () => { confirmed = true; win.Close(); }),
                 ("✕ No",  () => { confirmed = false;  win.Close(); }));
-            Grid.SetRow(bgCancel, row);
-            Grid.SetColumn(bgCancel, 1);
-            grid.Children.Add(bgCancel);
+            Grid.SetRow(btnBar, row);
+            Grid.SetColumn(btnBar, 1);
+            grid.Children.Add(btnBar);
 
             win.ShowDialog();
             return confirmed;

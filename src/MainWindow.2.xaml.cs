@@ -63,9 +63,9 @@ namespace SwiftPack.Views
             GetClassName(hwnd, sb, sb.Capacity);
             string className = sb.ToString();
 
-            foreach (var icls in TaskbarClassNames)
+            foreach (var taskbarClass in TaskbarClassNames)
             {
-                if (className.Equals(icls, StringComparison.OrdinalIgnoreCase))
+                if (className.Equals(taskbarClass, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -78,9 +78,9 @@ namespace SwiftPack.Views
             {
                 GetClassName(root, sb, sb.Capacity);
                 className = sb.ToString();
-                foreach (var icls in TaskbarClassNames)
+                foreach (var taskbarClass in TaskbarClassNames)
                 {
-                    if (className.Equals(icls, StringComparison.OrdinalIgnoreCase))
+                    if (className.Equals(taskbarClass, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
@@ -199,8 +199,8 @@ namespace SwiftPack.Views
                     && _lButtonDown
                     && WindowState == WindowState.Minimized)
                 {
-                    var hooks = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
-                    var hwnd = WindowFromPoint(hooks.pt);
+                    var mouseInfo = Marshal.PtrToStructure<MSLLHOOKSTRUCT>(lParam);
+                    var hwnd = WindowFromPoint(mouseInfo.pt);
 
                     if (IsTaskbarWindow(hwnd))
                     {
@@ -628,8 +628,8 @@ namespace SwiftPack.Views
                 try
                 {
                     var fields = _publishPage.GetLiveDocumentFields();
-                    _docPage.ApplyLivePublishData(fields.Item1, fields.Item2, fields.Item3, fields.Item4, fields.Item5,
-                        fields.Item6, fields.Item7, fields.Extra.InstallBehavior, fields.Extra.DetectionSummary);
+                    _docPage.ApplyLivePublishData(fields.AppName, fields.AppVendor, fields.AppVersion, fields.Category, fields.Description,
+                        fields.InstallCmd, fields.UninstallCmd, fields.Extra.InstallBehavior, fields.Extra.DetectionSummary);
                 }
                 catch { }
             };
@@ -724,7 +724,7 @@ namespace SwiftPack.Views
             // Any page value other than "AutoPackage" selects Validate Source.
             _activeNavButton = page == "AutoPackage" ? BtnAutoPackage : BtnSourceValidation;
             _activeNavButton.Tag = "Active";
-            MainFrame.Navigate(page == "AutoPackage" ? (object)_autoPackagePage : _sourceValPage);
+            MainFrame.Navigate(page == "AutoPackage" ? _autoPackagePage : _sourceValPage);
         }
 
         /// <summary>Set file path on Source Validation or Auto Package page.</summary>
@@ -1513,16 +1513,16 @@ namespace SwiftPack.Views
                 var createScriptPath = _pkgPage.LastCreatedScriptPath;
                 // The search root is three folders above the last created script, or C:\Packages
                 // when none is known.
-                var privateRoot = string.IsNullOrEmpty(createScriptPath)
+                var searchRoot = string.IsNullOrEmpty(createScriptPath)
                     ? "C:\\Packages"
                     : Directory.GetParent(
                         Directory.GetParent(Path.GetDirectoryName(createScriptPath) ?? "")?.FullName ?? ""
                       )?.FullName ?? "C:\\Packages";
 
-                if (!string.IsNullOrEmpty(anyLogPath) && Directory.Exists(privateRoot))
+                if (!string.IsNullOrEmpty(anyLogPath) && Directory.Exists(searchRoot))
                 {
                     var logTime = File.Exists(anyLogPath) ? File.GetLastWriteTime(anyLogPath) : DateTime.MinValue;
-                    sourcePs1 = SafeGetFiles(privateRoot, "Invoke-AppDeployToolkit.ps1")
+                    sourcePs1 = SafeGetFiles(searchRoot, "Invoke-AppDeployToolkit.ps1")
                         .OrderBy(f => Math.Abs((File.GetLastWriteTime(f) - logTime).TotalSeconds))
                         .FirstOrDefault();
                     if (!string.IsNullOrEmpty(sourcePs1))
@@ -1541,19 +1541,19 @@ namespace SwiftPack.Views
             if (!hasExplicitPs1)
             {
                 if (string.IsNullOrEmpty(s.AppName))
-                    s.AppName = NzCtrl(CtrlText("ExeTxtAppName"), CtrlText("TxtAppName"),
+                    s.AppName = FirstNonBlank(CtrlText("ExeTxtAppName"), CtrlText("TxtAppName"),
                         needAppIdentFallback ? _pkgPage.LastAppName : "");
                 if (string.IsNullOrEmpty(s.AppVendor))
-                    s.AppVendor = NzCtrl(CtrlText("ExeTxtPublisher"), CtrlText("TxtPublisher"),
+                    s.AppVendor = FirstNonBlank(CtrlText("ExeTxtPublisher"), CtrlText("TxtPublisher"),
                         needAppIdentFallback ? _pkgPage.LastAppVendor : "");
                 if (string.IsNullOrEmpty(s.AppVersion))
-                    s.AppVersion = NzCtrl(CtrlText("ExeTxtAppVersion"), CtrlText("TxtAppVersion"),
+                    s.AppVersion = FirstNonBlank(CtrlText("ExeTxtAppVersion"), CtrlText("TxtAppVersion"),
                         needAppIdentFallback ? _pkgPage.LastAppVersion : "");
             }
 
             s.AppRevision = "";
-            s.Description  = NzCtrl(CtrlText("ExeTxtDescription"), CtrlText("TxtDescription"), "");
-            s.GroupName     = NzCtrl(CtrlText("ExeTxtGroupName"), CtrlText("TxtGroupName"), "");
+            s.Description  = FirstNonBlank(CtrlText("ExeTxtDescription"), CtrlText("TxtDescription"), "");
+            s.GroupName     = FirstNonBlank(CtrlText("ExeTxtGroupName"), CtrlText("TxtGroupName"), "");
 
             s.InstallCommandLine = "";
             s.UninstallCommandLine = "";
@@ -1565,12 +1565,12 @@ namespace SwiftPack.Views
             bool rbDetectReg  = CtrlChecked("ExeRbDetectReg");
 
             s.DetectionType = rbDetectFile ? "File" : rbDetectReg ? "Registry" : "";
-            s.DetectionFilePath    = NzCtrl(CtrlText("ExeTxtDetectFilePath"),  "", "");
-            s.DetectionFileName    = NzCtrl(CtrlText("ExeTxtDetectFileName"),  "", "");
-            s.DetectionFileVersion = NzCtrl(CtrlText("ExeTxtDetectFileValue"), "", "");
-            s.DetectionRegKey      = NzCtrl(CtrlText("ExeTxtDetectRegKey"),    "", "");
-            s.DetectionRegValue    = NzCtrl(CtrlText("ExeTxtDetectRegValue"),  "", "");
-            s.ProductCode = NzCtrl(CtrlText("TxtProductCode"), CtrlText("MsiTxtProductCode"), "");
+            s.DetectionFilePath    = FirstNonBlank(CtrlText("ExeTxtDetectFilePath"),  "", "");
+            s.DetectionFileName    = FirstNonBlank(CtrlText("ExeTxtDetectFileName"),  "", "");
+            s.DetectionFileVersion = FirstNonBlank(CtrlText("ExeTxtDetectFileValue"), "", "");
+            s.DetectionRegKey      = FirstNonBlank(CtrlText("ExeTxtDetectRegKey"),    "", "");
+            s.DetectionRegValue    = FirstNonBlank(CtrlText("ExeTxtDetectRegValue"),  "", "");
+            s.ProductCode = FirstNonBlank(CtrlText("TxtProductCode"), CtrlText("MsiTxtProductCode"), "");
 
 
             // Apply values from the resolved package script so the Document matches the package it describes.
@@ -1592,18 +1592,18 @@ namespace SwiftPack.Views
             }
             if (!string.IsNullOrEmpty(docPs1Path) && File.Exists(docPs1Path))
             {
-                string ps1Text1 = File.ReadAllText(docPs1Path);
+                string ps1Text = File.ReadAllText(docPs1Path);
                 // AppVendor / AppName / AppVersion are authoritative in the generated package script. Prefer
                 // them over the editable UI fields so the Document always matches the package it describes.
-                if (hasExplicitPs1 || string.IsNullOrEmpty(s.AppVendor))  s.AppVendor  = Ps1Val(ps1Text1, "AppVendor") ?? "";
-                if (hasExplicitPs1 || string.IsNullOrEmpty(s.AppName))    s.AppName    = Ps1Val(ps1Text1, "AppName") ?? "";
-                if (hasExplicitPs1 || string.IsNullOrEmpty(s.AppVersion)) s.AppVersion = Ps1Val(ps1Text1, "AppVersion") ?? "";
+                if (hasExplicitPs1 || string.IsNullOrEmpty(s.AppVendor))  s.AppVendor  = Ps1Val(ps1Text, "AppVendor") ?? "";
+                if (hasExplicitPs1 || string.IsNullOrEmpty(s.AppName))    s.AppName    = Ps1Val(ps1Text, "AppName") ?? "";
+                if (hasExplicitPs1 || string.IsNullOrEmpty(s.AppVersion)) s.AppVersion = Ps1Val(ps1Text, "AppVersion") ?? "";
 
-                s.AppLang = NzCtrl(Ps1Val(ps1Text1, "AppLang"), CtrlText("ExeTxtAppLang"), "EN");
+                s.AppLang = FirstNonBlank(Ps1Val(ps1Text, "AppLang"), CtrlText("ExeTxtAppLang"), "EN");
                 // Revision keeps an existing value, then the script value, then "01".
-                s.AppRevision = NzCtrl(s.AppRevision, Ps1Val(ps1Text1, "AppRevision"), "01");
-                s.ScriptDate = Ps1Val(ps1Text1, "AppScriptDate") ?? string.Empty;
-                s.CloseApps = Ps1Val(ps1Text1, "CloseProcesses") ?? Ps1Val(ps1Text1, "CloseApps") ?? s.CloseApps;
+                s.AppRevision = FirstNonBlank(s.AppRevision, Ps1Val(ps1Text, "AppRevision"), "01");
+                s.ScriptDate = Ps1Val(ps1Text, "AppScriptDate") ?? string.Empty;
+                s.CloseApps = Ps1Val(ps1Text, "CloseProcesses") ?? Ps1Val(ps1Text, "CloseApps") ?? s.CloseApps;
                 s.SourceMediaLocation = Path.GetDirectoryName(docPs1Path) ?? s.SourceMediaLocation;
             }
 
@@ -1635,7 +1635,7 @@ namespace SwiftPack.Views
                     s.UninstallCommandLine = "\"" + s.UninstallPath.Replace("$env:SystemDrive", "%SystemDrive%") + "\" " + (string.IsNullOrEmpty(s.UninstallArgs) ? "/S" : s.UninstallArgs);
             }
 
-            // Apply the EXPLICIT log path passed by the deploy action FIRST (before any hasValue/empty checks),
+            // Apply the EXPLICIT log path passed by the deploy action FIRST (before any IsUsableLog/empty checks),
             // so a freshly-created Install/Uninstall log overrides whatever was restored from the document.
             if (!string.IsNullOrEmpty(_explicitDeployMode) && !string.IsNullOrEmpty(_explicitDeployLog) && File.Exists(_explicitDeployLog))
             {
@@ -1644,8 +1644,8 @@ namespace SwiftPack.Views
             }
             else
             {
-                if (hasValue(_execPage.LastInstallLogPath))   s.InstallLogPath   = _execPage.LastInstallLogPath;
-                if (hasValue(_execPage.LastUninstallLogPath)) s.UninstallLogPath = _execPage.LastUninstallLogPath;
+                if (IsUsableLog(_execPage.LastInstallLogPath))   s.InstallLogPath   = _execPage.LastInstallLogPath;
+                if (IsUsableLog(_execPage.LastUninstallLogPath)) s.UninstallLogPath = _execPage.LastUninstallLogPath;
             }
 
             var hasExplicitInstall   = !string.IsNullOrEmpty(_explicitDeployMode) && _explicitDeployMode.Equals("Install", StringComparison.OrdinalIgnoreCase);
@@ -1765,7 +1765,7 @@ namespace SwiftPack.Views
             // DEBUG
             try
             {
-                var dbg1 = "=== BuildDocumentSession DEBUG [" + DateTime.Now.ToString("HH:mm:ss") + "] ===" + "\n"
+                var debugText = "=== BuildDocumentSession DEBUG [" + DateTime.Now.ToString("HH:mm:ss") + "] ===" + "\n"
                     + "_explicitDocPs1    : " + (_explicitDocPs1 ?? "(null)") + "\n"
                     + "_explicitDeployMode: " + (_explicitDeployMode ?? "(null)") + "\n"
                     + "_explicitDeployLog : " + (_explicitDeployLog ?? "(null)") + "\n"
@@ -1792,7 +1792,7 @@ namespace SwiftPack.Views
                 if (!string.IsNullOrWhiteSpace(dbgPkgFolder))
                 {
                     var logPath = Path.Combine(Path.GetTempPath(), "AutoPackage_" + dbgPkgFolder + ".log");
-                    File.AppendAllText(logPath, System.Environment.NewLine + dbg1 + System.Environment.NewLine);
+                    File.AppendAllText(logPath, System.Environment.NewLine + debugText + System.Environment.NewLine);
                 }
                 // The older debug file is removed each time; only the per-package AutoPackage log
                 // receives this dump.
@@ -1830,7 +1830,7 @@ namespace SwiftPack.Views
             }
 
             // A log is usable when it exists and its file name matches the vendor or app (or no identity is known yet).
-            bool hasValue(string? logFile)
+            bool IsUsableLog(string? logFile)
             {
                 if (string.IsNullOrEmpty(logFile) || !File.Exists(logFile)) return false;
                 if (string.IsNullOrEmpty(s.AppVendor) && string.IsNullOrEmpty(s.AppName)) return true;
@@ -1846,7 +1846,7 @@ namespace SwiftPack.Views
         /// Returns the first candidate that is not null, empty or whitespace, or an empty string if
         /// none is.
         /// </summary>
-        private static string NzCtrl(params string?[] candidates)
+        private static string FirstNonBlank(params string?[] candidates)
         {
             foreach (var c in candidates)
                 if (!string.IsNullOrWhiteSpace(c)) return c;

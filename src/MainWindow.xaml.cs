@@ -253,14 +253,14 @@ public partial class EditMSIPage : Page {
             var f = file.Trim();
             // A [#FileKey] reference is unwrapped so the removal name comes from the key, e.g.
             // "[#ca.cer]" gives RemoveBy "ca".
-            var bof = f.StartsWith("[#", System.StringComparison.Ordinal) && f.EndsWith("]", System.StringComparison.Ordinal)
+            var fileRef = f.StartsWith("[#", System.StringComparison.Ordinal) && f.EndsWith("]", System.StringComparison.Ordinal)
                         ? f[2..^1] : f;
             var d = new CertData
             {
                 File      = f,
                 Store     = "Root",
                 MachineStore = true,
-                RemoveBy  = Path.GetFileNameWithoutExtension(bof),
+                RemoveBy  = Path.GetFileNameWithoutExtension(fileRef),
             };
             // The uniqueness check runs on the full install action name, then the prefix is cut
             // off again so the same key can build both the install and removal names.
@@ -359,8 +359,8 @@ public partial class EditMSIPage : Page {
                 // absent when no pair was found.
                 foreach (var a in new[] { CertAddPrefix + item.Key, CertDelPrefix + item.Key })
                 {
-                    var cas = EnsureTableCached("InstallExecuteSequence");
-                    var row = cas is null ? null : FindCaSeqRow(cas, a);
+                    var seqSt = EnsureTableCached("InstallExecuteSequence");
+                    var row = seqSt is null ? null : FindCaSeqRow(seqSt, a);
                     if (row is not null && row.RowState != DataRowState.Deleted) row.Delete();
                 }
                 foreach (var r in new[] { item.AddRow, item.DelRow })
@@ -389,14 +389,14 @@ public partial class EditMSIPage : Page {
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(118) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
-            int rr = 0;
+            int row = 0;
             void field(string label, FrameworkElement el)
             {
                 grid.RowDefinitions.Add(new RowDefinition { Height = System.Windows.GridLength.Auto });
                 var lb = new TextBlock { Text = label, FontSize = 12, Foreground = lblFg, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new System.Windows.Thickness(0, 0, 8, 6) };
-                Grid.SetRow(lb, rr); Grid.SetColumn(lb, 0); grid.Children.Add(lb);
-                Grid.SetRow(el, rr); Grid.SetColumn(el, 1); grid.Children.Add(el);
-                rr++;
+                Grid.SetRow(lb, row); Grid.SetColumn(lb, 0); grid.Children.Add(lb);
+                Grid.SetRow(el, row); Grid.SetColumn(el, 1); grid.Children.Add(el);
+                row++;
             }
             // The editor's state, shared with the change handlers below.
             var cert = new CertEditorScope { page = this, grid = grid, lblFg = lblFg, item = item };
@@ -408,8 +408,8 @@ public partial class EditMSIPage : Page {
             if (item.Kind == CertKind.Signing)
             {
                 field("Key",       new TextBlock { Text = item.Key, FontSize = 12, Foreground = inputFg });
-                field("Used for",  (FrameworkElement)cert.Hint(CertUsage(item.Key)));
-                field("", (FrameworkElement)cert.Hint("The certificate itself is a binary stream in MsiDigitalCertificate. SwiftPack writes table rows as SQL, which cannot carry a stream, so a certificate can be removed here but not added. To add one, import it with Orca or re-sign the package with the tool that produced it."));
+                field("Used for",  cert.Hint(CertUsage(item.Key)));
+                field("", cert.Hint("The certificate itself is a binary stream in MsiDigitalCertificate. SwiftPack writes table rows as SQL, which cannot carry a stream, so a certificate can be removed here but not added. To add one, import it with Orca or re-sign the package with the tool that produced it."));
                 CertEditorHost.Content = grid;
                 _certEditorLoading = false;
                 return;
@@ -419,7 +419,7 @@ public partial class EditMSIPage : Page {
             {
                 field("Custom action", new TextBlock { Text = Col(item.AddRow, "Action"), FontSize = 12, Foreground = inputFg, TextWrapping = TextWrapping.Wrap });
                 field("Command",       new TextBlock { Text = Col(item.AddRow, "Target"), FontSize = 11, FontFamily = new System.Windows.Media.FontFamily("Consolas"), Foreground = inputFg, TextWrapping = TextWrapping.Wrap });
-                field("", (FrameworkElement)cert.Hint("This package already installs a certificate through its own custom action. Edit it under Custom actions; this view manages only the ones it wrote itself."));
+                field("", cert.Hint("This package already installs a certificate through its own custom action. Edit it under Custom actions; this view manages only the ones it wrote itself."));
                 CertEditorHost.Content = grid;
                 _certEditorLoading = false;
                 return;

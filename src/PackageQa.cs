@@ -98,13 +98,13 @@ namespace SwiftPack.Views
 
         public static string BuildHtml(string packageFolder, IEnumerable<QaCheck> checks)
         {
-            static string E(string s) => WebUtility.HtmlEncode(s);
+            static string Html(string s) => WebUtility.HtmlEncode(s);
             var sb = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>QA Report</title></head><body>");
-            sb.Append("<h1>QA Report</h1><p>").Append(E(packageFolder)).Append("<br>").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm")).Append("</p>");
+            sb.Append("<h1>QA Report</h1><p>").Append(Html(packageFolder)).Append("<br>").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm")).Append("</p>");
             sb.Append("<table border=\"1\" cellpadding=\"4\"><tr><th>Area</th><th>Check</th><th>Result</th><th>Details</th></tr>");
             foreach (var c in checks)
-                sb.Append("<tr><td>").Append(E(c.Area)).Append("</td><td>").Append(E(c.Check)).Append("</td><td>")
-                  .Append(E(c.Result)).Append("</td><td>").Append(E(c.Details)).Append("</td></tr>");
+                sb.Append("<tr><td>").Append(Html(c.Area)).Append("</td><td>").Append(Html(c.Check)).Append("</td><td>")
+                  .Append(Html(c.Result)).Append("</td><td>").Append(Html(c.Details)).Append("</td></tr>");
             return sb.Append("</table></body></html>").ToString();
         }
 

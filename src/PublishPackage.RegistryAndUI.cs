@@ -101,10 +101,10 @@ namespace SwiftPack.Views
             // The three comparison methods are the only labels containing "comparison". The match
             // is case-sensitive, so renaming a label to use "Comparison" would stop the operator
             // and value controls from appearing.
-            bool isCom(string? c) => c is not null && (c.Contains("comparison"));
-            // Falls back to "" so isCom never sees null from an empty selection.
+            bool IsComparison(string? c) => c is not null && (c.Contains("comparison"));
+            // Falls back to "" so IsComparison never sees null from an empty selection.
             string? initCheck = (regDmCmb.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
-            bool initComp = isCom(initCheck);
+            bool initComp = IsComparison(initCheck);
 
             // Comparison grid — hidden for exists/does-not types
             var compGrid = new Grid { Margin = new Thickness(0, 0, 0, 0) };
@@ -174,7 +174,7 @@ namespace SwiftPack.Views
             {
                 string? c = (regDmCmb.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
                 rule.RegCheck = c;
-                bool comp = isCom(c);
+                bool comp = IsComparison(c);
                 var vis = comp ? Visibility.Visible : Visibility.Collapsed;
                 regOpLabel.Visibility = vis;
                 regOpCmb.Visibility = vis;
@@ -371,7 +371,7 @@ namespace SwiftPack.Views
 
         /// <summary>The muted "nothing here yet" line of a list.</summary>
         private static TextBlock MakePlaceholder(string text)
-            => new TextBlock { Text = text, FontSize = 11, Foreground = TC("TextMutedBrush"), Margin = new Thickness(8, 6, 8, 6) };
+            => new TextBlock { Text = text, FontSize = 11, Foreground = ResourceBrush("TextMutedBrush"), Margin = new Thickness(8, 6, 8, 6) };
 
         /// <summary>A radio option whose Tag names the action it stands for.</summary>
         private static RadioButton MakeActionRadio(string label, string tag, bool isFirst)

@@ -61,7 +61,7 @@ namespace SwiftPack.Views
         {
             try
             {
-                string package = intunewinPath ?? B(TxtIntunewinPath);
+                string package = intunewinPath ?? BoxText(TxtIntunewinPath);
                 string stem = !string.IsNullOrWhiteSpace(package) ? Path.GetFileNameWithoutExtension(package)
                                                                   : Path.GetFileName(folder.TrimEnd(Path.DirectorySeparatorChar));
                 var msi = EnsureRule("MSI"); var file = EnsureRule("File"); var reg = EnsureRule("Registry");
@@ -78,24 +78,24 @@ namespace SwiftPack.Views
 
                 var data = new Dictionary<string, object>
                 {
-                    ["IntuneAppName"]    = name    ?? B(TxtAppName),
-                    ["IntuneAppVendor"]  = vendor  ?? B(TxtPublisher),
-                    ["IntuneAppVersion"] = version ?? B(TxtAppVersion),
+                    ["IntuneAppName"]    = name    ?? BoxText(TxtAppName),
+                    ["IntuneAppVendor"]  = vendor  ?? BoxText(TxtPublisher),
+                    ["IntuneAppVersion"] = version ?? BoxText(TxtAppVersion),
                     ["IntuneCategory"]   = SelName(CmbCategory),
                     ["FeaturedApp"]      = SelName(CmbFeatured),
-                    ["Description"]      = B(TxtDescription),
-                    ["Developer"]        = B(TxtDeveloper),
-                    ["Owner"]            = B(TxtOwner),
-                    ["InformationURL"]   = B(TxtInfoUrl),
-                    ["PrivacyURL"]       = B(TxtPrivacyUrl),
-                    ["Notes"]            = B(TxtNotes),
-                    ["Logo"]             = B(TxtIconPath),
+                    ["Description"]      = BoxText(TxtDescription),
+                    ["Developer"]        = BoxText(TxtDeveloper),
+                    ["Owner"]            = BoxText(TxtOwner),
+                    ["InformationURL"]   = BoxText(TxtInfoUrl),
+                    ["PrivacyURL"]       = BoxText(TxtPrivacyUrl),
+                    ["Notes"]            = BoxText(TxtNotes),
+                    ["Logo"]             = BoxText(TxtIconPath),
 
-                    ["InstallCommand"]              = IntuneAppSettingsJson.Base64Encode(B(TxtInstallCmd)),
-                    ["UninstallCommand"]            = IntuneAppSettingsJson.Base64Encode(B(TxtUninstallCmd)),
+                    ["InstallCommand"]              = IntuneAppSettingsJson.Base64Encode(BoxText(TxtInstallCmd)),
+                    ["UninstallCommand"]            = IntuneAppSettingsJson.Base64Encode(BoxText(TxtUninstallCmd)),
                     ["AllowAvailableUninstall"]     = Radio(RbUninstallYes.IsChecked == true),
                     ["InstallBehavior"]             = RbInstallUser.IsChecked == true ? "User" : "System",
-                    ["InstallationTime"]            = B(TxtInstallTime),
+                    ["InstallationTime"]            = BoxText(TxtInstallTime),
                     ["DeviceRestartBehaviour"]      = SelName(CmbRestartBehavior),
                     ["MinimumOperatingSystem"]      = SelName(CmbMinOs),
                     ["OperatingSystemArchitecture"] = string.Join(", ", arch),
@@ -128,7 +128,7 @@ namespace SwiftPack.Views
                     ["DetectionRegistryValue"]      = regCmp ? reg.RegValueData : "",
                     ["DetectionReg32Bit"]           = Radio(reg.Reg32Bit),
 
-                    ["DetectionScriptFile"]                  = B(TxtDetectScriptPath),
+                    ["DetectionScriptFile"]                  = BoxText(TxtDetectScriptPath),
                     ["DetectionScriptEnforceSignatureCheck"] = Radio(RbSigYes.IsChecked == true),
                     ["DetectionScriptRunAs32Bit"]            = Radio(RbScript32Yes.IsChecked == true),
 
@@ -298,7 +298,7 @@ namespace SwiftPack.Views
                     {
                         Text       = "No groups added.",
                         FontSize   = 11,
-                        Foreground = TC("TextMutedBrush"),
+                        Foreground = ResourceBrush("TextMutedBrush"),
                         Margin     = new Thickness(8, 6, 8, 6)
                     });
 

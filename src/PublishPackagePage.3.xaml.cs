@@ -559,8 +559,7 @@ namespace SwiftPack.Views
                     _isSignedIn  = true;
                     // _isSignedIn is set before the tenant name is fetched. If that fetch fails,
                     // the name stays empty but the user remains signed in.
-                    string tenantName = await FetchTenantName(http, _accessToken);
-                    _tenantName  = tenantName;
+                    _tenantName  = await FetchTenantName(http, _accessToken);
                     Dispatcher.Invoke(() => {
                         TxtAuthStatus.Text = "Signed in - " + _tenantName;
                         TxtAuthSub.Text    = "Connected to Microsoft Graph · DeviceManagementApps.ReadWrite.All";

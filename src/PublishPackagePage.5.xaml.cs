@@ -362,10 +362,10 @@ namespace SwiftPack.Views
                 var app = selected[0];
                 _reportApp = app;
                 _deviceReport = null; _userReport = null;
-                ((System.Windows.UIElement)this.TxtReportSummary).Visibility = System.Windows.Visibility.Visible;
+                this.TxtReportSummary.Visibility = System.Windows.Visibility.Visible;
                 this.TxtReportSummary.Text = "Generating device and user install status for \"" + app.Name + "\", please wait...";
                 this.ReportRowsPanel.Children.Clear();
-                this.ReportRowsPanel.Children.Add(new TextBlock { Text = "Generating reports, please wait...", FontSize = 11, Foreground = TC("TextMutedBrush"), Margin = new Thickness(12, 10, 12, 10) });
+                this.ReportRowsPanel.Children.Add(new TextBlock { Text = "Generating reports, please wait...", FontSize = 11, Foreground = ResourceBrush("TextMutedBrush"), Margin = new Thickness(12, 10, 12, 10) });
                 AppendLog("Loading device + user reports for: " + app.Name);
                 var dev = await FetchDeviceReportAsync(app);
                 var usr = await FetchUserReportAsync(app);
@@ -378,7 +378,7 @@ namespace SwiftPack.Views
                     string.IsNullOrWhiteSpace(_reportError) ? "Could not load the reports for this app. See the Log tab for details."
                                                             : "Graph returned this error:\n\n" + _reportError, null);
                 this.ReportRowsPanel.Children.Clear();
-                ((System.Windows.UIElement)this.TxtReportSummary).Visibility = System.Windows.Visibility.Collapsed;
+                this.TxtReportSummary.Visibility = System.Windows.Visibility.Collapsed;
             }
             finally
             {
@@ -412,10 +412,10 @@ namespace SwiftPack.Views
                 // case-insensitive.
                 if (_reportApp == null || !string.Equals(_reportApp.Id, app.Id, StringComparison.OrdinalIgnoreCase)) { _deviceReport = null; _userReport = null; }
                 string kindLabel = kind == "user" ? "User install status" : "Device install status";
-                ((System.Windows.UIElement)this.TxtReportSummary).Visibility = System.Windows.Visibility.Visible;
+                this.TxtReportSummary.Visibility = System.Windows.Visibility.Visible;
                 this.TxtReportSummary.Text = kindLabel + " is generating for \"" + app.Name + "\", please wait...";
                 this.ReportRowsPanel.Children.Clear();
-                this.ReportRowsPanel.Children.Add(new TextBlock { Text = "Generating report, please wait...", FontSize = 11, Foreground = TC("TextMutedBrush"), Margin = new Thickness(12, 10, 12, 10) });
+                this.ReportRowsPanel.Children.Add(new TextBlock { Text = "Generating report, please wait...", FontSize = 11, Foreground = ResourceBrush("TextMutedBrush"), Margin = new Thickness(12, 10, 12, 10) });
                 AppendLog("Loading " + kind + " report for: " + app.Name);
                 ReportTable? report;
                 switch (kind)
@@ -432,7 +432,7 @@ namespace SwiftPack.Views
                     ShowThemedMessage("Could not load report", "⛔", "red",
                         string.IsNullOrWhiteSpace(_reportError) ? "Could not load the report for this app. See the Log tab for details." : "Graph returned this error:\n\n" + _reportError, null);
                     this.ReportRowsPanel.Children.Clear();
-                    ((System.Windows.UIElement)this.TxtReportSummary).Visibility = System.Windows.Visibility.Collapsed;
+                    this.TxtReportSummary.Visibility = System.Windows.Visibility.Collapsed;
                     return;
                 }
                 // _reportApp is set only after a successful fetch. A failed load therefore leaves

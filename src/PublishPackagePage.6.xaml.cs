@@ -426,7 +426,7 @@ namespace SwiftPack.Views
             if (string.IsNullOrWhiteSpace(groupName)) return;
 
             // Duplicate check: same group already listed under this assignment type
-            bool duplicate = ((StackPanel)targetList).Children
+            bool duplicate = targetList.Children
                 .OfType<Grid>()
                 .Any(g => g.Children.OfType<StackPanel>()
                     .Any(sp => Grid.GetColumn(sp) == 0 &&
@@ -435,8 +435,8 @@ namespace SwiftPack.Views
             if (duplicate) return;
 
             // Remove placeholder
-            var placeholder = ((StackPanel)targetList).Children.OfType<TextBlock>().FirstOrDefault();
-            if (placeholder != null) ((StackPanel)targetList).Children.Remove(placeholder);
+            var placeholder = targetList.Children.OfType<TextBlock>().FirstOrDefault();
+            if (placeholder != null) targetList.Children.Remove(placeholder);
 
             var row = new Grid { Margin = new System.Windows.Thickness(8, 5, 8, 5) };
 
@@ -473,7 +473,7 @@ namespace SwiftPack.Views
 
                 // When the last row is deleted, the placeholder is restored, so the list is never
                 // left empty.
-                var deleteBtn = MakeDeleteButton(() => { ((StackPanel)targetList).Children.Remove(row); if (((StackPanel)targetList).Children.Count == 0) ((StackPanel)targetList).Children.Add(MakePlaceholder("No groups added.")); RequestAutoSave(); });
+                var deleteBtn = MakeDeleteButton(() => { targetList.Children.Remove(row); if (targetList.Children.Count == 0) targetList.Children.Add(MakePlaceholder("No groups added.")); RequestAutoSave(); });
                 Grid.SetColumn(deleteBtn, 6);
                 row.Children.Add(namePanel); row.Children.Add(modeBox); row.Children.Add(toastBox);
                 row.Children.Add(startBox); row.Children.Add(deadBox); row.Children.Add(displayBox); row.Children.Add(deleteBtn);
@@ -496,12 +496,12 @@ namespace SwiftPack.Views
                 Grid.SetColumn(namePanel, 0);
                 Grid.SetColumn(modeBox,   1);
 
-                var deleteBtn = MakeDeleteButton(() => { ((StackPanel)targetList).Children.Remove(row); if (((StackPanel)targetList).Children.Count == 0) ((StackPanel)targetList).Children.Add(MakePlaceholder("No groups added.")); RequestAutoSave(); });
+                var deleteBtn = MakeDeleteButton(() => { targetList.Children.Remove(row); if (targetList.Children.Count == 0) targetList.Children.Add(MakePlaceholder("No groups added.")); RequestAutoSave(); });
                 Grid.SetColumn(deleteBtn, 2);
                 row.Children.Add(namePanel); row.Children.Add(modeBox); row.Children.Add(deleteBtn);
             }
 
-            ((StackPanel)targetList).Children.Add(row);
+            targetList.Children.Add(row);
             RequestAutoSave();
         }
 

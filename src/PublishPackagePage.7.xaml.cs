@@ -32,7 +32,7 @@ namespace SwiftPack.Views
             newVersion = defaultVersion ?? "";
             bool result = false;
 
-            var cardBg     = TC("NavBarBgBrush");
+            var cardBg     = ResourceBrush("NavBarBgBrush");
             var borderMain = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63));
 
             // A borderless transparent window lets the rounded, shadowed Border act as the visible
@@ -71,7 +71,7 @@ namespace SwiftPack.Views
             {
                 Background      = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63)),
                 BorderThickness = new Thickness(0, 0, 0, 1),
-                BorderBrush     = TC("BorderMainBrush"),
+                BorderBrush     = ResourceBrush("BorderMainBrush"),
                 CornerRadius    = new CornerRadius(10, 10, 0, 0),
                 Padding         = new Thickness(16, 6, 12, 6)
             };
@@ -121,7 +121,7 @@ namespace SwiftPack.Views
             titlebar.Child = tbGrid;
             root.Children.Add(titlebar);
 
-            var textSec2  = TC("TextPrimaryBrush");
+            var textPrimary = ResourceBrush("TextPrimaryBrush");
             var body = new StackPanel { Margin = new Thickness(16, 14, 16, 14) };
             Grid.SetRow(body, 1);
             root.Children.Add(body);
@@ -132,14 +132,14 @@ namespace SwiftPack.Views
                 ? "An application with this name already exists in Intune.\nEnter a new name and click Yes to publish a separate copy, or Cancel."
                 : "An application with this name and version already exists in Intune.\nEnter a new name and/or version and click Yes to publish a separate copy, or Cancel.",
                 FontSize = 11, TextWrapping = TextWrapping.Wrap,
-                Foreground = textSec2,
+                Foreground = textPrimary,
                 Margin = new Thickness(0, 0, 0, 12)
             });
 
             body.Children.Add(new TextBlock
             {
                 Text = "App Name", FontSize = 11, FontWeight = FontWeights.SemiBold,
-                Foreground = textSec2,
+                Foreground = textPrimary,
                 Margin = new Thickness(0, 0, 0, 3)
             });
 
@@ -161,7 +161,7 @@ namespace SwiftPack.Views
                 body.Children.Add(new TextBlock
                 {
                     Text = "App Version", FontSize = 11, FontWeight = FontWeights.SemiBold,
-                    Foreground = textSec2,
+                    Foreground = textPrimary,
                     Margin = new Thickness(0, 10, 0, 3)
                 });
                 versionBox = new TextBox
@@ -318,7 +318,7 @@ namespace SwiftPack.Views
         {
             string result = "";
 
-            var cardBg     = TC("NavBarBgBrush");
+            var cardBg     = ResourceBrush("NavBarBgBrush");
             var borderMain = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63));
 
             var win = new Window
@@ -356,7 +356,7 @@ namespace SwiftPack.Views
             {
                 Background      = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63)),
                 BorderThickness = new Thickness(0, 0, 0, 1),
-                BorderBrush     = TC("BorderMainBrush"),
+                BorderBrush     = ResourceBrush("BorderMainBrush"),
                 CornerRadius    = new CornerRadius(10, 10, 0, 0),
                 Padding         = new Thickness(16, 6, 12, 6)
             };
@@ -413,9 +413,9 @@ namespace SwiftPack.Views
             Grid.SetRow(body, 1);
             root.Children.Add(body);
 
-            var cardBorder = TC("WindowBgBrush");
-            var lblBorder  = TC("BorderMainBrush");
-            var lblFg      = TC("TextPrimaryBrush");
+            var statusCardBg = ResourceBrush("WindowBgBrush");
+            var statusCardBdr = ResourceBrush("BorderMainBrush");
+            var lblFg      = ResourceBrush("TextPrimaryBrush");
 
             // row tracks the next free grid row and must move forward in step with each
             // RowDefinitions.Add; otherwise controls land in the wrong or a missing row.
@@ -434,7 +434,7 @@ namespace SwiftPack.Views
             };
             var statusCard = new Border
             {
-                Background = cardBorder, BorderBrush = lblBorder, BorderThickness = new Thickness(1),
+                Background = statusCardBg, BorderBrush = statusCardBdr, BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(6), Padding = new Thickness(10, 8, 10, 8)
             };
             var statusPanel = new StackPanel();

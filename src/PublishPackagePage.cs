@@ -24,7 +24,7 @@ namespace SwiftPack.Views
         /// This tolerates both a null TextBox and a null Text, and always returns a trimmed,
         /// non-null string.
         /// </summary>
-        internal static string B(TextBox tb) => tb?.Text?.Trim() ?? "";
+        internal static string BoxText(TextBox tb) => tb?.Text?.Trim() ?? "";
         private static readonly string[] CategoryOptions = {
             "(Not configured)", "Business", "Computer management",
             "Productivity", "Development tools", "Data management",
@@ -76,7 +76,7 @@ namespace SwiftPack.Views
             (c.SelectedItem as ComboBoxItem)?.Content?.ToString()?.Trim() ?? "";
 
         /// <summary>
-        /// Unlike B, this guards only against a null TextBox and assumes Text itself is not null.
+        /// Unlike BoxText, this guards only against a null TextBox and assumes Text itself is not null.
         /// </summary>
         internal static string V(TextBox? t) => t?.Text.Trim() ?? "";
 

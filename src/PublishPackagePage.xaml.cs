@@ -586,7 +586,7 @@ namespace SwiftPack.Views
             {
                 Text       = "No groups added.",
                 FontSize   = 11,
-                Foreground = TC("TextMutedBrush"),
+                Foreground = ResourceBrush("TextMutedBrush"),
                 Margin     = new Thickness(8, 6, 8, 6),
             });
 

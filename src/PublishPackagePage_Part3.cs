@@ -55,38 +55,38 @@ namespace SwiftPack.Views
 
                 // Reads a top-level string property; a missing key, a non-string value or a JSON
                 // null all yield "", so the HasVal and Yes checks never see null.
-                string G(string key)
+                string ReadSetting(string key)
                 {
                     if (!root.TryGetProperty(key, out var v)) return "";
                     return v.ValueKind == System.Text.Json.JsonValueKind.String
                         ? v.GetString() ?? "" : "";
                 }
-                bool HasVal(string key) => !string.IsNullOrWhiteSpace(G(key));
+                bool HasVal(string key) => !string.IsNullOrWhiteSpace(ReadSetting(key));
                 // Only the exact word "Yes" in any casing counts as true; "true", "1" or an absent
                 // key all read as false.
-                bool Yes(string key)    => G(key).Equals("Yes", StringComparison.OrdinalIgnoreCase);
+                bool Yes(string key)    => ReadSetting(key).Equals("Yes", StringComparison.OrdinalIgnoreCase);
 
                 // ── App Basic Information ─────────────────────────────────
-                if (HasVal("IntuneAppName"))    TxtAppName.Text      = G("IntuneAppName");
-                if (HasVal("IntuneAppVendor"))  TxtPublisher.Text    = G("IntuneAppVendor");
-                if (HasVal("IntuneAppVersion")) TxtAppVersion.Text   = G("IntuneAppVersion");
-                if (HasVal("Description"))      TxtDescription.Text  = G("Description");
-                if (HasVal("IntuneCategory"))   SelectCombo(CmbCategory,  G("IntuneCategory"));
-                if (HasVal("FeaturedApp"))      SelectCombo(CmbFeatured,  G("FeaturedApp"));
-                if (HasVal("Developer"))        TxtDeveloper.Text    = G("Developer");
+                if (HasVal("IntuneAppName"))    TxtAppName.Text      = ReadSetting("IntuneAppName");
+                if (HasVal("IntuneAppVendor"))  TxtPublisher.Text    = ReadSetting("IntuneAppVendor");
+                if (HasVal("IntuneAppVersion")) TxtAppVersion.Text   = ReadSetting("IntuneAppVersion");
+                if (HasVal("Description"))      TxtDescription.Text  = ReadSetting("Description");
+                if (HasVal("IntuneCategory"))   SelectCombo(CmbCategory,  ReadSetting("IntuneCategory"));
+                if (HasVal("FeaturedApp"))      SelectCombo(CmbFeatured,  ReadSetting("FeaturedApp"));
+                if (HasVal("Developer"))        TxtDeveloper.Text    = ReadSetting("Developer");
                 // Owner is filled only when the box is still blank, so a value already present
                 // there wins over the saved default, unlike the other text fields.
                 if (HasVal("Owner") && string.IsNullOrWhiteSpace(TxtOwner.Text))
-                                                TxtOwner.Text        = G("Owner");
-                if (HasVal("InformationURL"))   TxtInfoUrl.Text      = G("InformationURL");
-                if (HasVal("PrivacyURL"))       TxtPrivacyUrl.Text   = G("PrivacyURL");
-                if (HasVal("Notes"))            TxtNotes.Text        = G("Notes");
-                if (HasVal("Logo"))             TxtIconPath.Text     = G("Logo");
+                                                TxtOwner.Text        = ReadSetting("Owner");
+                if (HasVal("InformationURL"))   TxtInfoUrl.Text      = ReadSetting("InformationURL");
+                if (HasVal("PrivacyURL"))       TxtPrivacyUrl.Text   = ReadSetting("PrivacyURL");
+                if (HasVal("Notes"))            TxtNotes.Text        = ReadSetting("Notes");
+                if (HasVal("Logo"))             TxtIconPath.Text     = ReadSetting("Logo");
 
                 // ── Install / Uninstall ───────────────────────────────────
-                if (HasVal("InstallCommand"))   TxtInstallCmd.Text   = G("InstallCommand");
-                if (HasVal("UninstallCommand")) TxtUninstallCmd.Text = G("UninstallCommand");
-                if (HasVal("InstallationTime")) TxtInstallTime.Text  = G("InstallationTime");
+                if (HasVal("InstallCommand"))   TxtInstallCmd.Text   = ReadSetting("InstallCommand");
+                if (HasVal("UninstallCommand")) TxtUninstallCmd.Text = ReadSetting("UninstallCommand");
+                if (HasVal("InstallationTime")) TxtInstallTime.Text  = ReadSetting("InstallationTime");
                 if (HasVal("AllowAvailableUninstall"))
                 {
                     bool yes = Yes("AllowAvailableUninstall");
@@ -97,18 +97,18 @@ namespace SwiftPack.Views
                 {
                     // The flag is true when the setting is "User"; it checks the User radio, and
                     // any other non-blank value selects System.
-                    bool system = G("InstallBehavior").Equals("User",
+                    bool isUser = ReadSetting("InstallBehavior").Equals("User",
                                       StringComparison.OrdinalIgnoreCase);
-                    RbInstallUser.IsChecked   = system;
-                    RbInstallSystem.IsChecked = !system;
+                    RbInstallUser.IsChecked   = isUser;
+                    RbInstallSystem.IsChecked = !isUser;
                 }
                 if (HasVal("DeviceRestartBehaviour"))
-                    SelectCombo(CmbRestartBehavior, G("DeviceRestartBehaviour"));
+                    SelectCombo(CmbRestartBehavior, ReadSetting("DeviceRestartBehaviour"));
 
                 // ── Requirements ──────────────────────────────────────────
                 if (HasVal("OperatingSystemArchitecture"))
                 {
-                    string raw = G("OperatingSystemArchitecture");
+                    string raw = ReadSetting("OperatingSystemArchitecture");
                     // Each flag is a substring test, so one string can tick several boxes; for
                     // example "32-bit, 64-bit" checks both x86 and x64. "ARM64" also contains
                     // "64", so it checks x64 as well as Arm64.
@@ -117,7 +117,7 @@ namespace SwiftPack.Views
                     ChkArm64.IsChecked = raw.Contains("ARM",  StringComparison.OrdinalIgnoreCase);
                 }
                 if (HasVal("MinimumOperatingSystem"))
-                    SelectCombo(CmbMinOs, G("MinimumOperatingSystem"));
+                    SelectCombo(CmbMinOs, ReadSetting("MinimumOperatingSystem"));
 
                 // ── Detection Rules ───────────────────────────────────────
                 _detectionRules.Clear();
@@ -127,7 +127,7 @@ namespace SwiftPack.Views
 
                 // Any RulesFormat containing "script" in any casing selects script detection; an
                 // absent key gives "" and therefore rules mode.
-                bool useScript      = G("RulesFormat").IndexOf("script",
+                bool useScript      = ReadSetting("RulesFormat").IndexOf("script",
                                           StringComparison.OrdinalIgnoreCase) >= 0;
                 RbDetectRules.IsChecked = !useScript;
                 RbDetectScript.IsChecked =  useScript;
@@ -135,7 +135,7 @@ namespace SwiftPack.Views
                 if (useScript)
                 {
                     if (HasVal("DetectionScriptFile"))
-                        TxtDetectScriptPath.Text = G("DetectionScriptFile");
+                        TxtDetectScriptPath.Text = ReadSetting("DetectionScriptFile");
                     // The null checks let this run even when these radio buttons have not been
                     // created yet.
                     if (RbSigYes != null)
@@ -150,13 +150,13 @@ namespace SwiftPack.Views
 
                 // Populate rules from Intune settings keys.
                 msiRule.Enabled        = Yes("DetectionTypeMSI");
-                msiRule.MsiProductCode = G("DetectionMsiProductCode");
+                msiRule.MsiProductCode = ReadSetting("DetectionMsiProductCode");
                 // Only these two strings are produced; any value other than "Yes" maps to "Not
                 // configured".
                 msiRule.MsiCheck       = Yes("DetectionMsiVersionCheck")
                                          ? "Version comparison" : "Not configured";
-                msiRule.MsiOperator    = G("DetectionMsiOperator");
-                msiRule.MsiVersion     = G("DetectionMsiValue");
+                msiRule.MsiOperator    = ReadSetting("DetectionMsiOperator");
+                msiRule.MsiVersion     = ReadSetting("DetectionMsiValue");
                 // These flags record what the settings asked for, kept separately from the rule
                 // objects' Enabled state.
                 _settingsWantMsi       = Yes("DetectionTypeMSI");
@@ -164,28 +164,28 @@ namespace SwiftPack.Views
                 _settingsWantReg       = Yes("DetectionTypeRegistry");
 
                 fileRule.Enabled       = Yes("DetectionTypeFile");
-                fileRule.FilePath      = G("DetectionFileFolderPath");
-                fileRule.FileName      = G("DetectionFileFileName");
-                fileRule.FileCheck     = G("DetectionFileDetectionMethod");
-                fileRule.FileOperator  = G("DetectionFileOperator");
+                fileRule.FilePath      = ReadSetting("DetectionFileFolderPath");
+                fileRule.FileName      = ReadSetting("DetectionFileFileName");
+                fileRule.FileCheck     = ReadSetting("DetectionFileDetectionMethod");
+                fileRule.FileOperator  = ReadSetting("DetectionFileOperator");
                 // The value key depends on the method: "Size in MB" reads the size key, anything
                 // starting with "Date" reads the date key, and all other methods read the generic
                 // value key.
                 fileRule.FileValue     = fileRule.FileCheck
                     .Equals("Size in MB", StringComparison.OrdinalIgnoreCase)
-                    ? G("DetectionFileSizeValue")
+                    ? ReadSetting("DetectionFileSizeValue")
                     : fileRule.FileCheck.StartsWith("Date", StringComparison.OrdinalIgnoreCase)
-                    ? G("DetectionFileDateValue")
-                    : G("DetectionFileValue");
-                fileRule.FileTimeValue = G("DetectionFileTimeValue");
+                    ? ReadSetting("DetectionFileDateValue")
+                    : ReadSetting("DetectionFileValue");
+                fileRule.FileTimeValue = ReadSetting("DetectionFileTimeValue");
                 fileRule.File32Bit     = Yes("DetectionFile32Bit");
 
                 regRule.Enabled        = Yes("DetectionTypeRegistry");
-                regRule.RegKeyPath     = G("DetectionRegKeyPath");
-                regRule.RegValue       = G("DetectionRegValueName");
-                regRule.RegCheck       = G("DetectionRegDetectionMethod");
-                regRule.RegOperator    = G("DetectionRegOperator");
-                regRule.RegValueData   = G("DetectionRegistryValue");
+                regRule.RegKeyPath     = ReadSetting("DetectionRegKeyPath");
+                regRule.RegValue       = ReadSetting("DetectionRegValueName");
+                regRule.RegCheck       = ReadSetting("DetectionRegDetectionMethod");
+                regRule.RegOperator    = ReadSetting("DetectionRegOperator");
+                regRule.RegValueData   = ReadSetting("DetectionRegistryValue");
                 regRule.Reg32Bit       = Yes("DetectionReg32Bit");
 
                 // The rule objects are fully populated before the UI is rebuilt, so the rebuilt
@@ -193,7 +193,7 @@ namespace SwiftPack.Views
                 RebuildDetectionRuleUI();
 
                 // ── Assignments ───────────────────────────────────────────
-                foreach (var name in SplitGroups(G("AssignmentsAvailable")))
+                foreach (var name in SplitGroups(ReadSetting("AssignmentsAvailable")))
                     AddAssignmentRow(AvailableList, "Available", true, name);
             }
             catch { }
@@ -374,23 +374,23 @@ namespace SwiftPack.Views
         //   Title bar: #535663 + white text + "🚀" emoji
         //   Status:    left "Status" label, right content border (MaxHeight 320)
         //   Bottom:    circle icon + UniformGrid buttons
-        private bool ShowSvDialog(string title, string status, string bottomIcon,
+        private bool ShowStatusDialog(string title, string status, string bottomIcon,
                                    string style,
                                    (string label, bool isOk)[] buttons,
                                    string? headerText = null)
         {
             // When no header is given, the window title is built from the dialog title, e.g.
             // "Publish Package - Auto-fill".
-            string win32 = headerText ?? $"Publish Package - {title}";
+            string windowTitle = headerText ?? $"Publish Package - {title}";
             // Stays false unless a button marked isOk is clicked, so closing with ✕ or other means
             // counts as cancel.
             bool   result = false;
 
-            var titleBg    = TC("NavBarBgBrush");
+            var titleBg    = ResourceBrush("NavBarBgBrush");
             var pillBorder = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63));
             var win = new System.Windows.Window
             {
-                Title = win32,
+                Title = windowTitle,
                 Width = 440, MaxWidth = 440,
                 SizeToContent            = SizeToContent.Height,
                 WindowStartupLocation    = WindowStartupLocation.CenterOwner,
@@ -419,9 +419,9 @@ namespace SwiftPack.Views
             };
             win.Content = pill;
 
-            var fieldBg  = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63));
-            var fieldFg  = Brushes.White;
-            var fieldFg2 = new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF));
+            var titleBarBg  = new SolidColorBrush(Color.FromRgb(0x53, 0x56, 0x63));
+            var titleFg  = Brushes.White;
+            var closeFg = new SolidColorBrush(Color.FromArgb(0xCC, 0xFF, 0xFF, 0xFF));
 
             var root = new Grid();
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -431,9 +431,9 @@ namespace SwiftPack.Views
             // ── Title bar ─────────────────────────────────────────────────
             var titleBar = new Border
             {
-                Background      = fieldBg,
+                Background      = titleBarBg,
                 BorderThickness = new Thickness(0, 0, 0, 1),
-                BorderBrush     = TC("BorderMainBrush"),
+                BorderBrush     = ResourceBrush("BorderMainBrush"),
                 CornerRadius    = new CornerRadius(10, 10, 0, 0),
                 Padding         = new Thickness(16, 6, 12, 6)
             };
@@ -450,16 +450,16 @@ namespace SwiftPack.Views
             var logoText = new TextBlock
             {
                 Text = "🚀", FontSize = 14,
-                Foreground        = fieldFg,
+                Foreground        = titleFg,
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin            = new Thickness(0, 0, 8, 0)
             };
             var titleText = new TextBlock
             {
-                Text              = win32,
+                Text              = windowTitle,
                 FontSize          = 13,
                 FontWeight        = FontWeights.SemiBold,
-                Foreground        = fieldFg,
+                Foreground        = titleFg,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming      = TextTrimming.CharacterEllipsis
             };
@@ -467,7 +467,7 @@ namespace SwiftPack.Views
             {
                 Content           = "✕",
                 FontSize          = 11,
-                Foreground        = fieldFg2,
+                Foreground        = closeFg,
                 Background        = Brushes.Transparent,
                 BorderThickness   = new Thickness(0),
                 Cursor            = System.Windows.Input.Cursors.Hand,
@@ -491,9 +491,9 @@ namespace SwiftPack.Views
             Grid.SetRow(content, 1);
             root.Children.Add(content);
 
-            var winBgBrush   = TC("WindowBgBrush");
-            var borderBrush  = TC("BorderMainBrush");
-            var textBrush    = TC("TextPrimaryBrush");
+            var winBgBrush   = ResourceBrush("WindowBgBrush");
+            var borderBrush  = ResourceBrush("BorderMainBrush");
+            var textBrush    = ResourceBrush("TextPrimaryBrush");
 
             // Any style other than "amber" or "red", including "blue", gets the blue icon colour.
             var iconColor = style switch
@@ -562,11 +562,9 @@ namespace SwiftPack.Views
             var btnGrid = new UniformGrid { Rows = 1, Columns = buttons.Length };
             foreach (var (label, isOk) in buttons)
             {
-                // Copies the flag so each click handler keeps its own button's value.
-                bool captured = isOk;
                 var btn = DlgBtnStyled(label, isOk ? "blue" : "neutral", 100);
                 btn.Margin = new Thickness(4, 0, 4, 0);
-                btn.Click += (_, _) => { result = captured; win.Close(); };
+                btn.Click += (_, _) => { result = isOk; win.Close(); };
                 btnGrid.Children.Add(btn);
             }
             Grid.SetRow(btnGrid, row); Grid.SetColumn(btnGrid, 1);
@@ -582,7 +580,7 @@ namespace SwiftPack.Views
 
         private void ShowThemedMessage(string title, string icon, string style,
                                         string message, string? headerText = null)
-            => ShowSvDialog(title, message, icon, style,
+            => ShowStatusDialog(title, message, icon, style,
                 new[] { ("OK", true) }, headerText);
 
         /// <summary>
@@ -591,7 +589,7 @@ namespace SwiftPack.Views
         private bool ShowThemedConfirm(string title, string icon, string style,
                                         string message,
                                         string okText = "Yes", string cancelText = "No")
-            => ShowSvDialog(title, message, "❓", style, new[] { ("✔  " + okText, true), ("✕  " + cancelText, false) });
+            => ShowStatusDialog(title, message, "❓", style, new[] { ("✔  " + okText, true), ("✕  " + cancelText, false) });
 
         // ── Mandatory fields dialog ───────────────────────────────────────────────
 
@@ -601,7 +599,7 @@ namespace SwiftPack.Views
             string body = "The following mandatory fields are not filled:\n\n• " +
                           string.Join("\n• ", missing) +
                           "\n\nPlease complete them before publishing.";
-            ShowSvDialog("Mandatory fields missing", body, "⚠", "amber",
+            ShowStatusDialog("Mandatory fields missing", body, "⚠", "amber",
                 new[] { ("OK", true) });
         }
     }

@@ -222,12 +222,12 @@ namespace SwiftPack.Views
 
         private static IntuneAppItem ParseIntuneApp(JsonElement el) => new()
         {
-            Id             = Js(el, "id"),
-            Name           = Js(el, "name"),
-            Publisher      = Js(el, "publisher"),
-            Version        = Js(el, "version"),
-            DependentCount = Jn(el, "depCount"),
-            SupersededCount = Jn(el, "supCount")
+            Id             = JsonString(el, "id"),
+            Name           = JsonString(el, "name"),
+            Publisher      = JsonString(el, "publisher"),
+            Version        = JsonString(el, "version"),
+            DependentCount = JsonInt(el, "depCount"),
+            SupersededCount = JsonInt(el, "supCount")
         };
 
         public static async Task<List<EntraGroup>?> FetchGroupsAsync(Action<string>? log = null)
@@ -268,22 +268,22 @@ namespace SwiftPack.Views
 
         private static EntraGroup ParseEntraGroup(JsonElement el) => new()
         {
-            Id   = Js(el, "id"),
-            Name = Js(el, "name"),
-            Mail = Js(el, "mail")
+            Id   = JsonString(el, "id"),
+            Name = JsonString(el, "name"),
+            Mail = JsonString(el, "mail")
         };
 
         /// <summary>
         /// A missing or non-string property, such as a null mail, gives "".
         /// </summary>
-        private static string Js(JsonElement el, string k)
+        private static string JsonString(JsonElement el, string k)
             => el.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String
                 ? v.GetString() ?? "" : "";
 
         /// <summary>
         /// A missing, non-numeric or out-of-range value gives 0.
         /// </summary>
-        private static int Jn(JsonElement el, string k)
+        private static int JsonInt(JsonElement el, string k)
             => el.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number
                 && v.TryGetInt32(out var n) ? n : 0;
     }

@@ -142,7 +142,7 @@ namespace SwiftPack.Views
             TxtConfigPath.Text = _entries.Count == 0
                 ? "No download sources are configured in " + ConfigPath
                 : "Download sources from " + ConfigPath;
-            TxtStatus.Text = F(_phase, _lastError);
+            TxtStatus.Text = FirstNonBlank(_phase, _lastError);
         }
 
         private async void BtnDownloadNow_Click(object sender, RoutedEventArgs e)
@@ -298,10 +298,10 @@ namespace SwiftPack.Views
                     return;
                 }
                 string fileName = Uri.UnescapeDataString(Path.GetFileName(new Uri(link.Url).AbsolutePath));
-                if (Path.GetExtension(fileName).Length == 0) fileName += "." + F(link.Type, "exe").ToLowerInvariant();
-                st.Version = F(info.Version, VersionText.Match(fileName).Value, e.SourceAppVersion);
+                if (Path.GetExtension(fileName).Length == 0) fileName += "." + FirstNonBlank(link.Type, "exe").ToLowerInvariant();
+                st.Version = FirstNonBlank(info.Version, VersionText.Match(fileName).Value, e.SourceAppVersion);
                 string target = Path.Combine(
-                    F(_config.SourceDownloadPath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")),
+                    FirstNonBlank(_config.SourceDownloadPath, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads")),
                     Safe(e.SourceAppVendor), Safe($"{e.SourceAppName} {st.Version}".Trim()), Safe(fileName));
                 // A scheduled check that finds a version already downloaded leaves it there.
                 if (scheduled && File.Exists(target)) { SetStatus(e, "Up to date"); return; }
@@ -385,7 +385,7 @@ namespace SwiftPack.Views
                 case "vendor":
                 case "webpage":
                 {
-                    info.PageUrl = F(e.DownloadPageUrl, e.VendorApiId);
+                    info.PageUrl = FirstNonBlank(e.DownloadPageUrl, e.VendorApiId);
                     var baseUri = new Uri(info.PageUrl);
                     foreach (Match m in InstallerHref.Matches(await Http.GetStringAsync(baseUri)))
                         if (Uri.TryCreate(baseUri, WebUtility.HtmlDecode(m.Groups[1].Value), out var u)
@@ -451,16 +451,16 @@ namespace SwiftPack.Views
             bool msi = file.EndsWith(".msi", StringComparison.OrdinalIgnoreCase);
             string installArgs = msi ? e.SilentInstallParameterMSI : e.SilentInstallParameterEXE;
             string uninstallArgs = msi ? e.SilentUninstallParameterMSI : e.SilentUninstallParameterEXE;
-            string appName = F(e.AppName, e.SourceAppName), vendor = F(e.AppVendor, e.SourceAppVendor);
-            string appVersion = F(version, e.AppVersion, e.SourceAppVersion);
-            string template = F(e.PSADTTemplateFolder, _config.PSADTTemplateFolder);
+            string appName = FirstNonBlank(e.AppName, e.SourceAppName), vendor = FirstNonBlank(e.AppVendor, e.SourceAppVendor);
+            string appVersion = FirstNonBlank(version, e.AppVersion, e.SourceAppVersion);
+            string template = FirstNonBlank(e.PSADTTemplateFolder, _config.PSADTTemplateFolder);
             bool doInstallPkg = DownloadSchedule.Is(e.InstallPackage, "Yes"), doUninstallPkg = DownloadSchedule.Is(e.UninstallPackage, "Yes");
 
             if (DownloadSchedule.Is(e.InstallSourceSilently, "Yes") || DownloadSchedule.Is(e.UninstallSourceSilently, "Yes"))
             {
                 host.RunPsadtCommandAndThenAutoPackage(
-                    DownloadSchedule.Is(e.InstallSourceSilently, "Yes") ? F(e.SourceInstallCommand, $"\"{file}\" {installArgs}".Trim()) : "",
-                    DownloadSchedule.Is(e.UninstallSourceSilently, "Yes") ? F(e.SourceUninstallCommand, $"\"{file}\" {uninstallArgs}".Trim()) : "",
+                    DownloadSchedule.Is(e.InstallSourceSilently, "Yes") ? FirstNonBlank(e.SourceInstallCommand, $"\"{file}\" {installArgs}".Trim()) : "",
+                    DownloadSchedule.Is(e.UninstallSourceSilently, "Yes") ? FirstNonBlank(e.SourceUninstallCommand, $"\"{file}\" {uninstallArgs}".Trim()) : "",
                     appName, e.SourceAppName, vendor, appVersion, e.CloseApps, e.UninstallPath, template, file,
                     DownloadSchedule.Is(e.CreatePackage, "Yes"), doInstallPkg, doUninstallPkg, installArgs, uninstallArgs, "",
                     e.CopyLogsToDocuments, e.CopyCSVToDocuments, e.CopyHtmlToDocuments, e.CopytxtToDocuments, e.CopydocxToDocuments);
@@ -495,7 +495,7 @@ namespace SwiftPack.Views
             overrides.Category = e.IntuneCategory;
             AutoPackagePage._staticSelectedApp = app;
             AutoPackagePage._staticPendingIntuneOverrides = overrides;
-            AutoPackagePage._staticPendingTemplateFolder = F(e.PSADTTemplateFolder, _config.PSADTTemplateFolder);
+            AutoPackagePage._staticPendingTemplateFolder = FirstNonBlank(e.PSADTTemplateFolder, _config.PSADTTemplateFolder);
             AutoPackagePage._staticPendingPackageTemplateFolder = e.PackageTemplateFolder;
             AutoPackagePage._staticPendingAppTemplateFolderEnabled = !string.IsNullOrWhiteSpace(e.PackageTemplateFolder);
             AutoPackagePage._staticPendingPackageOutputFolder = _config.PackageOutputFolder;
@@ -541,7 +541,7 @@ namespace SwiftPack.Views
             AutoShowMessageBox.Value = !DownloadSchedule.Is(e.ShowMessageBox, "No");
             // The silent run writes the installed program's Icon.png into the per-app folder; it
             // becomes the app's logo unless one is configured.
-            AutoSilentRunner.PendingPerAppFolder = F(e.PackageTemplateFolder, Path.GetDirectoryName(file));
+            AutoSilentRunner.PendingPerAppFolder = FirstNonBlank(e.PackageTemplateFolder, Path.GetDirectoryName(file));
             AutoSilentRunner.OnSourceIconWritten = icon => { if (string.IsNullOrWhiteSpace(app.Logo)) app.Logo = icon; };
         }
 
@@ -561,7 +561,7 @@ namespace SwiftPack.Views
         private static string Safe(string name)
             => string.Concat(name.Split(Path.GetInvalidFileNameChars())).Trim();
 
-        private static string F(params string?[] values)
+        private static string FirstNonBlank(params string?[] values)
             => values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";
     }
 }

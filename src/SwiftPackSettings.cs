@@ -344,7 +344,7 @@ namespace SwiftPack.Views
             if (Extra == null) return;
 
             // Helper: read a key that may be stored as string or any other type
-            string S(string key)
+            string ExtraText(string key)
             {
                 if (!Extra.TryGetValue(key, out var raw) || raw == null) return "";
                 if (raw is System.Text.Json.JsonElement je)
@@ -361,9 +361,9 @@ namespace SwiftPack.Views
             // as a two-item list and save back as 1 and 2.
             for (int i = 1; i <= 50; i++)
             {
-                string name = S($"DependencyAppName{i}");
-                string guid = S($"DependencyAppID{i}");
-                string ai   = S($"DependencyAutoInstall{i}");
+                string name = ExtraText($"DependencyAppName{i}");
+                string guid = ExtraText($"DependencyAppID{i}");
+                string ai   = ExtraText($"DependencyAutoInstall{i}");
                 // Matches the save rule: an entry is kept only when the name or the ID is
                 // non-empty.
                 if (name.Length == 0 && guid.Length == 0) continue;
@@ -377,9 +377,9 @@ namespace SwiftPack.Views
             // Same 1-to-50 range and gap handling as the dependency loop above.
             for (int i = 1; i <= 50; i++)
             {
-                string name = S($"SupersedenceAppName{i}");
-                string guid = S($"SupersedenceAppID{i}");
-                string up   = S($"SupersedenceUninstallPreviousVersion{i}");
+                string name = ExtraText($"SupersedenceAppName{i}");
+                string guid = ExtraText($"SupersedenceAppID{i}");
+                string up   = ExtraText($"SupersedenceUninstallPreviousVersion{i}");
                 // An index whose name and ID are both empty is skipped even if its uninstall flag
                 // is present.
                 if (name.Length == 0 && guid.Length == 0) continue;
