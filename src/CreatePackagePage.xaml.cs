@@ -16,8 +16,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using RectStrk = System.Windows.Shapes.Rectangle;
-using LineStrk = System.Windows.Shapes.Line;
 using Clipboard = System.Windows.Clipboard;
 using DataFormats = System.Windows.DataFormats;
 
@@ -62,7 +60,7 @@ namespace SwiftPack.Views
         private bool _wpfLnkDropHandled;
         private bool _dragPending;
         private Point _dragStartPoint;       // original mouse-down position
-        private LineStrk _dragIndicator;
+        private System.Windows.Shapes.Line _dragIndicator;
         private int _arrowAnchorLine = -1;
         private int _dragLine = -1;
         private int _dragSourceStart = -1;
