@@ -212,7 +212,7 @@ namespace SwiftPack.Views
             // also written when the box loses focus.
             if (compBox != null)
                 compBox.LostFocus += (_, _) =>
-                    SetRowValue(it.InstallRow, "Component_", (compBox.Text ?? "").Trim(), "svc-comp", it.ItId);
+                    SetRowValue(it.InstallRow, "Component_", (compBox.Text ?? "").Trim(), "svc-comp", it.ServiceInstallKey);
             foreach (var cb in new[] { cInteractive, cVital, cStartI, cStopI, cDelI, cStartU, cStopU, cDelU, cWait })
                 if (cb != null) { cb.Checked += (_, _) => SvcSettingChanged(); cb.Unchecked += (_, _) => SvcSettingChanged(); }
 
@@ -448,7 +448,7 @@ namespace SwiftPack.Views
             Set("Action", d.Action.ToString(), true, r);
             Set("Component_", d.Component, true, r);
 
-            static void Set(string col, string value, bool required, DataRow row) => SetOrClear3(row, col, value, required);
+            static void Set(string col, string value, bool required, DataRow row) => SetOrClear(row, col, value, required);
         }
 
         /// <summary>

@@ -278,7 +278,7 @@ public partial class EditMSIPage : Page
                 item.LocatorRow = newRow;
                 item.LocatorKind = locator.kind;
             }
-            locator.lr = item.LocatorRow;
+            locator.row = item.LocatorRow;
             switch (locator.kind)
             {
                 case "reg":
@@ -374,7 +374,7 @@ public partial class EditMSIPage : Page
                     signatures.Data.Rows.Add(sigRow);
                     item.SignatureRow = sigRow;
                 }
-                LocatorWriter s = new LocatorWriter { lr = item.SignatureRow };
+                LocatorWriter s = new LocatorWriter { row = item.SignatureRow };
                 s.Set("FileName", sfnBox.Text.Trim(), true);
                 s.Set("MinVersion", minvBox.Text.Trim(), false);
                 s.Set("MaxVersion", maxvBox.Text.Trim(), false);

@@ -30,7 +30,7 @@ namespace SwiftPack.Views
         {
             public string kind;
 
-            public System.Data.DataRow lr;
+            public System.Data.DataRow row;
 
             /// <summary>
             /// Matches on the first tuple element only, which is the kind key.
@@ -47,13 +47,13 @@ namespace SwiftPack.Views
             /// </summary>
             internal void Set(string col, string value, bool @required = false)
             {
-                if (!lr.Table.Columns.Contains(col))
+                if (!row.Table.Columns.Contains(col))
                 {
                     return;
                 }
                 // Example: an empty Name with required false stores DBNull, while an empty Key
                 // with required true stores "".
-                lr[col] = value.Length > 0 || @required ? value : System.DBNull.Value;
+                row[col] = value.Length > 0 || @required ? value : System.DBNull.Value;
             }
         }
 

@@ -18,9 +18,9 @@ namespace SwiftPack.Views
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ResizeMode = ResizeMode.NoResize,
                 ShowInTaskbar = false,
-                Background = Fr("ThemeBackground"),
+                Background = ThemeBrushOrFallback("ThemeBackground"),
             };
-            var lblFg = Fr("ThemeTextMuted");
+            var lblFg = ThemeBrushOrFallback("ThemeTextMuted");
 
             var cg = new Grid { Margin = new Thickness(14, 10, 14, 12) };
             cg.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

@@ -12,7 +12,7 @@ namespace SwiftPack.Views
         /// </summary>
         private Grid BuildSequenceEditor()
         {
-            var lblFg = Fr("ThemeTextMuted");
+            var lblFg = ThemeBrushOrFallback("ThemeTextMuted");
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

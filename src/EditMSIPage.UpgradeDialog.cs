@@ -11,7 +11,7 @@ namespace SwiftPack.Views
         /// </summary>
         private Grid BuildUpgradeEditor(UpgItem item, UpgradeData init)
         {
-            var lblFg = Fr("ThemeTextMuted");
+            var lblFg = ThemeBrushOrFallback("ThemeTextMuted");
             var grid = new Grid();
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });

@@ -410,7 +410,7 @@ namespace SwiftPack.Views
         /// </summary>
         public int ExtraControlRows { get; set; }
         /// <summary>The ServiceInstall key of the item, or its name when the package does not install it.</summary>
-        public string ItId => InstallRow != null && InstallRow.RowState != DataRowState.Deleted && InstallRow.Table.Columns.Contains("ServiceInstall")
+        public string ServiceInstallKey => InstallRow != null && InstallRow.RowState != DataRowState.Deleted && InstallRow.Table.Columns.Contains("ServiceInstall")
             ? Convert.ToString(InstallRow["ServiceInstall"]) ?? Name : Name;
         private string _name; public string Name { get { return _name; } private set { if (_name != value) { _name = value; OnChanged("Name"); } } }
         private string _summary; public string Summary { get { return _summary; } private set { if (_summary != value) { _summary = value; OnChanged("Summary"); } } }
