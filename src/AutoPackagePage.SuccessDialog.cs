@@ -432,7 +432,12 @@ namespace SwiftPack.Views
                                 }
                                 else
                                 {
-                                    var first = resolved.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                                    // An unquoted path may hold spaces (C:\Program Files\...), so
+                                    // it is cut after ".exe"; without one, at the first space.
+                                    var exeEnd = resolved.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+                                    var first = exeEnd > 0
+                                        ? new[] { resolved.Substring(0, exeEnd + 4), resolved.Substring(exeEnd + 4).Trim() }
+                                        : resolved.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
                                     srcExe = first.Length > 0 ? first[0] : "";
                                     if (string.IsNullOrWhiteSpace(lazyArgs) && first.Length > 1)
                                         lazyArgs = first[1];
