@@ -50,7 +50,7 @@ namespace SwiftPack.Views
 
                 // Pattern: -Name [ "quoted" | 'single' | bare-token not starting with - ]
                 var pairRegex = new Regex(
-                    @"-(?<n>\w[\w-]*)(?:\s+(?<v>""(?:[^""\\]|\\.)*""|'(?:[^'\\]|\\.)*'|[^\s\-]\S*))?",
+                    @"-(?<n>\w[\w-]*)(?:\s+(?<v>""(?:[^""\\]|\\.|"""")*""|'(?:[^'\\]|\\.)*'|[^\s\-]\S*))?",
                     RegexOptions.IgnoreCase);
 
                 foreach (Match m in pairRegex.Matches(argsPart))
@@ -58,10 +58,10 @@ namespace SwiftPack.Views
                     string name = m.Groups["n"].Value;
                     string val = m.Groups["v"].Success ? m.Groups["v"].Value : "";
 
-                    // Strip one layer of matched quotes
+                    // Strip one layer of matched quotes; a doubled "" inside double quotes is one "
                     if (val.Length >= 2 &&
                         ((val[0] == '"' && val[^1] == '"') || (val[0] == '\'' && val[^1] == '\'')))
-                        val = val.Substring(1, val.Length - 2);
+                        val = val[0] == '"' ? val.Substring(1, val.Length - 2).Replace("\"\"", "\"") : val.Substring(1, val.Length - 2);
 
                     // An empty value, including a quoted "" or '', is recorded as a switch, so it
                     // never reaches a text control.
@@ -297,8 +297,9 @@ namespace SwiftPack.Views
                                  : 0;
                         sb.Append($" -{p.Name} {FormatArrayValue(val, mode)}");
                     }
-                    else if (IsDestinationParam(p.Name)) sb.Append($" -{p.Name} \"{MakePortableDestination(val)}\"");
-                    else sb.Append($" -{p.Name} \"{MakePortable(val)}\"");
+                    // A double quote in the value is doubled, so the double-quoted string goes on.
+                    else if (IsDestinationParam(p.Name)) sb.Append($" -{p.Name} \"{MakePortableDestination(val).Replace("\"", "\"\"")}\"");
+                    else sb.Append($" -{p.Name} \"{MakePortable(val).Replace("\"", "\"\"")}\"");
                 }
                 // Wrap in variable assignment if requested
                 cmd = (_varNameControl != null && !string.IsNullOrWhiteSpace(_varNameControl.Text)

@@ -208,14 +208,15 @@ public partial class CreatePackagePage : Page
             ["InstallTitle"]     = TxtInstallTitle.Text.Trim(),
         };
 
-        // PS string variables: Key = 'value'
+        // PS string variables: Key = 'value'. Apostrophes are dropped from the value, as Create
+        // Package's PatchScript does, since one would end the single-quoted string.
         script = Regex.Replace(script,
             @"^(?<indent>\s+)(?<var>App(?:Vendor|Name|Version|Arch|Lang|Revision|ScriptVersion|ScriptDate|ScriptAuthor)|InstallName|InstallTitle)\s*=\s*'(?<val>[^']*)'",
             m =>
             {
                 var varName = m.Groups["var"].Value;
                 return stringMap.TryGetValue(varName, out var v) && v != null
-                    ? m.Groups["indent"].Value + varName + " = '" + v + "'"
+                    ? m.Groups["indent"].Value + varName + " = '" + v.Replace("'", "") + "'"
                     : m.Value;
             },
             RegexOptions.Multiline | RegexOptions.IgnoreCase);
@@ -227,7 +228,7 @@ public partial class CreatePackagePage : Page
             {
                 var varName = m.Groups["var"].Value;
                 return stringMap.TryGetValue(varName, out var v) && v != null
-                    ? m.Groups["indent"].Value + "$" + varName + " = '" + v + "'"
+                    ? m.Groups["indent"].Value + "$" + varName + " = '" + v.Replace("'", "") + "'"
                     : m.Value;
             },
             RegexOptions.Multiline | RegexOptions.IgnoreCase);
@@ -308,12 +309,11 @@ public partial class CreatePackagePage : Page
             }
             else
             {
-                // Fallback: run in a PowerShell console; -NoExit keeps the console open afterwards
-                var psArgs = $"-NoExit -ExecutionPolicy Bypass -NoProfile -File \"{_createdScriptPath}\"";
+                // Fallback: open the script in Notepad, so it is edited and not run
                 Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
-                    FileName        = "powershell.exe",
-                    Arguments       = psArgs,
+                    FileName        = "notepad.exe",
+                    Arguments       = $"\"{_createdScriptPath}\"",
                     UseShellExecute = true
                 });
             }
