@@ -738,9 +738,14 @@ UseDescriptionForTitle = true, SelectedPath = seedDir }; if (dlg.ShowDialog() ==
                     {
                         // The second argument tells the prompt whether this drop holds more than
                         // one item.
-                        if (ConfirmAddInstallCommand(rawPath, files.Length > 1))
+                        var inst = ConfirmAddInstallCommand(rawPath, files.Length > 1);
+                        if (inst.add)
                         {
                             dropLine = InsertFilesInstallLine(rawPath, dropLine);
+                        }
+                        else if (inst.cancelAll)
+                        {
+                            return dropLine;
                         }
                     }
                     else

@@ -27,6 +27,13 @@ namespace SwiftPack.Views
 
             try
             {
+                // Unsaved editor edits are written first, as for an MSI, so the read below does
+                // not overwrite them; false sends the caller to its plain insert.
+                if (_scriptDirty && TxtScript != null)
+                {
+                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(true)); }
+                    catch { return false; }
+                }
                 var text = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 // Line endings are folded to LF so that split('\n') line indices line up with
                 // dropLine and the Contains checks below see one form.
@@ -43,10 +50,12 @@ namespace SwiftPack.Views
                 }
 
                 var uninstallComment = "    # Uninstall " + fileName;
-                var uninstallCmd     = $"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver `\"{adtPath}`\" /uninstall /force\" -WindowStyle \"Hidden\"";
-                // The uninstall check matches the exact "/delete-driver `"<path>" fragment written
-                // below, so an uninstall line written in another form is not detected.
-                bool hasUninstall    = text.Contains("/delete-driver `\"" + adtPath, StringComparison.OrdinalIgnoreCase);
+                // pnputil deletes a driver by its driver-store name (oemNN.inf), looked up on the
+                // target machine.
+                var uninstallCmd     = $"    Get-WindowsDriver -Online | Where-Object {{ $_.OriginalFileName -like '*\\{fileName.Replace("'", "''")}' }} | ForEach-Object {{ Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver $($_.Driver) /uninstall /force\" -WindowStyle \"Hidden\" }}";
+                // The uninstall check matches the exact line written below, so an uninstall line
+                // written in another form is not detected.
+                bool hasUninstall    = text.Contains(uninstallCmd.Trim(), StringComparison.OrdinalIgnoreCase);
                 if (!hasUninstall)
                 {
                     var lines = new List<string> { uninstallComment, uninstallCmd, "" };
@@ -77,6 +86,13 @@ namespace SwiftPack.Views
 
             try
             {
+                // Unsaved editor edits are written first, as for an MSI, so the read below does
+                // not overwrite them; false sends the caller to its plain insert.
+                if (_scriptDirty && TxtScript != null)
+                {
+                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(true)); }
+                    catch { return false; }
+                }
                 var text = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 text = text.Replace("\r\n", "\n").Replace("\r", "\n");
                 bool changed = false;
@@ -328,14 +344,15 @@ namespace SwiftPack.Views
             try
             {
                 // Unsaved editor edits are written to disk first. Otherwise this method would read
-                // the older file and overwrite those edits.
+                // the older file and overwrite those edits. If they cannot be written, false sends
+                // the caller to its plain insert into the editor.
                 if (_scriptDirty && TxtScript != null)
                 {
                     try
                     {
                         File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(true));
                     }
-                    catch { }
+                    catch { return false; }
                 }
 
                 var text = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));

@@ -191,8 +191,12 @@ public partial class CreatePackagePage
                 var effectiveUninstallArgs = !string.IsNullOrWhiteSpace(manualUninstallArgs) ? manualUninstallArgs : defaultUninstallArgs;
                 var uninstallSuffix        = string.IsNullOrEmpty(effectiveUninstallArgs) ? ""
                                              : $" -ArgumentList '{effectiveUninstallArgs}'";
+                // A source inside the files folder keeps its subfolder; one found by name alone
+                // sits at the top.
+                var uninstRel = manualUninstallSource.StartsWith(filesDir, StringComparison.OrdinalIgnoreCase)
+                    ? GetRelativePath(filesDir, manualUninstallSource) : uninstFile;
                 if (isFile)
-                    uninstLine = $"    Start-ADTProcess -FilePath \"{DirFilesPath(uninstFile)}\"{uninstallSuffix} -WindowStyle \"Hidden\"";
+                    uninstLine = $"    Start-ADTProcess -FilePath \"{DirFilesPath(uninstRel)}\"{uninstallSuffix} -WindowStyle \"Hidden\"";
                 else
                 {
                     effectiveUninstallPath = ConvertToEnvSystemDrivePath(manualUninstallSource);
@@ -361,9 +365,10 @@ public partial class CreatePackagePage
             installCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/add-driver `\"{DirFilesPath(rel)}`\" /install /force\" -WindowStyle \"Hidden\" -IgnoreExitCodes '512'");
             installCmds.Add("");
 
-            // Always add uninstall line
+            // Always add uninstall line. pnputil deletes a driver by its driver-store name
+            // (oemNN.inf), which the target machine gives it at install, so it is looked up there.
             uninstCmds.Add($"    # Uninstall {fileName}");
-            uninstCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver `\"{DirFilesPath(rel)}`\" /uninstall /force\" -WindowStyle \"Hidden\"");
+            uninstCmds.Add($"    Get-WindowsDriver -Online | Where-Object {{ $_.OriginalFileName -like '*\\{fileName.Replace("'", "''")}' }} | ForEach-Object {{ Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver $($_.Driver) /uninstall /force\" -WindowStyle \"Hidden\" }}");
             uninstCmds.Add("");
             log.Add($"INF: {rel}");
         }

@@ -43,9 +43,9 @@ namespace SwiftPack.Views
             // No. Cancel in a multi-item drop sets stop, so the caller ends the drop.
             win.ShowDialog(); return (add, stop);
         }
-        private bool ConfirmAddInstallCommand(string path, bool multiple)
+        private (bool add, bool cancelAll) ConfirmAddInstallCommand(string path, bool multiple)
         {
-            bool add = false;
+            bool add = false; bool stop = false;
             var win = BuildNewDialog("Create Package - Add Command");
             var (_, body, boxBg, boxBdr, lblFg, valFg, btnStyle) = BuildNewDialogShell(win, "Create Package - Add Command");
             int row = 0;
@@ -62,13 +62,14 @@ namespace SwiftPack.Views
                 ? NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; win.Close(); }),
                     ("✕ No", () => { add = false; win.Close(); }),
-                    ("✕ Cancel", () => { add = false; win.Close(); }))
+                    ("✕ Cancel", () => { add = false; stop = true; win.Close(); }))
                 : NdMakeButtons(btnStyle,
                     ("✔ Yes", () => { add = true; win.Close(); }),
                     ("✕ Cancel", () => { add = false; win.Close(); }));
             Grid.SetRow(btnPanel, row); Grid.SetColumn(btnPanel, 1); body.Children.Add(btnPanel);
-            // Closing by the window frame returns false.
-            win.ShowDialog(); return add;
+            // Closing by the window frame returns false, as No does. Cancel in a multi-item drop
+            // sets stop, so the caller ends the drop.
+            win.ShowDialog(); return (add, stop);
         }
         private (int, FileActionResult) ShowFileActionDialog(string filePath, int dropLine, bool multiple)
         {
@@ -399,10 +400,11 @@ namespace SwiftPack.Views
             try
             {
                 // Unsaved editor text is written first, so the read below sees the user's edits
-                // and they are not overwritten. A failed write is ignored.
+                // and they are not overwritten. If it cannot be written, false sends the caller
+                // to its plain insert into the editor, which keeps them.
                 if (_scriptDirty && TxtScript != null)
                 {
-                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)); } catch { }
+                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)); } catch { return false; }
                 }
                 var content = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 // Line endings are normalised to "\n" so marker lookups and injections see a
