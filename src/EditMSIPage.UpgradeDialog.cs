@@ -102,10 +102,14 @@ namespace SwiftPack.Views
             // Skipped while the editor is being filled, so loading a row doesn't count as an
             // edit.
             if (_upgEditorLoading || _upgEditRow == null) return;
-            // A failed write is ignored, and the list entry is still refreshed from the form
-            // values.
+            // A failed write is reported, and the edit count and list entry are left as they
+            // were.
             try { WriteUpgradeData(_upgEditRow, d); }
-            catch { }
+            catch (Exception ex)
+            {
+                MstMessage("The change could not be stored:\n" + ex.Message, "Upgrade", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             UpdateEditCount();
             // The title prefers ActionProperty, then UpgradeCode, then "(upgrade)". The code
             // is added to the detail only when both exist.
