@@ -463,9 +463,7 @@ public partial class AutoPackagePage : Page
             installBlock.AppendLine($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/add-driver `\"$($adtSession.DirFiles)\\{rel}`\" /install /force\" -WindowStyle \"Hidden\" -IgnoreExitCodes '512'");
             installBlock.AppendLine();
             uninstallBlock.AppendLine($"    # Uninstall {fn}");
-            // pnputil deletes a driver by its driver-store name (oemNN.inf), looked up on the
-            // target machine.
-            uninstallBlock.AppendLine($"    Get-WindowsDriver -Online | Where-Object {{ $_.OriginalFileName -like '*\\{fn.Replace("'", "''")}' }} | ForEach-Object {{ Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver $($_.Driver) /uninstall /force\" -WindowStyle \"Hidden\" }}");
+            uninstallBlock.AppendLine(CreatePackagePage.DriverUninstallLine(fn));
             uninstallBlock.AppendLine();
             log.AppendLine($"  INF Install/Uninstall: {rel}");
         }

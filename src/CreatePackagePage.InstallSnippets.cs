@@ -27,13 +27,9 @@ namespace SwiftPack.Views
 
             try
             {
-                // Unsaved editor edits are written first, as for an MSI, so the read below does
-                // not overwrite them; false sends the caller to its plain insert.
-                if (_scriptDirty && TxtScript != null)
-                {
-                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(true)); }
-                    catch { return false; }
-                }
+                // Unsaved editor edits are written first, so the read below does not overwrite
+                // them; false sends the caller to its plain insert.
+                if (!TryWriteUnsavedScript()) return false;
                 var text = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 // Line endings are folded to LF so that split('\n') line indices line up with
                 // dropLine and the Contains checks below see one form.
@@ -50,9 +46,7 @@ namespace SwiftPack.Views
                 }
 
                 var uninstallComment = "    # Uninstall " + fileName;
-                // pnputil deletes a driver by its driver-store name (oemNN.inf), looked up on the
-                // target machine.
-                var uninstallCmd     = $"    Get-WindowsDriver -Online | Where-Object {{ $_.OriginalFileName -like '*\\{fileName.Replace("'", "''")}' }} | ForEach-Object {{ Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver $($_.Driver) /uninstall /force\" -WindowStyle \"Hidden\" }}";
+                var uninstallCmd     = DriverUninstallLine(fileName);
                 // The uninstall check matches the exact line written below, so an uninstall line
                 // written in another form is not detected.
                 bool hasUninstall    = text.Contains(uninstallCmd.Trim(), StringComparison.OrdinalIgnoreCase);
@@ -86,13 +80,9 @@ namespace SwiftPack.Views
 
             try
             {
-                // Unsaved editor edits are written first, as for an MSI, so the read below does
-                // not overwrite them; false sends the caller to its plain insert.
-                if (_scriptDirty && TxtScript != null)
-                {
-                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(true)); }
-                    catch { return false; }
-                }
+                // Unsaved editor edits are written first, so the read below does not overwrite
+                // them; false sends the caller to its plain insert.
+                if (!TryWriteUnsavedScript()) return false;
                 var text = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 text = text.Replace("\r\n", "\n").Replace("\r", "\n");
                 bool changed = false;
@@ -241,6 +231,14 @@ namespace SwiftPack.Views
         /// Writes <paramref name="ps1Text"/> to the script file, reloads the editor and
         /// scrolls to the line holding <paramref name="comment"/>.
         /// </summary>
+        // Writes unsaved editor text to the script file; false when it cannot be written.
+        private bool TryWriteUnsavedScript()
+        {
+            if (!_scriptDirty || TxtScript == null) return true;
+            try { File.WriteAllText(_createdScriptPath!, TxtScript.Text, new UTF8Encoding(true)); return true; }
+            catch { return false; }
+        }
+
         private void RefreshEditorFromText(string ps1Text, string comment, int dropLine)
         {
             // The whole file is overwritten with a BOM. Callers check that _createdScriptPath
@@ -346,14 +344,7 @@ namespace SwiftPack.Views
                 // Unsaved editor edits are written to disk first. Otherwise this method would read
                 // the older file and overwrite those edits. If they cannot be written, false sends
                 // the caller to its plain insert into the editor.
-                if (_scriptDirty && TxtScript != null)
-                {
-                    try
-                    {
-                        File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(true));
-                    }
-                    catch { return false; }
-                }
+                if (!TryWriteUnsavedScript()) return false;
 
                 var text = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 text = text.Replace("\r\n", "\n").Replace("\r", "\n");

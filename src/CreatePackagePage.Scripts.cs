@@ -185,7 +185,8 @@ public partial class CreatePackagePage
             if (!string.IsNullOrWhiteSpace(manualUninstallSource))
             {
                 var uninstFile = Path.GetFileName(manualUninstallSource);
-                bool isFile    = manualUninstallSource.StartsWith(filesDir, StringComparison.OrdinalIgnoreCase)
+                bool inFilesDir = manualUninstallSource.StartsWith(filesDir, StringComparison.OrdinalIgnoreCase);
+                bool isFile    = inFilesDir
                                  || Directory.GetFiles(filesDir, uninstFile,
                                         SearchOption.TopDirectoryOnly).Any();
                 var effectiveUninstallArgs = !string.IsNullOrWhiteSpace(manualUninstallArgs) ? manualUninstallArgs : defaultUninstallArgs;
@@ -193,8 +194,7 @@ public partial class CreatePackagePage
                                              : $" -ArgumentList '{effectiveUninstallArgs}'";
                 // A source inside the files folder keeps its subfolder; one found by name alone
                 // sits at the top.
-                var uninstRel = manualUninstallSource.StartsWith(filesDir, StringComparison.OrdinalIgnoreCase)
-                    ? GetRelativePath(filesDir, manualUninstallSource) : uninstFile;
+                var uninstRel = inFilesDir ? GetRelativePath(filesDir, manualUninstallSource) : uninstFile;
                 if (isFile)
                     uninstLine = $"    Start-ADTProcess -FilePath \"{DirFilesPath(uninstRel)}\"{uninstallSuffix} -WindowStyle \"Hidden\"";
                 else
@@ -365,10 +365,9 @@ public partial class CreatePackagePage
             installCmds.Add($"    Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/add-driver `\"{DirFilesPath(rel)}`\" /install /force\" -WindowStyle \"Hidden\" -IgnoreExitCodes '512'");
             installCmds.Add("");
 
-            // Always add uninstall line. pnputil deletes a driver by its driver-store name
-            // (oemNN.inf), which the target machine gives it at install, so it is looked up there.
+            // Always add uninstall line
             uninstCmds.Add($"    # Uninstall {fileName}");
-            uninstCmds.Add($"    Get-WindowsDriver -Online | Where-Object {{ $_.OriginalFileName -like '*\\{fileName.Replace("'", "''")}' }} | ForEach-Object {{ Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver $($_.Driver) /uninstall /force\" -WindowStyle \"Hidden\" }}");
+            uninstCmds.Add(DriverUninstallLine(fileName));
             uninstCmds.Add("");
             log.Add($"INF: {rel}");
         }
@@ -687,6 +686,13 @@ public partial class CreatePackagePage
         return Directory.GetFiles(dir, pattern, SearchOption.AllDirectories)
                         .OrderBy(f => GetRelativePath(dir, f), StringComparer.OrdinalIgnoreCase);
     }
+
+    /// <summary>
+    /// The uninstall line for a driver. pnputil deletes a driver by its driver-store name
+    /// (oemNN.inf), which the target machine gives it at install, so it is looked up there.
+    /// </summary>
+    internal static string DriverUninstallLine(string infFileName) =>
+        $"    Get-WindowsDriver -Online | Where-Object {{ $_.OriginalFileName -like '*\\{infFileName.Replace("'", "''")}' }} | ForEach-Object {{ Start-ADTProcess -FilePath \"pnputil.exe\" -ArgumentList \"/delete-driver $($_.Driver) /uninstall /force\" -WindowStyle \"Hidden\" }}";
 
     /* ---- Helper: make path relative to base (falls back to filename if not under base) ---- */
     private static string GetRelativePath(string basePath, string filePath)

@@ -402,10 +402,7 @@ namespace SwiftPack.Views
                 // Unsaved editor text is written first, so the read below sees the user's edits
                 // and they are not overwritten. If it cannot be written, false sends the caller
                 // to its plain insert into the editor, which keeps them.
-                if (_scriptDirty && TxtScript != null)
-                {
-                    try { File.WriteAllText(_createdScriptPath, TxtScript.Text, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true)); } catch { return false; }
-                }
+                if (!TryWriteUnsavedScript()) return false;
                 var content = File.ReadAllText(_createdScriptPath, new UTF8Encoding(false));
                 // Line endings are normalised to "\n" so marker lookups and injections see a
                 // single style.
